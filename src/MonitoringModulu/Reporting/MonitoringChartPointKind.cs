@@ -1,0 +1,9 @@
+namespace _valmeTia.MonitoringModulu.Reporting
+{
+    internal enum MonitoringChartPointKind
+    {
+        Baseline,
+        BaselineSource,
+        Monitoring
+    }
+}

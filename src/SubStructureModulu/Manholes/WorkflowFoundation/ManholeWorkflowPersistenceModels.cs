@@ -1,0 +1,5 @@
+using _valmeTia.SubStructureModulu.Manholes.Domain;
+
+namespace _valmeTia.SubStructureModulu.Manholes.WorkflowFoundation
+{
+}

@@ -1,0 +1,85 @@
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
+using Autodesk.Civil.DatabaseServices;
+
+
+namespace _valmeTia
+{
+    internal static class TriEditSurfaceCutLineEngine
+    {
+        /// <summary>
+        /// Intersects each polyline segment with every triangle edge in XY and gives each hit the
+        /// surface elevation; output is in segment order and may contain duplicates where an edge
+        /// is shared by two triangles or a hit lands on a vertex.
+        /// </summary>
+        public static Point3dCollection BuildCutVertices(TinSurface surf, Polyline poly)
+        {
+            Point3dCollection pts = new Point3dCollection();
+
+            // Bounding box hızlı filtre
+            Extents3d ext = poly.GeometricExtents;
+            double minX = ext.MinPoint.X, minY = ext.MinPoint.Y;
+            double maxX = ext.MaxPoint.X, maxY = ext.MaxPoint.Y;
+
+            TinSurfaceTriangleCollection tris = surf.GetTriangles(false);
+            int n = poly.NumberOfVertices;
+
+            for (int i = 0; i < n; i++)
+            {
+                Point3d p1 = poly.GetPoint3dAt(i);
+                // The modulo adds the closing segment from the last vertex to the first, even for
+                // an open polyline.
+                Point3d p2 = poly.GetPoint3dAt((i + 1) % n);
+                LineSegment2d cutSeg = new LineSegment2d(
+                    new Point2d(p1.X, p1.Y),
+                    new Point2d(p2.X, p2.Y));
+
+                foreach (TinSurfaceTriangle tri in tris)
+                {
+                    Point3d a = tri.Vertex1.Location;
+                    Point3d b = tri.Vertex2.Location;
+                    Point3d c = tri.Vertex3.Location;
+
+                    // BoundingBox filtre
+                    if (!TriangleInBox(a, b, c, minX, minY, maxX, maxY)) continue;
+
+                    TestEdge(cutSeg, a, b, surf, pts);
+                    TestEdge(cutSeg, b, c, surf, pts);
+                    TestEdge(cutSeg, c, a, surf, pts);
+                }
+            }
+            return pts;
+        }
+
+        private static bool TriangleInBox(Point3d p1, Point3d p2, Point3d p3,
+                                          double minX, double minY, double maxX, double maxY)
+        {
+            if (p1.X >= minX && p1.X <= maxX && p1.Y >= minY && p1.Y <= maxY) return true;
+            if (p2.X >= minX && p2.X <= maxX && p2.Y >= minY && p2.Y <= maxY) return true;
+            if (p3.X >= minX && p3.X <= maxX && p3.Y >= minY && p3.Y <= maxY) return true;
+            return false;
+        }
+
+        private static void TestEdge(LineSegment2d cutSeg,
+                                     Point3d a, Point3d b,
+                                     TinSurface surf,
+                                     Point3dCollection pts)
+        {
+            LineSegment2d triSeg = new LineSegment2d(
+                new Point2d(a.X, a.Y),
+                new Point2d(b.X, b.Y));
+
+            // Collinear overlap or no crossing gives null or an empty array, and nothing is added.
+            Point2d[] hits = cutSeg.IntersectWith(triSeg);
+            if (hits == null || hits.Length == 0) return;
+
+            foreach (Point2d hp in hits)
+            {
+                // The elevation is sampled from the surface at the hit point instead of
+                // interpolated along the triangle edge.
+                double z = surf.FindElevationAtXY(hp.X, hp.Y);
+                pts.Add(new Point3d(hp.X, hp.Y, z));
+            }
+        }
+    }
+}
