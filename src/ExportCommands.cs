@@ -9,7 +9,6 @@ using Autodesk.AutoCAD.Geometry;
 using Autodesk.Civil.ApplicationServices;
 using Autodesk.Civil.DatabaseServices;
 
-[assembly: CommandClass(typeof(_valmeTia.ExportCommands))]
 
 namespace _valmeTia
 {

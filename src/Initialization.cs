@@ -1,8 +1,6 @@
 using _valmeTia;
 using _valmeTia.LicenseV2;
-using _valmeTia.Notifications;
 using _valmeTia.Telemetry;
-using _valmeTia.Video;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.ApplicationServices.Core;
 using Autodesk.AutoCAD.DatabaseServices;
@@ -12,6 +10,7 @@ using Autodesk.AutoCAD.Runtime;
 using Autodesk.AutoCAD.Windows;
 using Autodesk.Windows;
 using System;
+using LicenseSession = _valmeTia.Class6;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Reflection;
@@ -171,7 +170,7 @@ namespace _valmeTia
             _runProcessTriggered = true;
             try
             {
-                StartupRunner dosya = new StartupRunner();
+                Class7 dosya = new Class7();
                 dosya.AnaForm_Load();
                 Autodesk.AutoCAD.ApplicationServices.Document doc =
                     Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;

@@ -41,7 +41,7 @@ namespace _valmeTia
     }
 
 
-    public class Point
+    public class SegmentPoint
     {
         public double X { get; set; }
         public double Y { get; set; }
@@ -49,8 +49,8 @@ namespace _valmeTia
 
     public class LineSegment
     {
-        public Point Start { get; set; }
-        public Point End { get; set; }
+        public SegmentPoint Start { get; set; }
+        public SegmentPoint End { get; set; }
     }
 
 

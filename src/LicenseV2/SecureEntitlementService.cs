@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using DeviceKeyInfo = _valmeTia.LicenseV2.SecureContentPublicKeyInfo;
+using DeviceKeyService = _valmeTia.LicenseV2.SecureContentKeyService;
 
 namespace _valmeTia.LicenseV2
 {
@@ -55,7 +57,7 @@ namespace _valmeTia.LicenseV2
 
                 try { LicenseV2Client.DebugLog("SECURE ENT MAIN LICENSE WAIT START"); } catch { }
                 // Failures here are ignored so the polling below still runs.
-                try { _valmeTia.LicenseStartup.bardak(); } catch { }
+                try { _valmeTia.Class6.bardak(); } catch { }
 
                 DateTime end = DateTime.UtcNow.AddMilliseconds(MainLicenseWaitMilliseconds);
 

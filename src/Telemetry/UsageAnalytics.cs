@@ -1,4 +1,5 @@
 using System;
+using LicenseAccess = _valmeTia.Class6;
 using System.Collections.Generic;
 using System.Text;
 using System.Windows.Forms;

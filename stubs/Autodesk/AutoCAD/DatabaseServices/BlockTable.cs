@@ -1,0 +1,5 @@
+// Stand-in for AutoCAD's BlockTable.
+namespace Autodesk.AutoCAD.DatabaseServices
+{
+    public class BlockTable : SymbolTable { }
+}

@@ -1,0 +1,33 @@
+// Stand-in for AutoCAD's BlockTableRecord: a named block holding entities (model space is one).
+using System.Collections;
+using System.Collections.Generic;
+using Autodesk.AutoCAD.Geometry;
+using Autodesk.AutoCAD.Runtime;
+
+namespace Autodesk.AutoCAD.DatabaseServices
+{
+    public class BlockTableRecord : SymbolTableRecord, IEnumerable<ObjectId>
+    {
+        public const string ModelSpace = "*Model_Space";
+        public const string PaperSpace = "*Paper_Space";
+        private readonly List<Entity> _entities = new List<Entity>();
+
+        public Point3d Origin { get; set; }
+        public bool IsLayout => Name == ModelSpace || Name == PaperSpace;
+        public bool IsAnonymous => Name != null && Name.StartsWith("*") && !IsLayout;
+        public bool IsFromExternalReference => false;
+
+        public ObjectId AppendEntity(Entity entity)
+        {
+            if (Database == null) throw new Runtime.Exception(ErrorStatus.NotInDatabase);
+            _entities.Add(entity);
+            return Database.AddObject(entity, ObjectId);
+        }
+
+        public IEnumerator<ObjectId> GetEnumerator()
+        {
+            foreach (var e in _entities.ToArray()) if (!e.IsErased) yield return e.ObjectId;
+        }
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+}

@@ -1,0 +1,85 @@
+// Stand-in for AutoCAD's drawing database: every object lives in memory, keyed by handle, with the symbol tables
+// and the named objects dictionary a new drawing has.
+using System;
+using System.Collections.Generic;
+using Autodesk.AutoCAD.Runtime;
+
+namespace Autodesk.AutoCAD.DatabaseServices
+{
+    public class Database : IDisposable
+    {
+        private readonly Dictionary<long, DBObject> _objects = new Dictionary<long, DBObject>();
+        private long _nextHandle = 0x20;
+
+        public Database() : this(true, true) { }
+        public Database(bool buildDefaultDrawing, bool noDocument)
+        {
+            TransactionManager = new TransactionManager(this);
+            BlockTableId = AddObject(new BlockTable(), ObjectId.Null);
+            LayerTableId = AddObject(new LayerTable(), ObjectId.Null);
+            TextStyleTableId = AddObject(new TextStyleTable(), ObjectId.Null);
+            LinetypeTableId = AddObject(new LinetypeTable(), ObjectId.Null);
+            RegAppTableId = AddObject(new RegAppTable(), ObjectId.Null);
+            NamedObjectsDictionaryId = AddObject(new DBDictionary(), ObjectId.Null);
+            var bt = (BlockTable)BlockTableId.Target;
+            var ms = new BlockTableRecord { Name = BlockTableRecord.ModelSpace };
+            bt.Add(ms);
+            bt.Add(new BlockTableRecord { Name = BlockTableRecord.PaperSpace });
+            CurrentSpaceId = ms.ObjectId;
+            var layer0 = new LayerTableRecord { Name = "0" };
+            ((LayerTable)LayerTableId.Target).Add(layer0);
+            Clayer = layer0.ObjectId;
+            var standard = new TextStyleTableRecord { Name = "Standard" };
+            ((TextStyleTable)TextStyleTableId.Target).Add(standard);
+            Textstyle = standard.ObjectId;
+            foreach (var lt in new[] { "ByBlock", "ByLayer", "Continuous" })
+                ((LinetypeTable)LinetypeTableId.Target).Add(new LinetypeTableRecord { Name = lt });
+            ((RegAppTable)RegAppTableId.Target).Add(new RegAppTableRecord { Name = "ACAD" });
+        }
+
+        public TransactionManager TransactionManager { get; }
+        public ObjectId BlockTableId { get; }
+        public ObjectId LayerTableId { get; }
+        public ObjectId TextStyleTableId { get; }
+        public ObjectId LinetypeTableId { get; }
+        public ObjectId RegAppTableId { get; }
+        public ObjectId NamedObjectsDictionaryId { get; }
+        public ObjectId CurrentSpaceId { get; set; }
+        public ObjectId Clayer { get; set; }
+        public ObjectId Textstyle { get; set; }
+        public string Filename { get; set; } = "Drawing1.dwg";
+
+        /// <summary>Gives the object a handle and an owner in this database.</summary>
+        internal ObjectId AddObject(DBObject obj, ObjectId owner)
+        {
+            if (obj.OwningDatabase != null) return obj.ObjectId;
+            obj.OwningDatabase = this;
+            obj.HandleValue = _nextHandle++;
+            obj.OwnerId = owner;
+            _objects[obj.HandleValue] = obj;
+            return obj.ObjectId;
+        }
+
+        public ObjectId GetObjectId(bool createIfNotFound, Handle handle, int identifier)
+        {
+            DBObject o;
+            if (_objects.TryGetValue(handle.Value, out o)) return o.ObjectId;
+            throw new Runtime.Exception(ErrorStatus.KeyNotFound);
+        }
+
+        public bool TryGetObjectId(Handle handle, out ObjectId id)
+        {
+            DBObject o;
+            id = _objects.TryGetValue(handle.Value, out o) ? o.ObjectId : ObjectId.Null;
+            return !id.IsNull;
+        }
+
+        /// <summary>All live objects, in handle order.</summary>
+        internal IEnumerable<DBObject> Objects
+        {
+            get { foreach (var o in _objects.Values) if (!o.IsErased) yield return o; }
+        }
+
+        public void Dispose() { }
+    }
+}

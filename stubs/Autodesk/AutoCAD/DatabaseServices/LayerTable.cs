@@ -1,0 +1,5 @@
+// Stand-in for AutoCAD's LayerTable.
+namespace Autodesk.AutoCAD.DatabaseServices
+{
+    public class LayerTable : SymbolTable { }
+}

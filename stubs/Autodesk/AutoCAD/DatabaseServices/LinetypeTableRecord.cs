@@ -1,0 +1,8 @@
+// Stand-in for AutoCAD's LinetypeTableRecord.
+namespace Autodesk.AutoCAD.DatabaseServices
+{
+    public class LinetypeTableRecord : SymbolTableRecord
+    {
+        public string AsciiDescription { get; set; }
+    }
+}

@@ -1,0 +1,129 @@
+// Stand-in for AutoCAD's lightweight Polyline: 2D vertices with bulges at one elevation. Parameter i is vertex i.
+using System;
+using System.Collections.Generic;
+using Autodesk.AutoCAD.Geometry;
+using Autodesk.AutoCAD.Runtime;
+
+namespace Autodesk.AutoCAD.DatabaseServices
+{
+    public class Polyline : Curve
+    {
+        private readonly List<Point2d> _pts = new List<Point2d>();
+        private readonly List<double> _bulges = new List<double>();
+        private readonly List<double> _startWidths = new List<double>();
+        private readonly List<double> _endWidths = new List<double>();
+
+        public Polyline() { }
+        public Polyline(int vertices) { }
+
+        public int NumberOfVertices => _pts.Count;
+        public double Elevation { get; set; }
+        public Vector3d Normal { get; set; } = Vector3d.ZAxis;
+        public double ConstantWidth { get; set; }
+        public bool HasBulges => _bulges.Exists(b => b != 0);
+        public bool Plinegen { get; set; }
+
+        public void AddVertexAt(int index, Point2d pt, double bulge, double startWidth, double endWidth)
+        {
+            _pts.Insert(index, pt); _bulges.Insert(index, bulge); _startWidths.Insert(index, startWidth); _endWidths.Insert(index, endWidth);
+        }
+        public void RemoveVertexAt(int index) { _pts.RemoveAt(index); _bulges.RemoveAt(index); _startWidths.RemoveAt(index); _endWidths.RemoveAt(index); }
+        public Point2d GetPoint2dAt(int index) { Check(index); return _pts[index]; }
+        public Point3d GetPoint3dAt(int index) { Check(index); return new Point3d(_pts[index].X, _pts[index].Y, Elevation); }
+        public void SetPointAt(int index, Point2d pt) { Check(index); _pts[index] = pt; }
+        public double GetBulgeAt(int index) { Check(index); return _bulges[index]; }
+        public void SetBulgeAt(int index, double bulge) { Check(index); _bulges[index] = bulge; }
+        public double GetStartWidthAt(int index) => _startWidths[index];
+        public double GetEndWidthAt(int index) => _endWidths[index];
+        public void SetStartWidthAt(int index, double w) => _startWidths[index] = w;
+        public void SetEndWidthAt(int index, double w) => _endWidths[index] = w;
+        private void Check(int index) { if (index < 0 || index >= _pts.Count) throw new Runtime.Exception(ErrorStatus.InvalidIndex); }
+
+        public double Length => GetDistanceAtParameter(EndParam);
+        public override Point3d StartPoint { get => GetPoint3dAt(0); set => SetPointAt(0, new Point2d(value.X, value.Y)); }
+        public override Point3d EndPoint
+        {
+            get => Closed ? GetPoint3dAt(0) : GetPoint3dAt(_pts.Count - 1);
+            set => SetPointAt(Closed ? 0 : _pts.Count - 1, new Point2d(value.X, value.Y));
+        }
+
+        public override double Area
+        {
+            get
+            {
+                // Shoelace over the vertices plus the bulge segments' circular parts.
+                double a = 0, arcs = 0; int n = _pts.Count;
+                for (int i = 0; i < n; i++)
+                {
+                    var p = _pts[i]; var q = _pts[(i + 1) % n];
+                    a += p.X * q.Y - q.X * p.Y;
+                    if (i < n - 1 || Closed)
+                    {
+                        double b = _bulges[i];
+                        if (b != 0)
+                        {
+                            double c = p.DistanceTo(q), th = 4 * Math.Atan(b), r = c / (2 * Math.Sin(th / 2));
+                            arcs += Math.Sign(b) * (r * r / 2) * (Math.Abs(th) - Math.Sin(Math.Abs(th)));
+                        }
+                    }
+                }
+                return Math.Abs(a / 2 + arcs);
+            }
+        }
+
+        protected override IList<KeyValuePair<double, Point3d>> Samples()
+        {
+            var s = new List<KeyValuePair<double, Point3d>>();
+            int n = _pts.Count;
+            if (n == 0) throw new Runtime.Exception(ErrorStatus.InvalidInput);
+            int segs = Closed ? n : n - 1;
+            s.Add(new KeyValuePair<double, Point3d>(0, GetPoint3dAt(0)));
+            for (int i = 0; i < segs; i++)
+            {
+                var a = _pts[i]; var b = _pts[(i + 1) % n]; double bulge = _bulges[i];
+                if (bulge == 0 || a.DistanceTo(b) == 0)
+                {
+                    s.Add(new KeyValuePair<double, Point3d>(i + 1, new Point3d(b.X, b.Y, Elevation)));
+                    continue;
+                }
+                double th = 4 * Math.Atan(bulge);
+                double c = a.DistanceTo(b);
+                double r = c / (2 * Math.Sin(th / 2));
+                var mid = new Point2d((a.X + b.X) / 2, (a.Y + b.Y) / 2);
+                var dir = (b - a).GetNormal();
+                var left = new Vector2d(-dir.Y, dir.X);
+                double h = r * Math.Cos(th / 2);
+                var center = mid + left * h;
+                double a0 = Math.Atan2(a.Y - center.Y, a.X - center.X);
+                double rad = Math.Abs(r);
+                int k = Math.Max(8, (int)(Math.Abs(th) * 64));
+                for (int j = 1; j <= k; j++)
+                {
+                    double ang = a0 + th * j / k;
+                    s.Add(new KeyValuePair<double, Point3d>(i + (double)j / k, new Point3d(center.X + rad * Math.Cos(ang), center.Y + rad * Math.Sin(ang), Elevation)));
+                }
+            }
+            return s;
+        }
+
+        public override void TransformBy(Matrix3d m)
+        {
+            double z = Elevation;
+            for (int i = 0; i < _pts.Count; i++)
+            {
+                var p = m.Transform(new Point3d(_pts[i].X, _pts[i].Y, Elevation));
+                _pts[i] = new Point2d(p.X, p.Y);
+                if (i == 0) z = p.Z;
+            }
+            Elevation = z;
+        }
+
+        public override object Clone()
+        {
+            var c = new Polyline { Elevation = Elevation, Closed = Closed, Normal = Normal, ConstantWidth = ConstantWidth, Color = Color };
+            c.CopyLayerFrom(this);
+            for (int i = 0; i < _pts.Count; i++) c.AddVertexAt(i, _pts[i], _bulges[i], _startWidths[i], _endWidths[i]);
+            return c;
+        }
+    }
+}

@@ -1,0 +1,5 @@
+// Stand-in for AutoCAD's RegAppTableRecord.
+namespace Autodesk.AutoCAD.DatabaseServices
+{
+    public class RegAppTableRecord : SymbolTableRecord { }
+}

@@ -1,0 +1,5 @@
+// Stand-in for AutoCAD's TextStyleTable.
+namespace Autodesk.AutoCAD.DatabaseServices
+{
+    public class TextStyleTable : SymbolTable { }
+}

@@ -1,0 +1,30 @@
+// Stand-in for AutoCAD's Transaction. Objects are changed in place; an aborted (or not committed) transaction
+// erases the objects that were added in it.
+using System;
+using System.Collections.Generic;
+
+namespace Autodesk.AutoCAD.DatabaseServices
+{
+    public class Transaction : IDisposable
+    {
+        private readonly List<DBObject> _added = new List<DBObject>();
+        private bool _done;
+        internal Transaction(TransactionManager manager) { TransactionManager = manager; }
+
+        public TransactionManager TransactionManager { get; }
+        public DBObject GetObject(ObjectId id, OpenMode mode) => id.GetObject(mode);
+        public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased) => id.GetObject(mode, openErased);
+        public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased, bool forceOpenOnLockedLayers) => id.GetObject(mode, openErased);
+        public void AddNewlyCreatedDBObject(DBObject obj, bool add) { if (add) _added.Add(obj); }
+
+        public void Commit() { _done = true; TransactionManager.Stack.Remove(this); }
+        public void Abort()
+        {
+            if (_done) return;
+            _done = true;
+            foreach (var o in _added) if (o.Database != null && !o.IsErased) o.Erase();
+            TransactionManager.Stack.Remove(this);
+        }
+        public void Dispose() { if (!_done) Abort(); }
+    }
+}

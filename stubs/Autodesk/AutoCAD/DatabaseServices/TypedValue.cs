@@ -1,0 +1,12 @@
+// Stand-in for AutoCAD's TypedValue: a group code with its value.
+namespace Autodesk.AutoCAD.DatabaseServices
+{
+    public struct TypedValue
+    {
+        public TypedValue(int typeCode, object value) { TypeCode = (short)typeCode; Value = value; }
+        public TypedValue(int typeCode) : this(typeCode, null) { }
+        public short TypeCode { get; }
+        public object Value { get; }
+        public override string ToString() => "(" + TypeCode + "," + Value + ")";
+    }
+}

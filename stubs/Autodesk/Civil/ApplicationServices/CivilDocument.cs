@@ -1,0 +1,21 @@
+// Stand-in for Civil 3D's CivilDocument: the Civil objects of one drawing are found in its model space.
+using Autodesk.AutoCAD.DatabaseServices;
+
+namespace Autodesk.Civil.ApplicationServices
+{
+    public class CivilDocument
+    {
+        internal CivilDocument(Database db) { Database = db; }
+        internal Database Database { get; }
+
+        /// <summary>The ids of model-space objects of type T, in handle order.</summary>
+        internal ObjectIdCollection IdsOf<T>() where T : DBObject
+        {
+            var ids = new ObjectIdCollection();
+            var bt = (BlockTable)Database.BlockTableId.GetObject(OpenMode.ForRead);
+            foreach (ObjectId id in (BlockTableRecord)bt[BlockTableRecord.ModelSpace].GetObject(OpenMode.ForRead))
+                if (id.GetObject(OpenMode.ForRead) is T) ids.Add(id);
+            return ids;
+        }
+    }
+}

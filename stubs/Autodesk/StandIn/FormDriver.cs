@@ -1,0 +1,192 @@
+// The stand-in host's hand on the plug-in's forms: a person would click and type; here input lines do it.
+// While a modal dialog or message box runs, each input line is one action on it; a modeless form takes the same
+// actions from the command line. Actions: controls | click NAME | set NAME TEXT | check NAME | uncheck NAME |
+// select NAME INDEX | cell NAME ROW COL TEXT | close | a message box's button text (OK, Yes, No, Cancel ...).
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Windows.Forms;
+
+namespace StandIn
+{
+    public static class FormDriver
+    {
+        private static Timer _timer;
+        private static bool _busy;
+        private static readonly HashSet<Form> Announced = new HashSet<Form>();
+
+        /// <summary>Starts the timer that drives modal loops (created on the host's UI thread).</summary>
+        public static void Ensure()
+        {
+            if (_timer != null) return;
+            _timer = new Timer { Interval = 40 };
+            _timer.Tick += OnTick;
+            _timer.Start();
+        }
+
+        public static DialogResult ShowModal(Form form) { Ensure(); return form.ShowDialog(); }
+
+        public static void ShowModeless(Form form)
+        {
+            Ensure();
+            form.Show();
+            Application.DoEvents();
+            Announce(form);
+        }
+
+        private static Form Top()
+        {
+            Form top = null;
+            foreach (Form f in Application.OpenForms) if (f.Visible && !f.IsDisposed) top = f;
+            return top;
+        }
+
+        private static void OnTick(object sender, EventArgs e)
+        {
+            if (_busy) return;
+            var top = Top();
+            if (top == null || !top.Modal) return;
+            _busy = true;
+            try
+            {
+                Announce(top);
+                string line = Host.ReadInput("[" + top.Text + "]>");
+                if (line == null) { top.DialogResult = DialogResult.Cancel; top.Close(); return; }
+                if (line.Trim().Length == 0) return;
+                if (!Act(top, line.Trim())) Host.Print("\n[form] unknown action: " + line);
+            }
+            catch (Exception ex) { Host.Print("\n[form] " + ex.GetBaseException().Message); }
+            finally { _busy = false; }
+        }
+
+        private static void Announce(Form f)
+        {
+            if (!Announced.Add(f)) return;
+            Host.Print("\n[form] " + f.GetType().Name + " \"" + f.Text + "\"");
+            if (IsMessageBox(f)) Host.Print(" " + MessageText(f) + " " + string.Join("/", AllControls(f).OfType<Button>().Select(b => b.Text)));
+        }
+
+        private static bool IsMessageBox(Form f) => f.GetType().Name.IndexOf("MessageBox", StringComparison.OrdinalIgnoreCase) >= 0;
+
+        private static string MessageText(Form f)
+        {
+            foreach (var fi in f.GetType().GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic))
+                if (fi.FieldType == typeof(string) && fi.Name.IndexOf("text", StringComparison.OrdinalIgnoreCase) >= 0)
+                {
+                    var v = fi.GetValue(f) as string;
+                    if (!string.IsNullOrEmpty(v) && v != f.Text) return v;
+                }
+            return "";
+        }
+
+        /// <summary>A command-line action on the top modeless form.</summary>
+        public static bool TryAct(string line)
+        {
+            var top = Top();
+            if (top == null) return false;
+            string verb = line.Split(' ')[0].ToLowerInvariant();
+            if (!new[] { "controls", "click", "set", "check", "uncheck", "select", "cell", "close" }.Contains(verb)) return false;
+            bool done = Act(top, line);
+            Application.DoEvents();
+            return done;
+        }
+
+        public static IEnumerable<Control> AllControls(Control root)
+        {
+            foreach (Control c in root.Controls)
+            {
+                yield return c;
+                foreach (var d in AllControls(c)) yield return d;
+            }
+        }
+
+        private static object Find(Form f, string name)
+        {
+            var controls = AllControls(f).ToList();
+            object hit = controls.FirstOrDefault(c => string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase));
+            if (hit != null) return hit;
+            foreach (var ts in controls.OfType<ToolStrip>())
+                foreach (var item in Items(ts.Items))
+                    if (string.Equals(item.Name, name, StringComparison.OrdinalIgnoreCase) || string.Equals(Clean(item.Text), name, StringComparison.OrdinalIgnoreCase)) return item;
+            return controls.FirstOrDefault(c => (c is ButtonBase || c is TabPage) && string.Equals(Clean(c.Text), name, StringComparison.OrdinalIgnoreCase));
+        }
+
+        private static IEnumerable<ToolStripItem> Items(ToolStripItemCollection items)
+        {
+            foreach (ToolStripItem i in items)
+            {
+                yield return i;
+                if (i is ToolStripDropDownItem dd) foreach (var c in Items(dd.DropDownItems)) yield return c;
+            }
+        }
+
+        private static string Clean(string s) => (s ?? "").Replace("&", "").Trim();
+
+        private static bool Act(Form f, string line)
+        {
+            var parts = line.Split(new[] { ' ' }, 3);
+            string verb = parts[0].ToLowerInvariant();
+            string name = parts.Length > 1 ? parts[1] : null;
+            string rest = parts.Length > 2 ? parts[2] : "";
+            if (IsMessageBox(f) && parts.Length == 1)
+            {
+                var b = AllControls(f).OfType<Button>().FirstOrDefault(x => string.Equals(Clean(x.Text), line, StringComparison.OrdinalIgnoreCase));
+                if (b != null) { b.PerformClick(); return true; }
+            }
+            switch (verb)
+            {
+                case "controls":
+                    foreach (var c in AllControls(f).Where(c => !string.IsNullOrEmpty(c.Name)))
+                        Host.Print("\n  " + c.Name + " : " + c.GetType().Name + (string.IsNullOrEmpty(c.Text) ? "" : " \"" + c.Text + "\""));
+                    return true;
+                case "close":
+                    f.Close();
+                    return true;
+            }
+            var target = name == null ? null : Find(f, name);
+            if (target == null) return false;
+            switch (verb)
+            {
+                case "click":
+                    if (target is Button btn) btn.PerformClick();
+                    else if (target is ToolStripItem tsi) tsi.PerformClick();
+                    else if (target is TabPage tp) ((TabControl)tp.Parent).SelectedTab = tp;
+                    else if (target is RadioButton rb) rb.Checked = true;
+                    else if (target is CheckBox cb) cb.Checked = !cb.Checked;
+                    else ((Control)target).GetType().GetMethod("OnClick", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(target, new object[] { EventArgs.Empty });
+                    return true;
+                case "set":
+                    if (target is NumericUpDown nud) nud.Value = decimal.Parse(rest, CultureInfo.InvariantCulture);
+                    else if (target is DateTimePicker dtp) dtp.Value = DateTime.Parse(rest, CultureInfo.InvariantCulture);
+                    else if (target is ToolStripItem ti) ti.Text = rest;
+                    else ((Control)target).Text = rest;
+                    return true;
+                case "check":
+                case "uncheck":
+                    bool on = verb == "check";
+                    if (target is CheckBox c1) c1.Checked = on;
+                    else if (target is RadioButton r1) r1.Checked = on;
+                    else if (target is ToolStripMenuItem m1) m1.Checked = on;
+                    return true;
+                case "select":
+                    int index = int.Parse(rest, CultureInfo.InvariantCulture);
+                    if (target is ListControl lc) lc.SelectedIndex = index;
+                    else if (target is TabControl tc) tc.SelectedIndex = index;
+                    else if (target is DataGridView dg) { dg.ClearSelection(); dg.Rows[index].Selected = true; dg.CurrentCell = dg.Rows[index].Cells.Cast<DataGridViewCell>().First(x => x.Visible); }
+                    else if (target is ListView lv) { lv.SelectedIndices.Clear(); lv.Items[index].Selected = true; }
+                    else if (target is ToolStripComboBox tcb) tcb.SelectedIndex = index;
+                    return true;
+                case "cell":
+                    var grid = (DataGridView)target;
+                    var a = rest.Split(new[] { ' ' }, 3);
+                    int row = int.Parse(a[0], CultureInfo.InvariantCulture);
+                    int col = int.TryParse(a[1], out var ci) ? ci : grid.Columns[a[1]].Index;
+                    while (grid.AllowUserToAddRows && row >= grid.Rows.Count - 1 && grid.DataSource == null) grid.Rows.Add();
+                    grid.Rows[row].Cells[col].Value = a.Length > 2 ? (object)a[2] : null;
+                    return true;
+            }
+            return false;
+        }
+    }
+}

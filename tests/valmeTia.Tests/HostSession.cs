@@ -1,0 +1,40 @@
+using System;
+using System.IO;
+using System.Net;
+using Xunit;
+
+namespace valmeTia.Tests
+{
+    /// <summary>
+    /// One stand-in AutoCAD session for all tests: the plug-in loaded (Initialize), a drawing opened, the
+    /// licence URLs pointed at the refusing licence stand-in on 127.0.0.1.
+    /// </summary>
+    public sealed class HostSession
+    {
+        public const int LicencePort = 18732;
+
+        public HostSession()
+        {
+            StandIn.RefusingLicenceServer.Start(LicencePort);
+            WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + LicencePort);
+            StandIn.Host.In = new StringReader("");
+            StandIn.Host.Out = new StringWriter();
+            StandIn.Host.LoadPlugin(typeof(_valmeTia.Initialization).Assembly);
+            StandIn.Host.OpenDrawing();
+        }
+
+        /// <summary>Types the lines into the host (commands, answers, form actions) and returns what it printed.</summary>
+        public static string Type(params string[] lines)
+        {
+            var output = new StringWriter();
+            StandIn.Host.Out = output;
+            StandIn.Host.In = new StringReader(string.Join("\n", lines) + "\n");
+            string line;
+            while ((line = StandIn.Host.In.ReadLine()) != null) StandIn.Host.Execute(line);
+            return output.ToString();
+        }
+    }
+
+    [CollectionDefinition("host")]
+    public class HostCollection : ICollectionFixture<HostSession> { }
+}
