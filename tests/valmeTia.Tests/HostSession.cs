@@ -11,12 +11,14 @@ namespace valmeTia.Tests
     /// </summary>
     public sealed class HostSession
     {
-        public const int LicencePort = 18732;
-
         public HostSession()
         {
-            StandIn.RefusingLicenceServer.Start(LicencePort);
-            WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + LicencePort);
+            // The session's own settings folders, so test runs never share state files.
+            string home = Path.Combine(Path.GetTempPath(), "valmeTia.Tests." + Guid.NewGuid().ToString("N"));
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, "config"));
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, "data"));
+            int port = StandIn.RefusingLicenceServer.Start(0);
+            WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + port);
             StandIn.Host.In = new StringReader("");
             StandIn.Host.Out = new StringWriter();
             StandIn.Host.LoadPlugin(typeof(_valmeTia.Initialization).Assembly);

@@ -15,13 +15,17 @@ namespace StandIn
         private static TcpListener _listener;
         public static int Requests;
 
-        public static void Start(int port)
+        /// <summary>Starts listening (port 0: a free port) and returns the port.</summary>
+        public static int Start(int port)
         {
-            if (_listener != null) return;
-            _listener = new TcpListener(IPAddress.Loopback, port);
-            _listener.Start();
-            var t = new Thread(Loop) { IsBackground = true, Name = "licence stand-in" };
-            t.Start();
+            if (_listener == null)
+            {
+                _listener = new TcpListener(IPAddress.Loopback, port);
+                _listener.Start();
+                var t = new Thread(Loop) { IsBackground = true, Name = "licence stand-in" };
+                t.Start();
+            }
+            return ((IPEndPoint)_listener.LocalEndpoint).Port;
         }
 
         private static void Loop()
