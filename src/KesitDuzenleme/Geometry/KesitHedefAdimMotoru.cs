@@ -42,7 +42,7 @@ namespace _valmeTia.KesitDuzenleme.Geometry
             if (Math.Abs(delta) <= tolerance)
                 return KesitDurumu.Esit;
 
-            return delta < 0.0 ? KesitDurumu.Dolgu : KesitDurumu.Kazi;
+            return delta < 0.0 ? KesitDurumu.Dolgu : KesitDurumu.Yarma;
         }
     }
 

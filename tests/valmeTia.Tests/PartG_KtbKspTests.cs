@@ -1,0 +1,89 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+using _valmeTia;
+using Xunit;
+
+namespace valmeTia.Tests
+{
+    public class PartG_KtbKspTests
+    {
+        // Two 100 m tangents along +X, $DUSEY-free.
+        private const string Ktb = "$ELEMENTS\nLN 100 100 0 200 0\nLN 0 0 0 100 0\n$SON\n";
+        // The same tangent running straight into a 100 m radius arc (no transition spiral).
+        private const string KtbArc = "$ELEMENTS\nLN 0 0 0 100 0\nAR 100 100 -1 0 0 100 100 100 0 200 100\n$SON\n";
+
+        private static string Write(string dir, string name, string text)
+        {
+            string path = Path.Combine(dir, name);
+            File.WriteAllText(path, text);
+            return path;
+        }
+
+        private static string NewDir()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "partG_ktb_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
+        [Fact]
+        public void KtbAndKspExportToLandXmlWithLeadInLine()
+        {
+            string dir = NewDir();
+            string ktbPath = Write(dir, "R1.ktb", Ktb);
+            // The first section lies 0.4 m before the alignment start (inside the 0.5 m end tolerance).
+            string kspPath = Write(dir, "R1.ksp",
+                "1 x -0.4\n0 -5 10 SOL\n0 0 10.2 EKSEN\n0 5 10 SAG\n" +
+                "1 x 50\n0 -5 11 SOL\n0 5 11 SAG\n" +
+                "1 x 199.8\n0 -5 12 SOL\n0 0 12 !!\n0 5 12 SAG\n");
+
+            KtbCivilModel ktb = KtbKspCivilParser.ReadKtb(ktbPath);
+            KspCivilModel ksp = KtbKspCivilParser.ReadKsp(kspPath);
+            Assert.Equal(2, ktb.Elements.Count);
+            Assert.Equal(200.0, ktb.EndStation, 6);
+            Assert.Equal(0.0, ktb.Elements[0].StartStation, 6);
+            Assert.Empty(KtbKspCivilParser.Validate(ktb).Issues.Where(i => i.IsError).Select(i => i.Message));
+            Assert.Equal(new[] { -0.4, 50, 199.8 }, ksp.Sections.Select(s => s.Station));
+            Assert.Equal("P2", ksp.Sections[2].Points[1].Code);
+
+            string outPath = Path.Combine(dir, "out.xml");
+            KtbKspLeicaLandXmlExporter.Export(ktb, ksp, new KtbKspModuleXmlExportRequest { OutputPath = outPath });
+            XDocument xml = XDocument.Load(outPath);
+            XNamespace ns = xml.Root.Name.Namespace;
+            var geom = xml.Descendants(ns + "CoordGeom").Single().Elements().ToList();
+            Assert.Equal(new[] { "Line", "Line", "Line" }, geom.Select(e => e.Name.LocalName));
+            // The lead-in line starts 0.4 m back along the first tangent.
+            string start = geom[0].Element(ns + "Start").Value.Trim();
+            var yx = start.Split(' ').Select(double.Parse).ToArray();
+            Assert.Equal(0.0, yx[0], 6);
+            Assert.Equal(-0.4, yx[1], 6);
+            Assert.Equal(3, xml.Descendants(ns + "CrossSect").Count());
+        }
+
+        [Fact]
+        public void KspBeyondTheEndToleranceIsRefusedAndUnsupportedElementsAreReported()
+        {
+            string dir = NewDir();
+            KtbCivilModel ktb = KtbKspCivilParser.ReadKtb(Write(dir, "a.ktb", Ktb));
+            KspCivilModel far = KtbKspCivilParser.ReadKsp(Write(dir, "a.ksp", "1 x -2\n0 -5 10 A\n0 5 10 B\n"));
+            Assert.False(KtbKspEngineeringTolerance.IsKspRangeCompatible(ktb, far));
+            Assert.Throws<InvalidOperationException>(() => KtbKspLeicaLandXmlExporter.Export(ktb, far,
+                new KtbKspModuleXmlExportRequest { OutputPath = Path.Combine(dir, "x.xml") }));
+            Assert.False(File.Exists(Path.Combine(dir, "x.xml")));
+
+            // A tangent straight into an arc is a curvature jump: validation fails and no XML is written.
+            KtbCivilModel arc = KtbKspCivilParser.ReadKtb(Write(dir, "c.ktb", KtbArc));
+            Assert.Equal(100 + Math.PI * 50, arc.EndStation, 6);
+            Assert.False(KtbKspCivilParser.Validate(arc).IsValid);
+            KspCivilModel near = KtbKspCivilParser.ReadKsp(Write(dir, "c.ksp", "1 x 10\n0 -5 10 A\n0 5 10 B\n"));
+            Assert.Throws<InvalidOperationException>(() => KtbKspLeicaLandXmlExporter.Export(arc, near,
+                new KtbKspModuleXmlExportRequest { OutputPath = Path.Combine(dir, "c.xml") }));
+            Assert.False(File.Exists(Path.Combine(dir, "c.xml")));
+
+            Assert.Throws<NotSupportedException>(() => KtbKspCivilParser.ReadKtb(Write(dir, "b.ktb", "$ELEMENTS\nXX 0 0 0\n$SON\n")));
+            Assert.Throws<InvalidOperationException>(() => KtbKspCivilParser.ReadKsp(Write(dir, "b.ksp", "1 x 10\n0 1 1 A\n")));
+        }
+    }
+}
