@@ -3,7 +3,6 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.Civil.ApplicationServices;
 using Autodesk.AutoCAD.ApplicationServices;
-using Autodesk.Aec.Land;
 using AecDx = Autodesk.AutoCAD.DatabaseServices;
 
 namespace _valmeTia

@@ -13,7 +13,6 @@ using Autodesk.Civil.DatabaseServices;
 using Autodesk.Civil.DatabaseServices.Styles;
 
 using Exception = Autodesk.AutoCAD.Runtime.Exception;
-using Autodesk.Gis.Map.ObjectData;
 using Autodesk.Civil.ApplicationServices;
 
 namespace _valmeTia

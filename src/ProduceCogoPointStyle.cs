@@ -8,7 +8,6 @@ using Autodesk.Civil.DatabaseServices;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.EditorInput;
 using System.Windows.Forms;
-using System.Data.SQLite;
 
 namespace _valmeTia
 {

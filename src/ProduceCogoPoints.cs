@@ -7,7 +7,6 @@ using Autodesk.Civil.DatabaseServices.Styles;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using static Autodesk.AutoCAD.DatabaseServices.ErrorStatus;
 using System.Windows.Forms;
 
 

@@ -8,9 +8,7 @@ using Autodesk.Civil.ApplicationServices;
 using Autodesk.Civil.DatabaseServices;
 using Autodesk.AutoCAD.Runtime;
 using Autodesk.AutoCAD.Geometry;
-using Autodesk.Aec.Land.DatabaseServices;
 using Autodesk.AutoCAD.Colors;
-using Autodesk.Aec.DatabaseServices;
 
 namespace _valmeTia
 {

@@ -4,7 +4,6 @@ using Autodesk.AutoCAD.DatabaseServices;
 
 using Autodesk.Civil.DatabaseServices;
 using Autodesk.Civil.ApplicationServices;
-using Autodesk.AutoCAD.Internal;
 using System.Windows.Forms;
 using System.Windows.Controls;
 using Autodesk.AutoCAD.EditorInput;
@@ -13,8 +12,6 @@ using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.ApplicationServices;
 using System.Linq.Expressions;
 using System.Windows;
-using Autodesk.AutoCAD.BoundaryRepresentation;
-using Autodesk.AutoCAD.PlottingServices;
 using System.Data.OleDb;
 using Autodesk.AutoCAD.Windows;
 using Autodesk.Windows;

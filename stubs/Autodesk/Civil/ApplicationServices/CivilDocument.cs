@@ -8,6 +8,11 @@ namespace Autodesk.Civil.ApplicationServices
         internal CivilDocument(Database db) { Database = db; }
         internal Database Database { get; }
 
+        public DatabaseServices.CogoPointCollection CogoPoints => new DatabaseServices.CogoPointCollection(Database);
+        public DatabaseServices.Styles.StylesRoot Styles => new DatabaseServices.Styles.StylesRoot(Database);
+        public DatabaseServices.UDPClassificationCollection PointUDPClassifications { get; } = new DatabaseServices.UDPClassificationCollection();
+        public DatabaseServices.PointGroupCollection PointGroups => new DatabaseServices.PointGroupCollection(Database);
+
         /// <summary>The ids of model-space objects of type T, in handle order.</summary>
         internal ObjectIdCollection IdsOf<T>() where T : DBObject
         {
