@@ -53,6 +53,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         /// <summary>The points that bound the entity; each entity type gives its own.</summary>
         protected virtual System.Collections.Generic.IEnumerable<Point3d> ExtentPoints() { yield break; }
+        /// <summary>The same points, for the stand-in's own use (e.g. the data a Civil surface takes from an entity).</summary>
+        internal System.Collections.Generic.List<Point3d> StandInPoints() => new System.Collections.Generic.List<Point3d>(ExtentPoints());
 
         public virtual void TransformBy(Matrix3d transform) { }
 

@@ -1,0 +1,5 @@
+// Stand-in for Civil 3D's SurfaceBoundaryType.
+namespace Autodesk.Civil
+{
+    public enum SurfaceBoundaryType { Outer, Hide, Show, DataClip }
+}
