@@ -8,6 +8,8 @@ namespace Autodesk.Civil.ApplicationServices
         internal CivilDocument(Database db) { Database = db; }
         internal Database Database { get; }
 
+        /// <summary>The surfaces of the drawing (TIN and volume surfaces).</summary>
+        public ObjectIdCollection GetSurfaceIds() => IdsOf<Autodesk.Civil.DatabaseServices.Surface>();
         public DatabaseServices.CogoPointCollection CogoPoints => new DatabaseServices.CogoPointCollection(Database);
         public DatabaseServices.Styles.StylesRoot Styles => new DatabaseServices.Styles.StylesRoot(Database);
         public DatabaseServices.UDPClassificationCollection PointUDPClassifications { get; } = new DatabaseServices.UDPClassificationCollection();

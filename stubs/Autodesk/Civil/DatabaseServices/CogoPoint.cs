@@ -18,7 +18,6 @@ namespace Autodesk.Civil.DatabaseServices
         /// <summary>Geographic coordinates need a drawing coordinate system; the stand-in drawing has none.</summary>
         public double Latitude => double.NaN;
         public double Longitude => double.NaN;
-        public ObjectId StyleId { get; set; }
         public ObjectId LabelStyleId { get; set; }
         public ObjectId PrimaryPointGroupId { get; internal set; }
         public string PrimaryPointGroupName => PrimaryPointGroupId.IsNull ? "" : ((PointGroup)PrimaryPointGroupId.GetObject(OpenMode.ForRead)).Name;
