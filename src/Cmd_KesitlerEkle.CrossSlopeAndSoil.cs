@@ -17,7 +17,6 @@ using Autodesk.Civil.DatabaseServices.Styles;
 using Autodesk.Civil.ApplicationServices;
 using Autodesk.Civil;
 using Autodesk.AutoCAD.ApplicationServices.Core;
-using static Autodesk.AutoCAD.Windows.Window;
 
 using AcApplication = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 using acAp = Autodesk.AutoCAD.ApplicationServices;

@@ -7,11 +7,8 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
-using MapApi;
-using MapTools;
 using System.Collections.Generic;
 using Autodesk.AutoCAD.ApplicationServices.Core;
-using Autodesk.Civil.ApplicationServices.Core;
 
 namespace _valmeTia
 {

@@ -5,19 +5,13 @@ using Autodesk.AutoCAD.ApplicationServices;
 using System;
 using System.Linq;
 using System.Windows.Forms;
-using System.Windows.Shapes;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.Civil.ApplicationServices;
 using Autodesk.Civil.DatabaseServices;
 using Autodesk.Civil.DatabaseServices.Styles;
 using _valmeTia;
-using static _valmeTia.MyCommands;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Windows;
-using System.Windows.Interop;
-using Autodesk.AutoCAD.Windows.ToolPalette;
-using Autodesk.AutoCAD.GraphicsInterface;
-using Autodesk.AutoCAD.DatabaseServices.Filters;
 
 
 namespace _valmeTia

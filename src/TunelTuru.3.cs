@@ -24,9 +24,9 @@ namespace _valmeTia
         /// </summary>
         private void NoktaListeleyici(ObjectIdCollection oidCol)
         {
-            mn current = default(mn);
-            mp regB = default(mp);
-            mq sy = default(mq);
+            CogoContext current = default(CogoContext);
+            IntervalData regB = default(IntervalData);
+            SectionState sy = default(SectionState);
 
             // Cached previews from an earlier run are dropped first, so a run that stops early
             // never leaves previews of a different point set behind.
@@ -192,7 +192,7 @@ namespace _valmeTia
                         // depends on it.
                         if (yesYake == true)
                         {
-                            mo sorted = default(mo);
+                            CogoMatchData sorted = default(CogoMatchData);
                             List<double> distCog = new List<double>();
                             sorted.cogOf = new List<double>();
                             sorted.cogMtch = new List<int>();
@@ -1923,7 +1923,7 @@ namespace _valmeTia
                                         // and no invalid input was flagged while placing points.
                                         if (!checkBox4.Checked && !_regionInvalidInputDetected)
                                         {
-                                            bwd(ref current, ref sorted, ref regB, ref sy); //kroki
+                                            BuildActualSections(ref current, ref sorted, ref regB, ref sy); //kroki
                                         }
 
                                         if (sy.actualRegionBuildFailed || _regionInvalidInputDetected)
@@ -1988,7 +1988,7 @@ namespace _valmeTia
                                         // was built.
                                         if (runerButton != 3 && !sy.actualRegionBuildFailed)
                                         {
-                                            bwe(ref sy);
+                                            CalculateSectionAreas(ref sy);
                                         }
                                         else if (runerButton != 3 & sy.actualRegionBuildFailed)
                                         {

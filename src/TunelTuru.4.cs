@@ -10,8 +10,6 @@ using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
-using Microsoft.Web.WebView2.WinForms;
-using static _valmeTia.Commands;
 using static System.Net.Mime.MediaTypeNames;
 using static System.Resources.ResXFileRef;
 namespace _valmeTia
@@ -267,13 +265,13 @@ namespace _valmeTia
                             {
                                 emenike[blokNo].Add(siram2.GetDistAtPoint(intP3dCol[0]));
                                 atkinson[blokNo].Add(siram2.GetDistAtPoint(intP3dCol[1]));
-                                Yonler[blokNo].Add(bwf(intP3dCol[1], intP3dCol[0], siram2.StartPoint));
+                                Yonler[blokNo].Add(GetSideSign(intP3dCol[1], intP3dCol[0], siram2.StartPoint));
                             }
                             else
                             {
                                 emenike[blokNo].Add(siram2.GetDistAtPoint(intP3dCol[1]));
                                 atkinson[blokNo].Add(siram2.GetDistAtPoint(intP3dCol[0]));
-                                Yonler[blokNo].Add(bwf(intP3dCol[0], intP3dCol[1], siram2.StartPoint));
+                                Yonler[blokNo].Add(GetSideSign(intP3dCol[0], intP3dCol[1], siram2.StartPoint));
                             }
                         }
                         siram1 = null;
@@ -324,13 +322,13 @@ namespace _valmeTia
                                     {
                                         emenike[blokNo].Add(polisR.GetDistAtPoint(intP3dCol[0]));
                                         atkinson[blokNo].Add(polisR.GetDistAtPoint(intP3dCol[1]));
-                                        Yonler[blokNo].Add(bwf(intP3dCol[1], intP3dCol[0], polisR.StartPoint));
+                                        Yonler[blokNo].Add(GetSideSign(intP3dCol[1], intP3dCol[0], polisR.StartPoint));
                                     }
                                     else
                                     {
                                         emenike[blokNo].Add(polisR.GetDistAtPoint(intP3dCol[1]));
                                         atkinson[blokNo].Add(polisR.GetDistAtPoint(intP3dCol[0]));
-                                        Yonler[blokNo].Add(bwf(intP3dCol[0], intP3dCol[1], polisR.StartPoint));
+                                        Yonler[blokNo].Add(GetSideSign(intP3dCol[0], intP3dCol[1], polisR.StartPoint));
                                     }
                                 }
                                 fenike[blokNo].Add(polisR.GetDistAtPoint(sn));

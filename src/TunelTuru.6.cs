@@ -10,19 +10,12 @@ using System.Windows.Forms;
 using System.Drawing;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.Civil.DatabaseServices;
-using Autodesk.Civil.Settings;
-using Autodesk.Civil.Settings.UI;
 using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 using AcCol = Autodesk.AutoCAD.Colors;
 using AcDb = Autodesk.AutoCAD.DatabaseServices;
-using AcGi = Autodesk.AutoCAD.GraphicsInterface;
 using _valmeTia;
-using DeverUzaklari;
 using System.IO;
 using System.Globalization;
-using TableLayerStyleOverrideList = Autodesk.Civil.Land.DisplayStyle.TableLayerStyleOverrideList;
-using TableLayerStyleOverride = Autodesk.Civil.Land.DisplayStyle.TableLayerStyleOverride;
-using TableLayerOverrideSet = Autodesk.Civil.Land.DisplayStyle.TableLayerOverrideSet;
 
 namespace _valmeTia
 {

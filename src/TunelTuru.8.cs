@@ -11,7 +11,6 @@ using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Runtime;
 
-using Autodesk.AutoCAD.Internal;
 
 using Autodesk.AutoCAD.Colors;
 using Acap = Autodesk.AutoCAD.ApplicationServices.Application;

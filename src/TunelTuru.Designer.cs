@@ -9,17 +9,13 @@ using Autodesk.AutoCAD.EditorInput;
 using Autodesk.Civil.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using _valmeTia;
-using static _valmeTia.Crosser;
 using System.Runtime.InteropServices.WindowsRuntime;
 using static System.Net.Mime.MediaTypeNames;
 using Application = Autodesk.AutoCAD.ApplicationServices.Application;
 using Autodesk.Aec.DatabaseServices;
 using System.Windows.Forms.VisualStyles;
-using System.Data.SQLite;
 using System.Runtime.InteropServices.ComTypes;
-using PointCloudItem = Autodesk.Aec.DatabaseServices.PointCloudItem;
 using System.Diagnostics.Eventing.Reader;
-using Autodesk.Internal.InfoCenter;
 using System.Resources;
 
 using Autodesk.AutoCAD.Runtime;

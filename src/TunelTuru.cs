@@ -10,40 +10,22 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Colors;
-using Autodesk.AutoCAD.Interop;
 using Autodesk.AutoCAD.BoundaryRepresentation;
 using Autodesk.Civil.DatabaseServices;
 using Autodesk.Civil.ApplicationServices;
 using Autodesk.AutoCAD.Windows;
 using System.Data.OleDb;
-using Autodesk.Aec.PropertyData.DatabaseServices;
 using System.Security.Principal;
 using Microsoft.Win32;
-using Autodesk.AutoCAD.Customization;
 using System.IO.Ports;
 using Autodesk.Civil;
 using Autodesk.Civil.DatabaseServices.Styles;
-using Brush = System.Windows.Media.Brush;
 using Rectangle = System.Drawing.Rectangle;
-using Autodesk.Civil.Settings;
 using ImageFormat = System.Drawing.Imaging.ImageFormat;
 using Point = System.Drawing.Point;
 using Polyline = Autodesk.AutoCAD.DatabaseServices.Polyline;
-using Autodesk.Aec.ApplicationServices;
-using Autodesk.Gis.Map;
-using Autodesk.Gis.Map.ObjectData;
-using Autodesk.Gis.Map.Constants;
-using Autodesk.Gis.Map.Project;
-using Autodesk.Gis.Map.Extensions;
-using Autodesk.Aec.Geometry;
-using Autodesk.AutoCAD.GraphicsInterface;
-using Viewport = Autodesk.AutoCAD.DatabaseServices.Viewport;
-using Autodesk.AutoCAD.DatabaseServices.Filters;
-using System.Windows.Controls;
+using Entity = Autodesk.AutoCAD.DatabaseServices.Entity;
 using Font = System.Drawing.Font;
-using MouseEventArgs = System.Windows.Input.MouseEventArgs;
-using MouseEventHandler = System.Windows.Input.MouseEventHandler;
-using Thickness = System.Windows.Thickness;
 
 
 
@@ -572,7 +554,6 @@ namespace _valmeTia
         private void gridDefiner()
         {
             DataGridViewImageColumn imgc1 = new DataGridViewImageColumn();
-            System.Windows.Controls.Image img1 = new System.Windows.Controls.Image();
 
             //dataGrid2
             dataGridView2.Columns.Add("KM Baş", txt58);

@@ -8,7 +8,6 @@ using Autodesk.Civil;
 using Autodesk.AutoCAD.Runtime;
 using System.Windows.Forms;
 using System.Collections.Generic;
-using Autodesk.Aec.Land;
 
 namespace _valmeTia
 {

@@ -7,7 +7,6 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Colors;
 using System.Linq;
 using System.Text;
-using System.Data.SQLite;
 using System.Drawing;
 using System.Windows.Forms;
 

@@ -1,0 +1,7 @@
+// Stand-in for Civil 3D's Section.
+namespace Autodesk.Civil.DatabaseServices
+{
+    public class Section : Entity
+    {
+    }
+}
