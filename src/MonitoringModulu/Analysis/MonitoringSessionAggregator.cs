@@ -7,8 +7,8 @@ namespace _valmeTia.MonitoringModulu.Analysis
 {
     /// <summary>
     /// Groups import rows into series, applies the latest keep-or-drop decision per source line,
-    /// and grades rows and series. Rows can end Accepted, Warning or Blocking, while series
-    /// aggregates are only ever Accepted or Warning.
+    /// and grades rows and series. Rows can end Good, Warning or Blocking, while series
+    /// aggregates are only ever Good or Warning.
     /// </summary>
     internal static class MonitoringSessionAggregator
     {
@@ -45,7 +45,7 @@ namespace _valmeTia.MonitoringModulu.Analysis
                 IsUsed = decision == null || decision.Decision == ObservationDecisionKind.Use,
                 EffectiveDecision = decision,
                 Issues = issue,
-                Quality = issue == ObservationQualityIssue.None ? QualityState.Accepted : QualityState.Blocking
+                Quality = issue == ObservationQualityIssue.None ? QualityState.Good : QualityState.Blocking
             };
         }
 
@@ -109,7 +109,7 @@ namespace _valmeTia.MonitoringModulu.Analysis
                 MaximumAbsoluteResidualMillimeters = used.Max(row => row.Residual.MaximumAbsoluteComponent),
                 MaximumSpatialResidualMillimeters = used.Max(row => row.Residual.Spatial),
                 FacePairDifferenceMillimeters = facePair,
-                Quality = issues == ObservationQualityIssue.None ? QualityState.Accepted : QualityState.Warning,
+                Quality = issues == ObservationQualityIssue.None ? QualityState.Good : QualityState.Warning,
                 Issues = issues
             });
         }

@@ -134,7 +134,7 @@ namespace _valmeTia.MonitoringModulu.Application
                     : TimeZoneInfo.ConvertTime(metadata.UserSelectedTime.Value, projectTimeZone))
                 : selected;
             var selectedSource = metadata.UserSelectedTime.HasValue
-                ? SelectedTimeSource.UserOverride
+                ? SelectedTimeSource.User
                 : filenameCandidate.HasValue
                     ? SelectedTimeSource.FileName
                     : SelectedTimeSource.FileMetadata;

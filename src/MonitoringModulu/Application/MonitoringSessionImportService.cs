@@ -136,7 +136,7 @@ namespace _valmeTia.MonitoringModulu.Application
             {
                 throw new ArgumentException("Düzeltilmiş zaman yalnız ChangeTime çözümüyle kullanılabilir.");
             }
-            if (command.ChronologyDisposition != ChronologyDisposition.None &&
+            if (command.ChronologyDisposition != SessionChronologyDisposition.NormalMonitoring &&
                 string.IsNullOrWhiteSpace(command.ChronologyReason))
                 throw new ArgumentException("Sıfır adayı veya tarihsel kayıt için açıklama yazın.");
         }

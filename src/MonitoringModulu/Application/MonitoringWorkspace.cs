@@ -290,7 +290,7 @@ namespace _valmeTia.MonitoringModulu.Application
                 return db.Query(
                     @"SELECT s.Id AS SeriesId,t.Name AS Nokta,i.Number AS Hedef,t.Description AS Açıklama,
               s.StartedUtc AS Başlangıç,s.EndedUtc AS Bitiş,
-              CASE WHEN EXISTS(SELECT 1 FROM Baseline b WHERE b.SeriesId=s.Id) THEN 'Sıfır var' ELSE 'Sıfır bekleniyor' END AS Durum
+              CASE WHEN EXISTS(SELECT 1 FROM Baseline b WHERE b.SeriesId=s.Id) OR EXISTS(SELECT 1 FROM BaselineTargetValue v JOIN BaselineSet b ON b.Id=v.BaselineSetId WHERE v.SeriesId=s.Id AND b.Status='Committed') THEN 'Sıfır var' ELSE 'Sıfır bekleniyor' END AS Durum
               FROM MonitoringSeries s JOIN TargetIncarnation i ON i.Id=s.IncarnationId JOIN Target t ON t.Id=i.TargetId
               WHERE s.StationId=@p0 AND (@p1=1 OR s.EndedUtc IS NULL) ORDER BY t.NameKey,i.Number LIMIT 200 OFFSET @p2",
                     station, history ? 1 : 0, checked(page * 200));
@@ -710,7 +710,7 @@ namespace _valmeTia.MonitoringModulu.Application
         {
             using (var db = OpenDb())
             {
-                return Convert.ToInt32(db.Scalar("SELECT COUNT(*) FROM Baseline")) > 0;
+                return Convert.ToInt32(db.Scalar("SELECT (SELECT COUNT(*) FROM Baseline)+(SELECT COUNT(*) FROM BaselineSet WHERE Status='Committed')")) > 0;
             }
         }
 
@@ -726,7 +726,7 @@ namespace _valmeTia.MonitoringModulu.Application
                 foreach (string sid in seriesIds.Distinct(StringComparer.OrdinalIgnoreCase))
                 {
                     if (string.IsNullOrWhiteSpace(sid)) continue;
-                    object val = db.Scalar("SELECT COUNT(*) FROM Baseline WHERE SeriesId=@p0", sid);
+                    object val = db.Scalar("SELECT (SELECT COUNT(*) FROM Baseline WHERE SeriesId=@p0)+(SELECT COUNT(*) FROM BaselineTargetValue v JOIN BaselineSet b ON b.Id=v.BaselineSetId WHERE v.SeriesId=@p0 AND b.Status='Committed')", sid);
                     if (Convert.ToInt32(val) > 0) return true;
                 }
                 return false;

@@ -14,9 +14,11 @@ namespace _valmeTia.MonitoringModulu.Integration
     {
         [Autodesk.AutoCAD.Runtime.CommandMethod("PELNEVIO_MONITORING",
             Autodesk.AutoCAD.Runtime.CommandFlags.Session)]
+        [Autodesk.AutoCAD.Runtime.CommandMethod("1E1_MONITORING",
+            Autodesk.AutoCAD.Runtime.CommandFlags.Session)]
         public static void OpenMonitoring()
         {
-            if (!_valmeTia.ModuleLicense.CanOpen(5))
+            if (!_valmeTia.Class6.CanOpen(5))
                 return;
 
             MonitoringFormHost.Open();
@@ -55,7 +57,7 @@ namespace _valmeTia.MonitoringModulu.Integration
             // 1366x728 area gives a minimum of 980x660 and a size of 1342x704.
             form.MinimumSize = new Size(Math.Min(980, work.Width - 24), Math.Min(660, work.Height - 24));
             form.Size = new Size(Math.Min(1600, work.Width - 24), Math.Min(960, work.Height - 24));
-            form.Location = new Point(work.Left + (work.Width - form.Width) / 2, work.Top + (work.Height - form.Height) / 2);
+            form.Location = new System.Drawing.Point(work.Left + (work.Width - form.Width) / 2, work.Top + (work.Height - form.Height) / 2);
             // Clearing the field on close lets the next Open build a fresh form instead of
             // touching a disposed one.
             form.FormClosed += (_, __) => form = null;

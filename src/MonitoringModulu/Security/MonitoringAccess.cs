@@ -1,5 +1,6 @@
 using System;
 using _valmeTia.MonitoringModulu;
+using LicenseManager = _valmeTia.Class6;
 
 namespace _valmeTia.MonitoringModulu.Security
 {

@@ -279,9 +279,9 @@ namespace _valmeTia.MonitoringModulu.UI
         /// </summary>
         private void ReplaceAlarmResources(RegionAlarmProfile profile)
         {
-            Pen newMinimumPen = new Pen(Color.FromArgb(profile.MinimumColorArgb), profile.AlarmLineWidth);
-            Pen newMaximumPen = new Pen(Color.FromArgb(profile.MaximumColorArgb), profile.AlarmLineWidth);
-            Pen newZeroPen = new Pen(Color.FromArgb(profile.ZeroLineColorArgb), profile.ZeroLineWidth);
+            Pen newMinimumPen = new Pen(Color.FromArgb(profile.MinimumColorArgb), (float)profile.AlarmLineWidth);
+            Pen newMaximumPen = new Pen(Color.FromArgb(profile.MaximumColorArgb), (float)profile.AlarmLineWidth);
+            Pen newZeroPen = new Pen(Color.FromArgb(profile.ZeroLineColorArgb), (float)profile.ZeroLineWidth);
             SolidBrush newMinimumBrush = new SolidBrush(Color.FromArgb(profile.MinimumColorArgb));
             SolidBrush newMaximumBrush = new SolidBrush(Color.FromArgb(profile.MaximumColorArgb));
             SolidBrush newZeroBrush = new SolidBrush(Color.FromArgb(profile.ZeroLineColorArgb));
@@ -434,7 +434,7 @@ namespace _valmeTia.MonitoringModulu.UI
                         float chartX = xPos(point.Time) + (columns ? color * 1.5f : 0);
                         // Zero points are always labelled. Otherwise only a lone Monitoring point
                         // in line mode gets its value, since it has no line to show its level.
-                        string zeroLabel = point.Kind == MonitoringChartPointKind.Zero ? "Sıfır" : null;
+                        string zeroLabel = point.Kind == MonitoringChartPointKind.Baseline ? "Sıfır" : null;
                         ChartMark mark = new ChartMark
                         {
                             ColorIndex = color,

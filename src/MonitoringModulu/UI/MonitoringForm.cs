@@ -1573,7 +1573,7 @@ namespace _valmeTia.MonitoringModulu.UI
                 Until = ProjectTime(until.Value),
                 Components = axes,
                 Include3D = include3DSnapshot,
-                Chart = bars ? ChartKind.Columns : ChartKind.Panels
+                Chart = bars ? ChartKind.Columns : ChartKind.ComponentPanels
             };
             await RunLocalAsync(reportActions,
                 async delegate

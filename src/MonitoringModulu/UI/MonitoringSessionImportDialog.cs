@@ -415,7 +415,7 @@ namespace _valmeTia.MonitoringModulu.UI
             options.HasHeader=hasHeader.Checked; options.SwapXY=swapXY.Checked; options.NameColumn=(int)nameCol.Value-1; options.XColumn=(int)xCol.Value-1; options.YColumn=(int)yCol.Value-1; options.ZColumn=(int)zCol.Value-1; options.DescriptionColumn=(int)descriptionCol.Value-1;
             // Index 0 is automatic and 4 is no separator. Indexes 1 to 3 map to period, underscore
             // and hyphen, in the order the items were added.
-            if(faceSeparator.SelectedIndex==0)options.FaceMode=FaceDetectionMode.Automatic; else if(faceSeparator.SelectedIndex==4)options.FaceMode=FaceDetectionMode.None; else { options.FaceMode=FaceDetectionMode.Manual; options.ManualFaceSeparator=faceSeparator.SelectedIndex==1 ? FaceSeparator.Period : faceSeparator.SelectedIndex==2 ? FaceSeparator.Underscore : FaceSeparator.Hyphen; }
+            if(faceSeparator.SelectedIndex==0)options.FaceMode=FaceDetectionMode.Automatic; else if(faceSeparator.SelectedIndex==4)options.FaceMode=FaceDetectionMode.None; else { options.FaceMode=FaceDetectionMode.Manual; options.ManualFaceSeparator=faceSeparator.SelectedIndex==1 ? FaceSeparator.Dot : faceSeparator.SelectedIndex==2 ? FaceSeparator.Underscore : FaceSeparator.Hyphen; }
             return options;
         }
         private void Accept()
@@ -537,7 +537,7 @@ namespace _valmeTia.MonitoringModulu.UI
                     int index=grid.Rows.Add(item.OriginalName, targetName, item.Face.ToString(CultureInfo.InvariantCulture), item.RepeatIndex, item.Position.X.ToString("F4"), item.Position.Y.ToString("F4"), item.Position.Z.ToString("F4"), item.Description);
                     // Red marks a ready-average difference, amber an unknown face or missing
                     // series, and green a provisional target proposed from the file.
-                    grid.Rows[index].Tag = item; if (item.Description != null && item.Description.Contains("HAZIR ORTALAMA FARKI")) grid.Rows[index].DefaultCellStyle.BackColor = Color.FromArgb(255, 224, 224); else if (item.FaceConfidence == DetectionConfidence.Unknown || item.SeriesId == null) grid.Rows[index].DefaultCellStyle.BackColor = Color.FromArgb(255, 247, 221); else if (MonitoringProvisionalTarget.Matches(item.SeriesId, item.Key)) grid.Rows[index].DefaultCellStyle.BackColor = Color.FromArgb(230, 247, 233);
+                    grid.Rows[index].Tag = item; if (item.Description != null && item.Description.Contains("HAZIR ORTALAMA FARKI")) grid.Rows[index].DefaultCellStyle.BackColor = Color.FromArgb(255, 224, 224); else if (item.FaceConfidence == DetectionConfidence.Low || item.SeriesId == null) grid.Rows[index].DefaultCellStyle.BackColor = Color.FromArgb(255, 247, 221); else if (MonitoringProvisionalTarget.Matches(item.SeriesId, item.Key)) grid.Rows[index].DefaultCellStyle.BackColor = Color.FromArgb(230, 247, 233);
                 }
                 var note = new Label { Dock = DockStyle.Top, Height = 55, Padding = new Padding(10, 8, 10, 0), Text = "Mevcut hedefi veya dosyadan önerilen YENİ hedefi seçin. Yeni hedefler yalnız oturum onaylanınca oluşturulur. M2.1 ve M2.2 ayrı tutulur; nokta isimlerini kontrol edin. Durum: 0=tek XYZ, 1=birinci yüz, 2=ikinci yüz. Çoklu setleri kontrol edin." };
                 var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 46, FlowDirection = FlowDirection.RightToLeft };
@@ -694,13 +694,13 @@ namespace _valmeTia.MonitoringModulu.UI
         private SessionConflictResolution SelectedConflictResolution()
         {
             // The mapping must follow the item order in the constructor. Index 2 maps to
-            // TimestampCorrection.
-            return conflict.SelectedIndex==1 ? SessionConflictResolution.SeparateSession : conflict.SelectedIndex==2 ? SessionConflictResolution.TimestampCorrection : conflict.SelectedIndex==3 ? SessionConflictResolution.ChangeTime : SessionConflictResolution.None;
+            // Revision.
+            return conflict.SelectedIndex==1 ? SessionConflictResolution.Separate : conflict.SelectedIndex==2 ? SessionConflictResolution.Revision : conflict.SelectedIndex==3 ? SessionConflictResolution.ChangeTime : SessionConflictResolution.None;
         }
         private SessionChronologyDisposition SelectedChronologyDisposition()
         {
             // This also follows the constructor item order. Any other index is normal monitoring.
-            return chronologyDisposition.SelectedIndex==1 ? SessionChronologyDisposition.PersistentZeroCandidate : chronologyDisposition.SelectedIndex==2 ? SessionChronologyDisposition.HistoricalRecord : SessionChronologyDisposition.NormalMonitoring;
+            return chronologyDisposition.SelectedIndex==1 ? SessionChronologyDisposition.BaselineCandidate : chronologyDisposition.SelectedIndex==2 ? SessionChronologyDisposition.Historical : SessionChronologyDisposition.NormalMonitoring;
         }
         private bool HasUnpairedFaces()
         {

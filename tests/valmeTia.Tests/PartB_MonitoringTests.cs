@@ -1,0 +1,278 @@
+using System;
+using System.Collections.Generic;
+using System.Data.SQLite;
+using System.Globalization;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Text;
+using _valmeTia.MonitoringModulu.Application;
+using _valmeTia.MonitoringModulu.Domain;
+using _valmeTia.MonitoringModulu.Security;
+using _valmeTia.MonitoringModulu.Storage;
+using _valmeTia.MonitoringModulu.UI;
+using Xunit;
+
+namespace valmeTia.Tests
+{
+    /// <summary>
+    /// The monitoring module. The licence gate (MonitoringAccess → Class6) stays closed with the
+    /// refusing licence stand-in, so the jobs are run on the workspace it guards, handed an access
+    /// object that does not consult the licence.
+    /// </summary>
+    [Collection("host")]
+    public class PartB_MonitoringTests
+    {
+        private sealed class Behind : IMonitoringAccess { public void EnsureAllowed() { } }
+
+        private static readonly DateTimeOffset T1 = new DateTimeOffset(2024, 3, 1, 8, 0, 0, TimeSpan.Zero);
+        private static readonly DateTimeOffset T2 = new DateTimeOffset(2024, 4, 1, 8, 0, 0, TimeSpan.Zero);
+
+        private static string TempDir()
+        {
+            string path = Path.Combine(Path.GetTempPath(), "partB_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(path);
+            return path;
+        }
+
+        /// <summary>A project with one region, one station and the targets P1 and P2.</summary>
+        private static MonitoringWorkspace Project(out string station)
+        {
+            var workspace = new MonitoringWorkspace(new Behind());
+            workspace.Create(TempDir(), "Baraj", "Easting", "Northing", "UTC");
+            NamedItem region = workspace.AddRegion("Gövde");
+            station = workspace.AddStation(region.Id, "ST1").Id;
+            workspace.ImportPoints(station, MonitoringTextImport.Parse("P1\t100\t200\t50\nP2\t110\t210\t51", '\t', CultureInfo.InvariantCulture, false, false));
+            return workspace;
+        }
+
+        private static MeasurementSessionResult Import(MonitoringWorkspace workspace, string station, DateTimeOffset time, string text)
+        {
+            MeasurementImportPreview preview = workspace.PreviewMeasurementSession(station, text, TextImportOptions.Default, null, time);
+            SessionAggregationPreview quality = workspace.PreviewMeasurementQuality(preview, workspace.DefaultObservationTolerances(station), new ObservationDecisionDraft[0]);
+            return workspace.ImportMeasurementSession(new MeasurementSessionCommit
+            {
+                StationId = station, MeasuredTime = time, SelectedTimeSource = SelectedTimeSource.User, SourceKind = "ManualFile",
+                RawBytes = Encoding.UTF8.GetBytes(text), OriginalFileName = "olcum.txt", Aggregation = quality, Actor = "test"
+            });
+        }
+
+        /// <summary>Two sessions, the first made the zero: P1 moves 2 mm east, P2 stays.</summary>
+        private static MonitoringWorkspace Measured(out string station, out MeasurementSessionResult first, out MeasurementSessionResult second)
+        {
+            MonitoringWorkspace workspace = Project(out station);
+            first = Import(workspace, station, T1, "P1\t100.0000\t200.0000\t50.0000\nP2\t110.0000\t210.0000\t51.0000");
+            BaselinePreview preview = workspace.PreviewBaseline(new BaselineSelection
+            {
+                StationId = station, SessionIds = new[] { first.SessionId }, SeriesIds = first.AffectedSeriesIds
+            });
+            foreach (BaselinePreviewItem item in preview.Items) item.SingleApproved = true;
+            workspace.CommitBaseline(preview, "ilk sıfır", "test");
+            second = Import(workspace, station, T2, "P1\t100.0020\t200.0000\t50.0000\nP2\t110.0000\t210.0000\t51.0000");
+            return workspace;
+        }
+
+        [Fact]
+        public void RibbonCommandExistsAndTheLicenceGateStaysClosed()
+        {
+            Assert.True(StandIn.Host.HasCommand("1E1_MONITORING"));
+            Assert.True(StandIn.Host.HasCommand("PELNEVIO_MONITORING"));
+            HostSession.Type("1E1_MONITORING");
+            Assert.DoesNotContain(System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>(), form => form is MonitoringForm);
+            Assert.Throws<UnauthorizedAccessException>(() => new MonitoringAccess().EnsureAllowed());
+            Assert.Throws<UnauthorizedAccessException>(() => new MonitoringWorkspace(new MonitoringAccess()).Create(TempDir(), "X", "Easting", "Northing", "UTC"));
+        }
+
+        [Fact]
+        public void NewProjectOpensAgainWithItsTimeZoneAndAxes()
+        {
+            string parent = TempDir();
+            var workspace = new MonitoringWorkspace(new Behind());
+            workspace.Create(parent, "Tünel", "Northing", "Easting", "UTC");
+            Assert.Equal(Path.Combine(parent, "Tünel_1E1Monitoring", "monitoring.db"), workspace.DatabasePath);
+            Assert.Throws<IOException>(() => workspace.Create(parent, "Tünel", "Easting", "Northing", "UTC"));
+
+            var reopened = new MonitoringWorkspace(new Behind());
+            reopened.Open(Path.Combine(parent, "Tünel_1E1Monitoring"));
+            Assert.Equal("X=Northing, Y=Easting", reopened.AxisDescription);
+            Assert.Equal("UTC", reopened.ProjectTimeZone.Id);
+            Assert.Throws<FileNotFoundException>(() => reopened.Open(parent));
+        }
+
+        [Fact]
+        public void EmptyProjectFolderIsRebuiltAndLeftoversAreRemoved()
+        {
+            string parent = TempDir();
+            string empty = Directory.CreateDirectory(Path.Combine(parent, "Eski_1E1Monitoring")).FullName;
+            string leftover = Directory.CreateDirectory(Path.Combine(parent, "Yeni_1E1Monitoring.creating-" + Guid.NewGuid())).FullName;
+            var workspace = new MonitoringWorkspace(new Behind());
+            Assert.Equal(empty, workspace.FindRecoverableEmptyProjectFolder(empty));
+            Assert.Null(workspace.FindRecoverableEmptyProjectFolder(parent));
+            workspace.RestoreEmptyProjectFolder(empty, "Easting", "Northing", "UTC");
+            Assert.True(File.Exists(Path.Combine(empty, "monitoring.db")));
+            Assert.Null(workspace.FindRecoverableEmptyProjectFolder(empty));
+
+            Assert.Equal(new[] { leftover }, workspace.RecoveryArtifacts(parent));
+            Assert.Throws<InvalidOperationException>(() => workspace.RemoveRecoveryArtifact(parent, empty));
+            workspace.RemoveRecoveryArtifact(parent, leftover);
+            Assert.False(Directory.Exists(leftover));
+        }
+
+        [Fact]
+        public void ImportedSessionsFillTheMatrixWithDisplacementsFromTheZero()
+        {
+            MonitoringWorkspace workspace = Measured(out string station, out MeasurementSessionResult first, out MeasurementSessionResult second);
+            Assert.Equal(2, first.RawCount);
+            Assert.True(workspace.HasAnyBaseline());
+            Assert.True(File.Exists(second.ArchivePath));
+
+            MatrixPage page = workspace.GetMatrix(new MatrixQuery { StationId = station, TargetLimit = 50, SessionLimit = 50 });
+            Assert.Equal(new[] { "P1", "P2" }, page.Targets.Select(t => t.TargetName));
+            Assert.Equal(2, page.Sessions.Count);
+            MatrixCell moved = page.Cell("P1", second.SessionId);
+            Assert.Equal(BaselineRelation.PostBaseline, moved.Resolution.Relation);
+            Assert.Equal(2.0, moved.Difference.X, 6);
+            Assert.Equal(0.0, moved.Difference.Y, 6);
+            Assert.Equal(BaselineRelation.BaselineSource, page.Cell("P1", first.SessionId).Resolution.Relation);
+
+            ObservationDetailPage details = workspace.GetObservationDetails(moved.AggregateId, 0, 10);
+            Assert.Single(details.Rows);
+            Assert.True(details.Rows[0].IsUsed);
+        }
+
+        [Fact]
+        public void SessionImportRefusesDuplicatesClashesAndBlockingRows()
+        {
+            MonitoringWorkspace workspace = Measured(out string station, out MeasurementSessionResult first, out _);
+            string text = "P1\t100.0000\t200.0000\t50.0000\nP2\t110.0000\t210.0000\t51.0000";
+            Assert.Throws<DuplicateImportException>(() => Import(workspace, station, T2.AddDays(1), text));
+            Assert.Throws<SessionConflictException>(() => Import(workspace, station, T2, "P1\t100.0030\t200\t50"));
+            Assert.Throws<SessionChronologyException>(() => Import(workspace, station, T1.AddDays(-1), "P1\t100.0040\t200\t50"));
+            // A name with no target becomes a provisional target and is committed as a new one.
+            MeasurementSessionResult added = Import(workspace, station, T2.AddDays(2), "P9\t1\t2\t3");
+            Assert.Single(added.AffectedSeriesIds);
+
+            SessionAggregationPreview spread = workspace.PreviewMeasurementQuality(
+                workspace.PreviewMeasurementSession(station, "P1\t100.000\t200\t50\nP1\t100.020\t200\t50", TextImportOptions.Default, null, T2.AddDays(3)),
+                workspace.DefaultObservationTolerances(station), null);
+            Assert.Equal(QualityState.Warning, spread.Aggregates.Values.Single().Quality);
+            Assert.True(spread.Aggregates.Values.Single().Issues.HasFlag(ObservationQualityIssue.HorizontalTolerance));
+        }
+
+        [Fact]
+        public void ReportAndExcelTableCarryTheZeroReadingAndDifference()
+        {
+            MonitoringWorkspace workspace = Measured(out string station, out MeasurementSessionResult first, out MeasurementSessionResult second);
+            IReadOnlyList<string> series = workspace.SeriesIdsForTargets(workspace.TargetCatalog(false).Select(t => t.TargetId).ToArray(), false);
+            List<ReportSample> samples = workspace.Report(new ReportRequest { SeriesIds = series.ToArray(), From = T1, Until = T2.AddSeconds(1), Components = Components.All, Include3D = true });
+            Assert.Equal(4, samples.Count);
+            ReportSample p1 = samples.Single(s => s.Name == "P1" && s.SessionId == second.SessionId);
+            Assert.Equal(2.0, p1.Difference.X, 6);
+            Assert.Equal(100.0, p1.Zero.X, 6);
+            Assert.Equal("ST1", p1.StationName);
+            Assert.Equal(2, workspace.Report(new ReportRequest { SeriesIds = series.ToArray(), From = T1, Until = T2 }).Count);
+
+            string path = Path.Combine(TempDir(), "tablo.xlsx");
+            TargetMonitoringExcelExporter.Write(path, samples, TimeZoneInfo.Utc, TargetDifferenceUnit.Millimetre, TargetTableLayout.CoordinatesAndDifferences, new TargetTableViewOptions());
+            using (ZipArchive zip = ZipFile.OpenRead(path))
+            using (var reader = new StreamReader(zip.GetEntry("xl/worksheets/sheet1.xml").Open()))
+            {
+                string sheet = reader.ReadToEnd();
+                Assert.Contains("<t>P1 / ST1</t>", sheet);
+                Assert.Contains("<v>100.002</v>", sheet);
+                Assert.Contains("<v>2.0000000000", sheet.Replace("<v>1.99999999", "<v>2.0000000000"));
+                Assert.NotNull(zip.GetEntry("xl/styles.xml"));
+            }
+            Assert.Equal(0.002, TargetMonitoringExcelExporter.DisplayDifference(2.0, TargetDifferenceUnit.Metre), 9);
+        }
+
+        [Fact]
+        public void SessionDateChangeAndRemovalBackUpFirstAndSpareTheZeroSource()
+        {
+            MonitoringWorkspace workspace = Measured(out string station, out MeasurementSessionResult first, out MeasurementSessionResult second);
+            SessionMaintenanceInfo info = workspace.InspectMeasurementSession(station, second.SessionId);
+            string backup = workspace.CorrectMeasurementSessionTime(info, T2.AddHours(2));
+            Assert.True(File.Exists(backup));
+            Assert.Equal(T2.AddHours(2), workspace.InspectMeasurementSession(station, second.SessionId).MeasuredTime);
+            Assert.Throws<InvalidOperationException>(() => workspace.CorrectMeasurementSessionTime(info, T2.AddHours(3)));
+
+            SessionMaintenanceInfo source = workspace.InspectMeasurementSession(station, first.SessionId);
+            Assert.False(source.CanModify);
+            Assert.Throws<InvalidOperationException>(() => workspace.DeleteMeasurementSession(source));
+
+            workspace.DeleteMeasurementSession(workspace.InspectMeasurementSession(station, second.SessionId));
+            Assert.Single(workspace.GetMatrix(new MatrixQuery { StationId = station, TargetLimit = 50, SessionLimit = 50 }).Sessions);
+        }
+
+        [Fact]
+        public void ReplacedTargetStartsANewIncarnationAndSeries()
+        {
+            MonitoringWorkspace workspace = Measured(out string station, out _, out MeasurementSessionResult second);
+            string p1 = workspace.GetMatrix(new MatrixQuery { StationId = station, TargetLimit = 50, SessionLimit = 50 }).Targets.First().SeriesId;
+            Assert.Throws<InvalidOperationException>(() => workspace.ReplaceTarget(p1, T2.AddDays(-1), "yeni prizma"));
+            workspace.ReplaceTarget(p1, T2.AddDays(1), "yeni prizma");
+            MatrixPage history = workspace.GetMatrix(new MatrixQuery { StationId = station, TargetLimit = 50, SessionLimit = 50, IncludeHistory = true });
+            Assert.Equal(new[] { 1, 2 }, history.Targets.Where(t => t.TargetName == "P1").Select(t => t.TargetVersion));
+            Assert.Equal(2, workspace.GetMatrix(new MatrixQuery { StationId = station, TargetLimit = 50, SessionLimit = 50 }).Targets.Count);
+        }
+
+        [Fact]
+        public void AlarmProfileTargetGroupsBackupAndArchivesAreStored()
+        {
+            MonitoringWorkspace workspace = Measured(out string station, out _, out _);
+            string region = workspace.Regions().Single().Id;
+            RegionAlarmProfile profile = workspace.AlarmProfile(region);
+            profile.XMax = 12.5;
+            workspace.SaveAlarmProfile(profile, "test", workspace.DatabasePath);
+            Assert.Equal(12.5, workspace.AlarmProfile(region).XMax);
+
+            MonitoringTargetGroup group = workspace.AddTargetGroup("Kret");
+            workspace.AssignTargetGroup(group.Id, workspace.TargetCatalog(false).Select(t => t.TargetId).Take(1).ToArray(), true);
+            Assert.Equal(1, workspace.TargetGroups().Single().TargetCount);
+            workspace.DeleteTargetGroup(group.Id);
+            Assert.Empty(workspace.TargetGroups());
+
+            string copy = Path.Combine(TempDir(), "yedek.db");
+            workspace.Backup(copy);
+            using (var db = new MonitoringDatabase(copy, true))
+                Assert.Equal(2L, db.Scalar("SELECT count(*) FROM MeasurementSession WHERE Status='Accepted'"));
+
+            workspace.ExportBaselineArchives();
+            Assert.NotEmpty(Directory.GetFiles(Path.Combine(workspace.BackupsDirectory, "BaselineSetArchive")));
+            Assert.Single(workspace.Baselines(workspace.GetMatrix(new MatrixQuery { StationId = station, TargetLimit = 1, SessionLimit = 1 }).Targets[0].SeriesId).Rows);
+        }
+
+        [Fact]
+        public void LegacyProjectIsCopiedMigratedAndShowsItsReadings()
+        {
+            string legacy = Path.Combine(TempDir(), "Viyadük.monitoring.sqlite");
+            using (var connection = new SQLiteConnection("Data Source=" + legacy))
+            {
+                connection.Open();
+                using (var command = connection.CreateCommand())
+                {
+                    command.CommandText = @"CREATE TABLE Project(Id TEXT,Name TEXT,TimeZoneId TEXT,AxisX TEXT,AxisY TEXT,Revision INTEGER);
+CREATE TABLE Region(Id TEXT,ProjectId TEXT,Name TEXT); CREATE TABLE Station(Id TEXT,ProjectId TEXT,RegionId TEXT,Name TEXT);
+CREATE TABLE Target(Id TEXT,ProjectId TEXT,RegionId TEXT,Name TEXT,NameKey TEXT,X REAL,Y REAL,Z REAL,Description TEXT);
+CREATE TABLE TargetIncarnation(Id TEXT,TargetId TEXT,Number INTEGER,StartedUtc TEXT,EndedUtc TEXT);
+CREATE TABLE MonitoringSeries(Id TEXT,StationId TEXT,IncarnationId TEXT,StartedUtc TEXT,EndedUtc TEXT);
+CREATE TABLE Reading(Id TEXT,SeriesId TEXT,EpochId TEXT,MeasuredUtc TEXT,X REAL,Y REAL,Z REAL,BaselineId TEXT);
+INSERT INTO Project VALUES('p','Viyadük','UTC','Easting','Northing',1); INSERT INTO Region VALUES('r','p','A'); INSERT INTO Station VALUES('s','p','r','S');
+INSERT INTO Target VALUES('t','p','r','K1','K1',1,2,3,''); INSERT INTO TargetIncarnation VALUES('i','t',1,'0001-01-01T00:00:00.0000000+00:00',NULL);
+INSERT INTO MonitoringSeries VALUES('m','s','i','0001-01-01T00:00:00.0000000+00:00',NULL);
+INSERT INTO Reading VALUES('r1','m','e1','2020-01-01T00:00:00.0000000+00:00',1,2,3,NULL);
+PRAGMA user_version=4;";
+                    command.ExecuteNonQuery();
+                }
+            }
+            string parent = TempDir();
+            var workspace = new MonitoringWorkspace(new Behind());
+            workspace.ConvertLegacy(legacy, parent);
+            Assert.EndsWith(Path.Combine("Viyadük_1E1Monitoring", "monitoring.db"), workspace.DatabasePath);
+            Assert.Single(Directory.GetFiles(workspace.BackupsDirectory, "PreMigration_v4_*.db"));
+            MatrixCell cell = workspace.GetMatrix(new MatrixQuery { StationId = "s", TargetLimit = 10, SessionLimit = 10 }).Cell("K1", "e1");
+            Assert.Equal("LegacyNoRaw", cell.QualityCode);
+            Assert.False(workspace.InspectMeasurementSession("s", "e1").CanModify);
+        }
+    }
+}
