@@ -145,6 +145,8 @@ namespace StandIn
                     return true;
             }
             var target = name == null ? null : Find(f, name);
+            // A button is also found by its whole text, spaces and all (click Save As).
+            if (target == null && verb == "click" && rest.Length > 0) target = Find(f, name + " " + rest);
             if (target == null) return false;
             switch (verb)
             {

@@ -29,7 +29,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return Database.AddObject(value, ObjectId);
         }
 
-        public void Remove(string key) => _entries.Remove(key);
+        public ObjectId Remove(string key)
+        {
+            var id = Contains(key) ? _entries[key].ObjectId : ObjectId.Null;
+            _entries.Remove(key);
+            return id;
+        }
         public void Remove(ObjectId id)
         {
             foreach (var kv in new List<KeyValuePair<string, DBObject>>(_entries))

@@ -48,6 +48,29 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId Clayer { get; set; }
         public ObjectId Textstyle { get; set; }
         public string Filename { get; set; } = "Drawing1.dwg";
+        public UnitsValue Insunits { get; set; } = UnitsValue.Meters;
+
+        /// <summary>Writes the drawing to a file. The stand-in has no DWG writer: the file lists each live object
+        /// (handle, type, layer, points) as text.</summary>
+        public void SaveAs(string fileName, DwgVersion version)
+        {
+            using (var w = new System.IO.StreamWriter(fileName))
+            {
+                w.WriteLine("; stand-in drawing " + version);
+                foreach (var o in Objects)
+                {
+                    var e = o as Entity;
+                    w.Write(o.Handle + " " + o.GetType().Name);
+                    if (e != null)
+                    {
+                        w.Write(" layer=" + e.Layer);
+                        foreach (var p in e.StandInPoints()) w.Write(" " + p);
+                    }
+                    w.WriteLine();
+                }
+            }
+            Filename = fileName;
+        }
 
         /// <summary>Gives the object a handle and an owner in this database.</summary>
         internal ObjectId AddObject(DBObject obj, ObjectId owner)

@@ -12,7 +12,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             get => _layer;
             set
             {
-                var db = Database ?? HostApplicationServices.WorkingDatabase;
+                var db = Database ?? _defaultsDb ?? HostApplicationServices.WorkingDatabase;
                 if (db != null && !((LayerTable)db.LayerTableId.GetObject(OpenMode.ForRead)).Has(value))
                     throw new Runtime.Exception(Runtime.ErrorStatus.KeyNotFound, "eKeyNotFound: layer " + value);
                 _layer = value;
@@ -39,7 +39,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string BlockName => OwnerId.IsNull ? null : ((BlockTableRecord)OwnerId.GetObject(OpenMode.ForRead)).Name;
 
         public void SetDatabaseDefaults() { }
-        public void SetDatabaseDefaults(Database db) { }
+        private Database _defaultsDb;
+        /// <summary>Takes the defaults (e.g. the layers it may use) from that database before it is added to it.</summary>
+        public void SetDatabaseDefaults(Database db) { _defaultsDb = db; }
 
         public virtual Extents3d GeometricExtents
         {
