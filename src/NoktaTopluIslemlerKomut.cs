@@ -27,6 +27,7 @@ namespace _valmeTia
         /// The Session flag lets the command run in the application context.
         /// </summary>
         [CommandMethod("1E1_NOKTA_LISTESI", CommandFlags.Session)]
+        [CommandMethod("1E1_NOKTA_EDITORU", CommandFlags.Session)]
         public void NoktaListesiniAc()
         {
             Document doc = Application.DocumentManager.MdiActiveDocument;

@@ -1,7 +1,7 @@
 // The stand-in host's hand on the plug-in's forms: a person would click and type; here input lines do it.
 // While a modal dialog or message box runs, each input line is one action on it; a modeless form takes the same
 // actions from the command line. Actions: controls | click NAME | set NAME TEXT | check NAME | uncheck NAME |
-// select NAME INDEX | cell NAME ROW COL TEXT | close | a message box's button text (OK, Yes, No, Cancel ...).
+// select NAME INDEX | cell NAME ROW COL TEXT | rows GRID | close | a message box's button text (OK, Yes, No, Cancel ...).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -86,7 +86,7 @@ namespace StandIn
             var top = Top();
             if (top == null) return false;
             string verb = line.Split(' ')[0].ToLowerInvariant();
-            if (!new[] { "controls", "click", "set", "check", "uncheck", "select", "cell", "close" }.Contains(verb)) return false;
+            if (!new[] { "controls", "click", "set", "check", "uncheck", "select", "cell", "close", "rows" }.Contains(verb)) return false;
             bool done = Act(top, line);
             Application.DoEvents();
             return done;
@@ -101,15 +101,21 @@ namespace StandIn
             }
         }
 
+        /// <summary>A control's address: its Name, else its type and index among the form's controls of that type (DataGridView#0).</summary>
+        private static string Key(Form f, Control c)
+            => !string.IsNullOrEmpty(c.Name) ? c.Name : c.GetType().Name + "#" + AllControls(f).Where(x => x.GetType() == c.GetType()).ToList().IndexOf(c);
+
         private static object Find(Form f, string name)
         {
             var controls = AllControls(f).ToList();
+            var byKey = controls.FirstOrDefault(c => string.IsNullOrEmpty(c.Name) && string.Equals(Key(f, c), name, StringComparison.OrdinalIgnoreCase));
+            if (byKey != null) return byKey;
             object hit = controls.FirstOrDefault(c => string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase));
             if (hit != null) return hit;
             foreach (var ts in controls.OfType<ToolStrip>())
                 foreach (var item in Items(ts.Items))
                     if (string.Equals(item.Name, name, StringComparison.OrdinalIgnoreCase) || string.Equals(Clean(item.Text), name, StringComparison.OrdinalIgnoreCase)) return item;
-            return controls.FirstOrDefault(c => (c is ButtonBase || c is TabPage) && string.Equals(Clean(c.Text), name, StringComparison.OrdinalIgnoreCase));
+            return controls.FirstOrDefault(c => (c is ButtonBase || c is TabPage || c is Label) && string.Equals(Clean(c.Text), name, StringComparison.OrdinalIgnoreCase));
         }
 
         private static IEnumerable<ToolStripItem> Items(ToolStripItemCollection items)
@@ -128,6 +134,8 @@ namespace StandIn
             var parts = line.Split(new[] { ' ' }, 3);
             string verb = parts[0].ToLowerInvariant();
             string name = parts.Length > 1 ? parts[1] : null;
+            // click, check and uncheck name their target with the rest of the line (a button's text may hold spaces).
+            if ((verb == "click" || verb == "check" || verb == "uncheck") && parts.Length > 1) name = line.Substring(parts[0].Length + 1).Trim();
             string rest = parts.Length > 2 ? parts[2] : "";
             if (IsMessageBox(f) && parts.Length == 1)
             {
@@ -137,8 +145,11 @@ namespace StandIn
             switch (verb)
             {
                 case "controls":
-                    foreach (var c in AllControls(f).Where(c => !string.IsNullOrEmpty(c.Name)))
-                        Host.Print("\n  " + c.Name + " : " + c.GetType().Name + (string.IsNullOrEmpty(c.Text) ? "" : " \"" + c.Text + "\""));
+                    foreach (var c in AllControls(f))
+                        Host.Print("\n  " + Key(f, c) + " : " + c.GetType().Name + (string.IsNullOrEmpty(c.Text) ? "" : " \"" + c.Text + "\"") + (c.Enabled ? "" : " (disabled)"));
+                    foreach (var ts in AllControls(f).OfType<ToolStrip>())
+                        foreach (var item in Items(ts.Items))
+                            Host.Print("\n  " + (string.IsNullOrEmpty(item.Name) ? Clean(item.Text) : item.Name) + " : " + item.GetType().Name + " \"" + item.Text + "\"");
                     return true;
                 case "close":
                     f.Close();
@@ -146,6 +157,9 @@ namespace StandIn
             }
             var target = name == null ? null : Find(f, name);
             if (target == null) return false;
+            // As a person would: bring the tab pages that hold the control to the front first.
+            for (var c = target as Control; c != null; c = c.Parent)
+                if (c is TabPage page && page.Parent is TabControl tabs) tabs.SelectedTab = page;
             switch (verb)
             {
                 case "click":
@@ -176,6 +190,12 @@ namespace StandIn
                     else if (target is DataGridView dg) { dg.ClearSelection(); dg.Rows[index].Selected = true; dg.CurrentCell = dg.Rows[index].Cells.Cast<DataGridViewCell>().First(x => x.Visible); }
                     else if (target is ListView lv) { lv.SelectedIndices.Clear(); lv.Items[index].Selected = true; }
                     else if (target is ToolStripComboBox tcb) tcb.SelectedIndex = index;
+                    return true;
+                case "rows":
+                    var view = (DataGridView)target;
+                    Host.Print("\n  | " + string.Join(" | ", view.Columns.Cast<DataGridViewColumn>().Where(c => c.Visible).Select(c => c.HeaderText)));
+                    foreach (DataGridViewRow r in view.Rows)
+                        if (!r.IsNewRow) Host.Print("\n  | " + string.Join(" | ", r.Cells.Cast<DataGridViewCell>().Where(c => c.OwningColumn.Visible).Select(c => Convert.ToString(c.FormattedValue, CultureInfo.InvariantCulture))));
                     return true;
                 case "cell":
                     var grid = (DataGridView)target;

@@ -118,6 +118,43 @@ namespace Autodesk.AutoCAD.DatabaseServices
             Elevation = z;
         }
 
+        /// <summary>
+        /// Offsets a polyline of straight segments: positive distances go to the right of the direction of travel
+        /// (outward for a counterclockwise loop); corners are mitred.
+        /// </summary>
+        public DBObjectCollection GetOffsetCurves(double offsetDistance)
+        {
+            if (HasBulges) throw new Runtime.Exception(ErrorStatus.NotImplementedYet, "arc segments are not offset by the stand-in");
+            int n = _pts.Count, segs = Closed ? n : n - 1;
+            var lines = new List<Point2d[]>();
+            for (int i = 0; i < segs; i++)
+            {
+                var a = _pts[i]; var b = _pts[(i + 1) % n];
+                var d = (b - a).GetNormal();
+                var off = new Vector2d(d.Y, -d.X) * offsetDistance;
+                lines.Add(new[] { a + off, b + off });
+            }
+            var result = new Polyline { Elevation = Elevation, Closed = Closed };
+            for (int i = 0; i < n; i++)
+            {
+                Point2d p;
+                if (!Closed && i == 0) p = lines[0][0];
+                else if (!Closed && i == n - 1) p = lines[segs - 1][1];
+                else p = Miter(lines[(i - 1 + segs) % segs], lines[i % segs]);
+                result.AddVertexAt(i, p, 0, 0, 0);
+            }
+            return new DBObjectCollection { result };
+        }
+
+        private static Point2d Miter(Point2d[] l1, Point2d[] l2)
+        {
+            var d1 = l1[1] - l1[0]; var d2 = l2[1] - l2[0];
+            double den = d1.X * d2.Y - d1.Y * d2.X;
+            if (Math.Abs(den) < 1e-12) return l1[1];
+            double t = ((l2[0].X - l1[0].X) * d2.Y - (l2[0].Y - l1[0].Y) * d2.X) / den;
+            return l1[0] + d1 * t;
+        }
+
         public override object Clone()
         {
             var c = new Polyline { Elevation = Elevation, Closed = Closed, Normal = Normal, ConstantWidth = ConstantWidth, Color = Color };

@@ -19,6 +19,8 @@ namespace Autodesk.Civil.DatabaseServices
 
         public void SetQuery(PointGroupQuery query) => _query = query ?? new StandardPointGroupQuery();
         public void Update() { }
+        public string CustomClassificationName { get; private set; } = "";
+        public void UseCustomClassification(string classificationName) => CustomClassificationName = classificationName ?? "";
 
         private IEnumerable<CogoPoint> Members()
         {

@@ -9,6 +9,8 @@ namespace Autodesk.Civil.DatabaseServices
     public abstract class PointGroupQuery
     {
         internal abstract bool Matches(CogoPoint p);
+        /// <summary>The query as text; empty for a query that names nothing.</summary>
+        public abstract string QueryString { get; }
     }
 
     public class StandardPointGroupQuery : PointGroupQuery
@@ -23,6 +25,20 @@ namespace Autodesk.Civil.DatabaseServices
         public string ExcludeElevations { get; set; } = "";
         public string IncludePointGroups { get; set; } = "";
         public string ExcludePointGroups { get; set; } = "";
+
+        public override string QueryString
+        {
+            get
+            {
+                var parts = new System.Collections.Generic.List<string>();
+                void Add(string key, string v) { if (!string.IsNullOrEmpty(v)) parts.Add(key + "(" + v + ")"); }
+                Add("IncludeNumbers", IncludeNumbers); Add("ExcludeNumbers", ExcludeNumbers);
+                Add("IncludeNames", IncludeNames); Add("ExcludeNames", ExcludeNames);
+                Add("IncludeRawDescriptions", IncludeRawDescriptions); Add("ExcludeRawDescriptions", ExcludeRawDescriptions);
+                Add("IncludeElevations", IncludeElevations); Add("ExcludeElevations", ExcludeElevations);
+                return string.Join(" AND ", parts);
+            }
+        }
 
         internal override bool Matches(CogoPoint p)
         {
