@@ -97,5 +97,63 @@ namespace valmeTia.Tests
             }
             finally { form.Close(); }
         }
+
+        /// <summary>Makes a TIN with the host command and returns its handle.</summary>
+        internal static string Tin(string name, params string[] points)
+        {
+            var lines = new List<string> { "TINSURFACE", name };
+            lines.AddRange(points);
+            lines.Add("");
+            string output = HostSession.Type(lines.ToArray());
+            return System.Text.RegularExpressions.Regex.Match(output, @"TinSurface handle=(\w+) name=" + name + " ").Groups[1].Value;
+        }
+
+        private static T Get<T>(string handle) where T : class
+        {
+            var db = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Database;
+            return db.GetObjectId(false, new Autodesk.AutoCAD.DatabaseServices.Handle(Convert.ToInt64(handle, 16)), 0).GetObject(Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead) as T;
+        }
+
+        private static List<T> ModelSpace<T>() where T : class
+        {
+            var db = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Database;
+            var ms = (Autodesk.AutoCAD.DatabaseServices.BlockTableRecord)db.CurrentSpaceId.GetObject(Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead);
+            return ms.Select(id => id.GetObject(Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead) as T).Where(x => x != null).ToList();
+        }
+
+        [Fact]
+        public void SurfaceAnalysisBuildsTheVolumeSurfaceItsVolumesAndBands()
+        {
+            HostSession.Type("1E1_YUZEY_ANALIZI");
+            Assert.DoesNotContain(Application.OpenForms.Cast<Form>(), f => f is YuzeyAnaliz);
+
+            Tin("YA_ONCE", "0,0,100", "10,0,100", "10,10,100", "0,10,100");
+            Tin("YA_SONRA", "0,0,99", "10,0,101", "10,10,101", "0,10,99");
+            var form = new YuzeyAnaliz();
+            StandIn.FormDriver.ShowModeless(form);
+            try
+            {
+                var list = (ListBox)form.Controls["lstSurfaces"];
+                string output = HostSession.Type("select lstSurfaces " + list.Items.IndexOf("YA_ONCE"), "dblclick lstSurfaces",
+                    "select lstSurfaces " + list.Items.IndexOf("YA_SONRA"), "dblclick lstSurfaces", "set txtName YA_KUBAJ", "click btnCreate");
+                Assert.Equal("YA_ONCE", form.Controls["txtBefore"].Text);
+                // After minus before runs from -1 to +1 across x: 25 m3 cut on the left half, 25 m3 fill on the right.
+                Assert.Equal("Kazı Hacmi: 25.000", form.Controls["lblCut"].Text);
+                Assert.Equal("Dolgu Hacmi: 25.000", form.Controls["lblFill"].Text);
+                Assert.Equal("Net: 0.000", form.Controls["lblNet"].Text);
+
+                HostSession.Type("click btnBands", "click btnApply");
+                var volume = ModelSpace<Autodesk.Civil.DatabaseServices.TinVolumeSurface>().Single(v => v.Name == "YA_KUBAJ");
+                var bands = volume.Analysis.GetElevationData();
+                Assert.Equal(6, bands.Length);
+                Assert.Equal(-1, bands[0].MinimumElevation, 6);
+                Assert.Equal(0, bands[2].MaximumElevation, 6);
+                Assert.Equal(1, bands[5].MaximumElevation, 6);
+
+                HostSession.Type("click btnPrint", "50,50");
+                Assert.Contains(ModelSpace<Autodesk.AutoCAD.DatabaseServices.DBText>(), t => t.TextString == "Kazı Hacmi: 25.000" && t.Position.Y < 50);
+            }
+            finally { form.Close(); }
+        }
     }
 }

@@ -1,6 +1,6 @@
 // The stand-in host's hand on the plug-in's forms: a person would click and type; here input lines do it.
 // While a modal dialog or message box runs, each input line is one action on it; a modeless form takes the same
-// actions from the command line. Actions: controls | click NAME | set NAME TEXT | check NAME | uncheck NAME |
+// actions from the command line. Actions: controls | click NAME | dblclick NAME | set NAME TEXT | check NAME | uncheck NAME |
 // select NAME INDEX | cell NAME ROW COL TEXT | rows GRID | close | a message box's button text (OK, Yes, No, Cancel ...).
 using System;
 using System.Collections.Generic;
@@ -86,7 +86,7 @@ namespace StandIn
             var top = Top();
             if (top == null) return false;
             string verb = line.Split(' ')[0].ToLowerInvariant();
-            if (!new[] { "controls", "click", "set", "check", "uncheck", "select", "cell", "close", "rows" }.Contains(verb)) return false;
+            if (!new[] { "controls", "click", "dblclick", "set", "check", "uncheck", "select", "cell", "close", "rows" }.Contains(verb)) return false;
             bool done = Act(top, line);
             Application.DoEvents();
             return done;
@@ -171,6 +171,14 @@ namespace StandIn
                     else if (target is RadioButton rb) rb.Checked = true;
                     else if (target is CheckBox cb) cb.Checked = !cb.Checked;
                     else ((Control)target).GetType().GetMethod("OnClick", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(target, new object[] { EventArgs.Empty });
+                    return true;
+                case "dblclick":
+                    var control = (Control)target;
+                    foreach (var m in new[] { "OnDoubleClick", "OnMouseDoubleClick" })
+                    {
+                        var mi = typeof(Control).GetMethod(m, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+                        mi.Invoke(control, new object[] { m == "OnDoubleClick" ? EventArgs.Empty : new MouseEventArgs(MouseButtons.Left, 2, 0, 0, 0) });
+                    }
                     return true;
                 case "set":
                     if (target is NumericUpDown nud) nud.Value = decimal.Parse(rest, CultureInfo.InvariantCulture);

@@ -18,6 +18,7 @@ namespace Autodesk.Civil.DatabaseServices
         }
 
         public SurfaceOperationCollection Operations { get; }
+        public SurfaceAnalysis Analysis { get; } = new SurfaceAnalysis();
         public SurfaceDefinitionBoundaries BoundariesDefinition { get; }
         public bool IsOutOfDate { get; internal set; }
         public bool Lock { get; set; }
@@ -72,6 +73,24 @@ namespace Autodesk.Civil.DatabaseServices
         public void RemoveSnapshot()
         {
             for (int i = Operations.Count - 1; i >= 0; i--) if (Operations[i] is SurfaceOperationCreateSnapshot) Operations.RemoveAt(i);
+        }
+
+        public GeneralSurfaceProperties GetGeneralProperties()
+        {
+            var m = Model;
+            var used = new HashSet<int>();
+            int tris = 0;
+            for (int t = 0; t < m.Triangles.Count; t++)
+                if (m.States[t] == TinModel.Visible) { tris++; foreach (int v in m.Triangles[t]) used.Add(v); }
+            double min = double.NaN, max = double.NaN, sum = 0;
+            foreach (int v in used)
+            {
+                double z = m.Points[v].Z;
+                if (!(z >= min)) min = z;
+                if (!(z <= max)) max = z;
+                sum += z;
+            }
+            return new GeneralSurfaceProperties(used.Count, tris, min, max, used.Count == 0 ? double.NaN : sum / used.Count);
         }
 
         public double FindElevationAtXY(double x, double y)
