@@ -37,9 +37,9 @@ namespace _valmeTia.MenfezModulu.Geometry
 
             // The start mouth sits at station 0 and the end mouth at the axis length, so outward
             // points against the axis at the start and along it at the end.
-            double station = mouth.Side == CulvertSectionSide.Start ? 0.0 : axis.Length;
+            double station = mouth.Side == CulvertMouthSide.Inlet ? 0.0 : axis.Length;
             CulvertStationFrame frame = CulvertStationFrame.Create(axis, profile, station);
-            Vector3d outward = mouth.Side == CulvertSectionSide.Start ? -frame.Along : frame.Along;
+            Vector3d outward = mouth.Side == CulvertMouthSide.Inlet ? -frame.Along : frame.Along;
             // Flattened to plan so the wing and footprint math stays horizontal even when the
             // frame tilts.
             outward = new Vector3d(outward.X, outward.Y, 0).GetNormal();

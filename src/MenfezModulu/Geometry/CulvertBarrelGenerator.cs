@@ -702,9 +702,9 @@ namespace _valmeTia.MenfezModulu.Geometry
             ICulvertAxisBreakProvider breakProvider = axis as ICulvertAxisBreakProvider;
             if (breakProvider != null)
             {
-                IList<double> breakStations = breakProvider.GetBreakStations(
+                IList<double> breakStations = new List<double>(breakProvider.GetBreakStations(
                     ano.StartStation + GeometryTolerance,
-                    ano.EndStation - GeometryTolerance);
+                    ano.EndStation - GeometryTolerance));
 
                 foreach (double bs in breakStations)
                 {
@@ -1129,9 +1129,9 @@ namespace _valmeTia.MenfezModulu.Geometry
         {
             ICulvertAxisBreakProvider breakProvider = axis as ICulvertAxisBreakProvider;
             if (breakProvider == null) return false;
-            IList<double> breakStations = breakProvider.GetBreakStations(
+            IList<double> breakStations = new List<double>(breakProvider.GetBreakStations(
                 startStation + GeometryTolerance,
-                endStation - GeometryTolerance);
+                endStation - GeometryTolerance));
             foreach (double bs in breakStations)
             {
                 if (bs > startStation + GeometryTolerance && bs < endStation - GeometryTolerance)
@@ -1952,9 +1952,9 @@ namespace _valmeTia.MenfezModulu.Geometry
             ICulvertAxisBreakProvider breakProvider = axis as ICulvertAxisBreakProvider;
             if (breakProvider != null)
             {
-                IList<double> breakStations = breakProvider.GetBreakStations(
+                IList<double> breakStations = new List<double>(breakProvider.GetBreakStations(
                     startStation + GeometryTolerance,
-                    endStation - GeometryTolerance);
+                    endStation - GeometryTolerance));
                 foreach (double bs in breakStations)
                 {
                     if (bs > startStation + GeometryTolerance && bs < endStation - GeometryTolerance)

@@ -29,4 +29,10 @@ namespace _valmeTia.MenfezModulu.Geometry
         /// </summary>
         double GetElevation(double distanceFromStart);
     }
+
+    /// <summary>Marks an axis whose frame changes along its length (a curved axis).</summary>
+    public interface ICulvertStationVaryingAxis { }
+
+    /// <summary>Marks a profile that is not a single grade line.</summary>
+    public interface ICulvertStationVaryingProfile { }
 }

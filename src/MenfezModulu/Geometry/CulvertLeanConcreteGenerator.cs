@@ -27,7 +27,7 @@ namespace _valmeTia.MenfezModulu.Geometry
                 throw new ArgumentNullException(nameof(lean));
             if (!lean.Enabled)
                 throw new InvalidOperationException("Grobeton kapalı.");
-            if (lean.GeometrySource == CulvertLeanGeometrySource.CustomFootprint)
+            if (lean.GeometrySource == CulvertGeometrySource.CustomFootprint)
                 throw new NotSupportedException("Özel footprint grobeton 3D üretimi henüz etkin değil. 'Gövdeden otomatik' kaynağını kullanın.");
             if (lean.Thickness <= 1e-9)
                 throw new InvalidOperationException("Grobeton kalınlığı sıfırdan büyük olmalıdır.");
@@ -73,7 +73,7 @@ namespace _valmeTia.MenfezModulu.Geometry
                 throw new ArgumentNullException(nameof(lean));
             if (!lean.Enabled)
                 throw new InvalidOperationException("Grobeton kapalı.");
-            if (lean.GeometrySource == CulvertLeanGeometrySource.CustomFootprint)
+            if (lean.GeometrySource == CulvertGeometrySource.CustomFootprint)
                 throw new NotSupportedException("Özel footprint grobeton 3D üretimi henüz etkin değil. 'Gövdeden otomatik' kaynağını kullanın.");
             if (lean.Thickness <= 1e-9)
                 throw new InvalidOperationException("Grobeton kalınlığı sıfırdan büyük olmalıdır.");

@@ -66,7 +66,7 @@ namespace _valmeTia.MenfezModulu.Geometry
             sb.Append(def.InvertZ.ToString("R", CultureInfo.InvariantCulture)).Append('|');
             // Box sections add no kind block, so their fingerprints depend on loops and offsets
             // only.
-            if (def.SectionKind != CulvertSectionKind.Box)
+            if (def.SectionKind != CulvertSectionKind.CustomConcrete)
             {
                 sb.Append("K=").Append(((int)def.SectionKind).ToString(CultureInfo.InvariantCulture)).Append('|');
                 if (def.CircularParameters != null)

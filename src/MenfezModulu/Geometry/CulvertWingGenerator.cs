@@ -61,7 +61,7 @@ namespace _valmeTia.MenfezModulu.Geometry
             if (leftMax == double.MaxValue || rightMax == double.MinValue || bottomZ == double.MaxValue)
                 throw new InvalidOperationException("Kanat kök dış kesit sınırı okunamadı.");
 
-            Vector3d frameOrigin;
+            Point3d frameOrigin;
             Vector3d frameLateral;
             Vector3d frameUp;
             if (profileNormalMouthRoot)
@@ -285,7 +285,7 @@ namespace _valmeTia.MenfezModulu.Geometry
                 throw new InvalidOperationException("Kanat kökü için menfez dış kesit sınırı okunamadı.");
 
             Vector3d frameTangent;
-            Vector3d frameOrigin;
+            Point3d frameOrigin;
             Vector3d frameLateral;
             Vector3d frameUp;
             SweepMouthFrame3d mouthFrame3d = default(SweepMouthFrame3d);

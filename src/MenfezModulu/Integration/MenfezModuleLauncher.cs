@@ -1,6 +1,7 @@
 using System.Windows.Forms;
 using _valmeTia.MenfezModulu.Services;
 using _valmeTia.MenfezModulu.UI;
+using CulvertModuleAccessService = _valmeTia.Class6;
 
 namespace _valmeTia.MenfezModulu.Integration
 {

@@ -4,7 +4,6 @@ using Autodesk.AutoCAD.Geometry;
 using Autodesk.Civil.DatabaseServices;
 using _valmeTia.MenfezModulu.Core;
 using _valmeTia.MenfezModulu.Geometry;
-using _valmeTia.MenfezModulu.Validation;
 using DBP = global::Autodesk.Civil.DatabaseServices.Profile;
 using Point = Autodesk.AutoCAD.Geometry.Point3d;
 

@@ -26,7 +26,7 @@ namespace _valmeTia.MenfezModulu.Services {
             if (axis == null || invertProfile == null) throw new InvalidOperationException("Kazı grading için menfez ekseni / akar profili çözümlenemedi.");
             if (model.SectionSnapshot == null || model.SectionSnapshot.OuterLoop == null) throw new InvalidOperationException("Kazı grading için menfez tip kesiti bulunamadı.");
             if (model.LeanConcrete == null || !model.LeanConcrete.Enabled) throw new InvalidOperationException("Kazı tabanı grobeton ALT yüzünden üretildiği için önce 'Grobeton oluştur' seçeneğini etkinleştirin.");
-            if (model.LeanConcrete.GeometrySource != CulvertLeanConcreteGeometrySource.DerivedFromBarrel) throw new NotSupportedException("Kazı grading V1.5.0'da gövdeden türetilen grobeton footprint'i ile çalışır.");
+            if (model.LeanConcrete.GeometrySource != CulvertGeometrySource.BarrelDerived) throw new NotSupportedException("Kazı grading V1.5.0'da gövdeden türetilen grobeton footprint'i ile çalışır.");
             if (string.IsNullOrWhiteSpace(model.Excavation.SurfaceHandle)) throw new InvalidOperationException("Kazı / dolgu grading için hedef arazi TIN Surface seçilmedi.");
 
             // This is computed once and passed to both apron builders, so the inlet and outlet
@@ -197,7 +197,7 @@ namespace _valmeTia.MenfezModulu.Services {
                         foreach (CulvertHeelDefinition heel in model.Heels) {
                             heelIndex++;
                             if (heel == null || !heel.Enabled) continue;
-                            if (heel.WidthMode != CulvertHeelFootprintMode.EqualToSelection) {
+                            if (heel.WidthMode != CulvertHeelWidthMode.FullBarrelWidth) {
                                 summary.Warnings.Add("Topuk " + heelIndex.ToString() + ": özel footprint/genişlik için ikinci kademe grading şimdilik atlandı.");
                                 continue;
                             }

@@ -43,8 +43,8 @@ public sealed partial class CulvertAssemblyBuildService
                     return null;
                 }
 
-                if (mouth.LeftWing.GeometrySource != Core.CulvertWingGeometrySource.MatchCulvertBottomProfile ||
-                    mouth.RightWing.GeometrySource != Core.CulvertWingGeometrySource.MatchCulvertBottomProfile)
+                if (mouth.LeftWing.GeometrySource != Core.CulvertWingGeometrySource.Parametric ||
+                    mouth.RightWing.GeometrySource != Core.CulvertWingGeometrySource.Parametric)
                 {
                     return null;
                 }
@@ -134,7 +134,7 @@ public sealed partial class CulvertAssemblyBuildService
                     outwardSlope,
                     minRelative,
                     maxRelative,
-                    isLeftSide: true,
+                    leftWing: true,
                     wing: mouth.LeftWing,
                     forwardExtension: mouth.ApronForwardExtension);
 
@@ -151,7 +151,7 @@ public sealed partial class CulvertAssemblyBuildService
                     outwardSlope,
                     minRelative,
                     maxRelative,
-                    isLeftSide: false,
+                    leftWing: false,
                     wing: mouth.RightWing,
                     forwardExtension: mouth.ApronForwardExtension);
 

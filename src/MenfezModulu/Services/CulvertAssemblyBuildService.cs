@@ -10,7 +10,6 @@ using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
 using _valmeTia.MenfezModulu.Core;
 using _valmeTia.MenfezModulu.Geometry;
-using CivilTransaction = Autodesk.Civil.DatabaseServices.Transaction;
 
 namespace _valmeTia.MenfezModulu.Services
 {
@@ -609,7 +608,7 @@ namespace _valmeTia.MenfezModulu.Services
                 return;
             // A footprint taken from the wing start polylines needs both wings at the mouth
             // enabled. Otherwise no apron is built and no error is raised.
-            if (mouth.ApronFootprintSource == CulvertApronFootprintSource.WingStartPolylines &&
+            if (mouth.ApronFootprintSource == CulvertApronFootprintSource.AutoFromWings &&
                 (mouth.LeftWing == null || !mouth.LeftWing.Enabled ||
                  mouth.RightWing == null || !mouth.RightWing.Enabled))
                 return;

@@ -1413,7 +1413,7 @@ namespace _valmeTia.MenfezModulu.UI
             var section = ActiveSectionForUi();
             // Any section kind other than Generic counts as circular. Its barrel top always comes
             // from the section, so the top-profile choice is reset to derived and locked.
-            bool circular = section != null && section.SectionKind != CulvertSectionKind.Generic;
+            bool circular = section != null && section.SectionKind != CulvertSectionKind.CustomConcrete;
             bool civilAlignment = _cmbAxisSource.SelectedIndex == 2;
             if (circular)
             {

@@ -93,7 +93,7 @@ namespace _valmeTia.MenfezModulu.UI.Controls
         public void Apply(CulvertWingDefinition wing)
         {
             wing.Enabled = _enabled.Checked;
-            wing.GeometrySource = _source.SelectedIndex == 1 ? CulvertWingGeometrySource.CustomPlanFootprint : (_source.SelectedIndex == 2 ? CulvertWingGeometrySource.AcadRoadSlopeEdit : CulvertWingGeometrySource.Parametric);
+            wing.GeometrySource = _source.SelectedIndex == 1 ? CulvertWingGeometrySource.CustomPlanFootprint : (_source.SelectedIndex == 2 ? CulvertWingGeometrySource.CivilAuto : CulvertWingGeometrySource.Parametric);
             wing.AngleDeg.SetManual((double)_angle.Value); wing.Length.SetManual((double)_length.Value);
             wing.ThicknessProfile.Clear(); wing.ThicknessProfile.Add(new CulvertWingProfilePoint { Station = 0, Value = (double)_startThickness.Value }); wing.ThicknessProfile.Add(new CulvertWingProfilePoint { Station = (double)_length.Value, Value = (double)_endThickness.Value });
             wing.HeightProfile.Clear(); wing.HeightProfile.Add(new CulvertWingProfilePoint { Station = 0, Value = (double)_startHeight.Value }); wing.HeightProfile.Add(new CulvertWingProfilePoint { Station = (double)_length.Value, Value = (double)_endHeight.Value });

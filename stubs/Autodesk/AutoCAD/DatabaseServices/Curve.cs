@@ -12,6 +12,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         /// <summary>Sample points along the curve with the parameter at each.</summary>
         protected abstract IList<KeyValuePair<double, Point3d>> Samples();
+        internal IList<KeyValuePair<double, Point3d>> SamplePoints() => Samples();
 
         public virtual bool Closed { get; set; }
         public virtual Point3d StartPoint { get => Samples()[0].Value; set { } }

@@ -56,6 +56,27 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public virtual void TransformBy(Matrix3d transform) { }
 
+        /// <summary>Plan intersections of two curves' pieces (extension modes are treated as OnBothOperands).</summary>
+        public void IntersectWith(Entity other, Intersect intersectType, Point3dCollection points, System.IntPtr thisGraphicSystemMarker, System.IntPtr otherGraphicSystemMarker)
+        {
+            if (!(this is Curve a) || !(other is Curve b)) return;
+            var sa = a.SamplePoints(); var sb = b.SamplePoints();
+            for (int i = 1; i < sa.Count; i++)
+                for (int j = 1; j < sb.Count; j++)
+                {
+                    Point3d p = sa[i - 1].Value, p2 = sa[i].Value, q = sb[j - 1].Value, q2 = sb[j].Value;
+                    double rx = p2.X - p.X, ry = p2.Y - p.Y, sx = q2.X - q.X, sy = q2.Y - q.Y;
+                    double den = rx * sy - ry * sx;
+                    if (System.Math.Abs(den) < 1e-12) continue;
+                    double t = ((q.X - p.X) * sy - (q.Y - p.Y) * sx) / den, u = ((q.X - p.X) * ry - (q.Y - p.Y) * rx) / den;
+                    if (t < -1e-9 || t > 1 + 1e-9 || u < -1e-9 || u > 1 + 1e-9) continue;
+                    var hit = p + (p2 - p) * t;
+                    bool dup = false;
+                    foreach (Point3d e in points) if (e.DistanceTo(hit) < 1e-9) dup = true;
+                    if (!dup) points.Add(hit);
+                }
+        }
+
         public Entity GetTransformedCopy(Matrix3d transform)
         {
             var copy = (Entity)Clone();

@@ -13,6 +13,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private readonly List<double> _startWidths = new List<double>();
         private readonly List<double> _endWidths = new List<double>();
 
+        /// <summary>Set once the polyline is moved out of plan: its vertices stay in their own plane (the OCS).</summary>
+        private Matrix3d? _ocs;
+
         public Polyline() { }
         public Polyline(int vertices) { }
 
@@ -29,7 +32,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
         public void RemoveVertexAt(int index) { _pts.RemoveAt(index); _bulges.RemoveAt(index); _startWidths.RemoveAt(index); _endWidths.RemoveAt(index); }
         public Point2d GetPoint2dAt(int index) { Check(index); return _pts[index]; }
-        public Point3d GetPoint3dAt(int index) { Check(index); return new Point3d(_pts[index].X, _pts[index].Y, Elevation); }
+        public Point3d GetPoint3dAt(int index) { Check(index); return ToWorld(new Point3d(_pts[index].X, _pts[index].Y, Elevation)); }
+        private Point3d ToWorld(Point3d p) => _ocs.HasValue ? _ocs.Value.Transform(p) : p;
         public void SetPointAt(int index, Point2d pt) { Check(index); _pts[index] = pt; }
         public double GetBulgeAt(int index) { Check(index); return _bulges[index]; }
         public void SetBulgeAt(int index, double bulge) { Check(index); _bulges[index] = bulge; }
@@ -83,7 +87,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 var a = _pts[i]; var b = _pts[(i + 1) % n]; double bulge = _bulges[i];
                 if (bulge == 0 || a.DistanceTo(b) == 0)
                 {
-                    s.Add(new KeyValuePair<double, Point3d>(i + 1, new Point3d(b.X, b.Y, Elevation)));
+                    s.Add(new KeyValuePair<double, Point3d>(i + 1, ToWorld(new Point3d(b.X, b.Y, Elevation))));
                     continue;
                 }
                 double th = 4 * Math.Atan(bulge);
@@ -100,7 +104,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 for (int j = 1; j <= k; j++)
                 {
                     double ang = a0 + th * j / k;
-                    s.Add(new KeyValuePair<double, Point3d>(i + (double)j / k, new Point3d(center.X + rad * Math.Cos(ang), center.Y + rad * Math.Sin(ang), Elevation)));
+                    s.Add(new KeyValuePair<double, Point3d>(i + (double)j / k, ToWorld(new Point3d(center.X + rad * Math.Cos(ang), center.Y + rad * Math.Sin(ang), Elevation))));
                 }
             }
             return s;
@@ -108,6 +112,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public override void TransformBy(Matrix3d m)
         {
+            var n = m.Transform(Vector3d.ZAxis);
+            if (_ocs.HasValue || Math.Abs(n.X) > 1e-12 || Math.Abs(n.Y) > 1e-12 || n.Z <= 0)
+            {
+                _ocs = m * (_ocs ?? Matrix3d.Identity);
+                Normal = _ocs.Value.Transform(Vector3d.ZAxis).GetNormal();
+                return;
+            }
             double z = Elevation;
             for (int i = 0; i < _pts.Count; i++)
             {
@@ -118,9 +129,49 @@ namespace Autodesk.AutoCAD.DatabaseServices
             Elevation = z;
         }
 
+        /// <summary>
+        /// Parallel copies at that distance, to the right of the direction of travel for a positive one (a closed
+        /// counter-clockwise polyline grows). Bulged pieces are followed through their sample points.
+        /// </summary>
+        public DBObjectCollection GetOffsetCurves(double offsetDist)
+        {
+            var pts = new List<Point3d>();
+            foreach (var kv in Samples()) if (pts.Count == 0 || pts[pts.Count - 1].DistanceTo(kv.Value) > 1e-9) pts.Add(kv.Value);
+            var result = new DBObjectCollection();
+            if (Closed)
+            {
+                if (pts.Count > 1 && pts[0].DistanceTo(pts[pts.Count - 1]) < 1e-9) pts.RemoveAt(pts.Count - 1);
+                var path = new Clipper2Lib.PathD();
+                foreach (var p in pts) path.Add(new Clipper2Lib.PointD(p.X, p.Y));
+                var paths = Clipper2Lib.Clipper.InflatePaths(new Clipper2Lib.PathsD { path }, offsetDist,
+                    Clipper2Lib.JoinType.Miter, Clipper2Lib.EndType.Polygon, 4.0, 8);
+                foreach (var r in paths)
+                {
+                    if (r.Count < 3) continue;
+                    var pl = new Polyline { Elevation = Elevation, Normal = Normal, Closed = true };
+                    pl.CopyLayerFrom(this);
+                    foreach (var q in r) pl.AddVertexAt(pl.NumberOfVertices, new Point2d(q.x, q.y), 0, 0, 0);
+                    result.Add(pl);
+                }
+                return result;
+            }
+            if (pts.Count < 2) throw new Runtime.Exception(ErrorStatus.InvalidInput);
+            var open = new Polyline { Elevation = Elevation, Normal = Normal };
+            open.CopyLayerFrom(this);
+            for (int i = 0; i < pts.Count; i++)
+            {
+                Vector2d Right(int a) { var d = new Vector2d(pts[a + 1].X - pts[a].X, pts[a + 1].Y - pts[a].Y).GetNormal(); return new Vector2d(d.Y, -d.X); }
+                var n = i == 0 ? Right(0) : i == pts.Count - 1 ? Right(i - 1) : Right(i - 1) + Right(i);
+                if (i > 0 && i < pts.Count - 1) { double c = n.Length / 2; n = n.GetNormal() * (c < 1e-6 ? 1 : 1 / c); }
+                open.AddVertexAt(i, new Point2d(pts[i].X + n.X * offsetDist, pts[i].Y + n.Y * offsetDist), 0, 0, 0);
+            }
+            result.Add(open);
+            return result;
+        }
+
         public override object Clone()
         {
-            var c = new Polyline { Elevation = Elevation, Closed = Closed, Normal = Normal, ConstantWidth = ConstantWidth, Color = Color };
+            var c = new Polyline { Elevation = Elevation, Closed = Closed, Normal = Normal, ConstantWidth = ConstantWidth, Color = Color, _ocs = _ocs };
             c.CopyLayerFrom(this);
             for (int i = 0; i < _pts.Count; i++) c.AddVertexAt(i, _pts[i], _bulges[i], _startWidths[i], _endWidths[i]);
             return c;

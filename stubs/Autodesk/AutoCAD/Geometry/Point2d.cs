@@ -11,6 +11,7 @@ namespace Autodesk.AutoCAD.Geometry
         public double this[int i] => i == 0 ? X : Y;
         public static Point2d Origin => new Point2d(0, 0);
         public double DistanceTo(Point2d p) => (p - this).Length;
+        public double GetDistanceTo(Point2d p) => DistanceTo(p);
         public Vector2d GetVectorTo(Point2d p) => p - this;
         public Point3d Convert3d(Plane plane) => new Point3d(X, Y, 0);
         public Vector2d GetAsVector() => new Vector2d(X, Y);

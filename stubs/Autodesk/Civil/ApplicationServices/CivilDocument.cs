@@ -8,6 +8,9 @@ namespace Autodesk.Civil.ApplicationServices
         internal CivilDocument(Database db) { Database = db; }
         internal Database Database { get; }
 
+        public ObjectIdCollection GetSurfaceIds() => IdsOf<Autodesk.Civil.DatabaseServices.TinSurface>();
+        public ObjectIdCollection GetAlignmentIds() => IdsOf<Autodesk.Civil.DatabaseServices.Alignment>();
+
         /// <summary>The ids of model-space objects of type T, in handle order.</summary>
         internal ObjectIdCollection IdsOf<T>() where T : DBObject
         {
