@@ -130,43 +130,40 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         /// <summary>
-        /// Parallel copies at that distance, to the right of the direction of travel for a positive one (a closed
-        /// counter-clockwise polyline grows). Bulged pieces are followed through their sample points.
+        /// Offsets a polyline of straight segments: positive distances go to the right of the direction of travel
+        /// (outward for a counterclockwise loop); corners are mitred.
         /// </summary>
-        public DBObjectCollection GetOffsetCurves(double offsetDist)
+        public DBObjectCollection GetOffsetCurves(double offsetDistance)
         {
-            var pts = new List<Point3d>();
-            foreach (var kv in Samples()) if (pts.Count == 0 || pts[pts.Count - 1].DistanceTo(kv.Value) > 1e-9) pts.Add(kv.Value);
-            var result = new DBObjectCollection();
-            if (Closed)
+            if (HasBulges) throw new Runtime.Exception(ErrorStatus.NotImplementedYet, "arc segments are not offset by the stand-in");
+            int n = _pts.Count, segs = Closed ? n : n - 1;
+            var lines = new List<Point2d[]>();
+            for (int i = 0; i < segs; i++)
             {
-                if (pts.Count > 1 && pts[0].DistanceTo(pts[pts.Count - 1]) < 1e-9) pts.RemoveAt(pts.Count - 1);
-                var path = new Clipper2Lib.PathD();
-                foreach (var p in pts) path.Add(new Clipper2Lib.PointD(p.X, p.Y));
-                var paths = Clipper2Lib.Clipper.InflatePaths(new Clipper2Lib.PathsD { path }, offsetDist,
-                    Clipper2Lib.JoinType.Miter, Clipper2Lib.EndType.Polygon, 4.0, 8);
-                foreach (var r in paths)
-                {
-                    if (r.Count < 3) continue;
-                    var pl = new Polyline { Elevation = Elevation, Normal = Normal, Closed = true };
-                    pl.CopyLayerFrom(this);
-                    foreach (var q in r) pl.AddVertexAt(pl.NumberOfVertices, new Point2d(q.x, q.y), 0, 0, 0);
-                    result.Add(pl);
-                }
-                return result;
+                var a = _pts[i]; var b = _pts[(i + 1) % n];
+                var d = (b - a).GetNormal();
+                var off = new Vector2d(d.Y, -d.X) * offsetDistance;
+                lines.Add(new[] { a + off, b + off });
             }
-            if (pts.Count < 2) throw new Runtime.Exception(ErrorStatus.InvalidInput);
-            var open = new Polyline { Elevation = Elevation, Normal = Normal };
-            open.CopyLayerFrom(this);
-            for (int i = 0; i < pts.Count; i++)
+            var result = new Polyline { Elevation = Elevation, Closed = Closed };
+            for (int i = 0; i < n; i++)
             {
-                Vector2d Right(int a) { var d = new Vector2d(pts[a + 1].X - pts[a].X, pts[a + 1].Y - pts[a].Y).GetNormal(); return new Vector2d(d.Y, -d.X); }
-                var n = i == 0 ? Right(0) : i == pts.Count - 1 ? Right(i - 1) : Right(i - 1) + Right(i);
-                if (i > 0 && i < pts.Count - 1) { double c = n.Length / 2; n = n.GetNormal() * (c < 1e-6 ? 1 : 1 / c); }
-                open.AddVertexAt(i, new Point2d(pts[i].X + n.X * offsetDist, pts[i].Y + n.Y * offsetDist), 0, 0, 0);
+                Point2d p;
+                if (!Closed && i == 0) p = lines[0][0];
+                else if (!Closed && i == n - 1) p = lines[segs - 1][1];
+                else p = Miter(lines[(i - 1 + segs) % segs], lines[i % segs]);
+                result.AddVertexAt(i, p, 0, 0, 0);
             }
-            result.Add(open);
-            return result;
+            return new DBObjectCollection { result };
+        }
+
+        private static Point2d Miter(Point2d[] l1, Point2d[] l2)
+        {
+            var d1 = l1[1] - l1[0]; var d2 = l2[1] - l2[0];
+            double den = d1.X * d2.Y - d1.Y * d2.X;
+            if (Math.Abs(den) < 1e-12) return l1[1];
+            double t = ((l2[0].X - l1[0].X) * d2.Y - (l2[0].Y - l1[0].Y) * d2.X) / den;
+            return l1[0] + d1 * t;
         }
 
         public override object Clone()

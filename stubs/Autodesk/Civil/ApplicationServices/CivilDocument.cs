@@ -8,7 +8,12 @@ namespace Autodesk.Civil.ApplicationServices
         internal CivilDocument(Database db) { Database = db; }
         internal Database Database { get; }
 
-        public ObjectIdCollection GetSurfaceIds() => IdsOf<Autodesk.Civil.DatabaseServices.TinSurface>();
+        /// <summary>The surfaces of the drawing (TIN and volume surfaces).</summary>
+        public ObjectIdCollection GetSurfaceIds() => IdsOf<Autodesk.Civil.DatabaseServices.Surface>();
+        public DatabaseServices.CogoPointCollection CogoPoints => new DatabaseServices.CogoPointCollection(Database);
+        public DatabaseServices.Styles.StylesRoot Styles => new DatabaseServices.Styles.StylesRoot(Database);
+        public DatabaseServices.UDPClassificationCollection PointUDPClassifications { get; } = new DatabaseServices.UDPClassificationCollection();
+        public DatabaseServices.PointGroupCollection PointGroups => new DatabaseServices.PointGroupCollection(Database);
         public ObjectIdCollection GetAlignmentIds() => IdsOf<Autodesk.Civil.DatabaseServices.Alignment>();
 
         /// <summary>The ids of model-space objects of type T, in handle order.</summary>
