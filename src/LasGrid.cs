@@ -80,9 +80,6 @@ namespace _valmeTia
         }
     }
 
-    /// <summary>Elevation taken for a grid node, in the order of the form's list.</summary>
-    public enum LasCellElevationMode { NearestToCenter, Minimum, Average, Maximum }
-
     public sealed class LasGridOptions
     {
         public string InputLasPath { get; set; }
@@ -112,13 +109,10 @@ namespace _valmeTia
         public ulong Total { get; set; }
     }
 
-    public sealed class LasGridNode
+    /// <summary>The points binned to one grid node while the file is read.</summary>
+    internal sealed class LasCellAccumulator
     {
-        public double X { get; set; }
-        public double Y { get; set; }
-        public double Z { get; set; }
-        public int IndexX { get; set; }
-        public int IndexY { get; set; }
+        internal LasGridNode Node;
         internal int Count;
         internal double Sum, Min = double.MaxValue, Max = double.MinValue, NearestDistance = double.MaxValue, NearestZ;
     }
@@ -130,13 +124,6 @@ namespace _valmeTia
         public Dictionary<long, LasGridNode> Nodes { get; set; }
         public ulong AcceptedPointCount { get; set; }
         internal static long Key(int ix, int iy) => ((long)ix << 32) | (uint)iy;
-    }
-
-    public sealed class LasTriangle
-    {
-        public LasGridNode A { get; set; }
-        public LasGridNode B { get; set; }
-        public LasGridNode C { get; set; }
     }
 
     public sealed class LasDwgWriteResult
@@ -156,7 +143,7 @@ namespace _valmeTia
             if (options.GridSizeX <= 0 || options.GridSizeY <= 0) throw new ArgumentException("Karelaj aralığı sıfırdan büyük olmalıdır.");
             double originX = options.RoundOriginToGrid ? Math.Floor(header.MinX / options.GridSizeX) * options.GridSizeX : header.MinX;
             double originY = options.RoundOriginToGrid ? Math.Floor(header.MinY / options.GridSizeY) * options.GridSizeY : header.MinY;
-            var nodes = new Dictionary<long, LasGridNode>();
+            var nodes = new Dictionary<long, LasCellAccumulator>();
             ulong accepted = 0;
             int classOffset = header.PointDataRecordFormat >= 6 ? 16 : 15;
             using (var reader = new BinaryReader(File.OpenRead(header.FilePath)))
@@ -178,15 +165,15 @@ namespace _valmeTia
                     double z = BitConverter.ToInt32(record, 8) * header.ScaleZ + header.OffsetZ;
                     int ix = (int)Math.Round((x - originX) / options.GridSizeX), iy = (int)Math.Round((y - originY) / options.GridSizeY);
                     long key = LasGridModel.Key(ix, iy);
-                    LasGridNode node;
+                    LasCellAccumulator node;
                     if (!nodes.TryGetValue(key, out node))
                     {
                         if (options.MaximumGridCellCount > 0 && nodes.Count >= options.MaximumGridCellCount)
                             throw new InvalidOperationException("Grid düğümü limiti aşıldı (" + options.MaximumGridCellCount.ToString("N0") + "). Karelaj aralığını büyütün.");
-                        node = new LasGridNode { IndexX = ix, IndexY = iy, X = originX + ix * options.GridSizeX, Y = originY + iy * options.GridSizeY };
+                        node = new LasCellAccumulator { Node = new LasGridNode { IndexX = ix, IndexY = iy, X = originX + ix * options.GridSizeX, Y = originY + iy * options.GridSizeY } };
                         nodes.Add(key, node);
                     }
-                    double d = (x - node.X) * (x - node.X) + (y - node.Y) * (y - node.Y);
+                    double d = (x - node.Node.X) * (x - node.Node.X) + (y - node.Node.Y) * (y - node.Node.Y);
                     node.Count++; node.Sum += z; node.Min = Math.Min(node.Min, z); node.Max = Math.Max(node.Max, z);
                     if (d < node.NearestDistance) { node.NearestDistance = d; node.NearestZ = z; }
                     accepted++;
@@ -198,11 +185,12 @@ namespace _valmeTia
             {
                 var n = pair.Value;
                 if (n.Count < Math.Max(1, options.MinimumPointsPerCell)) continue;
-                n.Z = options.ElevationMode == LasCellElevationMode.Minimum ? n.Min
+                n.Node.SourcePointCount = n.Count;
+                n.Node.Z = options.ElevationMode == LasCellElevationMode.Minimum ? n.Min
                     : options.ElevationMode == LasCellElevationMode.Maximum ? n.Max
                     : options.ElevationMode == LasCellElevationMode.Average ? n.Sum / n.Count
                     : n.NearestZ;
-                result.Add(pair.Key, n);
+                result.Add(pair.Key, n.Node);
             }
             return new LasGridModel { Options = options, Header = header, Nodes = result, AcceptedPointCount = accepted };
         }
@@ -221,11 +209,10 @@ namespace _valmeTia
                 if ((++n & 0xFFF) == 0) cancellationToken.ThrowIfCancellationRequested();
                 var a = model.Nodes[key];
                 LasGridNode b, c, d;
-                model.Nodes.TryGetValue(LasGridModel.Key(a.IndexX + 1, a.IndexY), out b);
-                model.Nodes.TryGetValue(LasGridModel.Key(a.IndexX + 1, a.IndexY + 1), out c);
-                model.Nodes.TryGetValue(LasGridModel.Key(a.IndexX, a.IndexY + 1), out d);
-                var corners = new List<LasGridNode>();
-                foreach (var x in new[] { a, b, c, d }) if (x != null) corners.Add(x);
+                var corners = new List<LasGridNode> { a };
+                if (model.Nodes.TryGetValue(LasGridModel.Key(a.IndexX + 1, a.IndexY), out b)) corners.Add(b);
+                if (model.Nodes.TryGetValue(LasGridModel.Key(a.IndexX + 1, a.IndexY + 1), out c)) corners.Add(c);
+                if (model.Nodes.TryGetValue(LasGridModel.Key(a.IndexX, a.IndexY + 1), out d)) corners.Add(d);
                 if (corners.Count == 4)
                 {
                     if (Accept(model.Options, a, b, c)) yield return new LasTriangle { A = a, B = b, C = c };
