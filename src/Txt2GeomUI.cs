@@ -10,7 +10,6 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Colors;
-using Autodesk.AutoCAD.BoundaryRepresentation;
 
 using Autodesk.Civil.ApplicationServices;
 using AcadApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;

@@ -28,6 +28,9 @@ namespace Autodesk.AutoCAD.EditorInput
         public void UpdateTiledViewportsFromDatabase() { }
         public void PostCommandPrompt() { }
         public void ZoomExtents() { }
+        private ViewTableRecord _view = new ViewTableRecord();
+        public ViewTableRecord GetCurrentView() => (ViewTableRecord)_view.Clone();
+        public void SetCurrentView(ViewTableRecord view) => _view = (ViewTableRecord)view.Clone();
 
         private static string Ask(string message, KeywordCollection keywords = null)
         {

@@ -9,7 +9,21 @@ namespace Autodesk.AutoCAD.Runtime
         private static readonly ConcurrentDictionary<Type, RXClass> Cache = new ConcurrentDictionary<Type, RXClass>();
         private RXClass(Type type) { Type = type; }
         public Type Type { get; }
-        public string Name => "AcDb" + Type.Name;
+        public string Name
+        {
+            get
+            {
+                switch (Type.Name)
+                {
+                    case "DBText": return "AcDbText";
+                    case "DBPoint": return "AcDbPoint";
+                    case "Polyline3d": return "AcDb3dPolyline";
+                    case "Polyline2d": return "AcDb2dPolyline";
+                    case "DBDictionary": return "AcDbDictionary";
+                    default: return (Type.Namespace != null && Type.Namespace.StartsWith("Autodesk.Civil") ? "AeccDb" : "AcDb") + Type.Name;
+                }
+            }
+        }
         public string DxfName
         {
             get
