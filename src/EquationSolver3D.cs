@@ -6,7 +6,6 @@ using Autodesk.Civil.ApplicationServices;
 using Autodesk.Civil;
 using Autodesk.AutoCAD.Runtime;
 using System.Windows.Forms;
-using Autodesk.Aec.Land;
 
 namespace _valmeTia
 {
