@@ -290,6 +290,7 @@ namespace _valmeTia.RasatModulu.AgDengeleme.Core
         public string Kod { get; set; }
         public string Mesaj { get; set; }
         public string IlgiliNokta { get; set; }
+        public string IlgiliOlcuId { get; set; }
     }
 
     public sealed class AgDogrulamaSonucu
@@ -306,9 +307,9 @@ namespace _valmeTia.RasatModulu.AgDengeleme.Core
             UcgenKapanmalari = new List<AgUcgenKapanmaSonucu>();
         }
 
-        public void Ekle(AgMesajSeviyesi seviye, string kod, string mesaj, string ilgiliNokta = null)
+        public void Ekle(AgMesajSeviyesi seviye, string kod, string mesaj, string ilgiliNokta = null, string ilgiliOlcuId = null)
         {
-            Mesajlar.Add(new AgDogrulamaMesaji { Seviye = seviye, Kod = kod, Mesaj = mesaj, IlgiliNokta = ilgiliNokta });
+            Mesajlar.Add(new AgDogrulamaMesaji { Seviye = seviye, Kod = kod, Mesaj = mesaj, IlgiliNokta = ilgiliNokta, IlgiliOlcuId = ilgiliOlcuId });
         }
     }
 
