@@ -51,6 +51,19 @@ namespace Autodesk.AutoCAD.DatabaseServices
             }
         }
 
+        /// <summary>The bounding box, or null for an entity without extents.</summary>
+        public Extents3d? Bounds
+        {
+            get
+            {
+                var points = StandInPoints();
+                if (points.Count == 0) return null;
+                var e = new Extents3d();
+                foreach (var p in points) e.AddPoint(p);
+                return e;
+            }
+        }
+
         /// <summary>The points that bound the entity; each entity type gives its own.</summary>
         protected virtual System.Collections.Generic.IEnumerable<Point3d> ExtentPoints() { yield break; }
         /// <summary>The same points, for the stand-in's own use (e.g. the data a Civil surface takes from an entity).</summary>

@@ -12,7 +12,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ResultBuffer(params TypedValue[] values) { _values.AddRange(values); }
         public void Add(TypedValue value) => _values.Add(value);
         public TypedValue[] AsArray() => _values.ToArray();
-        public IEnumerator<TypedValue> GetEnumerator() => _values.GetEnumerator();
+        public ResultBufferEnumerator GetEnumerator() => new ResultBufferEnumerator(_values);
+        IEnumerator<TypedValue> IEnumerable<TypedValue>.GetEnumerator() => GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
         public void Dispose() { }
     }
