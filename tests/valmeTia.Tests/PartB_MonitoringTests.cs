@@ -6,6 +6,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Text;
+using System.Windows.Forms;
 using _valmeTia.MonitoringModulu.Application;
 using _valmeTia.MonitoringModulu.Domain;
 using _valmeTia.MonitoringModulu.Security;
@@ -81,6 +82,42 @@ namespace valmeTia.Tests
             Assert.DoesNotContain(System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>(), form => form is MonitoringForm);
             Assert.Throws<UnauthorizedAccessException>(() => new MonitoringAccess().EnsureAllowed());
             Assert.Throws<UnauthorizedAccessException>(() => new MonitoringWorkspace(new MonitoringAccess()).Create(TempDir(), "X", "Easting", "Northing", "UTC"));
+        }
+
+        private static bool Pump(Func<bool> done)
+        {
+            for (int i = 0; i < 300 && !done(); i++) { System.Windows.Forms.Application.DoEvents(); System.Threading.Thread.Sleep(20); }
+            return done();
+        }
+
+        [Fact]
+        public void MonitoringWindowOpensARecentProjectImportsPointsAndAddsARegion()
+        {
+            var workspace = new MonitoringWorkspace(new Behind());
+            workspace.Create(TempDir(), "Köprü", "Easting", "Northing", "UTC");
+            workspace.AddStation(workspace.AddRegion("Ayak").Id, "ST1");
+            MonitoringProjectHistory.Load().Remember(workspace.ProjectRoot, null);
+            string points = Path.Combine(TempDir(), "noktalar.txt");
+            File.WriteAllText(points, "K1\t10\t20\t5\tkenar\nK2\t11\t21\t5\torta\n");
+
+            var form = new MonitoringForm(new Behind());
+            try
+            {
+                StandIn.FormDriver.ShowModeless(form);
+                ListBox[] lists = StandIn.FormDriver.AllControls(form).OfType<ListBox>().ToArray();
+                Assert.True(Pump(() => lists[2].Items.Count > 0));
+                HostSession.Type("select ListBox#2 0", "click Seçili projeyi aç");
+                Assert.True(Pump(() => lists[0].Items.Count == 1));
+                HostSession.Type("select ListBox#0 0");
+                Assert.True(Pump(() => lists[1].Items.Count == 1));
+                HostSession.Type("select ListBox#1 0", "click Nokta tanımlarını yükle",
+                    "set TextBox#0 " + points, "select ComboBox#0 1", "select ComboBox#0 0", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "click Noktaları içe aktar");
+                Assert.True(Pump(() => workspace.TargetCatalog(false).Count == 2));
+                HostSession.Type("click + Bölge", "set TextBox#0 Kıyı", "click Kaydet");
+                Assert.True(Pump(() => lists[0].Items.Count == 2));
+                Assert.Equal(new[] { "Ayak", "Kıyı" }, workspace.Regions().Select(r => r.Name));
+            }
+            finally { form.Close(); }
         }
 
         [Fact]

@@ -195,6 +195,7 @@ namespace _valmeTia.MonitoringModulu.UI
 
             AddButton(shellToolbar, "Yeni proje", NewProjectAsync);
             AddButton(shellToolbar, "Proje klasörü aç", OpenProjectAsync);
+            AddButton(shellToolbar, "Eski projeyi dönüştür", ConvertLegacyProjectAsync);
             backupButton = AddButton(shellToolbar, "Yedekle", BackupAsync);
             archiveButton = AddButton(shellToolbar, "Sıfır arşivle", ArchiveAsync);
             baselineSourceButton = new Button
@@ -523,6 +524,7 @@ namespace _valmeTia.MonitoringModulu.UI
             matrixActions.Controls.Add(history);
             AddButton(matrixActions, "Hedefleri seç…", SelectTargetsAsync);
             AddButton(matrixActions, "Yenile", delegate { return ReloadMatrixAsync(false); });
+            AddButton(matrixActions, "Nokta tanımlarını yükle", ImportPointsAsync);
             AddButton(matrixActions, "Ölçüm dosyalarını yükle (çoklu seçim)", ImportSessionAsync);
             AddButton(matrixActions, "Seçili tarihlerin ortalamasını sıfır yap", PreviewBaselineAsync);
             matrixActions.Controls.Add(baselineSourceButton);

@@ -1,6 +1,6 @@
 // The stand-in host's hand on the plug-in's forms: a person would click and type; here input lines do it.
 // While a modal dialog or message box runs, each input line is one action on it; a modeless form takes the same
-// actions from the command line. Actions: controls | click NAME | set NAME TEXT | check NAME | uncheck NAME |
+// actions from the command line. NAME is a control's name, a button's caption or TYPE#K. Actions: controls | click NAME | set NAME TEXT | check NAME | uncheck NAME |
 // select NAME INDEX | cell NAME ROW COL TEXT | close | a message box's button text (OK, Yes, No, Cancel ...).
 using System;
 using System.Collections.Generic;
@@ -104,6 +104,10 @@ namespace StandIn
         private static object Find(Form f, string name)
         {
             var controls = AllControls(f).ToList();
+            // TYPE#K: the K-th (from 0) control of that type, for controls that have no name.
+            int hash = name.LastIndexOf('#');
+            if (hash > 0 && int.TryParse(name.Substring(hash + 1), out int k))
+                return controls.Where(c => string.Equals(c.GetType().Name, name.Substring(0, hash), StringComparison.OrdinalIgnoreCase)).ElementAtOrDefault(k);
             object hit = controls.FirstOrDefault(c => string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase));
             if (hit != null) return hit;
             foreach (var ts in controls.OfType<ToolStrip>())
@@ -145,6 +149,8 @@ namespace StandIn
                     return true;
             }
             var target = name == null ? null : Find(f, name);
+            // click takes the whole rest of the line as the name, so captions with spaces work.
+            if (target == null && verb == "click" && rest.Length > 0) target = Find(f, name + " " + rest);
             if (target == null) return false;
             switch (verb)
             {
