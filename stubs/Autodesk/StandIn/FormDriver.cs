@@ -156,7 +156,7 @@ namespace StandIn
                     return true;
             }
             var target = name == null ? null : Find(f, name);
-            // click takes the whole rest of the line as the name, so captions with spaces work.
+            // A button is also found by its whole text, spaces and all (click Save As).
             if (target == null && verb == "click" && rest.Length > 0) target = Find(f, name + " " + rest);
             if (target == null) return false;
             // As a person would: bring the tab pages that hold the control to the front first.
