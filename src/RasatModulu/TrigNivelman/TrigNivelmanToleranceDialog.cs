@@ -132,7 +132,7 @@ namespace _valmeTia.RasatModulu.TrigNivelman
                 MinimumActiveReadingCount = decimal.ToInt32(nudMinimumReading.Value),
                 DistributionMethod = cmbDistribution.SelectedIndex == 1
                     ? TrigNivelmanDistributionMethod.Esit
-                    : TrigNivelmanDistributionMethod.MesafeyeGoreOrantili
+                    : TrigNivelmanDistributionMethod.MesafeyeOrantili
             };
 
             DialogResult = DialogResult.OK;
