@@ -37,9 +37,9 @@ namespace _valmeTia.RasatModulu.AgDengeleme.Core
                 AgOnDuzeltmeSonucu preparation = new AgOnDuzeltmeServisi().Hazirla(proje);
                 AgDengelemeProjesi solvedProject = preparation.SenaryoProjesi;
 
-                // Any mode other than Otomatik is solved exactly as requested, with no free
+                // Any mode other than Akilli is solved exactly as requested, with no free
                 // pre-scan and no control-point comparison.
-                if (solvedProject.Mod != AgDengelemeModu.Otomatik)
+                if (solvedProject.Mod != AgDengelemeModu.Akilli)
                 {
                     AgDengelemeSonucu fixedResult = DengeleIc(solvedProject, solvedProject.Mod);
                     FinalizeScenarioResult(fixedResult, validation, preparation);
