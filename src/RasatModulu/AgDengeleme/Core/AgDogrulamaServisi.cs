@@ -284,15 +284,15 @@ namespace _valmeTia.RasatModulu.AgDengeleme.Core
             AgDogrulamaSonucu result)
         {
             var datumKind = project.Mod;
-            // Smart mode becomes constrained if any point is not Normal, otherwise free network
+            // Smart mode becomes constrained if any point is not Serbest, otherwise free network
             // with full trace minimum.
             if (datumKind == AgDengelemeModu.Akilli)
-                datumKind = points.Any(x => x.Durum != AgNoktaDurumu.Normal)
+                datumKind = points.Any(x => x.Durum != AgNoktaDurumu.Serbest)
                             ? AgDengelemeModu.Zorlamali
                             : AgDengelemeModu.SerbestTumIzMinimum;
 
             if (datumKind == AgDengelemeModu.Zorlamali) {
-                var controls = points.Where(x => x.Durum != AgNoktaDurumu.Normal).ToList();
+                var controls = points.Where(x => x.Durum != AgNoktaDurumu.Serbest).ToList();
                 if (controls.Count == 0) {
                     result.Ekle(AgMesajSeviyesi.Hata, "ZORLAMALI_DATUM_YOK", "Zorlamalı çözüm seçildi ancak sabit veya ağırlıklı kontrol noktası yok.");
                 } else {

@@ -47,6 +47,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId CurrentSpaceId { get; set; }
         public ObjectId Clayer { get; set; }
         public ObjectId Textstyle { get; set; }
+        public ObjectId Tablestyle { get; set; }
         public string Filename { get; set; } = "Drawing1.dwg";
         public UnitsValue Insunits { get; set; } = UnitsValue.Meters;
 

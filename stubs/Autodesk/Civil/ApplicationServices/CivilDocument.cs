@@ -14,6 +14,7 @@ namespace Autodesk.Civil.ApplicationServices
         public DatabaseServices.Styles.StylesRoot Styles => new DatabaseServices.Styles.StylesRoot(Database);
         public DatabaseServices.UDPClassificationCollection PointUDPClassifications { get; } = new DatabaseServices.UDPClassificationCollection();
         public DatabaseServices.PointGroupCollection PointGroups => new DatabaseServices.PointGroupCollection(Database);
+        public ObjectIdCollection GetAlignmentIds() => IdsOf<Autodesk.Civil.DatabaseServices.Alignment>();
 
         /// <summary>The ids of model-space objects of type T, in handle order.</summary>
         internal ObjectIdCollection IdsOf<T>() where T : DBObject
