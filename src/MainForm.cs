@@ -325,7 +325,7 @@ namespace _valmeTia
             // leg. Any other index falls back to by distance.
             DistributionMethod = cmbMethod.SelectedIndex == 1
                 ? NivelmanAdjustmentDistributionMethod.EqualPerLeg
-                : NivelmanAdjustmentDistributionMethod.ProportionalByDistance;
+                : NivelmanAdjustmentDistributionMethod.DistanceProportional;
 
             DialogResult = DialogResult.OK;
             Close();
@@ -452,7 +452,7 @@ namespace _valmeTia
 
             // This check comes before ClearCorrections. A missing distance therefore leaves the
             // earlier corrections on the rows untouched.
-            if (method == NivelmanAdjustmentDistributionMethod.ProportionalByDistance && totalDistance <= 0.0)
+            if (method == NivelmanAdjustmentDistributionMethod.DistanceProportional && totalDistance <= 0.0)
             {
                 result.Message = "Mesafeye orantılı hata dağıtımı için geçerli toplam mesafe bulunamadı.";
                 return result;

@@ -195,6 +195,7 @@ namespace _valmeTia.MonitoringModulu.UI
 
             AddButton(shellToolbar, "Yeni proje", NewProjectAsync);
             AddButton(shellToolbar, "Proje klasörü aç", OpenProjectAsync);
+            AddButton(shellToolbar, "Eski projeyi dönüştür", ConvertLegacyProjectAsync);
             backupButton = AddButton(shellToolbar, "Yedekle", BackupAsync);
             archiveButton = AddButton(shellToolbar, "Sıfır arşivle", ArchiveAsync);
             baselineSourceButton = new Button
@@ -523,6 +524,7 @@ namespace _valmeTia.MonitoringModulu.UI
             matrixActions.Controls.Add(history);
             AddButton(matrixActions, "Hedefleri seç…", SelectTargetsAsync);
             AddButton(matrixActions, "Yenile", delegate { return ReloadMatrixAsync(false); });
+            AddButton(matrixActions, "Nokta tanımlarını yükle", ImportPointsAsync);
             AddButton(matrixActions, "Ölçüm dosyalarını yükle (çoklu seçim)", ImportSessionAsync);
             AddButton(matrixActions, "Seçili tarihlerin ortalamasını sıfır yap", PreviewBaselineAsync);
             matrixActions.Controls.Add(baselineSourceButton);
@@ -1573,7 +1575,7 @@ namespace _valmeTia.MonitoringModulu.UI
                 Until = ProjectTime(until.Value),
                 Components = axes,
                 Include3D = include3DSnapshot,
-                Chart = bars ? ChartKind.Columns : ChartKind.Panels
+                Chart = bars ? ChartKind.Columns : ChartKind.ComponentPanels
             };
             await RunLocalAsync(reportActions,
                 async delegate

@@ -1,11 +1,10 @@
-// Stand-in for AutoCAD's DBObjectCollection: a disposable list of database objects.
-using System;
+// Stand-in for AutoCAD's DBObjectCollection.
 using System.Collections.Generic;
 
 namespace Autodesk.AutoCAD.DatabaseServices
 {
-    public class DBObjectCollection : List<DBObject>, IDisposable
+    public class DBObjectCollection : List<DBObject>
     {
-        public void Dispose() { }
+        public new int Add(DBObject obj) { base.Add(obj); return Count - 1; }
     }
 }
