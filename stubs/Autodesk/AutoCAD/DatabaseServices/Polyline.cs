@@ -37,13 +37,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void SetPointAt(int index, Point2d pt) { Check(index); _pts[index] = pt; }
         public double GetBulgeAt(int index) { Check(index); return _bulges[index]; }
         public void SetBulgeAt(int index, double bulge) { Check(index); _bulges[index] = bulge; }
-        /// <summary>The arc of the segment that starts at the vertex (the closing segment for the last vertex of a closed polyline).</summary>
-        public CircularArc2d GetArcSegment2dAt(int index)
-        {
-            Check(index);
-            if (_bulges[index] == 0) throw new Runtime.Exception(Runtime.ErrorStatus.InvalidInput, "eInvalidInput: segment is not an arc");
-            return new CircularArc2d(_pts[index], _pts[(index + 1) % _pts.Count], _bulges[index]);
-        }
         public double GetStartWidthAt(int index) => _startWidths[index];
         public double GetEndWidthAt(int index) => _endWidths[index];
         public void SetStartWidthAt(int index, double w) => _startWidths[index] = w;

@@ -1,7 +1,0 @@
-// Stand-in for AutoCAD's RasterImageDef.
-namespace Autodesk.AutoCAD.DatabaseServices
-{
-    public class RasterImageDef : Entity
-    {
-    }
-}
