@@ -17,8 +17,8 @@ namespace _valmeTia.KaziModelleyici.Geometry
             // because of floating-point rounding.
             return horizontalDistance + 0.000000000001 >=
                 requiredHorizontal
-                    ? ExcavationTransitionKind.DirectSlope
-                    : ExcavationTransitionKind.MixedSlopeStep;
+                    ? ExcavationTransitionKind.Slope
+                    : ExcavationTransitionKind.Step;
         }
 
         public double ResolveStepWidth(double zA, double zB, ExcavationSettings settings)
