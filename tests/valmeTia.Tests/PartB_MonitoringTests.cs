@@ -178,6 +178,41 @@ namespace valmeTia.Tests
         }
 
         [Fact]
+        public void ExcelDatasSheetImportsBothFacesAsOneSessionMean()
+        {
+            MonitoringWorkspace workspace = Project(out string station);
+            string path = Path.Combine(TempDir(), "olcum.xlsx");
+            const string main = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
+            string Cell(string r, string v) => double.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out _)
+                ? "<c r=\"" + r + "\"><v>" + v + "</v></c>" : "<c r=\"" + r + "\" t=\"inlineStr\"><is><t>" + v + "</t></is></c>";
+            string Row(int n, params string[] cells) => "<row r=\"" + n + "\">" + string.Concat(cells.Select(c => Cell(c.Split('=')[0] + n, c.Split('=')[1]))) + "</row>";
+            using (ZipArchive zip = ZipFile.Open(path, ZipArchiveMode.Create))
+            {
+                void Part(string name, string xml) { using (var w = new StreamWriter(zip.CreateEntry(name).Open())) w.Write(xml); }
+                Part("xl/workbook.xml", "<workbook xmlns=\"" + main + "\" xmlns:r=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships\"><sheets><sheet name=\"DATAS\" sheetId=\"1\" r:id=\"rId1\"/></sheets></workbook>");
+                Part("xl/_rels/workbook.xml.rels", "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\"><Relationship Id=\"rId1\" Target=\"worksheets/sheet1.xml\"/></Relationships>");
+                Part("xl/worksheets/sheet1.xml", "<worksheet xmlns=\"" + main + "\"><sheetData>"
+                    + Row(1, "D=240301 SET1", "E=Point Name", "O=Point Name")
+                    + Row(2, "O=P1", "F=100.000", "G=200", "H=50", "J=100.002", "K=200", "L=50")
+                    + Row(3, "O=P2", "F=110", "G=210", "H=51", "J=110", "K=210", "L=51")
+                    + "</sheetData></worksheet>");
+            }
+            MonitoringExcelEpoch epoch = MonitoringExcelImport.Load(path).Single();
+            Assert.Equal(new DateTime(2024, 3, 1), epoch.Date);
+            MeasurementImportPreview preview = workspace.BindImportTargets(station, MonitoringExcelImport.Select(epoch, false, 5).Preview, T1);
+            SessionAggregationPreview quality = workspace.PreviewMeasurementQuality(preview, workspace.DefaultObservationTolerances(station), null);
+            Assert.Equal(4, quality.Rows.Count);
+            MeasurementSessionResult result = workspace.ImportMeasurementSession(new MeasurementSessionCommit
+            {
+                StationId = station, MeasuredTime = T1, SelectedTimeSource = SelectedTimeSource.User, SourceKind = "ExcelDATAS",
+                RawBytes = File.ReadAllBytes(path), OriginalFileName = "olcum.xlsx", Aggregation = quality, Actor = "test"
+            });
+            MatrixCell p1 = workspace.GetMatrix(new MatrixQuery { StationId = station, TargetLimit = 10, SessionLimit = 10 }).Cell("P1", result.SessionId);
+            Assert.Equal(100.001, p1.Position.X, 9);
+            Assert.Equal(2, p1.UsedCount);
+        }
+
+        [Fact]
         public void SessionImportRefusesDuplicatesClashesAndBlockingRows()
         {
             MonitoringWorkspace workspace = Measured(out string station, out MeasurementSessionResult first, out _);
@@ -221,6 +256,33 @@ namespace valmeTia.Tests
                 Assert.NotNull(zip.GetEntry("xl/styles.xml"));
             }
             Assert.Equal(0.002, TargetMonitoringExcelExporter.DisplayDifference(2.0, TargetDifferenceUnit.Metre), 9);
+        }
+
+        [Fact]
+        public void CsvStatisticsChartPngAndPdfComeFromTheReport()
+        {
+            MonitoringWorkspace workspace = Measured(out string station, out _, out MeasurementSessionResult second);
+            IReadOnlyList<string> series = workspace.SeriesIdsForTargets(workspace.TargetCatalog(false).Select(t => t.TargetId).ToArray(), false);
+            List<ReportSample> samples = workspace.Report(new ReportRequest { SeriesIds = series.ToArray(), From = T1, Until = T2.AddSeconds(1), Components = Components.All, Include3D = true });
+
+            string csv = Path.Combine(TempDir(), "rapor.csv");
+            _valmeTia.MonitoringModulu.Reporting.MonitoringReportBuilder.WriteTable(_valmeTia.MonitoringModulu.Reporting.MonitoringReportBuilder.Details(samples, Components.All), csv);
+            byte[] bytes = File.ReadAllBytes(csv);
+            Assert.Equal(new byte[] { 0xEF, 0xBB, 0xBF }, bytes.Take(3));
+            Assert.Contains(";", Encoding.UTF8.GetString(bytes));
+            Assert.Contains("Değerlendirilen monitoring=2 | Alarm=0", _valmeTia.MonitoringModulu.Reporting.MonitoringReportBuilder.BuildStatistics(samples, Components.X));
+
+            using (var chart = new MonitoringTargetChart { Width = 900, Height = 500 })
+            using (var image = new System.Drawing.Bitmap(900, 500))
+            {
+                chart.SetData(samples, TargetChartMode.TimeX, "Gün", TimeZoneInfo.Utc);
+                chart.DrawToBitmap(image, new System.Drawing.Rectangle(0, 0, 900, 500));
+                string pdf = Path.Combine(TempDir(), "rapor.pdf");
+                MonitoringEmbeddedPdfExporter.Export(pdf, samples, "Baraj", TimeZoneInfo.Utc, image, null, new Dictionary<string, RegionAlarmProfile>());
+                string text = Encoding.ASCII.GetString(File.ReadAllBytes(pdf));
+                Assert.StartsWith("%PDF-1.4", text);
+                Assert.Contains("/Count 2", text);
+            }
         }
 
         [Fact]
