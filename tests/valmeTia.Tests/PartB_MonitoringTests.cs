@@ -286,6 +286,23 @@ namespace valmeTia.Tests
         }
 
         [Fact]
+        public void ChartStyleAndSpreadsheetFilesRoundTrip()
+        {
+            string style = Path.Combine(TempDir(), "stil.1e1style");
+            TargetChartVisualSettings.Preset(3).Export(style);
+            TargetChartVisualSettings back = TargetChartVisualSettings.Import(style);
+            Assert.Equal(TargetZeroMode.BaselineDates, back.ZeroMode);
+            Assert.Equal(2.7f, back.LineWidth);
+            File.WriteAllText(style, "Style=Line");
+            Assert.Throws<InvalidDataException>(() => TargetChartVisualSettings.Import(style));
+
+            string sheet = Path.Combine(TempDir(), "noktalar.xls");
+            _valmeTia.BasitXlsxYazici.Yaz(sheet, new[] { "Nokta", "X" }, new List<object[]> { new object[] { "P<1>", 12.5 } });
+            var xml = System.Xml.Linq.XDocument.Load(sheet);
+            Assert.Equal(new[] { "Nokta", "X", "P<1>", "12.5" }, xml.Descendants().Where(e => e.Name.LocalName == "Data").Select(e => e.Value));
+        }
+
+        [Fact]
         public void SessionDateChangeAndRemovalBackUpFirstAndSpareTheZeroSource()
         {
             MonitoringWorkspace workspace = Measured(out string station, out MeasurementSessionResult first, out MeasurementSessionResult second);
