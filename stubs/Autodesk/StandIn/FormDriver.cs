@@ -47,17 +47,28 @@ namespace StandIn
             if (_busy) return;
             var top = Top();
             if (top == null || !top.Modal) return;
+            string line;
             _busy = true;
             try
             {
                 Announce(top);
-                string line = Host.ReadInput("[" + top.Text + "]>");
+                line = Host.ReadInput("[" + top.Text + "]>");
+            }
+            finally { _busy = false; }
+            // The action runs outside the busy window, with a timer of its own (a timer does not tick again
+            // while its own handler runs): a dialog or message box that the action opens runs its own modal
+            // loop, whose input lines that timer reads.
+            var nested = new Timer { Interval = 40 };
+            nested.Tick += OnTick;
+            nested.Start();
+            try
+            {
                 if (line == null) { top.DialogResult = DialogResult.Cancel; top.Close(); return; }
                 if (line.Trim().Length == 0) return;
                 if (!Act(top, line.Trim())) Host.Print("\n[form] unknown action: " + line);
             }
             catch (Exception ex) { Host.Print("\n[form] " + ex.GetBaseException().Message); }
-            finally { _busy = false; }
+            finally { nested.Stop(); nested.Dispose(); }
         }
 
         private static void Announce(Form f)

@@ -5,8 +5,6 @@ using System.Windows.Forms;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Runtime;
-using Microsoft.Web.WebView2.WinForms;
-using Microsoft.Web.WebView2.Core;
 using System.Drawing.Drawing2D;
 using Application = Autodesk.AutoCAD.ApplicationServices.Application;
 

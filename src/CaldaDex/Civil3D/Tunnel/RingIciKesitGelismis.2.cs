@@ -77,7 +77,7 @@ namespace CaldaDex.Civil3D.Tunnel {
      // grown by 5 after a rejected one, up to 24 tries.
      for(int tries=0;tries<24;tries++){double l11=m11+lambda,l22=m22+lambda,det=l11*l22-m12*m12;if(det<=1e-30||!Finite(det))break;double da=(-l22*rx+m12*rz)/det,db=(m12*rx-l11*rz)/det,candidate=Cost(points,radius,a+da,b+db);
       if(Finite(candidate)&&candidate<best){a+=da;b+=db;best=candidate;lambda=Math.Max(1e-12,lambda/3);moved=true;break;}
-      lambda=Math.Min(pelnevio6,lambda*5);}
+      lambda=Math.Min(1e16,lambda*5);}
      if(!moved)break;
     }
     if(result==null||best<result.Cost) result=new CenterResult{A=a,B=b,Cost=best};

@@ -1,6 +1,5 @@
 #nullable disable
 using System;
-using System.Data.SQLite;
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;

@@ -11,7 +11,6 @@ using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
 using ApplicationServices = Autodesk.AutoCAD.ApplicationServices;
-using Autodesk.Civil.Settings;
 
 namespace CaldaDex.Civil3D.Tunnel
 {

@@ -68,6 +68,15 @@ namespace Autodesk.Civil.DatabaseServices
             }
         }
 
+        public ObjectIdCollection GetSampleLineGroupIds()
+        {
+            var ids = new ObjectIdCollection();
+            if (Database == null) return ids;
+            foreach (var o in Database.Objects)
+                if (o is SampleLineGroup g && !g.IsErased && g.ParentAlignmentId == ObjectId) ids.Add(o.ObjectId);
+            return ids;
+        }
+
         public ObjectIdCollection GetProfileIds()
         {
             var ids = new ObjectIdCollection();

@@ -1,0 +1,24 @@
+// Stand-in for Civil 3D's SectionSource: a surface that a sample line group can sample; IsSampled switches it.
+using Autodesk.AutoCAD.DatabaseServices;
+
+namespace Autodesk.Civil.DatabaseServices
+{
+    public class SectionSource
+    {
+        private readonly SampleLineGroup _group;
+
+        internal SectionSource(SampleLineGroup group, ObjectId sourceId) { _group = group; SourceId = sourceId; }
+
+        public ObjectId SourceId { get; }
+
+        public bool IsSampled
+        {
+            get => _group.SectionSourceIds.Contains(SourceId);
+            set
+            {
+                if (value && !IsSampled) _group.SectionSourceIds.Add(SourceId);
+                if (!value) _group.SectionSourceIds.Remove(SourceId);
+            }
+        }
+    }
+}
