@@ -11,7 +11,6 @@ using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Microsoft.Win32;
-using System.Data.SQLite;
 using System.Xml.Linq;
 namespace _valmeTia
 {

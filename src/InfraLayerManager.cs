@@ -5,13 +5,13 @@ namespace _valmeTia
     public static class InfraLayerManager
     {
         /// <summary>
-        /// Tüm InfraLayerNames.All() listesindeki layerları garanti eder (yoksa oluşturur).
+        /// Tüm InfraLayers.All listesindeki layerları garanti eder (yoksa oluşturur).
         /// </summary>
         public static void EnsureAllLayers(Database db, Transaction tr)
         {
             // Each name goes through EnsureLayer, so names already in the table are left untouched
             // and only missing layers are added; a blank name is skipped.
-            foreach (var name in InfraLayerNames.All())
+            foreach (var name in InfraLayers.All)
                 EnsureLayer(db, tr, name);
         }
 

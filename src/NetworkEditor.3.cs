@@ -2,7 +2,6 @@ using System;
 using Autodesk.AutoCAD.ApplicationServices;
 using System.Linq;
 using Autodesk.AutoCAD.GraphicsInterface;
-using Autodesk.AutoCAD.DatabaseServices.Filters;
 using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;

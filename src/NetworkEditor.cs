@@ -13,13 +13,10 @@ using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.GraphicsInterface;
 using Autodesk.AutoCAD.Runtime;
 using Autodesk.Civil.DatabaseServices;
-using _dorleVia_v1._8._0;
-using _dorleVia_v1._8._0.Models;
 using Autodesk.AutoCAD.Internal;
 using Application = Autodesk.AutoCAD.ApplicationServices.Application;
 using DbEntity = Autodesk.AutoCAD.DatabaseServices.Entity;
 using DbObject = Autodesk.AutoCAD.DatabaseServices.DBObject;
-using Microsoft.Web.WebView2.Core;
 namespace _valmeTia
 {
     public static partial class NetworkEditor

@@ -1,16 +1,12 @@
-using Acme;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
 using Autodesk.AutoCAD.Windows;
-using Autodesk.AutoCAD.Windows.Data;
-using Microsoft.Web.WebView2.Core;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.Data.SQLite;
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
@@ -22,17 +18,11 @@ using GroupBox = System.Windows.Forms.GroupBox;
 using Label = System.Windows.Forms.Label;
 using TextBoxBase = System.Windows.Forms.TextBoxBase;
 using TextBox = System.Windows.Forms.TextBox;
-using Autodesk.AECC.Interop.Land;
-using Autodesk.AECC.Interop.UiLand;
-using Autodesk.Gis.Map.Platform;
-using Autodesk.AutoCAD.PlottingServices;
 using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 using Polyline = Autodesk.AutoCAD.DatabaseServices.Polyline;
 using Color = Autodesk.AutoCAD.Colors.Color;
-using static _PELNEVIO_DKMPNET.CizimObjeleri;
 using System.Windows.Documents;
 using static System.Net.WebRequestMethods;
-using _valmeTia.Methods;
 
 
 namespace _valmeTia

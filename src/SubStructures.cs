@@ -19,17 +19,12 @@ using System.Numerics;
 using Point3d = Autodesk.AutoCAD.Geometry.Point3d;
 using Point2d = Autodesk.AutoCAD.Geometry.Point2d;
 using Table = Autodesk.AutoCAD.DatabaseServices.Table;
-using RowType = Autodesk.AutoCAD.DatabaseServices.RowType;
-using CellBorderType = Autodesk.AutoCAD.DatabaseServices.CellBorderType;
 using static _valmeTia.PipeUtils;
-using Autodesk.AutoCAD.Windows.Data;
-using static _valmeTia.Infrastructure.VisualLanguage;
 using Exception = System.Exception;
 using DataTable = System.Data.DataTable;
 using DataRow = System.Data.DataRow;
 using FileStream = System.IO.FileStream;
 using Path = System.IO.Path;
-using _valmeTia.Commands;
 
 namespace _valmeTia
 {
@@ -123,7 +118,7 @@ namespace _valmeTia
             {
                 using (var tr = db.TransactionManager.StartTransaction())
                 {
-                    InfraLayerNames.EnsureAllLayers(db, tr);
+                    InfraLayerManager.EnsureAllLayers(db, tr);
 
                     tr.Commit();
                 }

@@ -2,9 +2,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.Civil.DatabaseServices;
 using _valmeTia.SubStructureModulu.Domain;
-using _valmeTia.SubStructureModulu.Infrastructure;
 using _valmeTia.SubStructureModulu.Manholes;
-using _valmeTia.SubStructureModulu.Pipes;
 
 namespace _valmeTia.SubStructureModulu.Civil3D
 {

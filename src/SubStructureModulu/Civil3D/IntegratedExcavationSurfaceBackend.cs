@@ -6,7 +6,6 @@ using _valmeTia.SubStructureModulu.Application;
 using _valmeTia.SubStructureModulu.Contracts;
 using _valmeTia.SubStructureModulu.Domain;
 using _valmeTia.SubStructureModulu.Geometry;
-using _valmeTia.SubStructureModulu.ManholeSideMaterial.Common;
 using _valmeTia.SubStructureModulu.Manholes.Application;
 using _valmeTia.SubStructureModulu.Manholes.Civil3D;
 using _valmeTia.SubStructureModulu.Manholes.Domain;

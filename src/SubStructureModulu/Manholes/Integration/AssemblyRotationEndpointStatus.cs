@@ -1,6 +1,5 @@
 using _valmeTia.SubStructureModulu.Manholes.Civil3D;
 using _valmeTia.SubStructureModulu.Manholes.Domain;
-using _valmeTia.SubStructureModulu.Manholes.Rules;
 using Civil = Autodesk.Civil;
 
 namespace _valmeTia.SubStructureModulu.Manholes.Integration

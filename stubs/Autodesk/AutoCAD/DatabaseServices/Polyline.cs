@@ -33,6 +33,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void SetPointAt(int index, Point2d pt) { Check(index); _pts[index] = pt; }
         public double GetBulgeAt(int index) { Check(index); return _bulges[index]; }
         public void SetBulgeAt(int index, double bulge) { Check(index); _bulges[index] = bulge; }
+        public CircularArc2d GetArcSegment2dAt(int index)
+        {
+            Check(index);
+            return new CircularArc2d(_pts[index], _pts[(index + 1) % _pts.Count], _bulges[index]);
+        }
         public double GetStartWidthAt(int index) => _startWidths[index];
         public double GetEndWidthAt(int index) => _endWidths[index];
         public void SetStartWidthAt(int index, double w) => _startWidths[index] = w;

@@ -68,6 +68,21 @@ namespace Autodesk.AutoCAD.EditorInput
             }
         }
 
+        /// <summary>Runs a jig: each input point is sampled and drawn; the first accepted point ends the drag.</summary>
+        public PromptResult Drag(Jig jig)
+        {
+            var prompts = new JigPrompts(this);
+            while (true)
+            {
+                var status = jig.RunSampler(prompts);
+                var last = prompts.Last;
+                if (status == SamplerStatus.Cancel || last == null)
+                    return new PromptResult(last != null && last.Status == PromptStatus.None ? PromptStatus.None : PromptStatus.Cancel, last?.StringResult);
+                jig.RunUpdate();
+                if (status == SamplerStatus.OK) return new PromptPointResult(PromptStatus.OK, null, last.Value);
+            }
+        }
+
         public PromptPointResult GetCorner(string message, Point3d basePoint) => GetPoint(new PromptCornerOptions(message, basePoint));
         public PromptPointResult GetCorner(PromptCornerOptions options) => GetPoint(options);
 

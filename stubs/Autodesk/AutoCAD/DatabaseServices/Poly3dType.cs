@@ -1,0 +1,5 @@
+// Stand-in for AutoCAD's Poly3dType.
+namespace Autodesk.AutoCAD.DatabaseServices
+{
+    public enum Poly3dType { SimplePoly = 0, QuadSplinePoly = 1, CubicSplinePoly = 2 }
+}

@@ -1,0 +1,12 @@
+// Stand-in for AutoCAD's Scale3d: the X/Y/Z scale factors of a block insert.
+namespace Autodesk.AutoCAD.Geometry
+{
+    public struct Scale3d
+    {
+        public Scale3d(double factor) : this(factor, factor, factor) { }
+        public Scale3d(double x, double y, double z) { X = x; Y = y; Z = z; }
+        public double X { get; }
+        public double Y { get; }
+        public double Z { get; }
+    }
+}
