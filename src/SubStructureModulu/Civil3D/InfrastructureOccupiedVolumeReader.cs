@@ -119,7 +119,7 @@ namespace _valmeTia.SubStructureModulu.Civil3D
 
                 // Fallback: the largest footprint in plan times the cover-to-invert height, for
                 // example 1.2 m² over 2.5 m gives 3.0 m³.
-                var footprint = ManholeFootprintReader.ReadLargestWorldFootprint(tr, manholeId);
+                var footprint = ManholeBlockGeometryReader.ReadLargestWorldFootprint(tr, manholeId);
                 double area = Math.Abs(SignedAreaXY(footprint));
                 // Degenerate or empty footprints add nothing rather than a near-zero prism.
                 if (area <= 1e-9) continue;

@@ -33,7 +33,7 @@ namespace _valmeTia.SubStructureModulu.UI
         private readonly Button _btnRead = new Button();
         private readonly Button _btnSave = new Button();
         private readonly Button _btnCancel = new Button();
-        private List<ManholeFootprintCandidate> _candidates = new List<ManholeFootprintCandidate>();
+        private List<Manholes.Civil3D.ManholeBlockGeometryCandidate> _candidates = new List<Manholes.Civil3D.ManholeBlockGeometryCandidate>();
 
         public BacaKaziTanimForm(ExcavationProject project,
             InfrastructureNetworkSnapshot snapshot,
@@ -240,7 +240,7 @@ namespace _valmeTia.SubStructureModulu.UI
 
                 using (Transaction tr = doc.Database.TransactionManager.StartTransaction())
                 {
-                    string foundBlockName = ManholeFootprintReader.ReadEffectiveBlockName(tr, result.ObjectId);
+                    string foundBlockName = Manholes.Civil3D.ManholeBlockGeometryReader.ReadEffectiveBlockName(tr, result.ObjectId);
                     // Names are compared case-insensitively, matching how the combo list was made
                     // distinct. A null name becomes empty, so it never matches a selected type.
                     if (!string.Equals(foundBlockName ?? string.Empty, expectedBlockName,
@@ -252,7 +252,7 @@ namespace _valmeTia.SubStructureModulu.UI
                         return;
                     }
 
-                    _candidates = ManholeFootprintReader.ReadCandidates(doc.Database, tr, result.ObjectId);
+                    _candidates = Manholes.Civil3D.ManholeBlockGeometryReader.ReadFromReference(tr, result.ObjectId);
                     _readBlockName = foundBlockName;
                     // Only reads happen in this transaction. Committing ends it normally rather
                     // than letting dispose abort it.
@@ -274,7 +274,7 @@ namespace _valmeTia.SubStructureModulu.UI
             // This point is reached only when the try block finished or threw. After an exception,
             // _candidates still holds whatever it held before the click.
             _grid.Rows.Clear();
-            foreach (ManholeFootprintCandidate c in _candidates)
+            foreach (Manholes.Civil3D.ManholeBlockGeometryCandidate c in _candidates)
             {
                 _grid.Rows.Add(
                     c.Index + 1,
@@ -307,7 +307,7 @@ namespace _valmeTia.SubStructureModulu.UI
             // position, so the match holds even if the rows are in a different order.
             int displayed = Convert.ToInt32(_grid.SelectedRows[0].Cells["Index"].Value,
                 CultureInfo.InvariantCulture);
-            ManholeFootprintCandidate selected = _candidates.FirstOrDefault(x => x.Index == displayed - 1);
+            Manholes.Civil3D.ManholeBlockGeometryCandidate selected = _candidates.FirstOrDefault(x => x.Index == displayed - 1);
             // Fewer than three points cannot enclose an area, so such a candidate is refused as a
             // bottom boundary.
             if (selected == null || selected.LocalPoints.Count < 3)

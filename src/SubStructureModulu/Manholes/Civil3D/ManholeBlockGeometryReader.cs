@@ -161,6 +161,15 @@ namespace _valmeTia.SubStructureModulu.Manholes.Civil3D
 
             return null;
         }
+        /// <summary>The largest closed outline of the manhole's block, in world XY (empty if none).</summary>
+        public static List<Point3d> ReadLargestWorldFootprint(Transaction tr, ObjectId blockReferenceId)
+        {
+            ManholeBlockGeometryCandidate largest = null;
+            foreach (var c in ReadFromReference(tr, blockReferenceId))
+                if (largest == null || c.Area > largest.Area) largest = c;
+            return largest == null ? new List<Point3d>() : TransformLocalBoundaryToWorldXY(tr, blockReferenceId, largest.LocalPoints);
+        }
+
         // Block Definition koordinatlarını BlockReference.BlockTransform ile World XY koordinatlarına çevirir.
         public static List<Point3d> TransformLocalBoundaryToWorldXY(
             Transaction tr,

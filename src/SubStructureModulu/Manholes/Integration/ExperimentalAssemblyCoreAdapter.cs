@@ -46,8 +46,8 @@ namespace _valmeTia.SubStructureModulu.Manholes.Integration
             // Records whether the top was pushed up to the reported surface or kept at the cover
             // elevation.
             request.TopElevationSource = topExtendedToSurface
-                ? ManholeTopElevationSource.ReportedSurfaceElevation
-                : ManholeTopElevationSource.CoverElevationA;
+                ? ManholeTopElevationSource.SurfaceExtendedElevation
+                : ManholeTopElevationSource.StoredCoverElevation;
             request.CoverEnabled = type != null && type.CoverEnabled;
             // Cover height is forced to zero when the cover is off, even if a height was passed
             // in.
