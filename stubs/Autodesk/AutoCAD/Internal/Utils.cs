@@ -1,4 +1,4 @@
-// Stand-in for AutoCAD's Internal.Utils: window focus helpers; the host has no drawing window, so they do nothing.
+// Stand-in for AutoCAD's internal Utils: the calls the plug-in makes that only move the focus or refresh the screen.
 namespace Autodesk.AutoCAD.Internal
 {
     public static class Utils
