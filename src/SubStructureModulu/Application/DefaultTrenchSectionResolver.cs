@@ -1,0 +1,18 @@
+using System;
+using System.Linq;
+using _valmeTia.SubStructureModulu.Contracts;
+using _valmeTia.SubStructureModulu.Domain;
+
+namespace _valmeTia.SubStructureModulu.Application
+{
+    /// <summary>The trench section whose pipe type is the pipe's type (case-insensitive); null when none is defined.</summary>
+    public sealed class DefaultTrenchSectionResolver : ITrenchSectionResolver
+    {
+        public TrenchSectionDefinition Resolve(InfrastructurePipeSnapshot pipe, ExcavationProject project)
+        {
+            if (pipe == null || project?.TrenchSections == null) return null;
+            return project.TrenchSections.FirstOrDefault(s => s != null &&
+                string.Equals((s.PipeType ?? "").Trim(), (pipe.PipeType ?? "").Trim(), StringComparison.OrdinalIgnoreCase));
+        }
+    }
+}
