@@ -1,10 +1,10 @@
-// Stand-in for AutoCAD's Table entity: a grid of text cells with row heights and column widths.
+// Stand-in for AutoCAD's Table entity: a grid of text cells with row heights, column widths and merged ranges.
 using System.Collections.Generic;
 using Autodesk.AutoCAD.Geometry;
 
 namespace Autodesk.AutoCAD.DatabaseServices
 {
-    public class Table : BlockReference
+    public class Table : Entity
     {
         private readonly List<List<Cell>> _cells = new List<List<Cell>>();
         public Table() { Rows = new RowsCollection(this); Columns = new ColumnsCollection(this); Cells = new CellIndexer(this); }
@@ -12,6 +12,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ColumnsCollection Columns { get; }
         public CellIndexer Cells { get; }
         public ObjectId TableStyle { get; set; }
+        public Point3d Position { get; set; }
+        public List<CellRange> MergedRanges { get; } = new List<CellRange>();
         internal readonly List<double> RowHeights = new List<double>();
         internal readonly List<double> ColumnWidths = new List<double>();
 
@@ -22,6 +24,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
             while (ColumnWidths.Count < columns) { ColumnWidths.Add(10); foreach (var r in _cells) r.Add(new Cell()); }
             while (ColumnWidths.Count > columns) { ColumnWidths.RemoveAt(ColumnWidths.Count - 1); foreach (var r in _cells) r.RemoveAt(r.Count - 1); }
         }
+        public void SetRowHeight(double height) { for (int i = 0; i < RowHeights.Count; i++) RowHeights[i] = height; }
+        public void SetColumnWidth(double width) { for (int i = 0; i < ColumnWidths.Count; i++) ColumnWidths[i] = width; }
+        public void MergeCells(CellRange range) { MergedRanges.Add(range); }
         public void InsertRows(int row, double height, int count)
         {
             for (int i = 0; i < count; i++)
@@ -44,6 +49,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (row < 0 || row >= _cells.Count || column < 0 || column >= ColumnWidths.Count)
                 throw new System.ArgumentOutOfRangeException("row/column", row + "," + column);
             return _cells[row][column];
+        }
+        protected override IEnumerable<Point3d> ExtentPoints()
+        {
+            double width = 0, height = 0;
+            foreach (double w in ColumnWidths) width += w;
+            foreach (double h in RowHeights) height += h;
+            yield return Position;
+            yield return new Point3d(Position.X + width, Position.Y - height, Position.Z);
         }
 
         public class CellIndexer
