@@ -62,6 +62,14 @@ namespace _valmeTia
             return IsLiveObjectId(id);
         }
 
+        /// <summary>The id itself when it opens as a live object in this transaction, else ObjectId.Null.</summary>
+        public static ObjectId CanonicalObjectId(Transaction tr, ObjectId id)
+        {
+            if (tr == null || !IsLiveObjectId(id)) return ObjectId.Null;
+            try { return tr.GetObject(id, OpenMode.ForRead, false).ObjectId; }
+            catch { return ObjectId.Null; }
+        }
+
         public static bool IsLiveObjectId(ObjectId id)
         {
             if (id.IsNull)

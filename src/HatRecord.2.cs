@@ -18,9 +18,9 @@ namespace _valmeTia
         public ObjectId HatPolylineId { get; set; }
         public string ToHatPolylineHandleString() => DbHandleUtils.ToHandleString(HatPolylineId);
         /// <summary>
-        /// Each entry pairs a polyline with a flip flag that is stored as an int.
+        /// Each entry pairs a manhole with the vertex index of the line it sits on.
         /// </summary>
-        public List<(ObjectId PolylineId, int FlipOriginal)> Bacalar { get; set; } = new List<(ObjectId PolylineId, int FlipOriginal)>();
+        public List<(ObjectId BacaId, int VertexIndex)> Bacalar { get; set; } = new List<(ObjectId BacaId, int VertexIndex)>();
 
         /// <summary>
         /// Veritabanına yazarken kullanılacak format
@@ -30,8 +30,8 @@ namespace _valmeTia
         {
             // Null ids are dropped, so a record can hold fewer entries than Bacalar.
             var parts = Bacalar
-                .Where(b => !b.PolylineId.IsNull)
-                .Select(b => $"{DbHandleUtils.ToHandleString(b.PolylineId)}|{b.FlipOriginal}");
+                .Where(b => !b.BacaId.IsNull)
+                .Select(b => $"{DbHandleUtils.ToHandleString(b.BacaId)}|{b.VertexIndex}");
             return string.Join(";", parts);
         }
 

@@ -184,7 +184,7 @@ namespace _valmeTia
                 insertedPt = vt.Position;
             }
 
-            BacaBilgiSetiniYenidenKonumlandır(db, tr, mgr, yeniBacaId, insertedPt, breakPt, true);
+            BacaBilgiSetiniYenidenKonumlandır(db, tr, mgr, yeniBacaId, insertedPt, breakPt);
             // ✅ Baca bloğu display properties
             BacaRecord bacaRec = BacaTable.GetRecordByBacaId(db, tr, mgr, yeniBacaId);
             if (bacaRec != null)
@@ -439,12 +439,12 @@ namespace _valmeTia
                 string txt = "(" + InfraNumberFormat.Elev(topZ.Value) + ")";
 
                 // Var olan özet MTEXT
-                ObjectId oldId = rec.AkarKotSummaryMtextId;
+                ObjectId oldSummaryId = rec.AkarKotSummaryMtextId;
                 MText mt = null;
 
-                if (!oldId.IsNull)
+                if (!oldSummaryId.IsNull)
                 {
-                    mt = tr.GetObject(oldId, OpenMode.ForWrite, false) as MText;
+                    mt = tr.GetObject(oldSummaryId, OpenMode.ForWrite, false) as MText;
                     // A handle can still resolve to an erased MText, which is treated as missing
                     // and rebuilt.
                     if (mt != null && mt.IsErased)

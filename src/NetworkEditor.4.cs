@@ -205,7 +205,7 @@ namespace _valmeTia
                 {
                     Log($"[PELNEVIO][BACA-ASSEMBLY][ROT] Boru={boru.PolyHandle ?? "?"} | {componentMessage ?? "Component endpoint çözüldü."}");
                 }
-                else if (endpointStatus == AssemblyRotationEndpointStatus.NotAssemblyEndpoint ||
+                else if (endpointStatus == AssemblyRotationEndpointStatus.NotAssembly ||
                          endpointStatus == AssemblyRotationEndpointStatus.UseLegacyLowerSection)
                 {
                     // Non-assembly and legacy endpoints fall back to a 2D hit on the block; when

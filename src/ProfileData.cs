@@ -40,7 +40,7 @@ namespace _valmeTia
         public double EndInvertZ;
         public double Diameter;
         public string PipeTypeStr;
-        public Point3d PStart;
-        public Point3d PEnd;
+        public Point2d PStart;
+        public Point2d PEnd;
     }
 }

@@ -524,7 +524,7 @@ namespace _valmeTia
                     double finalAngle = jig.FinalAngle;
                     NetworkEditor.RotateManholeAndUpdateConnectedPipes(
                         db, tr, relationalTableManager,
-                        per.ObjectId, finalAngle, commit: true);
+                        per.ObjectId, finalAngle, verboseLog: true);
                 }
                 else
                 {
@@ -631,10 +631,10 @@ namespace _valmeTia
 
         private void SyncInfraStyleFromUi()
         {
-            // Any state other than radioButton8 checked maps to GSIMAR, so radioButton7 selects
-            // GSIMAR.
+            // Any state other than radioButton8 checked maps to Standard, so radioButton7 selects
+            // Standard.
             InfraDrawStyleContext.CurrentStyle =
-                radioButton8.Checked ? InfraDrawStyle.Boru : InfraDrawStyle.GSIMAR;
+                radioButton8.Checked ? InfraDrawStyle.IllerBankasi : InfraDrawStyle.Standard;
 
             ApplyStyleLayerVisibility();
         }

@@ -92,7 +92,7 @@ namespace _valmeTia.SubStructureModulu.Application
                         HatHandle = hatSnap.HatHandle,
                         VertexIndex = i,
                         NodeType = nodeType,
-                        ElevationMode = hasBaca ? NodeElevationMode.Manhole : NodeElevationMode.FromHatZ,
+                        ElevationMode = hasBaca ? NodeElevationMode.Existing : NodeElevationMode.Derived,
                         Point = hatSnap.Vertices[i],
                     };
 
@@ -197,7 +197,7 @@ namespace _valmeTia.SubStructureModulu.Application
                 // If the lookup fails, the diameter is 0.
                 if (diameter <= 0 && !string.IsNullOrWhiteSpace(rec.PipeType))
                 {
-                    try { diameter = PipeCatalog.GetDiameterForPipeType(rec.PipeType); }
+                    try { PipeUtils_DiameterExt.TryGetDiameterFromPipeType(mgr, tr, rec.PipeType, out diameter); }
                     catch { diameter = 0.0; }
                 }
 

@@ -150,7 +150,7 @@ namespace _valmeTia.SubStructureModulu.Application
                 foreach (var element in section.Elements)
                 {
                     if (element == null) continue;
-                    if (element.Role != TrenchSectionPrimitiveRole.TrenchBottom) continue;
+                    if (element.Role != TrenchSectionElementRole.ExcavationBottom) continue;
                     if (element.LocalPoints == null || element.LocalPoints.Count < 2) continue;
                     // Only the first TrenchBottom element with at least two points is used; later
                     // ones are ignored.

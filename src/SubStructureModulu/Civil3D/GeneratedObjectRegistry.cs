@@ -30,7 +30,7 @@ namespace _valmeTia.SubStructureModulu.Civil3D
             entity.XData = new ResultBuffer(
                 new TypedValue((int)DxfCode.ExtendedDataRegAppName, RegAppName),
                 new TypedValue((int)DxfCode.ExtendedDataAsciiString, projectId.ToString("D")),
-                new TypedValue((int)DxfCode.ExtendedDataInt16, (short)role),
+                new TypedValue((int)DxfCode.ExtendedDataInteger16, (short)role),
                 new TypedValue((int)DxfCode.ExtendedDataInteger32, generation));
         }
 
@@ -55,7 +55,7 @@ namespace _valmeTia.SubStructureModulu.Civil3D
             entity.XData = new ResultBuffer(
                 new TypedValue((int)DxfCode.ExtendedDataRegAppName, RegAppName),
                 new TypedValue((int)DxfCode.ExtendedDataAsciiString, projectId.ToString("D")),
-                new TypedValue((int)DxfCode.ExtendedDataInt16, (short)role),
+                new TypedValue((int)DxfCode.ExtendedDataInteger16, (short)role),
                 new TypedValue((int)DxfCode.ExtendedDataInteger32, generation),
                 new TypedValue((int)DxfCode.ExtendedDataAsciiString, sourceKind ?? string.Empty),
                 new TypedValue((int)DxfCode.ExtendedDataAsciiString, sourceHandle ?? string.Empty),

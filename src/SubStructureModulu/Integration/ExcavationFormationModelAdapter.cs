@@ -98,7 +98,7 @@ namespace _valmeTia.SubStructureModulu.Integration
 
                     if (src == null || src.Vertices == null || src.Vertices.Count < 3) continue;
 
-                    src.Role = preferWorkingBoundary ? ExcavationInputRole.WorkingBoundary : ExcavationInputRole.BottomBoundary;
+                    src.Role = preferWorkingBoundary ? ExcavationInputRole.WorkingBoundary : ExcavationInputRole.Bottom;
                     src.Closed = true;
                     src.SourceKind = NormalizeKind(selected.Tag.SourceKind);
                     src.SourceHandle = (selected.Tag.SourceHandle ?? string.Empty).Trim();

@@ -212,7 +212,7 @@ namespace _valmeTia.SubStructureModulu.Persistence
                             if (manhole.BottomBoundaryLocal.Count < 3)
                             {
                                 manhole.FootprintSource = "UNDEFINED_V3";
-                                manhole.SourcePolylineIndex = null;
+                                manhole.SourcePolylineIndex = -1;
                                 manhole.SourceBoundaryArea = 0.0;
                                 manhole.WorkingClearance = 0.0;
                             }

@@ -239,12 +239,12 @@ namespace _valmeTia.SubStructureModulu.UI
                     // This runs only for a body assigned in this session. Otherwise the stored
                     // body geometry is kept unchanged.
                     if (_bodyCandidate != null) ManholeGeometryResolver.ApplyCandidate(tr, _editing, _bodyCandidate, ManholeComponentRole.Body, true);
-                    _editing.Foundation.Enabled = _foundationEnabled.Checked; _editing.Foundation.Height = (double)_foundationHeight.Value; _editing.Foundation.GeometrySource = _foundationSource.SelectedIndex == 1 ? ManholeGeometrySource.ExplicitPolyline : ManholeGeometrySource.BodyFootprint;
+                    _editing.Foundation.Enabled = _foundationEnabled.Checked; _editing.Foundation.Height = (double)_foundationHeight.Value; _editing.Foundation.GeometrySource = _foundationSource.SelectedIndex == 1 ? ManholeGeometrySource.ExplicitPolyline : ManholeGeometrySource.SameAsBody;
                     // Explicit geometry is applied only if a candidate was assigned. If the source
                     // is explicit but nothing was assigned, the stored outline is kept, which the
                     // check above allows.
                     if (_editing.Foundation.Enabled && _editing.Foundation.GeometrySource == ManholeGeometrySource.ExplicitPolyline && _foundationCandidate != null) ManholeGeometryResolver.ApplyCandidate(tr, _editing, _foundationCandidate, ManholeComponentRole.Foundation, true);
-                    _editing.Cover.Enabled = _coverEnabled.Checked; _editing.Cover.Height = (double)_coverHeight.Value; _editing.Cover.GeometrySource = _coverSource.SelectedIndex == 1 ? ManholeGeometrySource.ExplicitPolyline : ManholeGeometrySource.BodyFootprint;
+                    _editing.Cover.Enabled = _coverEnabled.Checked; _editing.Cover.Height = (double)_coverHeight.Value; _editing.Cover.GeometrySource = _coverSource.SelectedIndex == 1 ? ManholeGeometrySource.ExplicitPolyline : ManholeGeometrySource.SameAsBody;
                     if (_editing.Cover.Enabled && _editing.Cover.GeometrySource == ManholeGeometrySource.ExplicitPolyline && _coverCandidate != null) ManholeGeometryResolver.ApplyCandidate(tr, _editing, _coverCandidate, ManholeComponentRole.Cover, true);
                     _editing.LeanConcrete.Enabled = _leanEnabled.Checked; _editing.LeanConcrete.Height = (double)_leanHeight.Value; _editing.LeanConcrete.Overhang = (double)_leanOverhang.Value;
                     _editing.Excavation.WorkingClearance = (double)_workingClearance.Value; _editing.Excavation.BottomExtraDepth = (double)_bottomExtra.Value;

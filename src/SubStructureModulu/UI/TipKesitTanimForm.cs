@@ -129,7 +129,7 @@ namespace _valmeTia.SubStructureModulu.UI
                 Name = string.IsNullOrWhiteSpace(txtName.Text) ? "KAZI_" + pipeType : txtName.Text.Trim(),
                 SourceBlockName = _blockData.BlockName,
                 PipeType = pipeType,
-                ReferenceMode = cmbReference.SelectedIndex == 1 ? TrenchSectionReferenceMode.PipeCenterline : TrenchSectionReferenceMode.PipeFlowStart
+                ReferenceMode = cmbReference.SelectedIndex == 1 ? TrenchSectionReferenceMode.PipeAxis : TrenchSectionReferenceMode.PipeInvert
             };
 
             for (int i = 0; i < grid.Rows.Count; i++)

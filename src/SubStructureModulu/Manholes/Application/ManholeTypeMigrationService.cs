@@ -91,7 +91,7 @@ namespace _valmeTia.SubStructureModulu.Manholes.Application
                     // The body outline also drives the excavation footprint. Foundation and cover
                     // follow the body and are switched off, so a migrated type starts as
                     // body-only.
-                    ManholeGeometryResolver.ApplyCandidate(tr, def, body, ManholeComponentRole.Body, applyToExcavation: true);
+                    ManholeGeometryResolver.ApplyCandidate(tr, def, body, ManholeComponentRole.Body, updateBlockEntityRole: true);
                     def.Foundation.Enabled = false;
                     def.Foundation.GeometrySource = ManholeGeometrySource.SameAsBody;
                     def.Cover.Enabled = false;

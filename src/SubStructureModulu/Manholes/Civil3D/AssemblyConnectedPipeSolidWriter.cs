@@ -389,7 +389,7 @@ namespace _valmeTia.SubStructureModulu.Manholes.Civil3D
                 try
                 {
                     pipeSolid.SetDatabaseDefaults(db);
-                    SweepOptionsBuilder sob = new SweepOptionsBuilder { Align = SweepOptionsAlignOption.TranslateSweepEntityToPathEntityStart };
+                    SweepOptionsBuilder sob = new SweepOptionsBuilder { Align = SweepOptionsAlignOption.TranslateSweepEntityToPath };
                     pipeSolid.CreateSweptSolid(sweepCircle, sweepPath, sob.ToSweepOptions());
                     pipeSolid.Layer = "1E1_INFRA_SOLID_PIPE";
 

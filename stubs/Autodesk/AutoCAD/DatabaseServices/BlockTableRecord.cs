@@ -16,6 +16,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsLayout => Name == ModelSpace || Name == PaperSpace;
         public bool IsAnonymous => Name != null && Name.StartsWith("*") && !IsLayout;
         public bool IsFromExternalReference => false;
+        /// <summary>The block's preview image; the host draws no previews, so there is none.</summary>
+        public System.Drawing.Bitmap PreviewIcon => null;
 
         public ObjectId AppendEntity(Entity entity)
         {

@@ -14,6 +14,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         protected abstract IList<KeyValuePair<double, Point3d>> Samples();
         internal IList<KeyValuePair<double, Point3d>> SamplePoints() => Samples();
 
+        /// <summary>A database curve from a geometry-library curve; the stand-in geometry library has no concrete curves, so there is none.</summary>
+        public static Curve CreateFromGeCurve(Curve3d geCurve) => null;
+
         public virtual bool Closed { get; set; }
         public virtual Point3d StartPoint { get => Samples()[0].Value; set { } }
         public virtual Point3d EndPoint { get { var s = Samples(); return s[s.Count - 1].Value; } set { } }

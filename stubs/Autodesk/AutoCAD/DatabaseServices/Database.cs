@@ -49,6 +49,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId Textstyle { get; set; }
         public ObjectId Tablestyle { get; set; }
         public string Filename { get; set; } = "Drawing1.dwg";
+        /// <summary>An identity of this drawing that stays the same for its lifetime.</summary>
+        public string FingerprintGuid { get; } = "{" + System.Guid.NewGuid().ToString().ToUpperInvariant() + "}";
         public UnitsValue Insunits { get; set; } = UnitsValue.Meters;
 
         /// <summary>Writes the drawing to a file. The stand-in has no DWG writer: the file lists each live object

@@ -24,6 +24,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return Database == null ? ObjectId.Null : Database.AddObject(vertex, ObjectId);
         }
 
+        /// <summary>Inserts the vertex after the vertex whose id is given.</summary>
+        public ObjectId InsertVertexAt(ObjectId indexVertexId, PolylineVertex3d vertex)
+        {
+            int i = _vertices.FindIndex(v => v.ObjectId == indexVertexId);
+            _vertices.Insert(i + 1, vertex);
+            return Database == null ? ObjectId.Null : Database.AddObject(vertex, ObjectId);
+        }
+
         public double Length => GetDistanceAtParameter(EndParam);
 
         public IEnumerator GetEnumerator()

@@ -52,6 +52,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
             Make("Extrude", pts.Concat(pts.Select(p => p + direction)), AreaOf(profile) * Math.Abs(direction.DotProduct(n)));
         }
 
+        public void Extrude(Region region, double height, double taperAngle)
+            => CreateExtrudedSolid(region, region.Normal * height, null);
+
         public void CreateSweptSolid(Entity sweepEntity, Entity pathEntity, SweepOptions sweepOptions)
         {
             var path = pathEntity as Curve ?? throw new Runtime.Exception(Runtime.ErrorStatus.InvalidInput);

@@ -18,6 +18,7 @@ namespace Autodesk.AutoCAD.Geometry
         public bool IsZeroLength() => Length <= Tolerance.Global.EqualVector;
         public Vector3d GetNormal() { double l = Length; return l == 0 ? this : this / l; }
         public Vector3d Negate() => -this;
+        public Vector3d MultiplyBy(double factor) => this * factor;
         public double DotProduct(Vector3d v) => X * v.X + Y * v.Y + Z * v.Z;
         public Vector3d CrossProduct(Vector3d v) => new Vector3d(Y * v.Z - Z * v.Y, Z * v.X - X * v.Z, X * v.Y - Y * v.X);
         public double GetAngleTo(Vector3d v)
