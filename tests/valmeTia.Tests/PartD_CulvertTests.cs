@@ -1,13 +1,17 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
+using Form = System.Windows.Forms.Form;
 using Autodesk.AutoCAD.ApplicationServices.Core;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using _valmeTia.MenfezModulu.Core;
 using _valmeTia.MenfezModulu.Geometry;
 using _valmeTia.MenfezModulu.Persistence;
+using _valmeTia.MenfezModulu.Integration;
 using _valmeTia.MenfezModulu.Services;
+using _valmeTia.MenfezModulu.UI;
 using Xunit;
 
 namespace valmeTia.Tests
@@ -82,6 +86,66 @@ namespace valmeTia.Tests
                 Assert.Equal(2, saved.Revision);
                 Assert.Equal("Kutu 2x1.5", saved.SectionSnapshot.Name);
             }
+        }
+
+        private static string Handle(string output) => Regex.Match(output, @"handle=(\w+)").Groups[1].Value;
+
+        /// <summary>
+        /// The manager's jobs behind the licence gate, as a user runs them: a section type from two drawn closed
+        /// polylines (Menfez Tipleri / Yeni Tip), a culvert from two picked points with wings and aprons (Yeni
+        /// Menfez / Uygula), then the manager's list of the culverts stored in the drawing.
+        /// </summary>
+        [Fact]
+        public void ManagerCreatesATypeThenBuildsACulvertWithWingsAndApronsAndListsIt()
+        {
+            string outer = Handle(HostSession.Type("PLINE", "500,0", "503,0", "503,2.5", "500,2.5", "C"));
+            string cell = Handle(HostSession.Type("PLINE", "500.5,0.5", "502.5,0.5", "502.5,2", "500.5,2", "C"));
+            var manager = new MenfezYonetimForm();
+            CulvertFormHostService.ShowModeless(manager);
+            try
+            {
+                string type = HostSession.Type("click Menfez Tipleri", "click Yeni Tip", "set TextBox#0 Kutu Test", "click Kesit Polyline'larını Seç",
+                    outer + " " + cell, "click Kaydet", "Yes", "OK", "close", "close");
+                Assert.Contains("Menfez tipi kaydedildi.", type);
+
+                string build = HostSession.Type("click Yeni Menfez", "set TextBox#0 Menfez-K1", "select ComboBox#5 0", "click Ekrandan Seç", "600,100", "600,130",
+                    "set NumericUpDown#3 20", "set NumericUpDown#1 50", "check CheckBox#0", "set NumericUpDown#5 0.1",
+                    "check CheckBox#1", "check CheckBox#2", "check CheckBox#3", "set NumericUpDown#21 0.3",
+                    "check CheckBox#4", "check CheckBox#5", "click Uygula", "OK", "close");
+                Assert.Contains("Gövde: 2 ano / 1 solid parça, Grobeton: 2 ano / 1 solid parça, Topuk: 0 solid, Kanat: 4 solid, Apron/taban: 1 solid", build);
+
+                string list = HostSession.Type("set TextBox#0 K1", "rows DataGridView#0");
+                Assert.Contains("| Menfez-K1 | Kutu Test | 1 | 20.00 | 0 | 1 | OK R1", list);
+            }
+            finally { manager.Close(); }
+
+            CulvertAssemblyModel model;
+            using (var tr = Db.TransactionManager.StartTransaction())
+                model = new CulvertRepository().GetAll(Db, tr).Single(m => m.Name == "Menfez-K1");
+            var linked = Linked(model.Id);
+            Assert.Equal(4, linked.Count(e => e.Layer == "1E1_MENFEZ_KANAT"));
+            Assert.Equal(1, linked.Count(e => e.Layer == "1E1_MENFEZ_APRON"));
+            // Point 2 gives the direction (+Y) only: the barrel runs 20 m from the inlet point.
+            var barrel = linked.Single(e => e.Layer == "1E1_MENFEZ_GOVDE").GeometricExtents;
+            Assert.InRange(barrel.MaxPoint.Y, 119.9, 120.1);
+        }
+
+        [Fact]
+        public void TheRefusedLicenceKeepsTheManagerClosed()
+        {
+            MenfezModuleLauncher.OpenManager();
+            Assert.DoesNotContain(System.Windows.Forms.Application.OpenForms.Cast<Form>(), f => f is MenfezYonetimForm);
+        }
+
+        [Fact]
+        public void SectionLoopsMustBeClosedAndCellsInsideTheBody()
+        {
+            var analyzer = new CulvertSectionTopologyAnalyzer();
+            var open = Box(0, 0, 3, 3); open.Closed = false;
+            Assert.Contains(analyzer.Analyze(new[] { open }).Validation.Issues, i => i.Code == "OPEN_LOOP");
+            var outside = analyzer.Analyze(new[] { Box(0, 0, 3, 3), Box(2, 1, 4, 2) });
+            Assert.False(outside.IsValid);
+            Assert.True(outside.Validation.HasErrors);
         }
     }
 }
