@@ -90,6 +90,18 @@ namespace valmeTia.Tests
 
         private static string Handle(string output) => Regex.Match(output, @"handle=(\w+)").Groups[1].Value;
 
+        /// <summary>Menfez Tipleri / Yeni Tip from a 3 x 2.5 body and a 2 x 1.5 cell drawn at x0; returns the type's place in the type lists.</summary>
+        private static int CreateType(string name, double x0)
+        {
+            string outer = Handle(HostSession.Type("PLINE", x0 + ",0", (x0 + 3) + ",0", (x0 + 3) + ",2.5", x0 + ",2.5", "C"));
+            string cell = Handle(HostSession.Type("PLINE", (x0 + 0.5) + ",0.5", (x0 + 2.5) + ",0.5", (x0 + 2.5) + ",2", (x0 + 0.5) + ",2", "C"));
+            string type = HostSession.Type("click Menfez Tipleri", "click Yeni Tip", "set TextBox#0 " + name, "click Kesit Polyline'larını Seç",
+                outer + " " + cell, "click Kaydet", "Yes", "OK", "close", "close");
+            Assert.Contains("Menfez tipi kaydedildi.", type);
+            using (var tr = Db.TransactionManager.StartTransaction())
+                return new CulvertRepository().GetSectionTypes(Db, tr).FindIndex(t => t.Name == name);
+        }
+
         /// <summary>
         /// The manager's jobs behind the licence gate, as a user runs them: a section type from two drawn closed
         /// polylines (Menfez Tipleri / Yeni Tip), a culvert from two picked points with wings and aprons (Yeni
@@ -98,17 +110,12 @@ namespace valmeTia.Tests
         [Fact]
         public void ManagerCreatesATypeThenBuildsACulvertWithWingsAndApronsAndListsIt()
         {
-            string outer = Handle(HostSession.Type("PLINE", "500,0", "503,0", "503,2.5", "500,2.5", "C"));
-            string cell = Handle(HostSession.Type("PLINE", "500.5,0.5", "502.5,0.5", "502.5,2", "500.5,2", "C"));
             var manager = new MenfezYonetimForm();
             CulvertFormHostService.ShowModeless(manager);
             try
             {
-                string type = HostSession.Type("click Menfez Tipleri", "click Yeni Tip", "set TextBox#0 Kutu Test", "click Kesit Polyline'larını Seç",
-                    outer + " " + cell, "click Kaydet", "Yes", "OK", "close", "close");
-                Assert.Contains("Menfez tipi kaydedildi.", type);
-
-                string build = HostSession.Type("click Yeni Menfez", "set TextBox#0 Menfez-K1", "select ComboBox#5 0", "click Ekrandan Seç", "600,100", "600,130",
+                int type = CreateType("Kutu Test", 500);
+                string build = HostSession.Type("click Yeni Menfez", "set TextBox#0 Menfez-K1", "select ComboBox#5 " + type, "click Ekrandan Seç", "600,100", "600,130",
                     "set NumericUpDown#3 20", "set NumericUpDown#1 50", "check CheckBox#0", "set NumericUpDown#5 0.1",
                     "check CheckBox#1", "check CheckBox#2", "check CheckBox#3", "set NumericUpDown#21 0.3",
                     "check CheckBox#4", "check CheckBox#5", "click Uygula", "OK", "close");
@@ -146,6 +153,46 @@ namespace valmeTia.Tests
             var outside = analyzer.Analyze(new[] { Box(0, 0, 3, 3), Box(2, 1, 4, 2) });
             Assert.False(outside.IsValid);
             Assert.True(outside.Validation.HasErrors);
+        }
+
+        /// <summary>
+        /// An alignment axis with its profiles (Ekrandan Seç, profiles loaded into the target lists), a heel row
+        /// (Topuk Ekle), then the last diagnostic log; the type in use cannot be deleted from the type library.
+        /// </summary>
+        [Fact]
+        public void AlignmentAxisFollowsItsProfilesWithAHeelAndAnInUseTypeIsKept()
+        {
+            string road = Handle(HostSession.Type("ALIGNMENT", "Yol", "0", "0,300", "50,300", "100,350", ""));
+            HostSession.Type("PROFILE", road, "Akar", "0,100", "120,88", "");
+            HostSession.Type("PROFILE", road, "Ust", "0,103", "120,91", "");
+            var manager = new MenfezYonetimForm();
+            CulvertFormHostService.ShowModeless(manager);
+            try
+            {
+                int type = CreateType("Kutu Yol", 700);
+                string build = HostSession.Type("click Yeni Menfez", "set TextBox#0 Menfez-Yol", "select ComboBox#5 " + type, "select ComboBox#0 2", "click Ekrandan Seç", road,
+                    "set NumericUpDown#0 40", "select ComboBox#1 1", "select ComboBox#2 2", "click Topuk Ekle", "click Uygula", "OK", "click Son Tanı Logu", "OK", "close");
+                // The 20 m culvert from station 40 crosses the bend at 50: anos break around it.
+                Assert.Contains("Gövde: 4 ano / 1 solid parça", build);
+                Assert.Contains("Topuk: 1 solid", build);
+                Assert.Contains("Menfez3D_Last.log", build);
+
+                string refused = HostSession.Type("click Menfez Tipleri", "select DataGridView#0 " + type, "click Sil", "OK", "close");
+                Assert.Contains("Bu tip 1 menfez tarafından kullanılıyor ve silinemez.", refused);
+            }
+            finally { manager.Close(); }
+
+            CulvertAssemblyModel model;
+            using (var tr = Db.TransactionManager.StartTransaction())
+                model = new CulvertRepository().GetAll(Db, tr).Single(m => m.Name == "Menfez-Yol");
+            var linked = Linked(model.Id);
+            var barrel = linked.Single(e => e.Layer == "1E1_MENFEZ_GOVDE").GeometricExtents;
+            // Invert 100 - 12/120 per m: 96.0 at station 40 and 94.0 at station 60; the top follows the upper profile.
+            Assert.InRange(barrel.MinPoint.Z, 93.0, 94.0);
+            Assert.InRange(barrel.MaxPoint.Z, 98.5, 99.5);
+            Assert.Single(linked, e => e.Layer == "1E1_MENFEZ_TOPUK");
+            // Station 60 lies 10 m past the bend at (50,300), on the 45° leg: (57.07, 307.07).
+            Assert.InRange(barrel.MaxPoint.Y, 306.5, 309.0);
         }
     }
 }

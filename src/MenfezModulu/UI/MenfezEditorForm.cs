@@ -1247,7 +1247,7 @@ namespace _valmeTia.MenfezModulu.UI
             var diagPath = CulvertBarrelGenerator.LastDiagnosticLogPath;
             if (string.IsNullOrWhiteSpace(diagPath))
                 diagPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(),
-                    "1E1_MenfezLogs", "Menfez3D_Last.log");
+                    "PELNEVIO_MenfezLogs", "Menfez3D_Last.log");
             var diag2Path = CulvertAssemblyBuildService.LastExcavationDiagnosticLogPath;
             string path = null;
             bool diagExists = !string.IsNullOrWhiteSpace(diagPath) && System.IO.File.Exists(diagPath);
