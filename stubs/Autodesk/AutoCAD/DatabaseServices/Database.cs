@@ -51,6 +51,20 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string Filename { get; set; } = "Drawing1.dwg";
         public UnitsValue Insunits { get; set; } = UnitsValue.Meters;
 
+        /// <summary>Copies the entities into the owner block (each object's Clone gives its own deep copy).</summary>
+        public void DeepCloneObjects(ObjectIdCollection identifiers, ObjectId id, IdMapping mapping, bool deferXlation)
+        {
+            var owner = (BlockTableRecord)id.GetObject(OpenMode.ForWrite);
+            foreach (ObjectId source in identifiers)
+            {
+                var copy = (Entity)source.GetObject(OpenMode.ForRead).Clone();
+                copy.OwningDatabase = null;
+                copy.HandleValue = 0;
+                copy.OwnerId = ObjectId.Null;
+                mapping.Add(new IdPair(source, owner.AppendEntity(copy), true));
+            }
+        }
+
         /// <summary>Writes the drawing to a file. The stand-in has no DWG writer: the file lists each live object
         /// (handle, type, layer, points) as text.</summary>
         public void SaveAs(string fileName, DwgVersion version)

@@ -23,6 +23,8 @@ namespace Autodesk.AutoCAD.EditorInput
         public void WriteMessage(string format, params object[] args)
             => StandIn.Host.Print(args == null || args.Length == 0 ? format : string.Format(format, args));
 
+        /// <summary>Runs a command synchronously; the values after its name answer its prompts.</summary>
+        public void Command(params object[] parameter) { if (parameter != null && parameter.Length > 0) StandIn.Host.RunNested(parameter); }
         public void Regen() { }
         public void UpdateScreen() { }
         public void UpdateTiledViewportsFromDatabase() { }

@@ -38,6 +38,9 @@ namespace Autodesk.AutoCAD.Runtime
                     case "BlockReference": return "INSERT";
                     case "MText": return "MTEXT";
                     case "Table": return "ACAD_TABLE";
+                    case "Face": return "3DFACE";
+                    case "TinSurface": return "AECC_TIN_SURFACE";
+                    case "TinVolumeSurface": return "AECC_TIN_VOLUME_SURFACE";
                     default: return Type.Name.ToUpperInvariant();
                 }
             }

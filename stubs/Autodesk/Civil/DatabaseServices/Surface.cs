@@ -17,9 +17,26 @@ namespace Autodesk.Civil.DatabaseServices
             BoundariesDefinition = new SurfaceDefinitionBoundaries(this);
         }
 
-        public SurfaceOperationCollection Operations { get; }
-        public SurfaceAnalysis Analysis { get; } = new SurfaceAnalysis();
-        public SurfaceDefinitionBoundaries BoundariesDefinition { get; }
+        public SurfaceOperationCollection Operations { get; private set; }
+        public SurfaceAnalysis Analysis { get; private set; } = new SurfaceAnalysis();
+        public SurfaceDefinitionBoundaries BoundariesDefinition { get; private set; }
+
+        /// <summary>A copy with its own definition (the operations are shared values, the list is its own).</summary>
+        public override object Clone()
+        {
+            var c = (Surface)base.Clone();
+            c.Operations = new SurfaceOperationCollection(c);
+            foreach (var op in Operations) c.Operations.Append(op.Copy());
+            c.BoundariesDefinition = new SurfaceDefinitionBoundaries(c);
+            c.Analysis = new SurfaceAnalysis();
+            c.Analysis.SetElevationData(Analysis.GetElevationData());
+            c._model = null;
+            c.AfterClone();
+            return c;
+        }
+
+        /// <summary>Gives a clone its own editing helpers.</summary>
+        internal virtual void AfterClone() { }
         public bool IsOutOfDate { get; internal set; }
         public bool Lock { get; set; }
         public virtual bool IsVolumeSurface => false;

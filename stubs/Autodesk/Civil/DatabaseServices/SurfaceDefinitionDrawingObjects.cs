@@ -10,8 +10,32 @@ namespace Autodesk.Civil.DatabaseServices
         private readonly TinSurface _surface;
         internal SurfaceDefinitionDrawingObjects(TinSurface surface) { _surface = surface; }
 
-        public SurfaceOperationAddDrawingObject AddFrom3DFaces(ObjectIdCollection faces, bool maintainEdges, string description) => Add(faces, description);
+        /// <summary>3D faces; with maintainEdges the faces' own edges are kept.</summary>
+        public SurfaceOperationAddDrawingObject AddFrom3DFaces(ObjectIdCollection faces, bool maintainEdges, string description)
+        {
+            var op = Add(faces, description);
+            if (!maintainEdges) return op;
+            var edges = new List<Point3d[]>();
+            foreach (ObjectId id in faces)
+            {
+                var p = ((Autodesk.AutoCAD.DatabaseServices.Entity)id.GetObject(OpenMode.ForRead)).StandInPoints();
+                for (int i = 0; i < p.Count; i++) edges.Add(new[] { p[i], p[(i + 1) % p.Count] });
+            }
+            op.Edges = edges;
+            _surface.Rebuild();
+            return op;
+        }
         public SurfaceOperationAddDrawingObject AddFromPolyFaces(ObjectIdCollection meshes, bool maintainEdges, string description) => Add(meshes, description);
+
+        /// <summary>Vertices with the edges that join them (index pairs): the surface keeps exactly the triangles that
+        /// those edges close.</summary>
+        public SurfaceOperationAddDrawingObject AddFrom3DFaces(Point3dCollection vertices, List<KeyValuePair<int, int>> edges, string description)
+        {
+            var pts = new List<Point3d>(vertices);
+            var lines = new List<Point3d[]>();
+            foreach (var e in edges) lines.Add(new[] { pts[e.Key], pts[e.Value] });
+            return _surface.Append(new SurfaceOperationAddDrawingObject(pts, description) { Edges = lines });
+        }
 
         private SurfaceOperationAddDrawingObject Add(ObjectIdCollection ids, string description)
         {

@@ -8,10 +8,12 @@ namespace Autodesk.Civil.DatabaseServices
         internal SurfaceOperationCollection Owner;
         private bool _enabled = true;
 
-        public Guid Guid { get; } = Guid.NewGuid();
+        public Guid Guid { get; private set; } = Guid.NewGuid();
         public bool Enabled { get => _enabled; set { _enabled = value; Owner?.Surface.Changed(); } }
 
         internal abstract void Apply(SurfaceRebuild r);
+        /// <summary>The same operation for another surface's definition.</summary>
+        internal SurfaceOperation Copy() { var c = (SurfaceOperation)MemberwiseClone(); c.Owner = null; c.Guid = Guid.NewGuid(); return c; }
 
         public void MoveToTop() => Owner.Move(this, 0);
         public void MoveToBottom() => Owner.Move(this, Owner.Count - 1);

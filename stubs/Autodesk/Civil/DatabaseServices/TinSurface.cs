@@ -17,8 +17,14 @@ namespace Autodesk.Civil.DatabaseServices
         public static ObjectId Create(Database database, string surfaceName) => AddNew(database, new TinSurface(), surfaceName, ObjectId.Null);
         public static ObjectId Create(string surfaceName, ObjectId styleId) => AddNew(HostApplicationServices.WorkingDatabase, new TinSurface(), surfaceName, styleId);
 
-        public SurfaceDefinitionBreaklines BreaklinesDefinition { get; }
-        public SurfaceDefinitionDrawingObjects DrawingObjectsDefinition { get; }
+        public SurfaceDefinitionBreaklines BreaklinesDefinition { get; private set; }
+        public SurfaceDefinitionDrawingObjects DrawingObjectsDefinition { get; private set; }
+
+        internal override void AfterClone()
+        {
+            BreaklinesDefinition = new SurfaceDefinitionBreaklines(this);
+            DrawingObjectsDefinition = new SurfaceDefinitionDrawingObjects(this);
+        }
 
         public SurfaceOperationAddTinVertex AddVertex(Point3d location) => Append(new SurfaceOperationAddTinVertex(location));
         public SurfaceOperationAddTinMultipleVertices AddVertices(Point3dCollection locations) => Append(new SurfaceOperationAddTinMultipleVertices(locations));

@@ -1,0 +1,12 @@
+// Stand-in for AutoCAD's BulgeVertex: a polyline loop vertex with the bulge of the piece that starts there.
+using Autodesk.AutoCAD.Geometry;
+
+namespace Autodesk.AutoCAD.DatabaseServices
+{
+    public class BulgeVertex
+    {
+        public BulgeVertex(Point2d vertex, double bulge) { Vertex = vertex; Bulge = bulge; }
+        public Point2d Vertex { get; set; }
+        public double Bulge { get; set; }
+    }
+}
