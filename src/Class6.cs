@@ -79,6 +79,12 @@ namespace _valmeTia
             form.Show();
         }
 
+        internal static void OpenIfLicensed<T>(LicenseFeature feature, Func<T> formFactory)
+            where T : Form
+        {
+            OpenIfLicensed((int)feature, formFactory);
+        }
+
         /// <summary>
         /// Creates a new window on every call, with no reuse check.
         /// </summary>

@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using _valmeTia.LicenseV2;
 using System.Globalization;
+using LicenseSessionState = _valmeTia.Class6;
 
 namespace _valmeTia
 {
@@ -1167,7 +1168,7 @@ namespace _valmeTia
             }
             catch { }
 
-            try { LicenseSessionState.BeginLicenseRefresh(); }
+            try { LicenseSessionState.bardak(); }
             catch (Exception ex)
             {
                 try { LicenseV2.LicenseV2Client.DebugLog("DOWNLOAD CENTER LICENSE REFRESH TRIGGER FAIL | " + ex); } catch { }
@@ -1203,7 +1204,7 @@ namespace _valmeTia
             _refreshButton.Text = "Lisansı Yenile";
             _refreshButton.Enabled = true;
 
-            try { LicenseSessionState.BeginLicenseRefresh(); }
+            try { LicenseSessionState.bardak(); }
             catch { }
 
             _licenseRetryTimer.Start();

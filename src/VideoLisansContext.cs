@@ -1,4 +1,5 @@
 using System;
+using LicenseSession = _valmeTia.Class6;
 
 namespace _valmeTia
 {

@@ -8,6 +8,7 @@ using System.IO;
 using System.Reflection;
 using System.Windows.Forms;
 using GdiPoint = System.Drawing.Point;
+using Exception = System.Exception;
 
 namespace _valmeTia
 {
