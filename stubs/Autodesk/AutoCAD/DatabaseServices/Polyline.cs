@@ -13,6 +13,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private readonly List<double> _startWidths = new List<double>();
         private readonly List<double> _endWidths = new List<double>();
 
+        /// <summary>Set once the polyline is moved out of plan: its vertices stay in their own plane (the OCS).</summary>
+        private Matrix3d? _ocs;
+
         public Polyline() { }
         public Polyline(int vertices) { }
 
@@ -29,7 +32,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
         public void RemoveVertexAt(int index) { _pts.RemoveAt(index); _bulges.RemoveAt(index); _startWidths.RemoveAt(index); _endWidths.RemoveAt(index); }
         public Point2d GetPoint2dAt(int index) { Check(index); return _pts[index]; }
-        public Point3d GetPoint3dAt(int index) { Check(index); return new Point3d(_pts[index].X, _pts[index].Y, Elevation); }
+        public Point3d GetPoint3dAt(int index) { Check(index); return ToWorld(new Point3d(_pts[index].X, _pts[index].Y, Elevation)); }
+        private Point3d ToWorld(Point3d p) => _ocs.HasValue ? _ocs.Value.Transform(p) : p;
         public void SetPointAt(int index, Point2d pt) { Check(index); _pts[index] = pt; }
         public double GetBulgeAt(int index) { Check(index); return _bulges[index]; }
         public void SetBulgeAt(int index, double bulge) { Check(index); _bulges[index] = bulge; }
@@ -83,7 +87,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 var a = _pts[i]; var b = _pts[(i + 1) % n]; double bulge = _bulges[i];
                 if (bulge == 0 || a.DistanceTo(b) == 0)
                 {
-                    s.Add(new KeyValuePair<double, Point3d>(i + 1, new Point3d(b.X, b.Y, Elevation)));
+                    s.Add(new KeyValuePair<double, Point3d>(i + 1, ToWorld(new Point3d(b.X, b.Y, Elevation))));
                     continue;
                 }
                 double th = 4 * Math.Atan(bulge);
@@ -100,7 +104,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 for (int j = 1; j <= k; j++)
                 {
                     double ang = a0 + th * j / k;
-                    s.Add(new KeyValuePair<double, Point3d>(i + (double)j / k, new Point3d(center.X + rad * Math.Cos(ang), center.Y + rad * Math.Sin(ang), Elevation)));
+                    s.Add(new KeyValuePair<double, Point3d>(i + (double)j / k, ToWorld(new Point3d(center.X + rad * Math.Cos(ang), center.Y + rad * Math.Sin(ang), Elevation))));
                 }
             }
             return s;
@@ -108,6 +112,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public override void TransformBy(Matrix3d m)
         {
+            var n = m.Transform(Vector3d.ZAxis);
+            if (_ocs.HasValue || Math.Abs(n.X) > 1e-12 || Math.Abs(n.Y) > 1e-12 || n.Z <= 0)
+            {
+                _ocs = m * (_ocs ?? Matrix3d.Identity);
+                Normal = _ocs.Value.Transform(Vector3d.ZAxis).GetNormal();
+                return;
+            }
             double z = Elevation;
             for (int i = 0; i < _pts.Count; i++)
             {
@@ -118,9 +129,46 @@ namespace Autodesk.AutoCAD.DatabaseServices
             Elevation = z;
         }
 
+        /// <summary>
+        /// Offsets a polyline of straight segments: positive distances go to the right of the direction of travel
+        /// (outward for a counterclockwise loop); corners are mitred.
+        /// </summary>
+        public DBObjectCollection GetOffsetCurves(double offsetDistance)
+        {
+            if (HasBulges) throw new Runtime.Exception(ErrorStatus.NotImplementedYet, "arc segments are not offset by the stand-in");
+            int n = _pts.Count, segs = Closed ? n : n - 1;
+            var lines = new List<Point2d[]>();
+            for (int i = 0; i < segs; i++)
+            {
+                var a = _pts[i]; var b = _pts[(i + 1) % n];
+                var d = (b - a).GetNormal();
+                var off = new Vector2d(d.Y, -d.X) * offsetDistance;
+                lines.Add(new[] { a + off, b + off });
+            }
+            var result = new Polyline { Elevation = Elevation, Closed = Closed };
+            for (int i = 0; i < n; i++)
+            {
+                Point2d p;
+                if (!Closed && i == 0) p = lines[0][0];
+                else if (!Closed && i == n - 1) p = lines[segs - 1][1];
+                else p = Miter(lines[(i - 1 + segs) % segs], lines[i % segs]);
+                result.AddVertexAt(i, p, 0, 0, 0);
+            }
+            return new DBObjectCollection { result };
+        }
+
+        private static Point2d Miter(Point2d[] l1, Point2d[] l2)
+        {
+            var d1 = l1[1] - l1[0]; var d2 = l2[1] - l2[0];
+            double den = d1.X * d2.Y - d1.Y * d2.X;
+            if (Math.Abs(den) < 1e-12) return l1[1];
+            double t = ((l2[0].X - l1[0].X) * d2.Y - (l2[0].Y - l1[0].Y) * d2.X) / den;
+            return l1[0] + d1 * t;
+        }
+
         public override object Clone()
         {
-            var c = new Polyline { Elevation = Elevation, Closed = Closed, Normal = Normal, ConstantWidth = ConstantWidth, Color = Color };
+            var c = new Polyline { Elevation = Elevation, Closed = Closed, Normal = Normal, ConstantWidth = ConstantWidth, Color = Color, _ocs = _ocs };
             c.CopyLayerFrom(this);
             for (int i = 0; i < _pts.Count; i++) c.AddVertexAt(i, _pts[i], _bulges[i], _startWidths[i], _endWidths[i]);
             return c;
