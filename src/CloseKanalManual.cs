@@ -34,6 +34,7 @@ namespace _valmeTia
         /// </summary>
         private static List<Autodesk.AutoCAD.Geometry.Point3d> activeLoop;
 
+        [CommandMethod("TIN_KANAL_KAPAT")]
         public static void RunSmart()
         {
             Document doc = acApp.DocumentManager.MdiActiveDocument;

@@ -73,6 +73,14 @@ namespace Autodesk.AutoCAD.EditorInput
             }
         }
 
+        /// <summary>One sample with the next typed point (a click there); Esc or Enter cancels the drag.</summary>
+        public PromptResult Drag(Jig jig)
+        {
+            if (jig.Sample(new JigPrompts(this)) == SamplerStatus.Cancel) return new PromptResult(PromptStatus.Cancel, null);
+            jig.Draw();
+            return new PromptResult(PromptStatus.OK, null);
+        }
+
         public PromptPointResult GetCorner(string message, Point3d basePoint) => GetPoint(new PromptCornerOptions(message, basePoint));
         public PromptPointResult GetCorner(PromptCornerOptions options) => GetPoint(options);
 
