@@ -194,5 +194,43 @@ namespace valmeTia.Tests
             // Station 60 lies 10 m past the bend at (50,300), on the 45° leg: (57.07, 307.07).
             Assert.InRange(barrel.MaxPoint.Y, 306.5, 309.0);
         }
+
+        /// <summary>
+        /// The editor's picks on a two-point culvert: the inlet apron's outline from a drawn closed polyline (Dış Sınırı
+        /// Seç, kept in mouth-local coordinates), the excavation's target TIN (Kazı / Ekrandan Seç), a heel added and
+        /// removed again (Topuk Ekle / Seçileni Sil).
+        /// </summary>
+        [Fact]
+        public void EditorPicksACustomApronOutlineAndTheExcavationSurface()
+        {
+            var manager = new MenfezYonetimForm();
+            CulvertFormHostService.ShowModeless(manager);
+            try
+            {
+                int type = CreateType("Kutu Apron", 900);
+                string apron = Handle(HostSession.Type("PLINE", "897,100", "905,100", "905,94", "897,94", "C"));
+                string tin = Handle(HostSession.Type("TINSURFACE", "Arazi", "880,80,60", "930,80,60", "930,150,61", "880,150,61", ""));
+                string build = HostSession.Type("click Yeni Menfez", "set TextBox#0 Menfez-Apron", "select ComboBox#5 " + type, "click Ekrandan Seç", "901,100", "901,140",
+                    "set NumericUpDown#1 50", "check CheckBox#0", "set NumericUpDown#5 0.1", "click Topuk Ekle", "select DataGridView#0 0", "click Seçileni Sil",
+                    "check CheckBox#3", "select ComboBox#8 1", "set NumericUpDown#21 0.3", "click Button#5", apron,
+                    "check CheckBox#7", "click Button#7", tin, "click Uygula", "OK", "close");
+                Assert.Contains("Topuk: 0 solid, Kanat: 0 solid, Apron/taban: 1 solid", build);
+            }
+            finally { manager.Close(); }
+
+            CulvertAssemblyModel model;
+            using (var tr = Db.TransactionManager.StartTransaction())
+                model = new CulvertRepository().GetAll(Db, tr).Single(m => m.Name == "Menfez-Apron");
+            Assert.Equal(CulvertApronFootprintSource.CustomPlanPolyline, model.Inlet.ApronFootprintSource);
+            Assert.Equal(CulvertFootprintCoordinateMode.MouthLocal, model.Inlet.ApronCustomFootprint.CoordinateMode);
+            Assert.Equal(4, model.Inlet.ApronCustomFootprint.Vertices.Count);
+            Assert.True(model.Excavation.Enabled);
+            Assert.False(string.IsNullOrEmpty(model.Excavation.SurfaceHandle));
+            Assert.Empty(model.Heels);
+            var slab = Linked(model.Id).Single(e => e.Layer == "1E1_MENFEZ_APRON").GeometricExtents;
+            // The slab covers the drawn outline: x 897..905, y 94..100.
+            Assert.InRange(slab.MinPoint.X, 896.9, 897.1);
+            Assert.InRange(slab.MinPoint.Y, 93.9, 94.1);
+        }
     }
 }
