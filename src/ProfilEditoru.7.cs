@@ -15,7 +15,6 @@ using System.Text;
 using System.Globalization;
 using Autodesk.Civil.DatabaseServices;
 using Autodesk.Civil.DatabaseServices.Styles;
-using CivilGeometry = Autodesk.Civil.Geometry;
 namespace _valmeTia
 {
     public partial class ProfilEditoru : System.Windows.Forms.Form

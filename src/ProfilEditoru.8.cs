@@ -1,10 +1,7 @@
 using Autodesk.AutoCAD.Windows;
 using Autodesk.AutoCAD.ApplicationServices.Core;
-using Autodesk.AutoCAD.BoundaryRepresentation;
 using Autodesk.AutoCAD.Colors;
-using Autodesk.AutoCAD.DatabaseServices.Filters;
 using Autodesk.AutoCAD.Geometry;
-using Autodesk.AutoCAD.Windows.ToolPalette;
 using Autodesk.Civil.DatabaseServices;
 using Autodesk.Civil.DatabaseServices.Styles;
 using System;

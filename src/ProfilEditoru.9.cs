@@ -19,7 +19,6 @@ using Autodesk.AutoCAD.Runtime;
 
 using Microsoft.Win32;
 
-using DBDimension = Autodesk.AutoCAD.DatabaseServices.Dimension;
 using DBMText = Autodesk.AutoCAD.DatabaseServices.MText;
 using DBTable = Autodesk.AutoCAD.DatabaseServices.Table;
 

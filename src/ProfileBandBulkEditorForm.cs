@@ -6,7 +6,7 @@ using System.Globalization;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Autodesk.AutoCAD.DatabaseServices;
-using ProfilEditoru;
+using static _valmeTia.ProfilEditoru;
 
 namespace _valmeTia
 {

@@ -45,7 +45,25 @@ namespace Autodesk.Civil.DatabaseServices.Styles
         public LabelStyleComponentType Type { get; internal set; }
     }
 
-    public class LabelStyleTextComponent : LabelStyleComponent { }
+    public class LabelStyleTextComponent : LabelStyleComponent
+    {
+        public LabelStyleTextComponentText Text { get; } = new LabelStyleTextComponentText();
+    }
+
+    /// <summary>A text component's settings, each a property with a Value.</summary>
+    public class LabelStyleTextComponentText
+    {
+        public Property<string> Contents { get; } = new Property<string> { Value = "" };
+        public Property<double> Height { get; } = new Property<double> { Value = 0.0025 };
+        public Property<Autodesk.AutoCAD.Colors.Color> Color { get; } = new Property<Autodesk.AutoCAD.Colors.Color> { Value = Autodesk.AutoCAD.Colors.Color.FromColorIndex(Autodesk.AutoCAD.Colors.ColorMethod.ByAci, 7) };
+        public Property<double> Angle { get; } = new Property<double>();
+        public Property<double> MaxWidth { get; } = new Property<double>();
+    }
+
+    public class Property<T>
+    {
+        public T Value { get; set; }
+    }
 
     public enum LabelStyleComponentType { Text = 0, Line = 1, Block = 2, Tick = 3, DirectionArrow = 4, TextForEach = 5, ReferenceText = 6 }
 }
