@@ -13,7 +13,9 @@ namespace AcadHost
         {
             string plugin = args.Length > 0 ? args[0] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "valmeTia.dll");
             var proxy = System.Net.WebRequest.DefaultWebProxy?.GetProxy(new Uri("http://licensing.example/"));
-            if (proxy != null && proxy.IsLoopback) StandIn.RefusingLicenceServer.Start(proxy.Port);
+            // Another host on this machine may hold the port; its licence stand-in refuses just the same.
+            if (proxy != null && proxy.IsLoopback)
+                try { StandIn.RefusingLicenceServer.Start(proxy.Port); } catch (System.Net.Sockets.SocketException) { }
             StandIn.Host.Print("AutoCAD stand-in host. Loading " + Path.GetFileName(plugin));
             StandIn.Host.LoadPlugin(Path.GetFullPath(plugin));
             StandIn.Host.OpenDrawing();

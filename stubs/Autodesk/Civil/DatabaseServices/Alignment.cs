@@ -68,6 +68,28 @@ namespace Autodesk.Civil.DatabaseServices
             }
         }
 
+        public SuperelevationCriticalStationCollection SuperelevationCriticalStations { get; } = new SuperelevationCriticalStationCollection();
+
+        public double GetCrossSlopeAtStation(double station, SuperelevationCrossSegmentType segment, bool addCriticalStation)
+            => SuperelevationCriticalStations.SlopeAt(station, segment);
+
+        /// <summary>The alignment's entities: one line a leg between plan vertices.</summary>
+        public AlignmentEntityCollection Entities
+        {
+            get
+            {
+                var list = new List<AlignmentEntity>();
+                double run = StartingStation;
+                for (int i = 1; i < _vertices.Count; i++)
+                {
+                    double len = _vertices[i].DistanceTo(_vertices[i - 1]);
+                    list.Add(new AlignmentLine(i, _vertices[i - 1], _vertices[i], run));
+                    run += len;
+                }
+                return new AlignmentEntityCollection(list);
+            }
+        }
+
         public ObjectIdCollection GetProfileIds()
         {
             var ids = new ObjectIdCollection();

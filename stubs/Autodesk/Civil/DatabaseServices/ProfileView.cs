@@ -29,6 +29,33 @@ namespace Autodesk.Civil.DatabaseServices
             return ids;
         }
 
+        public ObjectId StyleId { get; set; }
+        public ObjectId BandSetStyleId { get; set; }
+
+        /// <summary>
+        /// Places a view of the alignment's whole station range at the point; its elevation range covers the
+        /// alignment's profiles (rounded out to whole metres).
+        /// </summary>
+        public static ObjectId Create(ObjectId alignmentId, Point3d insertionPoint, string profileViewName, ObjectId bandSetId, ObjectId profileViewStyleId)
+        {
+            var alignment = (Alignment)alignmentId.GetObject(OpenMode.ForRead);
+            var db = alignment.Database;
+            double min = double.MaxValue, max = double.MinValue;
+            foreach (ObjectId pid in alignment.GetProfileIds())
+                foreach (var pvi in ((Profile)pid.GetObject(OpenMode.ForRead)).PVIs) { min = System.Math.Min(min, pvi.Elevation); max = System.Math.Max(max, pvi.Elevation); }
+            if (min > max) { min = 0; max = 10; }
+            var view = new ProfileView
+            {
+                Name = profileViewName, AlignmentId = alignmentId, Location = insertionPoint, StyleId = profileViewStyleId, BandSetStyleId = bandSetId,
+                StationStart = alignment.StartingStation, StationEnd = alignment.EndingStation,
+                ElevationMin = System.Math.Floor(min), ElevationMax = System.Math.Ceiling(max)
+            };
+            var ms = (BlockTableRecord)((BlockTable)db.BlockTableId.GetObject(OpenMode.ForRead))[BlockTableRecord.ModelSpace].GetObject(OpenMode.ForWrite);
+            var id = ms.AppendEntity(view);
+            db.TransactionManager.AddNewlyCreatedDBObject(view, true);
+            return id;
+        }
+
         /// <summary>The drawing point of a station and elevation (one unit a metre along, VerticalScale up).</summary>
         public bool FindXYAtStationAndElevation(double station, double elevation, ref double x, ref double y)
         {

@@ -12,6 +12,7 @@ namespace Autodesk.Civil.DatabaseServices.Styles
             AlignmentStyles = new AlignmentStyleCollection(db);
             ProfileStyles = new ProfileStyleCollection(db);
             ProfileViewStyles = new ProfileViewStyleCollection(db);
+            ProfileViewBandSetStyles = new ProfileViewBandSetStyleCollection(db);
             SectionStyles = new SectionStyleCollection(db);
             SectionViewStyles = new SectionViewStyleCollection(db);
             SampleLineStyles = new SampleLineStyleCollection(db);
@@ -23,6 +24,7 @@ namespace Autodesk.Civil.DatabaseServices.Styles
         public AlignmentStyleCollection AlignmentStyles { get; }
         public ProfileStyleCollection ProfileStyles { get; }
         public ProfileViewStyleCollection ProfileViewStyles { get; }
+        public ProfileViewBandSetStyleCollection ProfileViewBandSetStyles { get; }
         public SectionStyleCollection SectionStyles { get; }
         public SectionViewStyleCollection SectionViewStyles { get; }
         public SampleLineStyleCollection SampleLineStyles { get; }

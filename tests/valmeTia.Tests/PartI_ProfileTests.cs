@@ -1,0 +1,80 @@
+using System.Linq;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.Civil.ApplicationServices;
+using Autodesk.Civil.DatabaseServices;
+using Xunit;
+
+namespace valmeTia.Tests
+{
+    [Collection("host")]
+    public class PartI_ProfileTests
+    {
+        /// <summary>A new drawing's alignment A (0..1000) with profile P: 0/100, 500/110, 1000/105.</summary>
+        private static Alignment NewAlignmentWithProfile(string name)
+        {
+            foreach (ObjectId id in CivilApplication.ActiveDocument.GetAlignmentIds().Cast<ObjectId>().ToList()) id.GetObject(OpenMode.ForWrite).Erase();
+            string a = HostSession.Type("ALIGNMENT", name, "0", "0,0", "1000,0", "");
+            string handle = a.Substring(a.IndexOf("handle=") + 7).Trim();
+            HostSession.Type("PROFILE", handle, "P", "0,100", "500,110", "1000,105", "");
+            return (Alignment)CivilApplication.ActiveDocument.GetAlignmentIds()[0].GetObject(OpenMode.ForRead);
+        }
+
+        private static Profile ProfileNamed(Alignment a, string name)
+            => a.GetProfileIds().Cast<ObjectId>().Select(id => (Profile)id.GetObject(OpenMode.ForRead)).Single(p => p.Name == name);
+
+        [Fact]
+        public void ProfileEditorPutsAVerticalCurveFromTheTableOnUpdate()
+        {
+            var a = NewAlignmentWithProfile("A-upd");
+            HostSession.Type("1E1_PROFIL_EDITORU", "select listBox1 0", "select listBox2 0", "dblclick listBox2",
+                "cell profilGridView1 1 2 200", "click GÜNCELLE", "close");
+            var p = ProfileNamed(a, "P");
+            // g1 = +2 %, g2 = -1 %, L = 200: the curve's middle lies 0.75 m below the PVI.
+            Assert.Equal(109.25, p.ElevationAt(500), 6);
+            Assert.Equal(106.0, p.ElevationAt(300), 6);
+        }
+
+        [Fact]
+        public void NewProfileFromTheTableAndItsTableRules()
+        {
+            var a = NewAlignmentWithProfile("A-new");
+            string output = HostSession.Type("1E1_PROFIL_EDITORU", "select listBox1 0", "set textBox1 P2",
+                "cell profilGridView1 0 0 0+000", "cell profilGridView1 0 1 50", "cell profilGridView1 0 2 40",
+                "cell profilGridView1 1 0 0+800", "cell profilGridView1 1 1 60", "click TABLODAN YENİ PROFİL OLUŞTUR", "OK",
+                "cell profilGridView1 0 2 ", "cell profilGridView1 2 0 0+600", "cell profilGridView1 2 1 55", "click TABLODAN YENİ PROFİL OLUŞTUR", "OK",
+                "cell profilGridView1 2 0 1+000", "click TABLODAN YENİ PROFİL OLUŞTUR", "close");
+            Assert.Contains("İlk Somede Kurp Olamaz", output);
+            Assert.Contains("değerinden küçük girilmeli", output);
+            var p2 = ProfileNamed(a, "P2");
+            Assert.Equal(new[] { 0.0, 800.0, 1000.0 }, p2.PVIs.Select(v => v.Station).ToArray());
+            Assert.Equal(57.5, p2.ElevationAt(900), 6);
+        }
+
+        [Fact]
+        public void ProfilePlottingSplitsTheAlignmentIntoEqualPartsSideBySide()
+        {
+            var a = NewAlignmentWithProfile("A-plot");
+            var ms = (BlockTableRecord)Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Database.CurrentSpaceId.GetObject(OpenMode.ForRead);
+            int before = ms.Cast<ObjectId>().Count();
+            HostSession.Type("1E1_PROFIL_EDITORU", "click Profil Çiz", "click Profili Eş Parçalara Bölerek Çizdir", "set TextBox#2 20", "click btnCiz", "100,100", "close", "close");
+            var views = ms.Cast<ObjectId>().Skip(before).Select(id => id.GetObject(OpenMode.ForRead)).OfType<ProfileView>().ToList();
+            Assert.Equal(2, views.Count);
+            Assert.Equal(new[] { 0.0, 500.0 }, views.Select(v => v.StationStart).ToArray());
+            Assert.Equal(new[] { 500.0, 1000.0 }, views.Select(v => v.StationEnd).ToArray());
+            Assert.Equal(620.0, views[1].Location.X, 6);
+        }
+
+        [Fact]
+        public void SuperelevationTableBecomesTheAlignmentsCriticalStations()
+        {
+            var a = NewAlignmentWithProfile("A-dever");
+            HostSession.Type("1E1_DEVER_EDITORU", "select listBoxGeneral 0", "dblclick listBoxGeneral",
+                "cell deverTablo 0 0 0+100", "cell deverTablo 0 1 -2", "cell deverTablo 0 2 -2",
+                "cell deverTablo 1 0 0+300", "cell deverTablo 1 1 4", "cell deverTablo 1 2 -4",
+                "click OLUŞTUR / GÜNCELLE", "close");
+            Assert.Equal(2, a.SuperelevationCriticalStations.Count);
+            Assert.Equal(1.0, a.GetCrossSlopeAtStation(200, SuperelevationCrossSegmentType.LeftOutLane, false), 6);
+            Assert.Equal(-3.0, a.GetCrossSlopeAtStation(200, SuperelevationCrossSegmentType.RightOutLane, false), 6);
+        }
+    }
+}
