@@ -232,5 +232,33 @@ namespace valmeTia.Tests
             Assert.InRange(slab.MinPoint.X, 896.9, 897.1);
             Assert.InRange(slab.MinPoint.Y, 93.9, 94.1);
         }
+
+        /// <summary>A parametric type of two steel pipes (Yeni Tip / Kesit türü): the culvert gets one swept pipe solid per pipe.</summary>
+        [Fact]
+        public void SteelPipeTypeGivesOnePipeSolidEach()
+        {
+            var manager = new MenfezYonetimForm();
+            CulvertFormHostService.ShowModeless(manager);
+            try
+            {
+                string type = HostSession.Type("click Menfez Tipleri", "click Yeni Tip", "set TextBox#0 Celik 2xD1", "select ComboBox#0 2",
+                    "set NumericUpDown#0 2", "set NumericUpDown#1 1.0", "click Kaydet", "OK", "close", "close");
+                Assert.Contains("Menfez tipi kaydedildi.", type);
+                int index;
+                using (var tr = Db.TransactionManager.StartTransaction())
+                    index = new CulvertRepository().GetSectionTypes(Db, tr).FindIndex(t => t.Name == "Celik 2xD1");
+                string build = HostSession.Type("click Yeni Menfez", "set TextBox#0 Menfez-Celik", "select ComboBox#5 " + index, "click Ekrandan Seç", "1100,0", "1110,0",
+                    "set NumericUpDown#3 12", "click 3D Önizle", "OK", "click Uygula", "OK", "close");
+                Assert.Contains("3D transient önizleme ikinci adımda", build);
+                Assert.Contains("Gövde: 2 ano / 2 solid parça", build);
+            }
+            finally { manager.Close(); }
+
+            CulvertAssemblyModel model;
+            using (var tr = Db.TransactionManager.StartTransaction())
+                model = new CulvertRepository().GetAll(Db, tr).Single(m => m.Name == "Menfez-Celik");
+            Assert.Equal(2, model.SectionSnapshot.CellCount);
+            Assert.Equal(2, Linked(model.Id).Count(e => e.Layer == "1E1_MENFEZ_CELIK_GOVDE"));
+        }
     }
 }
