@@ -12,6 +12,10 @@ using _valmeTia.MenfezModulu.Persistence;
 
 namespace _valmeTia.MenfezModulu.Services {
     public sealed partial class CulvertAssemblyBuildService {
+        partial void BuildExcavation(Document doc, CulvertAssemblyModel model, ICulvertAxisGeometry axis, ICulvertProfileGeometry invert,
+            ICulvertProfileGeometry barrelTop, ICulvertProfileGeometry leanTop, double civilStartStation, CulvertBuildSummary summary)
+            => BuildExcavationGrading(doc, model, axis, invert, barrelTop, leanTop, civilStartStation, summary);
+
         private static void BuildExcavationGrading(
             Document doc,
             CulvertAssemblyModel model,
