@@ -76,5 +76,19 @@ namespace valmeTia.Tests
             Assert.Equal(1.0, a.GetCrossSlopeAtStation(200, SuperelevationCrossSegmentType.LeftOutLane, false), 6);
             Assert.Equal(-3.0, a.GetCrossSlopeAtStation(200, SuperelevationCrossSegmentType.RightOutLane, false), 6);
         }
+    
+        [Fact]
+        public void CorridorMenuPlacesOneProfileViewPerAlignmentWithTheSuggestedDatum()
+        {
+            var a = NewAlignmentWithProfile("A-batch");
+            var ms = (BlockTableRecord)Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Database.CurrentSpaceId.GetObject(OpenMode.ForRead);
+            int before = ms.Cast<ObjectId>().Count();
+            HostSession.Type("1E1_KORIDOR_ARACLARI", "click Toplu Profil Görünüşü", "click ÇİZİMDE YER SEÇ", "0,-500", "close");
+            var view = ms.Cast<ObjectId>().Skip(before).Select(id => id.GetObject(OpenMode.ForRead)).OfType<ProfileView>().Single();
+            Assert.Equal(a.ObjectId, view.AlignmentId);
+            Assert.Equal(99.0, view.ElevationMin, 6);
+            Assert.Equal(111.0, view.ElevationMax, 6);
+            Assert.Equal(1000.0, view.StationEnd, 6);
+        }
     }
 }

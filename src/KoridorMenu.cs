@@ -1,0 +1,88 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Linq;
+using System.Windows.Forms;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.EditorInput;
+using Autodesk.AutoCAD.Geometry;
+using Autodesk.Civil.DatabaseServices;
+
+namespace _valmeTia
+{
+    /// <summary>
+    /// The corridor tools menu (ribbon "Koridor Araçları"): batch profile views of the drawing's alignments and,
+    /// through button14, the infrastructure tools.
+    /// </summary>
+    public class KoridorMenu : Form
+    {
+        public KoridorMenu()
+        {
+            Text = "Koridor Araçları";
+            FormBorderStyle = FormBorderStyle.FixedToolWindow;
+            StartPosition = FormStartPosition.CenterScreen;
+            ClientSize = new Size(280, 92);
+            var toplu = new Button { Name = "btnTopluProfil", Text = "Toplu Profil Görünüşü", Location = new Point(10, 10), Size = new Size(260, 32) };
+            toplu.Click += (s, e) => TopluProfilGorunusu();
+            var altyapi = new Button { Name = "button14", Text = "Altyapı Araçları", Location = new Point(10, 50), Size = new Size(260, 32) };
+            altyapi.Click += (s, e) => Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument?.SendStringToExecute("1E1_ALTYAPI_ARACLARI ", true, false, true);
+            Controls.Add(toplu);
+            Controls.Add(altyapi);
+        }
+
+        /// <summary>
+        /// One profile view an alignment, stacked upwards from the picked point. The dialog suggests each view's
+        /// datum and height from the alignment's profiles (0–10 m without one); the station range stays the
+        /// alignment's.
+        /// </summary>
+        private void TopluProfilGorunusu()
+        {
+            var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+            var civil = Autodesk.Civil.ApplicationServices.CivilApplication.ActiveDocument;
+            var rows = new List<KoridorBatchProfileRow>();
+            foreach (ObjectId id in civil.GetAlignmentIds())
+            {
+                var alignment = (Alignment)id.GetObject(OpenMode.ForRead);
+                var elevations = alignment.GetProfileIds().Cast<ObjectId>().SelectMany(p => ((Profile)p.GetObject(OpenMode.ForRead)).PVIs.Select(v => v.Elevation)).ToList();
+                double bottom = elevations.Count == 0 ? 0 : Math.Floor(elevations.Min()) - 1;
+                double height = elevations.Count == 0 ? 10 : Math.Max(10, Math.Ceiling(elevations.Max()) + 1 - bottom);
+                rows.Add(new KoridorBatchProfileRow { AlignmentId = id, AlignmentName = alignment.Name, Bottom = bottom, Height = height });
+            }
+            if (rows.Count == 0) { MessageBox.Show("Çizimde güzergah bulunamadı."); return; }
+            var viewStyles = civil.Styles.ProfileViewStyles.Cast<ObjectId>().Select(id => new KoridorBatchStyleChoice(((Autodesk.Civil.DatabaseServices.Styles.StyleBase)id.GetObject(OpenMode.ForRead)).Name, id)).ToList();
+            var bandSets = civil.Styles.ProfileViewBandSetStyles.Cast<ObjectId>().Select(id => new KoridorBatchStyleChoice(((Autodesk.Civil.DatabaseServices.Styles.StyleBase)id.GetObject(OpenMode.ForRead)).Name, id)).ToList();
+            using (var dialog = new KoridorBatchProfileDialog(rows, viewStyles, bandSets, "Standard", "Standard"))
+            {
+                if (Autodesk.AutoCAD.ApplicationServices.Application.ShowModalDialog(dialog) != DialogResult.OK) return;
+                PromptPointResult konum = doc.Editor.GetPoint("\nProfil görünüşlerinin yerleşeceği noktayı seçin:");
+                if (konum.Status != PromptStatus.OK) return;
+                var service = new ProfileDrawingService();
+                double y = konum.Value.Y;
+                foreach (KoridorBatchProfileRow row in rows)
+                {
+                    ObjectId viewId = service.DrawProfileViewForAlignment(row.AlignmentId, new Point3d(konum.Value.X, y, 0), row.AlignmentName, dialog.SelectedBandId, dialog.SelectedViewStyleId);
+                    using (doc.LockDocument())
+                    using (Transaction tr = doc.Database.TransactionManager.StartTransaction())
+                    {
+                        var view = (ProfileView)tr.GetObject(viewId, OpenMode.ForWrite);
+                        view.ElevationRangeMode = ElevationRangeType.UserSpecified;
+                        view.ElevationMin = row.Bottom;
+                        view.ElevationMax = row.Bottom + row.Height;
+                        y += row.Height * view.VerticalScale + 20;
+                        tr.Commit();
+                    }
+                }
+                doc.Editor.WriteMessage("\n" + rows.Count + " profil görünüşü çizildi.");
+            }
+        }
+    }
+
+    public class KoridorMenuKomut
+    {
+        [Autodesk.AutoCAD.Runtime.CommandMethod("1E1_KORIDOR_ARACLARI")]
+        public void KoridorMenuAc()
+        {
+            Autodesk.AutoCAD.ApplicationServices.Application.ShowModelessDialog(null, new KoridorMenu(), false);
+        }
+    }
+}
