@@ -40,7 +40,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public CircularArc2d GetArcSegment2dAt(int index)
         {
             Check(index);
-            return new CircularArc2d(_pts[index], _pts[(index + 1) % _pts.Count], _bulges[index]);
+            Point2d a = _pts[index], b = _pts[(index + 1) % _pts.Count];
+            double bulge = _bulges[index], sweep = 4 * Math.Atan(bulge), chord = a.DistanceTo(b);
+            double r = chord / (2 * Math.Abs(Math.Sin(sweep / 2)));
+            var dir = (b - a) / chord;
+            var center = new Point2d((a.X + b.X) / 2, (a.Y + b.Y) / 2) + new Vector2d(-dir.Y, dir.X) * (r * Math.Cos(sweep / 2) * Math.Sign(bulge));
+            double start = Math.Atan2(a.Y - center.Y, a.X - center.X);
+            return new CircularArc2d(center, r, start, start + sweep, bulge < 0);
         }
         public double GetStartWidthAt(int index) => _startWidths[index];
         public double GetEndWidthAt(int index) => _endWidths[index];

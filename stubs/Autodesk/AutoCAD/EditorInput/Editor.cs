@@ -23,6 +23,8 @@ namespace Autodesk.AutoCAD.EditorInput
         public void WriteMessage(string format, params object[] args)
             => StandIn.Host.Print(args == null || args.Length == 0 ? format : string.Format(format, args));
 
+        /// <summary>Runs a command synchronously; the values after its name answer its prompts.</summary>
+        public void Command(params object[] parameter) { if (parameter != null && parameter.Length > 0) StandIn.Host.RunNested(parameter); }
         public void Regen() { }
         public void UpdateScreen() { }
         public void UpdateTiledViewportsFromDatabase() { }
@@ -71,19 +73,12 @@ namespace Autodesk.AutoCAD.EditorInput
             }
         }
 
-        /// <summary>Runs a jig: each input point is sampled and drawn; the first accepted point ends the drag.</summary>
+        /// <summary>One sample with the next typed point (a click there); Esc or Enter cancels the drag.</summary>
         public PromptResult Drag(Jig jig)
         {
-            var prompts = new JigPrompts(this);
-            while (true)
-            {
-                var status = jig.RunSampler(prompts);
-                var last = prompts.Last;
-                if (status == SamplerStatus.Cancel || last == null)
-                    return new PromptResult(last != null && last.Status == PromptStatus.None ? PromptStatus.None : PromptStatus.Cancel, last?.StringResult);
-                jig.RunUpdate();
-                if (status == SamplerStatus.OK) return new PromptPointResult(PromptStatus.OK, null, last.Value);
-            }
+            if (jig.Sample(new JigPrompts(this)) == SamplerStatus.Cancel) return new PromptResult(PromptStatus.Cancel, null);
+            jig.Draw();
+            return new PromptResult(PromptStatus.OK, null);
         }
 
         public PromptPointResult GetCorner(string message, Point3d basePoint) => GetPoint(new PromptCornerOptions(message, basePoint));

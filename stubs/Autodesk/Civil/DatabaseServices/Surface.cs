@@ -17,8 +17,26 @@ namespace Autodesk.Civil.DatabaseServices
             BoundariesDefinition = new SurfaceDefinitionBoundaries(this);
         }
 
-        public SurfaceOperationCollection Operations { get; }
-        public SurfaceDefinitionBoundaries BoundariesDefinition { get; }
+        public SurfaceOperationCollection Operations { get; private set; }
+        public SurfaceAnalysis Analysis { get; private set; } = new SurfaceAnalysis();
+        public SurfaceDefinitionBoundaries BoundariesDefinition { get; private set; }
+
+        /// <summary>A copy with its own definition (the operations are shared values, the list is its own).</summary>
+        public override object Clone()
+        {
+            var c = (Surface)base.Clone();
+            c.Operations = new SurfaceOperationCollection(c);
+            foreach (var op in Operations) c.Operations.Append(op.Copy());
+            c.BoundariesDefinition = new SurfaceDefinitionBoundaries(c);
+            c.Analysis = new SurfaceAnalysis();
+            c.Analysis.SetElevationData(Analysis.GetElevationData());
+            c._model = null;
+            c.AfterClone();
+            return c;
+        }
+
+        /// <summary>Gives a clone its own editing helpers.</summary>
+        internal virtual void AfterClone() { }
         public bool IsOutOfDate { get; internal set; }
         public bool Lock { get; set; }
         public virtual bool IsVolumeSurface => false;
@@ -72,6 +90,24 @@ namespace Autodesk.Civil.DatabaseServices
         public void RemoveSnapshot()
         {
             for (int i = Operations.Count - 1; i >= 0; i--) if (Operations[i] is SurfaceOperationCreateSnapshot) Operations.RemoveAt(i);
+        }
+
+        public GeneralSurfaceProperties GetGeneralProperties()
+        {
+            var m = Model;
+            var used = new HashSet<int>();
+            int tris = 0;
+            for (int t = 0; t < m.Triangles.Count; t++)
+                if (m.States[t] == TinModel.Visible) { tris++; foreach (int v in m.Triangles[t]) used.Add(v); }
+            double min = double.NaN, max = double.NaN, sum = 0;
+            foreach (int v in used)
+            {
+                double z = m.Points[v].Z;
+                if (!(z >= min)) min = z;
+                if (!(z <= max)) max = z;
+                sum += z;
+            }
+            return new GeneralSurfaceProperties(used.Count, tris, min, max, used.Count == 0 ? double.NaN : sum / used.Count);
         }
 
         public double FindElevationAtXY(double x, double y)
