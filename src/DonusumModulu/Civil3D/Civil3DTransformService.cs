@@ -25,7 +25,7 @@ namespace _valmeTia.DonusumModulu.Civil3D
         {
             Document doc=Application.DocumentManager.MdiActiveDocument;
             if(doc==null)throw new InvalidOperationException("Aktif çizim yok.");
-            ObjectId[] ids=scope==TransformScope.SelectionsOnly?Select(doc.Editor):GetModelSpaceIds(doc.Database);
+            ObjectId[] ids=scope==TransformScope.SelectedObjects?Select(doc.Editor):GetModelSpaceIds(doc.Database);
             var report=new TransformExecutionReport();
             // An empty or cancelled selection returns an empty report without locking the
             // document.

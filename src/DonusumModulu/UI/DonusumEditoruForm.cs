@@ -43,7 +43,7 @@ namespace _valmeTia.DonusumModulu.UI {
     if(q.ResidualCount>0&&!double.IsNaN(q.MaxResidual2D)&&q.MaxResidual2D>0.5 && MessageBox.Show("Maksimum kontrol noktası artığı "+q.MaxResidual2D.ToString("0.000")+" m. Yine de devam edilsin mi?","Kalite Uyarısı",MessageBoxButtons.YesNo)!=DialogResult.Yes)return;
     // The dialog is hidden while the service runs so the drawing can take input. The finally
     // brings it back even when Execute throws.
-    Hide();TransformExecutionReport rep;try { rep=new Civil3DTransformService().Execute(_lastResult.Transformer,cmbScope.SelectedIndex==0?TransformScope.Selection:TransformScope.WholeDatabase,cmbApply.SelectedIndex==0?TransformApplyMode.ModifyExisting:TransformApplyMode.CreateCopy); } finally { Show(); Activate(); }
+    Hide();TransformExecutionReport rep;try { rep=new Civil3DTransformService().Execute(_lastResult.Transformer,cmbScope.SelectedIndex==0?TransformScope.SelectedObjects:TransformScope.ModelSpace,cmbApply.SelectedIndex==0?TransformApplyMode.InPlace:TransformApplyMode.Copy); } finally { Show(); Activate(); }
     // Only the first 20 service messages are shown in the report.
     txtReport.Text=BuildQualityText(q,_lastResult)+Environment.NewLine+"UYGULAMA\r\nDönüştürülen: "+rep.Transformed+"\r\nAtlanan: "+rep.Skipped+"\r\nHata: "+rep.Failed+"\r\n"+string.Join("\r\n",rep.Messages.Take(20));
    }catch(Exception ex){MessageBox.Show(ex.Message,"Dönüşüm");}
@@ -355,7 +355,7 @@ namespace _valmeTia.DonusumModulu.UI {
     IPointTransformer tr=new ProjectionPipelineEngine().Create(s,t,helmert);
     Hide();
     TransformExecutionReport rep;
-    try { rep=new Civil3DTransformService().Execute(tr,cmbScope.SelectedIndex==0?TransformScope.Selection:TransformScope.WholeDatabase,cmbApply.SelectedIndex==0?TransformApplyMode.ModifyExisting:TransformApplyMode.CreateCopy); }
+    try { rep=new Civil3DTransformService().Execute(tr,cmbScope.SelectedIndex==0?TransformScope.SelectedObjects:TransformScope.ModelSpace,cmbApply.SelectedIndex==0?TransformApplyMode.InPlace:TransformApplyMode.Copy); }
     finally { Show(); Activate(); }
     MessageBox.Show("Dönüştürülen: "+rep.Transformed+"\nAtlanan: "+rep.Skipped+"\nHata: "+rep.Failed,"Dönüşüm Tamamlandı");
    }

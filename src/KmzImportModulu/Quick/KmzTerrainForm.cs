@@ -212,7 +212,7 @@ namespace _valmeTia.KmzImportModulu.Quick
                 AtVertices = rbVertices.Checked, RoadInterval = (double)numRoad.Value,
                 GridX = (double)numGridX.Value, GridY = (double)numGridY.Value, GridRotationDegrees = rotation,
                 RoadAsCogo = cbRoadCogo.Checked, PolygonBoundaryAsRoad = shape.IsPolygon && cbPolygonBoundaryAsRoad.Checked,
-                ElevationMode = cmbHeight.SelectedIndex == 1 ? KmzTerrainElevationMode.Kml : cmbHeight.SelectedIndex == 2 ? KmzTerrainElevationMode.LocalHgt : cmbHeight.SelectedIndex == 3 ? KmzTerrainElevationMode.Online : KmzTerrainElevationMode.Surface,
+                ElevationMode = cmbHeight.SelectedIndex == 1 ? KmzTerrainElevationMode.KmlAbsolute : cmbHeight.SelectedIndex == 2 ? KmzTerrainElevationMode.SrtmHgt : cmbHeight.SelectedIndex == 3 ? KmzTerrainElevationMode.OnlineSrtm30m : KmzTerrainElevationMode.CivilSurface,
                 SurfaceId = chosenSurface == null ? ObjectId.Null : chosenSurface.Id, HgtPath = txtHgt.Text
             });
             // Submitted is set before Close so that a closed-form handler can tell a submitted job

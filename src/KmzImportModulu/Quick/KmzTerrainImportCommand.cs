@@ -175,4 +175,101 @@ namespace _valmeTia.KmzImportModulu.Quick
             return result;
         }
     }
+
+    /// <summary>
+    /// The commands KmzTerrainForm queues: 1E1_KMZ_TERRAIN_EXEC makes the elevated points of the pending job,
+    /// 1E1_KMZ_GRID_ANGLE picks the grid rotation from two points and hands it back to the hidden form.
+    /// </summary>
+    public sealed class KmzTerrainCommands
+    {
+        private const int MaxPoints = 200000;
+
+        [Autodesk.AutoCAD.Runtime.CommandMethod("1E1_KMZ_GRID_ANGLE")]
+        public void PickGridAngle()
+        {
+            KmzTerrainForm target = KmzTerrainForm.AngleTarget;
+            var ed = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument?.Editor;
+            double? angle = null;
+            if (ed != null)
+            {
+                var a = ed.GetPoint("\nAçının ilk noktası: ");
+                if (a.Status == Autodesk.AutoCAD.EditorInput.PromptStatus.OK)
+                {
+                    var b = ed.GetPoint("\nAçının ikinci noktası: ");
+                    if (b.Status == Autodesk.AutoCAD.EditorInput.PromptStatus.OK && a.Value.DistanceTo(b.Value) > 1e-9)
+                        angle = Math.Atan2(b.Value.Y - a.Value.Y, b.Value.X - a.Value.X) * 180.0 / Math.PI;
+                }
+            }
+            if (target != null) target.ReceiveAngle(angle);
+        }
+
+        [Autodesk.AutoCAD.Runtime.CommandMethod("1E1_KMZ_TERRAIN_EXEC")]
+        public void ExecutePendingTerrain()
+        {
+            KmzTerrainJob job = KmzTerrainPending.Take();
+            var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+            if (doc == null) return;
+            var ed = doc.Editor;
+            if (job == null) { ed.WriteMessage("\n[1E1 KMZ] Bekleyen kotlu nokta işi yok."); return; }
+            try
+            {
+                List<KmzTerrainShape> shapes = KmzTerrainParser.Read(job.SourcePath);
+                if (job.ShapeIndex < 0 || job.ShapeIndex >= shapes.Count) throw new InvalidOperationException("Seçilen geometri dosyada yok.");
+                KmzTerrainShape shape = shapes[job.ShapeIndex];
+                var cs = KmzQuickCadImporter.ActiveDefinition();
+                var rings = shape.Rings.Select(r => r.Select(g => KmzQuickCadImporter.ToDrawing(cs, g.Longitude, g.Latitude, g.Altitude)).ToList()).ToList();
+                List<Point3d> points;
+                if (shape.IsPolygon && !job.PolygonBoundaryAsRoad)
+                    points = KmzTerrainGeometry.Grid(rings, job.GridX, job.GridY, job.GridRotationDegrees, MaxPoints);
+                else
+                {
+                    var line = new List<Point3d>(rings[0]);
+                    if (shape.IsPolygon) line.Add(line[0]);
+                    points = KmzTerrainGeometry.Road(line, job.AtVertices, job.RoadInterval, MaxPoints);
+                }
+                int made = 0, noHeight = 0;
+                KmzTerrainHgtSampler hgt = job.ElevationMode == KmzTerrainElevationMode.SrtmHgt ? new KmzTerrainHgtSampler(job.HgtPath) : null;
+                if (job.ElevationMode == KmzTerrainElevationMode.OnlineSrtm30m)
+                    throw new InvalidOperationException("Çevrimiçi SRTM30m kaynağı bu kurulumda tanımlı değil. Yerel .HGT ya da Civil 3D yüzeyi seçin.");
+                using (hgt)
+                using (doc.LockDocument())
+                using (Transaction tr = doc.Database.TransactionManager.StartTransaction())
+                {
+                    var surface = job.ElevationMode == KmzTerrainElevationMode.CivilSurface ? (Autodesk.Civil.DatabaseServices.Surface)tr.GetObject(job.SurfaceId, OpenMode.ForRead) : null;
+                    var space = (BlockTableRecord)tr.GetObject(doc.Database.CurrentSpaceId, OpenMode.ForWrite);
+                    foreach (Point3d p in points)
+                    {
+                        double? z = Elevation(job.ElevationMode, p, surface, hgt, cs);
+                        if (!z.HasValue) { noHeight++; continue; }
+                        var at = new Point3d(p.X, p.Y, z.Value);
+                        if (job.RoadAsCogo)
+                            Autodesk.Civil.ApplicationServices.CivilApplication.ActiveDocument.CogoPoints.Add(at, true);
+                        else
+                        {
+                            var dbp = new DBPoint(at);
+                            space.AppendEntity(dbp);
+                            tr.AddNewlyCreatedDBObject(dbp, true);
+                        }
+                        made++;
+                    }
+                    tr.Commit();
+                }
+                ed.WriteMessage("\n[1E1 KMZ] " + shape.Name + ": " + made + " kotlu nokta oluşturuldu" + (noHeight > 0 ? ", kotu bulunamayan " + noHeight + " nokta atlandı." : "."));
+            }
+            catch (Exception ex) { ed.WriteMessage("\n[1E1 KMZ] Kotlu nokta üretilemedi: " + ex.Message); }
+        }
+
+        private static double? Elevation(KmzTerrainElevationMode mode, Point3d p, Autodesk.Civil.DatabaseServices.Surface surface, KmzTerrainHgtSampler hgt, _valmeTia.DonusumModulu.CoordinateSystems.CoordinateSystemDefinition cs)
+        {
+            if (mode == KmzTerrainElevationMode.KmlAbsolute) return p.Z;
+            if (mode == KmzTerrainElevationMode.CivilSurface)
+            {
+                try { return surface.FindElevationAtXY(p.X, p.Y); }
+                catch { return null; }
+            }
+            double lat, lon, h;
+            _valmeTia.DonusumModulu.CoordinateSystems.TransverseMercator.Inverse(new _valmeTia.DonusumModulu.Core.CoordinatePoint(p.X, p.Y, 0), cs, out lat, out lon, out h);
+            return hgt.Elevation(lat, lon);
+        }
+    }
 }

@@ -36,6 +36,14 @@ namespace Autodesk.AutoCAD.ApplicationServices
             DatabaseServices.HostApplicationServices.WorkingDatabase = MdiActiveDocument?.Database;
         }
 
+        /// <summary>Runs the callback in the command context, here and now, as AutoCAD does between commands.</summary>
+        public System.Threading.Tasks.Task ExecuteInCommandContextAsync(Func<object, System.Threading.Tasks.Task> callback, object data)
+        {
+            var task = callback(data);
+            while (task != null && !task.IsCompleted) System.Windows.Forms.Application.DoEvents();
+            return task ?? System.Threading.Tasks.Task.CompletedTask;
+        }
+
         public Document GetDocument(DatabaseServices.Database db) => _docs.Find(d => d.Database == db);
         public IEnumerator GetEnumerator() => _docs.ToArray().GetEnumerator();
     }

@@ -23,6 +23,20 @@ namespace Autodesk.AutoCAD.EditorInput
         public void WriteMessage(string format, params object[] args)
             => StandIn.Host.Print(args == null || args.Length == 0 ? format : string.Format(format, args));
 
+        /// <summary>Runs a command with its answers (points as x,y,z) inside the current command.</summary>
+        public void Command(params object[] parameter)
+        {
+            if (parameter == null || parameter.Length == 0) return;
+            var answers = new List<string>();
+            for (int i = 1; i < parameter.Length; i++)
+            {
+                object a = parameter[i];
+                answers.Add(a is Point3d p ? string.Format(CultureInfo.InvariantCulture, "{0},{1},{2}", p.X, p.Y, p.Z)
+                    : Convert.ToString(a, CultureInfo.InvariantCulture));
+            }
+            StandIn.Host.RunWithAnswers(Convert.ToString(parameter[0], CultureInfo.InvariantCulture), answers);
+        }
+
         public void Regen() { }
         public void UpdateScreen() { }
         public void UpdateTiledViewportsFromDatabase() { }
