@@ -536,7 +536,7 @@ namespace _valmeTia.RasatModulu.TrigNivelman
             double denominator;
             // Distance weighting falls back to equal weights per leg when the usable legs have no
             // positive distance, which avoids dividing by zero.
-            if (method == TrigNivelmanDistributionMethod.DistanceRatio
+            if (method == TrigNivelmanDistributionMethod.MesafeyeOrantili
                 && usable.Sum(x => x.MeanDistance) > 0.0)
             {
                 denominator = usable.Sum(x => x.MeanDistance);
@@ -558,7 +558,7 @@ namespace _valmeTia.RasatModulu.TrigNivelman
                 }
 
                 double weight;
-                if (method == TrigNivelmanDistributionMethod.DistanceRatio
+                if (method == TrigNivelmanDistributionMethod.MesafeyeOrantili
                     && usable.Sum(x => x.MeanDistance) > 0.0)
                 {
                     weight = leg.MeanDistance;
