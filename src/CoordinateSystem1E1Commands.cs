@@ -15,6 +15,7 @@ using Autodesk.Gis.Map;
 using Autodesk.Gis.Map.Project;
 using Application = Autodesk.AutoCAD.ApplicationServices.Application;
 using Exception = System.Exception;
+using LicenseManager = _valmeTia.Class6;
 
 namespace _valmeTia
 {

@@ -213,7 +213,19 @@ namespace StandIn
                     int row = int.Parse(a[0], CultureInfo.InvariantCulture);
                     int col = int.TryParse(a[1], out var ci) ? ci : grid.Columns[a[1]].Index;
                     while (grid.AllowUserToAddRows && row >= grid.Rows.Count - 1 && grid.DataSource == null) grid.Rows.Add();
-                    grid.Rows[row].Cells[col].Value = a.Length > 2 ? (object)a[2] : null;
+                    // As a user types: the text becomes the cell's value type, then the edit ends (CellEndEdit).
+                    var cell = grid.Rows[row].Cells[col];
+                    var bound = grid.Rows[row].DataBoundItem == null || string.IsNullOrEmpty(grid.Columns[col].DataPropertyName) ? null
+                        : System.ComponentModel.TypeDescriptor.GetProperties(grid.Rows[row].DataBoundItem)[grid.Columns[col].DataPropertyName];
+                    var raw = bound != null ? bound.PropertyType : cell.ValueType ?? typeof(string);
+                    var type = Nullable.GetUnderlyingType(raw) ?? raw;
+                    object value = a.Length > 2 ? (object)a[2] : null;
+                    if (value != null && type != typeof(string) && type != typeof(object))
+                        value = type.IsEnum ? Enum.Parse(type, a[2], true) : Convert.ChangeType(a[2], type, CultureInfo.InvariantCulture);
+                    try { grid.CurrentCell = cell; } catch (InvalidOperationException) { }
+                    cell.Value = value;
+                    typeof(DataGridView).GetMethod("OnCellEndEdit", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                        .Invoke(grid, new object[] { new DataGridViewCellEventArgs(col, row) });
                     return true;
             }
             return false;

@@ -150,7 +150,7 @@ namespace _valmeTia.Moduller._1E1Akarsu.Domain.Hydraulics
         public int TekerrurYili { get; set; }
         public bool Aktif { get; set; } = true;
         public string Kaynak { get; set; } = string.Empty;
-        public int Revizyon { get; set; }
+        public string Revizyon { get; set; } = string.Empty;
         public string Notlar { get; set; } = string.Empty;
         public DateTime SonGuncellemeUtc { get; set; } = DateTime.UtcNow;
         public List<_1E1AkarsuDebiAtamasi> Debiler { get; set; } = new List<_1E1AkarsuDebiAtamasi>();

@@ -134,6 +134,10 @@ namespace _valmeTia.Moduller._1E1Akarsu.Hydraulics
             double lo = companion.Noktalar.Min(p => p.Kot) + 1e-4;
             double hi = companion.Noktalar.Max(p => p.Kot);
             double extendedHi = Math.Max(hi + 30.0, knownWse + 30.0);
+            // Both roots of the energy equation lie in this range; the subcritical one is above critical depth and
+            // the supercritical one below it, so the scan is kept to the regime's side.
+            double critical = _1E1AkarsuKritikDerinlikCozucu.KritikSuKotu(companion, q);
+            if (unknownIsUpstream) lo = Math.Max(lo, critical); else extendedHi = Math.Min(extendedHi, critical);
             Func<double,double> f = wse =>
             {
                 double ak = unknownIsUpstream ? wse : knownWse;

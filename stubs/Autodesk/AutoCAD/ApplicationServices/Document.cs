@@ -19,6 +19,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public string Name { get; }
         public Database Database { get; }
         public Editor Editor { get; }
+        public Windows.Window Window { get; } = new Windows.Window();
         public Hashtable UserData { get; } = new Hashtable();
         public DatabaseServices.TransactionManager TransactionManager => Database.TransactionManager;
         public bool IsActive => Core.Application.DocumentManager.MdiActiveDocument == this;

@@ -17,6 +17,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public TextHorizontalMode HorizontalMode { get; set; }
         public TextVerticalMode VerticalMode { get; set; }
         public AttachmentPoint Justify { get; set; }
+        public bool IsDefaultAlignment => HorizontalMode == TextHorizontalMode.TextLeft && VerticalMode == TextVerticalMode.TextBase;
         public void AdjustAlignment(Database db) { }
         protected override IEnumerable<Point3d> ExtentPoints()
         {

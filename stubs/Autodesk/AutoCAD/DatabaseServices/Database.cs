@@ -49,6 +49,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId Textstyle { get; set; }
         public ObjectId Tablestyle { get; set; }
         public string Filename { get; set; } = "Drawing1.dwg";
+        /// <summary>The drawing's identity, made when the drawing is created.</summary>
+        public string FingerprintGuid { get; } = Guid.NewGuid().ToString("B").ToUpperInvariant();
         public UnitsValue Insunits { get; set; } = UnitsValue.Meters;
 
         /// <summary>Writes the drawing to a file. The stand-in has no DWG writer: the file lists each live object

@@ -10,7 +10,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal TransactionManager(Database db) { _db = db; }
 
         public Transaction StartTransaction() { var t = new Transaction(this); Stack.Add(t); return t; }
-        public Transaction StartOpenCloseTransaction() => StartTransaction();
+        public OpenCloseTransaction StartOpenCloseTransaction() { var t = new OpenCloseTransaction(this); Stack.Add(t); return t; }
         public Transaction TopTransaction => Stack.Count == 0 ? null : Stack[Stack.Count - 1];
         public int NumberOfActiveTransactions => Stack.Count;
         public DBObject GetObject(ObjectId id, OpenMode mode) => id.GetObject(mode);

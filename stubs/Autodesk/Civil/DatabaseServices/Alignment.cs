@@ -29,6 +29,19 @@ namespace Autodesk.Civil.DatabaseServices
 
         protected override IEnumerable<Point3d> ExtentPoints() { foreach (var v in _vertices) yield return new Point3d(v.X, v.Y, 0); }
 
+        /// <summary>The point at a station and offset, with the alignment's direction there (radians from the X axis).</summary>
+        public void PointLocation(double station, double offset, double tolerance, ref double easting, ref double northing, ref double bearing)
+        {
+            PointLocation(station, offset, ref easting, ref northing);
+            double d = station - StartingStation;
+            for (int i = 1; i < _vertices.Count; i++)
+            {
+                double seg = _vertices[i].DistanceTo(_vertices[i - 1]);
+                if (d <= seg + 1e-9 || i == _vertices.Count - 1) { var v = _vertices[i] - _vertices[i - 1]; bearing = Math.Atan2(v.Y, v.X); return; }
+                d -= seg;
+            }
+        }
+
         public void PointLocation(double station, double offset, ref double easting, ref double northing)
         {
             if (station < StartingStation - 1e-6 || station > EndingStation + 1e-6) throw new Autodesk.AutoCAD.Runtime.Exception(ErrorStatus.InvalidInput, "eInvalidInput: station out of range");

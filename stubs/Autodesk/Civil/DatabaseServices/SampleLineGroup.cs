@@ -1,0 +1,24 @@
+// Stand-in for Civil 3D's SampleLineGroup: the sample lines of an alignment and the surfaces they sample.
+using System.Collections.Generic;
+using Autodesk.AutoCAD.DatabaseServices;
+
+namespace Autodesk.Civil.DatabaseServices
+{
+    public class SampleLineGroup : Entity
+    {
+        internal readonly ObjectIdCollection SampleLines = new ObjectIdCollection();
+        public ObjectId ParentAlignmentId { get; private set; }
+        /// <summary>The surfaces whose sections the group samples (its section sources).</summary>
+        public List<ObjectId> SectionSourceIds { get; } = new List<ObjectId>();
+
+        public static ObjectId Create(string groupName, ObjectId alignmentId)
+        {
+            var db = alignmentId.Database;
+            var g = new SampleLineGroup { Name = groupName, ParentAlignmentId = alignmentId };
+            var ms = (BlockTableRecord)db.CurrentSpaceId.GetObject(OpenMode.ForWrite);
+            return ms.AppendEntity(g);
+        }
+
+        public ObjectIdCollection GetSampleLineIds() => new ObjectIdCollection(SampleLines.ToArray());
+    }
+}
