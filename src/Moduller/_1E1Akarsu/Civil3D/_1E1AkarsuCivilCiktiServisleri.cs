@@ -29,10 +29,8 @@ namespace _valmeTia.Moduller._1E1Akarsu.Civil3D
                     tr.AddNewlyCreatedDBObject(p, true);
                 }
                 if (ids.Count == 0) throw new InvalidOperationException("Profil için en az iki kesit sonucu gerekir.");
-                var pv = new ProfileView(eksen.Name + " - 1E1 Akarsu WSE", d.EksenId, konum);
-                ms.AppendEntity(pv);
-                tr.AddNewlyCreatedDBObject(pv, true);
                 tr.Commit();
+                ProfileView.Create(d.EksenId, konum, eksen.Name + " - 1E1 Akarsu WSE", ObjectId.Null, ObjectId.Null);
             }
             return ids;
         }

@@ -23,20 +23,8 @@ namespace Autodesk.AutoCAD.EditorInput
         public void WriteMessage(string format, params object[] args)
             => StandIn.Host.Print(args == null || args.Length == 0 ? format : string.Format(format, args));
 
-        /// <summary>Runs a command with its answers (points as x,y,z) inside the current command.</summary>
-        public void Command(params object[] parameter)
-        {
-            if (parameter == null || parameter.Length == 0) return;
-            var answers = new List<string>();
-            for (int i = 1; i < parameter.Length; i++)
-            {
-                object a = parameter[i];
-                answers.Add(a is Point3d p ? string.Format(CultureInfo.InvariantCulture, "{0},{1},{2}", p.X, p.Y, p.Z)
-                    : Convert.ToString(a, CultureInfo.InvariantCulture));
-            }
-            StandIn.Host.RunWithAnswers(Convert.ToString(parameter[0], CultureInfo.InvariantCulture), answers);
-        }
-
+        /// <summary>Runs a command synchronously; the values after its name answer its prompts.</summary>
+        public void Command(params object[] parameter) { if (parameter != null && parameter.Length > 0) StandIn.Host.RunNested(parameter); }
         public void Regen() { }
         public void UpdateScreen() { }
         public void UpdateTiledViewportsFromDatabase() { }
@@ -83,6 +71,14 @@ namespace Autodesk.AutoCAD.EditorInput
                 if (options.AllowArbitraryInput) return new PromptPointResult(PromptStatus.Keyword, line.Trim(), Point3d.Origin);
                 WriteLine("Invalid point.");
             }
+        }
+
+        /// <summary>One sample with the next typed point (a click there); Esc or Enter cancels the drag.</summary>
+        public PromptResult Drag(Jig jig)
+        {
+            if (jig.Sample(new JigPrompts(this)) == SamplerStatus.Cancel) return new PromptResult(PromptStatus.Cancel, null);
+            jig.Draw();
+            return new PromptResult(PromptStatus.OK, null);
         }
 
         public PromptPointResult GetCorner(string message, Point3d basePoint) => GetPoint(new PromptCornerOptions(message, basePoint));
