@@ -17,6 +17,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public List<string> Operations { get; private set; } = new List<string>();
         public Solid3dMassProperties MassProperties => new Solid3dMassProperties(_volume, Centroid());
         public bool IsNull => _points.Count == 0;
+        /// <summary>The points the solid was made from (the stand-in faceter meshes their hull).</summary>
+        internal IReadOnlyList<Point3d> DefiningPoints => _points;
 
         private Point3d Centroid()
         {
