@@ -49,8 +49,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId Textstyle { get; set; }
         public ObjectId Tablestyle { get; set; }
         public string Filename { get; set; } = "Drawing1.dwg";
-        /// <summary>An identity of this drawing that stays the same for its lifetime.</summary>
-        public string FingerprintGuid { get; } = "{" + System.Guid.NewGuid().ToString().ToUpperInvariant() + "}";
+        /// <summary>The drawing's identity, made when the drawing is created.</summary>
+        public string FingerprintGuid { get; } = Guid.NewGuid().ToString("B").ToUpperInvariant();
         public UnitsValue Insunits { get; set; } = UnitsValue.Meters;
 
         /// <summary>Copies the entities into the owner block (each object's Clone gives its own deep copy).</summary>
