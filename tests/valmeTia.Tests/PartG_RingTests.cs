@@ -103,10 +103,10 @@ namespace valmeTia.Tests
             using (var tr = db.TransactionManager.StartTransaction())
             {
                 // The rod error was removed from the source COGO point.
-                var corrected = civil.CogoPoints.Cast<ObjectId>().Select(id => (CogoPoint)tr.GetObject(id, OpenMode.ForRead))
+                var corrected = civil.CogoPoints.Cast<ObjectId>().Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<CogoPoint>()
                     .Single(p => Math.Abs(p.Easting - 5020.008) < 1e-6);
                 Assert.Equal(100.5 + 3 * Math.Sin(75 * Math.PI / 180), corrected.Elevation, 6);
-                var upper = civil.GetSurfaceIds().Cast<ObjectId>().Select(id => (TinSurface)tr.GetObject(id, OpenMode.ForRead))
+                var upper = civil.GetSurfaceIds().Cast<ObjectId>().Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<TinSurface>()
                     .Single(t => t.Name == "RINGICI_UST_RING-5000");
                 // Above the ring centre of section 1 the upper surface runs on the chord of its two top points (75° and 105°).
                 Assert.Equal(100.5 + 3 * Math.Sin(75 * Math.PI / 180), upper.FindElevationAtXY(5010.022, 499.8), 3);
