@@ -90,5 +90,27 @@ namespace valmeTia.Tests
             Assert.Equal(111.0, view.ElevationMax, 6);
             Assert.Equal(1000.0, view.StationEnd, 6);
         }
+    
+        [Fact]
+        public void RouteEditorTurnsAPolylineIntoAnAlignmentAndFitsACurveAtAPI()
+        {
+            foreach (ObjectId id in CivilApplication.ActiveDocument.GetAlignmentIds().Cast<ObjectId>().ToList()) id.GetObject(OpenMode.ForWrite).Erase();
+            string pl = HostSession.Type("PLINE", "0,0", "100,0", "100,100", "");
+            string handle = pl.Substring(pl.IndexOf("handle=") + 7).Trim();
+            HostSession.Type("1E1_GUZERGAH_EDITORU", "set txtAd G1", "click Polyline Objesinden Güzergah", handle, "select lstGuzergahlar 0",
+                "cell someTablosu 1 3 20", "click Değişikliği UYGULA", "close");
+            var a = (Alignment)CivilApplication.ActiveDocument.GetAlignmentIds()[0].GetObject(OpenMode.ForRead);
+            Assert.Equal("G1", a.Name);
+            // Tangents of 20 m each side of the 90° PI and a quarter circle of R 20 between them.
+            Assert.Equal(160 + 10 * System.Math.PI, a.Length, 6);
+            double x = 0, y = 0;
+            a.PointLocation(80 + 5 * System.Math.PI, 0, ref x, ref y);
+            Assert.Equal(80 + 20 * System.Math.Sqrt(0.5), x, 6);
+            Assert.Equal(20 - 20 * System.Math.Sqrt(0.5), y, 6);
+            double station = 0, offset = 0;
+            a.StationOffset(110, 60, ref station, ref offset);
+            Assert.Equal(80 + 10 * System.Math.PI + 40, station, 6);
+            Assert.Equal(10, offset, 6);
+        }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for Civil 3D's Alignment: a horizontal path of straight legs through plan vertices, stations counted
+// Stand-in for Civil 3D's Alignment: a horizontal path of lines and circular arcs, stations counted
 // from StartingStation. PointLocation and StationOffset are computed from that geometry (offset positive to the
 // right). Its profiles are the Profile objects whose AlignmentId is this alignment.
 using System;
@@ -11,40 +11,68 @@ namespace Autodesk.Civil.DatabaseServices
 {
     public class Alignment : Entity
     {
-        private readonly List<Point2d> _vertices = new List<Point2d>();
+        /// <summary>The horizontal geometry: lines and circular arcs end to end.</summary>
+        internal readonly List<AlignmentLeg> Legs = new List<AlignmentLeg>();
 
         public Alignment() { }
         public Alignment(string name, IEnumerable<Point2d> vertices, double startingStation)
         {
-            Name = name; _vertices.AddRange(vertices); StartingStation = startingStation;
+            Name = name; StartingStation = startingStation;
+            var v = new List<Point2d>(vertices);
+            for (int i = 1; i < v.Count; i++) Legs.Add(AlignmentLeg.Line(v[i - 1], v[i]));
         }
 
-        public string Name { get; set; }
+        public new string Name { get; set; }
         public double StartingStation { get; private set; }
-        public double Length
-        {
-            get { double l = 0; for (int i = 1; i < _vertices.Count; i++) l += _vertices[i].DistanceTo(_vertices[i - 1]); return l; }
-        }
+        public double Length { get { double l = 0; foreach (var g in Legs) l += g.Length; return l; } }
         public double EndingStation => StartingStation + Length;
+        public ObjectId LabelSetId { get; set; }
+        public ObjectId SiteId { get; set; }
+        public double DesignSpeed { get; set; }
+        public AlignmentType AlignmentType { get; set; } = AlignmentType.Centerline;
 
-        protected override IEnumerable<Point3d> ExtentPoints() { foreach (var v in _vertices) yield return new Point3d(v.X, v.Y, 0); }
+        /// <summary>Creates an alignment from a polyline's segments (bulges become arcs) in the drawing's model space.</summary>
+        public static ObjectId Create(Autodesk.Civil.ApplicationServices.CivilDocument document, PolylineOptions plineOptions, string alignmentName, ObjectId siteId, ObjectId layerId, ObjectId styleId, ObjectId labelSetId)
+        {
+            var pl = (Polyline)plineOptions.PlineId.GetObject(OpenMode.ForRead);
+            var db = pl.Database;
+            var alignment = new Alignment { Name = alignmentName, StyleId = styleId, LabelSetId = labelSetId, SiteId = siteId };
+            int n = pl.NumberOfVertices, segs = pl.Closed ? n : n - 1;
+            for (int i = 0; i < segs; i++)
+            {
+                var a = pl.GetPoint2dAt(i); var b = pl.GetPoint2dAt((i + 1) % n);
+                double bulge = pl.GetBulgeAt(i);
+                alignment.Legs.Add(bulge == 0 ? AlignmentLeg.Line(a, b) : AlignmentLeg.ArcByBulge(a, b, bulge));
+            }
+            if (!layerId.IsNull) alignment.LayerId = layerId;
+            var ms = (BlockTableRecord)((BlockTable)db.BlockTableId.GetObject(OpenMode.ForRead))[BlockTableRecord.ModelSpace].GetObject(OpenMode.ForWrite);
+            var id = ms.AppendEntity(alignment);
+            db.TransactionManager.AddNewlyCreatedDBObject(alignment, true);
+            if (plineOptions.EraseExistingEntities) pl.Erase();
+            return id;
+        }
+
+        protected override IEnumerable<Point3d> ExtentPoints()
+        {
+            foreach (var g in Legs) for (int k = 0; k <= 8; k++) { var p = g.PointAt(g.Length * k / 8); yield return new Point3d(p.X, p.Y, 0); }
+        }
 
         public void PointLocation(double station, double offset, ref double easting, ref double northing)
         {
             if (station < StartingStation - 1e-6 || station > EndingStation + 1e-6) throw new Autodesk.AutoCAD.Runtime.Exception(ErrorStatus.InvalidInput, "eInvalidInput: station out of range");
             double d = station - StartingStation;
-            for (int i = 1; i < _vertices.Count; i++)
+            for (int i = 0; i < Legs.Count; i++)
             {
-                double seg = _vertices[i].DistanceTo(_vertices[i - 1]);
-                if (d <= seg + 1e-9 || i == _vertices.Count - 1)
+                var g = Legs[i];
+                if (d <= g.Length + 1e-9 || i == Legs.Count - 1)
                 {
-                    var dir = (_vertices[i] - _vertices[i - 1]).GetNormal();
-                    var p = _vertices[i - 1] + dir * Math.Min(d, seg);
+                    double t = Math.Max(0, Math.Min(d, g.Length));
+                    var p = g.PointAt(t); var dir = g.DirectionAt(t);
                     easting = p.X + dir.Y * offset;
                     northing = p.Y - dir.X * offset;
                     return;
                 }
-                d -= seg;
+                d -= g.Length;
             }
         }
 
@@ -52,19 +80,17 @@ namespace Autodesk.Civil.DatabaseServices
         {
             double best = double.MaxValue, run = 0;
             var q = new Point2d(easting, northing);
-            for (int i = 1; i < _vertices.Count; i++)
+            foreach (var g in Legs)
             {
-                var a = _vertices[i - 1]; var ab = _vertices[i] - a; double len = ab.Length;
-                double t = len <= 0 ? 0 : Math.Max(0, Math.Min(len, (q - a).DotProduct(ab) / len));
-                var dir = len <= 0 ? new Vector2d(1, 0) : ab * (1 / len);
-                var foot = a + dir * t;
+                double t = g.Project(q);
+                var foot = g.PointAt(t); var dir = g.DirectionAt(t);
                 double dist = foot.DistanceTo(q);
                 if (dist < best)
                 {
                     best = dist; station = StartingStation + run + t;
                     offset = (q - foot).DotProduct(new Vector2d(dir.Y, -dir.X));
                 }
-                run += len;
+                run += g.Length;
             }
         }
 
@@ -73,22 +99,8 @@ namespace Autodesk.Civil.DatabaseServices
         public double GetCrossSlopeAtStation(double station, SuperelevationCrossSegmentType segment, bool addCriticalStation)
             => SuperelevationCriticalStations.SlopeAt(station, segment);
 
-        /// <summary>The alignment's entities: one line a leg between plan vertices.</summary>
-        public AlignmentEntityCollection Entities
-        {
-            get
-            {
-                var list = new List<AlignmentEntity>();
-                double run = StartingStation;
-                for (int i = 1; i < _vertices.Count; i++)
-                {
-                    double len = _vertices[i].DistanceTo(_vertices[i - 1]);
-                    list.Add(new AlignmentLine(i, _vertices[i - 1], _vertices[i], run));
-                    run += len;
-                }
-                return new AlignmentEntityCollection(list);
-            }
-        }
+        /// <summary>The alignment's entities: one line or arc a leg.</summary>
+        public AlignmentEntityCollection Entities => new AlignmentEntityCollection(this);
 
         public ObjectIdCollection GetProfileIds()
         {
@@ -99,4 +111,6 @@ namespace Autodesk.Civil.DatabaseServices
             return ids;
         }
     }
+
+    public enum AlignmentType { Centerline = 1, Offset = 2, CurbReturn = 3, Rail = 4, Miscellaneous = 5 }
 }
