@@ -62,11 +62,10 @@ namespace Autodesk.Civil.DatabaseServices
         {
             PointLocation(station, offset, ref easting, ref northing);
             double d = station - StartingStation;
-            for (int i = 1; i < _vertices.Count; i++)
+            for (int i = 0; i < Legs.Count; i++)
             {
-                double seg = _vertices[i].DistanceTo(_vertices[i - 1]);
-                if (d <= seg + 1e-9 || i == _vertices.Count - 1) { var v = _vertices[i] - _vertices[i - 1]; bearing = Math.Atan2(v.Y, v.X); return; }
-                d -= seg;
+                if (d <= Legs[i].Length + 1e-9 || i == Legs.Count - 1) { var v = Legs[i].DirectionAt(Math.Max(0, Math.Min(d, Legs[i].Length))); bearing = Math.Atan2(v.Y, v.X); return; }
+                d -= Legs[i].Length;
             }
         }
 
