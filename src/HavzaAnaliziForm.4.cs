@@ -266,7 +266,7 @@ namespace _valmeTia
                 UpdateTopographicFullProgress(0, "İptal edildi");
                 SetTopographicStatus("Tüm yüzey drenaj analizi kullanıcı tarafından iptal edildi.", true);
             }
-            catch (Exception ex)
+            catch (System.Exception ex)
             {
                 UpdateTopographicFullProgress(0, "Hata");
                 SetTopographicStatus("Tüm yüzey analizi tamamlanamadı: " + ex.Message, true);
@@ -322,7 +322,7 @@ namespace _valmeTia
                     }
                     SetTopographicStatus("Topoğrafik sonuçlar CSV dosyasına kaydedildi.", false);
                 }
-                catch (Exception ex)
+                catch (System.Exception ex)
                 {
                     SetTopographicStatus("CSV kaydedilemedi: " + ex.Message, true);
                 }
@@ -396,7 +396,7 @@ namespace _valmeTia
                 int selectedCount = _topographicGridResult.InfrastructureSuggestions.Count(item => item.Selected);
                 SetTopographicStatus(selectedCount + " altyapı ön güzergâhı ayrı öneri katmanlarında çizildi. Boru çapı ve akar kotu için hidrolik tasarım yapılmalıdır.", false);
             }
-            catch (Exception ex)
+            catch (System.Exception ex)
             {
                 SetTopographicStatus("Altyapı ön güzergâhı oluşturulamadı: " + ex.Message, true);
                 MessageBox.Show(this, ex.Message, "Havzaya Uygun Altyapı Önerisi",

@@ -8,7 +8,6 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
-using MapApp = Autodesk.Gis.Map.ApplicationServices.Application;
 
 namespace _valmeTia
 {
@@ -227,12 +226,12 @@ namespace _valmeTia
                 // Analysis stays disabled until a curve is picked and at least one analysis record
                 // holds a drawn STREAM item.
                 _btnAnalyzeIntersections.Enabled = _intersectionSourceIds.Count > 0 && _hydrologyAnalyses.Any((HydrologyAnalysisRecord record) => record.Items.Any((HydrologyDrawingItem item) => string.Equals(item.Type, "STREAM", StringComparison.OrdinalIgnoreCase)));
-                // Earlier results are cleared because they belong to the previous pick, while
-                // their markers stay in the drawing.
-                ClearIntersectionResults(eraseMarkers: false);
+                // Earlier results and their markers are cleared because they belong to the
+                // previous pick; the new pick is kept.
+                ClearIntersectionResults(clearSources: false);
                 SetTopographicStatus(_intersectionSourceIds.Count + " kesişim objesi seçildi.", false);
             }
-            catch (Exception ex)
+            catch (System.Exception ex)
             {
                 SetTopographicStatus("Kesişim objeleri seçilemedi: " + ex.Message, true);
             }
@@ -277,7 +276,7 @@ namespace _valmeTia
                 return;
             }
 
-            ClearIntersectionResults(eraseMarkers: false);
+            ClearIntersectionResults(clearSources: false);
             try
             {
                 using (_document.LockDocument())
@@ -382,7 +381,7 @@ namespace _valmeTia
                 // A run that finds no crossings is reported as an error-style status.
                 SetTopographicStatus(_intersectionResults.Count + " su yolu kesişimi bulundu. Sonuçlar olası menfez noktalarıdır.", _intersectionResults.Count == 0);
             }
-            catch (Exception ex)
+            catch (System.Exception ex)
             {
                 SetTopographicStatus("Kesişim analizi tamamlanamadı: " + ex.Message, true);
             }

@@ -321,7 +321,7 @@ namespace _valmeTia
             {
                 Dock = DockStyle.Fill,
                 AutoEllipsis = true,
-                ForeColor = Color.DimGray,
+                ForeColor = System.Drawing.Color.DimGray,
                 Text = "Akış yönü: yüksek akar kotundan düşük akar kotuna; kot okunamazsa kayıtlı hat yönü kullanılır. Alanlar, çizim birimi metre kabul edilerek m² hesaplanır.",
                 TextAlign = ContentAlignment.MiddleLeft
             };
@@ -334,8 +334,8 @@ namespace _valmeTia
             {
                 Dock = DockStyle.Fill,
                 BorderStyle = BorderStyle.FixedSingle,
-                BackColor = Color.FromArgb(245, 248, 252),
-                ForeColor = Color.FromArgb(35, 70, 110),
+                BackColor = System.Drawing.Color.FromArgb(245, 248, 252),
+                ForeColor = System.Drawing.Color.FromArgb(35, 70, 110),
                 Text = "Önce çıkış bacasını seçin.",
                 TextAlign = ContentAlignment.MiddleLeft,
                 Padding = new Padding(8, 0, 0, 0),

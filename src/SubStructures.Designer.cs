@@ -81,6 +81,7 @@ namespace _valmeTia
             this.listBox1.SelectedIndexChanged += listBox1_SelectedIndexChanged;
             this.button5.Click += button5_Click;
             this.button8.Click += button8_Click;
+            this.button9.Click += button9_Click;
             this.button10.Click += button10_Click;
             this.button16.Click += button16_Click;
             this.button17.Click += button17_Click;

@@ -158,6 +158,7 @@ namespace Autodesk.AutoCAD.EditorInput
         public bool SinglePickInSpace { get; set; }
         public bool AllowDuplicates { get; set; }
         public bool RejectObjectsOnLockedLayers { get; set; }
+        public bool RejectObjectsFromNonCurrentSpace { get; set; }
         public KeywordCollection Keywords { get; } = new KeywordCollection();
     }
 }

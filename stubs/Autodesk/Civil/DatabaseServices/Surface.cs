@@ -18,7 +18,8 @@ namespace Autodesk.Civil.DatabaseServices
         }
 
         public SurfaceOperationCollection Operations { get; private set; }
-        public SurfaceAnalysis Analysis { get; private set; } = new SurfaceAnalysis();
+        private SurfaceAnalysis _analysis = new SurfaceAnalysis();
+        public SurfaceAnalysis Analysis { get { _analysis.Owner = this; return _analysis; } private set => _analysis = value; }
         public SurfaceDefinitionBoundaries BoundariesDefinition { get; private set; }
 
         /// <summary>A copy with its own definition (the operations are shared values, the list is its own).</summary>
@@ -157,7 +158,7 @@ namespace Autodesk.Civil.DatabaseServices
             return pl;
         }
 
-        private ObjectId AddToSpace(Autodesk.AutoCAD.DatabaseServices.Entity e)
+        internal ObjectId AddToSpace(Autodesk.AutoCAD.DatabaseServices.Entity e)
         {
             var db = Database ?? HostApplicationServices.WorkingDatabase;
             var ms = (BlockTableRecord)db.CurrentSpaceId.GetObject(OpenMode.ForWrite);

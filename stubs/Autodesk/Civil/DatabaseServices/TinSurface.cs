@@ -65,6 +65,15 @@ namespace Autodesk.Civil.DatabaseServices
             return new TinSurfaceVertex(this, m, best);
         }
 
+        /// <summary>The slope (rise over run) of the triangle under the point.</summary>
+        public double FindSlopeAtXY(double x, double y)
+        {
+            var t = FindTriangleAtXY(x, y);
+            Vector3d n = (t.Vertex2.Location - t.Vertex1.Location).CrossProduct(t.Vertex3.Location - t.Vertex1.Location);
+            if (System.Math.Abs(n.Z) < 1e-12) return double.PositiveInfinity;
+            return System.Math.Sqrt(n.X * n.X + n.Y * n.Y) / System.Math.Abs(n.Z);
+        }
+
         public TinSurfaceTriangle FindTriangleAtXY(double x, double y)
         {
             double z;
