@@ -56,24 +56,27 @@ namespace _valmeTia
                     heap.Push(nb, filled[nb]);
                 }
             }
-            if (!o.FillDepressions)
+            // Each cell drains down the steepest slope (D8): over the filled surface when depressions are filled (flats keep
+            // the flood route; a fill deeper than the allowed maximum stays a sink), over the real surface otherwise (pits are sinks).
+            double[] routed = o.FillDepressions ? filled : m.Elevation;
+            var d8 = new int[n];
+            for (int c = 0; c < n; c++)
             {
-                // Without filling, a cell with a lower neighbour drains down the steepest slope; only pits keep the flood route.
-                for (int c = 0; c < n; c++)
+                d8[c] = -1;
+                if (!m.Valid[c]) continue;
+                double drop = 0;
+                for (int k = 0; k < 8; k++)
                 {
-                    if (!m.Valid[c]) continue;
-                    int best = -1; double drop = 0;
-                    for (int k = 0; k < 8; k++)
-                    {
-                        int nb = Index(m, c, k);
-                        if (nb < 0 || !m.Valid[nb]) continue;
-                        double d = (m.Elevation[c] - m.Elevation[nb]) / (k % 2 == 0 ? 1.0 : Math.Sqrt(2));
-                        if (d > drop) { drop = d; best = nb; }
-                    }
-                    if (best >= 0 && (receiver[c] < 0 || o.MaximumFillDepth <= 0 || filled[c] - m.Elevation[c] <= 1e-6)) receiver[c] = best;
+                    int nb = Index(m, c, k);
+                    if (nb < 0 || !m.Valid[nb]) continue;
+                    double d = (routed[c] - routed[nb]) / (k % 2 == 0 ? 1.0 : Math.Sqrt(2));
+                    if (d > drop + 1e-12) { drop = d; d8[c] = nb; }
                 }
-                order = TopologicalOrder(m, receiver);
+                if (d8[c] < 0 && o.FillDepressions) d8[c] = receiver[c];
+                if (o.FillDepressions && o.MaximumFillDepth > 0 && filled[c] - m.Elevation[c] > o.MaximumFillDepth) d8[c] = -1;
             }
+            receiver = d8;
+            order = TopologicalOrder(m, receiver);
 
             progress?.Invoke(45, "Akış birikimi");
             var acc = new double[n];

@@ -296,20 +296,20 @@ namespace _valmeTia
                 Database db = _document.Database;
                 // The layers and the registered application must exist before any entity is put on
                 // those layers or given xdata.
-                EnsureDrawingLayer(transaction, db, "PELNEVIO_ANA_HAVZA");
-                EnsureDrawingLayer(transaction, db, "PELNEVIO_HAVZA");
-                EnsureDrawingLayer(transaction, db, "PELNEVIO_ALT_HAVZA");
-                EnsureDrawingLayer(transaction, db, "PELNEVIO_ANA_SUYOLU");
-                EnsureDrawingLayer(transaction, db, "PELNEVIO_SUYOLU");
-                EnsureDrawingLayer(transaction, db, "PELNEVIO_ALT_SUYOLU");
-                EnsureDrawingLayer(transaction, db, "PELNEVIO_AKIS_YON_OKU");
-                EnsureDrawingLayer(transaction, db, "PELNEVIO_SUYOLU_KESISIM");
-                EnsureDrawingLayer(transaction, db, "PELNEVIO_GOLLENME");
-                EnsureDrawingLayer(transaction, db, "PELNEVIO_GOLLENME_DOLGU");
-                EnsureDrawingLayer(transaction, db, "PELNEVIO_GOLLENME_DUSUK_NOKTA");
-                EnsureDrawingLayer(transaction, db, "PELNEVIO_GOLLENME_TASMA");
-                EnsureDrawingLayer(transaction, db, "PELNEVIO_GOLLENME_TASMA_YOLU");
-                EnsureRegisteredApplication(transaction, db, "PELNEVIO_HYDROLOGY");
+                EnsureDrawingLayer(transaction, db, "1E1_ANA_HAVZA");
+                EnsureDrawingLayer(transaction, db, "1E1_HAVZA");
+                EnsureDrawingLayer(transaction, db, "1E1_ALT_HAVZA");
+                EnsureDrawingLayer(transaction, db, "1E1_ANA_SUYOLU");
+                EnsureDrawingLayer(transaction, db, "1E1_SUYOLU");
+                EnsureDrawingLayer(transaction, db, "1E1_ALT_SUYOLU");
+                EnsureDrawingLayer(transaction, db, "1E1_AKIS_YON_OKU");
+                EnsureDrawingLayer(transaction, db, "1E1_SUYOLU_KESISIM");
+                EnsureDrawingLayer(transaction, db, "1E1_GOLLENME");
+                EnsureDrawingLayer(transaction, db, "1E1_GOLLENME_DOLGU");
+                EnsureDrawingLayer(transaction, db, "1E1_GOLLENME_DUSUK_NOKTA");
+                EnsureDrawingLayer(transaction, db, "1E1_GOLLENME_TASMA");
+                EnsureDrawingLayer(transaction, db, "1E1_GOLLENME_TASMA_YOLU");
+                EnsureRegisteredApplication(transaction, db, "1E1_HYDROLOGY");
                 ObjectId arrowBlockId = ObjectId.Null;
                 // The arrow block is only needed when streams and flow arrows are both drawn, so
                 // it is left as ObjectId.Null otherwise.
@@ -510,7 +510,7 @@ namespace _valmeTia
 
                             Polyline boundary = new Polyline(loop.Count);
                             boundary.SetDatabaseDefaults();
-                            boundary.Layer = "PELNEVIO_GOLLENME";
+                            boundary.Layer = "1E1_GOLLENME";
                             boundary.ColorIndex = 151;
                             // Line widths scale with the cell size but have a floor. For example,
                             // a 0.5 cell gives a 0.0125 width here, which is raised to 0.02.
@@ -558,7 +558,7 @@ namespace _valmeTia
                         double markerSize = Math.Max(model.CellSize * 0.35, 0.25);
                         ObjectIdCollection cross = CreateCrossMarker(
                             modelSpace, transaction, depression.LowPoint,
-                            markerSize, "PELNEVIO_GOLLENME_DUSUK_NOKTA", 1,
+                            markerSize, "1E1_GOLLENME_DUSUK_NOKTA", 1,
                             CreatePondingXData(
                                 depression, analysisKey, analysisName,
                                 "PONDING_LOW"));
@@ -572,7 +572,7 @@ namespace _valmeTia
                         // markerSize away along each axis. It sits at the spill elevation.
                         Polyline spill = new Polyline(4);
                         spill.SetDatabaseDefaults();
-                        spill.Layer = "PELNEVIO_GOLLENME_TASMA";
+                        spill.Layer = "1E1_GOLLENME_TASMA";
                         spill.ColorIndex = 2;
                         spill.Elevation = depression.SpillPoint.Z;
                         spill.AddVertexAt(
@@ -617,7 +617,7 @@ namespace _valmeTia
                             Polyline path = new Polyline(
                                 depression.OverflowPathCells.Count);
                             path.SetDatabaseDefaults();
-                            path.Layer = "PELNEVIO_GOLLENME_TASMA_YOLU";
+                            path.Layer = "1E1_GOLLENME_TASMA_YOLU";
                             path.ColorIndex = 4;
                             path.ConstantWidth = Math.Max(
                                 model.CellSize * 0.018d, 0.01d);

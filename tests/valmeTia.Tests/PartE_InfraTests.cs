@@ -53,5 +53,50 @@ namespace valmeTia.Tests
             }
             finally { form.Close(); }
         }
+    
+        /// <summary>A valley: the ground falls 0.1 per metre towards x = 50 and 0.05 per metre towards y = 0.</summary>
+        private static string[] ValleyTin(string name)
+        {
+            var lines = new List<string> { "TINSURFACE", name };
+            for (int x = 0; x <= 100; x += 10)
+                for (int y = 0; y <= 100; y += 10)
+                    lines.Add(x + "," + y + "," + (100 + 0.05 * y + 0.1 * Math.Abs(x - 50)).ToString(System.Globalization.CultureInfo.InvariantCulture));
+            lines.Add("");
+            return lines.ToArray();
+        }
+
+        private static HavzaAnaliziForm OpenCatchmentWindow(SubStructures palette)
+        {
+            HostSession.Type("click button9");
+            return System.Windows.Forms.Application.OpenForms.OfType<HavzaAnaliziForm>().Single();
+        }
+
+        [Fact]
+        public void FullSurfaceDrainageFindsTheValleyStreamAndListsTheAnalysis()
+        {
+            HostSession.Type(ValleyTin("Vadi"));
+            var palette = OpenPalette();
+            try
+            {
+                var window = OpenCatchmentWindow(palette);
+                string output = HostSession.Type("click TÜM YÜZEYİ ANALİZ ET", "controls");
+                Assert.Contains("TIN kapsaması %100.00", output);
+                using (var tr = Db.TransactionManager.StartTransaction())
+                {
+                    var ms = (BlockTableRecord)tr.GetObject(Db.CurrentSpaceId, OpenMode.ForRead);
+                    var streams = ms.Cast<ObjectId>().Select(id => tr.GetObject(id, OpenMode.ForRead) as Entity)
+                        .Where(e => e != null && e.Layer.EndsWith("SUYOLU") && e.GetXDataForApplication("1E1_HYDROLOGY") != null).ToList();
+                    Assert.NotEmpty(streams);
+                    // The largest stream runs down the valley floor (x = 50) to the low edge (y = 0).
+                    var main = streams.OfType<Curve>().OrderByDescending(c => c.GetDistanceAtParameter(c.EndParam)).First();
+                    Assert.InRange(main.EndPoint.X, 45, 55);
+                    Assert.InRange(main.EndPoint.Y, 0, 2);
+                }
+                var tree = StandIn.FormDriver.AllControls(window).OfType<TreeView>().Single();
+                Assert.Single(tree.Nodes);
+                window.Close();
+            }
+            finally { palette.Close(); }
+        }
     }
 }
