@@ -9,7 +9,6 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Runtime;
 using Autodesk.AutoCAD.Internal;
-using Autodesk.AutoCAD.Internal.PropertyInspector;
 using Application = Autodesk.AutoCAD.ApplicationServices.Application;
 using Autodesk.Civil.ApplicationServices;
 using Autodesk.Civil.DatabaseServices;

@@ -146,7 +146,7 @@ namespace _valmeTia
                 string[] lines = File.ReadAllLines(entry);
                 if (lines.Length < 2 || !string.Equals(lines[0], fileName, StringComparison.OrdinalIgnoreCase) ||
                     !string.Equals(lines[1].Trim(), contentRevision.Trim(), StringComparison.OrdinalIgnoreCase)) return false;
-                string cached = Path.Combine(folder, Path.GetFileName(fileName));
+                string cached = Path.Combine(folder, Path.GetFileName(lines[0]));
                 if (!File.Exists(cached)) return false;
                 path = cached;
                 return true;

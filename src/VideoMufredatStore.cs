@@ -2,13 +2,14 @@ using System;
 using System.IO;
 using System.Text;
 using System.Threading.Tasks;
-using System.Web.Script.Serialization;
+using System.Linq;
 
 namespace _valmeTia
 {
     /// <summary>
     /// The video curriculum file (categories, playlist links, S/P/F permissions) that the curriculum editor
-    /// writes and the video palette plays from: JSON in %AppData%\zennorel.NET\Video\VideoMufredat.json.
+    /// writes and the video palette plays from: %AppData%\zennorel.NET\Video\VideoMufredat.txt, a "Surum=" line,
+    /// then one tab-separated line per category in display order: Aktif, Ad, PlaylistUrl, Aciklama, S, P, F (1/0).
     /// </summary>
     internal static class VideoMufredatStore
     {
@@ -17,7 +18,7 @@ namespace _valmeTia
             get
             {
                 return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-                    "zennorel.NET", "Video", "VideoMufredat.json");
+                    "zennorel.NET", "Video", "VideoMufredat.txt");
             }
         }
 
@@ -29,9 +30,19 @@ namespace _valmeTia
         {
             string path = UserConfigPath;
             if (!File.Exists(path)) return new VideoMufredatConfig();
-            var config = new JavaScriptSerializer().Deserialize<VideoMufredatConfig>(File.ReadAllText(path, Encoding.UTF8));
-            if (config == null) return new VideoMufredatConfig();
-            if (config.Kategoriler == null) config.Kategoriler = new System.Collections.Generic.List<VideoMufredatKategori>();
+            var config = new VideoMufredatConfig();
+            foreach (string line in File.ReadAllLines(path, Encoding.UTF8))
+            {
+                if (line.StartsWith("Surum=", StringComparison.Ordinal)) { config.Surum = int.Parse(line.Substring(6)); continue; }
+                if (line.Trim().Length == 0) continue;
+                string[] f = line.Split('\t');
+                if (f.Length < 7) throw new InvalidDataException("Müfredat satırı eksik: " + line);
+                config.Kategoriler.Add(new VideoMufredatKategori
+                {
+                    Aktif = f[0] == "1", Ad = f[1], PlaylistUrl = f[2], Aciklama = f[3],
+                    IzinStandart = f[4] == "1", IzinPremium = f[5] == "1", IzinFull = f[6] == "1"
+                });
+            }
             return config;
         }
 
@@ -42,7 +53,11 @@ namespace _valmeTia
             string path = UserConfigPath;
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             string temp = path + ".tmp";
-            File.WriteAllText(temp, new JavaScriptSerializer().Serialize(config), new UTF8Encoding(false));
+            Func<bool, string> b = x => x ? "1" : "0";
+            Func<string, string> t = x => (x ?? string.Empty).Replace('\t', ' ').Replace('\r', ' ').Replace('\n', ' ');
+            var lines = new[] { "Surum=" + config.Surum }.Concat(config.Kategoriler.Where(k => k != null).Select(k =>
+                string.Join("\t", b(k.Aktif), t(k.Ad), t(k.PlaylistUrl), t(k.Aciklama), b(k.IzinStandart), b(k.IzinPremium), b(k.IzinFull))));
+            File.WriteAllLines(temp, lines, new UTF8Encoding(false));
             if (File.Exists(path)) File.Delete(path);
             File.Move(temp, path);
         }

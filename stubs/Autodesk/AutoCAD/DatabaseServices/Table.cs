@@ -96,6 +96,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             public string TextString { get; set; } = "";
             public double? TextHeight { get; set; }
             public CellAlignment? Alignment { get; set; }
+            public Colors.Color ContentColor { get; set; }
             public object Value { get => TextString; set => TextString = value?.ToString() ?? ""; }
         }
     }

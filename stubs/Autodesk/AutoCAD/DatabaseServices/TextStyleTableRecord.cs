@@ -6,5 +6,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string FileName { get; set; } = "txt";
         public double TextSize { get; set; }
         public double XScale { get; set; } = 1;
+        public GraphicsInterface.FontDescriptor Font { get; set; }
     }
 }

@@ -1,0 +1,264 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Windows.Forms;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.Civil.DatabaseServices;
+using _valmeTia;
+using Xunit;
+using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+
+namespace valmeTia.Tests
+{
+    [Collection("host")]
+    public class PartA_PlatformTests
+    {
+        private const string Wall = "E1F-DB77AEA2-8330-4B03-8999-4F4B9637298B";
+
+        private static string TempDir()
+        {
+            string d = Path.Combine(Path.GetTempPath(), "partA." + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(d);
+            return d;
+        }
+
+        private static T Form<T>() where T : class => System.Windows.Forms.Application.OpenForms.OfType<Form>()
+            .SelectMany(f => new Control[] { f }.Concat(StandIn.FormDriver.AllControls(f))).OfType<T>().LastOrDefault();
+
+        private static Button ButtonOf(Control root, string text) => StandIn.FormDriver.AllControls(root).OfType<Button>().First(b => b.Text == text);
+
+        // ---------------- video trainings ----------------
+
+        [Fact]
+        public void VideoCommandShowsThePaletteAndTellsWhyThePlayerDidNotStart()
+        {
+            string output = HostSession.Type("1E1VIDEO");
+            Assert.True(VideoEgitimleriPalette.IsPaletteVisible);
+            var control = Form<VideoEgitimleriControl>();
+            Assert.NotNull(control);
+            Assert.Contains("harici tarayıcıda açma devre dışıdır", output);
+
+            control.FindForm().Close();
+            Assert.False(VideoEgitimleriPalette.IsPaletteVisible);
+            HostSession.Type("1E1VIDEO");
+            Assert.Same(control, Form<VideoEgitimleriControl>());
+            control.FindForm().Close();
+        }
+
+        [Fact]
+        public void CurriculumStoreKeepsWhatTheEditorSavesAndTheEditorNeedsAnAdmin()
+        {
+            Assert.Throws<InvalidOperationException>(() => new VideoMufredatDuzenleyiciForm(() => { }));
+            var config = new VideoMufredatConfig();
+            config.Kategoriler.Add(new VideoMufredatKategori { Ad = "Yüzey\tModelleme", PlaylistUrl = "https://www.youtube.com/playlist?list=PL123", IzinStandart = false });
+            config.Kategoriler.Add(new VideoMufredatKategori { Ad = "Eski", Aktif = false });
+            VideoMufredatStore.Save(config);
+            var back = VideoMufredatStore.LoadForPlaybackAsync().GetAwaiter().GetResult().Kategoriler;
+            Assert.Equal(new[] { "Yüzey Modelleme", "Eski" }, back.Select(k => k.Ad));
+            Assert.Equal("https://www.youtube.com/playlist?list=PL123", back[0].PlaylistUrl);
+            Assert.False(back[0].IzinStandart || back[1].Aktif);
+            Assert.True(back[0].IzinPremium && back[0].IzinFull && back[0].Aktif);
+            Assert.Contains("2 kategori", VideoMufredatStore.LastPlaybackStatus);
+            Assert.All(back, k => Assert.False(VideoLisansContext.CanWatch(k)));
+
+            File.AppendAllText(VideoMufredatStore.UserConfigPath, "1\teksik satır\n");
+            Assert.ThrowsAny<Exception>(() => VideoMufredatStore.LoadForPlaybackAsync().GetAwaiter().GetResult());
+            Assert.Contains("okunamadı", VideoMufredatStore.LastPlaybackStatus);
+            File.Delete(VideoMufredatStore.UserConfigPath);
+            Assert.Empty(VideoMufredatStore.Load().Kategoriler);
+        }
+
+        [Fact]
+        public void VideoLogCaptureWritesSnapshotsOnlyWhileOn()
+        {
+            Assert.Contains("Once 1E1VIDEOLOG", HostSession.Type("1E1VIDEOLOGSTATUS"));
+            string on = HostSession.Type("1E1VIDEOLOG");
+            string path = Regex.Match(on, @"Log: (\S+\.log)").Groups[1].Value;
+            Assert.Contains("loga yazildi", HostSession.Type("1E1VIDEOLOGSTATUS"));
+            Assert.Contains("durduruldu", HostSession.Type("1E1VIDEOLOG"));
+            VideoEgitimleriCommands.TryVideoDebugLog("AFTER STOP");
+            string log = File.ReadAllText(path);
+            Assert.Contains("SNAPSHOT MANUAL_STATUS", log);
+            Assert.Contains("CAPTURE STOP", log);
+            Assert.DoesNotContain("AFTER STOP", log);
+        }
+
+        // ---------------- download center ----------------
+
+        [Fact]
+        public void DownloadsCommandOpensTheCenterThatWaitsBehindTheRefusedLicence()
+        {
+            HostSession.Type("1E1_DOWNLOADS");
+            var form = Form<DownloadCenterForm>();
+            Assert.NotNull(form);
+            HostSession.Type("DOWNLOADCENTER");
+            Assert.Single(System.Windows.Forms.Application.OpenForms.OfType<DownloadCenterForm>());
+            var ex = Assert.Throws<InvalidOperationException>(() => DownloadCenterApiClient.LoadCatalog(out _, out _, out _, out _, out _, out _, out _));
+            Assert.Contains("Canlı lisans oturumu", ex.Message);
+            form.Close();
+        }
+
+        private static object Call(string method, params object[] args)
+        {
+            var m = typeof(DownloadCenterApiClient).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Static);
+            try { return m.Invoke(null, args); }
+            catch (TargetInvocationException e) { throw e.InnerException; }
+        }
+
+        [Fact]
+        public void DownloadServerPiecesListAndSendRealFilesBehindTheGate()
+        {
+            string folder = TempDir();
+            Directory.CreateDirectory(Path.Combine(folder, "Renk Profilleri"));
+            byte[] content = Encoding.UTF8.GetBytes(string.Join("\n", Enumerable.Range(0, 20000).Select(i => "satır " + i)));
+            File.WriteAllBytes(Path.Combine(folder, "Renk Profilleri", "Tema_v1.2.stb"), content);
+            using (var server = new StandIn.DownloadCenterServer(folder))
+            {
+                string url = "http://127.0.0.1:" + server.Port + "/DownloadCenterApi.aspx";
+                var ids = new Dictionary<string, string> { { "activationId", "A1" }, { "sessionId", "S1" }, { "civilYear", "2025" } };
+                var catalog = new Dictionary<string, string>(ids) { { "action", "catalog" } };
+                object[] args = { url, catalog, null };
+                string text = (string)Call("PostTextAtUrl", args);
+                Assert.Contains("ok=1", text);
+                string item = text.Split('\n').Single(l => l.StartsWith("item="));
+                Assert.StartsWith("item=Renk%20Profilleri%2FTema_v1.2.stb\tRenk%20Profilleri\tTema_v1.2\t", item);
+                Assert.Contains("\t" + content.Length + "\t", item);
+
+                string dest = Path.Combine(TempDir(), "Tema_v1.2.stb");
+                var progress = new List<int>();
+                var download = new Dictionary<string, string>(ids) { { "action", "download" }, { "itemId", "Renk Profilleri/Tema_v1.2.stb" } };
+                Call("DownloadFileFromUrl", url, download, new DownloadCenterItem { FileSize = content.Length }, dest, (Action<int>)progress.Add);
+                Assert.Equal(content, File.ReadAllBytes(dest));
+                Assert.Equal(100, progress.Last());
+                Assert.False(File.Exists(dest + ".download"));
+
+                download["itemId"] = "../secret.txt";
+                var missing = Assert.ThrowsAny<Exception>(() => Call("DownloadFileFromUrl", url, download, new DownloadCenterItem(), dest + "2", null));
+                Assert.Contains("404", missing.Message);
+                Assert.False(File.Exists(dest + "2") || File.Exists(dest + "2.download"));
+
+                catalog["sessionId"] = "";
+                var refused = Assert.ThrowsAny<Exception>(() => Call("PostTextAtUrl", url, catalog, null));
+                Assert.Contains("401", refused.Message);
+            }
+        }
+
+        [Fact]
+        public void DownloadCacheAnswersOnlyForTheSameFileAndRevision()
+        {
+            string file = Path.Combine(TempDir(), "a.dwg");
+            File.WriteAllText(file, "x");
+            CommercialClientPolicy.StoreNormalDownloadCache("item/1", "a.dwg", "r7", file);
+            Assert.True(CommercialClientPolicy.TryGetNormalDownloadCache("item/1", "A.DWG", " r7 ", out string cached));
+            Assert.Equal("x", File.ReadAllText(cached));
+            Assert.False(CommercialClientPolicy.TryGetNormalDownloadCache("item/1", "a.dwg", "r8", out _));
+            Assert.False(CommercialClientPolicy.TryGetNormalDownloadCache("item/1", "a.dwg", "", out _));
+            CommercialClientPolicy.InvalidateNormalDownloadCache("item/1");
+            Assert.False(CommercialClientPolicy.TryGetNormalDownloadCache("item/1", "a.dwg", "r7", out _));
+            Assert.Equal(2024, CommercialClientPolicy.CurrentCivilYear);
+        }
+
+        // ---------------- protected subassemblies ----------------
+
+        [Fact]
+        public void ProtectedToolCommandsReportTheRefusedEntitlement()
+        {
+            Assert.Contains("FAIL - Lisans doğrulanamadı", HostSession.Type("1E1_SECURE_SA_TEST", "OK"));
+            Assert.Contains("Güvenli kabuk PKT bulunamadı", HostSession.Type("1E1_PALETTE_REPAIR", "OK"));
+            Assert.Contains("(YOK)", HostSession.Type("1E1_COREWF_INFO", "OK"));
+            Assert.Contains("Installed runtime packages: 0", HostSession.Type("1E1_FEATURE_RUNTIME_INFO", "OK"));
+            Assert.Contains("ProxyDllTemplate.tpl bu Civil", HostSession.Type("1E1_SAC_TEMPLATE_INFO", "OK").Replace("2024 için DLL/ProxyDllTemplate.tpl gerekli değildir", "ProxyDllTemplate.tpl bu Civil"));
+            Assert.Throws<UnauthorizedAccessException>(() => new Subassembly.Genel_İstinat_Duvarı_5_().Draw());
+            Assert.Throws<UnauthorizedAccessException>(() => new ProtectedGeneralRetainingWallBridge().GetInputParameters());
+        }
+
+        private static string MakePkt(bool xaml, string className)
+        {
+            string path = Path.Combine(TempDir(), "source.pkt");
+            using (var zip = ZipFile.Open(path, ZipArchiveMode.Create))
+            {
+                using (var w = new StreamWriter(zip.CreateEntry("Tool.atc").Open()))
+                    w.Write("<Tool><Properties><ItemName>Duvar</ItemName></Properties><StockToolRef><DotNetClass Assembly=\"%AECCCONTENT_DIR%\\Wall.dll\">" + className + "</DotNetClass></StockToolRef><Version>5.0</Version></Tool>");
+                using (var w = new StreamWriter(zip.CreateEntry("Wall.dll").Open())) w.Write("MZ");
+                if (xaml) using (var w = new StreamWriter(zip.CreateEntry("Wall.xaml").Open())) w.Write("<Activity/>");
+            }
+            return path;
+        }
+
+        [Fact]
+        public void RuntimePreparationNeedsXamlForCoreWfAndTheEntitlementToRun()
+        {
+            ProtectedSubassemblyRuntime.CoreWfRuntimeInfo info;
+            Assert.False(ProtectedSubassemblyRuntime.TryPrepareCoreWfFromSourcePkt(MakePkt(false, "Subassembly.Wall"), Wall, out info, out string reason));
+            Assert.Contains("XAML", reason);
+            Assert.False(ProtectedSubassemblyRuntime.TryPrepareCoreWfFromSourcePkt(MakePkt(true, "Subassembly.Wall"), Wall, out info, out reason));
+            Assert.Contains("ENT_", reason);
+            Assert.Throws<InvalidOperationException>(() => ProtectedSubassemblyShellPackage.BuildProtectedShell(MakePkt(false, "Subassembly.Wall"), Wall, "Duvar"));
+
+            var legacy = ProtectedSubassemblyRuntime.PrepareLegacyBridgeFromSourcePkt(MakePkt(false, "Subassembly.Wall"), Wall);
+            Assert.Equal("Subassembly.Wall", legacy.OriginalWrapperTypeName);
+            Assert.Equal("_valmeTia.ProtectedGeneralRetainingWallBridge", legacy.BridgeTypeName);
+            Assert.True(ProtectedSubassemblyRuntime.IsPreferredLegacyBridgePath(legacy.BridgeAssemblyPath, Wall));
+            Assert.True(ProtectedSubassemblyRuntime.TryGetInstalledRuntimeHealth(Wall, out _));
+            Assert.Throws<UnauthorizedAccessException>(() => ProtectedSubassemblyRuntime.InvokeGeneralRetainingWall("Draw"));
+            Assert.Throws<NotSupportedException>(() => ProtectedSubassemblyRuntime.PrepareLegacyBridgeFromSourcePkt(MakePkt(false, "X"), "E1F-OTHER"));
+            Directory.Delete(_valmeTia.ProtectedFeatureRuntimeCore.GetStableRuntimeRoot(Wall), true);
+        }
+
+        [Fact]
+        public void ProtectedContentStoreKeepsThePayloadAndTicketPerFeature()
+        {
+            string enc = Path.Combine(TempDir(), "x.1e1pkg");
+            File.WriteAllBytes(enc, new byte[] { 1, 2, 3 });
+            var ticket = new SecureDownloadTicket { Ticket = "T=1&2", WrappedKeyBase64 = "a2V5", IvBase64 = "aXY=", HmacBase64 = "aA==", EntitlementTicketId = "E9", FileName = "Wall.pkt" };
+            ProtectedContentStore.Install(enc, ticket, "E1F-STORE", "item-1", "Duvar", "V1", "Wall.pkt", "rev3");
+            File.Delete(enc);
+            Assert.True(ProtectedContentStore.TryLoad("E1F-STORE", out var content, out _));
+            Assert.Equal("rev3", content.ContentRevision);
+            Assert.Equal("T=1&2", content.Ticket.Ticket);
+            Assert.Equal("E9", content.Ticket.EntitlementTicketId);
+            Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(content.PayloadPath));
+            Assert.False(ProtectedContentStore.TryLoad("E1F-NONE", out _, out string reason));
+            Assert.Contains("Kurulum kaydı yok", reason);
+            Assert.False(ProtectedSubassemblyRuntime.TryPrepareFeatureNow("E1F-STORE", out string message));
+            Assert.Contains("Lisans doğrulanamadı", message);
+        }
+
+        // ---------------- TIN topology ----------------
+
+        [Fact]
+        public void TinTopFindsTheOuterBoundaryAndAHole()
+        {
+            var pts = new List<string>();
+            for (int y = 0; y <= 30; y += 10) for (int x = 0; x <= 30; x += 10) pts.Add(x + "," + y + "," + (x + y) / 10.0);
+            string made = HostSession.Type(new[] { "TINSURFACE", "TOPO" }.Concat(pts).Concat(new[] { "" }).ToArray());
+            string handle = Regex.Match(made, @"TinSurface handle=(\w+)").Groups[1].Value;
+            var db = AcApp.DocumentManager.MdiActiveDocument.Database;
+            using (var tr = db.TransactionManager.StartTransaction())
+            {
+                var tin = (TinSurface)db.GetObjectId(false, new Handle(Convert.ToInt64(handle, 16)), 0).GetObject(OpenMode.ForWrite);
+                var centre = tin.GetTriangles(false).First(t => Math.Abs((t.Vertex1.Location.X + t.Vertex2.Location.X + t.Vertex3.Location.X) / 3 - 15) < 5
+                    && Math.Abs((t.Vertex1.Location.Y + t.Vertex2.Location.Y + t.Vertex3.Location.Y) / 3 - 15) < 5);
+                tin.DeleteLine(new[] { centre.Edge1, centre.Edge2, centre.Edge3 }.First(e => e.Vertex1.Location.DistanceTo(e.Vertex2.Location) > 11));
+                tr.Commit();
+            }
+            string output = HostSession.Type("TIN_TOP", handle);
+            Assert.Contains("Outer: 1", output);
+            Assert.Contains("Inner: 1", output);
+            using (var tr = db.TransactionManager.StartTransaction())
+            {
+                var ms = (BlockTableRecord)db.CurrentSpaceId.GetObject(OpenMode.ForRead);
+                var polys = ms.Cast<ObjectId>().Select(id => id.GetObject(OpenMode.ForRead)).OfType<Polyline>().Reverse().Take(2).ToList();
+                var hole = polys.Single(p => p.ColorIndex == 6);
+                Assert.Equal(4, hole.NumberOfVertices);
+                Assert.All(Enumerable.Range(0, 4), i => Assert.Contains(hole.GetPoint2dAt(i).X, new[] { 10.0, 20.0 }));
+                Assert.Equal(12, polys.Single(p => p.ColorIndex == 2).NumberOfVertices);
+            }
+        }
+    }
+}
