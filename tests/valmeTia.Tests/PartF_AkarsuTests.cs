@@ -61,6 +61,11 @@ namespace valmeTia.Tests
             Assert.Equal(_1E1AkarsuNormalDerinlikCozucu.NormalSuKotu(girdi, 40, 0.001), r.Last().SuKotu, 6);
             Assert.All(r, x => Assert.True(x.Froude < 1 && x.SuKotu > x.KritikSuKotu));
             for (int i = 1; i < r.Count; i++) Assert.True(r[i].SuKotu < r[i - 1].SuKotu && r[i].Derinlik > r[i - 1].Derinlik);
+            // The form's run (off the UI thread, with progress) uses the same engine and gives the same levels.
+            HostSession.Type("click Sonuçları Temizle");
+            Assert.Empty(d.Proje.SonucSetleri);
+            HostSession.Type("click Seçili Senaryoyu Hesapla", "wait 1500");
+            Assert.Equal(r.Select(x => x.SuKotu), d.Proje.SonucSetleri.Single().KesitSonuclari.Select(x => x.SuKotu));
             HostSession.Type("close");
         }
 

@@ -77,8 +77,10 @@ namespace valmeTia.Tests
             var entry = Autodesk.Map.IM.CoordinateSystem.Factory.CoordinateSystemFactory.Find("1E1_TM33");
             Assert.Contains("PARAMETER[\"central_meridian\",33]", entry.WKT);
             Assert.Equal("Ankara TM3 DOM 33", entry.Description);
-            HostSession.Type("select lstLibrary 0", "click btnAssign", "close");
+            HostSession.Type("select lstLibrary 0", "click btnAssign");
             Assert.Equal("LL84", HostMapApplicationServices.Application.ActiveProject.Projection);
+            Assert.Contains("[form] KmzQuickImportForm", HostSession.Type("click btnKmz", "close"));
+            Assert.Contains("[form] DonusumEditoruForm", HostSession.Type("click btnTransform", "close", "close"));
         }
 
         [Fact]
@@ -149,6 +151,7 @@ namespace valmeTia.Tests
             string handle = PartF_AkarsuTests.Handle(p, "DBPoint");
             Assert.Contains("ÖNERİLEN: Helmert / Benzerlik 2B", HostSession.Type("click Otomatik Öner", "controls"));
             Assert.Contains("Dönüştürülen: 1", HostSession.Type("click Dönüştür", handle, "controls"));
+            Assert.Contains("[Map] ADERSHEET: 4 point pairs", HostSession.Type("click ADERSHEET Çalıştır"));
             var moved = InModelSpace<DBPoint>().Single(x => x.ObjectId.Handle.ToString() == handle);
             Assert.Equal(980, moved.Position.X, 6);
             Assert.Equal(2010, moved.Position.Y, 6);

@@ -1,7 +1,7 @@
 // The stand-in host's hand on the plug-in's forms: a person would click and type; here input lines do it.
 // While a modal dialog or message box runs, each input line is one action on it; a modeless form takes the same
 // actions from the command line. Actions: controls | click NAME | dblclick NAME | set NAME TEXT | check NAME | uncheck NAME |
-// select NAME INDEX | cell NAME ROW COL TEXT | rows GRID | close | a message box's button text (OK, Yes, No, Cancel ...).
+// select NAME INDEX | cell NAME ROW COL TEXT | rows GRID | wait MS | close | a message box's button text (OK, Yes, No, Cancel ...).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -86,7 +86,7 @@ namespace StandIn
             var top = Top();
             if (top == null) return false;
             string verb = line.Split(' ')[0].ToLowerInvariant();
-            if (!new[] { "controls", "click", "dblclick", "set", "check", "uncheck", "select", "cell", "close", "rows" }.Contains(verb)) return false;
+            if (!new[] { "controls", "click", "dblclick", "set", "check", "uncheck", "select", "cell", "close", "rows", "wait" }.Contains(verb)) return false;
             bool done = Act(top, line);
             Application.DoEvents();
             return done;
@@ -150,6 +150,11 @@ namespace StandIn
                     foreach (var ts in AllControls(f).OfType<ToolStrip>())
                         foreach (var item in Items(ts.Items))
                             Host.Print("\n  " + (string.IsNullOrEmpty(item.Name) ? Clean(item.Text) : item.Name) + " : " + item.GetType().Name + " \"" + item.Text + "\"");
+                    return true;
+                case "wait":
+                    // Lets background work finish: the form's messages (progress, await continuations) are pumped for N ms.
+                    var until = DateTime.UtcNow.AddMilliseconds(int.Parse(name ?? "0", CultureInfo.InvariantCulture));
+                    while (DateTime.UtcNow < until) { Application.DoEvents(); System.Threading.Thread.Sleep(10); }
                     return true;
                 case "close":
                     f.Close();
