@@ -213,6 +213,26 @@ namespace valmeTia.Tests
         }
 
         [Fact]
+        public void SessionImportDialogReviewsAFileAndItsCommitIsStored()
+        {
+            MonitoringWorkspace workspace = Project(out string station);
+            string file = Path.Combine(TempDir(), "olcum_20240301_0800.txt");
+            File.WriteAllText(file, "P1\t100.001\t200\t50\nP2\t110\t210\t51\n");
+            File.SetLastWriteTimeUtc(file, new DateTime(2024, 3, 1, 8, 0, 0, DateTimeKind.Utc));
+            using (var dialog = new MonitoringSessionImportDialog(workspace, station, file))
+            {
+                StandIn.Host.Out = new StringWriter();
+                StandIn.Host.In = new StringReader(string.Join("\n", Enumerable.Repeat("", 30))
+                    + "\nclick Hedef / yüz eşleştirmesini onayla\n\nclick Eşleştirmeleri onayla\n\n\n\n\n\n\n\n\nclick Oturumu kabul et\n");
+                Assert.Equal(DialogResult.OK, StandIn.FormDriver.ShowModal(dialog));
+                Assert.Equal(T1, dialog.Command.MeasuredTime);
+                Assert.Equal(SelectedTimeSource.FileName, dialog.Command.SelectedTimeSource);
+                MeasurementSessionResult result = workspace.ImportMeasurementSession(dialog.Command);
+                Assert.Equal(100.001, workspace.GetMatrix(new MatrixQuery { StationId = station, TargetLimit = 10, SessionLimit = 10 }).Cell("P1", result.SessionId).Position.X, 9);
+            }
+        }
+
+        [Fact]
         public void SessionImportRefusesDuplicatesClashesAndBlockingRows()
         {
             MonitoringWorkspace workspace = Measured(out string station, out MeasurementSessionResult first, out _);

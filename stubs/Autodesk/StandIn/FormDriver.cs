@@ -52,12 +52,17 @@ namespace StandIn
             {
                 Announce(top);
                 string line = Host.ReadInput("[" + top.Text + "]>");
-                if (line == null) { top.DialogResult = DialogResult.Cancel; top.Close(); return; }
-                if (line.Trim().Length == 0) return;
-                if (!Act(top, line.Trim())) Host.Print("\n[form] unknown action: " + line);
+                if (line == null) { top.DialogResult = DialogResult.Cancel; top.Close(); _busy = false; return; }
+                if (line.Trim().Length == 0) { _busy = false; return; }
+                // The action runs after this tick returns, so a dialog that it opens gets ticks (the next lines) too.
+                top.BeginInvoke(new Action(() =>
+                {
+                    _busy = false;
+                    try { if (!Act(top, line.Trim())) Host.Print("\n[form] unknown action: " + line); }
+                    catch (Exception ex) { Host.Print("\n[form] " + ex.GetBaseException().Message); }
+                }));
             }
-            catch (Exception ex) { Host.Print("\n[form] " + ex.GetBaseException().Message); }
-            finally { _busy = false; }
+            catch (Exception ex) { Host.Print("\n[form] " + ex.GetBaseException().Message); _busy = false; }
         }
 
         private static void Announce(Form f)
