@@ -74,12 +74,14 @@ namespace valmeTia.Tests
         [Fact]
         public void FullSurfaceDrainageFindsTheValleyStreamAndListsTheAnalysis()
         {
-            HostSession.Type(ValleyTin("Vadi"));
+            HostSession.Type(ValleyTin("PartE_Vadi"));
             var palette = OpenPalette();
             try
             {
                 var window = OpenCatchmentWindow(palette);
-                string output = HostSession.Type("click TÜM YÜZEYİ ANALİZ ET", "controls");
+                var surfaces = StandIn.FormDriver.AllControls(window).OfType<ComboBox>().First();
+                int index = surfaces.Items.Cast<object>().ToList().FindIndex(i => i.ToString() == "PartE_Vadi");
+                string output = HostSession.Type("select ComboBox#0 " + index, "OK", "click TÜM YÜZEYİ ANALİZ ET", "controls");
                 Assert.Contains("TIN kapsaması %100.00", output);
                 using (var tr = Db.TransactionManager.StartTransaction())
                 {
