@@ -76,7 +76,7 @@ namespace _valmeTia
                         try
                         {
                             DBObject obj = tr.GetObject(id, OpenMode.ForRead, true);
-                            Entity ent = obj as Entity;
+                            Autodesk.AutoCAD.DatabaseServices.Entity ent = obj as Autodesk.AutoCAD.DatabaseServices.Entity;
                             if (ent != null && !ent.IsErased) uniqueIds.Add(id);
                         }
                         catch { }

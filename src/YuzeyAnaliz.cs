@@ -59,6 +59,18 @@ namespace _valmeTia
             return c;
         }
 
+        /// <summary>Sharp-corner grading of a picked feature line (KoseliGradingForm), with this form as its parent.</summary>
+        private void OpenGrading()
+        {
+            var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+            var opt = new PromptEntityOptions("\nGrading için kaynak FeatureLine seçin:");
+            opt.SetRejectMessage("\nSeçilen obje bir FeatureLine olmalı.");
+            opt.AddAllowedClass(typeof(Autodesk.Civil.DatabaseServices.FeatureLine), true);
+            PromptEntityResult per = doc.Editor.GetEntity(opt);
+            if (per.Status != PromptStatus.OK) return;
+            new KoseliGradingForm(per.ObjectId, this).Show();
+        }
+
         private void BuildControls()
         {
             Text = F1[0];
@@ -85,6 +97,7 @@ namespace _valmeTia
             lblNet = Add(new Label(), "lblNet", 10, 485, 360, 20);
             btnPrint = Add(new Button { Text = F1[31] }, "btnPrint", 10, 510, 360, 30);
             btnPrint.Click += (s, e) => PrintVolumes();
+            Add(new Button { Text = "Köşeli Grading" }, "btnGrading", 10, 545, 360, 30).Click += (s, e) => OpenGrading();
 
             Add(new Label { Text = F1[15] }, "lblBands", 385, 10, 350, 20);
             rdZero = Add(new RadioButton { Text = F1[8], Checked = true }, "rdZero", 385, 30, 350, 20);

@@ -19,6 +19,8 @@ namespace Autodesk.AutoCAD.EditorInput
         public Matrix3d CurrentUserCoordinateSystem { get; set; } = Matrix3d.Identity;
         public bool IsQuiescent => true;
 
+        public event PointMonitorEventHandler PointMonitor;
+
         public void WriteMessage(string message) => StandIn.Host.Print(message);
         public void WriteMessage(string format, params object[] args)
             => StandIn.Host.Print(args == null || args.Length == 0 ? format : string.Format(format, args));

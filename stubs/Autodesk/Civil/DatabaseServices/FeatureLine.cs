@@ -24,6 +24,17 @@ namespace Autodesk.Civil.DatabaseServices
             return space.AppendEntity(fl);
         }
 
+        /// <summary>The feature line's points; every point counts as a PI and an elevation point here.</summary>
+        public Point3dCollection GetPoints(Autodesk.Civil.FeatureLinePointType type) => new Point3dCollection(_points.ToArray());
+
+        /// <summary>Segments are straight: no bulge.</summary>
+        public double GetBulge(int index) => 0;
+
+        public double Length2D
+        {
+            get { double l = 0; for (int i = 1; i < _points.Count; i++) l += new Point2d(_points[i].X, _points[i].Y).DistanceTo(new Point2d(_points[i - 1].X, _points[i - 1].Y)); return l; }
+        }
+
         protected override IEnumerable<Point3d> ExtentPoints() => _points;
     }
 }
