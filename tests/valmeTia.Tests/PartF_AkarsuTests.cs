@@ -66,6 +66,13 @@ namespace valmeTia.Tests
             Assert.Empty(d.Proje.SonucSetleri);
             HostSession.Type("click Seçili Senaryoyu Hesapla", "wait 1500");
             Assert.Equal(r.Select(x => x.SuKotu), d.Proje.SonucSetleri.Single().KesitSonuclari.Select(x => x.SuKotu));
+            string csv = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "partF_" + Guid.NewGuid().ToString("N") + ".csv");
+            HostSession.Type("click CSV Dışa Aktar", "set ComboBox#1 " + csv, "click Save");
+            var bytes = System.IO.File.ReadAllBytes(csv);
+            Assert.Equal(new byte[] { 0xEF, 0xBB, 0xBF }, bytes.Take(3));
+            var rows = System.IO.File.ReadAllLines(csv);
+            Assert.Equal(10, rows.Length);
+            Assert.StartsWith("Reach-01;Q20;200;40;" + r.Last().SuKotu.ToString("0.######", System.Globalization.CultureInfo.InvariantCulture) + ";", rows[9]);
             HostSession.Type("close");
         }
 

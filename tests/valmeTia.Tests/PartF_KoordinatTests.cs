@@ -52,7 +52,7 @@ namespace valmeTia.Tests
             return ms.Cast<ObjectId>().Select(id => id.GetObject(OpenMode.ForRead)).OfType<T>().ToArray();
         }
 
-        private static string Kml()
+        private static string Kml(bool kmz = false)
         {
             var a = LonLat(500010, 4320010);
             var b = LonLat(500110, 4320010);
@@ -62,7 +62,10 @@ namespace valmeTia.Tests
                 "<Placemark><name>Köprü</name><Style><IconStyle><scale>0</scale></IconStyle><LabelStyle><scale>2</scale></LabelStyle></Style><Point><coordinates>30.0005,39.0005,0</coordinates></Point></Placemark>" +
                 "<Placemark><name>Yol</name><LineString><coordinates>" + I(a.lon) + "," + I(a.lat) + ",0 " + I(b.lon) + "," + I(b.lat) + ",0</coordinates></LineString></Placemark>" +
                 "</Document></kml>");
-            return path;
+            if (!kmz) return path;
+            string zip = Path.ChangeExtension(path, ".kmz");
+            using (var z = System.IO.Compression.ZipFile.Open(zip, System.IO.Compression.ZipArchiveMode.Create)) System.IO.Compression.ZipFileExtensions.CreateEntryFromFile(z, path, "doc.kml");
+            return zip;
         }
 
         [Fact]
@@ -87,7 +90,7 @@ namespace valmeTia.Tests
         public void KmzImportWritesLabelsAsTextInTheDrawingSystemAndHandsVectorsToMapImport()
         {
             Assign30();
-            string kml = Kml();
+            string kml = Kml(kmz: true);
             Application.ShowModelessDialog(new KmzQuickImportForm());
             string output = HostSession.Type("set TextBox#0 " + kml, "click İÇE AKTAR");
             Assert.Contains("TEXT oluşturuldu: 2 | GroundOverlay=1 | İkonsuz Point etiketi=1", output);
