@@ -112,7 +112,7 @@ namespace valmeTia.Tests
             pts.Add("");
             string o = HostSession.Type(pts.ToArray());
             var surfaceId = InModelSpace<Autodesk.Civil.DatabaseServices.TinSurface>().Last().ObjectId;
-            KmzTerrainPending.Set(new KmzTerrainJob { SourcePath = kml, ShapeIndex = 0, AtVertices = false, RoadInterval = 25, ElevationMode = KmzTerrainElevationMode.CivilSurface, SurfaceId = surfaceId });
+            KmzTerrainPending.Set(new KmzTerrainJob { SourcePath = kml, DocumentName = Application.DocumentManager.MdiActiveDocument.Name, ShapeIndex = 0, AtVertices = false, RoadInterval = 25, ElevationMode = KmzTerrainElevationMode.CivilSurface, SurfaceId = surfaceId });
             int before = InModelSpace<DBPoint>().Length;
             string output = HostSession.Type("1E1_KMZ_TERRAIN_EXEC");
             Assert.Contains("Yol: 5 kotlu nokta oluşturuldu.", output);

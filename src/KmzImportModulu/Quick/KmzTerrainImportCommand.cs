@@ -211,6 +211,7 @@ namespace _valmeTia.KmzImportModulu.Quick
             if (doc == null) return;
             var ed = doc.Editor;
             if (job == null) { ed.WriteMessage("\n[1E1 KMZ] Bekleyen kotlu nokta işi yok."); return; }
+            if (!string.Equals(job.DocumentName, doc.Name, StringComparison.OrdinalIgnoreCase)) { ed.WriteMessage("\n[1E1 KMZ] Bekleyen iş başka bir çizim için hazırlanmış: " + job.DocumentName); return; }
             try
             {
                 List<KmzTerrainShape> shapes = KmzTerrainParser.Read(job.SourcePath);
