@@ -27,15 +27,19 @@ namespace valmeTia.Tests
         internal static string Handle(string output, string kind) => Regex.Match(output, kind + " handle=([0-9A-F]+)").Groups[1].Value;
 
         /// <summary>Draws the valley and the axis, picks them for Akarsu and previews the sections; returns the working state.</summary>
-        private static _1E1AkarsuCalismaDurumu Hazirla()
+        internal static _1E1AkarsuCalismaDurumu Hazirla()
         {
             var lines = new List<string> { "TINSURFACE", "VADI" };
             foreach (double x in new[] { 0.0, 100, 200 })
                 foreach (var (y, dz) in Profil) lines.Add(FormattableString.Invariant($"{x},{y},{100 - 0.002 * x + dz}"));
             lines.AddRange(new[] { "", "ALIGNMENT", "DERE", "0", "0,0", "200,0", "" });
             string o = HostSession.Type(lines.ToArray());
+            // Each test starts from a new project in the drawing's Akarsu session.
+            var d = _valmeTia.Moduller._1E1Akarsu.Runtime._1E1AkarsuOturum.Getir(Application.DocumentManager.MdiActiveDocument.Database);
+            d.Proje = new _1E1AkarsuProjesi();
+            d.ReachKesitCache.Clear();
             HostSession.Type("1E1_AKARSU", "1E1_AKARSU_YUZEYSEC", Handle(o, "TinSurface"), "1E1_AKARSU_EKSENSEC", Handle(o, "Alignment"), "1E1_AKARSU_ONIZLE");
-            return _valmeTia.Moduller._1E1Akarsu.Runtime._1E1AkarsuOturum.Getir(Application.DocumentManager.MdiActiveDocument.Database);
+            return d;
         }
 
         private static T[] InModelSpace<T>() where T : DBObject
@@ -76,7 +80,7 @@ namespace valmeTia.Tests
             HostSession.Type("close");
         }
 
-        private static List<_1E1AkarsuKesitHidrolikGirdisi> HidrolikGirdi(_1E1AkarsuCalismaDurumu d)
+        internal static List<_1E1AkarsuKesitHidrolikGirdisi> HidrolikGirdi(_1E1AkarsuCalismaDurumu d)
         {
             _1E1AkarsuProjeEslemeService.GarantiyeAl(d);
             return _1E1AkarsuHidrolikModelDonusturucu.Donustur(d, d.Proje.PuruzlulukSetleri[0], d.Proje.AnalizPlanlari[0]);
@@ -110,6 +114,7 @@ namespace valmeTia.Tests
             Assert.Equal(9, group.GetSampleLineIds().Count);
             Assert.Contains(d.YuzeyId, group.SectionSourceIds);
             Assert.Equal(polylines + 3, InModelSpace<Polyline3d>().Length);
+            Assert.True(d.ModelGuncel);
             HostSession.Type("close");
         }
 

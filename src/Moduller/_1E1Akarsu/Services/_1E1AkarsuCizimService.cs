@@ -40,6 +40,7 @@ namespace _valmeTia.Moduller._1E1Akarsu.Services
                 Cizgi(tr, ms, kesitler.Select(k => Uc(eksen, yuzey, k.Km, k.EtkinSagKiyiOffset, double.NaN)));
                 tr.Commit();
             }
+            d.ModelGuncel = true;
             return hat + " sample line, 3 adet 3D polyline";
         }
 
