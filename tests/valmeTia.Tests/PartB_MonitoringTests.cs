@@ -303,6 +303,14 @@ namespace valmeTia.Tests
                 Assert.StartsWith("%PDF-1.4", text);
                 Assert.Contains("/Count 2", text);
             }
+            using (var panels = new MonitoringChart { Width = 900, Height = 500 })
+            using (var image = new System.Drawing.Bitmap(900, 500))
+            {
+                System.Threading.Tasks.Task drawn = panels.SetDataAsync(samples, Components.All, true, false, true, true, TimeZoneInfo.Utc, workspace.AlarmProfile(workspace.Regions().Single().Id));
+                Assert.True(Pump(() => drawn.IsCompleted));
+                Assert.Null(drawn.Exception);
+                panels.DrawToBitmap(image, new System.Drawing.Rectangle(0, 0, 900, 500));
+            }
         }
 
         [Fact]
