@@ -42,7 +42,7 @@ namespace _valmeTia
                         {
                             selectedCOGOids.Add(so.ObjectId);
 
-                            Entity entity = tr.GetObject(so.ObjectId, OpenMode.ForRead) as Entity;
+                            Autodesk.AutoCAD.DatabaseServices.Entity entity = tr.GetObject(so.ObjectId, OpenMode.ForRead) as Autodesk.AutoCAD.DatabaseServices.Entity;
 
                             if (entity is CogoPoint cogoPoint)
                             {

@@ -37,6 +37,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             ((RegAppTable)RegAppTableId.Target).Add(new RegAppTableRecord { Name = "ACAD" });
         }
 
+        public event ObjectEventHandler ObjectAppended;
         public TransactionManager TransactionManager { get; }
         public ObjectId BlockTableId { get; }
         public ObjectId LayerTableId { get; }
@@ -97,6 +98,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             obj.HandleValue = _nextHandle++;
             obj.OwnerId = owner;
             _objects[obj.HandleValue] = obj;
+            ObjectAppended?.Invoke(this, new ObjectEventArgs(obj));
             return obj.ObjectId;
         }
 

@@ -177,6 +177,75 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return l1[0] + d1 * t;
         }
 
+        /// <summary>
+        /// The pieces between the given points on the polyline, in order; a closed polyline's last piece runs
+        /// through its start back to the first point. Arc segments keep their curvature.
+        /// </summary>
+        public DBObjectCollection GetSplitCurves(Point3dCollection points)
+        {
+            var parameters = new List<double>();
+            foreach (var p in points) parameters.Add(GetParameterAtPoint(GetClosestPointTo(p, false)));
+            parameters.Sort();
+            var result = new DBObjectCollection();
+            if (parameters.Count == 0) { result.Add((Polyline)Clone()); return result; }
+            double end = EndParam;
+            var bounds = new List<double>(parameters);
+            if (!Closed) { bounds.Insert(0, 0); bounds.Add(end); }
+            int count = Closed ? bounds.Count : bounds.Count - 1;
+            for (int i = 0; i < count; i++)
+            {
+                double a = bounds[i], b = Closed && i == bounds.Count - 1 ? bounds[0] + end : bounds[i + 1];
+                if (b - a < 1e-9) continue;
+                result.Add(Piece(a, b));
+            }
+            return result;
+        }
+
+        /// <summary>The polyline between two parameters (b may pass the end of a closed polyline).</summary>
+        private Polyline Piece(double a, double b)
+        {
+            int n = _pts.Count;
+            double end = EndParam;
+            var piece = new Polyline { Elevation = Elevation, Normal = Normal, Color = Color };
+            piece.CopyLayerFrom(this);
+            double t = a;
+            while (t < b - 1e-9)
+            {
+                int seg = (int)Math.Floor(t % end + 1e-9) % (Closed ? n : n - 1);
+                double segEnd = Math.Min(b, t - (t % end) + seg + 1);
+                double f0 = t % end - seg, f1 = segEnd - (t - (t % end)) - seg;
+                double bulge = _bulges[seg];
+                double sub = bulge == 0 ? 0 : Math.Tan(4 * Math.Atan(bulge) * (f1 - f0) / 4);
+                var p = GetPointAtParameter(t % end);
+                piece.AddVertexAt(piece.NumberOfVertices, new Point2d(p.X, p.Y), sub, 0, 0);
+                t = segEnd;
+            }
+            var last = GetPointAtParameter(b > end + 1e-9 ? b - end : Math.Min(b, end));
+            piece.AddVertexAt(piece.NumberOfVertices, new Point2d(last.X, last.Y), 0, 0, 0);
+            return piece;
+        }
+
+        /// <summary>Appends a polyline that starts (or, reversed, ends) where this one ends.</summary>
+        public void JoinEntity(Entity secondaryEntity)
+        {
+            var other = secondaryEntity as Polyline;
+            if (other == null || other.NumberOfVertices < 2) throw new Runtime.Exception(ErrorStatus.InvalidInput);
+            var endPt = GetPoint2dAt(_pts.Count - 1);
+            var verts = new List<Point2d>(); var bulges = new List<double>();
+            for (int i = 0; i < other.NumberOfVertices; i++) { verts.Add(other.GetPoint2dAt(i)); bulges.Add(other.GetBulgeAt(i)); }
+            if (verts[0].DistanceTo(endPt) > 1e-6)
+            {
+                if (verts[verts.Count - 1].DistanceTo(endPt) > 1e-6) throw new Runtime.Exception(ErrorStatus.InvalidInput, "eInvalidInput: not connected");
+                verts.Reverse();
+                var rb = new List<double>();
+                for (int i = bulges.Count - 2; i >= 0; i--) rb.Add(-bulges[i]);
+                rb.Add(0);
+                bulges = rb;
+            }
+            _bulges[_pts.Count - 1] = bulges[0];
+            for (int i = 1; i < verts.Count; i++) AddVertexAt(_pts.Count, verts[i], bulges[i], 0, 0);
+        }
+
         public override object Clone()
         {
             var c = new Polyline { Elevation = Elevation, Closed = Closed, Normal = Normal, ConstantWidth = ConstantWidth, Color = Color, _ocs = _ocs };
