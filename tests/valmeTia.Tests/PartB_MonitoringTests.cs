@@ -172,6 +172,10 @@ namespace valmeTia.Tests
             Assert.Equal(0.0, moved.Difference.Y, 6);
             Assert.Equal(BaselineRelation.BaselineSource, page.Cell("P1", first.SessionId).Resolution.Relation);
 
+            IReadOnlyList<string> found = workspace.GetMatchingSeriesIds(new MatrixQuery { StationId = station, TargetLimit = 50, SessionLimit = 50, SearchText = "p2" });
+            Assert.Equal(new[] { "P2" }, workspace.SeriesNames(found).Select(n => n.Name));
+            Assert.Empty(workspace.GetMatchingSeriesIds(new MatrixQuery { StationId = station, TargetLimit = 50, SessionLimit = 50, SearchText = "_" }));
+
             ObservationDetailPage details = workspace.GetObservationDetails(moved.AggregateId, 0, 10);
             Assert.Single(details.Rows);
             Assert.True(details.Rows[0].IsUsed);
@@ -404,7 +408,11 @@ CREATE TABLE Reading(Id TEXT,SeriesId TEXT,EpochId TEXT,MeasuredUtc TEXT,X REAL,
 INSERT INTO Project VALUES('p','Viyadük','UTC','Easting','Northing',1); INSERT INTO Region VALUES('r','p','A'); INSERT INTO Station VALUES('s','p','r','S');
 INSERT INTO Target VALUES('t','p','r','K1','K1',1,2,3,''); INSERT INTO TargetIncarnation VALUES('i','t',1,'0001-01-01T00:00:00.0000000+00:00',NULL);
 INSERT INTO MonitoringSeries VALUES('m','s','i','0001-01-01T00:00:00.0000000+00:00',NULL);
-INSERT INTO Reading VALUES('r1','m','e1','2020-01-01T00:00:00.0000000+00:00',1,2,3,NULL);
+INSERT INTO Reading VALUES('r1','m','e1','2020-01-01T00:00:00.0000000+00:00',1,2,3,'b1');
+CREATE TABLE Baseline(Id TEXT,SeriesId TEXT,EffectiveUtc TEXT,X0 REAL,Y0 REAL,Z0 REAL,Reason TEXT,Actor TEXT,CreatedUtc TEXT);
+CREATE TABLE BaselineMember(BaselineId TEXT,ReadingId TEXT); CREATE TABLE BaselineArchiveJob(BaselineId TEXT,State TEXT,LastError TEXT);
+INSERT INTO Baseline VALUES('b1','m','2020-01-01T00:00:00.0000000+00:00',1,2,3,'eski','x','2020-01-01T00:00:00.0000000+00:00');
+INSERT INTO BaselineMember VALUES('b1','r1'); INSERT INTO BaselineArchiveJob VALUES('b1','Pending',NULL);
 PRAGMA user_version=4;";
                     command.ExecuteNonQuery();
                 }
@@ -417,6 +425,8 @@ PRAGMA user_version=4;";
             MatrixCell cell = workspace.GetMatrix(new MatrixQuery { StationId = "s", TargetLimit = 10, SessionLimit = 10 }).Cell("K1", "e1");
             Assert.Equal("LegacyNoRaw", cell.QualityCode);
             Assert.False(workspace.InspectMeasurementSession("s", "e1").CanModify);
+            workspace.ExportBaselineArchives();
+            Assert.Contains("<SelectedReadings>", File.ReadAllText(Path.Combine(workspace.BackupsDirectory, "BaselineArchive", "b1.xml")));
         }
     }
 }
