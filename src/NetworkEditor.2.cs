@@ -145,7 +145,7 @@ namespace _valmeTia
                 // spot.
                 isimMT.Location = breakPt + new Vector3d(0, 1, 0);
                 isimMT.Attachment = AttachmentPoint.MiddleCenter;
-                isimMT.Layer = "PELNEVIO_InfoSet_Name";
+                isimMT.Layer = "1E1_InfoSet_Name";
 
                 ObjectId isimMTId = ms.AppendEntity(isimMT);
                 tr.AddNewlyCreatedDBObject(isimMT, true);
@@ -468,7 +468,7 @@ namespace _valmeTia
                         TextHeight = 0.35,
                         Attachment = AttachmentPoint.TopCenter,
                         Rotation = 0,
-                        Layer = "PELNEVIO_Infoset_Summary",                        
+                        Layer = "1E1_InfoSet_Summary",                        
                     };
                     // The new summary is placed half a unit below the block insertion point and
                     // hangs down from its top centre.
@@ -681,7 +681,7 @@ namespace _valmeTia
                     Contents = newContents,
                     Attachment = AttachmentPoint.TopCenter,
                     TextStyleId = newTextStyleId,
-                    Layer = "PELNEVIO_Infoset_Summary"
+                    Layer = "1E1_InfoSet_Summary"
                 };
 
                 ms.AppendEntity(summaryMt);

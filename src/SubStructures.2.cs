@@ -241,7 +241,7 @@ namespace _valmeTia
                                 continue;
 
                             // Sadece bizim çizdiğimiz altyapı katmanlarındaki solidleri silelim
-                            if (ent.Layer == "PELNEVIO_INFRA_SOLID_PIPE" || ent.Layer == "PELNEVIO_INFRA_SOLID_MANHOLE")
+                            if (ent.Layer == "1E1_INFRA_SOLID_PIPE" || ent.Layer == "1E1_INFRA_SOLID_MANHOLE")
                             {
                                 ent.Erase(true);
                             }

@@ -181,8 +181,8 @@ namespace _valmeTia
         public string GetSelectedBacaBlockName()
         {
             if (dataGridView1.CurrentRow == null) return null;
-            if (dataGridView1.CurrentRow.Cells["BlockColumnName"].Value == null) return null;
-            return dataGridView1.CurrentRow.Cells["BlockColumnName"].Value.ToString();
+            if (dataGridView1.CurrentRow.Cells["BlokAdı"].Value == null) return null;
+            return dataGridView1.CurrentRow.Cells["BlokAdı"].Value.ToString();
         }
 
         private void RefreshPipeGridFromTable(string filter)

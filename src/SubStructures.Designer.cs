@@ -16,7 +16,7 @@ namespace _valmeTia
         private System.Windows.Forms.TextBox textBox1, textBox2, textBox3, textBox4, textBox5, textBox9, textBox13, textBox16, textBox17;
         private System.Windows.Forms.CheckBox checkBox6;
         private System.Windows.Forms.DomainUpDown domainUpDown1;
-        private System.Windows.Forms.Button button5, button8, button9, button10, button16, button17, button18, button19, button21, btnMenfezModulu;
+        private System.Windows.Forms.Button button5, button8, button9, button10, button16, button17, button18, button19, button21, btnMenfezModulu, btnTipOlustur, btnBacaEkle, btnBacaSil, btnCakisma, btnStilUygula;
 
         private void InitializeComponent()
         {
@@ -60,6 +60,11 @@ namespace _valmeTia
             this.button19 = Button("button19", "Bilgi Seti Çevir");
             this.button21 = Button("button21", "Seçili Hat Solidlerini Güncelle");
             this.btnMenfezModulu = Button("btnMenfezModulu", "Menfez Modülü");
+            this.btnTipOlustur = Button("btnTipOlustur", "Tip Oluştur");
+            this.btnBacaEkle = Button("btnBacaEkle", "Baca Ekle");
+            this.btnBacaSil = Button("btnBacaSil", "Baca Sil");
+            this.btnCakisma = Button("btnCakisma", "Boru Çakışma Kontrolü");
+            this.btnStilUygula = Button("btnStilUygula", "Stili Hatta Uygula");
 
             this.radioButton1.CheckedChanged += radioButton1_CheckedChanged;
             this.radioButton2.CheckedChanged += radioButton2_CheckedChanged;
@@ -87,6 +92,11 @@ namespace _valmeTia
             this.button17.Click += button17_Click;
             this.button18.Click += button18_Click;
             this.button19.Click += button19_Click;
+            this.btnTipOlustur.Click += btnTipOlustur_Click;
+            this.btnBacaEkle.Click += btnBacaEkle_Click;
+            this.btnBacaSil.Click += btnBacaSil_Click;
+            this.btnCakisma.Click += btnCakisma_Click;
+            this.btnStilUygula.Click += btnStilUygula_Click;
             this.btnMenfezModulu.Click += (s, e) => MenfezModulu.Integration.MenfezModuleLauncher.OpenManager(this);
 
             root.Controls.Add(Row(Label("Bloklar"), this.textBox9));
@@ -102,6 +112,7 @@ namespace _valmeTia
             root.Controls.Add(Row(this.textBox16, this.textBox17, Label("Kot hanesi"), this.domainUpDown1));
             root.Controls.Add(this.dataGridView3);
             root.Controls.Add(Row(this.button8, this.button9, this.button10, this.button18, this.button19));
+            root.Controls.Add(Row(this.btnTipOlustur, this.btnBacaEkle, this.btnBacaSil, this.btnCakisma, this.btnStilUygula));
             root.Controls.Add(Row(this.button16, this.button17, this.button21, this.checkBox6, this.btnMenfezModulu));
 
             this.Controls.Add(root);

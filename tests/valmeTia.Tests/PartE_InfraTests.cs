@@ -100,5 +100,214 @@ namespace valmeTia.Tests
             }
             finally { palette.Close(); }
         }
+    
+        // ---------------- a small network: one line, three manholes, two pipes ----------------
+
+        private const string ManholeBlock = "PARTE_BACA";
+
+        private static string H(ObjectId id) => DbHandleUtils.ToHandleString(id);
+
+        private static ObjectId Drawn(string output)
+        {
+            var m = System.Text.RegularExpressions.Regex.Matches(output, @"handle=([0-9A-F]+)");
+            return DbHandleUtils.FromHandleString(Db, m[m.Count - 1].Groups[1].Value);
+        }
+
+        private sealed class Network { public ObjectId Hat; public ObjectId[] Bacalar; }
+
+        /// <summary>
+        /// The line (x0,0,100)-(x0+50,0,99)-(x0+100,0,98) drawn with 3DPOLY, a manhole type made from a square outline by the type tool,
+        /// a manhole on each vertex and the two pipes between them (inverts 99.0, 98.0, 97.0) as the network editor makes them.
+        /// </summary>
+        private static Network BuildNetwork(double x0)
+        {
+            using (var tr = Db.TransactionManager.StartTransaction())
+            {
+                bool has = ((BlockTable)tr.GetObject(Db.BlockTableId, OpenMode.ForRead)).Has(ManholeBlock);
+                tr.Commit();
+                if (!has) CircleToPipeBlock.CreateManholeType(Drawn(HostSession.Type("PLINE", "-500.6,-500.6", "-499.4,-500.6", "-499.4,-499.4", "-500.6,-499.4", "C")), ManholeBlock);
+            }
+            var net = new Network { Hat = Drawn(HostSession.Type("3DPOLY", x0 + ",0,100", (x0 + 50) + ",0,99", (x0 + 100) + ",0,98", "")) };
+            using (var tr = Db.TransactionManager.StartTransaction())
+            {
+                var mgr = RelationalTableManager.InitForCurrentDrawing(Db, tr);
+                HatTable.InsertHatRecord(Db, tr, mgr, new HatRecord { HatPolylineId = net.Hat });
+                net.Bacalar = new ObjectId[3];
+                for (int i = 0; i < 3; i++)
+                {
+                    net.Bacalar[i] = NetworkEditor.CreateBacaAtPoint(new Point3d(x0 + 50 * i, 0, 101 - i), ManholeBlock, net.Hat, i, tr, Db, mgr);
+                    HatTable.AddBacaToHat(Db, tr, mgr, net.Hat, net.Bacalar[i], i);
+                }
+                NetworkBuilder.CreateNewPipesAfterSplit(Db, tr, mgr, net.Hat, 0, 2, 1, net.Bacalar[0], net.Bacalar[1], net.Bacalar[2], 100, 99.0, 97.0);
+                tr.Commit();
+            }
+            return net;
+        }
+
+        /// <summary>Start and end invert of each pipe of the line, in vertex order.</summary>
+        private static List<(int From, int To, double StartZ, double EndZ)> Pipes(ObjectId hat)
+        {
+            var list = new List<(int, int, double, double)>();
+            using (var tr = Db.TransactionManager.StartTransaction())
+            {
+                var mgr = RelationalTableManager.InitForCurrentDrawing(Db, tr);
+                for (int v = 0; v < 10; v++)
+                    for (int w = v + 1; w < 10; w++)
+                        if (PipeUtils.TryGetPipeAndInvertDataByTopology(Db, tr, mgr, hat, v, w, out _, out _, out _, out double a, out double b))
+                            list.Add((v, w, a, b));
+            }
+            return list;
+        }
+
+        private static string MText(ObjectId id)
+        {
+            using (var tr = Db.TransactionManager.StartTransaction())
+                return ((Autodesk.AutoCAD.DatabaseServices.MText)tr.GetObject(id, OpenMode.ForRead)).Text;
+        }
+
+        private static BacaRecord Record(ObjectId baca)
+        {
+            using (var tr = Db.TransactionManager.StartTransaction())
+                return BacaTable.GetRecordByBacaId(Db, tr, RelationalTableManager.InitForCurrentDrawing(Db, tr), baca);
+        }
+
+        private static void SelectBlockRow(SubStructures palette, string block)
+        {
+            var grid = StandIn.FormDriver.AllControls(palette).OfType<DataGridView>().First(g => g.Name == "dataGridView1");
+            int row = grid.Rows.Cast<DataGridViewRow>().First(r => (string)r.Cells[1].Value == block).Index;
+            HostSession.Type("select dataGridView1 " + row);
+        }
+
+        [Fact]
+        public void InsertingAManholeSplitsThePipeWithTheInvertAlongItsSlope()
+        {
+            var net = BuildNetwork(1000);
+            var palette = OpenPalette();
+            try
+            {
+                SelectBlockRow(palette, ManholeBlock);
+                string output = HostSession.Type("click btnBacaEkle", H(net.Hat), "1025,0");
+                Assert.Contains("Baca eklendi", output);
+                var pipes = Pipes(net.Hat);
+                Assert.Equal(new[] { (0, 1), (1, 2), (2, 3) }, pipes.Select(p => (p.From, p.To)));
+                Assert.Equal(99.0, pipes[0].StartZ, 3);
+                Assert.Equal(98.5, pipes[0].EndZ, 3);   // a quarter of the way down the 99.0 -> 98.0 pipe
+                Assert.Equal(98.5, pipes[1].StartZ, 3);
+                Assert.Equal(97.0, pipes[2].EndZ, 3);
+            }
+            finally { palette.Close(); }
+        }
+
+        [Fact]
+        public void DeletingAMiddleManholeJoinsItsTwoPipes()
+        {
+            var net = BuildNetwork(2000);
+            var palette = OpenPalette();
+            try
+            {
+                string output = HostSession.Type("click btnBacaSil", H(net.Bacalar[1]));
+                Assert.Contains("Baca silindi", output);
+                var pipes = Pipes(net.Hat);
+                Assert.Single(pipes);
+                Assert.Equal((0, 1, 99.0, 97.0), (pipes[0].From, pipes[0].To, Math.Round(pipes[0].StartZ, 3), Math.Round(pipes[0].EndZ, 3)));
+                Assert.True(net.Bacalar[1].IsErased);
+            }
+            finally { palette.Close(); }
+        }
+
+        [Fact]
+        public void InfraTableSavesTheEditedNamesAndCoverLevels()
+        {
+            var net = BuildNetwork(3000);
+            var palette = OpenPalette();
+            try
+            {
+                HostSession.Type("click button8");
+                var table = System.Windows.Forms.Application.OpenForms.OfType<AltyapiTabloFormu>().Single();
+                HostSession.Type("click btnHatSec", H(net.Hat));
+                var grid = StandIn.FormDriver.AllControls(table).OfType<DataGridView>().Single();
+                Assert.Equal(3, grid.Rows.Count);
+                Assert.Equal("98.000", grid.Rows[1].Cells["GirisAkar"].Value);
+                HostSession.Type("cell gridBacalar 1 1 K2", "cell gridBacalar 1 5 103.25", "click btnKaydet");
+                Assert.Equal("K2", MText(Record(net.Bacalar[1]).BacaAdiMtextId).Trim());
+                Assert.Contains("103.25", MText(Record(net.Bacalar[1]).KapakMtextId));
+                table.Close();
+            }
+            finally { palette.Close(); }
+        }
+
+        [Fact]
+        public void ManholeEditRenamesAndSetsTheCoverAndFloor()
+        {
+            var net = BuildNetwork(4000);
+            var palette = OpenPalette();
+            try
+            {
+                string output = HostSession.Type("click button10", H(net.Bacalar[2]), "set txtName B-SON", "set txtKapak 100.50", "set txtTaban 96.80", "click btnOk");
+                Assert.Contains("B-SON", MText(Record(net.Bacalar[2]).BacaAdiMtextId));
+                string cover = MText(Record(net.Bacalar[2]).KapakMtextId);
+                Assert.Contains("100.50", cover);
+                Assert.Contains("97.00", cover);   // the floor text follows the lowest pipe invert at this manhole
+            }
+            finally { palette.Close(); }
+        }
+
+        [Fact]
+        public void ManholeNameDecisionSkipsNamesInUse()
+        {
+            var net = BuildNetwork(5000);
+            using (var tr = Db.TransactionManager.StartTransaction())
+            {
+                var rec = BacaTable.GetRecordByBacaId(Db, tr, RelationalTableManager.InitForCurrentDrawing(Db, tr), net.Bacalar[0]);
+                ((Autodesk.AutoCAD.DatabaseServices.MText)tr.GetObject(rec.BacaAdiMtextId, OpenMode.ForWrite)).Contents = "ZZ1";
+                tr.Commit();
+            }
+            var palette = OpenPalette();
+            try
+            {
+                SubStructures.CurrentPrefix = "ZZ";
+                string output = HostSession.Type("TEST_BACA_ADI");
+                Assert.Contains("Requested=ZZ", output);
+                Assert.Contains("Final=ZZ2", output);
+            }
+            finally { SubStructures.CurrentPrefix = "MH"; palette.Close(); }
+        }
+
+        [Fact]
+        public void LineSolidsUpdateSweepsEachPipe()
+        {
+            var net = BuildNetwork(6000);
+            using (var tr = Db.TransactionManager.StartTransaction())
+            {
+                var mgr = RelationalTableManager.InitForCurrentDrawing(Db, tr);
+                for (int v = 0; v < 2; v++)
+                {
+                    BoruRecord rec = BoruTable.GetRecordAtRow(Db, tr, mgr, BoruTable.FindRowByTopology(Db, tr, mgr, net.Hat, v, v + 1));
+                    rec.Diameter = 400;
+                    var mt = new Autodesk.AutoCAD.DatabaseServices.MText { Contents = "Ø400" };
+                    ((BlockTableRecord)tr.GetObject(Db.CurrentSpaceId, OpenMode.ForWrite)).AppendEntity(mt);
+                    tr.AddNewlyCreatedDBObject(mt, true);
+                    rec.DiameterMtextHandle = H(mt.ObjectId);
+                    BoruTable.UpdateBoruRecord(Db, tr, mgr, rec);
+                }
+                tr.Commit();
+            }
+            var palette = OpenPalette();
+            try
+            {
+                string output = HostSession.Type("click button21", H(net.Hat));
+                Assert.Contains("2 boru", output);
+                using (var tr = Db.TransactionManager.StartTransaction())
+                {
+                    var ms = (BlockTableRecord)tr.GetObject(Db.CurrentSpaceId, OpenMode.ForRead);
+                    var solids = ms.Cast<ObjectId>().Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<Solid3d>()
+                        .Where(sd => sd.Layer == "1E1_INFRA_SOLID_PIPE" && sd.GeometricExtents.MinPoint.X >= 5999).ToList();
+                    Assert.Equal(2, solids.Count);
+                    // A 0.4 m pipe swept over 50 m: pi * 0.2^2 * 50
+                    Assert.InRange(solids[0].MassProperties.Volume, 6.2, 6.4);
+                }
+            }
+            finally { palette.Close(); }
+        }
     }
 }
