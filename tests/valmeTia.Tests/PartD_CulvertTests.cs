@@ -197,8 +197,8 @@ namespace valmeTia.Tests
 
         /// <summary>
         /// The editor's picks on a two-point culvert: the inlet apron's outline from a drawn closed polyline (Dış Sınırı
-        /// Seç, kept in mouth-local coordinates), the excavation's target TIN (Kazı / Ekrandan Seç), a heel added and
-        /// removed again (Topuk Ekle / Seçileni Sil).
+        /// Seç, kept in mouth-local coordinates), the excavation's target TIN (Kazı / Ekrandan Seç) graded to on Uygula,
+        /// a heel added and removed again (Topuk Ekle / Seçileni Sil).
         /// </summary>
         [Fact]
         public void EditorPicksACustomApronOutlineAndTheExcavationSurface()
@@ -213,8 +213,8 @@ namespace valmeTia.Tests
                 string build = HostSession.Type("click Yeni Menfez", "set TextBox#0 Menfez-Apron", "select ComboBox#5 " + type, "click Ekrandan Seç", "901,100", "901,140",
                     "set NumericUpDown#1 50", "check CheckBox#0", "set NumericUpDown#5 0.1", "click Topuk Ekle", "select DataGridView#0 0", "click Seçileni Sil",
                     "check CheckBox#3", "select ComboBox#8 1", "set NumericUpDown#21 0.3", "click Button#5", apron,
-                    "check CheckBox#7", "click Button#7", tin, "click Uygula", "OK", "close");
-                Assert.Contains("Topuk: 0 solid, Kanat: 0 solid, Apron/taban: 1 solid", build);
+                    "check CheckBox#7", "click Button#7", tin, "set NumericUpDown#37 0.5", "set NumericUpDown#40 30", "click Uygula", "OK", "close");
+                Assert.Contains("Topuk: 0 solid, Kanat: 0 solid, Apron/taban: 1 solid, Kazı/Grading: ", build);
             }
             finally { manager.Close(); }
 
@@ -226,6 +226,9 @@ namespace valmeTia.Tests
             Assert.Equal(4, model.Inlet.ApronCustomFootprint.Vertices.Count);
             Assert.True(model.Excavation.Enabled);
             Assert.False(string.IsNullOrEmpty(model.Excavation.SurfaceHandle));
+            // The grading from the working boundary to the TIN left its daylight line, linked to the culvert.
+            Assert.False(string.IsNullOrEmpty(model.Excavation.DaylightFeatureLineHandle));
+            Assert.Contains(Linked(model.Id), e => e.Handle.ToString() == model.Excavation.DaylightFeatureLineHandle);
             Assert.Empty(model.Heels);
             var slab = Linked(model.Id).Single(e => e.Layer == "1E1_MENFEZ_APRON").GeometricExtents;
             // The slab covers the drawn outline: x 897..905, y 94..100.
