@@ -439,12 +439,6 @@ namespace _valmeTia
 
         Database db = HostApplicationServices.WorkingDatabase;
 
-        /// <summary>
-        /// Both forms are created with every instance of this helper.
-        /// </summary>
-        Form1 form1 = new Form1();
-        DeverEditoru deverEditoru = new DeverEditoru();
-
         public System.Drawing.PointF[] pointFs { get; set; }
         private System.Windows.Forms.PictureBox pictureBox;
         private System.Windows.Forms.Button zoomExtentsButton;

@@ -266,8 +266,8 @@ namespace _valmeTia
                     // ADIM 6: CORE MERGE MULTI
                     // ------------------------------------------------------------
                     SurfaceCutEngine_MergePartition.MergeMode mergeMode =
-                        (mode == "MIN") ? SurfaceCutEngine_MergePartition.MergeMode.MinProtect
-                                        : SurfaceCutEngine_MergePartition.MergeMode.MaxProtect;
+                        (mode == "MIN") ? SurfaceCutEngine_MergePartition.MergeMode.Min
+                                        : SurfaceCutEngine_MergePartition.MergeMode.Max;
 
                     string resultName = "MERGE_PART_V4_" + mode + "_" + DateTime.Now.Ticks;
 

@@ -39,6 +39,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string BlockName => OwnerId.IsNull ? null : ((BlockTableRecord)OwnerId.GetObject(OpenMode.ForRead)).Name;
 
         public void SetDatabaseDefaults() { }
+        public void Highlight() { }
+        public void Unhighlight() { }
         private Database _defaultsDb;
         /// <summary>Takes the defaults (e.g. the layers it may use) from that database before it is added to it.</summary>
         public void SetDatabaseDefaults(Database db) { _defaultsDb = db; }

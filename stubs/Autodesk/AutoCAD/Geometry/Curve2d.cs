@@ -5,5 +5,7 @@ namespace Autodesk.AutoCAD.Geometry
     {
         public abstract Point2d StartPoint { get; }
         public abstract Point2d EndPoint { get; }
+        public abstract Point2d EvaluatePoint(double param);
+        public abstract double GetParameterOf(Point2d point);
     }
 }

@@ -10,6 +10,13 @@ namespace Autodesk.AutoCAD.Geometry
         public override Point2d StartPoint => _start;
         public override Point2d EndPoint => _end;
         public double Length => _start.DistanceTo(_end);
+        /// <summary>Parameter 0 at the start, 1 at the end.</summary>
+        public override Point2d EvaluatePoint(double param) => new Point2d(_start.X + (_end.X - _start.X) * param, _start.Y + (_end.Y - _start.Y) * param);
+        public override double GetParameterOf(Point2d p)
+        {
+            double dx = _end.X - _start.X, dy = _end.Y - _start.Y, l2 = dx * dx + dy * dy;
+            return l2 == 0 ? 0 : ((p.X - _start.X) * dx + (p.Y - _start.Y) * dy) / l2;
+        }
         public Point2d MidPoint => new Point2d((_start.X + _end.X) / 2, (_start.Y + _end.Y) / 2);
 
         /// <summary>The crossing point of the two segments, or null when they do not cross (or overlap).</summary>

@@ -11,6 +11,8 @@ namespace Autodesk.AutoCAD.Geometry
         public static Vector2d XAxis => new Vector2d(1, 0);
         public static Vector2d YAxis => new Vector2d(0, 1);
         public double Length => Math.Sqrt(X * X + Y * Y);
+        public double LengthSqrd => X * X + Y * Y;
+        public Vector2d MultiplyBy(double s) => new Vector2d(X * s, Y * s);
         /// <summary>Angle from the X axis, 0 to 2π.</summary>
         public double Angle { get { double a = Math.Atan2(Y, X); return a < 0 ? a + 2 * Math.PI : a; } }
         public Vector2d GetNormal() { double l = Length; return l == 0 ? this : new Vector2d(X / l, Y / l); }

@@ -10,6 +10,8 @@ namespace Autodesk.Civil.ApplicationServices
 
         /// <summary>The surfaces of the drawing (TIN and volume surfaces).</summary>
         public ObjectIdCollection GetSurfaceIds() => IdsOf<Autodesk.Civil.DatabaseServices.Surface>();
+        /// <summary>The feature lines that belong to no site (the stand-in has no sites: all of them).</summary>
+        public ObjectIdCollection GetSitelessFeatureLineIds() => IdsOf<Autodesk.Civil.DatabaseServices.FeatureLine>();
         public DatabaseServices.CogoPointCollection CogoPoints => new DatabaseServices.CogoPointCollection(Database);
         public DatabaseServices.Styles.StylesRoot Styles => new DatabaseServices.Styles.StylesRoot(Database);
         public DatabaseServices.UDPClassificationCollection PointUDPClassifications { get; } = new DatabaseServices.UDPClassificationCollection();

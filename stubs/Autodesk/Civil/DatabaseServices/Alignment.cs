@@ -27,6 +27,23 @@ namespace Autodesk.Civil.DatabaseServices
         }
         public double EndingStation => StartingStation + Length;
 
+        /// <summary>The straight legs between the vertices, with their stations.</summary>
+        public AlignmentEntityCollection Entities
+        {
+            get
+            {
+                var items = new List<AlignmentEntity>();
+                double st = StartingStation;
+                for (int i = 1; i < _vertices.Count; i++)
+                {
+                    double l = _vertices[i].DistanceTo(_vertices[i - 1]);
+                    items.Add(new AlignmentLine { StartStation = st, EndStation = st + l, StartPoint = _vertices[i - 1], EndPoint = _vertices[i] });
+                    st += l;
+                }
+                return new AlignmentEntityCollection(items);
+            }
+        }
+
         protected override IEnumerable<Point3d> ExtentPoints() { foreach (var v in _vertices) yield return new Point3d(v.X, v.Y, 0); }
 
         public void PointLocation(double station, double offset, ref double easting, ref double northing)

@@ -16,5 +16,9 @@ namespace Autodesk.Civil.DatabaseServices
             foreach (ObjectId id in entities) pts.AddRange(((Autodesk.AutoCAD.DatabaseServices.Entity)id.GetObject(OpenMode.ForRead)).StandInPoints());
             return _surface.Append(new SurfaceOperationAddBreakline(pts));
         }
+
+        /// <summary>One breakline through the points.</summary>
+        public SurfaceOperationAddBreakline AddStandardBreaklines(Point3dCollection points, double midOrdinateDistance, double maximumDistance, double weedingDistance, double weedingAngle)
+            => _surface.Append(new SurfaceOperationAddBreakline(new List<Point3d>(points)));
     }
 }

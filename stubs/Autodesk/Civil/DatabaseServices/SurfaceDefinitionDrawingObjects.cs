@@ -33,7 +33,13 @@ namespace Autodesk.Civil.DatabaseServices
         {
             var pts = new List<Point3d>(vertices);
             var lines = new List<Point3d[]>();
-            foreach (var e in edges) lines.Add(new[] { pts[e.Key], pts[e.Value] });
+            if (edges != null) foreach (var e in edges) lines.Add(new[] { pts[e.Key], pts[e.Value] });
+            else
+            {
+                // No connectivity given: the points are read as 3D faces, four corners each.
+                for (int f = 0; f + 3 < pts.Count; f += 4)
+                    for (int k = 0; k < 4; k++) if (!pts[f + k].Equals(pts[f + (k + 1) % 4])) lines.Add(new[] { pts[f + k], pts[f + (k + 1) % 4] });
+            }
             return _surface.Append(new SurfaceOperationAddDrawingObject(pts, description) { Edges = lines });
         }
 

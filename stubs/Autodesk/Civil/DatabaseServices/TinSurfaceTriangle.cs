@@ -5,9 +5,10 @@ namespace Autodesk.Civil.DatabaseServices
     {
         private readonly TinModel _model;
         private readonly int _index;
+        private readonly Surface _surface;
         internal TinSurfaceTriangle(Surface surface, TinModel model, int index)
         {
-            _model = model; _index = index;
+            _surface = surface; _model = model; _index = index;
             var t = model.Triangles[index];
             Vertex1 = new TinSurfaceVertex(surface, model, t[0]);
             Vertex2 = new TinSurfaceVertex(surface, model, t[1]);
@@ -20,6 +21,8 @@ namespace Autodesk.Civil.DatabaseServices
         public TinSurfaceEdge Edge2 => new TinSurfaceEdge(Vertex2, Vertex3);
         public TinSurfaceEdge Edge3 => new TinSurfaceEdge(Vertex3, Vertex1);
         public bool IsVisible => _model.States[_index] == TinModel.Visible;
+        /// <summary>Whether the surface still has this triangle as it is now (it may have been rebuilt since).</summary>
+        public bool IsValid => _surface.Model == _model;
         public override bool Equals(object obj) => obj is TinSurfaceTriangle t && t._model == _model && t._index == _index;
         public override int GetHashCode() => _index;
     }
