@@ -2,7 +2,6 @@ using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Runtime;
 using Autodesk.Civil.ApplicationServices;
-using Autodesk.Civil.Settings;
 using Autodesk.Civil;
 using System;
 using Autodesk.Civil.DatabaseServices;

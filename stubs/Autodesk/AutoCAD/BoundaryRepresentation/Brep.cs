@@ -1,6 +1,6 @@
-// Stand-in for AutoCAD's Brep (boundary representation) of a solid. The solid modeller is not rebuilt: an extruded
-// solid (the stand-in Solid3d keeps its profile points at both ends) gives its profile edges at both ends and the
-// edges between them; solids of other kinds give no edges.
+// Stand-in for AutoCAD's Brep (boundary representation). The solid modeller is not rebuilt and the stand-in Solid3d
+// keeps no faces: a Brep here has no vertices or faces. An extruded solid (the stand-in keeps its profile points at
+// both ends) gives its profile edges at both ends and the edges between them; solids of other kinds give no edges.
 using System;
 using System.Collections.Generic;
 using Autodesk.AutoCAD.DatabaseServices;
@@ -14,6 +14,7 @@ namespace Autodesk.AutoCAD.BoundaryRepresentation
 
         public Brep(Entity entity)
         {
+            Entity = entity ?? throw new ArgumentNullException(nameof(entity));
             var solid = entity as Solid3d;
             if (solid == null || solid.Kind != "Extrude") return;
             var pts = solid.StandInPoints();
@@ -21,12 +22,19 @@ namespace Autodesk.AutoCAD.BoundaryRepresentation
             for (int i = 0; i < n; i++)
             {
                 int j = (i + 1) % n;
-                if (!pts[i].IsEqualTo(pts[j])) { _edges.Add(new Edge(new LineSegment3d(pts[i], pts[j]))); _edges.Add(new Edge(new LineSegment3d(pts[n + i], pts[n + j]))); }
-                _edges.Add(new Edge(new LineSegment3d(pts[i], pts[n + i])));
+                if (!pts[i].IsEqualTo(pts[j]))
+                {
+                    _edges.Add(new Edge { Curve = new LineSegment3d(pts[i], pts[j]) });
+                    _edges.Add(new Edge { Curve = new LineSegment3d(pts[n + i], pts[n + j]) });
+                }
+                _edges.Add(new Edge { Curve = new LineSegment3d(pts[i], pts[n + i]) });
             }
         }
 
-        public List<Edge> Edges => _edges;
+        public Entity Entity { get; }
+        public IEnumerable<Vertex> Vertices => new Vertex[0];
+        public IEnumerable<Edge> Edges => _edges;
+        public IEnumerable<Face> Faces => new Face[0];
         public void Dispose() { }
     }
 }

@@ -1,11 +1,10 @@
-// Stand-in for AutoCAD's BoundaryRepresentation Edge: an edge of a solid, with its curve.
+// Stand-in for AutoCAD's Brep edge: its geometry as a geometry-library curve.
 using Autodesk.AutoCAD.Geometry;
 
 namespace Autodesk.AutoCAD.BoundaryRepresentation
 {
     public class Edge
     {
-        internal Edge(Curve3d curve) { Curve = curve; }
-        public Curve3d Curve { get; }
+        public Curve3d Curve { get; internal set; }
     }
 }

@@ -37,6 +37,17 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void SetPointAt(int index, Point2d pt) { Check(index); _pts[index] = pt; }
         public double GetBulgeAt(int index) { Check(index); return _bulges[index]; }
         public void SetBulgeAt(int index, double bulge) { Check(index); _bulges[index] = bulge; }
+        public CircularArc2d GetArcSegment2dAt(int index)
+        {
+            Check(index);
+            Point2d a = _pts[index], b = _pts[(index + 1) % _pts.Count];
+            double bulge = _bulges[index], sweep = 4 * Math.Atan(bulge), chord = a.DistanceTo(b);
+            double r = chord / (2 * Math.Abs(Math.Sin(sweep / 2)));
+            var dir = (b - a) / chord;
+            var center = new Point2d((a.X + b.X) / 2, (a.Y + b.Y) / 2) + new Vector2d(-dir.Y, dir.X) * (r * Math.Cos(sweep / 2) * Math.Sign(bulge));
+            double start = Math.Atan2(a.Y - center.Y, a.X - center.X);
+            return new CircularArc2d(center, r, start, start + sweep, bulge < 0);
+        }
         public double GetStartWidthAt(int index) => _startWidths[index];
         public double GetEndWidthAt(int index) => _endWidths[index];
         public void SetStartWidthAt(int index, double w) => _startWidths[index] = w;

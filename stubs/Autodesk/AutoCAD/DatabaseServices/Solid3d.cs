@@ -17,6 +17,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public List<string> Operations { get; private set; } = new List<string>();
         public Solid3dMassProperties MassProperties => new Solid3dMassProperties(_volume, Centroid());
         public bool IsNull => _points.Count == 0;
+        /// <summary>The points the solid was made from (the stand-in faceter meshes their hull).</summary>
+        internal IReadOnlyList<Point3d> DefiningPoints => _points;
 
         private Point3d Centroid()
         {
@@ -51,6 +53,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var pts = PointsOf(profile).ToList();
             Make("Extrude", pts.Concat(pts.Select(p => p + direction)), AreaOf(profile) * Math.Abs(direction.DotProduct(n)));
         }
+
+        public void Extrude(Region region, double height, double taperAngle)
+            => CreateExtrudedSolid(region, region.Normal * height, null);
 
         public void CreateSweptSolid(Entity sweepEntity, Entity pathEntity, SweepOptions sweepOptions)
         {
