@@ -24,6 +24,7 @@ namespace Autodesk.Civil.DatabaseServices
             return space.AppendEntity(fl);
         }
 
+        public int PointsCount => _points.Count;
         /// <summary>The feature line's points; every point counts as a PI and an elevation point here.</summary>
         public Point3dCollection GetPoints(Autodesk.Civil.FeatureLinePointType type) => new Point3dCollection(_points.ToArray());
 
