@@ -69,5 +69,41 @@ namespace valmeTia.Tests
             Assert.Equal(reach + 1, d.Proje.Ag.Reachler.Count);
             Assert.Equal(d.Proje.Ag.Reachler.Last().Id, d.Proje.AktifReachId);
         }
+            [Fact]
+        public void RatingCurveFromTheQhEditorSetsTheDownstreamLevel()
+        {
+            var d = PartF_AkarsuTests.Hazirla();
+            Q20(40);
+            HostSession.Type("click Boundary / Q-H Editörü", "select ComboBox#3 3", "click Uygula", "click Q-H Eğrisi Editörü",
+                "cell DataGridView#0 0 Q 0", "cell DataGridView#0 0 WSE 99.6", "cell DataGridView#0 1 Q 100", "cell DataGridView#0 1 WSE 104.6",
+                "click Uygula ve Kapat", "close");
+            HostSession.Type("1E1_AKARSU_HESAPLA", "close");
+            Assert.Equal(101.6, d.Proje.SonucSetleri.Single(s => s.SenaryoAdi == "Q20").KesitSonuclari.Last().SuKotu, 9);
+        }
+
+        [Fact]
+        public void ComputedScenariosAreComparedSectionBySection()
+        {
+            var d = PartF_AkarsuTests.Hazirla();
+            HostSession.Type("click Q20 / Q50 / Q100", "cell DataGridView#1 0 Debi 40", "cell DataGridView#1 1 Debi 80", "click Aktif Senaryoları Hesapla", "wait 2000");
+            Assert.Equal(2, d.Proje.SonucSetleri.Count(s => s.Basarili));
+            string rows = HostSession.Type("click Q Senaryolarını Karşılaştır", "rows DataGridView#0", "close", "close");
+            var q50 = d.Proje.SonucSetleri.Single(s => s.SenaryoAdi == "Q50").KesitSonuclari.Single(x => x.Km == 100);
+            Assert.Contains("Q20 WSE", rows);
+            Assert.Contains(q50.SuKotu.ToString("0.000"), rows);
+        }
+
+        [Fact]
+        public void QualityCentreSettingsFlagFastSectionsOnTheNextRun()
+        {
+            var d = PartF_AkarsuTests.Hazirla();
+            Q20(40);
+            HostSession.Type("click Kontrol / Kalite Merkezi", "set NumericUpDown#0 0.5", "click Kalite Ayarlarını Uygula", "close");
+            Assert.Equal(0.5, d.Proje.KaliteAyarlari.MaksimumHiz, 9);
+            HostSession.Type("click Seçili Senaryoyu Hesapla", "wait 1500", "close");
+            var set = d.Proje.SonucSetleri.Single(s => s.SenaryoAdi == "Q20");
+            Assert.Equal(set.KesitSonuclari.Count, set.KaliteMesajlari.Count(m => m.Kod == "HIZ"));
+            Assert.Equal(set.UyariSayisi, set.KaliteMesajlari.Count);
+        }
     }
 }
