@@ -15,9 +15,10 @@ namespace _valmeTia
             public Point2d Position { get; set; }
             public List<NetworkEdge> Incoming { get; } = new List<NetworkEdge>();
             public List<NetworkEdge> Outgoing { get; } = new List<NetworkEdge>();
-            public double LocalArea { get; set; }
             public double AdditionalArea { get; set; }
             public double PolygonArea { get; set; }
+            /// <summary>The area this manhole collects itself: its catchment polygons plus the area typed in.</summary>
+            public double LocalArea => PolygonArea + AdditionalArea;
             public double CumulativeArea { get; set; }
             public double CumulativePipeLength { get; set; }
             public bool InCycle { get; set; }

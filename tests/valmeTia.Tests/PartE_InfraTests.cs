@@ -309,5 +309,62 @@ namespace valmeTia.Tests
             }
             finally { palette.Close(); }
         }
+    
+        [Fact]
+        public void RotatingAManholeTurnsItsBlockToThePickedDirection()
+        {
+            var net = BuildNetwork(7000);
+            var palette = OpenPalette();
+            try
+            {
+                HostSession.Type("click button18", H(net.Bacalar[1]), "7050,10");
+                using (var tr = Db.TransactionManager.StartTransaction())
+                    Assert.Equal(Math.PI / 2, ((BlockReference)tr.GetObject(net.Bacalar[1], OpenMode.ForRead)).Rotation, 6);
+            }
+            finally { palette.Close(); }
+        }
+
+        [Fact]
+        public void FlippingAnInfoSetMirrorsItsCircleAcrossTheLine()
+        {
+            var net = BuildNetwork(8000);
+            Point3d before;
+            using (var tr = Db.TransactionManager.StartTransaction())
+                before = ((Circle)tr.GetObject(Record(net.Bacalar[1]).CemberId, OpenMode.ForRead)).Center;
+            var palette = OpenPalette();
+            try
+            {
+                HostSession.Type("click button19", "BacaSec", H(net.Bacalar[1]), "*cancel*");
+                using (var tr = Db.TransactionManager.StartTransaction())
+                {
+                    Point3d after = ((Circle)tr.GetObject(Record(net.Bacalar[1]).CemberId, OpenMode.ForRead)).Center;
+                    // The info set goes to the opposite side of the manhole (8050,0).
+                    Assert.Equal(2 * 8050 - before.X, after.X, 3);
+                    Assert.Equal(-before.Y, after.Y, 3);
+                }
+            }
+            finally { palette.Close(); }
+        }
+
+        [Fact]
+        public void NetworkCatchmentAddsUpstreamAreasToTheOutlet()
+        {
+            var net = BuildNetwork(9000);
+            // Two 20 x 10 catchments, one around each upstream manhole.
+            var a = Drawn(HostSession.Type("PLINE", "8990,-5", "9010,-5", "9010,5", "8990,5", "C"));
+            var b = Drawn(HostSession.Type("PLINE", "9040,-5", "9060,-5", "9060,5", "9040,5", "C"));
+            var palette = OpenPalette();
+            try
+            {
+                HostSession.Type("click button9");
+                var window = System.Windows.Forms.Application.OpenForms.OfType<HavzaAnaliziForm>().Single();
+                HostSession.Type("click Çıkış Bacasını Seç", H(net.Bacalar[2]), "click Havza Sınırlarını Seç", H(a) + " " + H(b), "click ANALİZ ET");
+                var nodes = StandIn.FormDriver.AllControls(window).OfType<DataGridView>().First();
+                var outlet = nodes.Rows.Cast<DataGridViewRow>().Single(r => (string)r.Cells["NodeHandle"].Value == H(net.Bacalar[2]));
+                Assert.Equal(400.0, double.Parse(Convert.ToString(outlet.Cells["CumulativeArea"].Value), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture), 3);
+                window.Close();
+            }
+            finally { palette.Close(); }
+        }
     }
 }
