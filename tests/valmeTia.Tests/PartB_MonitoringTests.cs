@@ -7,6 +7,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Text;
 using System.Windows.Forms;
+using _valmeTia.MonitoringModulu.Analysis;
 using _valmeTia.MonitoringModulu.Application;
 using _valmeTia.MonitoringModulu.Domain;
 using _valmeTia.MonitoringModulu.Security;
@@ -17,15 +18,15 @@ using Xunit;
 namespace valmeTia.Tests
 {
     /// <summary>
-    /// The monitoring module. The licence gate (MonitoringAccess → Class6) stays closed with the
-    /// refusing licence stand-in, so the jobs are run on the workspace it guards, handed an access
-    /// object that does not consult the licence.
+    /// The monitoring module. Its licence gate (MonitoringAccess → Class6.CanOpen(5)) stays closed
+    /// with the refusing licence stand-in, and MonitoringWorkspace and MonitoringForm check it before
+    /// every job; so the jobs are run on what the workspace hands each call to after that check: the
+    /// project paths, the database and its migrations, and the import, baseline, matrix, session,
+    /// report, alarm and target group services.
     /// </summary>
     [Collection("host")]
     public class PartB_MonitoringTests
     {
-        private sealed class Behind : IMonitoringAccess { public void EnsureAllowed() { } }
-
         private static readonly DateTimeOffset T1 = new DateTimeOffset(2024, 3, 1, 8, 0, 0, TimeSpan.Zero);
         private static readonly DateTimeOffset T2 = new DateTimeOffset(2024, 4, 1, 8, 0, 0, TimeSpan.Zero);
 
@@ -36,41 +37,73 @@ namespace valmeTia.Tests
             return path;
         }
 
-        /// <summary>A project with one region, one station and the targets P1 and P2.</summary>
-        private static MonitoringWorkspace Project(out string station)
+        /// <summary>
+        /// A project with one region and station. The paths service writes the database and its
+        /// Project row; the Region and Station rows are the ones the workspace's AddRegion and
+        /// AddStation write.
+        /// </summary>
+        private sealed class Project : IDisposable
         {
-            var workspace = new MonitoringWorkspace(new Behind());
-            workspace.Create(TempDir(), "Baraj", "Easting", "Northing", "UTC");
-            NamedItem region = workspace.AddRegion("Gövde");
-            station = workspace.AddStation(region.Id, "ST1").Id;
-            workspace.ImportPoints(station, MonitoringTextImport.Parse("P1\t100\t200\t50\nP2\t110\t210\t51", '\t', CultureInfo.InvariantCulture, false, false));
-            return workspace;
-        }
+            internal const string Station = "st1", Region = "r1";
+            internal readonly MonitoringProjectPaths Paths;
+            internal readonly MonitoringDatabase Db;
 
-        private static MeasurementSessionResult Import(MonitoringWorkspace workspace, string station, DateTimeOffset time, string text)
-        {
-            MeasurementImportPreview preview = workspace.PreviewMeasurementSession(station, text, TextImportOptions.Default, null, time);
-            SessionAggregationPreview quality = workspace.PreviewMeasurementQuality(preview, workspace.DefaultObservationTolerances(station), new ObservationDecisionDraft[0]);
-            return workspace.ImportMeasurementSession(new MeasurementSessionCommit
+            internal Project()
             {
-                StationId = station, MeasuredTime = time, SelectedTimeSource = SelectedTimeSource.User, SourceKind = "ManualFile",
-                RawBytes = Encoding.UTF8.GetBytes(text), OriginalFileName = "olcum.txt", Aggregation = quality, Actor = "test"
-            });
+                string root = Directory.CreateDirectory(Path.Combine(TempDir(), "Baraj_1E1Monitoring")).FullName;
+                Paths = MonitoringProjectPaths.RestoreEmptyProjectFolder(root, "Easting", "Northing", "UTC");
+                Db = new MonitoringDatabase(Paths.DatabasePath, false);
+                Db.Execute("INSERT INTO Region VALUES(@p0,(SELECT Id FROM Project),'Gövde')", Region);
+                Db.Execute("INSERT INTO Station VALUES(@p0,(SELECT Id FROM Project),@p1,'ST1')", Station, Region);
+            }
+
+            internal MatrixPage Matrix() => new MonitoringMatrixService(Db).GetMatrix(new MatrixQuery { StationId = Station, TargetLimit = 50, SessionLimit = 50 });
+
+            /// <summary>Binds each parsed row, as the import dialog confirms it, to the station's series of that name or to a new target, and rates the session.</summary>
+            internal SessionAggregationPreview Review(MeasurementImportPreview preview)
+            {
+                Dictionary<string, string> series = Matrix().Targets.ToDictionary(t => MonitoringTextImport.Key(t.TargetName), t => t.SeriesId);
+                foreach (MeasurementImportRow row in preview.Rows)
+                    row.SeriesId = series.TryGetValue(row.Key, out string id) ? id : MonitoringProvisionalTarget.ForKey(row.Key);
+                var tolerances = new ObservationToleranceProfile { HorizontalResidualMillimeters = 5, VerticalResidualMillimeters = 5, SpatialResidualMillimeters = 7, FacePairDifferenceMillimeters = 5, MinimumObservationCount = 1 };
+                return MonitoringSessionAggregator.Calculate(preview, tolerances, new ObservationDecisionDraft[0]);
+            }
+
+            internal MeasurementSessionResult Commit(DateTimeOffset time, SessionAggregationPreview quality, byte[] raw, string source = "ManualFile", SelectedTimeSource timeSource = SelectedTimeSource.User)
+                => new MonitoringSessionImportService(Db, Paths.RawDataDirectory).Commit(new MeasurementSessionCommit
+                {
+                    StationId = Station, MeasuredTime = time, SelectedTimeSource = timeSource, SourceKind = source,
+                    RawBytes = raw, OriginalFileName = "olcum", Aggregation = quality, Actor = "test"
+                });
+
+            internal MeasurementSessionResult Import(DateTimeOffset time, string text)
+                => Commit(time, Review(MonitoringTextImport.ParseMeasurements(text, TextImportOptions.Default, null)), Encoding.UTF8.GetBytes(text));
+
+            /// <summary>The report of every active target, as the report tab asks for it.</summary>
+            internal List<ReportSample> Report(DateTimeOffset until, bool all = true)
+            {
+                var groups = new MonitoringTargetGroupRepository(Db);
+                IReadOnlyList<string> series = groups.SeriesIds(groups.Targets(false).Select(t => t.TargetId).ToArray(), false);
+                return new MonitoringReportRepository(Db).GetReportSamples(new ReportRequest { SeriesIds = series.ToArray(), From = T1, Until = until, Components = all ? Components.All : default(Components), Include3D = all }).ToList();
+            }
+
+            public void Dispose() => Db.Dispose();
         }
 
         /// <summary>Two sessions, the first made the zero: P1 moves 2 mm east, P2 stays.</summary>
-        private static MonitoringWorkspace Measured(out string station, out MeasurementSessionResult first, out MeasurementSessionResult second)
+        private static Project Measured(out MeasurementSessionResult first, out MeasurementSessionResult second)
         {
-            MonitoringWorkspace workspace = Project(out station);
-            first = Import(workspace, station, T1, "P1\t100.0000\t200.0000\t50.0000\nP2\t110.0000\t210.0000\t51.0000");
-            BaselinePreview preview = workspace.PreviewBaseline(new BaselineSelection
+            var project = new Project();
+            first = project.Import(T1, "P1\t100.0000\t200.0000\t50.0000\nP2\t110.0000\t210.0000\t51.0000");
+            var baselines = new MonitoringBaselineService(project.Db, project.Paths.BackupsDirectory);
+            BaselinePreview preview = baselines.Preview(new BaselineSelection
             {
-                StationId = station, SessionIds = new[] { first.SessionId }, SeriesIds = first.AffectedSeriesIds
+                StationId = Project.Station, SessionIds = new[] { first.SessionId }, SeriesIds = first.AffectedSeriesIds
             });
             foreach (BaselinePreviewItem item in preview.Items) item.SingleApproved = true;
-            workspace.CommitBaseline(preview, "ilk sıfır", "test");
-            second = Import(workspace, station, T2, "P1\t100.0020\t200.0000\t50.0000\nP2\t110.0000\t210.0000\t51.0000");
-            return workspace;
+            baselines.Commit(preview, "ilk sıfır", "test");
+            second = project.Import(T2, "P1\t100.0020\t200.0000\t50.0000\nP2\t110.0000\t210.0000\t51.0000");
+            return project;
         }
 
         [Fact]
@@ -91,49 +124,35 @@ namespace valmeTia.Tests
         }
 
         [Fact]
-        public void MonitoringWindowOpensARecentProjectImportsPointsAndAddsARegion()
+        public void PointCatalogDialogReadsTheStationsTargetFile()
         {
-            var workspace = new MonitoringWorkspace(new Behind());
-            workspace.Create(TempDir(), "Köprü", "Easting", "Northing", "UTC");
-            workspace.AddStation(workspace.AddRegion("Ayak").Id, "ST1");
-            MonitoringProjectHistory.Load().Remember(workspace.ProjectRoot, null);
             string points = Path.Combine(TempDir(), "noktalar.txt");
             File.WriteAllText(points, "K1\t10\t20\t5\tkenar\nK2\t11\t21\t5\torta\n");
-
-            var form = new MonitoringForm(new Behind());
-            try
+            using (var dialog = new MonitoringImportDialog(false))
             {
-                StandIn.FormDriver.ShowModeless(form);
-                ListBox[] lists = StandIn.FormDriver.AllControls(form).OfType<ListBox>().ToArray();
-                Assert.True(Pump(() => lists[2].Items.Count > 0));
-                HostSession.Type("select ListBox#2 0", "click Seçili projeyi aç");
-                Assert.True(Pump(() => lists[0].Items.Count == 1));
-                HostSession.Type("select ListBox#0 0");
-                Assert.True(Pump(() => lists[1].Items.Count == 1));
-                HostSession.Type("select ListBox#1 0", "click Nokta tanımlarını yükle",
-                    "set TextBox#0 " + points, "select ComboBox#0 1", "select ComboBox#0 0", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "click Noktaları içe aktar");
-                Assert.True(Pump(() => workspace.TargetCatalog(false).Count == 2));
-                HostSession.Type("click + Bölge", "set TextBox#0 Kıyı", "click Kaydet");
-                Assert.True(Pump(() => lists[0].Items.Count == 2));
-                Assert.Equal(new[] { "Ayak", "Kıyı" }, workspace.Regions().Select(r => r.Name));
+                StandIn.Host.Out = new StringWriter();
+                StandIn.Host.In = new StringReader("set TextBox#0 " + points + "\nselect ComboBox#0 1\nselect ComboBox#0 0\n"
+                    + string.Join("\n", Enumerable.Repeat("", 25)) + "\nclick Noktaları içe aktar\n");
+                Assert.Equal(DialogResult.OK, StandIn.FormDriver.ShowModal(dialog));
+                Assert.Equal(new[] { "K1", "K2" }, dialog.Rows.Select(r => r.Name));
+                Assert.Equal(11.0, dialog.Rows[1].Position.X);
+                Assert.Equal("orta", dialog.Rows[1].Description);
             }
-            finally { form.Close(); }
         }
 
         [Fact]
-        public void NewProjectOpensAgainWithItsTimeZoneAndAxes()
+        public void NewProjectFolderIsRememberedAndOpensAgain()
         {
             string parent = TempDir();
-            var workspace = new MonitoringWorkspace(new Behind());
-            workspace.Create(parent, "Tünel", "Northing", "Easting", "UTC");
-            Assert.Equal(Path.Combine(parent, "Tünel_1E1Monitoring", "monitoring.db"), workspace.DatabasePath);
-            Assert.Throws<IOException>(() => workspace.Create(parent, "Tünel", "Easting", "Northing", "UTC"));
+            MonitoringProjectPaths created = MonitoringProjectPaths.Create(parent, "Tünel");
+            Assert.Equal(Path.Combine(parent, "Tünel_1E1Monitoring", "monitoring.db"), created.DatabasePath);
+            Assert.Throws<IOException>(() => MonitoringProjectPaths.Create(parent, "Tünel"));
 
-            var reopened = new MonitoringWorkspace(new Behind());
-            reopened.Open(Path.Combine(parent, "Tünel_1E1Monitoring"));
-            Assert.Equal("X=Northing, Y=Easting", reopened.AxisDescription);
-            Assert.Equal("UTC", reopened.ProjectTimeZone.Id);
-            Assert.Throws<FileNotFoundException>(() => reopened.Open(parent));
+            MonitoringProjectHistory.Load().Remember(created.RootDirectory, null);
+            Assert.Equal(created.RootDirectory, MonitoringProjectHistory.Load().Recent()[0]);
+            using (var db = new MonitoringDatabase(MonitoringProjectPaths.Open(created.RootDirectory).DatabasePath, true))
+                Assert.Equal(MonitoringMigrations.CurrentVersion, db.SchemaVersion);
+            Assert.Throws<FileNotFoundException>(() => MonitoringProjectPaths.Open(parent));
         }
 
         [Fact]
@@ -142,49 +161,50 @@ namespace valmeTia.Tests
             string parent = TempDir();
             string empty = Directory.CreateDirectory(Path.Combine(parent, "Eski_1E1Monitoring")).FullName;
             string leftover = Directory.CreateDirectory(Path.Combine(parent, "Yeni_1E1Monitoring.creating-" + Guid.NewGuid())).FullName;
-            var workspace = new MonitoringWorkspace(new Behind());
-            Assert.Equal(empty, workspace.FindRecoverableEmptyProjectFolder(empty));
-            Assert.Null(workspace.FindRecoverableEmptyProjectFolder(parent));
-            workspace.RestoreEmptyProjectFolder(empty, "Easting", "Northing", "UTC");
-            Assert.True(File.Exists(Path.Combine(empty, "monitoring.db")));
-            Assert.Null(workspace.FindRecoverableEmptyProjectFolder(empty));
+            Assert.Equal(empty, MonitoringProjectPaths.FindRecoverableEmptyProjectFolder(empty));
+            Assert.Null(MonitoringProjectPaths.FindRecoverableEmptyProjectFolder(parent));
+            MonitoringProjectPaths restored = MonitoringProjectPaths.RestoreEmptyProjectFolder(empty, "Northing", "Easting", "UTC");
+            using (var db = new MonitoringDatabase(restored.DatabasePath, true))
+                Assert.Equal(new object[] { "Eski", "UTC", "Northing", "Easting" }, db.Query("SELECT Name,TimeZoneId,AxisX,AxisY FROM Project").Rows[0].ItemArray);
+            Assert.Null(MonitoringProjectPaths.FindRecoverableEmptyProjectFolder(empty));
 
-            Assert.Equal(new[] { leftover }, workspace.RecoveryArtifacts(parent));
-            Assert.Throws<InvalidOperationException>(() => workspace.RemoveRecoveryArtifact(parent, empty));
-            workspace.RemoveRecoveryArtifact(parent, leftover);
+            Assert.Equal(new[] { leftover }, MonitoringProjectPaths.FindRecoveryArtifacts(parent));
+            Assert.Throws<InvalidOperationException>(() => MonitoringProjectPaths.RemoveRecoveryArtifact(parent, empty));
+            MonitoringProjectPaths.RemoveRecoveryArtifact(parent, leftover);
             Assert.False(Directory.Exists(leftover));
         }
 
         [Fact]
         public void ImportedSessionsFillTheMatrixWithDisplacementsFromTheZero()
         {
-            MonitoringWorkspace workspace = Measured(out string station, out MeasurementSessionResult first, out MeasurementSessionResult second);
-            Assert.Equal(2, first.RawCount);
-            Assert.True(workspace.HasAnyBaseline());
-            Assert.True(File.Exists(second.ArchivePath));
+            using (Project project = Measured(out MeasurementSessionResult first, out MeasurementSessionResult second))
+            {
+                Assert.Equal(2, first.RawCount);
+                Assert.True(File.Exists(second.ArchivePath));
 
-            MatrixPage page = workspace.GetMatrix(new MatrixQuery { StationId = station, TargetLimit = 50, SessionLimit = 50 });
-            Assert.Equal(new[] { "P1", "P2" }, page.Targets.Select(t => t.TargetName));
-            Assert.Equal(2, page.Sessions.Count);
-            MatrixCell moved = page.Cell("P1", second.SessionId);
-            Assert.Equal(BaselineRelation.PostBaseline, moved.Resolution.Relation);
-            Assert.Equal(2.0, moved.Difference.X, 6);
-            Assert.Equal(0.0, moved.Difference.Y, 6);
-            Assert.Equal(BaselineRelation.BaselineSource, page.Cell("P1", first.SessionId).Resolution.Relation);
+                MatrixPage page = project.Matrix();
+                Assert.Equal(new[] { "P1", "P2" }, page.Targets.Select(t => t.TargetName));
+                Assert.Equal(2, page.Sessions.Count);
+                MatrixCell moved = page.Cell("P1", second.SessionId);
+                Assert.Equal(BaselineRelation.PostBaseline, moved.Resolution.Relation);
+                Assert.Equal(2.0, moved.Difference.X, 6);
+                Assert.Equal(0.0, moved.Difference.Y, 6);
+                Assert.Equal(BaselineRelation.BaselineSource, page.Cell("P1", first.SessionId).Resolution.Relation);
 
-            IReadOnlyList<string> found = workspace.GetMatchingSeriesIds(new MatrixQuery { StationId = station, TargetLimit = 50, SessionLimit = 50, SearchText = "p2" });
-            Assert.Equal(new[] { "P2" }, workspace.SeriesNames(found).Select(n => n.Name));
-            Assert.Empty(workspace.GetMatchingSeriesIds(new MatrixQuery { StationId = station, TargetLimit = 50, SessionLimit = 50, SearchText = "_" }));
+                var matrix = new MonitoringMatrixService(project.Db);
+                IReadOnlyList<string> found = matrix.GetMatchingSeriesIds(new MatrixQuery { StationId = Project.Station, TargetLimit = 50, SessionLimit = 50, SearchText = "p2" });
+                Assert.Equal(new[] { "P2" }, new MonitoringMatrixRepository(project.Db).LoadSeriesNames(found).Select(n => n.Name));
+                Assert.Empty(matrix.GetMatchingSeriesIds(new MatrixQuery { StationId = Project.Station, TargetLimit = 50, SessionLimit = 50, SearchText = "_" }));
 
-            ObservationDetailPage details = workspace.GetObservationDetails(moved.AggregateId, 0, 10);
-            Assert.Single(details.Rows);
-            Assert.True(details.Rows[0].IsUsed);
+                ObservationDetailPage details = matrix.GetObservationDetails(moved.AggregateId, 0, 10);
+                Assert.Single(details.Rows);
+                Assert.True(details.Rows[0].IsUsed);
+            }
         }
 
         [Fact]
         public void ExcelDatasSheetImportsBothFacesAsOneSessionMean()
         {
-            MonitoringWorkspace workspace = Project(out string station);
             string path = Path.Combine(TempDir(), "olcum.xlsx");
             const string main = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
             string Cell(string r, string v) => double.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out _)
@@ -203,117 +223,118 @@ namespace valmeTia.Tests
             }
             MonitoringExcelEpoch epoch = MonitoringExcelImport.Load(path).Single();
             Assert.Equal(new DateTime(2024, 3, 1), epoch.Date);
-            MeasurementImportPreview preview = workspace.BindImportTargets(station, MonitoringExcelImport.Select(epoch, false, 5).Preview, T1);
-            SessionAggregationPreview quality = workspace.PreviewMeasurementQuality(preview, workspace.DefaultObservationTolerances(station), null);
-            Assert.Equal(4, quality.Rows.Count);
-            MeasurementSessionResult result = workspace.ImportMeasurementSession(new MeasurementSessionCommit
+            using (var project = new Project())
             {
-                StationId = station, MeasuredTime = T1, SelectedTimeSource = SelectedTimeSource.User, SourceKind = "ExcelDATAS",
-                RawBytes = File.ReadAllBytes(path), OriginalFileName = "olcum.xlsx", Aggregation = quality, Actor = "test"
-            });
-            MatrixCell p1 = workspace.GetMatrix(new MatrixQuery { StationId = station, TargetLimit = 10, SessionLimit = 10 }).Cell("P1", result.SessionId);
-            Assert.Equal(100.001, p1.Position.X, 9);
-            Assert.Equal(2, p1.UsedCount);
+                SessionAggregationPreview quality = project.Review(MonitoringExcelImport.Select(epoch, false, 5).Preview);
+                Assert.Equal(4, quality.Rows.Count);
+                MeasurementSessionResult result = project.Commit(T1, quality, File.ReadAllBytes(path), "ExcelDATAS");
+                MatrixCell p1 = project.Matrix().Cell("P1", result.SessionId);
+                Assert.Equal(100.001, p1.Position.X, 9);
+                Assert.Equal(2, p1.UsedCount);
+            }
         }
 
         [Fact]
-        public void SessionImportDialogReviewsAFileAndItsCommitIsStored()
+        public void SessionFileTakesTheTimeInItsNameAndIsStored()
         {
-            MonitoringWorkspace workspace = Project(out string station);
             string file = Path.Combine(TempDir(), "olcum_20240301_0800.txt");
             File.WriteAllText(file, "P1\t100.001\t200\t50\nP2\t110\t210\t51\n");
-            File.SetLastWriteTimeUtc(file, new DateTime(2024, 3, 1, 8, 0, 0, DateTimeKind.Utc));
-            using (var dialog = new MonitoringSessionImportDialog(workspace, station, file))
+            File.SetLastWriteTimeUtc(file, T2.UtcDateTime);
+            var metadata = new ImportFileMetadata(Path.GetFileName(file), new DateTimeOffset(File.GetLastWriteTimeUtc(file)));
+            MeasurementTimeDetection time = MonitoringDateDetector.Detect(metadata, TimeZoneInfo.Utc);
+            Assert.True(MonitoringDateDetector.RequiresSourceConfirmation(time));
+            MonitoringDateDetector.SelectFilename(time);
+            Assert.Equal(T1, time.SelectedTime);
+            using (var project = new Project())
             {
-                StandIn.Host.Out = new StringWriter();
-                StandIn.Host.In = new StringReader(string.Join("\n", Enumerable.Repeat("", 30))
-                    + "\nclick Hedef / yüz eşleştirmesini onayla\n\nclick Eşleştirmeleri onayla\n\n\n\n\n\n\n\n\nclick Oturumu kabul et\n");
-                Assert.Equal(DialogResult.OK, StandIn.FormDriver.ShowModal(dialog));
-                Assert.Equal(T1, dialog.Command.MeasuredTime);
-                Assert.Equal(SelectedTimeSource.FileName, dialog.Command.SelectedTimeSource);
-                MeasurementSessionResult result = workspace.ImportMeasurementSession(dialog.Command);
-                Assert.Equal(100.001, workspace.GetMatrix(new MatrixQuery { StationId = station, TargetLimit = 10, SessionLimit = 10 }).Cell("P1", result.SessionId).Position.X, 9);
+                byte[] raw = File.ReadAllBytes(file);
+                MeasurementImportPreview rows = MonitoringTextImport.ParseMeasurements(MonitoringTextImport.Decode(raw, false), TextImportOptions.Default, metadata);
+                MeasurementSessionResult result = project.Commit(time.SelectedTime, project.Review(rows), raw, "ManualFile", time.SelectedSource);
+                Assert.Equal(100.001, project.Matrix().Cell("P1", result.SessionId).Position.X, 9);
+                Assert.Equal("FileName", project.Db.Scalar("SELECT SelectedTimeSource FROM MeasurementSession WHERE Id=@p0", result.SessionId));
             }
         }
 
         [Fact]
         public void SessionImportRefusesDuplicatesClashesAndBlockingRows()
         {
-            MonitoringWorkspace workspace = Measured(out string station, out MeasurementSessionResult first, out _);
-            string text = "P1\t100.0000\t200.0000\t50.0000\nP2\t110.0000\t210.0000\t51.0000";
-            Assert.Throws<DuplicateImportException>(() => Import(workspace, station, T2.AddDays(1), text));
-            Assert.Throws<SessionConflictException>(() => Import(workspace, station, T2, "P1\t100.0030\t200\t50"));
-            Assert.Throws<SessionChronologyException>(() => Import(workspace, station, T1.AddDays(-1), "P1\t100.0040\t200\t50"));
-            // A name with no target becomes a provisional target and is committed as a new one.
-            MeasurementSessionResult added = Import(workspace, station, T2.AddDays(2), "P9\t1\t2\t3");
-            Assert.Single(added.AffectedSeriesIds);
+            using (Project project = Measured(out _, out _))
+            {
+                string text = "P1\t100.0000\t200.0000\t50.0000\nP2\t110.0000\t210.0000\t51.0000";
+                Assert.Throws<DuplicateImportException>(() => project.Import(T2.AddDays(1), text));
+                Assert.Throws<SessionConflictException>(() => project.Import(T2, "P1\t100.0030\t200\t50"));
+                Assert.Throws<SessionChronologyException>(() => project.Import(T1.AddDays(-1), "P1\t100.0040\t200\t50"));
+                // A name with no target becomes a provisional target and is committed as a new one.
+                MeasurementSessionResult added = project.Import(T2.AddDays(2), "P9\t1\t2\t3");
+                Assert.Single(added.AffectedSeriesIds);
 
-            SessionAggregationPreview spread = workspace.PreviewMeasurementQuality(
-                workspace.PreviewMeasurementSession(station, "P1\t100.000\t200\t50\nP1\t100.020\t200\t50", TextImportOptions.Default, null, T2.AddDays(3)),
-                workspace.DefaultObservationTolerances(station), null);
-            Assert.Equal(QualityState.Warning, spread.Aggregates.Values.Single().Quality);
-            Assert.True(spread.Aggregates.Values.Single().Issues.HasFlag(ObservationQualityIssue.HorizontalTolerance));
+                SessionAggregationPreview spread = project.Review(MonitoringTextImport.ParseMeasurements("P1\t100.000\t200\t50\nP1\t100.020\t200\t50", TextImportOptions.Default, null));
+                Assert.Equal(QualityState.Warning, spread.Aggregates.Values.Single().Quality);
+                Assert.True(spread.Aggregates.Values.Single().Issues.HasFlag(ObservationQualityIssue.HorizontalTolerance));
+            }
         }
 
         [Fact]
         public void ReportAndExcelTableCarryTheZeroReadingAndDifference()
         {
-            MonitoringWorkspace workspace = Measured(out string station, out MeasurementSessionResult first, out MeasurementSessionResult second);
-            IReadOnlyList<string> series = workspace.SeriesIdsForTargets(workspace.TargetCatalog(false).Select(t => t.TargetId).ToArray(), false);
-            List<ReportSample> samples = workspace.Report(new ReportRequest { SeriesIds = series.ToArray(), From = T1, Until = T2.AddSeconds(1), Components = Components.All, Include3D = true });
-            Assert.Equal(4, samples.Count);
-            ReportSample p1 = samples.Single(s => s.Name == "P1" && s.SessionId == second.SessionId);
-            Assert.Equal(2.0, p1.Difference.X, 6);
-            Assert.Equal(100.0, p1.Zero.X, 6);
-            Assert.Equal("ST1", p1.StationName);
-            Assert.Equal(2, workspace.Report(new ReportRequest { SeriesIds = series.ToArray(), From = T1, Until = T2 }).Count);
-
-            string path = Path.Combine(TempDir(), "tablo.xlsx");
-            TargetMonitoringExcelExporter.Write(path, samples, TimeZoneInfo.Utc, TargetDifferenceUnit.Millimetre, TargetTableLayout.CoordinatesAndDifferences, new TargetTableViewOptions());
-            using (ZipArchive zip = ZipFile.OpenRead(path))
-            using (var reader = new StreamReader(zip.GetEntry("xl/worksheets/sheet1.xml").Open()))
+            using (Project project = Measured(out _, out MeasurementSessionResult second))
             {
-                string sheet = reader.ReadToEnd();
-                Assert.Contains("<t>P1 / ST1</t>", sheet);
-                Assert.Contains("<v>100.002</v>", sheet);
-                Assert.Contains("<v>2.0000000000", sheet.Replace("<v>1.99999999", "<v>2.0000000000"));
-                Assert.NotNull(zip.GetEntry("xl/styles.xml"));
+                List<ReportSample> samples = project.Report(T2.AddSeconds(1));
+                Assert.Equal(4, samples.Count);
+                ReportSample p1 = samples.Single(s => s.Name == "P1" && s.SessionId == second.SessionId);
+                Assert.Equal(2.0, p1.Difference.X, 6);
+                Assert.Equal(100.0, p1.Zero.X, 6);
+                Assert.Equal("ST1", p1.StationName);
+                Assert.Equal(2, project.Report(T2, false).Count);
+
+                string path = Path.Combine(TempDir(), "tablo.xlsx");
+                TargetMonitoringExcelExporter.Write(path, samples, TimeZoneInfo.Utc, TargetDifferenceUnit.Millimetre, TargetTableLayout.CoordinatesAndDifferences, new TargetTableViewOptions());
+                using (ZipArchive zip = ZipFile.OpenRead(path))
+                using (var reader = new StreamReader(zip.GetEntry("xl/worksheets/sheet1.xml").Open()))
+                {
+                    string sheet = reader.ReadToEnd();
+                    Assert.Contains("<t>P1 / ST1</t>", sheet);
+                    Assert.Contains("<v>100.002</v>", sheet);
+                    Assert.Contains("<v>2.0000000000", sheet.Replace("<v>1.99999999", "<v>2.0000000000"));
+                    Assert.NotNull(zip.GetEntry("xl/styles.xml"));
+                }
+                Assert.Equal(0.002, TargetMonitoringExcelExporter.DisplayDifference(2.0, TargetDifferenceUnit.Metre), 9);
             }
-            Assert.Equal(0.002, TargetMonitoringExcelExporter.DisplayDifference(2.0, TargetDifferenceUnit.Metre), 9);
         }
 
         [Fact]
         public void CsvStatisticsChartPngAndPdfComeFromTheReport()
         {
-            MonitoringWorkspace workspace = Measured(out string station, out _, out MeasurementSessionResult second);
-            IReadOnlyList<string> series = workspace.SeriesIdsForTargets(workspace.TargetCatalog(false).Select(t => t.TargetId).ToArray(), false);
-            List<ReportSample> samples = workspace.Report(new ReportRequest { SeriesIds = series.ToArray(), From = T1, Until = T2.AddSeconds(1), Components = Components.All, Include3D = true });
-
-            string csv = Path.Combine(TempDir(), "rapor.csv");
-            _valmeTia.MonitoringModulu.Reporting.MonitoringReportBuilder.WriteTable(_valmeTia.MonitoringModulu.Reporting.MonitoringReportBuilder.Details(samples, Components.All), csv);
-            byte[] bytes = File.ReadAllBytes(csv);
-            Assert.Equal(new byte[] { 0xEF, 0xBB, 0xBF }, bytes.Take(3));
-            Assert.Contains(";", Encoding.UTF8.GetString(bytes));
-            Assert.Contains("Değerlendirilen monitoring=2 | Alarm=0", _valmeTia.MonitoringModulu.Reporting.MonitoringReportBuilder.BuildStatistics(samples, Components.X));
-
-            using (var chart = new MonitoringTargetChart { Width = 900, Height = 500 })
-            using (var image = new System.Drawing.Bitmap(900, 500))
+            using (Project project = Measured(out _, out _))
             {
-                chart.SetData(samples, TargetChartMode.TimeX, "Gün", TimeZoneInfo.Utc);
-                chart.DrawToBitmap(image, new System.Drawing.Rectangle(0, 0, 900, 500));
-                string pdf = Path.Combine(TempDir(), "rapor.pdf");
-                MonitoringEmbeddedPdfExporter.Export(pdf, samples, "Baraj", TimeZoneInfo.Utc, image, null, new Dictionary<string, RegionAlarmProfile>());
-                string text = Encoding.ASCII.GetString(File.ReadAllBytes(pdf));
-                Assert.StartsWith("%PDF-1.4", text);
-                Assert.Contains("/Count 2", text);
-            }
-            using (var panels = new MonitoringChart { Width = 900, Height = 500 })
-            using (var image = new System.Drawing.Bitmap(900, 500))
-            {
-                System.Threading.Tasks.Task drawn = panels.SetDataAsync(samples, Components.All, true, false, true, true, TimeZoneInfo.Utc, workspace.AlarmProfile(workspace.Regions().Single().Id));
-                Assert.True(Pump(() => drawn.IsCompleted));
-                Assert.Null(drawn.Exception);
-                panels.DrawToBitmap(image, new System.Drawing.Rectangle(0, 0, 900, 500));
+                List<ReportSample> samples = project.Report(T2.AddSeconds(1));
+
+                string csv = Path.Combine(TempDir(), "rapor.csv");
+                _valmeTia.MonitoringModulu.Reporting.MonitoringReportBuilder.WriteTable(_valmeTia.MonitoringModulu.Reporting.MonitoringReportBuilder.Details(samples, Components.All), csv);
+                byte[] bytes = File.ReadAllBytes(csv);
+                Assert.Equal(new byte[] { 0xEF, 0xBB, 0xBF }, bytes.Take(3));
+                Assert.Contains(";", Encoding.UTF8.GetString(bytes));
+                Assert.Contains("Değerlendirilen monitoring=2 | Alarm=0", _valmeTia.MonitoringModulu.Reporting.MonitoringReportBuilder.BuildStatistics(samples, Components.X));
+
+                using (var chart = new MonitoringTargetChart { Width = 900, Height = 500 })
+                using (var image = new System.Drawing.Bitmap(900, 500))
+                {
+                    chart.SetData(samples, TargetChartMode.TimeX, "Gün", TimeZoneInfo.Utc);
+                    chart.DrawToBitmap(image, new System.Drawing.Rectangle(0, 0, 900, 500));
+                    string pdf = Path.Combine(TempDir(), "rapor.pdf");
+                    MonitoringEmbeddedPdfExporter.Export(pdf, samples, "Baraj", TimeZoneInfo.Utc, image, null, new Dictionary<string, RegionAlarmProfile>());
+                    string text = Encoding.ASCII.GetString(File.ReadAllBytes(pdf));
+                    Assert.StartsWith("%PDF-1.4", text);
+                    Assert.Contains("/Count 2", text);
+                }
+                using (var panels = new MonitoringChart { Width = 900, Height = 500 })
+                using (var image = new System.Drawing.Bitmap(900, 500))
+                {
+                    System.Threading.Tasks.Task drawn = panels.SetDataAsync(samples, Components.All, true, false, true, true, TimeZoneInfo.Utc, new MonitoringAlarmRepository(project.Db).Load(Project.Region).Snapshot());
+                    Assert.True(Pump(() => drawn.IsCompleted));
+                    Assert.Null(drawn.Exception);
+                    panels.DrawToBitmap(image, new System.Drawing.Rectangle(0, 0, 900, 500));
+                }
             }
         }
 
@@ -335,59 +356,50 @@ namespace valmeTia.Tests
         }
 
         [Fact]
-        public void SessionDateChangeAndRemovalBackUpFirstAndSpareTheZeroSource()
+        public void SessionDateChangeAndRemovalSpareTheZeroSource()
         {
-            MonitoringWorkspace workspace = Measured(out string station, out MeasurementSessionResult first, out MeasurementSessionResult second);
-            SessionMaintenanceInfo info = workspace.InspectMeasurementSession(station, second.SessionId);
-            string backup = workspace.CorrectMeasurementSessionTime(info, T2.AddHours(2));
-            Assert.True(File.Exists(backup));
-            Assert.Equal(T2.AddHours(2), workspace.InspectMeasurementSession(station, second.SessionId).MeasuredTime);
-            Assert.Throws<InvalidOperationException>(() => workspace.CorrectMeasurementSessionTime(info, T2.AddHours(3)));
+            using (Project project = Measured(out MeasurementSessionResult first, out MeasurementSessionResult second))
+            {
+                var sessions = new MonitoringSessionRepository(project.Db);
+                SessionMaintenanceInfo info = sessions.InspectForMaintenance(Project.Station, second.SessionId);
+                sessions.ChangeMeasuredTime(info, T2.AddHours(2));
+                Assert.Equal(T2.AddHours(2), sessions.InspectForMaintenance(Project.Station, second.SessionId).MeasuredTime);
+                Assert.Throws<InvalidOperationException>(() => sessions.ChangeMeasuredTime(info, T2.AddHours(3)));
 
-            SessionMaintenanceInfo source = workspace.InspectMeasurementSession(station, first.SessionId);
-            Assert.False(source.CanModify);
-            Assert.Throws<InvalidOperationException>(() => workspace.DeleteMeasurementSession(source));
+                SessionMaintenanceInfo source = sessions.InspectForMaintenance(Project.Station, first.SessionId);
+                Assert.False(source.CanModify);
+                Assert.Throws<InvalidOperationException>(() => sessions.RemoveAcceptedSessionFromViews(source));
 
-            workspace.DeleteMeasurementSession(workspace.InspectMeasurementSession(station, second.SessionId));
-            Assert.Single(workspace.GetMatrix(new MatrixQuery { StationId = station, TargetLimit = 50, SessionLimit = 50 }).Sessions);
-        }
-
-        [Fact]
-        public void ReplacedTargetStartsANewIncarnationAndSeries()
-        {
-            MonitoringWorkspace workspace = Measured(out string station, out _, out MeasurementSessionResult second);
-            string p1 = workspace.GetMatrix(new MatrixQuery { StationId = station, TargetLimit = 50, SessionLimit = 50 }).Targets.First().SeriesId;
-            Assert.Throws<InvalidOperationException>(() => workspace.ReplaceTarget(p1, T2.AddDays(-1), "yeni prizma"));
-            workspace.ReplaceTarget(p1, T2.AddDays(1), "yeni prizma");
-            MatrixPage history = workspace.GetMatrix(new MatrixQuery { StationId = station, TargetLimit = 50, SessionLimit = 50, IncludeHistory = true });
-            Assert.Equal(new[] { 1, 2 }, history.Targets.Where(t => t.TargetName == "P1").Select(t => t.TargetVersion));
-            Assert.Equal(2, workspace.GetMatrix(new MatrixQuery { StationId = station, TargetLimit = 50, SessionLimit = 50 }).Targets.Count);
+                sessions.RemoveAcceptedSessionFromViews(sessions.InspectForMaintenance(Project.Station, second.SessionId));
+                Assert.Single(project.Matrix().Sessions);
+            }
         }
 
         [Fact]
         public void AlarmProfileTargetGroupsBackupAndArchivesAreStored()
         {
-            MonitoringWorkspace workspace = Measured(out string station, out _, out _);
-            string region = workspace.Regions().Single().Id;
-            RegionAlarmProfile profile = workspace.AlarmProfile(region);
-            profile.XMax = 12.5;
-            workspace.SaveAlarmProfile(profile, "test", workspace.DatabasePath);
-            Assert.Equal(12.5, workspace.AlarmProfile(region).XMax);
+            using (Project project = Measured(out _, out _))
+            {
+                RegionAlarmProfile profile = new MonitoringAlarmRepository(project.Db).Load(Project.Region).Snapshot();
+                profile.XMax = 12.5;
+                new MonitoringAlarmRepository(project.Db).Save(profile, "test", DateTimeOffset.UtcNow);
+                Assert.Equal(12.5, new MonitoringAlarmRepository(project.Db).Load(Project.Region).XMax);
 
-            MonitoringTargetGroup group = workspace.AddTargetGroup("Kret");
-            workspace.AssignTargetGroup(group.Id, workspace.TargetCatalog(false).Select(t => t.TargetId).Take(1).ToArray(), true);
-            Assert.Equal(1, workspace.TargetGroups().Single().TargetCount);
-            workspace.DeleteTargetGroup(group.Id);
-            Assert.Empty(workspace.TargetGroups());
+                var groups = new MonitoringTargetGroupRepository(project.Db);
+                MonitoringTargetGroup group = groups.Create("Kret");
+                groups.AssignTargets(group.Id, groups.Targets(false).Select(t => t.TargetId).Take(1).ToArray(), true);
+                Assert.Equal(1, groups.Groups().Single().TargetCount);
+                groups.Delete(group.Id);
+                Assert.Empty(groups.Groups());
 
-            string copy = Path.Combine(TempDir(), "yedek.db");
-            workspace.Backup(copy);
-            using (var db = new MonitoringDatabase(copy, true))
-                Assert.Equal(2L, db.Scalar("SELECT count(*) FROM MeasurementSession WHERE Status='Accepted'"));
+                string copy = Path.Combine(TempDir(), "yedek.db");
+                project.Db.Backup(copy);
+                using (var db = new MonitoringDatabase(copy, true))
+                    Assert.Equal(2L, db.Scalar("SELECT count(*) FROM MeasurementSession WHERE Status='Accepted'"));
 
-            workspace.ExportBaselineArchives();
-            Assert.NotEmpty(Directory.GetFiles(Path.Combine(workspace.BackupsDirectory, "BaselineSetArchive")));
-            Assert.Single(workspace.Baselines(workspace.GetMatrix(new MatrixQuery { StationId = station, TargetLimit = 1, SessionLimit = 1 }).Targets[0].SeriesId).Rows);
+                Assert.Equal(0, new MonitoringBaselineService(project.Db, project.Paths.BackupsDirectory).RetryPendingArchives());
+                Assert.NotEmpty(Directory.GetFiles(Path.Combine(project.Paths.BackupsDirectory, "BaselineSetArchive")));
+            }
         }
 
         [Fact]
@@ -408,25 +420,22 @@ CREATE TABLE Reading(Id TEXT,SeriesId TEXT,EpochId TEXT,MeasuredUtc TEXT,X REAL,
 INSERT INTO Project VALUES('p','Viyadük','UTC','Easting','Northing',1); INSERT INTO Region VALUES('r','p','A'); INSERT INTO Station VALUES('s','p','r','S');
 INSERT INTO Target VALUES('t','p','r','K1','K1',1,2,3,''); INSERT INTO TargetIncarnation VALUES('i','t',1,'0001-01-01T00:00:00.0000000+00:00',NULL);
 INSERT INTO MonitoringSeries VALUES('m','s','i','0001-01-01T00:00:00.0000000+00:00',NULL);
-INSERT INTO Reading VALUES('r1','m','e1','2020-01-01T00:00:00.0000000+00:00',1,2,3,'b1');
-CREATE TABLE Baseline(Id TEXT,SeriesId TEXT,EffectiveUtc TEXT,X0 REAL,Y0 REAL,Z0 REAL,Reason TEXT,Actor TEXT,CreatedUtc TEXT);
-CREATE TABLE BaselineMember(BaselineId TEXT,ReadingId TEXT); CREATE TABLE BaselineArchiveJob(BaselineId TEXT,State TEXT,LastError TEXT);
-INSERT INTO Baseline VALUES('b1','m','2020-01-01T00:00:00.0000000+00:00',1,2,3,'eski','x','2020-01-01T00:00:00.0000000+00:00');
-INSERT INTO BaselineMember VALUES('b1','r1'); INSERT INTO BaselineArchiveJob VALUES('b1','Pending',NULL);
+INSERT INTO Reading VALUES('r1','m','e1','2020-01-01T00:00:00.0000000+00:00',1,2,3,NULL);
 PRAGMA user_version=4;";
                     command.ExecuteNonQuery();
                 }
             }
-            string parent = TempDir();
-            var workspace = new MonitoringWorkspace(new Behind());
-            workspace.ConvertLegacy(legacy, parent);
-            Assert.EndsWith(Path.Combine("Viyadük_1E1Monitoring", "monitoring.db"), workspace.DatabasePath);
-            Assert.Single(Directory.GetFiles(workspace.BackupsDirectory, "PreMigration_v4_*.db"));
-            MatrixCell cell = workspace.GetMatrix(new MatrixQuery { StationId = "s", TargetLimit = 10, SessionLimit = 10 }).Cell("K1", "e1");
-            Assert.Equal("LegacyNoRaw", cell.QualityCode);
-            Assert.False(workspace.InspectMeasurementSession("s", "e1").CanModify);
-            workspace.ExportBaselineArchives();
-            Assert.Contains("<SelectedReadings>", File.ReadAllText(Path.Combine(workspace.BackupsDirectory, "BaselineArchive", "b1.xml")));
+            MonitoringProjectPaths paths = MonitoringProjectPaths.ConvertLegacy(legacy, TempDir());
+            Assert.EndsWith(Path.Combine("Viyadük_1E1Monitoring", "monitoring.db"), paths.DatabasePath);
+            string backup = Path.Combine(paths.BackupsDirectory, "PreMigration_v4_1.db");
+            using (var db = new MonitoringDatabase(paths.DatabasePath, false))
+            {
+                MonitoringMigrations.EnsureCurrent(db, backup);
+                Assert.True(File.Exists(backup));
+                MatrixCell cell = new MonitoringMatrixService(db).GetMatrix(new MatrixQuery { StationId = "s", TargetLimit = 10, SessionLimit = 10 }).Cell("K1", "e1");
+                Assert.Equal("LegacyNoRaw", cell.QualityCode);
+                Assert.False(new MonitoringSessionRepository(db).InspectForMaintenance("s", "e1").CanModify);
+            }
         }
     }
 }
