@@ -16,7 +16,9 @@ namespace _valmeTia
             ClientSize = new Size(260, 128);
             AddButton("btnCornerPoint", "Temel Köşe COGO Noktaları", "CORNERPOINT", 10);
             AddButton("btnTextExplode", "Metinden Geometri", "1E1_TEXT_EXPLODE", 46);
-            AddButton("btnWallTools", "Duvar Araçları", "1E1_DUVAR_ARACLARI", 82);
+            var duvar = new Button { Name = "btnWallTools", Text = "Duvar Araçları", Left = 10, Top = 82, Width = 240, Height = 30 };
+            duvar.Click += (s, e) => new DuvarAraclariForm().Show(new WallModelessWindowOwner());
+            Controls.Add(duvar);
         }
 
         private void AddButton(string name, string text, string command, int top)

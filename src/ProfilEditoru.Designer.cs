@@ -90,6 +90,7 @@ namespace _valmeTia
             btnGeometryToProfile.Click += btnGeometryToProfile_Click;
             btnProfileTableExport.Click += btnProfileTableExport_Click;
             btnMergeSelectedProfiles.Click += btnMergeSelectedProfiles_Click;
+            btnDuvarAraclari.Click += btnDuvarAraclari_Click;
 
             ClientSize = new Size(760, 510);
             StartPosition = FormStartPosition.CenterScreen;

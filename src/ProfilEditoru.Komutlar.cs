@@ -182,6 +182,12 @@ namespace _valmeTia
             _okunanPviler[row] = new[] { km, kot };
         }
 
+        /// <summary>The wall tools, modeless with AutoCAD's main window as owner.</summary>
+        private void btnDuvarAraclari_Click(object sender, EventArgs e)
+        {
+            new DuvarAraclariForm().Show(new WallModelessWindowOwner());
+        }
+
         /// <summary>SİL: the selected profiles are erased.</summary>
         private void button5_Click(object sender, EventArgs e)
         {
