@@ -366,5 +366,43 @@ namespace valmeTia.Tests
             }
             finally { palette.Close(); }
         }
+    
+        [Fact]
+        public void ExcavationSurfaceIsBuiltUnderTheGroundForTheNetwork()
+        {
+            var lines = new List<string> { "TINSURFACE", "PartE_Zemin" };
+            for (int x = 9980; x <= 10120; x += 20)
+                for (int y = -40; y <= 40; y += 20) lines.Add(x + "," + y + ",101");
+            lines.Add("");
+            HostSession.Type(lines.ToArray());
+            var net = BuildNetwork(10000);
+            var palette = OpenPalette();
+            try
+            {
+                var surfaces = StandIn.FormDriver.AllControls(palette).OfType<ListBox>().First(l => l.Name == "listBox1");
+                int index = surfaces.Items.Cast<object>().ToList().FindIndex(i => i.ToString() == "PartE_Zemin");
+                // The default trench section, as the section dialog stores it: a 1 m wide bottom 0.3 m under the invert.
+                var repository = new _valmeTia.SubStructureModulu.Persistence.SubStructureProjectRepository();
+                var store = repository.Load(Db);
+                var project = new _valmeTia.SubStructureModulu.Domain.ExcavationProject();
+                var section = new _valmeTia.SubStructureModulu.Domain.TrenchSectionDefinition { Name = "Standart" };
+                section.Elements.Add(new _valmeTia.SubStructureModulu.Domain.TrenchSectionElement
+                {
+                    Name = "Taban", Role = _valmeTia.SubStructureModulu.Domain.TrenchSectionElementRole.ExcavationBottom,
+                    LocalPoints = { new _valmeTia.SubStructureModulu.Domain.InfraPoint3(-0.5, -0.3, 0), new _valmeTia.SubStructureModulu.Domain.InfraPoint3(0.5, -0.3, 0) }
+                });
+                project.TrenchSections.Add(section);
+                store.Projects.Add(project);
+                repository.Save(Db, store);
+                string output = HostSession.Type("select listBox1 " + index, "click btnKaziUret", "OK");
+                Assert.Contains("Kazı yüzeyi üretildi: 1 yüzey", output);
+                output = HostSession.Type("click btnHacim", "10000,100");
+                var cut = System.Text.RegularExpressions.Regex.Match(output, @"Kazı: ([0-9.,]+) m³");
+                Assert.True(cut.Success);
+                // About 100 m of trench 1 m wide, from the ground (101) to 0.3 m under inverts of 99..97, with side slopes.
+                Assert.True(double.Parse(cut.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture) > 300);
+            }
+            finally { palette.Close(); }
+        }
     }
 }
