@@ -105,5 +105,26 @@ namespace valmeTia.Tests
             Assert.Equal(set.KesitSonuclari.Count, set.KaliteMesajlari.Count(m => m.Kod == "HIZ"));
             Assert.Equal(set.UyariSayisi, set.KaliteMesajlari.Count);
         }
+            [Fact]
+        public void ScenarioEditorCopiesAScenarioAndCarriesJunctionInflowsDownstream()
+        {
+            var d = PartF_AkarsuTests.Hazirla();
+            Q20(40);
+            var ana = d.Proje.Ag.Reachler[0];
+            var kol = new _valmeTia.Moduller._1E1Akarsu.Domain.Network._1E1AkarsuReach { Ad = "Kol" };
+            var mansap = new _valmeTia.Moduller._1E1Akarsu.Domain.Network._1E1AkarsuReach { Ad = "Mansap" };
+            d.Proje.Ag.Reachler.AddRange(new[] { kol, mansap });
+            var j = new _valmeTia.Moduller._1E1Akarsu.Domain.Network._1E1AkarsuJunction { Ad = "J1" };
+            j.GelenReachIdleri.AddRange(new[] { ana.Id, kol.Id });
+            j.GidenReachIdleri.Add(mansap.Id);
+            d.Proje.Ag.Junctionlar.Add(j);
+            var q20 = d.Proje.DebiSenaryolari.Single(x => x.Ad == "Q20");
+            q20.Debiler.Add(new _1E1AkarsuDebiAtamasi { ReachId = kol.Id, Debi = 15 });
+            string output = HostSession.Type("click Gelişmiş Senaryo Editörü", "select DataGridView#0 0", "click Junction Debilerini Dengele", "Yes", "click Kopyala", "close", "close");
+            Assert.Contains("J1: Gelen=55  Giden=0  Fark=55", output);
+            Assert.Equal(55, q20.ReachDebisi(mansap.Id), 9);
+            var kopya = d.Proje.DebiSenaryolari.Single(x => x.Ad == "Q20 - Kopya");
+            Assert.Equal(new[] { 40.0, 15, 55 }, new[] { ana.Id, kol.Id, mansap.Id }.Select(kopya.ReachDebisi));
+        }
     }
 }
