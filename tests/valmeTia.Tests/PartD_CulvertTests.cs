@@ -137,11 +137,19 @@ namespace valmeTia.Tests
             Assert.InRange(barrel.MaxPoint.Y, 119.9, 120.1);
         }
 
+        /// <summary>The start: the SubStructures form's Menfez Modülü button, behind the refused licence (slot 5).</summary>
         [Fact]
         public void TheRefusedLicenceKeepsTheManagerClosed()
         {
-            MenfezModuleLauncher.OpenManager();
-            Assert.DoesNotContain(System.Windows.Forms.Application.OpenForms.Cast<Form>(), f => f is MenfezYonetimForm);
+            var sub = new _valmeTia.SubStructures();
+            CulvertFormHostService.ShowModeless(sub);
+            try
+            {
+                Assert.DoesNotContain("Unknown command", HostSession.Type("click btnMenfezModulu"));
+                Assert.DoesNotContain(System.Windows.Forms.Application.OpenForms.Cast<Form>(), f => f is MenfezYonetimForm);
+                Assert.True(sub.Visible);
+            }
+            finally { sub.Close(); }
         }
 
         [Fact]
