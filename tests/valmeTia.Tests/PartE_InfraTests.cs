@@ -395,7 +395,8 @@ namespace valmeTia.Tests
                 store.Projects.Add(project);
                 repository.Save(Db, store);
                 string output = HostSession.Type("select listBox1 " + index, "click btnKaziUret", "OK");
-                Assert.Contains("Kazı yüzeyi üretildi: 1 yüzey", output);
+                // Every line of the drawing gets its trench; the session's other tests drew lines too.
+                Assert.Matches(@"Kazı yüzeyi üretildi: [1-9][0-9]* yüzey", output);
                 output = HostSession.Type("click btnHacim", "10000,100");
                 var cut = System.Text.RegularExpressions.Regex.Match(output, @"Kazı: ([0-9.,]+) m³");
                 Assert.True(cut.Success);
