@@ -405,5 +405,114 @@ namespace valmeTia.Tests
             }
             finally { palette.Close(); }
         }
+    
+        [Fact]
+        public void WaterDropPathRunsDownToTheValleyFloor()
+        {
+            HostSession.Type(ValleyTin("PartE_Vadi"));
+            var palette = OpenPalette();
+            try
+            {
+                HostSession.Type("click button9");
+                var window = System.Windows.Forms.Application.OpenForms.OfType<HavzaAnaliziForm>().Single();
+                var surfaces = StandIn.FormDriver.AllControls(window).OfType<ComboBox>().First();
+                int index = surfaces.Items.Cast<object>().ToList().FindIndex(i => i.ToString() == "PartE_Vadi");
+                HostSession.Type("select ComboBox#0 " + index, "OK", "click Noktasal Çıkış Seç", "20,80", "click Su Akış Yolunu Çiz");
+                using (var tr = Db.TransactionManager.StartTransaction())
+                {
+                    var ms = (BlockTableRecord)tr.GetObject(Db.CurrentSpaceId, OpenMode.ForRead);
+                    var path = ms.Cast<ObjectId>().Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<Polyline3d>()
+                        .Last(p => Math.Abs(p.StartPoint.X - 20) < 1e-6 && Math.Abs(p.StartPoint.Y - 80) < 1e-6);
+                    // Steepest descent goes across the valley side to the floor (x = 50) and down it.
+                    Assert.InRange(path.EndPoint.X, 47, 53);
+                    Assert.True(path.EndPoint.Z < path.StartPoint.Z - 3);
+                }
+                window.Close();
+            }
+            finally { palette.Close(); }
+        }
+
+        [Fact]
+        public void DepressionsFillToTheirSpillLevelOrStaySinks()
+        {
+            // A 40 x 40 plane falling 0.1 per metre to the west with a 1 m deep cone-shaped pit at (20,20).
+            Func<double, double, double?> ground = (x, y) =>
+            {
+                double r = Math.Sqrt((x - 20) * (x - 20) + (y - 20) * (y - 20));
+                return 100 + 0.1 * x - (r < 5 ? 1.0 * (1 - r / 5) : 0);
+            };
+            var options = new GridHydrologyOptions
+            {
+                MinX = 0, MinY = 0, MaxX = 40, MaxY = 40, CellSize = 1, FillDepressions = true, DetectPonding = true,
+                MinimumPondingDepth = 0.05, MinimumPondingArea = 1, UseFullPondingExtent = true,
+                StreamThresholdArea = 50, BasinThresholdArea = 200, MainBasinThresholdArea = 800,
+            };
+            GridHydrologyModel filled = GridHydrologyEngine.Analyze(options, ground, null);
+            var pit = Assert.Single(filled.Depressions);
+            Assert.InRange(pit.LowPoint.X, 19, 21);
+            Assert.True(pit.MaximumDepth > 0.2 && pit.MaximumDepth < 1.0);
+            Assert.True(pit.SpillElevation > pit.MinimumElevation);
+            Assert.Equal(filled.ValidCellCount, filled.CoveredCellCount + filled.UnassignedCellCountAfterRepair);
+
+            options.FillDepressions = false;
+            GridHydrologyModel sinks = GridHydrologyEngine.Analyze(options, ground, null);
+            // Without filling, the pit keeps the water that reaches it: fewer cells reach the west edge.
+            Assert.True(sinks.CoveredCellCount < filled.CoveredCellCount);
+        }
+
+        [Fact]
+        public void StyleGridEditChangesTheCurrentStyleAndKeepsItInTheDrawing()
+        {
+            var palette = OpenPalette();
+            try
+            {
+                var grid = StandIn.FormDriver.AllControls(palette).OfType<DataGridView>().First(g => g.Name == "dataGridView3");
+                int row = InfraStyleManager.CurrentIndex;
+                int col = grid.Columns["BacaAdi_Height"].Index;
+                HostSession.Type("cell dataGridView3 " + row + " " + col + " 0.75");
+                Assert.Equal(0.75, InfraStyleManager.Current.BacaAdi.Height, 6);
+                InfraStyleManager.Current.BacaAdi.Height = 0.25;
+                Assert.True(InfraStyleRegistry.LoadFromDrawing(Db));
+                Assert.Equal(0.75, InfraStyleManager.Current.BacaAdi.Height, 6);
+            }
+            finally { palette.Close(); }
+        }
+
+        [Fact]
+        public void PipeTypesFromBlockNamesAreRegisteredAndFiltered()
+        {
+            CircleToPipeBlock.CreatePipeType(Drawn(HostSession.Type("PLINE", "-600,-600", "-599.8,-600", "-599.8,-599.8", "-600,-599.8", "C")), 200, "PVC", "SN8");
+            var palette = OpenPalette();
+            try
+            {
+                HostSession.Type("set textBox2 PVC", "click button5");
+                var grid = StandIn.FormDriver.AllControls(palette).OfType<DataGridView>().First(g => g.Name == "dataGridView2");
+                var row = grid.Rows.Cast<DataGridViewRow>().Single(r => (string)r.Cells["colBlockName"].Value == "Boru-200-PVC-SN8");
+                Assert.Equal("200", row.Cells["colDiameter"].Value);
+                Assert.Equal("PVC", row.Cells["colMaterial"].Value);
+                HostSession.Type("set textBox2 HDPE", "click button5");
+                Assert.DoesNotContain(grid.Rows.Cast<DataGridViewRow>(), r => (string)r.Cells["colBlockName"].Value == "Boru-200-PVC-SN8");
+            }
+            finally { palette.Close(); }
+        }
+
+        [Fact]
+        public void AnErasedRelationalTableIsMadeAgain()
+        {
+            using (var tr = Db.TransactionManager.StartTransaction())
+            {
+                var mgr = RelationalTableManager.InitForCurrentDrawing(Db, tr);
+                mgr.GetHatlarTable(tr).Erase();
+                tr.Commit();
+            }
+            using (var tr = Db.TransactionManager.StartTransaction())
+            {
+                var mgr = RelationalTableManager.InitForCurrentDrawing(Db, tr);
+                Table hat = mgr.GetHatlarTable(tr, OpenMode.ForRead);
+                Assert.False(hat.IsErased);
+                Assert.Equal(1, hat.Rows.Count);
+                Assert.Equal("Bacalar", hat.Cells[0, 1].TextString);
+            }
+        }
     }
 }

@@ -50,7 +50,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 // Like AutoCAD: XData is set per registered application; a new buffer replaces only the applications it names.
                 if (value == null) return;
                 var merged = new System.Collections.Generic.List<TypedValue>();
-                var incoming = XDataGroups(value.AsArray());
+                var incoming = XDataGroups(System.Array.ConvertAll(value.AsArray(), v => v.Stored()));
                 if (_xdata != null)
                     foreach (var g in XDataGroups(_xdata.AsArray()))
                         if (!incoming.Exists(x => string.Equals((string)x[0].Value, (string)g[0].Value, StringComparison.OrdinalIgnoreCase))) merged.AddRange(g);

@@ -3,6 +3,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
 {
     public class Xrecord : DBObject
     {
-        public ResultBuffer Data { get; set; }
+        private ResultBuffer _data;
+        /// <summary>Values are kept in their group code's type, as a saved drawing gives them back.</summary>
+        public ResultBuffer Data
+        {
+            get => _data;
+            set => _data = value == null ? null : new ResultBuffer(System.Array.ConvertAll(value.AsArray(), v => v.Stored()));
+        }
     }
 }
