@@ -16,7 +16,7 @@ namespace _valmeTia
         private System.Windows.Forms.TextBox textBox1, textBox2, textBox3, textBox4, textBox5, textBox9, textBox13, textBox16, textBox17;
         private System.Windows.Forms.CheckBox checkBox6;
         private System.Windows.Forms.DomainUpDown domainUpDown1;
-        private System.Windows.Forms.Button button5, button8, button9, button10, button16, button17, button18, button19, button21, btnMenfezModulu, btnTipOlustur, btnBacaEkle, btnBacaSil, btnCakisma, btnStilUygula, btnBacaKazi, btnBacaTipi, btnTipKesit, btnKaziUret, btnHacim;
+        private System.Windows.Forms.Button button5, button8, button9, button10, button16, button17, button18, button19, button21, btnMenfezModulu, btnTipOlustur, btnBacaEkle, btnBacaSil, btnCakisma, btnStilUygula, btnBacaKazi, btnBacaTipi, btnTipKesit, btnKaziUret, btnHacim, btnKaziFaz1;
 
         private void InitializeComponent()
         {
@@ -70,6 +70,7 @@ namespace _valmeTia
             this.btnTipKesit = Button("btnTipKesit", "Tip Kesit Tanımı");
             this.btnKaziUret = Button("btnKaziUret", "Kazı Yüzeyi Üret");
             this.btnHacim = Button("btnHacim", "Hacim Hesapla");
+            this.btnKaziFaz1 = Button("btnKaziFaz1", "Kazı Tabanları (Faz 1)");
 
             this.radioButton1.CheckedChanged += radioButton1_CheckedChanged;
             this.radioButton2.CheckedChanged += radioButton2_CheckedChanged;
@@ -107,6 +108,7 @@ namespace _valmeTia
             this.btnTipKesit.Click += btnTipKesit_Click;
             this.btnKaziUret.Click += btnKaziUret_Click;
             this.btnHacim.Click += btnHacim_Click;
+            this.btnKaziFaz1.Click += btnKaziFaz1_Click;
             this.btnMenfezModulu.Click += (s, e) => MenfezModulu.Integration.MenfezModuleLauncher.OpenManager(this);
 
             root.Controls.Add(Row(Label("Bloklar"), this.textBox9));
@@ -123,7 +125,7 @@ namespace _valmeTia
             root.Controls.Add(this.dataGridView3);
             root.Controls.Add(Row(this.button8, this.button9, this.button10, this.button18, this.button19));
             root.Controls.Add(Row(this.btnTipOlustur, this.btnBacaEkle, this.btnBacaSil, this.btnCakisma, this.btnStilUygula));
-            root.Controls.Add(Row(this.btnBacaKazi, this.btnBacaTipi, this.btnTipKesit, this.btnKaziUret, this.btnHacim));
+            root.Controls.Add(Row(this.btnBacaKazi, this.btnBacaTipi, this.btnTipKesit, this.btnKaziUret, this.btnHacim, this.btnKaziFaz1));
             root.Controls.Add(Row(this.button16, this.button17, this.button21, this.checkBox6, this.btnMenfezModulu));
 
             this.Controls.Add(root);

@@ -44,6 +44,9 @@ namespace _valmeTia
         private void btnBacaTipi_Click(object sender, EventArgs e) => EditExcavationProject((p, s) => new BacaTipTanimForm(p, s, GetSelectedBacaBlockName()));
         private void btnTipKesit_Click(object sender, EventArgs e) => EditExcavationProject((p, s) => new TipKesitTanimForm(p, s));
 
+        private void btnKaziFaz1_Click(object sender, EventArgs e)
+            => Autodesk.AutoCAD.ApplicationServices.Application.ShowModelessDialog(new ExcavationFormationPhase1Form());
+
         private void btnKaziUret_Click(object sender, EventArgs e)
         {
             try

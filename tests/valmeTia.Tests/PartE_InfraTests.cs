@@ -514,5 +514,48 @@ namespace valmeTia.Tests
                 Assert.Equal("Bacalar", hat.Cells[0, 1].TextString);
             }
         }
+    
+        [Fact]
+        public void PhaseOneWritesTheTrenchBottomAsAFeatureLineUnderEachTypedPipe()
+        {
+            var net = BuildNetwork(11000);
+            using (var tr = Db.TransactionManager.StartTransaction())
+            {
+                var mgr = RelationalTableManager.InitForCurrentDrawing(Db, tr);
+                for (int v = 0; v < 2; v++)
+                {
+                    BoruRecord rec = BoruTable.GetRecordAtRow(Db, tr, mgr, BoruTable.FindRowByTopology(Db, tr, mgr, net.Hat, v, v + 1));
+                    rec.PipeType = "PARTE_KANAL";
+                    BoruTable.UpdateBoruRecord(Db, tr, mgr, rec);
+                }
+                tr.Commit();
+            }
+            var store = _valmeTia.SubStructureModulu.Persistence.ExcavationFormationTypeRepository.Load(Db);
+            store.PipeTypes.Add(new _valmeTia.SubStructureModulu.Domain.PipeExcavationTypeDefinition
+            {
+                Name = "Kanal", PipeType = "PARTE_KANAL", BottomWidth = 1.0, InvertToLeanConcreteTop = 0.1, LeanConcreteThickness = 0.1, WorkingClearance = 0.5
+            });
+            _valmeTia.SubStructureModulu.Persistence.ExcavationFormationTypeRepository.Save(Db, store);
+            var palette = OpenPalette();
+            try
+            {
+                HostSession.Type("click btnKaziFaz1", "click KAZI TABANLARINI ÜRET / GÜNCELLE");
+                var window = System.Windows.Forms.Application.OpenForms.OfType<_valmeTia.SubStructureModulu.UI.ExcavationFormationPhase1Form>().Single();
+                using (var tr = Db.TransactionManager.StartTransaction())
+                {
+                    var ms = (BlockTableRecord)tr.GetObject(Db.CurrentSpaceId, OpenMode.ForRead);
+                    var bottoms = ms.Cast<ObjectId>().Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<Autodesk.Civil.DatabaseServices.FeatureLine>()
+                        .Where(f => f.Layer == "PELNEVIO_KAZI_BORU_TABAN" && f.GeometricExtents.MinPoint.X >= 10999).ToList();
+                    Assert.Equal(2, bottoms.Count);
+                    var first = bottoms.OrderBy(f => f.GeometricExtents.MinPoint.X).First().GeometricExtents;
+                    // 1 m wide under the first pipe (inverts 99.0 -> 98.0), 0.2 m below the invert.
+                    Assert.Equal(-0.5, first.MinPoint.Y, 3);
+                    Assert.Equal(0.5, first.MaxPoint.Y, 3);
+                    Assert.Equal(97.8, first.MinPoint.Z, 3);
+                }
+                window.Close();
+            }
+            finally { palette.Close(); }
+        }
     }
 }

@@ -16,6 +16,7 @@ using _valmeTia.SubStructureModulu.Domain;
 using _valmeTia.SubStructureModulu.Experimental;
 using _valmeTia.SubStructureModulu.Integration;
 using _valmeTia.SubStructureModulu.Persistence;
+using ExcavationSettings = _valmeTia.KaziModelleyici.Core.ExcavationSettings;
 using DocumentApplication = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace _valmeTia.SubStructureModulu.UI
@@ -623,7 +624,7 @@ namespace _valmeTia.SubStructureModulu.UI
                         continue;
                     GeneratedObjectRegistry.Tag(_doc.Database, tr, surface,
                         ExcavationFormationGenerationIdentity.Phase1ProjectId,
-                        GeneratedObjectRole.ExcavationSurface, instanceId, "SURFACE", item.SurfaceName);
+                        GeneratedObjectRole.ExcavationSurface, instanceId, "SURFACE", item.SurfaceName, null);
                 }
 
                 // Cleanup runs only after the new surfaces are tagged, in the same transaction,
