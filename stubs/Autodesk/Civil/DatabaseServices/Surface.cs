@@ -177,7 +177,8 @@ namespace Autodesk.Civil.DatabaseServices
         internal static ObjectId AddNew(Database db, Surface s, string name, ObjectId styleId)
         {
             s.Name = name;
-            s.StyleId = styleId;
+            // Without a style the drawing's first surface style is taken, as Civil 3D takes its default.
+            s.StyleId = styleId.IsNull ? Autodesk.Civil.ApplicationServices.CivilApplication.GetCivilDocument(db).Styles.SurfaceStyles[0] : styleId;
             var ms = (BlockTableRecord)db.CurrentSpaceId.GetObject(OpenMode.ForWrite);
             var id = ms.AppendEntity(s);
             s.Rebuild();
