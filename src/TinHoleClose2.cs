@@ -56,10 +56,11 @@ namespace _valmeTia
                 TinSurface surf =
                     tr.GetObject(per.ObjectId, OpenMode.ForWrite) as TinSurface;
 
-                // Border outlines are extracted in plan view as separate entities; the largest one
-                // is taken as the outer edge and all others as holes.
+                // Border outlines are extracted as 3D polylines, so the patch diagonals keep the
+                // surface elevations; the largest one is taken as the outer edge and all others as
+                // holes.
                 ObjectIdCollection borders =
-                    surf.ExtractBorder(SurfaceExtractionSettingsType.Plan);
+                    surf.ExtractBorder(SurfaceExtractionSettingsType.Model);
 
                 ed.WriteMessage("\n[TinHolePatch] Border count = " + borders.Count);
 

@@ -155,5 +155,159 @@ namespace valmeTia.Tests
             }
             finally { form.Close(); }
         }
+
+        private static readonly string[] Grid3 = { "0,0,100", "10,0,101", "20,0,102", "0,10,101", "10,10,102", "20,10,103", "0,20,102", "10,20,103", "20,20,104" };
+
+        private static string Handle(string output, string type) => System.Text.RegularExpressions.Regex.Match(output, type + @" handle=(\w+)").Groups[1].Value;
+
+        private static TriEditForm TriEdit()
+        {
+            HostSession.Type("1E1_TRIEDIT");
+            Assert.DoesNotContain(Application.OpenForms.Cast<Form>(), f => f is TriEditForm);
+            var form = new TriEditForm();
+            StandIn.FormDriver.ShowModeless(form);
+            return form;
+        }
+
+        [Fact]
+        public void TriEditDeletesThePointsInsideAPolygon()
+        {
+            string tin = Tin("TE_SIL", Grid3);
+            string pline = Handle(HostSession.Type("PLINE", "5,5", "15,5", "15,15", "5,15", "C"), "Polyline");
+            var form = TriEdit();
+            try
+            {
+                string output = HostSession.Type("click btnDeletePoints", tin, pline);
+                Assert.Contains("TE_SIL: silinen nokta 1", output);
+                var surface = Get<Autodesk.Civil.DatabaseServices.TinSurface>(tin);
+                Assert.Equal(8, surface.Vertices.Count);
+                Assert.DoesNotContain(surface.Vertices, v => v.Location.X == 10 && v.Location.Y == 10);
+            }
+            finally { form.Close(); }
+        }
+
+        [Fact]
+        public void TriEditIsolatesInPlaceAndAsACopyKeepingTheTriangles()
+        {
+            string tin = Tin("TE_IZO", Grid3);
+            var surface = Get<Autodesk.Civil.DatabaseServices.TinSurface>(tin);
+            surface.AddVertex(new Autodesk.AutoCAD.Geometry.Point3d(12, 7, 101.5));
+            int triangles = surface.GetTriangles(false).Count;
+            var form = TriEdit();
+            try
+            {
+                string output = HostSession.Type("click btnIsolateCopy", tin);
+                Assert.Contains("İzole kopya oluşturuldu: TE_IZO_IZOLE", output);
+                var copy = ModelSpace<Autodesk.Civil.DatabaseServices.TinSurface>().Single(t => t.Name == "TE_IZO_IZOLE");
+                Assert.True(copy.HasSnapshot);
+                Assert.Equal(1, copy.Operations.Count);
+                Assert.Equal(triangles, copy.GetTriangles(false).Count);
+                Assert.Equal(2, surface.Operations.Count);
+
+                output = HostSession.Type("click btnIsolate", tin);
+                Assert.Contains("İzolasyon başarılı", output);
+                Assert.Equal(1, surface.Operations.Count);
+                Assert.Equal(triangles, surface.GetTriangles(false).Count);
+                Assert.Equal(101.5, surface.FindElevationAtXY(12, 7), 9);
+            }
+            finally { form.Close(); }
+        }
+
+        [Fact]
+        public void TriEditHidesSurfacePointsAndEdgesThroughTheStyle()
+        {
+            string tin = Tin("TE_STIL", Grid3);
+            var form = TriEdit();
+            try
+            {
+                HostSession.Type("click btnPointsOff", tin, "click btnEdgesOff", tin);
+                var surface = Get<Autodesk.Civil.DatabaseServices.TinSurface>(tin);
+                var style = (Autodesk.Civil.DatabaseServices.Styles.SurfaceStyle)surface.StyleId.GetObject(Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead);
+                Assert.False(style.GetDisplayStylePlan(Autodesk.Civil.DatabaseServices.Styles.SurfaceDisplayStyleType.Points).Visible);
+                Assert.False(style.GetDisplayStyleModel(Autodesk.Civil.DatabaseServices.Styles.SurfaceDisplayStyleType.Triangles).Visible);
+
+                // The style-clone variant gives this surface its own "<style>_1E1_NO" style.
+                HostSession.Type("click btnPointsStyle", tin);
+                style = (Autodesk.Civil.DatabaseServices.Styles.SurfaceStyle)surface.StyleId.GetObject(Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead);
+                Assert.EndsWith("_1E1_NO", style.Name);
+                HostSession.Type("click btnPointsOn", tin);
+            }
+            finally { form.Close(); }
+        }
+
+        [Fact]
+        public void TriEditCutLineAddsVerticesWhereThePolylineCrossesEdges()
+        {
+            string tin = Tin("TE_KES", Grid3);
+            string pline = Handle(HostSession.Type("PLINE", "-1,6", "21,13", ""), "Polyline");
+            var surface = Get<Autodesk.Civil.DatabaseServices.TinSurface>(tin);
+            int before = surface.Vertices.Count;
+            var form = TriEdit();
+            try
+            {
+                string output = HostSession.Type("click btnCutLine", tin, pline);
+                Assert.Contains("nokta eklendi", output);
+                // The new vertices lie on the polyline, at the surface's own elevation (the grid is the plane z = 100 + x/10 + y/10).
+                var added = surface.Vertices.Where(v => v.Location.X % 10 != 0 || v.Location.Y % 10 != 0).ToList();
+                Assert.True(added.Count >= 4, added.Count + " vertices added");
+                Assert.Equal(before + added.Count, surface.Vertices.Count);
+                Assert.All(added, v =>
+                {
+                    Assert.Equal(6 + (v.Location.X + 1) * 7 / 22, v.Location.Y, 6);
+                    Assert.Equal(100 + v.Location.X / 10 + v.Location.Y / 10, v.Location.Z, 6);
+                });
+            }
+            finally { form.Close(); }
+        }
+
+        [Fact]
+        public void CutSurfaceByReferenceHidesWhereTheReferenceIsAbove()
+        {
+            string target = Tin("CS_ZEMIN", "0,0,100", "20,0,100", "20,20,100", "0,20,100", "10,10,100", "5,5,100", "15,5,100", "5,15,100", "15,15,100");
+            string reference = Tin("CS_REF", "0,0,98", "20,0,98", "20,20,98", "0,20,98", "10,10,102", "5,5,100", "15,5,100", "5,15,100", "15,15,100", "10,0,98", "0,10,98", "20,10,98", "10,20,98");
+            HostSession.Type("CUTSURFREF", reference, target, "ABOVE");
+            var cut = ModelSpace<Autodesk.Civil.DatabaseServices.TinSurface>().Single(t => t.Name == "CS_ZEMIN_ABOVE");
+            Assert.Equal(100, cut.FindElevationAtXY(1, 1), 9);
+            Assert.Throws<Autodesk.Civil.PointNotOnEntityException>(() => cut.FindElevationAtXY(10, 10));
+        }
+
+        [Fact]
+        public void VolumeCutFillBoundaryDrawsTheOuterEdgesOfEachSide()
+        {
+            string a = Tin("VC_A", "0,0,100", "20,0,100", "20,20,100", "0,20,100");
+            string b = Tin("VC_B", "0,0,99", "20,0,101", "20,20,101", "0,20,99", "10,0,100", "10,20,100");
+            var before = ModelSpace<Autodesk.AutoCAD.DatabaseServices.Polyline>();
+            string output = HostSession.Type("VOLCUT_BOUNDARY", a, b);
+            Assert.Contains("PosEdges: ", output);
+            var drawn = ModelSpace<Autodesk.AutoCAD.DatabaseServices.Polyline>().Except(before).ToList();
+            // B rises above A on the right half (fill, red) and lies below it on the left half (cut, blue).
+            var red = drawn.Where(p => p.ColorIndex == 1).ToList();
+            var blue = drawn.Where(p => p.ColorIndex == 5).ToList();
+            Assert.NotEmpty(red);
+            Assert.NotEmpty(blue);
+            Assert.All(red, p => Assert.True(p.GetPoint2dAt(0).X >= 10 - 1e-6 && p.GetPoint2dAt(1).X >= 10 - 1e-6));
+            Assert.All(blue, p => Assert.True(p.GetPoint2dAt(0).X <= 10 + 1e-6 && p.GetPoint2dAt(1).X <= 10 + 1e-6));
+        }
+
+        [Fact]
+        public void PatchHolesClosesAHoleLeftByADeletedLine()
+        {
+            // A 5 x 5 grid: the centre at 102, the ring around it at 101, the border at 100.
+            var pts = new List<string>();
+            for (int i = 0; i <= 4; i++) for (int j = 0; j <= 4; j++)
+                pts.Add(i * 10 + "," + j * 10 + "," + (i == 2 && j == 2 ? 102 : i > 0 && i < 4 && j > 0 && j < 4 ? 101 : 100));
+            string tin = Tin("PH_DELIK", pts.ToArray());
+            var surface = Get<Autodesk.Civil.DatabaseServices.TinSurface>(tin);
+            var inner = surface.GetTriangles(false).SelectMany(t => new[] { t.Edge1, t.Edge2, t.Edge3 })
+                .First(e => e.Vertex1.Location.Z + e.Vertex2.Location.Z == 203);
+            var mid = new Autodesk.AutoCAD.Geometry.Point2d((inner.Vertex1.Location.X + inner.Vertex2.Location.X) / 2, (inner.Vertex1.Location.Y + inner.Vertex2.Location.Y) / 2);
+            surface.DeleteLine(inner);
+            Assert.Throws<Autodesk.Civil.PointNotOnEntityException>(() => surface.FindElevationAtXY(mid.X, mid.Y));
+            string output = HostSession.Type("TIN_PATCH_HOLES", tin);
+            Assert.Contains("Border count = 2", output);
+            Assert.Contains("Diagonals added = 1", output);
+            // Either diagonal closes the quad: the centre then lies at 101 or 101.5.
+            Assert.InRange(surface.FindElevationAtXY(mid.X, mid.Y), 101 - 1e-9, 101.5 + 1e-9);
+        }
     }
 }

@@ -169,7 +169,8 @@ namespace Autodesk.Civil.DatabaseServices
         /// <summary>Turns the edge between two triangles that share it into the other diagonal of their quadrilateral.</summary>
         internal bool Swap(int a, int b)
         {
-            var ts = TrianglesOfEdge(a, b, true);
+            var ts = new List<int>();
+            for (int t = 0; t < Triangles.Count; t++) if (Array.IndexOf(Triangles[t], a) >= 0 && Array.IndexOf(Triangles[t], b) >= 0) ts.Add(t);
             if (ts.Count != 2) return false;
             int c = Other(Triangles[ts[0]], a, b), d = Other(Triangles[ts[1]], a, b);
             // The new diagonal c-d must cross a-b inside the quadrilateral (convex).
@@ -181,13 +182,14 @@ namespace Autodesk.Civil.DatabaseServices
         /// <summary>Adds line a-b: the edge that it crosses is swapped, when it crosses one.</summary>
         internal bool AddLine(int a, int b)
         {
-            if (TrianglesOfEdge(a, b, true).Count > 0) return true;
+            foreach (var t in Triangles) if (Array.IndexOf(t, a) >= 0 && Array.IndexOf(t, b) >= 0) return true;
             for (int t = 0; t < Triangles.Count; t++)
             {
                 var tri = Triangles[t];
-                if (States[t] == Removed || Array.IndexOf(tri, a) < 0) continue;
+                if (Array.IndexOf(tri, a) < 0) continue;
                 var others = new List<int>(tri); others.Remove(a);
-                var ts = TrianglesOfEdge(others[0], others[1], true);
+                var ts = new List<int>();
+                for (int u = 0; u < Triangles.Count; u++) if (Array.IndexOf(Triangles[u], others[0]) >= 0 && Array.IndexOf(Triangles[u], others[1]) >= 0) ts.Add(u);
                 if (ts.Count == 2 && Other(Triangles[ts[0] == t ? ts[1] : ts[0]], others[0], others[1]) == b) return Swap(others[0], others[1]);
             }
             return false;
