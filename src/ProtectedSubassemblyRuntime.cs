@@ -276,15 +276,18 @@ namespace _valmeTia
             InvokeLegacyFeature(GeneralWallFeatureId, methodName);
         }
 
-        /// <summary>Runs one method of the feature's original wrapper, after the entitlement check.</summary>
+        /// <summary>
+        /// Runs one method of the feature's original wrapper inside a secure feature context: the entitlement is
+        /// demanded first and checked again right before the wrapper runs.
+        /// </summary>
         internal static void InvokeLegacyFeature(string featureId, string methodName)
         {
-            SecureEntitlementProof proof;
-            string reason;
-            if (!TryGetRuntimeEntitlement(featureId, out proof, out reason))
+            SecureFeatureExecutionContext context;
+            try { context = SecureFeatureGate.Begin(featureId, false); }
+            catch (InvalidOperationException ex)
             {
-                ProtectedSubassemblyDiagnostics.Log("LEGACY_GATE_DENIED", "feature=" + featureId + "; " + reason);
-                throw new UnauthorizedAccessException("1E1 lisans doğrulaması başarısız [" + featureId + "]: " + reason);
+                ProtectedSubassemblyDiagnostics.Log("LEGACY_GATE_DENIED", "feature=" + featureId + "; " + ex.Message);
+                throw;
             }
             string root = ProtectedFeatureRuntimeCore.GetStableRuntimeRoot(featureId);
             string[] record = File.Exists(Path.Combine(root, BridgeRecordName)) ? File.ReadAllLines(Path.Combine(root, BridgeRecordName)) : new string[0];
@@ -293,6 +296,7 @@ namespace _valmeTia
             Type wrapper = Assembly.LoadFrom(record[4]).GetType(record[2], true, false);
             MethodInfo method = wrapper.GetMethod(methodName, BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static, null, Type.EmptyTypes, null);
             if (method == null) throw new MissingMethodException(wrapper.FullName, methodName);
+            SecureFeatureGate.Checkpoint(context, methodName);
             try { method.Invoke(method.IsStatic ? null : Activator.CreateInstance(wrapper), null); }
             catch (TargetInvocationException tie) when (tie.InnerException != null) { throw tie.InnerException; }
         }

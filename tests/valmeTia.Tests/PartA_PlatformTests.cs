@@ -173,8 +173,8 @@ namespace valmeTia.Tests
             Assert.Contains("(YOK)", HostSession.Type("1E1_COREWF_INFO", "OK"));
             Assert.Contains("Installed runtime packages: 0", HostSession.Type("1E1_FEATURE_RUNTIME_INFO", "OK"));
             Assert.Contains("ProxyDllTemplate.tpl bu Civil", HostSession.Type("1E1_SAC_TEMPLATE_INFO", "OK").Replace("2024 için DLL/ProxyDllTemplate.tpl gerekli değildir", "ProxyDllTemplate.tpl bu Civil"));
-            Assert.Throws<UnauthorizedAccessException>(() => new Subassembly.Genel_İstinat_Duvarı_5_().Draw());
-            Assert.Throws<UnauthorizedAccessException>(() => new ProtectedGeneralRetainingWallBridge().GetInputParameters());
+            Assert.Contains("ENT_", Assert.Throws<InvalidOperationException>(() => new Subassembly.Genel_İstinat_Duvarı_5_().Draw()).Message);
+            Assert.Throws<InvalidOperationException>(() => new ProtectedGeneralRetainingWallBridge().GetInputParameters());
         }
 
         private static string MakePkt(bool xaml, string className)
@@ -205,7 +205,7 @@ namespace valmeTia.Tests
             Assert.Equal("_valmeTia.ProtectedGeneralRetainingWallBridge", legacy.BridgeTypeName);
             Assert.True(ProtectedSubassemblyRuntime.IsPreferredLegacyBridgePath(legacy.BridgeAssemblyPath, Wall));
             Assert.True(ProtectedSubassemblyRuntime.TryGetInstalledRuntimeHealth(Wall, out _));
-            Assert.Throws<UnauthorizedAccessException>(() => ProtectedSubassemblyRuntime.InvokeGeneralRetainingWall("Draw"));
+            Assert.Throws<InvalidOperationException>(() => ProtectedSubassemblyRuntime.InvokeGeneralRetainingWall("Draw"));
             Assert.Throws<NotSupportedException>(() => ProtectedSubassemblyRuntime.PrepareLegacyBridgeFromSourcePkt(MakePkt(false, "X"), "E1F-OTHER"));
             Directory.Delete(_valmeTia.ProtectedFeatureRuntimeCore.GetStableRuntimeRoot(Wall), true);
         }
@@ -258,6 +258,32 @@ namespace valmeTia.Tests
                 Assert.Equal(4, hole.NumberOfVertices);
                 Assert.All(Enumerable.Range(0, 4), i => Assert.Contains(hole.GetPoint2dAt(i).X, new[] { 10.0, 20.0 }));
                 Assert.Equal(12, polys.Single(p => p.ColorIndex == 2).NumberOfVertices);
+            }
+        }
+    
+        // ---------------- tunnel km/area table ----------------
+
+        [Fact]
+        public void TableTSumsVolumesByAverageEndAreasAndLabelsEachSection()
+        {
+            var db = AcApp.DocumentManager.MdiActiveDocument.Database;
+            var t = new TableT { km = 2, aln = 2, hcm = 1, bilgiRenk = Autodesk.AutoCAD.Colors.Color.FromColorIndex(Autodesk.AutoCAD.Colors.ColorMethod.ByAci, 5) };
+            t.outARenk = t.inARenk = t.bilgiRenk;
+            var at = new[] { new Autodesk.AutoCAD.Geometry.Point3d(0, 0, 0), new Autodesk.AutoCAD.Geometry.Point3d(0, 50, 0), new Autodesk.AutoCAD.Geometry.Point3d(0, 100, 0) }.ToList();
+            StandIn.Host.In = new StringReader("200,0\n");
+            t.CreateTable(new List<double> { 1000, 1020, 1040 }, new List<double> { 10, 14, 6 }, new List<double> { 1, 2, 3 }, new List<double> { 0.5, 0.5, 0.5 },
+                at, at.Select(p => p + new Autodesk.AutoCAD.Geometry.Vector3d(0, -5, 0)).ToList(), at.Select(p => p + new Autodesk.AutoCAD.Geometry.Vector3d(10, -10, 0)).ToList(),
+                new List<double> { 1, 1, 1 }, new List<double> { 2.345, 3.5, 4 });
+            using (var tr = db.TransactionManager.StartTransaction())
+            {
+                var ms = ((BlockTableRecord)db.CurrentSpaceId.GetObject(OpenMode.ForRead)).Cast<ObjectId>().Select(id => id.GetObject(OpenMode.ForRead)).ToList();
+                var table = ms.OfType<Table>().Last();
+                Assert.Equal(200, table.Position.X);
+                Assert.Equal("20 ", table.Cells[3, 1].TextString);
+                Assert.Equal("240 ", table.Cells[3, 5].TextString);
+                Assert.Equal("440 ", table.Cells[4, 5].TextString);
+                Assert.Equal("80 ", table.Cells[4, 6].TextString);
+                Assert.Equal(12, ms.Skip(ms.IndexOf(table) + 1).OfType<DBText>().Count());
             }
         }
     }
