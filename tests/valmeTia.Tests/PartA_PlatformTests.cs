@@ -286,5 +286,43 @@ namespace valmeTia.Tests
                 Assert.Equal(12, ms.Skip(ms.IndexOf(table) + 1).OfType<DBText>().Count());
             }
         }
+    
+        // ---------------- Google Drive transfer ----------------
+
+        [Fact]
+        public void DriveTransferPacksTheCheckedSurfacesPointsAndAlignments()
+        {
+            HostSession.Type("1E1GDRIVE");
+            Assert.Empty(System.Windows.Forms.Application.OpenForms.OfType<GoogleDriveTransferForm>());
+
+            HostSession.Type("TINSURFACE", "DRIVE EG", "0,0,1", "10,0,2", "0,10,3", "10,10,4", "");
+            HostSession.Type("COGOPOINT", "5,6,7", "KOT", "");
+            HostSession.Type("ALIGNMENT", "AKS 1", "1000", "0,0", "30,40", "");
+            var form = new GoogleDriveTransferForm();
+            AcApp.ShowModelessDialog(form);
+            var grid = StandIn.FormDriver.AllControls(form).OfType<DataGridView>().First();
+            var names = grid.Rows.Cast<DataGridViewRow>().Select(r => (string)r.Cells["Ad"].Value).ToList();
+            Assert.Contains("DRIVE EG", names);
+            Assert.Contains("AKS 1", names);
+            string folder = TempDir();
+            StandIn.FormDriver.AllControls(form).OfType<TextBox>().First(t => t.Name == "folderBox").Text = folder;
+            Assert.Null(form.SendSelected());
+
+            ButtonOf(form, "Tümünü Seç").PerformClick();
+            string package = form.SendSelected();
+            Assert.True(package != null, StandIn.FormDriver.AllControls(form).First(c => c.Name == "statusLabel").Text);
+            Assert.StartsWith(folder, package);
+            using (var zip = ZipFile.OpenRead(package))
+            {
+                var surface = System.Xml.Linq.XDocument.Load(zip.GetEntry("Yuzeyler/DRIVE EG.xml").Open());
+                Assert.Equal(2, surface.Descendants().Count(e => e.Name.LocalName == "F"));
+                Assert.Equal(4, surface.Descendants().Count(e => e.Name.LocalName == "P"));
+                var alignment = System.Xml.Linq.XDocument.Load(zip.GetEntry("Guzergahlar/AKS 1.xml").Open()).Descendants().First(e => e.Name.LocalName == "Alignment");
+                Assert.Equal("50", (string)alignment.Attribute("length"));
+                string points = new StreamReader(zip.Entries.First(e => e.FullName.StartsWith("NoktaGruplari/")).Open()).ReadToEnd();
+                Assert.Contains(",6,5,7,KOT", points);
+            }
+            form.Close();
+        }
     }
 }
