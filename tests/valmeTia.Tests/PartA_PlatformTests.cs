@@ -30,6 +30,24 @@ namespace valmeTia.Tests
         private static T Form<T>() where T : class => System.Windows.Forms.Application.OpenForms.OfType<Form>()
             .SelectMany(f => new Control[] { f }.Concat(StandIn.FormDriver.AllControls(f))).OfType<T>().LastOrDefault();
 
+        /// <summary>The model space's objects now; Erase(before) removes what a test drew since, for the next test's drawing.</summary>
+        private static HashSet<ObjectId> ModelSpace()
+        {
+            var db = AcApp.DocumentManager.MdiActiveDocument.Database;
+            using (var tr = db.TransactionManager.StartTransaction())
+                return new HashSet<ObjectId>(((BlockTableRecord)db.CurrentSpaceId.GetObject(OpenMode.ForRead)).Cast<ObjectId>());
+        }
+
+        private static void EraseNew(HashSet<ObjectId> before)
+        {
+            var db = AcApp.DocumentManager.MdiActiveDocument.Database;
+            using (var tr = db.TransactionManager.StartTransaction())
+            {
+                foreach (var id in ModelSpace().Where(i => !before.Contains(i))) id.GetObject(OpenMode.ForWrite).Erase();
+                tr.Commit();
+            }
+        }
+
         private static Button ButtonOf(Control root, string text) => StandIn.FormDriver.AllControls(root).OfType<Button>().First(b => b.Text == text);
 
         // ---------------- video trainings ----------------
@@ -234,6 +252,7 @@ namespace valmeTia.Tests
         [Fact]
         public void TinTopFindsTheOuterBoundaryAndAHole()
         {
+            var before = ModelSpace();
             var pts = new List<string>();
             for (int y = 0; y <= 30; y += 10) for (int x = 0; x <= 30; x += 10) pts.Add(x + "," + y + "," + (x + y) / 10.0);
             string made = HostSession.Type(new[] { "TINSURFACE", "TOPO" }.Concat(pts).Concat(new[] { "" }).ToArray());
@@ -259,6 +278,7 @@ namespace valmeTia.Tests
                 Assert.All(Enumerable.Range(0, 4), i => Assert.Contains(hole.GetPoint2dAt(i).X, new[] { 10.0, 20.0 }));
                 Assert.Equal(12, polys.Single(p => p.ColorIndex == 2).NumberOfVertices);
             }
+            EraseNew(before);
         }
     
         // ---------------- tunnel km/area table ----------------
@@ -266,6 +286,7 @@ namespace valmeTia.Tests
         [Fact]
         public void TableTSumsVolumesByAverageEndAreasAndLabelsEachSection()
         {
+            var before = ModelSpace();
             var db = AcApp.DocumentManager.MdiActiveDocument.Database;
             var t = new TableT { km = 2, aln = 2, hcm = 1, bilgiRenk = Autodesk.AutoCAD.Colors.Color.FromColorIndex(Autodesk.AutoCAD.Colors.ColorMethod.ByAci, 5) };
             t.outARenk = t.inARenk = t.bilgiRenk;
@@ -285,6 +306,7 @@ namespace valmeTia.Tests
                 Assert.Equal("80 ", table.Cells[4, 6].TextString);
                 Assert.Equal(12, ms.Skip(ms.IndexOf(table) + 1).OfType<DBText>().Count());
             }
+            EraseNew(before);
         }
     
         // ---------------- Google Drive transfer ----------------
@@ -295,6 +317,7 @@ namespace valmeTia.Tests
             HostSession.Type("1E1GDRIVE");
             Assert.Empty(System.Windows.Forms.Application.OpenForms.OfType<GoogleDriveTransferForm>());
 
+            var before = ModelSpace();
             HostSession.Type("TINSURFACE", "DRIVE EG", "0,0,1", "10,0,2", "0,10,3", "10,10,4", "");
             HostSession.Type("COGOPOINT", "5,6,7", "KOT", "");
             HostSession.Type("ALIGNMENT", "AKS 1", "1000", "0,0", "30,40", "");
@@ -323,6 +346,7 @@ namespace valmeTia.Tests
                 Assert.Contains(",6,5,7,KOT", points);
             }
             form.Close();
+            EraseNew(before);
         }
     }
 }
