@@ -30,6 +30,24 @@ namespace valmeTia.Tests
         private static T Form<T>() where T : class => System.Windows.Forms.Application.OpenForms.OfType<Form>()
             .SelectMany(f => new Control[] { f }.Concat(StandIn.FormDriver.AllControls(f))).OfType<T>().LastOrDefault();
 
+        /// <summary>The model space's objects now; Erase(before) removes what a test drew since, for the next test's drawing.</summary>
+        private static HashSet<ObjectId> ModelSpace()
+        {
+            var db = AcApp.DocumentManager.MdiActiveDocument.Database;
+            using (var tr = db.TransactionManager.StartTransaction())
+                return new HashSet<ObjectId>(((BlockTableRecord)db.CurrentSpaceId.GetObject(OpenMode.ForRead)).Cast<ObjectId>());
+        }
+
+        private static void EraseNew(HashSet<ObjectId> before)
+        {
+            var db = AcApp.DocumentManager.MdiActiveDocument.Database;
+            using (var tr = db.TransactionManager.StartTransaction())
+            {
+                foreach (var id in ModelSpace().Where(i => !before.Contains(i))) id.GetObject(OpenMode.ForWrite).Erase();
+                tr.Commit();
+            }
+        }
+
         private static Button ButtonOf(Control root, string text) => StandIn.FormDriver.AllControls(root).OfType<Button>().First(b => b.Text == text);
 
         // ---------------- video trainings ----------------
@@ -173,8 +191,8 @@ namespace valmeTia.Tests
             Assert.Contains("(YOK)", HostSession.Type("1E1_COREWF_INFO", "OK"));
             Assert.Contains("Installed runtime packages: 0", HostSession.Type("1E1_FEATURE_RUNTIME_INFO", "OK"));
             Assert.Contains("ProxyDllTemplate.tpl bu Civil", HostSession.Type("1E1_SAC_TEMPLATE_INFO", "OK").Replace("2024 için DLL/ProxyDllTemplate.tpl gerekli değildir", "ProxyDllTemplate.tpl bu Civil"));
-            Assert.Throws<UnauthorizedAccessException>(() => new Subassembly.Genel_İstinat_Duvarı_5_().Draw());
-            Assert.Throws<UnauthorizedAccessException>(() => new ProtectedGeneralRetainingWallBridge().GetInputParameters());
+            Assert.Contains("ENT_", Assert.Throws<InvalidOperationException>(() => new Subassembly.Genel_İstinat_Duvarı_5_().Draw()).Message);
+            Assert.Throws<InvalidOperationException>(() => new ProtectedGeneralRetainingWallBridge().GetInputParameters());
         }
 
         private static string MakePkt(bool xaml, string className)
@@ -205,7 +223,7 @@ namespace valmeTia.Tests
             Assert.Equal("_valmeTia.ProtectedGeneralRetainingWallBridge", legacy.BridgeTypeName);
             Assert.True(ProtectedSubassemblyRuntime.IsPreferredLegacyBridgePath(legacy.BridgeAssemblyPath, Wall));
             Assert.True(ProtectedSubassemblyRuntime.TryGetInstalledRuntimeHealth(Wall, out _));
-            Assert.Throws<UnauthorizedAccessException>(() => ProtectedSubassemblyRuntime.InvokeGeneralRetainingWall("Draw"));
+            Assert.Throws<InvalidOperationException>(() => ProtectedSubassemblyRuntime.InvokeGeneralRetainingWall("Draw"));
             Assert.Throws<NotSupportedException>(() => ProtectedSubassemblyRuntime.PrepareLegacyBridgeFromSourcePkt(MakePkt(false, "X"), "E1F-OTHER"));
             Directory.Delete(_valmeTia.ProtectedFeatureRuntimeCore.GetStableRuntimeRoot(Wall), true);
         }
@@ -234,6 +252,7 @@ namespace valmeTia.Tests
         [Fact]
         public void TinTopFindsTheOuterBoundaryAndAHole()
         {
+            var before = ModelSpace();
             var pts = new List<string>();
             for (int y = 0; y <= 30; y += 10) for (int x = 0; x <= 30; x += 10) pts.Add(x + "," + y + "," + (x + y) / 10.0);
             string made = HostSession.Type(new[] { "TINSURFACE", "TOPO" }.Concat(pts).Concat(new[] { "" }).ToArray());
@@ -259,6 +278,75 @@ namespace valmeTia.Tests
                 Assert.All(Enumerable.Range(0, 4), i => Assert.Contains(hole.GetPoint2dAt(i).X, new[] { 10.0, 20.0 }));
                 Assert.Equal(12, polys.Single(p => p.ColorIndex == 2).NumberOfVertices);
             }
+            EraseNew(before);
+        }
+    
+        // ---------------- tunnel km/area table ----------------
+
+        [Fact]
+        public void TableTSumsVolumesByAverageEndAreasAndLabelsEachSection()
+        {
+            var before = ModelSpace();
+            var db = AcApp.DocumentManager.MdiActiveDocument.Database;
+            var t = new TableT { km = 2, aln = 2, hcm = 1, bilgiRenk = Autodesk.AutoCAD.Colors.Color.FromColorIndex(Autodesk.AutoCAD.Colors.ColorMethod.ByAci, 5) };
+            t.outARenk = t.inARenk = t.bilgiRenk;
+            var at = new[] { new Autodesk.AutoCAD.Geometry.Point3d(0, 0, 0), new Autodesk.AutoCAD.Geometry.Point3d(0, 50, 0), new Autodesk.AutoCAD.Geometry.Point3d(0, 100, 0) }.ToList();
+            StandIn.Host.In = new StringReader("200,0\n");
+            t.CreateTable(new List<double> { 1000, 1020, 1040 }, new List<double> { 10, 14, 6 }, new List<double> { 1, 2, 3 }, new List<double> { 0.5, 0.5, 0.5 },
+                at, at.Select(p => p + new Autodesk.AutoCAD.Geometry.Vector3d(0, -5, 0)).ToList(), at.Select(p => p + new Autodesk.AutoCAD.Geometry.Vector3d(10, -10, 0)).ToList(),
+                new List<double> { 1, 1, 1 }, new List<double> { 2.345, 3.5, 4 });
+            using (var tr = db.TransactionManager.StartTransaction())
+            {
+                var ms = ((BlockTableRecord)db.CurrentSpaceId.GetObject(OpenMode.ForRead)).Cast<ObjectId>().Select(id => id.GetObject(OpenMode.ForRead)).ToList();
+                var table = ms.OfType<Table>().Last();
+                Assert.Equal(200, table.Position.X);
+                Assert.Equal("20 ", table.Cells[3, 1].TextString);
+                Assert.Equal("240 ", table.Cells[3, 5].TextString);
+                Assert.Equal("440 ", table.Cells[4, 5].TextString);
+                Assert.Equal("80 ", table.Cells[4, 6].TextString);
+                Assert.Equal(12, ms.Skip(ms.IndexOf(table) + 1).OfType<DBText>().Count());
+            }
+            EraseNew(before);
+        }
+    
+        // ---------------- Google Drive transfer ----------------
+
+        [Fact]
+        public void DriveTransferPacksTheCheckedSurfacesPointsAndAlignments()
+        {
+            HostSession.Type("1E1GDRIVE");
+            Assert.Empty(System.Windows.Forms.Application.OpenForms.OfType<GoogleDriveTransferForm>());
+
+            var before = ModelSpace();
+            HostSession.Type("TINSURFACE", "DRIVE EG", "0,0,1", "10,0,2", "0,10,3", "10,10,4", "");
+            HostSession.Type("COGOPOINT", "5,6,7", "KOT", "");
+            HostSession.Type("ALIGNMENT", "AKS 1", "1000", "0,0", "30,40", "");
+            var form = new GoogleDriveTransferForm();
+            AcApp.ShowModelessDialog(form);
+            var grid = StandIn.FormDriver.AllControls(form).OfType<DataGridView>().First();
+            var names = grid.Rows.Cast<DataGridViewRow>().Select(r => (string)r.Cells["Ad"].Value).ToList();
+            Assert.Contains("DRIVE EG", names);
+            Assert.Contains("AKS 1", names);
+            string folder = TempDir();
+            StandIn.FormDriver.AllControls(form).OfType<TextBox>().First(t => t.Name == "folderBox").Text = folder;
+            Assert.Null(form.SendSelected());
+
+            ButtonOf(form, "Tümünü Seç").PerformClick();
+            string package = form.SendSelected();
+            Assert.True(package != null, StandIn.FormDriver.AllControls(form).First(c => c.Name == "statusLabel").Text);
+            Assert.StartsWith(folder, package);
+            using (var zip = ZipFile.OpenRead(package))
+            {
+                var surface = System.Xml.Linq.XDocument.Load(zip.GetEntry("Yuzeyler/DRIVE EG.xml").Open());
+                Assert.Equal(2, surface.Descendants().Count(e => e.Name.LocalName == "F"));
+                Assert.Equal(4, surface.Descendants().Count(e => e.Name.LocalName == "P"));
+                var alignment = System.Xml.Linq.XDocument.Load(zip.GetEntry("Guzergahlar/AKS 1.xml").Open()).Descendants().First(e => e.Name.LocalName == "Alignment");
+                Assert.Equal("50", (string)alignment.Attribute("length"));
+                string points = new StreamReader(zip.Entries.First(e => e.FullName.StartsWith("NoktaGruplari/")).Open()).ReadToEnd();
+                Assert.Contains(",6,5,7,KOT", points);
+            }
+            form.Close();
+            EraseNew(before);
         }
     }
 }
