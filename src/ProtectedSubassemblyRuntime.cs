@@ -50,6 +50,13 @@ namespace _valmeTia
             return Path.Combine(ProtectedFeatureRuntimeCore.GetStableRuntimeRoot(featureId), GetFeatureFileKey(featureId) + ".pkt");
         }
 
+        private static string GetLegacyBridgePath(string featureId)
+        {
+            string local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+            if (string.IsNullOrWhiteSpace(local)) local = Path.GetTempPath();
+            return Path.Combine(local, "zennorel.NET", "ProtectedTools", "LegacyBridges", GetFeatureFileKey(featureId), "valmeTia.dll");
+        }
+
         private static string GetGuardPath(string featureId)
         {
             return GetRuntimePktPath(featureId) + ".guard.dpapi";
@@ -231,9 +238,14 @@ namespace _valmeTia
                 throw new NotSupportedException("Bu korumalı içerik için legacy köprü sınıfı yok: " + featureId);
             string root = ProtectedFeatureRuntimeCore.GetStableRuntimeRoot(featureId);
             Directory.CreateDirectory(root);
+            // The palette loads the bridge from the approved LegacyBridges folder: a copy of this plug-in, whose bridge
+            // class runs the feature through the runtime after the entitlement check.
+            string bridge = GetLegacyBridgePath(featureId);
+            Directory.CreateDirectory(Path.GetDirectoryName(bridge));
+            File.Copy(typeof(ProtectedSubassemblyRuntime).Assembly.Location, bridge, true);
             var info = new LegacyBridgeInfo
             {
-                BridgeAssemblyPath = typeof(ProtectedSubassemblyRuntime).Assembly.Location,
+                BridgeAssemblyPath = bridge,
                 BridgeTypeName = ProtectedSubassemblyShellPackage.GeneralWallLegacyBridgeClass
             };
             string wrapperAssembly = null;
@@ -265,8 +277,7 @@ namespace _valmeTia
             if (string.IsNullOrWhiteSpace(assemblyPath)) return false;
             try
             {
-                return string.Equals(Path.GetFullPath(assemblyPath), Path.GetFullPath(typeof(ProtectedSubassemblyRuntime).Assembly.Location),
-                    StringComparison.OrdinalIgnoreCase);
+                return string.Equals(Path.GetFullPath(assemblyPath), Path.GetFullPath(GetLegacyBridgePath(featureId)), StringComparison.OrdinalIgnoreCase);
             }
             catch { return false; }
         }

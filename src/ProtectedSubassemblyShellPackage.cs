@@ -80,8 +80,8 @@ namespace _valmeTia
                 featureId,
                 "E1F-DB77AEA2-8330-4B03-8999-4F4B9637298B",
                 StringComparison.OrdinalIgnoreCase)
-                    ? Path.Combine(root, "PELNEVIO_Genel_Istinat_Duvari_Protected.PKT")
-                    : Path.Combine(root, "PELNEVIO_" + _valmeTia.ProtectedSubassemblyRuntime.GetFeatureFileKey(featureId) + "_Protected.PKT");
+                    ? Path.Combine(root, "1E1_Genel_Istinat_Duvari_Protected.PKT")
+                    : Path.Combine(root, "1E1_" + _valmeTia.ProtectedSubassemblyRuntime.GetFeatureFileKey(featureId) + "_Protected.PKT");
             // The archive is built under a .tmp name and moved only when complete, so a
             // half-written archive never sits at outPath.
             string tempOutPath = outPath + ".tmp";

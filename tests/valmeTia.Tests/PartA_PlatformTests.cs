@@ -195,6 +195,36 @@ namespace valmeTia.Tests
             Assert.Throws<InvalidOperationException>(() => new ProtectedGeneralRetainingWallBridge().GetInputParameters());
         }
 
+        [Fact]
+        public void PaletteRepairWritesTheProtectedToolIntoThe1E1PaletteAndCatalogue()
+        {
+            string roaming = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+            string toolPalette = Path.Combine(roaming, "Autodesk", "C3D 2024", "enu", "Support", "ToolPalette");
+            Directory.CreateDirectory(toolPalette);
+            File.WriteAllText(Path.Combine(toolPalette, "AcTpCatalog.atc"), "<Catalog FileRevision=\"24.0\" Revision=\"24.0.1\"><Palettes/></Catalog>");
+            string tools = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "zennorel.NET", "ProtectedTools");
+            Directory.CreateDirectory(tools);
+            string shell = Path.Combine(tools, "1E1_Genel_Istinat_Duvari_Protected.PKT");
+            string bridge = ProtectedSubassemblyRuntime.PrepareLegacyBridgeFromSourcePkt(MakePkt(false, "Subassembly.Wall"), Wall).BridgeAssemblyPath;
+            using (var zip = ZipFile.Open(shell, ZipArchiveMode.Create))
+            using (var w = new StreamWriter(zip.CreateEntry("Tool.atc").Open()))
+                w.Write("<Palette><Tools><Tool><ItemID idValue=\"{0C9DAB50-5599-4FFD-89A4-8CF95F097EB0}\"/><Properties><ItemName>Duvar</ItemName></Properties><StockToolRef/><Data><DotNetClass Assembly=\""
+                    + bridge + "\">_valmeTia.ProtectedGeneralRetainingWallBridge</DotNetClass></Data></Tool></Tools></Palette>");
+
+            // The pending palette and catalogue are written; the commit after AutoCAD exits is a hidden PowerShell
+            // script, which this machine cannot start, and the live reload needs AutoCAD's palette API.
+            string output = HostSession.Type("1E1_PALETTE_REPAIR", "OK");
+            File.Delete(shell);
+            Assert.Contains("powershell.exe", output);
+            string pending = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "zennorel.NET", "PendingPaletteCommit");
+            string palette = File.ReadAllText(Directory.GetFiles(pending, "1E1_*.atc").Single());
+            Assert.Contains("_valmeTia.ProtectedGeneralRetainingWallBridge", palette);
+            Assert.Contains("1E1 Genel İstinat Duvarı (Korumalı)", palette);
+            Assert.Contains("1E1_", File.ReadAllText(Path.Combine(pending, "AcTpCatalog.atc")));
+            Assert.Contains("AcTcMgd", output);
+            Directory.Delete(_valmeTia.ProtectedFeatureRuntimeCore.GetStableRuntimeRoot(Wall), true);
+        }
+
         private static string MakePkt(bool xaml, string className)
         {
             string path = Path.Combine(TempDir(), "source.pkt");
