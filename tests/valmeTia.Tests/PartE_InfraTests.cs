@@ -557,5 +557,62 @@ namespace valmeTia.Tests
             }
             finally { palette.Close(); }
         }
+    
+        /// <summary>Opens the catchment window from the palette and runs the full-surface drainage on the valley TIN.</summary>
+        private static HavzaAnaliziForm AnalyseValley()
+        {
+            HostSession.Type(ValleyTin("PartE_Vadi"));
+            HostSession.Type("click button9");
+            var window = System.Windows.Forms.Application.OpenForms.OfType<HavzaAnaliziForm>().Single();
+            var surfaces = StandIn.FormDriver.AllControls(window).OfType<ComboBox>().First();
+            int index = surfaces.Items.Cast<object>().ToList().FindIndex(i => i.ToString() == "PartE_Vadi");
+            HostSession.Type("select ComboBox#0 " + index, "OK", "click TÜM YÜZEYİ ANALİZ ET");
+            return window;
+        }
+
+        private static List<Entity> OnLayers(string prefix)
+        {
+            using (var tr = Db.TransactionManager.StartTransaction())
+            {
+                var ms = (BlockTableRecord)tr.GetObject(Db.CurrentSpaceId, OpenMode.ForRead);
+                return ms.Cast<ObjectId>().Select(id => tr.GetObject(id, OpenMode.ForRead) as Entity).Where(e => e != null && e.Layer.StartsWith(prefix)).ToList();
+            }
+        }
+
+        [Fact]
+        public void RouteSuggestionFollowsTheDrainageNetwork()
+        {
+            var palette = OpenPalette();
+            try
+            {
+                var window = AnalyseValley();
+                int before = OnLayers("1E1_ALTYAPI_ONERI").Count;
+                HostSession.Type("click ALTYAPI GÜZERGÂHI ÖNER");
+                var lines = OnLayers("1E1_ALTYAPI_ONERI").Skip(before).OfType<Curve>().ToList();
+                Assert.NotEmpty(lines);
+                // The main line runs down the valley floor to the low edge.
+                var main = lines.OrderByDescending(c => c.GetDistanceAtParameter(c.EndParam)).First();
+                Assert.InRange(main.EndPoint.X, 45, 55);
+                Assert.InRange(main.EndPoint.Y, 0, 2);
+            }
+            finally { foreach (var f in System.Windows.Forms.Application.OpenForms.OfType<HavzaAnaliziForm>().ToList()) f.Close(); palette.Close(); }
+        }
+
+        [Fact]
+        public void RoadCrossingTheValleyStreamGetsAnIntersectionMarker()
+        {
+            var palette = OpenPalette();
+            try
+            {
+                var window = AnalyseValley();
+                var road = Drawn(HostSession.Type("LINE", "0,40", "100,40"));
+                HostSession.Type("click Yol / Objeleri Seç", H(road), "click KESİŞİMLERİ BUL");
+                var markers = OnLayers("1E1_SUYOLU_KESISIM").Where(e => e.GetXDataForApplication("1E1_HYDROLOGY") != null).ToList();
+                Assert.NotEmpty(markers);
+                // The valley stream crosses the road near x = 50.
+                Assert.Contains(markers, m => Math.Abs(m.GeometricExtents.MinPoint.X - 50) < 3 && Math.Abs(m.GeometricExtents.MinPoint.Y - 40) < 3);
+            }
+            finally { foreach (var f in System.Windows.Forms.Application.OpenForms.OfType<HavzaAnaliziForm>().ToList()) f.Close(); palette.Close(); }
+        }
     }
 }
