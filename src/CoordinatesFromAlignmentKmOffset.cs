@@ -39,7 +39,6 @@ namespace _valmeTia
                     if (KmListesi.Count > 1)
                     {
                         Alignment align = str.GetObject(alignment.ObjectId, OpenMode.ForWrite) as Alignment;
-                        draw3Dpoly _Draw = new draw3Dpoly();
                         double northing = 0; double easting = 0;
                         try
                         {
@@ -75,7 +74,6 @@ namespace _valmeTia
                     if (KmListesi.Count > 1)
                     {
                         Alignment align = str.GetObject(alignmentID, OpenMode.ForWrite) as Alignment;
-                        draw3Dpoly _Draw = new draw3Dpoly();
                         double northing = 0; double easting = 0;
                         try
                         {
@@ -125,7 +123,6 @@ namespace _valmeTia
                         if (alignmentId != ObjectId.Null)
                         {
                             Alignment align = str.GetObject(alignmentId, OpenMode.ForWrite) as Alignment;
-                            draw3Dpoly _Draw = new draw3Dpoly();
                             double northing = 0; double easting = 0;
                             pt3dColl.Clear();
                             try
@@ -167,7 +164,6 @@ namespace _valmeTia
                     if (KmListesi.Count > 1)
                     {
                         Alignment align = str.GetObject(alignmentID, OpenMode.ForWrite) as Alignment;
-                        draw3Dpoly _Draw = new draw3Dpoly();
                         double northing = 0; double easting = 0;
                         try
                         {

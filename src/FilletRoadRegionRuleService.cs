@@ -7,6 +7,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using Entity = Autodesk.AutoCAD.DatabaseServices.Entity;
 
 namespace _valmeTia
 {

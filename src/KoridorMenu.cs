@@ -11,8 +11,9 @@ using Autodesk.Civil.DatabaseServices;
 namespace _valmeTia
 {
     /// <summary>
-    /// The corridor tools menu (ribbon "Koridor Araçları"): batch profile views of the drawing's alignments and,
-    /// through button14, the infrastructure tools.
+    /// The corridor tools menu (ribbon "Koridor Araçları"): batch profile views of the drawing's alignments,
+    /// through button14 the infrastructure tools, the Leica LandXML export (corridor or KTB+KSP, and an alignment
+    /// alone) and the junction chain: missing fillet targets, extended junction curves, fillet alignments.
     /// </summary>
     public class KoridorMenu : Form
     {
@@ -21,13 +22,61 @@ namespace _valmeTia
             Text = "Koridor Araçları";
             FormBorderStyle = FormBorderStyle.FixedToolWindow;
             StartPosition = FormStartPosition.CenterScreen;
-            ClientSize = new Size(280, 92);
+            ClientSize = new Size(280, 292);
             var toplu = new Button { Name = "btnTopluProfil", Text = "Toplu Profil Görünüşü", Location = new Point(10, 10), Size = new Size(260, 32) };
             toplu.Click += (s, e) => TopluProfilGorunusu();
             var altyapi = new Button { Name = "button14", Text = "Altyapı Araçları", Location = new Point(10, 50), Size = new Size(260, 32) };
             altyapi.Click += (s, e) => Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument?.SendStringToExecute("1E1_ALTYAPI_ARACLARI ", true, false, true);
             Controls.Add(toplu);
             Controls.Add(altyapi);
+            AddButton("btnLeica", "Leica LandXML", 90, () => Autodesk.AutoCAD.ApplicationServices.Application.ShowModelessDialog(null, new LeicaLandXmlExportForm(ObjectId.Null), false));
+            AddButton("btnGuzergahXml", "Güzergah LandXML", 130, GuzergahLandXml);
+            AddButton("btnKavsakFillet", "Eksik Kavşak Fillet Hedefleri", 170, EksikKavsakFillet);
+            AddButton("btnKavsakUzat", "Kavşak Dönüşlerini Uzat", 210, () => Rapor(new IntersectionTargetPolylineService(Belge).CreateFromUserSelection(new IntersectionTargetOptions()).BuildMessage()));
+            AddButton("btnFilletGuzergah", "Hedeflerden Fillet Güzergahı", 250, () => Rapor(new FilletAlignmentService(Belge, Autodesk.Civil.ApplicationServices.CivilApplication.ActiveDocument).CreateFromUserSelection(new FilletAlignmentOptions()).BuildMessage()));
+        }
+
+        private static Autodesk.AutoCAD.ApplicationServices.Document Belge => Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+
+        private void AddButton(string name, string text, int y, Action action)
+        {
+            var button = new Button { Name = name, Text = text, Location = new Point(10, y), Size = new Size(260, 32) };
+            button.Click += (s, e) => action();
+            Controls.Add(button);
+        }
+
+        private static void Rapor(string message) => MessageBox.Show(message, "Koridor Araçları");
+
+        /// <summary>The junction chain's first step: the fillet settings, then target polylines at the missing fillets.</summary>
+        private void EksikKavsakFillet()
+        {
+            using (var dialog = new AutomaticFilletSettingsDialog(new AutomaticFilletOptions().ExtensionLength))
+            {
+                if (Autodesk.AutoCAD.ApplicationServices.Application.ShowModalDialog(dialog) != DialogResult.OK) return;
+                Rapor(new AutomaticIntersectionFilletService(Belge).CreateFromUserSelection(dialog.Options).BuildMessage());
+            }
+        }
+
+        /// <summary>An alignment's horizontal geometry alone as LandXML 1.0 (CorridorLeicaLandXmlExporter.ExportAlignmentOnly).</summary>
+        private void GuzergahLandXml()
+        {
+            var doc = Belge;
+            var options = new PromptEntityOptions("\nLandXML'e aktarılacak güzergahı seçin:");
+            options.SetRejectMessage("\nGüzergah seçin.");
+            options.AddAllowedClass(typeof(Alignment), false);
+            PromptEntityResult picked = doc.Editor.GetEntity(options);
+            if (picked.Status != PromptStatus.OK) return;
+            using (var sfd = new SaveFileDialog { Filter = "LandXML / XML (*.xml)|*.xml", DefaultExt = "xml" })
+            {
+                if (sfd.ShowDialog() != DialogResult.OK) return;
+                using (doc.LockDocument())
+                using (Transaction tr = doc.Database.TransactionManager.StartTransaction())
+                {
+                    CorridorLeicaLandXmlExporter.ExportAlignmentOnly(tr, picked.ObjectId, sfd.FileName);
+                    tr.Commit();
+                }
+                doc.Editor.WriteMessage("\nGüzergah LandXML yazıldı: " + sfd.FileName);
+            }
         }
 
         /// <summary>

@@ -7,7 +7,6 @@ using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
 using Autodesk.Civil.DatabaseServices;
 using ColorApp = Autodesk.AutoCAD.Colors.Color;
-using CivilEntityType = Autodesk.Civil.DatabaseServices.EntityType;
 
 namespace _valmeTia
 {

@@ -588,7 +588,7 @@ namespace _valmeTia
                         if (subId.IsNull || !subId.IsValid)
                             continue;
 
-                        Subassembly subassembly = tr.GetObject(subId, OpenMode.ForRead, false) as Subassembly;
+                        Autodesk.Civil.DatabaseServices.Subassembly subassembly = tr.GetObject(subId, OpenMode.ForRead, false) as Autodesk.Civil.DatabaseServices.Subassembly;
 
                         if (subassembly != null && !string.IsNullOrWhiteSpace(subassembly.Name))
                             names.Add(subassembly.Name);

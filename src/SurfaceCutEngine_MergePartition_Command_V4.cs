@@ -874,7 +874,7 @@ namespace _valmeTia
             try
             {
                 // Find ExtractBorder(SurfaceExtractionSettingsType)
-                Assembly asm = typeof(TinSurface).Assembly;
+                System.Reflection.Assembly asm = typeof(TinSurface).Assembly;
                 Type settingsType = asm.GetType("Autodesk.Civil.DatabaseServices.SurfaceExtractionSettingsType", false);
                 if (settingsType == null || !settingsType.IsEnum) return ObjectId.Null;
 

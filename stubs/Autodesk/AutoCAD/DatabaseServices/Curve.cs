@@ -83,6 +83,22 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         public Point3d GetClosestPointTo(Point3d p, bool extend) => Closest(p, out _);
+        /// <summary>The pieces between the given points, in order along the curve (lines and arcs: same kind).</summary>
+        public virtual DBObjectCollection GetSplitCurves(Point3dCollection points)
+        {
+            var ps = new List<double> { StartParam, EndParam };
+            foreach (Point3d p in points) ps.Add(GetParameterAtPoint(GetClosestPointTo(p, false)));
+            ps.Sort();
+            var result = new DBObjectCollection();
+            for (int i = 1; i < ps.Count; i++)
+            {
+                if (ps[i] - ps[i - 1] < 1e-9) continue;
+                if (this is Arc arc) result.Add(new Arc(arc.Center, arc.Radius, ps[i - 1], ps[i]) { Layer = Layer });
+                else if (this is Line) result.Add(new Line(GetPointAtParameter(ps[i - 1]), GetPointAtParameter(ps[i])) { Layer = Layer });
+                else throw new Runtime.Exception(Runtime.ErrorStatus.NotApplicable, "eNotApplicable: GetSplitCurves");
+            }
+            return result;
+        }
         public Point3d GetClosestPointTo(Point3d p, Vector3d direction, bool extend)
             => Closest(new Point3d(p.X, p.Y, 0), out _, true);
 

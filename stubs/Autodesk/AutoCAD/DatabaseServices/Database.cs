@@ -38,6 +38,15 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         public event ObjectEventHandler ObjectAppended;
+        public event ObjectEventHandler ObjectModified;
+        private bool _notifying;
+        /// <summary>Changes made by a handler while it is notified raise no further notification.</summary>
+        internal void RaiseObjectModified(DBObject obj)
+        {
+            if (_notifying) return;
+            _notifying = true;
+            try { ObjectModified?.Invoke(this, new ObjectEventArgs(obj)); } finally { _notifying = false; }
+        }
         public TransactionManager TransactionManager { get; }
         public ObjectId BlockTableId { get; }
         public ObjectId LayerTableId { get; }

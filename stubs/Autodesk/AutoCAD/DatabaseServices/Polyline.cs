@@ -181,7 +181,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         /// The pieces between the given points on the polyline, in order; a closed polyline's last piece runs
         /// through its start back to the first point. Arc segments keep their curvature.
         /// </summary>
-        public DBObjectCollection GetSplitCurves(Point3dCollection points)
+        public override DBObjectCollection GetSplitCurves(Point3dCollection points)
         {
             var parameters = new List<double>();
             foreach (var p in points) parameters.Add(GetParameterAtPoint(GetClosestPointTo(p, false)));
@@ -223,6 +223,22 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var last = GetPointAtParameter(b > end + 1e-9 ? b - end : Math.Min(b, end));
             piece.AddVertexAt(piece.NumberOfVertices, new Point2d(last.X, last.Y), 0, 0, 0);
             return piece;
+        }
+
+        /// <summary>Reverses the vertex order; each segment's bulge changes sign and moves with it.</summary>
+        public void ReverseCurve()
+        {
+            int n = _pts.Count;
+            var pts = new List<Point2d>(_pts); var bulges = new List<double>(_bulges);
+            var sw = new List<double>(_startWidths); var ew = new List<double>(_endWidths);
+            pts.Reverse();
+            for (int i = 0; i < n; i++)
+            {
+                int seg = Closed ? (2 * n - 2 - i) % n : n - 2 - i;
+                _pts[i] = pts[i];
+                _bulges[i] = seg >= 0 ? -bulges[seg] : 0;
+                _startWidths[i] = seg >= 0 ? ew[seg] : 0; _endWidths[i] = seg >= 0 ? sw[seg] : 0;
+            }
         }
 
         /// <summary>Appends a polyline that starts (or, reversed, ends) where this one ends.</summary>

@@ -1,5 +1,6 @@
 // Stand-in for AutoCAD's Transaction. Objects are changed in place; an aborted (or not committed) transaction
-// erases the objects that were added in it.
+// erases the objects that were added in it. Committing raises Database.ObjectModified for the objects it opened
+// for write (the added ones aside).
 using System;
 using System.Collections.Generic;
 
@@ -8,16 +9,26 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public class Transaction : IDisposable
     {
         private readonly List<DBObject> _added = new List<DBObject>();
+        private readonly List<DBObject> _written = new List<DBObject>();
         private bool _done;
         internal Transaction(TransactionManager manager) { TransactionManager = manager; }
 
         public TransactionManager TransactionManager { get; }
-        public DBObject GetObject(ObjectId id, OpenMode mode) => id.GetObject(mode);
-        public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased) => id.GetObject(mode, openErased);
-        public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased, bool forceOpenOnLockedLayers) => id.GetObject(mode, openErased);
+        public DBObject GetObject(ObjectId id, OpenMode mode) => GetObject(id, mode, false);
+        public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased)
+        {
+            var obj = id.GetObject(mode, openErased);
+            if (mode == OpenMode.ForWrite && obj != null && !_written.Contains(obj)) _written.Add(obj);
+            return obj;
+        }
+        public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased, bool forceOpenOnLockedLayers) => GetObject(id, mode, openErased);
         public void AddNewlyCreatedDBObject(DBObject obj, bool add) { if (add) _added.Add(obj); }
 
-        public void Commit() { _done = true; TransactionManager.Stack.Remove(this); }
+        public void Commit()
+        {
+            _done = true; TransactionManager.Stack.Remove(this);
+            foreach (var o in _written) if (!_added.Contains(o) && o.Database != null) o.Database.RaiseObjectModified(o);
+        }
         public void Abort()
         {
             if (_done) return;

@@ -17,6 +17,7 @@ namespace Autodesk.Civil.ApplicationServices
         public DatabaseServices.UDPClassificationCollection PointUDPClassifications { get; } = new DatabaseServices.UDPClassificationCollection();
         public DatabaseServices.PointGroupCollection PointGroups => new DatabaseServices.PointGroupCollection(Database);
         public ObjectIdCollection GetAlignmentIds() => IdsOf<Autodesk.Civil.DatabaseServices.Alignment>();
+        public DatabaseServices.CorridorCollection CorridorCollection => new DatabaseServices.CorridorCollection(this);
 
         /// <summary>The ids of model-space objects of type T, in handle order.</summary>
         internal ObjectIdCollection IdsOf<T>() where T : DBObject

@@ -52,6 +52,49 @@ namespace Autodesk.Civil.DatabaseServices
             return id;
         }
 
+        /// <summary>The same, with the layer, style and label set given by name (the stand-in has no sites: the site name is kept out).</summary>
+        public static ObjectId Create(Autodesk.Civil.ApplicationServices.CivilDocument document, PolylineOptions plineOptions, string alignmentName, string siteName, string layerName, string styleName, string labelSetName)
+        {
+            var db = plineOptions.PlineId.Database;
+            var layers = (LayerTable)db.LayerTableId.GetObject(OpenMode.ForRead);
+            if (!layers.Has(layerName)) throw new ArgumentException("eKeyNotFound: layer " + layerName);
+            var styles = document.Styles;
+            if (!styles.AlignmentStyles.Contains(styleName)) throw new ArgumentException("eKeyNotFound: alignment style " + styleName);
+            if (!styles.LabelSetStyles.AlignmentLabelSetStyles.Contains(labelSetName)) throw new ArgumentException("eKeyNotFound: alignment label set " + labelSetName);
+            return Create(document, plineOptions, alignmentName, ObjectId.Null, layers[layerName], styles.AlignmentStyles[styleName], styles.LabelSetStyles.AlignmentLabelSetStyles[labelSetName]);
+        }
+
+        /// <summary>Geometry is kept up to date as it changes: nothing is left to update.</summary>
+        public void Update() { }
+
+        public Point3d GetClosestPointTo(Point3d point, bool extend)
+        {
+            double station = 0, offset = 0, x = 0, y = 0;
+            StationOffset(point.X, point.Y, ref station, ref offset);
+            PointLocation(station, 0, ref x, ref y);
+            return new Point3d(x, y, 0);
+        }
+
+        /// <summary>The distance along the alignment from its start to a point on it.</summary>
+        public double GetDistAtPoint(Point3d point)
+        {
+            double station = 0, offset = 0;
+            StationOffset(point.X, point.Y, ref station, ref offset);
+            return station - StartingStation;
+        }
+
+        /// <summary>Station and offset of a point; a point beyond the tolerance or off the ends has none.</summary>
+        public void StationOffset(double easting, double northing, double tolerance, ref double station, ref double offset)
+        {
+            double s = 0, o = 0;
+            StationOffset(easting, northing, ref s, ref o);
+            double x = 0, y = 0;
+            PointLocation(s, o, ref x, ref y);
+            if (Math.Abs(o) > tolerance || new Point2d(x, y).GetDistanceTo(new Point2d(easting, northing)) > 1e-6)
+                throw new PointNotOnEntityException("The point is not within the tolerance of the alignment " + Name + ".");
+            station = s; offset = o;
+        }
+
         protected override IEnumerable<Point3d> ExtentPoints()
         {
             foreach (var g in Legs) for (int k = 0; k <= 8; k++) { var p = g.PointAt(g.Length * k / 8); yield return new Point3d(p.X, p.Y, 0); }

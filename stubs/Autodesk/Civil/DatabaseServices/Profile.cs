@@ -232,6 +232,16 @@ namespace Autodesk.Civil.DatabaseServices
         }
 
         public void Clear() => _owner.PVIs.Clear();
+        /// <summary>Removes an end entity (its outer PVI goes); the last one left clears the profile.</summary>
+        public void RemoveAt(int index)
+        {
+            int count = Count;
+            if (index < 0 || index >= count) throw new ArgumentOutOfRangeException(nameof(index));
+            if (count == 1) { Clear(); return; }
+            if (index == count - 1) _owner.PVIs.RemoveAt(_owner.PVIs.Count - 1);
+            else if (index == 0) _owner.PVIs.RemoveAt(0);
+            else throw new Autodesk.AutoCAD.Runtime.Exception(Autodesk.AutoCAD.Runtime.ErrorStatus.NotApplicable, "eNotApplicable: only an end entity is removed");
+        }
         public IEnumerator<ProfileEntity> GetEnumerator() => Build().GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }

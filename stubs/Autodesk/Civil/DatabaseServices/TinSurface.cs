@@ -1,6 +1,8 @@
 // Stand-in for Civil 3D's TinSurface: a triangulated surface edited through its operations (vertices, lines,
 // breaklines, boundaries, drawing objects, pasted surfaces); its triangles come from its own rebuild.
+using System;
 using System.Collections.Generic;
+using System.Linq;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 
@@ -51,6 +53,50 @@ namespace Autodesk.Civil.DatabaseServices
         public TinSurfaceTriangleCollection GetTriangles(bool includeHidden) => new TinSurfaceTriangleCollection(this, Model, includeHidden);
         public TinSurfaceTriangleCollection Triangles => GetTriangles(true);
         public TinSurfaceVertexCollection Vertices => new TinSurfaceVertexCollection(this, Model);
+
+        /// <summary>
+        /// The points of a curve on the surface with their elevations: the curve's ends and vertices and every
+        /// crossing with a visible triangle edge, in order along the curve.
+        /// </summary>
+        public Point3dCollection SampleElevations(ObjectId curveId)
+        {
+            var curve = (Curve)curveId.GetObject(OpenMode.ForRead);
+            var chain = new List<Point3d>();
+            int pieces = curve is Polyline pl ? Math.Max(1, (int)Math.Round(curve.EndParam - curve.StartParam)) : 1;
+            int perPiece = curve is Line || (curve is Polyline p0 && !p0.HasBulges) ? 1 : 16;
+            for (int i = 0; i <= pieces * perPiece; i++) chain.Add(curve.GetPointAtParameter(curve.StartParam + (curve.EndParam - curve.StartParam) * i / (pieces * perPiece)));
+            var edges = new HashSet<TinSurfaceEdge>();
+            foreach (TinSurfaceTriangle t in GetTriangles(false)) { edges.Add(t.Edge1); edges.Add(t.Edge2); edges.Add(t.Edge3); }
+            var found = new List<KeyValuePair<double, Point2d>>();
+            double run = 0;
+            for (int i = 0; i < chain.Count; i++)
+            {
+                var a = new Point2d(chain[i].X, chain[i].Y);
+                if (i % perPiece == 0) found.Add(new KeyValuePair<double, Point2d>(run, a));
+                if (i == chain.Count - 1) break;
+                var b = new Point2d(chain[i + 1].X, chain[i + 1].Y);
+                Vector2d d = b - a;
+                foreach (var e in edges)
+                {
+                    var c = new Point2d(e.Vertex1.Location.X, e.Vertex1.Location.Y);
+                    Vector2d f = new Point2d(e.Vertex2.Location.X, e.Vertex2.Location.Y) - c;
+                    double den = d.X * f.Y - d.Y * f.X;
+                    if (Math.Abs(den) < 1e-12) continue;
+                    double u = ((c.X - a.X) * f.Y - (c.Y - a.Y) * f.X) / den, v = ((c.X - a.X) * d.Y - (c.Y - a.Y) * d.X) / den;
+                    if (u > 1e-9 && u < 1 - 1e-9 && v >= 0 && v <= 1) found.Add(new KeyValuePair<double, Point2d>(run + u * d.Length, a + d * u));
+                }
+                run += d.Length;
+            }
+            var result = new Point3dCollection();
+            foreach (var k in found.OrderBy(x => x.Key))
+            {
+                double z;
+                if (Model.Find(k.Value.X, k.Value.Y, out z) < 0) continue;
+                var q = new Point3d(k.Value.X, k.Value.Y, z);
+                if (result.Count == 0 || result[result.Count - 1].DistanceTo(q) > 1e-9) result.Add(q);
+            }
+            return result;
+        }
 
         public TinSurfaceVertex FindVertexAtXY(double x, double y)
         {
