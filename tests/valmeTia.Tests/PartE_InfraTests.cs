@@ -67,6 +67,7 @@ namespace valmeTia.Tests
 
         private static HavzaAnaliziForm OpenCatchmentWindow(SubStructures palette)
         {
+            foreach (var f in System.Windows.Forms.Application.OpenForms.OfType<HavzaAnaliziForm>().ToList()) f.Close();
             HostSession.Type("click button9");
             return System.Windows.Forms.Application.OpenForms.OfType<HavzaAnaliziForm>().Single();
         }
@@ -95,10 +96,10 @@ namespace valmeTia.Tests
                     Assert.InRange(main.EndPoint.Y, 0, 2);
                 }
                 var tree = StandIn.FormDriver.AllControls(window).OfType<TreeView>().Single();
-                Assert.Single(tree.Nodes);
-                window.Close();
+                // The manager lists the analyses read back from the drawing, each with its object types.
+                Assert.Contains(tree.Nodes.Cast<TreeNode>(), n => n.Nodes.Cast<TreeNode>().Any(c => c.Text.StartsWith("STREAM (")));
             }
-            finally { palette.Close(); }
+            finally { foreach (var f in System.Windows.Forms.Application.OpenForms.OfType<HavzaAnaliziForm>().ToList()) f.Close(); palette.Close(); }
         }
     
         // ---------------- a small network: one line, three manholes, two pipes ----------------
@@ -356,15 +357,13 @@ namespace valmeTia.Tests
             var palette = OpenPalette();
             try
             {
-                HostSession.Type("click button9");
-                var window = System.Windows.Forms.Application.OpenForms.OfType<HavzaAnaliziForm>().Single();
+                var window = OpenCatchmentWindow(palette);
                 HostSession.Type("click Çıkış Bacasını Seç", H(net.Bacalar[2]), "click Havza Sınırlarını Seç", H(a) + " " + H(b), "click ANALİZ ET");
                 var nodes = StandIn.FormDriver.AllControls(window).OfType<DataGridView>().First();
                 var outlet = nodes.Rows.Cast<DataGridViewRow>().Single(r => (string)r.Cells["NodeHandle"].Value == H(net.Bacalar[2]));
                 Assert.Equal(400.0, double.Parse(Convert.ToString(outlet.Cells["CumulativeArea"].Value), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture), 3);
-                window.Close();
             }
-            finally { palette.Close(); }
+            finally { foreach (var f in System.Windows.Forms.Application.OpenForms.OfType<HavzaAnaliziForm>().ToList()) f.Close(); palette.Close(); }
         }
     
         [Fact]
@@ -413,8 +412,7 @@ namespace valmeTia.Tests
             var palette = OpenPalette();
             try
             {
-                HostSession.Type("click button9");
-                var window = System.Windows.Forms.Application.OpenForms.OfType<HavzaAnaliziForm>().Single();
+                var window = OpenCatchmentWindow(palette);
                 var surfaces = StandIn.FormDriver.AllControls(window).OfType<ComboBox>().First();
                 int index = surfaces.Items.Cast<object>().ToList().FindIndex(i => i.ToString() == "PartE_Vadi");
                 HostSession.Type("select ComboBox#0 " + index, "OK", "click Noktasal Çıkış Seç", "20,80", "click Su Akış Yolunu Çiz");
@@ -427,9 +425,8 @@ namespace valmeTia.Tests
                     Assert.InRange(path.EndPoint.X, 47, 53);
                     Assert.True(path.EndPoint.Z < path.StartPoint.Z - 3);
                 }
-                window.Close();
             }
-            finally { palette.Close(); }
+            finally { foreach (var f in System.Windows.Forms.Application.OpenForms.OfType<HavzaAnaliziForm>().ToList()) f.Close(); palette.Close(); }
         }
 
         [Fact]
@@ -562,8 +559,7 @@ namespace valmeTia.Tests
         private static HavzaAnaliziForm AnalyseValley()
         {
             HostSession.Type(ValleyTin("PartE_Vadi"));
-            HostSession.Type("click button9");
-            var window = System.Windows.Forms.Application.OpenForms.OfType<HavzaAnaliziForm>().Single();
+            var window = OpenCatchmentWindow(null);
             var surfaces = StandIn.FormDriver.AllControls(window).OfType<ComboBox>().First();
             int index = surfaces.Items.Cast<object>().ToList().FindIndex(i => i.ToString() == "PartE_Vadi");
             HostSession.Type("select ComboBox#0 " + index, "OK", "click TÜM YÜZEYİ ANALİZ ET");
