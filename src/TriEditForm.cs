@@ -50,6 +50,7 @@ namespace _valmeTia
                 Tool("btnMerge", "MAX/MIN Birleştir", SurfaceCutEngine_MergePartition_Command_V4.Run),
                 Tool("btnZeroEdge", "Sıfır Kot Kenarları", VolumeZeroEdge.Run),
                 Tool("btnVirtualTerrain", "Sanal Arazi", () => new SanalAraziForm().Show()),
+                Tool("btnSectionXml", "TIN'den Kesit XML (Leica)", () => new TinKesitXmlForm().Show()),
             };
             int y = 10;
             foreach (var t in _tools)

@@ -309,5 +309,86 @@ namespace valmeTia.Tests
             // Either diagonal closes the quad: the centre then lies at 101 or 101.5.
             Assert.InRange(surface.FindElevationAtXY(mid.X, mid.Y), 101 - 1e-9, 101.5 + 1e-9);
         }
+
+        [Fact]
+        public void SectionXmlCutsTheTinAcrossTheAlignmentAtEachInterval()
+        {
+            // The plane z = 100 + x/10 from x 0..100, y -20..20, and an alignment along y = 0.
+            Tin("KX_ZEMIN", "0,-20,100", "50,-20,105", "100,-20,110", "0,20,100", "50,20,105", "100,20,110");
+            HostSession.Type("ALIGNMENT", "KX_EKSEN", "0", "0,0", "100,0", "");
+            string file = Path.Combine(TempDir(), "kesit.xml");
+            var hub = TriEdit();
+            try
+            {
+                HostSession.Type("click btnSectionXml");
+                var form = Application.OpenForms.OfType<TinKesitXmlForm>().Single();
+                var alignments = (ComboBox)form.Controls["cmbAlignment"];
+                var surfaces = (ComboBox)form.Controls["cmbSurface"];
+                string output = HostSession.Type("select cmbAlignment " + alignments.Items.IndexOf("KX_EKSEN"), "select cmbSurface " + surfaces.Items.IndexOf("KX_ZEMIN"),
+                    "set txtInterval 50", "set txtOutput " + file, "click btnWrite");
+                Assert.Contains("3 kesit", output);
+                form.Close();
+
+                var xml = XDocument.Load(file);
+                XNamespace ns = "http://www.landxml.org/schema/LandXML-1.0";
+                var sections = xml.Descendants(ns + "CrossSect").ToList();
+                Assert.Equal(new[] { "0.000", "50.000", "100.000" }, sections.Select(x => (string)x.Attribute("sta")));
+                // Each section runs from offset -20 to +20 at the plane's elevation for its station.
+                for (int i = 0; i < 3; i++)
+                {
+                    var v = sections[i].Descendants(ns + "PntList2D").Single().Value.Split(' ').Select(t => double.Parse(t, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+                    Assert.Equal(-20, v.Where((x, k) => k % 2 == 0).Min(), 6);
+                    Assert.Equal(20, v.Where((x, k) => k % 2 == 0).Max(), 6);
+                    Assert.All(v.Where((x, k) => k % 2 == 1), z => Assert.Equal(100 + i * 5, z, 6));
+                }
+                Assert.Contains(xml.Descendants(ns + "Feature"), f => (string)f.Attribute("code") == "RR Vertex Name" && f.Value.Contains("CL"));
+            }
+            finally { hub.Close(); }
+        }
+
+        [Fact]
+        public void VirtualTerrainFillsTheBoundaryWithASeededTin()
+        {
+            string pline = Handle(HostSession.Type("PLINE", "1000,1000", "1100,1000", "1100,1060", "1000,1060", "C"), "Polyline");
+            var hub = TriEdit();
+            try
+            {
+                HostSession.Type("click btnVirtualTerrain");
+                var form = Application.OpenForms.OfType<SanalAraziForm>().Single();
+                string output = HostSession.Type("click Kapalı Polyline Seç", pline, "click TIN Yüzeyi Oluştur", "OK");
+                form.Close();
+                Assert.Contains("oluşturuldu", output);
+                var tin = ModelSpace<Autodesk.Civil.DatabaseServices.TinSurface>().Last(t => t.Name.StartsWith("1E1_SANAL_ARAZI"));
+                Assert.Equal("1E1_SANAL_ARAZI", tin.Layer);
+                var extents = tin.GeometricExtents;
+                Assert.Equal(1000, extents.MinPoint.X, 6);
+                Assert.Equal(1100, extents.MaxPoint.X, 6);
+                Assert.Equal(1060, extents.MaxPoint.Y, 6);
+            }
+            finally { hub.Close(); }
+        }
+
+        [Fact]
+        public void VirtualTerrainIsTheSameForTheSameSeedAndStaysUnderThePointLimit()
+        {
+            var boundary = new SanalAraziSinir(new[] { new Autodesk.AutoCAD.Geometry.Point2d(0, 0), new Autodesk.AutoCAD.Geometry.Point2d(200, 0), new Autodesk.AutoCAD.Geometry.Point2d(0, 100) });
+            Assert.Equal(10000, boundary.Alan, 9);
+            var settings = new SanalAraziAyarlar
+            {
+                TabanKotu = 500, Rolyef = 20, XEgimiYuzde = 2, PuruzlulukYuzde = 30, AnaSekilSayisi = 10, DereDerinligi = 2, DereGenisligi = 5,
+                DuzlukYuzde = 20, TepelikYuzde = 30, CukurlukYuzde = 20, VadiYuzde = 10, PlatoYuzde = 10, DereYuzde = 10,
+                Seed = 7, ReferansNoktaAraligi = 2, NoktaYogunluguYuzde = 100, AzamiNoktaSayisi = 500
+            };
+            var a = SanalAraziMotoru.Uret(boundary, settings, null);
+            var b = SanalAraziMotoru.Uret(boundary, settings, null);
+            Assert.Equal(a.Noktalar.Cast<Autodesk.AutoCAD.Geometry.Point3d>(), b.Noktalar.Cast<Autodesk.AutoCAD.Geometry.Point3d>());
+            // 2 m spacing would give 2500 points: the limit widens the spacing to sqrt(10000 / 500).
+            Assert.Equal(Math.Sqrt(20), a.EtkinNoktaAraligi, 9);
+            Assert.InRange(a.Noktalar.Count, 400, 560);
+            Assert.InRange(SanalAraziMotoru.TahminiNoktaSayisi(boundary, settings), 480, 520);
+            settings.Seed = 8;
+            Assert.NotEqual(a.MaxKot, SanalAraziMotoru.Uret(boundary, settings, null).MaxKot);
+            Assert.Throws<ArgumentException>(() => new SanalAraziSinir(new[] { new Autodesk.AutoCAD.Geometry.Point2d(0, 0), new Autodesk.AutoCAD.Geometry.Point2d(1, 1) }));
+        }
     }
 }

@@ -17,6 +17,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
             _visible[0] = e0; _visible[1] = e1; _visible[2] = e2; _visible[3] = e3;
         }
 
+        /// <summary>A triangle: the fourth corner is the third.</summary>
+        public Face(Point3d p0, Point3d p1, Point3d p2, bool e0, bool e1, bool e2, bool e3) : this(p0, p1, p2, p2, e0, e1, e2, e3) { }
+
         public Point3d GetVertexAt(short index) { Check(index); return _v[index]; }
         public void SetVertexAt(short index, Point3d p) { Check(index); _v[index] = p; }
         public bool IsEdgeVisibleAt(short index) { Check(index); return _visible[index]; }

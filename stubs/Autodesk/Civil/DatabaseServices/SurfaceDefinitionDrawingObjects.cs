@@ -25,7 +25,23 @@ namespace Autodesk.Civil.DatabaseServices
             _surface.Rebuild();
             return op;
         }
-        public SurfaceOperationAddDrawingObject AddFromPolyFaces(ObjectIdCollection meshes, bool maintainEdges, string description) => Add(meshes, description);
+        /// <summary>Poly face meshes; with maintainEdges their faces' edges are kept.</summary>
+        public SurfaceOperationAddDrawingObject AddFromPolyFaces(ObjectIdCollection meshes, bool maintainEdges, string description)
+        {
+            var op = Add(meshes, description);
+            if (!maintainEdges) return op;
+            var edges = new List<Point3d[]>();
+            foreach (ObjectId id in meshes)
+            {
+                var mesh = id.GetObject(OpenMode.ForRead) as PolyFaceMesh;
+                if (mesh == null) continue;
+                foreach (var f in mesh.FacePoints())
+                    for (int i = 0; i < f.Count; i++) if (!f[i].Equals(f[(i + 1) % f.Count])) edges.Add(new[] { f[i], f[(i + 1) % f.Count] });
+            }
+            op.Edges = edges;
+            _surface.Rebuild();
+            return op;
+        }
 
         /// <summary>Vertices with the edges that join them (index pairs): the surface keeps exactly the triangles that
         /// those edges close.</summary>
