@@ -35,24 +35,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Point3d GetPoint3dAt(int index) { Check(index); return ToWorld(new Point3d(_pts[index].X, _pts[index].Y, Elevation)); }
         private Point3d ToWorld(Point3d p) => _ocs.HasValue ? _ocs.Value.Transform(p) : p;
         public void SetPointAt(int index, Point2d pt) { Check(index); _pts[index] = pt; }
-        /// <summary>Reverses the direction: vertices in reverse order, each bulge moved to its piece's new start and negated.</summary>
-        public void ReverseCurve()
-        {
-            int n = _pts.Count;
-            if (n < 2) return;
-            var pts = new List<Point2d>(_pts); var bulges = new List<double>(_bulges);
-            var sw = new List<double>(_startWidths); var ew = new List<double>(_endWidths);
-            for (int i = 0; i < n; i++)
-            {
-                _pts[i] = pts[n - 1 - i];
-                // Piece i of the reversed polyline is piece n-2-i (open) or n-1-i shifted (closed) of the original.
-                int piece = Closed ? (2 * n - 2 - i) % n : n - 2 - i;
-                _bulges[i] = piece >= 0 ? -bulges[piece] : 0;
-                _startWidths[i] = piece >= 0 ? ew[piece] : 0;
-                _endWidths[i] = piece >= 0 ? sw[piece] : 0;
-            }
-        }
-
         public double GetBulgeAt(int index) { Check(index); return _bulges[index]; }
         public void SetBulgeAt(int index, double bulge) { Check(index); _bulges[index] = bulge; }
         public CircularArc2d GetArcSegment2dAt(int index)
