@@ -378,5 +378,59 @@ namespace valmeTia.Tests
             form.Close();
             EraseNew(before);
         }
+    
+        // ---------------- privacy, analytics ----------------
+
+        [Fact]
+        public void PrivacyNoticeAndSettingsRecordTheUsersAnalyticsChoice()
+        {
+            string path = _valmeTia.LicenseV2.LicenseV2State.StatePath;
+            string saved = File.Exists(path) ? File.ReadAllText(path) : null;
+            try
+            {
+                if (File.Exists(path)) File.Delete(path);
+                Assert.True(_valmeTia.LicenseV2.LicenseV2Runtime.IsDownloadCenterNoticePending());
+                Assert.True(_valmeTia.LicenseV2.LicenseV2Runtime.TryRequestDownloadCenterNotice());
+                var notice = Form<_valmeTia.LicenseV2.PrivacyNoticeForm>();
+                ButtonOf(notice, "Devam Et").PerformClick();
+                ButtonOf(notice, "Yalnız Zorunlu Veriler").PerformClick();
+                Assert.False(_valmeTia.LicenseV2.LicenseV2Runtime.IsDownloadCenterNoticePending());
+                Assert.False(_valmeTia.LicenseV2.LicenseV2State.Load().AnalyticsConsent);
+                Assert.Contains("Analytics izin: KAPALI", HostSession.Type("1E1_ANALITIK_DURUM"));
+
+                HostSession.Type("1E1_GIZLILIK");
+                var settings = Form<_valmeTia.LicenseV2.PrivacySettingsForm>();
+                StandIn.FormDriver.AllControls(settings).OfType<CheckBox>().Single().Checked = true;
+                ButtonOf(settings, "Tercihi Kaydet").PerformClick();
+                Assert.True(_valmeTia.LicenseV2.LicenseV2State.Load().AnalyticsConsent);
+                Assert.Contains("Analytics izin: ACIK", HostSession.Type("1E1_ANALITIK_DURUM"));
+                settings.Close();
+            }
+            finally
+            {
+                if (saved != null) File.WriteAllText(path, saved); else if (File.Exists(path)) File.Delete(path);
+            }
+        }
+
+        // ---------------- band component editor ----------------
+
+        [Fact]
+        public void BandComponentEditorAddsTheChosenFormulaToEverySelectedComponent()
+        {
+            var band = new ProfilEditoru.ProfileDataBandStyleInfo { Name = "Profil Bandı" };
+            band.Components.Add(new ProfilEditoru.BandComponentContentInfo { GroupName = "Kot", ComponentName = "Tabii", Contents = "TZ=" });
+            band.Components.Add(new ProfilEditoru.BandComponentContentInfo { GroupName = "Kot", ComponentName = "Proje", Contents = "PZ=" });
+            var editor = new BandComponentContentsEditorForm(band);
+            AcApp.ShowModelessDialog(editor);
+            ButtonOf(editor, "TÜM COMPONENTLERİ SEÇ").PerformClick();
+            var formula = StandIn.FormDriver.AllControls(editor).OfType<ComboBox>().First();
+            formula.SelectedIndex = 0;
+            string code = StandIn.FormDriver.AllControls(editor).OfType<TextBox>().First(t => t.ReadOnly).Text;
+            Assert.NotEmpty(code);
+            ButtonOf(editor, "SEÇİLİLERE EKLE").PerformClick();
+            ButtonOf(editor, "KAYDET").PerformClick();
+            Assert.Equal(DialogResult.OK, editor.DialogResult);
+            Assert.Equal(new[] { "TZ=" + code, "PZ=" + code }, band.Components.Select(c => c.Contents));
+        }
     }
 }
