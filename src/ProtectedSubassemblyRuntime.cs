@@ -50,6 +50,13 @@ namespace _valmeTia
             return Path.Combine(ProtectedFeatureRuntimeCore.GetStableRuntimeRoot(featureId), GetFeatureFileKey(featureId) + ".pkt");
         }
 
+        private static string GetLegacyBridgePath(string featureId)
+        {
+            string local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+            if (string.IsNullOrWhiteSpace(local)) local = Path.GetTempPath();
+            return Path.Combine(local, "zennorel.NET", "ProtectedTools", "LegacyBridges", GetFeatureFileKey(featureId), "valmeTia.dll");
+        }
+
         private static string GetGuardPath(string featureId)
         {
             return GetRuntimePktPath(featureId) + ".guard.dpapi";
@@ -231,9 +238,14 @@ namespace _valmeTia
                 throw new NotSupportedException("Bu korumalı içerik için legacy köprü sınıfı yok: " + featureId);
             string root = ProtectedFeatureRuntimeCore.GetStableRuntimeRoot(featureId);
             Directory.CreateDirectory(root);
+            // The palette loads the bridge from the approved LegacyBridges folder: a copy of this plug-in, whose bridge
+            // class runs the feature through the runtime after the entitlement check.
+            string bridge = GetLegacyBridgePath(featureId);
+            Directory.CreateDirectory(Path.GetDirectoryName(bridge));
+            File.Copy(typeof(ProtectedSubassemblyRuntime).Assembly.Location, bridge, true);
             var info = new LegacyBridgeInfo
             {
-                BridgeAssemblyPath = typeof(ProtectedSubassemblyRuntime).Assembly.Location,
+                BridgeAssemblyPath = bridge,
                 BridgeTypeName = ProtectedSubassemblyShellPackage.GeneralWallLegacyBridgeClass
             };
             string wrapperAssembly = null;
@@ -265,8 +277,7 @@ namespace _valmeTia
             if (string.IsNullOrWhiteSpace(assemblyPath)) return false;
             try
             {
-                return string.Equals(Path.GetFullPath(assemblyPath), Path.GetFullPath(typeof(ProtectedSubassemblyRuntime).Assembly.Location),
-                    StringComparison.OrdinalIgnoreCase);
+                return string.Equals(Path.GetFullPath(assemblyPath), Path.GetFullPath(GetLegacyBridgePath(featureId)), StringComparison.OrdinalIgnoreCase);
             }
             catch { return false; }
         }
@@ -276,15 +287,18 @@ namespace _valmeTia
             InvokeLegacyFeature(GeneralWallFeatureId, methodName);
         }
 
-        /// <summary>Runs one method of the feature's original wrapper, after the entitlement check.</summary>
+        /// <summary>
+        /// Runs one method of the feature's original wrapper inside a secure feature context: the entitlement is
+        /// demanded first and checked again right before the wrapper runs.
+        /// </summary>
         internal static void InvokeLegacyFeature(string featureId, string methodName)
         {
-            SecureEntitlementProof proof;
-            string reason;
-            if (!TryGetRuntimeEntitlement(featureId, out proof, out reason))
+            SecureFeatureExecutionContext context;
+            try { context = SecureFeatureGate.Begin(featureId, false); }
+            catch (InvalidOperationException ex)
             {
-                ProtectedSubassemblyDiagnostics.Log("LEGACY_GATE_DENIED", "feature=" + featureId + "; " + reason);
-                throw new UnauthorizedAccessException("1E1 lisans doğrulaması başarısız [" + featureId + "]: " + reason);
+                ProtectedSubassemblyDiagnostics.Log("LEGACY_GATE_DENIED", "feature=" + featureId + "; " + ex.Message);
+                throw;
             }
             string root = ProtectedFeatureRuntimeCore.GetStableRuntimeRoot(featureId);
             string[] record = File.Exists(Path.Combine(root, BridgeRecordName)) ? File.ReadAllLines(Path.Combine(root, BridgeRecordName)) : new string[0];
@@ -293,6 +307,7 @@ namespace _valmeTia
             Type wrapper = Assembly.LoadFrom(record[4]).GetType(record[2], true, false);
             MethodInfo method = wrapper.GetMethod(methodName, BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static, null, Type.EmptyTypes, null);
             if (method == null) throw new MissingMethodException(wrapper.FullName, methodName);
+            SecureFeatureGate.Checkpoint(context, methodName);
             try { method.Invoke(method.IsStatic ? null : Activator.CreateInstance(wrapper), null); }
             catch (TargetInvocationException tie) when (tie.InnerException != null) { throw tie.InnerException; }
         }

@@ -16,7 +16,7 @@ namespace _valmeTia
         private System.Windows.Forms.TextBox textBox1, textBox2, textBox3, textBox4, textBox5, textBox9, textBox13, textBox16, textBox17;
         private System.Windows.Forms.CheckBox checkBox6;
         private System.Windows.Forms.DomainUpDown domainUpDown1;
-        private System.Windows.Forms.Button button5, button8, button9, button10, button16, button17, button18, button19, button21, btnMenfezModulu;
+        private System.Windows.Forms.Button button5, button8, button9, button10, button16, button17, button18, button19, button21, btnMenfezModulu, btnTipOlustur, btnBacaEkle, btnBacaSil, btnCakisma, btnStilUygula, btnBacaKazi, btnBacaTipi, btnTipKesit, btnKaziUret, btnHacim, btnKaziFaz1;
 
         private void InitializeComponent()
         {
@@ -60,6 +60,17 @@ namespace _valmeTia
             this.button19 = Button("button19", "Bilgi Seti Çevir");
             this.button21 = Button("button21", "Seçili Hat Solidlerini Güncelle");
             this.btnMenfezModulu = Button("btnMenfezModulu", "Menfez Modülü");
+            this.btnTipOlustur = Button("btnTipOlustur", "Tip Oluştur");
+            this.btnBacaEkle = Button("btnBacaEkle", "Baca Ekle");
+            this.btnBacaSil = Button("btnBacaSil", "Baca Sil");
+            this.btnCakisma = Button("btnCakisma", "Boru Çakışma Kontrolü");
+            this.btnStilUygula = Button("btnStilUygula", "Stili Hatta Uygula");
+            this.btnBacaKazi = Button("btnBacaKazi", "Baca Kazı Tanımı");
+            this.btnBacaTipi = Button("btnBacaTipi", "Baca Tipi Tanımı");
+            this.btnTipKesit = Button("btnTipKesit", "Tip Kesit Tanımı");
+            this.btnKaziUret = Button("btnKaziUret", "Kazı Yüzeyi Üret");
+            this.btnHacim = Button("btnHacim", "Hacim Hesapla");
+            this.btnKaziFaz1 = Button("btnKaziFaz1", "Kazı Tabanları (Faz 1)");
 
             this.radioButton1.CheckedChanged += radioButton1_CheckedChanged;
             this.radioButton2.CheckedChanged += radioButton2_CheckedChanged;
@@ -81,11 +92,23 @@ namespace _valmeTia
             this.listBox1.SelectedIndexChanged += listBox1_SelectedIndexChanged;
             this.button5.Click += button5_Click;
             this.button8.Click += button8_Click;
+            this.button9.Click += button9_Click;
             this.button10.Click += button10_Click;
             this.button16.Click += button16_Click;
             this.button17.Click += button17_Click;
             this.button18.Click += button18_Click;
             this.button19.Click += button19_Click;
+            this.btnTipOlustur.Click += btnTipOlustur_Click;
+            this.btnBacaEkle.Click += btnBacaEkle_Click;
+            this.btnBacaSil.Click += btnBacaSil_Click;
+            this.btnCakisma.Click += btnCakisma_Click;
+            this.btnStilUygula.Click += btnStilUygula_Click;
+            this.btnBacaKazi.Click += btnBacaKazi_Click;
+            this.btnBacaTipi.Click += btnBacaTipi_Click;
+            this.btnTipKesit.Click += btnTipKesit_Click;
+            this.btnKaziUret.Click += btnKaziUret_Click;
+            this.btnHacim.Click += btnHacim_Click;
+            this.btnKaziFaz1.Click += btnKaziFaz1_Click;
             this.btnMenfezModulu.Click += (s, e) => MenfezModulu.Integration.MenfezModuleLauncher.OpenManager(this);
 
             root.Controls.Add(Row(Label("Bloklar"), this.textBox9));
@@ -101,6 +124,8 @@ namespace _valmeTia
             root.Controls.Add(Row(this.textBox16, this.textBox17, Label("Kot hanesi"), this.domainUpDown1));
             root.Controls.Add(this.dataGridView3);
             root.Controls.Add(Row(this.button8, this.button9, this.button10, this.button18, this.button19));
+            root.Controls.Add(Row(this.btnTipOlustur, this.btnBacaEkle, this.btnBacaSil, this.btnCakisma, this.btnStilUygula));
+            root.Controls.Add(Row(this.btnBacaKazi, this.btnBacaTipi, this.btnTipKesit, this.btnKaziUret, this.btnHacim, this.btnKaziFaz1));
             root.Controls.Add(Row(this.button16, this.button17, this.button21, this.checkBox6, this.btnMenfezModulu));
 
             this.Controls.Add(root);

@@ -266,8 +266,8 @@ namespace _valmeTia
                     // ADIM 6: CORE MERGE MULTI
                     // ------------------------------------------------------------
                     SurfaceCutEngine_MergePartition.MergeMode mergeMode =
-                        (mode == "MIN") ? SurfaceCutEngine_MergePartition.MergeMode.MinProtect
-                                        : SurfaceCutEngine_MergePartition.MergeMode.MaxProtect;
+                        (mode == "MIN") ? SurfaceCutEngine_MergePartition.MergeMode.Min
+                                        : SurfaceCutEngine_MergePartition.MergeMode.Max;
 
                     string resultName = "MERGE_PART_V4_" + mode + "_" + DateTime.Now.Ticks;
 
@@ -874,7 +874,7 @@ namespace _valmeTia
             try
             {
                 // Find ExtractBorder(SurfaceExtractionSettingsType)
-                Assembly asm = typeof(TinSurface).Assembly;
+                System.Reflection.Assembly asm = typeof(TinSurface).Assembly;
                 Type settingsType = asm.GetType("Autodesk.Civil.DatabaseServices.SurfaceExtractionSettingsType", false);
                 if (settingsType == null || !settingsType.IsEnum) return ObjectId.Null;
 

@@ -37,6 +37,16 @@ namespace Autodesk.AutoCAD.DatabaseServices
             ((RegAppTable)RegAppTableId.Target).Add(new RegAppTableRecord { Name = "ACAD" });
         }
 
+        public event ObjectEventHandler ObjectAppended;
+        public event ObjectEventHandler ObjectModified;
+        private bool _notifying;
+        /// <summary>Changes made by a handler while it is notified raise no further notification.</summary>
+        internal void RaiseObjectModified(DBObject obj)
+        {
+            if (_notifying) return;
+            _notifying = true;
+            try { ObjectModified?.Invoke(this, new ObjectEventArgs(obj)); } finally { _notifying = false; }
+        }
         public TransactionManager TransactionManager { get; }
         public ObjectId BlockTableId { get; }
         public ObjectId LayerTableId { get; }
@@ -97,6 +107,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             obj.HandleValue = _nextHandle++;
             obj.OwnerId = owner;
             _objects[obj.HandleValue] = obj;
+            ObjectAppended?.Invoke(this, new ObjectEventArgs(obj));
             return obj.ObjectId;
         }
 

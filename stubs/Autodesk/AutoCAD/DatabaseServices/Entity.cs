@@ -35,10 +35,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double LinetypeScale { get; set; } = 1;
         public LineWeight LineWeight { get; set; } = LineWeight.ByLayer;
         public bool Visible { get; set; } = true;
+        public Transparency Transparency { get; set; } = new Transparency(255);
         public ObjectId BlockId => OwnerId;
         public string BlockName => OwnerId.IsNull ? null : ((BlockTableRecord)OwnerId.GetObject(OpenMode.ForRead)).Name;
 
         public void SetDatabaseDefaults() { }
+        public void Highlight() { }
+        public void Unhighlight() { }
         private Database _defaultsDb;
         /// <summary>Takes the defaults (e.g. the layers it may use) from that database before it is added to it.</summary>
         public void SetDatabaseDefaults(Database db) { _defaultsDb = db; }

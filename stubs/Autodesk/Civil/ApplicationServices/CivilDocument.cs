@@ -10,11 +10,14 @@ namespace Autodesk.Civil.ApplicationServices
 
         /// <summary>The surfaces of the drawing (TIN and volume surfaces).</summary>
         public ObjectIdCollection GetSurfaceIds() => IdsOf<Autodesk.Civil.DatabaseServices.Surface>();
+        /// <summary>The feature lines that belong to no site (the stand-in has no sites: all of them).</summary>
+        public ObjectIdCollection GetSitelessFeatureLineIds() => IdsOf<Autodesk.Civil.DatabaseServices.FeatureLine>();
         public DatabaseServices.CogoPointCollection CogoPoints => new DatabaseServices.CogoPointCollection(Database);
         public DatabaseServices.Styles.StylesRoot Styles => new DatabaseServices.Styles.StylesRoot(Database);
         public DatabaseServices.UDPClassificationCollection PointUDPClassifications { get; } = new DatabaseServices.UDPClassificationCollection();
         public DatabaseServices.PointGroupCollection PointGroups => new DatabaseServices.PointGroupCollection(Database);
         public ObjectIdCollection GetAlignmentIds() => IdsOf<Autodesk.Civil.DatabaseServices.Alignment>();
+        public DatabaseServices.CorridorCollection CorridorCollection => new DatabaseServices.CorridorCollection(this);
 
         /// <summary>The ids of model-space objects of type T, in handle order.</summary>
         internal ObjectIdCollection IdsOf<T>() where T : DBObject
