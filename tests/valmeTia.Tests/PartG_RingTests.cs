@@ -115,6 +115,10 @@ namespace valmeTia.Tests
                 var group = (SampleLineGroup)tr.GetObject(al.GetSampleLineGroupIds()[0], OpenMode.ForRead);
                 Assert.Equal(3, group.GetSampleLineIds().Count);
                 Assert.Equal(2, group.GetSectionSources().Count(x => x.IsSampled));
+                // The drawing is shared with other tests: the point groups made here go again.
+                foreach (string name in new[] { "Tünel üst noktalar", "Tünel alt noktalar" })
+                    civil.PointGroups.Remove(civil.PointGroups[name]);
+                tr.Commit();
             }
 
             // A cut line above the ring misses every circle: nothing can be published.
