@@ -24,6 +24,12 @@ namespace _valmeTia
 
         // --- BASİT EXPORT (AyarBak için) ---
         [CommandMethod("ExportXmlFinal", CommandFlags.Session)]
+        public static void ExportXmlFinal()
+        {
+            PromptEntityResult picked = Application.DocumentManager.MdiActiveDocument.Editor.GetEntity("\nYüzey seçin: ");
+            if (picked.Status == PromptStatus.OK) ExportXmlFinal(picked.ObjectId, string.Empty);
+        }
+
         public static void ExportXmlFinal(ObjectId surfId, string _selectSurfaceName)
         {
             Document doc = Application.DocumentManager.MdiActiveDocument;

@@ -17,8 +17,8 @@ namespace _valmeTia
     /// </summary>
     internal sealed class FilletIntersectionCorridorService
     {
-        private const string FilletRegAppName = "PELNEVIO_KAVSAK_FILLET";
-        private const string FilletProfileRegAppName = "PELNEVIO_KAVSAK_FILLET_PROFILE";
+        private const string FilletRegAppName = "1E1_KAVSAK_FILLET";
+        private const string FilletProfileRegAppName = "1E1_KAVSAK_FILLET_PROFILE";
         private const string GeneratedCorridorRegAppName = "PELNEVIO_KAVSAK_KORIDOR";
         private const string FilletAlignmentRole = "FILLET_ALIGNMENT";
         private const string FilletProfileRole = "FILLET_LINEAR_PROFILE";

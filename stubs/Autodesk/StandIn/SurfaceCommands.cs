@@ -40,6 +40,12 @@ namespace StandIn
             }
         }
 
+        /// <summary>The imported TIN data of a surface: its points and faces, kept like drawing-object data (not an edit that can be removed).</summary>
+        private sealed class LandXmlTinData : SurfaceOperationAddDrawingObject
+        {
+            public LandXmlTinData(List<Point3d> points, string description) : base(points, description) { }
+        }
+
         /// <summary>Civil's LandXML import without dialog: a file path; each TIN surface in it (points and faces) becomes a
         /// TinSurface with exactly those triangles.</summary>
         [CommandMethod("AECCLANDXMLINNODIALOG")]
@@ -70,7 +76,9 @@ namespace StandIn
                     var id = TinSurface.Create(doc.Database, (string)surface.Attribute("name") ?? "LandXML");
                     var tin = (TinSurface)tr.GetObject(id, OpenMode.ForWrite);
                     tin.Description = (string)surface.Attribute("desc") ?? "";
-                    tin.DrawingObjectsDefinition.AddFrom3DFaces(new Point3dCollection(order.Select(k => pts[k]).ToArray()), edges, "LandXML");
+                    var data = order.Select(k => pts[k]).ToList();
+                    tin.Append(new LandXmlTinData(data, "LandXML") { Edges = edges.Select(e => new[] { data[e.Key], data[e.Value] }).ToList() });
+                    tin.Rebuild();
                     Host.Print("\nTinSurface handle=" + id.Handle + " name=" + tin.Name + " triangles=" + tin.GetTriangles(false).Count);
                 }
                 tr.Commit();
