@@ -37,7 +37,7 @@ namespace Autodesk.Civil.DatabaseServices
             return Dict().SetAt(name, new PointGroup { Name = name });
         }
 
-        public void Remove(ObjectId id) => id.GetObject(OpenMode.ForWrite).Erase();
+        public void Remove(ObjectId id) { Dict().Remove(id); id.GetObject(OpenMode.ForWrite).Erase(); }
         public void UpdateAllPointGroups() { }
 
         public IEnumerator<ObjectId> GetEnumerator() { foreach (var e in Dict()) yield return e.Value; }
