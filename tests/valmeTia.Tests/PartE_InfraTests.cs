@@ -307,6 +307,9 @@ namespace valmeTia.Tests
                     // A 0.4 m pipe swept over 50 m: pi * 0.2^2 * 50
                     Assert.InRange(solids[0].MassProperties.Volume, 6.2, 6.4);
                 }
+                // "Solidleri Sil" with "Tüm" removes every infrastructure solid and hides their layers.
+                HostSession.Type("click button16", "Tüm", "Evet");
+                Assert.DoesNotContain(OnLayers("1E1_INFRA_SOLID"), e => !e.IsErased);
             }
             finally { palette.Close(); }
         }
@@ -609,6 +612,26 @@ namespace valmeTia.Tests
                 Assert.Contains(markers, m => Math.Abs(m.GeometricExtents.MinPoint.X - 50) < 3 && Math.Abs(m.GeometricExtents.MinPoint.Y - 40) < 3);
             }
             finally { foreach (var f in System.Windows.Forms.Application.OpenForms.OfType<HavzaAnaliziForm>().ToList()) f.Close(); palette.Close(); }
+        }
+    
+        [Fact]
+        public void TypeToolMakesAPipeTypeFromACircleAndRegistersIt()
+        {
+            var circle = Drawn(HostSession.Type("CIRCLE", "-700,-700", "0.125"));
+            var palette = OpenPalette();
+            try
+            {
+                string output = HostSession.Type("click btnTipOlustur", "click ÇEMBER / POLYLINE SEÇ", H(circle), "set TextBox#1 SN4", "click BORU TİPİNİ OLUŞTUR", "OK");
+                Assert.Contains("Oluşturulan tip: Boru-250-PVC-SN4", output);
+                using (var tr = Db.TransactionManager.StartTransaction())
+                {
+                    PipeTypeRecord rec = PipeTypeBuilder.GetPipeTypeByBlockName(Db, tr, RelationalTableManager.InitForCurrentDrawing(Db, tr), "Boru-250-PVC-SN4");
+                    Assert.NotNull(rec);
+                    Assert.Equal(250, rec.Diameter);   // read from the circle (r = 0.125 m)
+                    Assert.Equal("PVC", rec.Material);
+                }
+            }
+            finally { palette.Close(); }
         }
     }
 }
