@@ -339,6 +339,27 @@ namespace valmeTia.Tests
             EraseNew(before);
         }
     
+        [Fact]
+        public void CleanCloneMakesACleanCopyOfTheSurfaceThroughLandXml()
+        {
+            var before = ModelSpace();
+            string made = HostSession.Type("TINSURFACE", "ZEMIN", "0,0,1", "10,0,2", "20,0,2.5", "0,10,3", "10,10,4", "20,10,4.5", "");
+            string handle = Regex.Match(made, @"TinSurface handle=(\w+)").Groups[1].Value;
+            string output = HostSession.Type("A1_CLEANCLONE", handle);
+            Assert.Contains("Clean Clone tamam", output);
+            var db = AcApp.DocumentManager.MdiActiveDocument.Database;
+            using (var tr = db.TransactionManager.StartTransaction())
+            {
+                var surfaces = Autodesk.Civil.ApplicationServices.CivilApplication.ActiveDocument.GetSurfaceIds().Cast<ObjectId>()
+                    .Select(id => (TinSurface)id.GetObject(OpenMode.ForRead)).ToList();
+                var source = surfaces.Single(x => x.Name == "ZEMIN");
+                var clean = surfaces.Single(x => x.Name == "ZEMIN_CLEAN");
+                Assert.Equal(source.GetTriangles(false).Count, clean.GetTriangles(false).Count);
+                Assert.Equal(source.FindElevationAtXY(12, 4), clean.FindElevationAtXY(12, 4), 9);
+            }
+            EraseNew(before);
+        }
+
         // ---------------- Google Drive transfer ----------------
 
         [Fact]
