@@ -351,7 +351,7 @@ namespace valmeTia.Tests
             using (var tr = db.TransactionManager.StartTransaction())
             {
                 var surfaces = Autodesk.Civil.ApplicationServices.CivilApplication.ActiveDocument.GetSurfaceIds().Cast<ObjectId>()
-                    .Select(id => (TinSurface)id.GetObject(OpenMode.ForRead)).ToList();
+                    .Select(id => id.GetObject(OpenMode.ForRead) as TinSurface).Where(x => x != null).ToList();
                 var source = surfaces.Single(x => x.Name == "ZEMIN");
                 var clean = surfaces.Single(x => x.Name == "ZEMIN_CLEAN");
                 Assert.Equal(source.GetTriangles(false).Count, clean.GetTriangles(false).Count);
