@@ -343,7 +343,7 @@ namespace valmeTia.Tests
         public void CleanCloneMakesACleanCopyOfTheSurfaceThroughLandXml()
         {
             var before = ModelSpace();
-            string made = HostSession.Type("TINSURFACE", "ZEMIN", "0,0,1", "10,0,2", "20,0,2.5", "0,10,3", "10,10,4", "20,10,4.5", "");
+            string made = HostSession.Type("TINSURFACE", "PARTA_KLON", "0,0,1", "10,0,2", "20,0,2.5", "0,10,3", "10,10,4", "20,10,4.5", "");
             string handle = Regex.Match(made, @"TinSurface handle=(\w+)").Groups[1].Value;
             string output = HostSession.Type("A1_CLEANCLONE", handle);
             Assert.Contains("Clean Clone tamam", output);
@@ -352,8 +352,8 @@ namespace valmeTia.Tests
             {
                 var surfaces = Autodesk.Civil.ApplicationServices.CivilApplication.ActiveDocument.GetSurfaceIds().Cast<ObjectId>()
                     .Select(id => id.GetObject(OpenMode.ForRead) as TinSurface).Where(x => x != null).ToList();
-                var source = surfaces.Single(x => x.Name == "ZEMIN");
-                var clean = surfaces.Single(x => x.Name == "ZEMIN_CLEAN");
+                var source = surfaces.Single(x => x.Name == "PARTA_KLON" && !x.IsErased);
+                var clean = surfaces.Single(x => x.Name == "PARTA_KLON_CLEAN" && !x.IsErased);
                 Assert.Equal(source.GetTriangles(false).Count, clean.GetTriangles(false).Count);
                 Assert.Equal(source.FindElevationAtXY(12, 4), clean.FindElevationAtXY(12, 4), 9);
             }
