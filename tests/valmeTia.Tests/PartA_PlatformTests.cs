@@ -342,7 +342,11 @@ namespace valmeTia.Tests
         [Fact]
         public void CleanCloneMakesACleanCopyOfTheSurfaceThroughLandXml()
         {
-            var before = ModelSpace();
+            // LandXML out takes every surface of the drawing, so the job runs in a drawing of its own.
+            var previous = AcApp.DocumentManager.MdiActiveDocument;
+            AcApp.DocumentManager.Add("CleanClone.dwg");
+            try
+            {
             string made = HostSession.Type("TINSURFACE", "PARTA_KLON", "0,0,1", "10,0,2", "20,0,2.5", "0,10,3", "10,10,4", "20,10,4.5", "");
             string handle = Regex.Match(made, @"TinSurface handle=(\w+)").Groups[1].Value;
             string output = HostSession.Type("A1_CLEANCLONE", handle);
@@ -357,7 +361,12 @@ namespace valmeTia.Tests
                 Assert.Equal(source.GetTriangles(false).Count, clean.GetTriangles(false).Count);
                 Assert.Equal(source.FindElevationAtXY(12, 4), clean.FindElevationAtXY(12, 4), 9);
             }
-            EraseNew(before);
+            }
+            finally
+            {
+                AcApp.DocumentManager.MdiActiveDocument = previous;
+                HostApplicationServices.WorkingDatabase = previous.Database;
+            }
         }
 
         // ---------------- Google Drive transfer ----------------
