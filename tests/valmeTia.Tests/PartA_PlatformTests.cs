@@ -339,6 +339,36 @@ namespace valmeTia.Tests
             EraseNew(before);
         }
     
+        [Fact]
+        public void CleanCloneMakesACleanCopyOfTheSurfaceThroughLandXml()
+        {
+            // LandXML out takes every surface of the drawing, so the job runs in a drawing of its own.
+            var previous = AcApp.DocumentManager.MdiActiveDocument;
+            AcApp.DocumentManager.Add("CleanClone.dwg");
+            try
+            {
+            string made = HostSession.Type("TINSURFACE", "PARTA_KLON", "0,0,1", "10,0,2", "20,0,2.5", "0,10,3", "10,10,4", "20,10,4.5", "");
+            string handle = Regex.Match(made, @"TinSurface handle=(\w+)").Groups[1].Value;
+            string output = HostSession.Type("A1_CLEANCLONE", handle);
+            Assert.Contains("Clean Clone tamam", output);
+            var db = AcApp.DocumentManager.MdiActiveDocument.Database;
+            using (var tr = db.TransactionManager.StartTransaction())
+            {
+                var surfaces = Autodesk.Civil.ApplicationServices.CivilApplication.ActiveDocument.GetSurfaceIds().Cast<ObjectId>()
+                    .Select(id => id.GetObject(OpenMode.ForRead) as TinSurface).Where(x => x != null).ToList();
+                var source = surfaces.Single(x => x.Name == "PARTA_KLON" && !x.IsErased);
+                var clean = surfaces.Single(x => x.Name == "PARTA_KLON_CLEAN" && !x.IsErased);
+                Assert.Equal(source.GetTriangles(false).Count, clean.GetTriangles(false).Count);
+                Assert.Equal(source.FindElevationAtXY(12, 4), clean.FindElevationAtXY(12, 4), 9);
+            }
+            }
+            finally
+            {
+                AcApp.DocumentManager.MdiActiveDocument = previous;
+                HostApplicationServices.WorkingDatabase = previous.Database;
+            }
+        }
+
         // ---------------- Google Drive transfer ----------------
 
         [Fact]
