@@ -402,7 +402,7 @@ namespace valmeTia.Tests
                 Assert.Equal(4, surface.Descendants().Count(e => e.Name.LocalName == "P"));
                 var alignment = System.Xml.Linq.XDocument.Load(zip.GetEntry("Guzergahlar/AKS 1.xml").Open()).Descendants().First(e => e.Name.LocalName == "Alignment");
                 Assert.Equal("50", (string)alignment.Attribute("length"));
-                string points = new StreamReader(zip.Entries.First(e => e.FullName.StartsWith("NoktaGruplari/")).Open()).ReadToEnd();
+                string points = new StreamReader(zip.GetEntry("NoktaGruplari/_All Points.txt").Open()).ReadToEnd();
                 Assert.Contains(",6,5,7,KOT", points);
             }
             form.Close();
