@@ -7,6 +7,7 @@ using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
 using Autodesk.Civil.DatabaseServices;
 using ColorApp = Autodesk.AutoCAD.Colors.Color;
+using Surface = Autodesk.Civil.DatabaseServices.Surface;
 
 namespace _valmeTia
 {

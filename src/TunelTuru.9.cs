@@ -318,7 +318,7 @@ namespace _valmeTia
                         DBObjectCollection regionCurveList = new DBObjectCollection();
                         regionCurveList.Add(pl);
                         using (DBObjectCollection curveList = regionCurveList)
-                        using (DBObjectCollection regionResultList = Region.CreateFromCurves(curveList))
+                        using (DBObjectCollection regionResultList = Autodesk.AutoCAD.DatabaseServices.Region.CreateFromCurves(curveList))
                         {
                             if (regionResultList != null && regionResultList.Count > 0)
                             {
@@ -376,7 +376,7 @@ namespace _valmeTia
                         DBObjectCollection regionCurveList = new DBObjectCollection();
                         regionCurveList.Add(pl);
                         using (DBObjectCollection curveList = regionCurveList)
-                        using (DBObjectCollection regionResultList = Region.CreateFromCurves(curveList))
+                        using (DBObjectCollection regionResultList = Autodesk.AutoCAD.DatabaseServices.Region.CreateFromCurves(curveList))
                         {
                             if (regionResultList != null && regionResultList.Count > 0)
                             {

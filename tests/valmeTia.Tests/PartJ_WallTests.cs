@@ -1,6 +1,7 @@
 using System.Linq;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.Civil.DatabaseServices;
+using Surface = Autodesk.Civil.DatabaseServices.Surface;
 using Xunit;
 
 namespace valmeTia.Tests

@@ -15,6 +15,12 @@ namespace Autodesk.AutoCAD.BoundaryRepresentation
         public Brep(Entity entity)
         {
             Entity = entity ?? throw new ArgumentNullException(nameof(entity));
+            if (entity is Surface surface)
+            {
+                foreach (var e in surface.StandInEdges)
+                    _edges.Add(new Edge { Curve = new ExternalCurve3d { NativeCurve = new LineSegment3d(e.Key, e.Value) } });
+                return;
+            }
             var solid = entity as Solid3d;
             if (solid == null || solid.Kind != "Extrude") return;
             var pts = solid.StandInPoints();
@@ -36,5 +42,38 @@ namespace Autodesk.AutoCAD.BoundaryRepresentation
         public IEnumerable<Edge> Edges => _edges;
         public IEnumerable<Face> Faces => new Face[0];
         public void Dispose() { }
+
+        public BoundBlock3d BoundBlock
+        {
+            get
+            {
+                var e = Entity.GeometricExtents;
+                return new BoundBlock3d(e.MinPoint, e.MaxPoint);
+            }
+        }
+
+        /// <summary>
+        /// Where a point lies against an extruded solid: its profile (the first half of the solid's points) is
+        /// tested in the profile's plane; within 1e-6 of an edge counts as on the boundary.
+        /// </summary>
+        public BrepEntity GetPointContainment(Point3d point, out PointContainment containment)
+        {
+            containment = PointContainment.Outside;
+            var solid = Entity as Solid3d;
+            if (solid == null) return new BrepEntity();
+            var pts = solid.StandInPoints();
+            int n = solid.Kind == "Extrude" ? pts.Count / 2 : pts.Count;
+            bool inside = false;
+            for (int i = 0, j = n - 1; i < n; j = i++)
+            {
+                Point3d a = pts[i], b = pts[j];
+                var ab = new Vector3d(b.X - a.X, b.Y - a.Y, 0);
+                double t = ab.Length < 1e-12 ? 0 : Math.Max(0, Math.Min(1, ((point.X - a.X) * ab.X + (point.Y - a.Y) * ab.Y) / (ab.Length * ab.Length)));
+                if (new Point3d(a.X + t * ab.X, a.Y + t * ab.Y, 0).DistanceTo(new Point3d(point.X, point.Y, 0)) <= 1e-6) { containment = PointContainment.OnBoundary; return new BrepEntity(); }
+                if ((a.Y > point.Y) != (b.Y > point.Y) && point.X < (b.X - a.X) * (point.Y - a.Y) / (b.Y - a.Y) + a.X) inside = !inside;
+            }
+            containment = inside ? PointContainment.Inside : PointContainment.Outside;
+            return new BrepEntity();
+        }
     }
 }

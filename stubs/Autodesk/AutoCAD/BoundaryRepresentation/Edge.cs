@@ -6,5 +6,7 @@ namespace Autodesk.AutoCAD.BoundaryRepresentation
     public class Edge
     {
         public Curve3d Curve { get; internal set; }
+        public Vertex Vertex1 => new Vertex { Point = Curve.StartPoint };
+        public Vertex Vertex2 => new Vertex { Point = Curve.EndPoint };
     }
 }

@@ -13,6 +13,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double Radius { get; set; }
         public double StartAngle { get; set; }
         public double EndAngle { get; set; }
+        public Vector3d Normal { get; set; } = Vector3d.ZAxis;
 
         protected override IList<KeyValuePair<double, Point3d>> Samples()
         {

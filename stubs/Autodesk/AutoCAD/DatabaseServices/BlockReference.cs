@@ -37,6 +37,18 @@ namespace Autodesk.AutoCAD.DatabaseServices
             }
             if (!any) yield return Position;
         }
+        /// <summary>Copies of the block's entities placed by the reference's transform.</summary>
+        public override void Explode(DBObjectCollection entitySet)
+        {
+            var definition = (BlockTableRecord)BlockTableRecord.GetObject(OpenMode.ForRead);
+            foreach (ObjectId id in definition)
+            {
+                var copy = (Entity)((Entity)id.GetObject(OpenMode.ForRead)).Clone();
+                copy.TransformBy(BlockTransform);
+                entitySet.Add(copy);
+            }
+        }
+
         public override void TransformBy(Matrix3d m)
         {
             var x = m.Transform(Position + Vector3d.XAxis) - m.Transform(Position);

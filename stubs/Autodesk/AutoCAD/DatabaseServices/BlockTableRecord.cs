@@ -19,6 +19,17 @@ namespace Autodesk.AutoCAD.DatabaseServices
         /// <summary>The block's preview image; the host draws no previews, so there is none.</summary>
         public System.Drawing.Bitmap PreviewIcon => null;
 
+        private ObjectId _drawOrderTableId;
+        /// <summary>The block's draw order table, made when first asked for.</summary>
+        public ObjectId DrawOrderTableId
+        {
+            get
+            {
+                if (_drawOrderTableId.IsNull && Database != null) _drawOrderTableId = Database.AddObject(new DrawOrderTable(ObjectId), ObjectId);
+                return _drawOrderTableId;
+            }
+        }
+
         public ObjectId AppendEntity(Entity entity)
         {
             if (Database == null) throw new Runtime.Exception(ErrorStatus.NotInDatabase);

@@ -14,8 +14,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
         protected abstract IList<KeyValuePair<double, Point3d>> Samples();
         internal IList<KeyValuePair<double, Point3d>> SamplePoints() => Samples();
 
-        /// <summary>A database curve from a geometry-library curve; the stand-in geometry library has no concrete curves, so there is none.</summary>
-        public static Curve CreateFromGeCurve(Curve3d geCurve) => null;
+        /// <summary>A database curve from a geometry-library curve: a line from a line segment (external curves give their native curve).</summary>
+        public static Curve CreateFromGeCurve(Curve3d geCurve)
+        {
+            if (geCurve is ExternalCurve3d external) return CreateFromGeCurve(external.NativeCurve);
+            if (geCurve is LineSegment3d segment) return new Line(segment.StartPoint, segment.EndPoint);
+            return null;
+        }
 
         public virtual bool Closed { get; set; }
         public virtual Point3d StartPoint { get => Samples()[0].Value; set { } }

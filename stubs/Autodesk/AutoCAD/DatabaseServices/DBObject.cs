@@ -5,7 +5,7 @@ using Autodesk.AutoCAD.Runtime;
 
 namespace Autodesk.AutoCAD.DatabaseServices
 {
-    public abstract class DBObject : IDisposable
+    public abstract class DBObject : RXObject, IDisposable
     {
         private ResultBuffer _xdata;
         internal Database OwningDatabase;
@@ -78,7 +78,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return null;
         }
 
-        public virtual object Clone() => MemberwiseClone();
+        public override object Clone() => MemberwiseClone();
 
         public void Dispose() { IsDisposed = true; }
         public void Close() { }

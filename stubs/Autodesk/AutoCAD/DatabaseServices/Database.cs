@@ -63,6 +63,28 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string FingerprintGuid { get; } = Guid.NewGuid().ToString("B").ToUpperInvariant();
         public UnitsValue Insunits { get; set; } = UnitsValue.Meters;
 
+        /// <summary>
+        /// Reading DWG files is the AutoCAD program's own work, which the stand-in host does not rebuild: the file
+        /// must exist, and then eNotImplementedYet tells the caller that its content cannot be read here.
+        /// </summary>
+        public void ReadDwgFile(string fileName, FileOpenMode mode, bool allowCPConversion, string password)
+        {
+            if (!System.IO.File.Exists(fileName)) throw new Runtime.Exception(Runtime.ErrorStatus.FileNotFound, "eFileNotFound: " + fileName);
+            throw new Runtime.Exception(Runtime.ErrorStatus.NotImplementedYet, "DWG files cannot be read by the stand-in host: " + fileName);
+        }
+
+        /// <summary>Inserts the source drawing's model space as a new block definition of this drawing.</summary>
+        public ObjectId Insert(string blockName, Database source, bool preserveSourceDatabase)
+        {
+            var bt = (BlockTable)BlockTableId.GetObject(OpenMode.ForWrite);
+            if (bt.Has(blockName)) throw new Runtime.Exception(Runtime.ErrorStatus.DuplicateRecordName, "eDuplicateRecordName: " + blockName);
+            var definition = new BlockTableRecord { Name = blockName };
+            ObjectId id = bt.Add(definition);
+            var sourceModel = (BlockTableRecord)((BlockTable)source.BlockTableId.GetObject(OpenMode.ForRead))[BlockTableRecord.ModelSpace].GetObject(OpenMode.ForRead);
+            foreach (ObjectId entityId in sourceModel) definition.AppendEntity((Entity)((Entity)entityId.GetObject(OpenMode.ForRead)).Clone());
+            return id;
+        }
+
         /// <summary>Copies the entities into the owner block (each object's Clone gives its own deep copy).</summary>
         public void DeepCloneObjects(ObjectIdCollection identifiers, ObjectId id, IdMapping mapping, bool deferXlation)
         {

@@ -76,6 +76,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public virtual void TransformBy(Matrix3d transform) { }
 
+        /// <summary>The simpler entities this one breaks into (copies, not in the database); eNotApplicable where there are none.</summary>
+        public virtual void Explode(DBObjectCollection entitySet) => throw new Runtime.Exception(Runtime.ErrorStatus.NotApplicable, "eNotApplicable");
+
         /// <summary>Plan intersections of two curves' pieces (extension modes are treated as OnBothOperands).</summary>
         public void IntersectWith(Entity other, Intersect intersectType, Point3dCollection points, System.IntPtr thisGraphicSystemMarker, System.IntPtr otherGraphicSystemMarker)
         {

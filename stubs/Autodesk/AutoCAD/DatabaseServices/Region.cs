@@ -129,7 +129,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         /// <summary>A region of one face explodes into its edges (lines); one of several faces into a region per face.</summary>
-        public void Explode(DBObjectCollection entitySet)
+        public override void Explode(DBObjectCollection entitySet)
         {
             var paths = _loops.Select(ToPath).ToList();
             var outers = Enumerable.Range(0, paths.Count).Where(i => Clipper.Area(paths[i]) > 0).ToList();

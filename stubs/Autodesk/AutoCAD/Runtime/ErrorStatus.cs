@@ -5,6 +5,6 @@ namespace Autodesk.AutoCAD.Runtime
     {
         OK = 0, NotImplementedYet, InvalidInput, KeyNotFound, DuplicateKey, NullObjectId, WasErased, NotApplicable,
         InvalidIndex, OutOfRange, NotOpenForWrite, WrongObjectType, DuplicateRecordName, InvalidKey, NullPtr,
-        DegenerateGeometry, UserBreak, NoDocument, NotInDatabase, InvalidObjectId, OutOfMemory
+        DegenerateGeometry, UserBreak, NoDocument, NotInDatabase, InvalidObjectId, OutOfMemory, FileNotFound
     }
 }

@@ -6,5 +6,6 @@ namespace Autodesk.AutoCAD.Runtime
     public abstract class RXObject
     {
         public static RXClass GetClass(Type type) => RXClass.GetClass(type);
+        public virtual object Clone() => MemberwiseClone();
     }
 }

@@ -16,6 +16,7 @@ namespace Autodesk.Civil.ApplicationServices
         public DatabaseServices.Styles.StylesRoot Styles => new DatabaseServices.Styles.StylesRoot(Database);
         public DatabaseServices.UDPClassificationCollection PointUDPClassifications { get; } = new DatabaseServices.UDPClassificationCollection();
         public DatabaseServices.PointGroupCollection PointGroups => new DatabaseServices.PointGroupCollection(Database);
+        public ObjectIdCollection GetAllPointIds() => IdsOf<Autodesk.Civil.DatabaseServices.CogoPoint>();
         public ObjectIdCollection GetAlignmentIds() => IdsOf<Autodesk.Civil.DatabaseServices.Alignment>();
         public DatabaseServices.CorridorCollection CorridorCollection => new DatabaseServices.CorridorCollection(this);
 

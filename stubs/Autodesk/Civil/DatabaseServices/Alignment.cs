@@ -149,6 +149,14 @@ namespace Autodesk.Civil.DatabaseServices
             }
         }
 
+        /// <summary>The plan point at a distance from the alignment's start (Z = 0).</summary>
+        public Point3d GetPointAtDist(double distance)
+        {
+            double x = 0, y = 0;
+            PointLocation(StartingStation + distance, 0, ref x, ref y);
+            return new Point3d(x, y, 0);
+        }
+
         public ObjectIdCollection GetSampleLineGroupIds()
         {
             var ids = new ObjectIdCollection();

@@ -11,6 +11,12 @@ namespace Autodesk.Civil.DatabaseServices
 
         public ObjectId SourceId { get; }
 
+        /// <summary>What the source is: every source here is a surface of the drawing.</summary>
+        public SectionSourceType SourceType
+            => SourceId.GetObject(OpenMode.ForRead) is TinVolumeSurface ? SectionSourceType.TinVolumeSurface : SectionSourceType.TinSurface;
+
+        public SectionDataUpdateType UpdateMode { get; set; } = SectionDataUpdateType.Dynamic;
+
         public bool IsSampled
         {
             get => _group.SectionSourceIds.Contains(SourceId);

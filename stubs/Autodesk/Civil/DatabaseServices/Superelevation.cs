@@ -9,7 +9,7 @@ namespace Autodesk.Civil.DatabaseServices
 {
     public enum SuperelevationCrossSegmentType
     {
-        LeftOutShoulder = 0, LeftOutLane = 1, LeftInLane = 2, LeftInShoulder = 3,
+        LeftOutShoulderCrossSlope = 0, RightInShoulderCrossSlope = 4, LeftOutShoulder = 0, LeftOutLane = 1, LeftInLane = 2, LeftInShoulder = 3,
         RightInShoulder = 4, RightInLane = 5, RightOutLane = 6, RightOutShoulder = 7,
         LeftShoulder = LeftOutShoulder, RightShoulder = RightOutShoulder
     }

@@ -1,0 +1,12 @@
+// Stand-in for AutoCAD's CoordinateSystem3d: an origin with two (not necessarily unit) axes.
+namespace Autodesk.AutoCAD.Geometry
+{
+    public struct CoordinateSystem3d
+    {
+        public CoordinateSystem3d(Point3d origin, Vector3d xAxis, Vector3d yAxis) { Origin = origin; Xaxis = xAxis; Yaxis = yAxis; }
+        public Point3d Origin { get; }
+        public Vector3d Xaxis { get; }
+        public Vector3d Yaxis { get; }
+        public Vector3d Zaxis => Xaxis.CrossProduct(Yaxis);
+    }
+}
