@@ -51,6 +51,7 @@ namespace _valmeTia
         /// being closed or open.
         /// </summary>
         Farketmez = 0,
+        Hepsi = Farketmez,
         Kapali = 1,
         Acik = 2
     }
