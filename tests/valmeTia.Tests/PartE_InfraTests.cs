@@ -370,6 +370,8 @@ namespace valmeTia.Tests
         [Fact]
         public void ExcavationSurfaceIsBuiltUnderTheGroundForTheNetwork()
         {
+            // Its own drawing: the excavation is built for every network in the drawing.
+            StandIn.Host.OpenDrawing();
             var lines = new List<string> { "TINSURFACE", "PartE_Zemin" };
             for (int x = 9980; x <= 10120; x += 20)
                 for (int y = -40; y <= 40; y += 20) lines.Add(x + "," + y + ",101");
