@@ -442,6 +442,34 @@ namespace valmeTia.Tests
             }
         }
 
+        [Fact]
+        public void ProductCommandsAreCountedOnlyWithConsentAndUnlicensedOnesNever()
+        {
+            string path = _valmeTia.LicenseV2.LicenseV2State.StatePath;
+            string saved = File.Exists(path) ? File.ReadAllText(path) : null;
+            try
+            {
+                var state = new _valmeTia.LicenseV2.LicenseV2State { NoticeAccepted = true, PrivacyVersion = "2026-09-15-P2", AnalyticsConsentVersion = "2026-09-15-P2" };
+                state.AnalyticsConsent = true;
+                state.Save();
+                _valmeTia.Telemetry.UsageTelemetry.Clear();
+                HostSession.Type("1E1VIDEOLOGSTATUS", "1E1VIDEOLOGSTATUS", "1E1CS", "1E1_ANALITIK_DURUM");
+                string batch = _valmeTia.Telemetry.UsageTelemetry.DrainBatch();
+                Assert.Contains("1E1VIDEOLOGSTATUS:", batch);
+                Assert.DoesNotContain("1E1CS", batch);
+                Assert.DoesNotContain("ANALITIK", batch);
+
+                state.AnalyticsConsent = false;
+                state.Save();
+                HostSession.Type("1E1VIDEOLOGSTATUS");
+                Assert.Equal("", _valmeTia.Telemetry.UsageTelemetry.DrainBatch());
+            }
+            finally
+            {
+                if (saved != null) File.WriteAllText(path, saved); else if (File.Exists(path)) File.Delete(path);
+            }
+        }
+
         // ---------------- band component editor ----------------
 
         [Fact]
