@@ -20,5 +20,14 @@ namespace Autodesk.Civil.DatabaseServices
         }
 
         public ObjectIdCollection GetSampleLineIds() => new ObjectIdCollection(SampleLines.ToArray());
+
+        /// <summary>Every surface of the drawing as a section source; IsSampled tells whether the group samples it.</summary>
+        public SectionSourceCollection GetSectionSources()
+        {
+            var sources = new SectionSourceCollection();
+            foreach (var o in Database.Objects)
+                if (o is Surface && !o.IsErased) sources.Add(new SectionSource(this, o.ObjectId));
+            return sources;
+        }
     }
 }
