@@ -377,7 +377,10 @@ namespace valmeTia.Tests
             HostSession.Type("1E1GDRIVE");
             Assert.Empty(System.Windows.Forms.Application.OpenForms.OfType<GoogleDriveTransferForm>());
 
-            var before = ModelSpace();
+            var previous = AcApp.DocumentManager.MdiActiveDocument;
+            AcApp.DocumentManager.Add("Drive.dwg");
+            try
+            {
             HostSession.Type("TINSURFACE", "DRIVE EG", "0,0,1", "10,0,2", "0,10,3", "10,10,4", "");
             HostSession.Type("COGOPOINT", "5,6,7", "KOT", "");
             HostSession.Type("ALIGNMENT", "AKS 1", "1000", "0,0", "30,40", "");
@@ -406,7 +409,12 @@ namespace valmeTia.Tests
                 Assert.Contains(",6,5,7,KOT", points);
             }
             form.Close();
-            EraseNew(before);
+            }
+            finally
+            {
+                AcApp.DocumentManager.MdiActiveDocument = previous;
+                HostApplicationServices.WorkingDatabase = previous.Database;
+            }
         }
     
         // ---------------- privacy, analytics ----------------
