@@ -30,6 +30,24 @@ namespace valmeTia.Tests
         private static T Form<T>() where T : class => System.Windows.Forms.Application.OpenForms.OfType<Form>()
             .SelectMany(f => new Control[] { f }.Concat(StandIn.FormDriver.AllControls(f))).OfType<T>().LastOrDefault();
 
+        /// <summary>The model space's objects now; Erase(before) removes what a test drew since, for the next test's drawing.</summary>
+        private static HashSet<ObjectId> ModelSpace()
+        {
+            var db = AcApp.DocumentManager.MdiActiveDocument.Database;
+            using (var tr = db.TransactionManager.StartTransaction())
+                return new HashSet<ObjectId>(((BlockTableRecord)db.CurrentSpaceId.GetObject(OpenMode.ForRead)).Cast<ObjectId>());
+        }
+
+        private static void EraseNew(HashSet<ObjectId> before)
+        {
+            var db = AcApp.DocumentManager.MdiActiveDocument.Database;
+            using (var tr = db.TransactionManager.StartTransaction())
+            {
+                foreach (var id in ModelSpace().Where(i => !before.Contains(i))) id.GetObject(OpenMode.ForWrite).Erase();
+                tr.Commit();
+            }
+        }
+
         private static Button ButtonOf(Control root, string text) => StandIn.FormDriver.AllControls(root).OfType<Button>().First(b => b.Text == text);
 
         // ---------------- video trainings ----------------
@@ -173,8 +191,38 @@ namespace valmeTia.Tests
             Assert.Contains("(YOK)", HostSession.Type("1E1_COREWF_INFO", "OK"));
             Assert.Contains("Installed runtime packages: 0", HostSession.Type("1E1_FEATURE_RUNTIME_INFO", "OK"));
             Assert.Contains("ProxyDllTemplate.tpl bu Civil", HostSession.Type("1E1_SAC_TEMPLATE_INFO", "OK").Replace("2024 için DLL/ProxyDllTemplate.tpl gerekli değildir", "ProxyDllTemplate.tpl bu Civil"));
-            Assert.Throws<UnauthorizedAccessException>(() => new Subassembly.Genel_İstinat_Duvarı_5_().Draw());
-            Assert.Throws<UnauthorizedAccessException>(() => new ProtectedGeneralRetainingWallBridge().GetInputParameters());
+            Assert.Contains("ENT_", Assert.Throws<InvalidOperationException>(() => new Subassembly.Genel_İstinat_Duvarı_5_().Draw()).Message);
+            Assert.Throws<InvalidOperationException>(() => new ProtectedGeneralRetainingWallBridge().GetInputParameters());
+        }
+
+        [Fact]
+        public void PaletteRepairWritesTheProtectedToolIntoThe1E1PaletteAndCatalogue()
+        {
+            string roaming = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+            string toolPalette = Path.Combine(roaming, "Autodesk", "C3D 2024", "enu", "Support", "ToolPalette");
+            Directory.CreateDirectory(toolPalette);
+            File.WriteAllText(Path.Combine(toolPalette, "AcTpCatalog.atc"), "<Catalog FileRevision=\"24.0\" Revision=\"24.0.1\"><Palettes/></Catalog>");
+            string tools = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "zennorel.NET", "ProtectedTools");
+            Directory.CreateDirectory(tools);
+            string shell = Path.Combine(tools, "1E1_Genel_Istinat_Duvari_Protected.PKT");
+            string bridge = ProtectedSubassemblyRuntime.PrepareLegacyBridgeFromSourcePkt(MakePkt(false, "Subassembly.Wall"), Wall).BridgeAssemblyPath;
+            using (var zip = ZipFile.Open(shell, ZipArchiveMode.Create))
+            using (var w = new StreamWriter(zip.CreateEntry("Tool.atc").Open()))
+                w.Write("<Palette><Tools><Tool><ItemID idValue=\"{0C9DAB50-5599-4FFD-89A4-8CF95F097EB0}\"/><Properties><ItemName>Duvar</ItemName></Properties><StockToolRef/><Data><DotNetClass Assembly=\""
+                    + bridge + "\">_valmeTia.ProtectedGeneralRetainingWallBridge</DotNetClass></Data></Tool></Tools></Palette>");
+
+            // The pending palette and catalogue are written; the commit after AutoCAD exits is a hidden PowerShell
+            // script, which this machine cannot start, and the live reload needs AutoCAD's palette API.
+            string output = HostSession.Type("1E1_PALETTE_REPAIR", "OK");
+            File.Delete(shell);
+            Assert.Contains("powershell.exe", output);
+            string pending = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "zennorel.NET", "PendingPaletteCommit");
+            string palette = File.ReadAllText(Directory.GetFiles(pending, "1E1_*.atc").Single());
+            Assert.Contains("_valmeTia.ProtectedGeneralRetainingWallBridge", palette);
+            Assert.Contains("1E1 Genel İstinat Duvarı (Korumalı)", palette);
+            Assert.Contains("1E1_", File.ReadAllText(Path.Combine(pending, "AcTpCatalog.atc")));
+            Assert.Contains("AcTcMgd", output);
+            Directory.Delete(_valmeTia.ProtectedFeatureRuntimeCore.GetStableRuntimeRoot(Wall), true);
         }
 
         private static string MakePkt(bool xaml, string className)
@@ -205,7 +253,7 @@ namespace valmeTia.Tests
             Assert.Equal("_valmeTia.ProtectedGeneralRetainingWallBridge", legacy.BridgeTypeName);
             Assert.True(ProtectedSubassemblyRuntime.IsPreferredLegacyBridgePath(legacy.BridgeAssemblyPath, Wall));
             Assert.True(ProtectedSubassemblyRuntime.TryGetInstalledRuntimeHealth(Wall, out _));
-            Assert.Throws<UnauthorizedAccessException>(() => ProtectedSubassemblyRuntime.InvokeGeneralRetainingWall("Draw"));
+            Assert.Throws<InvalidOperationException>(() => ProtectedSubassemblyRuntime.InvokeGeneralRetainingWall("Draw"));
             Assert.Throws<NotSupportedException>(() => ProtectedSubassemblyRuntime.PrepareLegacyBridgeFromSourcePkt(MakePkt(false, "X"), "E1F-OTHER"));
             Directory.Delete(_valmeTia.ProtectedFeatureRuntimeCore.GetStableRuntimeRoot(Wall), true);
         }
@@ -234,6 +282,7 @@ namespace valmeTia.Tests
         [Fact]
         public void TinTopFindsTheOuterBoundaryAndAHole()
         {
+            var before = ModelSpace();
             var pts = new List<string>();
             for (int y = 0; y <= 30; y += 10) for (int x = 0; x <= 30; x += 10) pts.Add(x + "," + y + "," + (x + y) / 10.0);
             string made = HostSession.Type(new[] { "TINSURFACE", "TOPO" }.Concat(pts).Concat(new[] { "" }).ToArray());
@@ -259,6 +308,195 @@ namespace valmeTia.Tests
                 Assert.All(Enumerable.Range(0, 4), i => Assert.Contains(hole.GetPoint2dAt(i).X, new[] { 10.0, 20.0 }));
                 Assert.Equal(12, polys.Single(p => p.ColorIndex == 2).NumberOfVertices);
             }
+            EraseNew(before);
+        }
+    
+        // ---------------- tunnel km/area table ----------------
+
+        [Fact]
+        public void TableTSumsVolumesByAverageEndAreasAndLabelsEachSection()
+        {
+            var before = ModelSpace();
+            var db = AcApp.DocumentManager.MdiActiveDocument.Database;
+            var t = new TableT { km = 2, aln = 2, hcm = 1, bilgiRenk = Autodesk.AutoCAD.Colors.Color.FromColorIndex(Autodesk.AutoCAD.Colors.ColorMethod.ByAci, 5) };
+            t.outARenk = t.inARenk = t.bilgiRenk;
+            var at = new[] { new Autodesk.AutoCAD.Geometry.Point3d(0, 0, 0), new Autodesk.AutoCAD.Geometry.Point3d(0, 50, 0), new Autodesk.AutoCAD.Geometry.Point3d(0, 100, 0) }.ToList();
+            StandIn.Host.In = new StringReader("200,0\n");
+            t.CreateTable(new List<double> { 1000, 1020, 1040 }, new List<double> { 10, 14, 6 }, new List<double> { 1, 2, 3 }, new List<double> { 0.5, 0.5, 0.5 },
+                at, at.Select(p => p + new Autodesk.AutoCAD.Geometry.Vector3d(0, -5, 0)).ToList(), at.Select(p => p + new Autodesk.AutoCAD.Geometry.Vector3d(10, -10, 0)).ToList(),
+                new List<double> { 1, 1, 1 }, new List<double> { 2.345, 3.5, 4 });
+            using (var tr = db.TransactionManager.StartTransaction())
+            {
+                var ms = ((BlockTableRecord)db.CurrentSpaceId.GetObject(OpenMode.ForRead)).Cast<ObjectId>().Select(id => id.GetObject(OpenMode.ForRead)).ToList();
+                var table = ms.OfType<Table>().Last();
+                Assert.Equal(200, table.Position.X);
+                Assert.Equal("20 ", table.Cells[3, 1].TextString);
+                Assert.Equal("240 ", table.Cells[3, 5].TextString);
+                Assert.Equal("440 ", table.Cells[4, 5].TextString);
+                Assert.Equal("80 ", table.Cells[4, 6].TextString);
+                Assert.Equal(12, ms.Skip(ms.IndexOf(table) + 1).OfType<DBText>().Count());
+            }
+            EraseNew(before);
+        }
+    
+        [Fact]
+        public void CleanCloneMakesACleanCopyOfTheSurfaceThroughLandXml()
+        {
+            // LandXML out takes every surface of the drawing, so the job runs in a drawing of its own.
+            var previous = AcApp.DocumentManager.MdiActiveDocument;
+            AcApp.DocumentManager.Add("CleanClone.dwg");
+            try
+            {
+            string made = HostSession.Type("TINSURFACE", "PARTA_KLON", "0,0,1", "10,0,2", "20,0,2.5", "0,10,3", "10,10,4", "20,10,4.5", "");
+            string handle = Regex.Match(made, @"TinSurface handle=(\w+)").Groups[1].Value;
+            string output = HostSession.Type("A1_CLEANCLONE", handle);
+            Assert.Contains("Clean Clone tamam", output);
+            var db = AcApp.DocumentManager.MdiActiveDocument.Database;
+            using (var tr = db.TransactionManager.StartTransaction())
+            {
+                var surfaces = Autodesk.Civil.ApplicationServices.CivilApplication.ActiveDocument.GetSurfaceIds().Cast<ObjectId>()
+                    .Select(id => id.GetObject(OpenMode.ForRead) as TinSurface).Where(x => x != null).ToList();
+                var source = surfaces.Single(x => x.Name == "PARTA_KLON" && !x.IsErased);
+                var clean = surfaces.Single(x => x.Name == "PARTA_KLON_CLEAN" && !x.IsErased);
+                Assert.Equal(source.GetTriangles(false).Count, clean.GetTriangles(false).Count);
+                Assert.Equal(source.FindElevationAtXY(12, 4), clean.FindElevationAtXY(12, 4), 9);
+            }
+            }
+            finally
+            {
+                AcApp.DocumentManager.MdiActiveDocument = previous;
+                HostApplicationServices.WorkingDatabase = previous.Database;
+            }
+        }
+
+        // ---------------- Google Drive transfer ----------------
+
+        [Fact]
+        public void DriveTransferPacksTheCheckedSurfacesPointsAndAlignments()
+        {
+            HostSession.Type("1E1GDRIVE");
+            Assert.Empty(System.Windows.Forms.Application.OpenForms.OfType<GoogleDriveTransferForm>());
+
+            var previous = AcApp.DocumentManager.MdiActiveDocument;
+            AcApp.DocumentManager.Add("Drive.dwg");
+            try
+            {
+            HostSession.Type("TINSURFACE", "DRIVE EG", "0,0,1", "10,0,2", "0,10,3", "10,10,4", "");
+            HostSession.Type("COGOPOINT", "5,6,7", "KOT", "");
+            HostSession.Type("ALIGNMENT", "AKS 1", "1000", "0,0", "30,40", "");
+            var form = new GoogleDriveTransferForm();
+            AcApp.ShowModelessDialog(form);
+            var grid = StandIn.FormDriver.AllControls(form).OfType<DataGridView>().First();
+            var names = grid.Rows.Cast<DataGridViewRow>().Select(r => (string)r.Cells["Ad"].Value).ToList();
+            Assert.Contains("DRIVE EG", names);
+            Assert.Contains("AKS 1", names);
+            string folder = TempDir();
+            StandIn.FormDriver.AllControls(form).OfType<TextBox>().First(t => t.Name == "folderBox").Text = folder;
+            Assert.Null(form.SendSelected());
+
+            ButtonOf(form, "Tümünü Seç").PerformClick();
+            string package = form.SendSelected();
+            Assert.True(package != null, StandIn.FormDriver.AllControls(form).First(c => c.Name == "statusLabel").Text);
+            Assert.StartsWith(folder, package);
+            using (var zip = ZipFile.OpenRead(package))
+            {
+                var surface = System.Xml.Linq.XDocument.Load(zip.GetEntry("Yuzeyler/DRIVE EG.xml").Open());
+                Assert.Equal(2, surface.Descendants().Count(e => e.Name.LocalName == "F"));
+                Assert.Equal(4, surface.Descendants().Count(e => e.Name.LocalName == "P"));
+                var alignment = System.Xml.Linq.XDocument.Load(zip.GetEntry("Guzergahlar/AKS 1.xml").Open()).Descendants().First(e => e.Name.LocalName == "Alignment");
+                Assert.Equal("50", (string)alignment.Attribute("length"));
+                string points = new StreamReader(zip.GetEntry("NoktaGruplari/_All Points.txt").Open()).ReadToEnd();
+                Assert.Contains(",6,5,7,KOT", points);
+            }
+            form.Close();
+            }
+            finally
+            {
+                AcApp.DocumentManager.MdiActiveDocument = previous;
+                HostApplicationServices.WorkingDatabase = previous.Database;
+            }
+        }
+    
+        // ---------------- privacy, analytics ----------------
+
+        [Fact]
+        public void PrivacyNoticeAndSettingsRecordTheUsersAnalyticsChoice()
+        {
+            string path = _valmeTia.LicenseV2.LicenseV2State.StatePath;
+            string saved = File.Exists(path) ? File.ReadAllText(path) : null;
+            try
+            {
+                if (File.Exists(path)) File.Delete(path);
+                Assert.True(_valmeTia.LicenseV2.LicenseV2Runtime.IsDownloadCenterNoticePending());
+                Assert.True(_valmeTia.LicenseV2.LicenseV2Runtime.TryRequestDownloadCenterNotice());
+                var notice = Form<_valmeTia.LicenseV2.PrivacyNoticeForm>();
+                ButtonOf(notice, "Devam Et").PerformClick();
+                ButtonOf(notice, "Yalnız Zorunlu Veriler").PerformClick();
+                Assert.False(_valmeTia.LicenseV2.LicenseV2Runtime.IsDownloadCenterNoticePending());
+                Assert.False(_valmeTia.LicenseV2.LicenseV2State.Load().AnalyticsConsent);
+                Assert.Contains("Analytics izin: KAPALI", HostSession.Type("1E1_ANALITIK_DURUM"));
+
+                HostSession.Type("1E1_GIZLILIK");
+                var settings = Form<_valmeTia.LicenseV2.PrivacySettingsForm>();
+                StandIn.FormDriver.AllControls(settings).OfType<CheckBox>().Single().Checked = true;
+                ButtonOf(settings, "Tercihi Kaydet").PerformClick();
+                Assert.True(_valmeTia.LicenseV2.LicenseV2State.Load().AnalyticsConsent);
+                Assert.Contains("Analytics izin: ACIK", HostSession.Type("1E1_ANALITIK_DURUM"));
+                settings.Close();
+            }
+            finally
+            {
+                if (saved != null) File.WriteAllText(path, saved); else if (File.Exists(path)) File.Delete(path);
+            }
+        }
+
+        [Fact]
+        public void ProductCommandsAreCountedOnlyWithConsentAndUnlicensedOnesNever()
+        {
+            string path = _valmeTia.LicenseV2.LicenseV2State.StatePath;
+            string saved = File.Exists(path) ? File.ReadAllText(path) : null;
+            try
+            {
+                var state = new _valmeTia.LicenseV2.LicenseV2State { NoticeAccepted = true, PrivacyVersion = "2026-09-15-P2", AnalyticsConsentVersion = "2026-09-15-P2" };
+                state.AnalyticsConsent = true;
+                state.Save();
+                _valmeTia.Telemetry.UsageTelemetry.Clear();
+                HostSession.Type("1E1VIDEOLOGSTATUS", "1E1VIDEOLOGSTATUS", "1E1CS", "1E1_ANALITIK_DURUM");
+                string batch = _valmeTia.Telemetry.UsageTelemetry.DrainBatch();
+                Assert.Contains("1E1VIDEOLOGSTATUS:", batch);
+                Assert.DoesNotContain("1E1CS", batch);
+                Assert.DoesNotContain("ANALITIK", batch);
+
+                state.AnalyticsConsent = false;
+                state.Save();
+                HostSession.Type("1E1VIDEOLOGSTATUS");
+                Assert.Equal("", _valmeTia.Telemetry.UsageTelemetry.DrainBatch());
+            }
+            finally
+            {
+                if (saved != null) File.WriteAllText(path, saved); else if (File.Exists(path)) File.Delete(path);
+            }
+        }
+
+        // ---------------- band component editor ----------------
+
+        [Fact]
+        public void BandComponentEditorAddsTheChosenFormulaToEverySelectedComponent()
+        {
+            var band = new ProfilEditoru.ProfileDataBandStyleInfo { Name = "Profil Bandı" };
+            band.Components.Add(new ProfilEditoru.BandComponentContentInfo { GroupName = "Kot", ComponentName = "Tabii", Contents = "TZ=" });
+            band.Components.Add(new ProfilEditoru.BandComponentContentInfo { GroupName = "Kot", ComponentName = "Proje", Contents = "PZ=" });
+            var editor = new BandComponentContentsEditorForm(band);
+            AcApp.ShowModelessDialog(editor);
+            ButtonOf(editor, "TÜM COMPONENTLERİ SEÇ").PerformClick();
+            var formula = StandIn.FormDriver.AllControls(editor).OfType<ComboBox>().First();
+            formula.SelectedIndex = 0;
+            string code = StandIn.FormDriver.AllControls(editor).OfType<TextBox>().First(t => t.ReadOnly).Text;
+            Assert.NotEmpty(code);
+            ButtonOf(editor, "SEÇİLİLERE EKLE").PerformClick();
+            ButtonOf(editor, "KAYDET").PerformClick();
+            Assert.Equal(DialogResult.OK, editor.DialogResult);
+            Assert.Equal(new[] { "TZ=" + code, "PZ=" + code }, band.Components.Select(c => c.Contents));
         }
     }
 }

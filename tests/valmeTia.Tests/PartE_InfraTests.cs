@@ -67,6 +67,7 @@ namespace valmeTia.Tests
 
         private static HavzaAnaliziForm OpenCatchmentWindow(SubStructures palette)
         {
+            foreach (var f in System.Windows.Forms.Application.OpenForms.OfType<HavzaAnaliziForm>().ToList()) f.Close();
             HostSession.Type("click button9");
             return System.Windows.Forms.Application.OpenForms.OfType<HavzaAnaliziForm>().Single();
         }
@@ -95,10 +96,10 @@ namespace valmeTia.Tests
                     Assert.InRange(main.EndPoint.Y, 0, 2);
                 }
                 var tree = StandIn.FormDriver.AllControls(window).OfType<TreeView>().Single();
-                Assert.Single(tree.Nodes);
-                window.Close();
+                // The manager lists the analyses read back from the drawing, each with its object types.
+                Assert.Contains(tree.Nodes.Cast<TreeNode>(), n => n.Nodes.Cast<TreeNode>().Any(c => c.Text.StartsWith("STREAM (")));
             }
-            finally { palette.Close(); }
+            finally { foreach (var f in System.Windows.Forms.Application.OpenForms.OfType<HavzaAnaliziForm>().ToList()) f.Close(); palette.Close(); }
         }
     
         // ---------------- a small network: one line, three manholes, two pipes ----------------
@@ -306,6 +307,9 @@ namespace valmeTia.Tests
                     // A 0.4 m pipe swept over 50 m: pi * 0.2^2 * 50
                     Assert.InRange(solids[0].MassProperties.Volume, 6.2, 6.4);
                 }
+                // "Solidleri Sil" with "Tüm" removes every infrastructure solid and hides their layers.
+                HostSession.Type("click button16", "Tüm", "Evet");
+                Assert.DoesNotContain(OnLayers("1E1_INFRA_SOLID"), e => !e.IsErased);
             }
             finally { palette.Close(); }
         }
@@ -356,15 +360,13 @@ namespace valmeTia.Tests
             var palette = OpenPalette();
             try
             {
-                HostSession.Type("click button9");
-                var window = System.Windows.Forms.Application.OpenForms.OfType<HavzaAnaliziForm>().Single();
+                var window = OpenCatchmentWindow(palette);
                 HostSession.Type("click Çıkış Bacasını Seç", H(net.Bacalar[2]), "click Havza Sınırlarını Seç", H(a) + " " + H(b), "click ANALİZ ET");
                 var nodes = StandIn.FormDriver.AllControls(window).OfType<DataGridView>().First();
                 var outlet = nodes.Rows.Cast<DataGridViewRow>().Single(r => (string)r.Cells["NodeHandle"].Value == H(net.Bacalar[2]));
                 Assert.Equal(400.0, double.Parse(Convert.ToString(outlet.Cells["CumulativeArea"].Value), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture), 3);
-                window.Close();
             }
-            finally { palette.Close(); }
+            finally { foreach (var f in System.Windows.Forms.Application.OpenForms.OfType<HavzaAnaliziForm>().ToList()) f.Close(); palette.Close(); }
         }
     
         [Fact]
@@ -404,6 +406,232 @@ namespace valmeTia.Tests
                 Assert.True(cut.Success);
                 // About 100 m of trench 1 m wide, from the ground (101) to 0.3 m under inverts of 99..97, with side slopes.
                 Assert.True(double.Parse(cut.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture) > 300);
+            }
+            finally { palette.Close(); }
+        }
+    
+        [Fact]
+        public void WaterDropPathRunsDownToTheValleyFloor()
+        {
+            HostSession.Type(ValleyTin("PartE_Vadi"));
+            var palette = OpenPalette();
+            try
+            {
+                var window = OpenCatchmentWindow(palette);
+                var surfaces = StandIn.FormDriver.AllControls(window).OfType<ComboBox>().First();
+                int index = surfaces.Items.Cast<object>().ToList().FindIndex(i => i.ToString() == "PartE_Vadi");
+                HostSession.Type("select ComboBox#0 " + index, "OK", "click Noktasal Çıkış Seç", "20,80", "click Su Akış Yolunu Çiz");
+                using (var tr = Db.TransactionManager.StartTransaction())
+                {
+                    var ms = (BlockTableRecord)tr.GetObject(Db.CurrentSpaceId, OpenMode.ForRead);
+                    var path = ms.Cast<ObjectId>().Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<Polyline3d>()
+                        .Last(p => Math.Abs(p.StartPoint.X - 20) < 1e-6 && Math.Abs(p.StartPoint.Y - 80) < 1e-6);
+                    // Steepest descent goes across the valley side to the floor (x = 50) and down it.
+                    Assert.InRange(path.EndPoint.X, 47, 53);
+                    Assert.True(path.EndPoint.Z < path.StartPoint.Z - 3);
+                }
+            }
+            finally { foreach (var f in System.Windows.Forms.Application.OpenForms.OfType<HavzaAnaliziForm>().ToList()) f.Close(); palette.Close(); }
+        }
+
+        [Fact]
+        public void DepressionsFillToTheirSpillLevelOrStaySinks()
+        {
+            // A 40 x 40 plane falling 0.1 per metre to the west with a 1 m deep cone-shaped pit at (20,20).
+            Func<double, double, double?> ground = (x, y) =>
+            {
+                double r = Math.Sqrt((x - 20) * (x - 20) + (y - 20) * (y - 20));
+                return 100 + 0.1 * x - (r < 5 ? 1.0 * (1 - r / 5) : 0);
+            };
+            var options = new GridHydrologyOptions
+            {
+                MinX = 0, MinY = 0, MaxX = 40, MaxY = 40, CellSize = 1, FillDepressions = true, DetectPonding = true,
+                MinimumPondingDepth = 0.05, MinimumPondingArea = 1, UseFullPondingExtent = true,
+                StreamThresholdArea = 50, BasinThresholdArea = 200, MainBasinThresholdArea = 800,
+            };
+            GridHydrologyModel filled = GridHydrologyEngine.Analyze(options, ground, null);
+            var pit = Assert.Single(filled.Depressions);
+            Assert.InRange(pit.LowPoint.X, 19, 21);
+            Assert.True(pit.MaximumDepth > 0.2 && pit.MaximumDepth < 1.0);
+            Assert.True(pit.SpillElevation > pit.MinimumElevation);
+            Assert.Equal(filled.ValidCellCount, filled.CoveredCellCount + filled.UnassignedCellCountAfterRepair);
+
+            options.FillDepressions = false;
+            GridHydrologyModel sinks = GridHydrologyEngine.Analyze(options, ground, null);
+            // Without filling, the pit keeps the water that reaches it: fewer cells reach the west edge.
+            Assert.True(sinks.CoveredCellCount < filled.CoveredCellCount);
+        }
+
+        [Fact]
+        public void StyleGridEditChangesTheCurrentStyleAndKeepsItInTheDrawing()
+        {
+            var palette = OpenPalette();
+            try
+            {
+                var grid = StandIn.FormDriver.AllControls(palette).OfType<DataGridView>().First(g => g.Name == "dataGridView3");
+                int row = InfraStyleManager.CurrentIndex;
+                int col = grid.Columns["BacaAdi_Height"].Index;
+                HostSession.Type("cell dataGridView3 " + row + " " + col + " 0.75");
+                Assert.Equal(0.75, InfraStyleManager.Current.BacaAdi.Height, 6);
+                InfraStyleManager.Current.BacaAdi.Height = 0.25;
+                Assert.True(InfraStyleRegistry.LoadFromDrawing(Db));
+                Assert.Equal(0.75, InfraStyleManager.Current.BacaAdi.Height, 6);
+            }
+            finally { palette.Close(); }
+        }
+
+        [Fact]
+        public void PipeTypesFromBlockNamesAreRegisteredAndFiltered()
+        {
+            CircleToPipeBlock.CreatePipeType(Drawn(HostSession.Type("PLINE", "-600,-600", "-599.8,-600", "-599.8,-599.8", "-600,-599.8", "C")), 200, "PVC", "SN8");
+            var palette = OpenPalette();
+            try
+            {
+                HostSession.Type("set textBox2 PVC", "click button5");
+                var grid = StandIn.FormDriver.AllControls(palette).OfType<DataGridView>().First(g => g.Name == "dataGridView2");
+                var row = grid.Rows.Cast<DataGridViewRow>().Single(r => (string)r.Cells["colBlockName"].Value == "Boru-200-PVC-SN8");
+                Assert.Equal("200", row.Cells["colDiameter"].Value);
+                Assert.Equal("PVC", row.Cells["colMaterial"].Value);
+                HostSession.Type("set textBox2 HDPE", "click button5");
+                Assert.DoesNotContain(grid.Rows.Cast<DataGridViewRow>(), r => (string)r.Cells["colBlockName"].Value == "Boru-200-PVC-SN8");
+            }
+            finally { palette.Close(); }
+        }
+
+        [Fact]
+        public void AnErasedRelationalTableIsMadeAgain()
+        {
+            using (var tr = Db.TransactionManager.StartTransaction())
+            {
+                var mgr = RelationalTableManager.InitForCurrentDrawing(Db, tr);
+                mgr.GetHatlarTable(tr).Erase();
+                tr.Commit();
+            }
+            using (var tr = Db.TransactionManager.StartTransaction())
+            {
+                var mgr = RelationalTableManager.InitForCurrentDrawing(Db, tr);
+                Table hat = mgr.GetHatlarTable(tr, OpenMode.ForRead);
+                Assert.False(hat.IsErased);
+                Assert.Equal(1, hat.Rows.Count);
+                Assert.Equal("Bacalar", hat.Cells[0, 1].TextString);
+            }
+        }
+    
+        [Fact]
+        public void PhaseOneWritesTheTrenchBottomAsAFeatureLineUnderEachTypedPipe()
+        {
+            var net = BuildNetwork(11000);
+            using (var tr = Db.TransactionManager.StartTransaction())
+            {
+                var mgr = RelationalTableManager.InitForCurrentDrawing(Db, tr);
+                for (int v = 0; v < 2; v++)
+                {
+                    BoruRecord rec = BoruTable.GetRecordAtRow(Db, tr, mgr, BoruTable.FindRowByTopology(Db, tr, mgr, net.Hat, v, v + 1));
+                    rec.PipeType = "PARTE_KANAL";
+                    BoruTable.UpdateBoruRecord(Db, tr, mgr, rec);
+                }
+                tr.Commit();
+            }
+            var store = _valmeTia.SubStructureModulu.Persistence.ExcavationFormationTypeRepository.Load(Db);
+            store.PipeTypes.Add(new _valmeTia.SubStructureModulu.Domain.PipeExcavationTypeDefinition
+            {
+                Name = "Kanal", PipeType = "PARTE_KANAL", BottomWidth = 1.0, InvertToLeanConcreteTop = 0.1, LeanConcreteThickness = 0.1, WorkingClearance = 0.5
+            });
+            _valmeTia.SubStructureModulu.Persistence.ExcavationFormationTypeRepository.Save(Db, store);
+            var palette = OpenPalette();
+            try
+            {
+                HostSession.Type("click btnKaziFaz1", "click KAZI TABANLARINI ÜRET / GÜNCELLE");
+                var window = System.Windows.Forms.Application.OpenForms.OfType<_valmeTia.SubStructureModulu.UI.ExcavationFormationPhase1Form>().Single();
+                using (var tr = Db.TransactionManager.StartTransaction())
+                {
+                    var ms = (BlockTableRecord)tr.GetObject(Db.CurrentSpaceId, OpenMode.ForRead);
+                    var bottoms = ms.Cast<ObjectId>().Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<Autodesk.Civil.DatabaseServices.FeatureLine>()
+                        .Where(f => f.Layer == "PELNEVIO_KAZI_BORU_TABAN" && f.GeometricExtents.MinPoint.X >= 10999).ToList();
+                    Assert.Equal(2, bottoms.Count);
+                    var first = bottoms.OrderBy(f => f.GeometricExtents.MinPoint.X).First().GeometricExtents;
+                    // 1 m wide under the first pipe (inverts 99.0 -> 98.0), 0.2 m below the invert.
+                    Assert.Equal(-0.5, first.MinPoint.Y, 3);
+                    Assert.Equal(0.5, first.MaxPoint.Y, 3);
+                    Assert.Equal(97.8, first.MinPoint.Z, 3);
+                }
+                window.Close();
+            }
+            finally { palette.Close(); }
+        }
+    
+        /// <summary>Opens the catchment window from the palette and runs the full-surface drainage on the valley TIN.</summary>
+        private static HavzaAnaliziForm AnalyseValley()
+        {
+            HostSession.Type(ValleyTin("PartE_Vadi"));
+            var window = OpenCatchmentWindow(null);
+            var surfaces = StandIn.FormDriver.AllControls(window).OfType<ComboBox>().First();
+            int index = surfaces.Items.Cast<object>().ToList().FindIndex(i => i.ToString() == "PartE_Vadi");
+            HostSession.Type("select ComboBox#0 " + index, "OK", "click TÜM YÜZEYİ ANALİZ ET");
+            return window;
+        }
+
+        private static List<Entity> OnLayers(string prefix)
+        {
+            using (var tr = Db.TransactionManager.StartTransaction())
+            {
+                var ms = (BlockTableRecord)tr.GetObject(Db.CurrentSpaceId, OpenMode.ForRead);
+                return ms.Cast<ObjectId>().Select(id => tr.GetObject(id, OpenMode.ForRead) as Entity).Where(e => e != null && e.Layer.StartsWith(prefix)).ToList();
+            }
+        }
+
+        [Fact]
+        public void RouteSuggestionFollowsTheDrainageNetwork()
+        {
+            var palette = OpenPalette();
+            try
+            {
+                var window = AnalyseValley();
+                int before = OnLayers("1E1_ALTYAPI_ONERI").Count;
+                HostSession.Type("click ALTYAPI GÜZERGÂHI ÖNER");
+                var lines = OnLayers("1E1_ALTYAPI_ONERI").Skip(before).OfType<Curve>().ToList();
+                Assert.NotEmpty(lines);
+                // The main line runs down the valley floor to the low edge.
+                var main = lines.OrderByDescending(c => c.GetDistanceAtParameter(c.EndParam)).First();
+                Assert.InRange(main.EndPoint.X, 45, 55);
+                Assert.InRange(main.EndPoint.Y, 0, 2);
+            }
+            finally { foreach (var f in System.Windows.Forms.Application.OpenForms.OfType<HavzaAnaliziForm>().ToList()) f.Close(); palette.Close(); }
+        }
+
+        [Fact]
+        public void RoadCrossingTheValleyStreamGetsAnIntersectionMarker()
+        {
+            var palette = OpenPalette();
+            try
+            {
+                var window = AnalyseValley();
+                var road = Drawn(HostSession.Type("LINE", "0,40", "100,40"));
+                HostSession.Type("click Yol / Objeleri Seç", H(road), "click KESİŞİMLERİ BUL");
+                var markers = OnLayers("1E1_SUYOLU_KESISIM").Where(e => e.GetXDataForApplication("1E1_HYDROLOGY") != null).ToList();
+                Assert.NotEmpty(markers);
+                // The valley stream crosses the road near x = 50.
+                Assert.Contains(markers, m => Math.Abs(m.GeometricExtents.MinPoint.X - 50) < 3 && Math.Abs(m.GeometricExtents.MinPoint.Y - 40) < 3);
+            }
+            finally { foreach (var f in System.Windows.Forms.Application.OpenForms.OfType<HavzaAnaliziForm>().ToList()) f.Close(); palette.Close(); }
+        }
+    
+        [Fact]
+        public void TypeToolMakesAPipeTypeFromACircleAndRegistersIt()
+        {
+            var circle = Drawn(HostSession.Type("CIRCLE", "-700,-700", "0.125"));
+            var palette = OpenPalette();
+            try
+            {
+                string output = HostSession.Type("click btnTipOlustur", "click ÇEMBER / POLYLINE SEÇ", H(circle), "set TextBox#1 SN4", "click BORU TİPİNİ OLUŞTUR", "OK");
+                Assert.Contains("Oluşturulan tip: Boru-250-PVC-SN4", output);
+                using (var tr = Db.TransactionManager.StartTransaction())
+                {
+                    PipeTypeRecord rec = PipeTypeBuilder.GetPipeTypeByBlockName(Db, tr, RelationalTableManager.InitForCurrentDrawing(Db, tr), "Boru-250-PVC-SN4");
+                    Assert.NotNull(rec);
+                    Assert.Equal(250, rec.Diameter);   // read from the circle (r = 0.125 m)
+                    Assert.Equal("PVC", rec.Material);
+                }
             }
             finally { palette.Close(); }
         }
