@@ -174,6 +174,27 @@ namespace valmeTia.Tests
         }
 
         [Fact]
+        public void ExistingJunctionCurveIsExtendedAlongBothEdgesIntoATarget()
+        {
+            // Edges of two roads ending 8 m from their corner (3005,5), joined by a quarter circle (centre 3013,13) drawn clockwise.
+            string a = Handle(HostSession.Type("PLINE", "3060,5", "3013,5", ""), "Polyline");
+            string b = Handle(HostSession.Type("PLINE", "3005,13", "3005,60", ""), "Polyline");
+            var arc = new[] { -90, -112.5, -135, -157.5, -180 }.Select(d => F(3013 + 8 * Math.Cos(d * Math.PI / 180)) + "," + F(13 + 8 * Math.Sin(d * Math.PI / 180)));
+            string curve = Handle(HostSession.Type(new[] { "PLINE" }.Concat(arc).Concat(new[] { "" }).ToArray()), "Polyline");
+            string output = HostSession.Type("1E1_KORIDOR_ARACLARI", "click btnKavsakUzat", string.Join(" ", a, b, curve), "OK", "close");
+            Assert.Contains("Mevcut dönüşlerden oluşturulan hedef: 1", output);
+
+            var target = Targets(2900, 3100).Single();
+            // Counter-clockwise: from 2 m up edge b, along the curve, to 2 m along edge a.
+            Assert.Equal(7, target.NumberOfVertices);
+            Assert.Equal(new Autodesk.AutoCAD.Geometry.Point2d(3005, 15), target.GetPoint2dAt(0));
+            Assert.Equal(new Autodesk.AutoCAD.Geometry.Point2d(3015, 5), target.GetPoint2dAt(6));
+            var data = _valmeTia.AutomaticIntersectionFilletService.ReadTargetXData(target);
+            Assert.Equal("EXISTING_FILLET_EXTENDED", data["TARGET_TYPE"]);
+            Assert.Equal(string.Compare(a, b, StringComparison.OrdinalIgnoreCase) <= 0 ? a + "|" + b : b + "|" + a, data["CORNER_KEY"]);
+        }
+
+        [Fact]
         public void SurfaceRoundTripReplacesTheSurfaceByItsCleanLandXml()
         {
             string surface = Handle(HostSession.Type("TINSURFACE", "Gidis", "0,0,10", "100,0,12", "100,100,15", "0,100,11", "50,50,20", ""), "TinSurface");

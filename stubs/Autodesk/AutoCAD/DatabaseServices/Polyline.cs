@@ -241,25 +241,41 @@ namespace Autodesk.AutoCAD.DatabaseServices
             }
         }
 
-        /// <summary>Appends a polyline that starts (or, reversed, ends) where this one ends.</summary>
+        /// <summary>
+        /// Joins a polyline or line that touches either end: at this end it is appended, at the start it is put in
+        /// front (reversed where needed).
+        /// </summary>
         public void JoinEntity(Entity secondaryEntity)
         {
-            var other = secondaryEntity as Polyline;
-            if (other == null || other.NumberOfVertices < 2) throw new Runtime.Exception(ErrorStatus.InvalidInput);
-            var endPt = GetPoint2dAt(_pts.Count - 1);
             var verts = new List<Point2d>(); var bulges = new List<double>();
-            for (int i = 0; i < other.NumberOfVertices; i++) { verts.Add(other.GetPoint2dAt(i)); bulges.Add(other.GetBulgeAt(i)); }
-            if (verts[0].DistanceTo(endPt) > 1e-6)
+            if (secondaryEntity is Polyline other && other.NumberOfVertices >= 2)
+                for (int i = 0; i < other.NumberOfVertices; i++) { verts.Add(other.GetPoint2dAt(i)); bulges.Add(other.GetBulgeAt(i)); }
+            else if (secondaryEntity is Line line)
             {
-                if (verts[verts.Count - 1].DistanceTo(endPt) > 1e-6) throw new Runtime.Exception(ErrorStatus.InvalidInput, "eInvalidInput: not connected");
+                verts.Add(new Point2d(line.StartPoint.X, line.StartPoint.Y)); verts.Add(new Point2d(line.EndPoint.X, line.EndPoint.Y));
+                bulges.Add(0); bulges.Add(0);
+            }
+            else throw new Runtime.Exception(ErrorStatus.InvalidInput);
+            var endPt = GetPoint2dAt(_pts.Count - 1); var startPt = GetPoint2dAt(0);
+            bool atEnd = verts[0].DistanceTo(endPt) <= 1e-6 || verts[verts.Count - 1].DistanceTo(endPt) <= 1e-6;
+            if (!atEnd && verts[0].DistanceTo(startPt) > 1e-6 && verts[verts.Count - 1].DistanceTo(startPt) > 1e-6)
+                throw new Runtime.Exception(ErrorStatus.InvalidInput, "eInvalidInput: not connected");
+            // Oriented to run away from the joint (at the end) or into it (at the start).
+            if (atEnd ? verts[0].DistanceTo(endPt) > 1e-6 : verts[verts.Count - 1].DistanceTo(startPt) > 1e-6)
+            {
                 verts.Reverse();
                 var rb = new List<double>();
                 for (int i = bulges.Count - 2; i >= 0; i--) rb.Add(-bulges[i]);
                 rb.Add(0);
                 bulges = rb;
             }
-            _bulges[_pts.Count - 1] = bulges[0];
-            for (int i = 1; i < verts.Count; i++) AddVertexAt(_pts.Count, verts[i], bulges[i], 0, 0);
+            if (atEnd)
+            {
+                _bulges[_pts.Count - 1] = bulges[0];
+                for (int i = 1; i < verts.Count; i++) AddVertexAt(_pts.Count, verts[i], bulges[i], 0, 0);
+            }
+            else
+                for (int i = verts.Count - 2; i >= 0; i--) AddVertexAt(0, verts[i], bulges[i], 0, 0);
         }
 
         public override object Clone()
