@@ -121,6 +121,31 @@ namespace valmeTia.Tests
             form.Close();
         }
 
+        [Fact]
+        public void DownloadCenterListFiltersBySearchAndShowsGiftsBehindTheGate()
+        {
+            var form = new DownloadCenterForm();
+            AcApp.ShowModelessDialog(form);
+            try
+            {
+                var items = (List<DownloadCenterItem>)typeof(DownloadCenterForm).GetField("_allItems", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+                items.Add(new DownloadCenterItem { Id = "1", Category = "Renk Profilleri", Title = "Gece Teması", FileName = "gece.stb", IsGift = true, AccessState = "ready" });
+                items.Add(new DownloadCenterItem { Id = "2", Category = "Şablonlar", Title = "Kesit Şablonu", FileName = "kesit.dwt", AccessState = "ready" });
+                items.Add(new DownloadCenterItem { Id = "3", Category = "Şablonlar", Title = "Tünel Şablonu", FileName = "tunel.dwt", AccessState = "ready" });
+                var grid = StandIn.FormDriver.AllControls(form).OfType<DataGridView>().First();
+                var search = StandIn.FormDriver.AllControls(form).OfType<TextBox>().First(t => !t.ReadOnly);
+                search.Text = "şablon";
+                Assert.Equal(new[] { "2", "3" }, ((List<DownloadCenterItem>)grid.DataSource).Select(i => i.Id));
+                typeof(DownloadCenterForm).GetMethod("UpdateGiftBanner", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, null);
+                var gifts = ButtonOf(form, "Hediyeleri Göster");
+                Assert.True(gifts.Visible && gifts.Enabled, gifts.Visible + " " + gifts.Enabled);
+                gifts.PerformClick();
+                Assert.Equal(new[] { "1" }, ((List<DownloadCenterItem>)grid.DataSource).Select(i => i.Id));
+                Assert.Equal("", search.Text);
+            }
+            finally { form.Close(); }
+        }
+
         private static object Call(string method, params object[] args)
         {
             var m = typeof(DownloadCenterApiClient).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Static);
@@ -476,6 +501,24 @@ namespace valmeTia.Tests
             {
                 if (saved != null) File.WriteAllText(path, saved); else if (File.Exists(path)) File.Delete(path);
             }
+        }
+
+        [Fact]
+        public void MigrationCodeIsSentToTheLicenceServerWhichRefusesIt()
+        {
+            int linked = 0;
+            var form = new _valmeTia.LicenseV2.MigrationCodeForm("HASH1", () => linked++);
+            AcApp.ShowModelessDialog(form);
+            var code = StandIn.FormDriver.AllControls(form).OfType<TextBox>().Single();
+            var status = StandIn.FormDriver.AllControls(form).OfType<Label>().Last();
+            code.Text = "12";
+            ButtonOf(form, "Kodu Doğrula").PerformClick();
+            Assert.Equal("Geçiş kodunu girin.", status.Text);
+            code.Text = "AB12-CD34";
+            ButtonOf(form, "Kodu Doğrula").PerformClick();
+            Assert.StartsWith("Kod doğrulanamadı", status.Text);
+            Assert.Equal(0, linked);
+            form.Close();
         }
 
         // ---------------- band component editor ----------------
