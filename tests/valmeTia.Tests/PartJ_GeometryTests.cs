@@ -29,5 +29,19 @@ namespace valmeTia.Tests
             Assert.InRange(max - min, 8.0, 12.0);
             Assert.True(outlines.Min(p => p.GeometricExtents.MinPoint.X) >= 99.0);
         }
+    
+        [Fact]
+        public void LoftFromTheTableJoinsTheSectionsInRowOrder()
+        {
+            string Handle(string o) => o.Substring(o.LastIndexOf("handle=") + 7).Trim();
+            string a = Handle(HostSession.Type("PLINE", "0,0,0", "2,0,0", "2,2,0", "0,2,0", "C"));
+            string b = Handle(HostSession.Type("PLINE", "0,0,10", "2,0,10", "2,2,10", "0,2,10", "C"));
+            var ms = (BlockTableRecord)Application.DocumentManager.MdiActiveDocument.Database.CurrentSpaceId.GetObject(OpenMode.ForRead);
+            int before = ms.Cast<ObjectId>().Count();
+            string output = HostSession.Type("PRODUCELOFTS", "click Kesitleri Seç", a + " " + b, "rows kesitTablosu", "click LOFT ÜRET", "close");
+            Assert.Contains("2 kesitten loft üretildi", output);
+            var solid = ms.Cast<ObjectId>().Skip(before).Select(id => id.GetObject(OpenMode.ForRead)).OfType<Solid3d>().Single();
+            Assert.Equal(40.0, solid.MassProperties.Volume, 6);
+        }
     }
 }
