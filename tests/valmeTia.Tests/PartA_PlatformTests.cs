@@ -121,6 +121,31 @@ namespace valmeTia.Tests
             form.Close();
         }
 
+        [Fact]
+        public void DownloadCenterListFiltersBySearchAndShowsGiftsBehindTheGate()
+        {
+            var form = new DownloadCenterForm();
+            AcApp.ShowModelessDialog(form);
+            try
+            {
+                var items = (List<DownloadCenterItem>)typeof(DownloadCenterForm).GetField("_allItems", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+                items.Add(new DownloadCenterItem { Id = "1", Category = "Renk Profilleri", Title = "Gece Teması", FileName = "gece.stb", IsGift = true, AccessState = "ready" });
+                items.Add(new DownloadCenterItem { Id = "2", Category = "Şablonlar", Title = "Kesit Şablonu", FileName = "kesit.dwt", AccessState = "ready" });
+                items.Add(new DownloadCenterItem { Id = "3", Category = "Şablonlar", Title = "Tünel Şablonu", FileName = "tunel.dwt", AccessState = "ready" });
+                var grid = StandIn.FormDriver.AllControls(form).OfType<DataGridView>().First();
+                var search = StandIn.FormDriver.AllControls(form).OfType<TextBox>().First(t => !t.ReadOnly);
+                search.Text = "şablon";
+                Assert.Equal(new[] { "2", "3" }, ((List<DownloadCenterItem>)grid.DataSource).Select(i => i.Id));
+                typeof(DownloadCenterForm).GetMethod("UpdateGiftBanner", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, null);
+                var gifts = ButtonOf(form, "Hediyeleri Göster");
+                Assert.True(gifts.Visible && gifts.Enabled, gifts.Visible + " " + gifts.Enabled);
+                gifts.PerformClick();
+                Assert.Equal(new[] { "1" }, ((List<DownloadCenterItem>)grid.DataSource).Select(i => i.Id));
+                Assert.Equal("", search.Text);
+            }
+            finally { form.Close(); }
+        }
+
         private static object Call(string method, params object[] args)
         {
             var m = typeof(DownloadCenterApiClient).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Static);
@@ -377,7 +402,10 @@ namespace valmeTia.Tests
             HostSession.Type("1E1GDRIVE");
             Assert.Empty(System.Windows.Forms.Application.OpenForms.OfType<GoogleDriveTransferForm>());
 
-            var before = ModelSpace();
+            var previous = AcApp.DocumentManager.MdiActiveDocument;
+            AcApp.DocumentManager.Add("Drive.dwg");
+            try
+            {
             HostSession.Type("TINSURFACE", "DRIVE EG", "0,0,1", "10,0,2", "0,10,3", "10,10,4", "");
             HostSession.Type("COGOPOINT", "5,6,7", "KOT", "");
             HostSession.Type("ALIGNMENT", "AKS 1", "1000", "0,0", "30,40", "");
@@ -406,7 +434,12 @@ namespace valmeTia.Tests
                 Assert.Contains(",6,5,7,KOT", points);
             }
             form.Close();
-            EraseNew(before);
+            }
+            finally
+            {
+                AcApp.DocumentManager.MdiActiveDocument = previous;
+                HostApplicationServices.WorkingDatabase = previous.Database;
+            }
         }
     
         // ---------------- privacy, analytics ----------------
@@ -440,6 +473,52 @@ namespace valmeTia.Tests
             {
                 if (saved != null) File.WriteAllText(path, saved); else if (File.Exists(path)) File.Delete(path);
             }
+        }
+
+        [Fact]
+        public void ProductCommandsAreCountedOnlyWithConsentAndUnlicensedOnesNever()
+        {
+            string path = _valmeTia.LicenseV2.LicenseV2State.StatePath;
+            string saved = File.Exists(path) ? File.ReadAllText(path) : null;
+            try
+            {
+                var state = new _valmeTia.LicenseV2.LicenseV2State { NoticeAccepted = true, PrivacyVersion = "2026-09-15-P2", AnalyticsConsentVersion = "2026-09-15-P2" };
+                state.AnalyticsConsent = true;
+                state.Save();
+                _valmeTia.Telemetry.UsageTelemetry.Clear();
+                HostSession.Type("1E1VIDEOLOGSTATUS", "1E1VIDEOLOGSTATUS", "1E1CS", "1E1_ANALITIK_DURUM");
+                string batch = _valmeTia.Telemetry.UsageTelemetry.DrainBatch();
+                Assert.Contains("1E1VIDEOLOGSTATUS:", batch);
+                Assert.DoesNotContain("1E1CS", batch);
+                Assert.DoesNotContain("ANALITIK", batch);
+
+                state.AnalyticsConsent = false;
+                state.Save();
+                HostSession.Type("1E1VIDEOLOGSTATUS");
+                Assert.Equal("", _valmeTia.Telemetry.UsageTelemetry.DrainBatch());
+            }
+            finally
+            {
+                if (saved != null) File.WriteAllText(path, saved); else if (File.Exists(path)) File.Delete(path);
+            }
+        }
+
+        [Fact]
+        public void MigrationCodeIsSentToTheLicenceServerWhichRefusesIt()
+        {
+            int linked = 0;
+            var form = new _valmeTia.LicenseV2.MigrationCodeForm("HASH1", () => linked++);
+            AcApp.ShowModelessDialog(form);
+            var code = StandIn.FormDriver.AllControls(form).OfType<TextBox>().Single();
+            var status = StandIn.FormDriver.AllControls(form).OfType<Label>().Last();
+            code.Text = "12";
+            ButtonOf(form, "Kodu Doğrula").PerformClick();
+            Assert.Equal("Geçiş kodunu girin.", status.Text);
+            code.Text = "AB12-CD34";
+            ButtonOf(form, "Kodu Doğrula").PerformClick();
+            Assert.StartsWith("Kod doğrulanamadı", status.Text);
+            Assert.Equal(0, linked);
+            form.Close();
         }
 
         // ---------------- band component editor ----------------
