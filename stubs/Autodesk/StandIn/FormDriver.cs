@@ -112,7 +112,8 @@ namespace StandIn
             if (byKey != null) return byKey;
             object hit = controls.FirstOrDefault(c => string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase));
             if (hit != null) return hit;
-            foreach (var ts in controls.OfType<ToolStrip>())
+            // Tool strips, and the shortcut menus attached to controls.
+            foreach (var ts in controls.OfType<ToolStrip>().Concat(controls.Select(c => c.ContextMenuStrip).Where(m => m != null)))
                 foreach (var item in Items(ts.Items))
                     if (string.Equals(item.Name, name, StringComparison.OrdinalIgnoreCase) || string.Equals(Clean(item.Text), name, StringComparison.OrdinalIgnoreCase)) return item;
             return controls.FirstOrDefault(c => (c is ButtonBase || c is TabPage || c is Label) && string.Equals(Clean(c.Text), name, StringComparison.OrdinalIgnoreCase));
