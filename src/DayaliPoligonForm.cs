@@ -9,7 +9,7 @@ using System.Windows.Forms;
 namespace _valmeTia
 {
     /// <summary>
-    /// "Dayalı Poligon Hesabı" (Dil list 17): a traverse between two known points. The legs
+    /// "Dayalı Poligon Hesabı" (Dil list L17): a traverse between two known points. The legs
     /// (station name, angle in grads, angle correction, distance) are typed into the grid; the
     /// start and end bearings and coordinates close it. "Kontrol Et ve Koordinatları Hesapla"
     /// runs TraverseEngine.ComputeAll and shows bearings, deltas, corrections and coordinates with
@@ -24,7 +24,7 @@ namespace _valmeTia
 
         public DayaliPoligonForm()
         {
-            List<string> texts = new Dil().loadLanguage()[17];
+            List<string> texts = new Dil().loadLanguage()[16];
             Text = texts[0];
             Font = new Font("Segoe UI", 9F);
             StartPosition = FormStartPosition.CenterScreen;

@@ -18,7 +18,7 @@ namespace _valmeTia
     {
         public Hesaplar()
         {
-            List<string> texts = new Dil().loadLanguage()[16];
+            List<string> texts = new Dil().loadLanguage()[15];
             Text = texts[0];
             Font = new Font("Segoe UI", 9F);
             StartPosition = FormStartPosition.CenterScreen;

@@ -38,7 +38,7 @@ namespace _valmeTia.RasatModulu.UI
             _database = database ?? new RasatDatabase();
             _repository = repository;
             RasatPayloadSerializer.EnsureDatabaseIntegrity(_database);
-            List<string> texts = new Dil().loadLanguage()[16];
+            List<string> texts = new Dil().loadLanguage()[15];
             Text = texts.Count > 2 ? texts[2] : "Rasat Yönetimi";
             Font = new Font("Segoe UI", 9F);
             StartPosition = FormStartPosition.CenterScreen;

@@ -13,7 +13,8 @@ namespace StandIn
     public static class FormDriver
     {
         private static Timer _timer;
-        private static bool _busy;
+        /// <summary>The modal forms whose input line is being acted on; a modal form opened by that action is served too.</summary>
+        private static readonly Stack<Form> Serving = new Stack<Form>();
         private static readonly HashSet<Form> Announced = new HashSet<Form>();
 
         /// <summary>Starts the timer that drives modal loops (created on the host's UI thread).</summary>
@@ -44,20 +45,25 @@ namespace StandIn
 
         private static void OnTick(object sender, EventArgs e)
         {
-            if (_busy) return;
             var top = Top();
-            if (top == null || !top.Modal) return;
-            _busy = true;
+            if (top == null || !top.Modal || Serving.Contains(top)) return;
+            Serving.Push(top);
             try
             {
                 Announce(top);
                 string line = Host.ReadInput("[" + top.Text + "]>");
                 if (line == null) { top.DialogResult = DialogResult.Cancel; top.Close(); return; }
                 if (line.Trim().Length == 0) return;
-                if (!Act(top, line.Trim())) Host.Print("\n[form] unknown action: " + line);
+                // A timer does not tick again while its own tick runs: a second one serves a modal form this action opens.
+                using (var nested = new Timer { Interval = 40 })
+                {
+                    nested.Tick += OnTick;
+                    nested.Start();
+                    if (!Act(top, line.Trim())) Host.Print("\n[form] unknown action: " + line);
+                }
             }
             catch (Exception ex) { Host.Print("\n[form] " + ex.GetBaseException().Message); }
-            finally { _busy = false; }
+            finally { Serving.Pop(); }
         }
 
         private static void Announce(Form f)
@@ -206,7 +212,25 @@ namespace StandIn
                     int row = int.Parse(a[0], CultureInfo.InvariantCulture);
                     int col = int.TryParse(a[1], out var ci) ? ci : grid.Columns[a[1]].Index;
                     while (grid.AllowUserToAddRows && row >= grid.Rows.Count - 1 && grid.DataSource == null) grid.Rows.Add();
-                    grid.Rows[row].Cells[col].Value = a.Length > 2 ? (object)a[2] : null;
+                    // A bound grid gets new items from its list, as typing into its new row does.
+                    // (Mono's grid mishandles a list growing under its new row: that row is hidden meanwhile.)
+                    if (grid.DataSource is System.ComponentModel.IBindingList list && list.AllowNew && row >= list.Count)
+                    {
+                        bool newRow = grid.AllowUserToAddRows;
+                        grid.AllowUserToAddRows = false;
+                        while (row >= list.Count) list.AddNew();
+                        grid.AllowUserToAddRows = newRow;
+                    }
+                    object value = a.Length > 2 ? (object)a[2] : null;
+                    // Typed as the bound property (or the column) takes it.
+                    object item = grid.Rows[row].DataBoundItem;
+                    string property = grid.Columns[col].DataPropertyName;
+                    var bound = item == null || string.IsNullOrEmpty(property) ? null : System.ComponentModel.TypeDescriptor.GetProperties(item)[property];
+                    Type type = bound != null ? bound.PropertyType : grid.Columns[col].ValueType;
+                    if (type != null) type = Nullable.GetUnderlyingType(type) ?? type;
+                    if (value != null && type != null && type != typeof(string) && type != typeof(object))
+                        value = Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
+                    grid.Rows[row].Cells[col].Value = value;
                     return true;
             }
             return false;
