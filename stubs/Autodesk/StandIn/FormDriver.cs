@@ -1,7 +1,7 @@
 // The stand-in host's hand on the plug-in's forms: a person would click and type; here input lines do it.
 // While a modal dialog or message box runs, each input line is one action on it; a modeless form takes the same
-// actions from the command line. Actions: controls | click NAME | set NAME TEXT | check NAME | uncheck NAME |
-// select NAME INDEX | cell NAME ROW COL TEXT | rows GRID | close | a message box's button text (OK, Yes, No, Cancel ...).
+// actions from the command line. Actions: controls | click NAME | dblclick NAME | set NAME TEXT | check NAME | uncheck NAME |
+// select NAME INDEX | cell NAME ROW COL TEXT | rows GRID | wait MS | close | a message box's button text (OK, Yes, No, Cancel ...).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -13,8 +13,7 @@ namespace StandIn
     public static class FormDriver
     {
         private static Timer _timer;
-        /// <summary>The modal forms whose input line is being acted on; a modal form opened by that action is served too.</summary>
-        private static readonly Stack<Form> Serving = new Stack<Form>();
+        private static bool _busy;
         private static readonly HashSet<Form> Announced = new HashSet<Form>();
 
         /// <summary>Starts the timer that drives modal loops (created on the host's UI thread).</summary>
@@ -45,25 +44,25 @@ namespace StandIn
 
         private static void OnTick(object sender, EventArgs e)
         {
+            if (_busy) return;
             var top = Top();
-            if (top == null || !top.Modal || Serving.Contains(top)) return;
-            Serving.Push(top);
+            if (top == null || !top.Modal) return;
+            _busy = true;
             try
             {
                 Announce(top);
                 string line = Host.ReadInput("[" + top.Text + "]>");
-                if (line == null) { top.DialogResult = DialogResult.Cancel; top.Close(); return; }
-                if (line.Trim().Length == 0) return;
-                // A timer does not tick again while its own tick runs: a second one serves a modal form this action opens.
-                using (var nested = new Timer { Interval = 40 })
+                if (line == null) { top.DialogResult = DialogResult.Cancel; top.Close(); _busy = false; return; }
+                if (line.Trim().Length == 0) { _busy = false; return; }
+                // The action runs after this tick returns, so a dialog that it opens gets ticks (the next lines) too.
+                top.BeginInvoke(new Action(() =>
                 {
-                    nested.Tick += OnTick;
-                    nested.Start();
-                    if (!Act(top, line.Trim())) Host.Print("\n[form] unknown action: " + line);
-                }
+                    _busy = false;
+                    try { if (!Act(top, line.Trim())) Host.Print("\n[form] unknown action: " + line); }
+                    catch (Exception ex) { Host.Print("\n[form] " + ex.GetBaseException().Message); }
+                }));
             }
-            catch (Exception ex) { Host.Print("\n[form] " + ex.GetBaseException().Message); }
-            finally { Serving.Pop(); }
+            catch (Exception ex) { Host.Print("\n[form] " + ex.GetBaseException().Message); _busy = false; }
         }
 
         private static void Announce(Form f)
@@ -92,7 +91,7 @@ namespace StandIn
             var top = Top();
             if (top == null) return false;
             string verb = line.Split(' ')[0].ToLowerInvariant();
-            if (!new[] { "controls", "click", "set", "check", "uncheck", "select", "cell", "close", "rows" }.Contains(verb)) return false;
+            if (!new[] { "controls", "click", "dblclick", "set", "check", "uncheck", "select", "cell", "close", "rows", "wait" }.Contains(verb)) return false;
             bool done = Act(top, line);
             Application.DoEvents();
             return done;
@@ -158,6 +157,11 @@ namespace StandIn
                         foreach (var item in Items(ts.Items))
                             Host.Print("\n  " + (string.IsNullOrEmpty(item.Name) ? Clean(item.Text) : item.Name) + " : " + item.GetType().Name + " \"" + item.Text + "\"");
                     return true;
+                case "wait":
+                    // Lets background work finish: the form's messages (progress, await continuations) are pumped for N ms.
+                    var until = DateTime.UtcNow.AddMilliseconds(int.Parse(name ?? "0", CultureInfo.InvariantCulture));
+                    while (DateTime.UtcNow < until) { Application.DoEvents(); System.Threading.Thread.Sleep(10); }
+                    return true;
                 case "close":
                     f.Close();
                     return true;
@@ -178,6 +182,14 @@ namespace StandIn
                     else if (target is RadioButton rb) rb.Checked = true;
                     else if (target is CheckBox cb) cb.Checked = !cb.Checked;
                     else ((Control)target).GetType().GetMethod("OnClick", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(target, new object[] { EventArgs.Empty });
+                    return true;
+                case "dblclick":
+                    var control = (Control)target;
+                    foreach (var m in new[] { "OnDoubleClick", "OnMouseDoubleClick" })
+                    {
+                        var mi = typeof(Control).GetMethod(m, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+                        mi.Invoke(control, new object[] { m == "OnDoubleClick" ? EventArgs.Empty : new MouseEventArgs(MouseButtons.Left, 2, 0, 0, 0) });
+                    }
                     return true;
                 case "set":
                     if (target is NumericUpDown nud) nud.Value = decimal.Parse(rest, CultureInfo.InvariantCulture);
@@ -221,16 +233,19 @@ namespace StandIn
                         while (row >= list.Count) list.AddNew();
                         grid.AllowUserToAddRows = newRow;
                     }
+                    // As a user types: the text becomes the cell's value type, then the edit ends (CellEndEdit).
+                    var cell = grid.Rows[row].Cells[col];
+                    var bound = grid.Rows[row].DataBoundItem == null || string.IsNullOrEmpty(grid.Columns[col].DataPropertyName) ? null
+                        : System.ComponentModel.TypeDescriptor.GetProperties(grid.Rows[row].DataBoundItem)[grid.Columns[col].DataPropertyName];
+                    var raw = bound != null ? bound.PropertyType : cell.ValueType ?? typeof(string);
+                    var type = Nullable.GetUnderlyingType(raw) ?? raw;
                     object value = a.Length > 2 ? (object)a[2] : null;
-                    // Typed as the bound property (or the column) takes it.
-                    object item = grid.Rows[row].DataBoundItem;
-                    string property = grid.Columns[col].DataPropertyName;
-                    var bound = item == null || string.IsNullOrEmpty(property) ? null : System.ComponentModel.TypeDescriptor.GetProperties(item)[property];
-                    Type type = bound != null ? bound.PropertyType : grid.Columns[col].ValueType;
-                    if (type != null) type = Nullable.GetUnderlyingType(type) ?? type;
-                    if (value != null && type != null && type != typeof(string) && type != typeof(object))
-                        value = Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
-                    grid.Rows[row].Cells[col].Value = value;
+                    if (value != null && type != typeof(string) && type != typeof(object))
+                        value = type.IsEnum ? Enum.Parse(type, a[2], true) : Convert.ChangeType(a[2], type, CultureInfo.InvariantCulture);
+                    try { grid.CurrentCell = cell; } catch (InvalidOperationException) { }
+                    cell.Value = value;
+                    typeof(DataGridView).GetMethod("OnCellEndEdit", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                        .Invoke(grid, new object[] { new DataGridViewCellEventArgs(col, row) });
                     return true;
             }
             return false;

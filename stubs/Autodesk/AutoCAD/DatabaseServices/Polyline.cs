@@ -37,6 +37,17 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void SetPointAt(int index, Point2d pt) { Check(index); _pts[index] = pt; }
         public double GetBulgeAt(int index) { Check(index); return _bulges[index]; }
         public void SetBulgeAt(int index, double bulge) { Check(index); _bulges[index] = bulge; }
+        public CircularArc2d GetArcSegment2dAt(int index)
+        {
+            Check(index);
+            Point2d a = _pts[index], b = _pts[(index + 1) % _pts.Count];
+            double bulge = _bulges[index], sweep = 4 * Math.Atan(bulge), chord = a.DistanceTo(b);
+            double r = chord / (2 * Math.Abs(Math.Sin(sweep / 2)));
+            var dir = (b - a) / chord;
+            var center = new Point2d((a.X + b.X) / 2, (a.Y + b.Y) / 2) + new Vector2d(-dir.Y, dir.X) * (r * Math.Cos(sweep / 2) * Math.Sign(bulge));
+            double start = Math.Atan2(a.Y - center.Y, a.X - center.X);
+            return new CircularArc2d(center, r, start, start + sweep, bulge < 0);
+        }
         public double GetStartWidthAt(int index) => _startWidths[index];
         public double GetEndWidthAt(int index) => _endWidths[index];
         public void SetStartWidthAt(int index, double w) => _startWidths[index] = w;
@@ -164,6 +175,91 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (Math.Abs(den) < 1e-12) return l1[1];
             double t = ((l2[0].X - l1[0].X) * d2.Y - (l2[0].Y - l1[0].Y) * d2.X) / den;
             return l1[0] + d1 * t;
+        }
+
+        /// <summary>
+        /// The pieces between the given points on the polyline, in order; a closed polyline's last piece runs
+        /// through its start back to the first point. Arc segments keep their curvature.
+        /// </summary>
+        public override DBObjectCollection GetSplitCurves(Point3dCollection points)
+        {
+            var parameters = new List<double>();
+            foreach (var p in points) parameters.Add(GetParameterAtPoint(GetClosestPointTo(p, false)));
+            parameters.Sort();
+            var result = new DBObjectCollection();
+            if (parameters.Count == 0) { result.Add((Polyline)Clone()); return result; }
+            double end = EndParam;
+            var bounds = new List<double>(parameters);
+            if (!Closed) { bounds.Insert(0, 0); bounds.Add(end); }
+            int count = Closed ? bounds.Count : bounds.Count - 1;
+            for (int i = 0; i < count; i++)
+            {
+                double a = bounds[i], b = Closed && i == bounds.Count - 1 ? bounds[0] + end : bounds[i + 1];
+                if (b - a < 1e-9) continue;
+                result.Add(Piece(a, b));
+            }
+            return result;
+        }
+
+        /// <summary>The polyline between two parameters (b may pass the end of a closed polyline).</summary>
+        private Polyline Piece(double a, double b)
+        {
+            int n = _pts.Count;
+            double end = EndParam;
+            var piece = new Polyline { Elevation = Elevation, Normal = Normal, Color = Color };
+            piece.CopyLayerFrom(this);
+            double t = a;
+            while (t < b - 1e-9)
+            {
+                int seg = (int)Math.Floor(t % end + 1e-9) % (Closed ? n : n - 1);
+                double segEnd = Math.Min(b, t - (t % end) + seg + 1);
+                double f0 = t % end - seg, f1 = segEnd - (t - (t % end)) - seg;
+                double bulge = _bulges[seg];
+                double sub = bulge == 0 ? 0 : Math.Tan(4 * Math.Atan(bulge) * (f1 - f0) / 4);
+                var p = GetPointAtParameter(t % end);
+                piece.AddVertexAt(piece.NumberOfVertices, new Point2d(p.X, p.Y), sub, 0, 0);
+                t = segEnd;
+            }
+            var last = GetPointAtParameter(b > end + 1e-9 ? b - end : Math.Min(b, end));
+            piece.AddVertexAt(piece.NumberOfVertices, new Point2d(last.X, last.Y), 0, 0, 0);
+            return piece;
+        }
+
+        /// <summary>Reverses the vertex order; each segment's bulge changes sign and moves with it.</summary>
+        public void ReverseCurve()
+        {
+            int n = _pts.Count;
+            var pts = new List<Point2d>(_pts); var bulges = new List<double>(_bulges);
+            var sw = new List<double>(_startWidths); var ew = new List<double>(_endWidths);
+            pts.Reverse();
+            for (int i = 0; i < n; i++)
+            {
+                int seg = Closed ? (2 * n - 2 - i) % n : n - 2 - i;
+                _pts[i] = pts[i];
+                _bulges[i] = seg >= 0 ? -bulges[seg] : 0;
+                _startWidths[i] = seg >= 0 ? ew[seg] : 0; _endWidths[i] = seg >= 0 ? sw[seg] : 0;
+            }
+        }
+
+        /// <summary>Appends a polyline that starts (or, reversed, ends) where this one ends.</summary>
+        public void JoinEntity(Entity secondaryEntity)
+        {
+            var other = secondaryEntity as Polyline;
+            if (other == null || other.NumberOfVertices < 2) throw new Runtime.Exception(ErrorStatus.InvalidInput);
+            var endPt = GetPoint2dAt(_pts.Count - 1);
+            var verts = new List<Point2d>(); var bulges = new List<double>();
+            for (int i = 0; i < other.NumberOfVertices; i++) { verts.Add(other.GetPoint2dAt(i)); bulges.Add(other.GetBulgeAt(i)); }
+            if (verts[0].DistanceTo(endPt) > 1e-6)
+            {
+                if (verts[verts.Count - 1].DistanceTo(endPt) > 1e-6) throw new Runtime.Exception(ErrorStatus.InvalidInput, "eInvalidInput: not connected");
+                verts.Reverse();
+                var rb = new List<double>();
+                for (int i = bulges.Count - 2; i >= 0; i--) rb.Add(-bulges[i]);
+                rb.Add(0);
+                bulges = rb;
+            }
+            _bulges[_pts.Count - 1] = bulges[0];
+            for (int i = 1; i < verts.Count; i++) AddVertexAt(_pts.Count, verts[i], bulges[i], 0, 0);
         }
 
         public override object Clone()

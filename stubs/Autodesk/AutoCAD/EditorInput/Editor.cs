@@ -19,10 +19,14 @@ namespace Autodesk.AutoCAD.EditorInput
         public Matrix3d CurrentUserCoordinateSystem { get; set; } = Matrix3d.Identity;
         public bool IsQuiescent => true;
 
+        public event PointMonitorEventHandler PointMonitor;
+
         public void WriteMessage(string message) => StandIn.Host.Print(message);
         public void WriteMessage(string format, params object[] args)
             => StandIn.Host.Print(args == null || args.Length == 0 ? format : string.Format(format, args));
 
+        /// <summary>Runs a command synchronously; the values after its name answer its prompts.</summary>
+        public void Command(params object[] parameter) { if (parameter != null && parameter.Length > 0) StandIn.Host.RunNested(parameter); }
         public void Regen() { }
         public void UpdateScreen() { }
         public void UpdateTiledViewportsFromDatabase() { }
@@ -69,6 +73,14 @@ namespace Autodesk.AutoCAD.EditorInput
                 if (options.AllowArbitraryInput) return new PromptPointResult(PromptStatus.Keyword, line.Trim(), Point3d.Origin);
                 WriteLine("Invalid point.");
             }
+        }
+
+        /// <summary>One sample with the next typed point (a click there); Esc or Enter cancels the drag.</summary>
+        public PromptResult Drag(Jig jig)
+        {
+            if (jig.Sample(new JigPrompts(this)) == SamplerStatus.Cancel) return new PromptResult(PromptStatus.Cancel, null);
+            jig.Draw();
+            return new PromptResult(PromptStatus.OK, null);
         }
 
         public PromptPointResult GetCorner(string message, Point3d basePoint) => GetPoint(new PromptCornerOptions(message, basePoint));
