@@ -377,7 +377,10 @@ namespace valmeTia.Tests
             HostSession.Type("1E1GDRIVE");
             Assert.Empty(System.Windows.Forms.Application.OpenForms.OfType<GoogleDriveTransferForm>());
 
-            var before = ModelSpace();
+            var previous = AcApp.DocumentManager.MdiActiveDocument;
+            AcApp.DocumentManager.Add("Drive.dwg");
+            try
+            {
             HostSession.Type("TINSURFACE", "DRIVE EG", "0,0,1", "10,0,2", "0,10,3", "10,10,4", "");
             HostSession.Type("COGOPOINT", "5,6,7", "KOT", "");
             HostSession.Type("ALIGNMENT", "AKS 1", "1000", "0,0", "30,40", "");
@@ -406,7 +409,12 @@ namespace valmeTia.Tests
                 Assert.Contains(",6,5,7,KOT", points);
             }
             form.Close();
-            EraseNew(before);
+            }
+            finally
+            {
+                AcApp.DocumentManager.MdiActiveDocument = previous;
+                HostApplicationServices.WorkingDatabase = previous.Database;
+            }
         }
     
         // ---------------- privacy, analytics ----------------
@@ -435,6 +443,34 @@ namespace valmeTia.Tests
                 Assert.True(_valmeTia.LicenseV2.LicenseV2State.Load().AnalyticsConsent);
                 Assert.Contains("Analytics izin: ACIK", HostSession.Type("1E1_ANALITIK_DURUM"));
                 settings.Close();
+            }
+            finally
+            {
+                if (saved != null) File.WriteAllText(path, saved); else if (File.Exists(path)) File.Delete(path);
+            }
+        }
+
+        [Fact]
+        public void ProductCommandsAreCountedOnlyWithConsentAndUnlicensedOnesNever()
+        {
+            string path = _valmeTia.LicenseV2.LicenseV2State.StatePath;
+            string saved = File.Exists(path) ? File.ReadAllText(path) : null;
+            try
+            {
+                var state = new _valmeTia.LicenseV2.LicenseV2State { NoticeAccepted = true, PrivacyVersion = "2026-09-15-P2", AnalyticsConsentVersion = "2026-09-15-P2" };
+                state.AnalyticsConsent = true;
+                state.Save();
+                _valmeTia.Telemetry.UsageTelemetry.Clear();
+                HostSession.Type("1E1VIDEOLOGSTATUS", "1E1VIDEOLOGSTATUS", "1E1CS", "1E1_ANALITIK_DURUM");
+                string batch = _valmeTia.Telemetry.UsageTelemetry.DrainBatch();
+                Assert.Contains("1E1VIDEOLOGSTATUS:", batch);
+                Assert.DoesNotContain("1E1CS", batch);
+                Assert.DoesNotContain("ANALITIK", batch);
+
+                state.AnalyticsConsent = false;
+                state.Save();
+                HostSession.Type("1E1VIDEOLOGSTATUS");
+                Assert.Equal("", _valmeTia.Telemetry.UsageTelemetry.DrainBatch());
             }
             finally
             {
