@@ -192,6 +192,29 @@ namespace valmeTia.Tests
         }
 
         [Fact]
+        public void CatalogueRulesReadVersionsGiftsAndProtectedFlags()
+        {
+            Assert.Equal("V2.1.3", Call("InferVersion", "Tool_v2.1.3.zip"));
+            Assert.Equal("", Call("InferVersion", "Tool_2024.zip"));
+            Assert.Equal(true, Call("IsGiftItem", "", "", "", "new,[gift]"));
+            Assert.Equal(false, Call("IsGiftItem", "Hediye", "hediye", "hediye", "giftcard"));
+            Assert.Equal(true, Call("IsProtectedItem", "", "secure-pkt"));
+            Assert.Equal(false, Call("IsProtectedItem", "unsecured", "file"));
+            Assert.Equal("Renk seti", Call("CleanGiftMarkers", "[Gift] Renk seti"));
+        }
+
+        [Fact]
+        public void ProtectedPackageIsRefusedWithoutAValidProofOrAfterItsTicketExpired()
+        {
+            string enc = Path.Combine(TempDir(), "p.1e1pkg");
+            File.WriteAllBytes(enc, new byte[] { 9 });
+            var ticket = new SecureDownloadTicket { WrappedKeyBase64 = "a2V5", IvBase64 = "aXY=", FileName = "Wall.pkt" };
+            Assert.Throws<UnauthorizedAccessException>(() => ProtectedPktPackage.DecryptInstalledToRuntimePkt(enc, ticket, "Wall.pkt", Wall, null));
+            ticket.ExpiresUtc = DateTime.UtcNow.AddMinutes(-1).ToString("o");
+            Assert.Contains("süresi dolmuş", Assert.Throws<InvalidOperationException>(() => ProtectedPktPackage.DecryptToRuntimePkt(enc, ticket, "Wall.pkt", Wall, null)).Message);
+        }
+
+        [Fact]
         public void DownloadCacheAnswersOnlyForTheSameFileAndRevision()
         {
             string file = Path.Combine(TempDir(), "a.dwg");
