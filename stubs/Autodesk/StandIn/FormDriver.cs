@@ -117,7 +117,8 @@ namespace StandIn
             if (byKey != null) return byKey;
             object hit = controls.FirstOrDefault(c => string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase));
             if (hit != null) return hit;
-            foreach (var ts in controls.OfType<ToolStrip>())
+            // Tool strips, and the shortcut menus attached to controls.
+            foreach (var ts in controls.OfType<ToolStrip>().Concat(controls.Select(c => c.ContextMenuStrip).Where(m => m != null)))
                 foreach (var item in Items(ts.Items))
                     if (string.Equals(item.Name, name, StringComparison.OrdinalIgnoreCase) || string.Equals(Clean(item.Text), name, StringComparison.OrdinalIgnoreCase)) return item;
             return controls.FirstOrDefault(c => (c is ButtonBase || c is TabPage || c is Label) && string.Equals(Clean(c.Text), name, StringComparison.OrdinalIgnoreCase));
@@ -223,6 +224,15 @@ namespace StandIn
                     int row = int.Parse(a[0], CultureInfo.InvariantCulture);
                     int col = int.TryParse(a[1], out var ci) ? ci : grid.Columns[a[1]].Index;
                     while (grid.AllowUserToAddRows && row >= grid.Rows.Count - 1 && grid.DataSource == null) grid.Rows.Add();
+                    // A bound grid gets new items from its list, as typing into its new row does.
+                    // (Mono's grid mishandles a list growing under its new row: that row is hidden meanwhile.)
+                    if (grid.DataSource is System.ComponentModel.IBindingList list && list.AllowNew && row >= list.Count)
+                    {
+                        bool newRow = grid.AllowUserToAddRows;
+                        grid.AllowUserToAddRows = false;
+                        while (row >= list.Count) list.AddNew();
+                        grid.AllowUserToAddRows = newRow;
+                    }
                     // As a user types: the text becomes the cell's value type, then the edit ends (CellEndEdit).
                     var cell = grid.Rows[row].Cells[col];
                     var bound = grid.Rows[row].DataBoundItem == null || string.IsNullOrEmpty(grid.Columns[col].DataPropertyName) ? null
