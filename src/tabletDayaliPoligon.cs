@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Autodesk.AutoCAD.DatabaseServices;
-using Autodesk.AutoCAD.DatabaseServices.Filters;
 using Autodesk.Civil;
 using Autodesk.Civil.ApplicationServices;
 using Autodesk.AutoCAD.ApplicationServices;
