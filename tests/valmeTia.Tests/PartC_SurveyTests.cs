@@ -14,7 +14,6 @@ using _valmeTia.RasatModulu.AgDengeleme.UI;
 using _valmeTia.RasatModulu.Models;
 using _valmeTia.RasatModulu.UI;
 using Xunit;
-using Xunit.Abstractions;
 using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace valmeTia.Tests
@@ -22,8 +21,6 @@ namespace valmeTia.Tests
     [Collection("host")]
     public class PartC_SurveyTests
     {
-        private readonly ITestOutputHelper _out;
-        public PartC_SurveyTests(ITestOutputHelper output) { _out = output; }
 
         // A 4-point network (X north, Y east); A and B are known, C and D are found by the adjustment.
         private static readonly Dictionary<string, double[]> Truth = new Dictionary<string, double[]>
@@ -112,6 +109,65 @@ namespace valmeTia.Tests
             Assert.Single(db.Summaries, x => x.DN == "A" && x.BN == "B" && x.OrtalamaYA == 0);
 
             Assert.NotEmpty(hub.ImportFile(Path.Combine(NewFolder(), "none.yde"), "Test").Errors);
+        }
+
+        [Fact]
+        public void HubImportsThroughItsButtonIgnoresAReadingOpensTheAdjustmentAndSaves()
+        {
+            var db = new RasatDatabase();
+            var repository = new _valmeTia.RasatModulu.Storage.HybridRasatRepository(new _valmeTia.RasatModulu.Storage.RasatStorageSettings { UseSqliteCache = false });
+            var hub = new RasatYonetimForm(db, repository);
+            StandIn.FormDriver.ShowModeless(hub);
+            string output = HostSession.Type("set txtSiteName Saha", "click Dosya İçe Aktar", "set ComboBox#1 " + WriteNetworkYde(NewFolder()), "click Open", "OK",
+                "select cmbViewMode 1", "select dgvMeasurements 1", "click Yoksay / Geri Al", "rows dgvMeasurements");
+            Assert.Contains("| A | C | (340.9668) | (500.0020) |", output);
+            Assert.Contains("Ag 06.04.26.yde: 4 set, 4 periyot, 12 yeni ölçü", output);
+            Assert.Equal("Saha", db.Sets[0].SiteName);
+            // The import keeps each row's note in an override; the button sets Ignore on the chosen reading's YA and YM.
+            RasatOverride ignored = db.Overrides.Single(x => x.ValueKind == RasatValueKind.YA && x.Ignore);
+            Assert.Single(db.Overrides, x => x.ValueKind == RasatValueKind.YM && x.Ignore);
+            Assert.Equal(1, db.Summaries.Single(x => x.SetId == ignored.SetId && x.PointId == ignored.PointId).IgnoreYA);
+
+            output = HostSession.Type("click Ağ Dengeleme", "close", "click Kaydet", "close");
+            Assert.Contains("AgDengelemeFormu", output);
+            Assert.Equal(4, new _valmeTia.RasatModulu.Storage.HybridRasatRepository(new _valmeTia.RasatModulu.Storage.RasatStorageSettings { UseSqliteCache = false }).Load().Sets.Count);
+        }
+
+        [Fact]
+        public void ControlPointEditorAddsFixedPointsToTheDrawingAndSavesTheList()
+        {
+            RasatDatabase db = NetworkDatabase();
+            foreach (ObjectId id in CivilApplication.ActiveDocument.CogoPoints.Cast<ObjectId>().ToList()) id.GetObject(OpenMode.ForWrite).Erase();
+            var form = new AgDengelemeFormu(db, db.Sets[0].Id);
+            StandIn.FormDriver.ShowModeless(form);
+            string output = HostSession.Type("click Sabit-Yaklaşık Noktalar", "click Sabit Noktaları Çizime Ekle", "OK", "click Kaydet", "close");
+            Assert.Contains("Çizime eklenen COGO noktası: 2", output);
+            var points = CivilApplication.ActiveDocument.CogoPoints.Cast<ObjectId>().Select(id => (CogoPoint)id.GetObject(OpenMode.ForRead)).ToList();
+            CogoPoint b = points.Single(p => p.RawDescription == "B");
+            Assert.Equal(new Point3d(1500, 1000, 0), b.Location);
+            var styles = CivilApplication.ActiveDocument.Styles.LabelStyles.PointLabelStyles.LabelStyles;
+            Assert.Equal(styles["1E1_Nokta_Adı"], b.LabelStyleId);
+            var stored = new _valmeTia.RasatModulu.Storage.HybridRasatRepository(new _valmeTia.RasatModulu.Storage.RasatStorageSettings { UseSqliteCache = false }).Load();
+            Assert.Equal(new[] { "A", "B" }, stored.ControlPoints.Select(x => x.Name).OrderBy(x => x).ToArray());
+
+            // A second run finds both points in place and adds nothing.
+            RasatCogoPointAddResultCheck(db);
+        }
+
+        private static void RasatCogoPointAddResultCheck(RasatDatabase db)
+        {
+            var inputs = db.ControlPoints.Select(x => new _valmeTia.RasatModulu.Services.RasatCogoPointInput { Name = x.Name, RawDescription = x.Name, X = x.X, Y = x.Y }).ToList();
+            inputs.Add(new _valmeTia.RasatModulu.Services.RasatCogoPointInput { Name = "A", RawDescription = "A", X = 1000.5, Y = 1000 });
+            var result = new _valmeTia.RasatModulu.Services.RasatCogoPointService().AddOrUpdate(inputs, new _valmeTia.RasatModulu.Services.RasatCogoPointAddOptions());
+            Assert.Equal(0, result.AddedCount);
+            Assert.Equal(2, result.ExistingCount);
+            Assert.Equal(1, result.DuplicateInputCount);
+            inputs.RemoveAt(2);
+            inputs[0].X += 0.5;
+            result = new _valmeTia.RasatModulu.Services.RasatCogoPointService().AddOrUpdate(inputs, new _valmeTia.RasatModulu.Services.RasatCogoPointAddOptions());
+            Assert.Equal(1, result.ConflictCount);
+            result = new _valmeTia.RasatModulu.Services.RasatCogoPointService().AddOrUpdate(inputs, new _valmeTia.RasatModulu.Services.RasatCogoPointAddOptions { UpdateExistingCoordinates = true });
+            Assert.Equal(1, result.UpdatedCount);
         }
 
         [Fact]
@@ -267,7 +323,11 @@ namespace valmeTia.Tests
             var repository = new _valmeTia.RasatModulu.Storage.HybridRasatRepository(new _valmeTia.RasatModulu.Storage.RasatStorageSettings { UseSqliteCache = false });
             var form = new _valmeTia.RasatModulu.TrigNivelman.TrigonometrikNivelmanForm(db, a.Id, repository);
             StandIn.FormDriver.ShowModeless(form);
-            string output = HostSession.Type("click Data Import", "click Kotları Kaydet", "OK", "check Bitiş sabit kot bağlantısı", "click Data Import", "click Kotları Kaydet", "OK", "close");
+            string csv = Path.Combine(NewFolder(), "trig.csv");
+            Directory.CreateDirectory(Path.GetDirectoryName(csv));
+            string output = HostSession.Type("click Data Import", "click Kotları Kaydet", "OK", "check Bitiş sabit kot bağlantısı", "click Data Import", "click Kotları Kaydet", "OK",
+                "click CSV Export", "set ComboBox#1 " + csv, "click Save", "OK", "close");
+            Assert.Contains("P1", File.ReadAllText(csv));
             Assert.Contains("Hesaplanan kot: 2", output);
             RasatTrigNivelmanElevation p1 = db.TrigNivelmanElevations.Single(x => x.PointName == "P1");
             Assert.Equal(102.500, p1.CalculatedElevation.Value, 3);
