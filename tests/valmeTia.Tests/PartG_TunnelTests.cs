@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Windows.Forms;
 using _valmeTia;
@@ -64,6 +67,67 @@ namespace valmeTia.Tests
                 var grid = (DataGridView)form.Controls.Find("dataGridView2", true)[0];
                 var rows = grid.Rows.Cast<DataGridViewRow>().Where(r => !r.IsNewRow).Select(r => string.Join("|", r.Cells.Cast<DataGridViewCell>().Select(x => x.Value))).ToList();
                 Assert.Equal(new[] { "1000|1100|TBM_A", "1100|1250|NATM_B" }, rows);
+            }
+            finally { form.Close(); }
+        }
+    
+        private static List<double> Field(TunelTuru form, string name)
+            => (List<double>)typeof(TunelTuru).GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(form);
+
+        [Fact]
+        public void SurveyedRingsAreComparedWithTheTypeSectionDrawnRecordedAndAnalysed()
+        {
+            var inv = CultureInfo.InvariantCulture;
+            string a = HostSession.Type("ALIGNMENT", "TUN-A", "1000", "20000,20000", "20100,20000", "");
+            a = System.Text.RegularExpressions.Regex.Match(a, @"Alignment handle=(\w+)").Groups[1].Value;
+            HostSession.Type("PROFILE", a, "TUN-P", "1000,100", "1100,100", "");
+            string circle = System.Text.RegularExpressions.Regex.Match(HostSession.Type("CIRCLE", "25000,25000", "3"), @"handle=(\w+)").Groups[1].Value;
+            // Two surveyed rings (8 points, R = 3.05) on the tunnel axis (the profile) at 1010 and 1020.
+            var lines = new List<string> { "COGOPOINT" };
+            foreach (int st in new[] { 10, 20 })
+                for (int k = 0; k < 8; k++)
+                {
+                    double th = (15 + k * 45) * Math.PI / 180;
+                    lines.Add((20000 + st + 0.01 * k).ToString(inv) + "," + (20000 - 3.05 * Math.Cos(th)).ToString(inv) + "," + (100 + 3.05 * Math.Sin(th)).ToString(inv));
+                    lines.Add("R" + k);
+                }
+            lines.Add("");
+            HostSession.Type(lines.ToArray());
+            var form = new TunelTuru();
+            Autodesk.AutoCAD.ApplicationServices.Application.ShowModelessDialog(null, form, false);
+            try
+            {
+                HostSession.Type("set textBox20 TBM_S", "click button23", circle, "25000,25000", "", "OK");
+                var lb1 = (ListBox)form.Controls.Find("listBox1", true)[0];
+                int ai = lb1.Items.Cast<object>().ToList().FindIndex(x => x.ToString() == "TUN-A");
+                string output = HostSession.Type("select listBox1 " + ai, "click listBox1", "select listBox2 0", "click listBox2",
+                    "cell dataGridView2 0 0 1000", "cell dataGridView2 0 1 1100", "cell dataGridView2 0 2 TBM_S",
+                    "click button2", "30000,30000", "", "");
+                Assert.Contains("2 kesit, ", output);
+                Assert.Equal(new[] { 1010.035, 1020.035 }, Field(form, "ortKMs").Select(x => Math.Round(x, 3)));
+                // Actual: the 8-point ring polygon; design: the 3 m circle; the in/out regions close the balance.
+                double act = 8 / 2.0 * 3.05 * 3.05 * Math.Sin(Math.PI / 4);
+                Assert.All(Field(form, "actA"), x => Assert.Equal(act, x, 3));
+                Assert.All(Field(form, "desA"), x => Assert.Equal(Math.PI * 9, x, 1));
+                for (int i = 0; i < 2; i++)
+                {
+                    Assert.True(Field(form, "outA")[i] > 0 && Field(form, "inA")[i] > 0);
+                    Assert.Equal(Field(form, "desA")[i], Field(form, "actA")[i] - Field(form, "outA")[i] + Field(form, "inA")[i], 2);
+                }
+
+                // The geometry analysis fits the ring to each drawn survey outline.
+                var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+                var result = TunelKesitGeometriAnalizi.AnalyzeLatest(doc, doc.Editor);
+                Assert.True(result.Success, result.Error);
+                Assert.Equal(2, result.TbmSections);
+                var run = TunelKesitCizimKaydi.LoadLatest(doc.Database);
+                Assert.All(run.Sections, s =>
+                {
+                    Assert.Equal(3.05, s.FitRadius, 6);
+                    Assert.Equal(0.0, s.CenterOffsetX, 3);
+                    Assert.Equal(0.0, s.CenterOffsetY, 3);
+                    Assert.Equal(6.0, s.ProjectDiameter, 3);
+                });
             }
             finally { form.Close(); }
         }
