@@ -100,6 +100,8 @@ namespace valmeTia.Tests
                 HostSession.Type("set textBox20 TBM_S", "click button23", circle, "25000,25000", "", "OK");
                 var lb1 = (ListBox)form.Controls.Find("listBox1", true)[0];
                 int ai = lb1.Items.Cast<object>().ToList().FindIndex(x => x.ToString() == "TUN-A");
+                // The drawing may hold another tunnel table from earlier runs: start from an empty one.
+                ((DataGridView)form.Controls.Find("dataGridView2", true)[0]).Rows.Clear();
                 string output = HostSession.Type("select listBox1 " + ai, "click listBox1", "select listBox2 0", "click listBox2",
                     "cell dataGridView2 0 0 1000", "cell dataGridView2 0 1 1100", "cell dataGridView2 0 2 TBM_S",
                     "click button2", "30000,30000", "", "");
