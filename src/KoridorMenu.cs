@@ -13,7 +13,8 @@ namespace _valmeTia
     /// <summary>
     /// The corridor tools menu (ribbon "Koridor Araçları"): batch profile views of the drawing's alignments,
     /// through button14 the infrastructure tools, the Leica LandXML export (corridor or KTB+KSP, and an alignment
-    /// alone) and the junction chain: missing fillet targets, extended junction curves, fillet alignments.
+    /// alone) and the junction chain: missing fillet targets, extended junction curves, fillet alignments, their
+    /// profiles from the road corridors' surfaces and the road regions split at the fillets.
     /// </summary>
     public class KoridorMenu : Form
     {
@@ -22,7 +23,7 @@ namespace _valmeTia
             Text = "Koridor Araçları";
             FormBorderStyle = FormBorderStyle.FixedToolWindow;
             StartPosition = FormStartPosition.CenterScreen;
-            ClientSize = new Size(280, 292);
+            ClientSize = new Size(280, 372);
             var toplu = new Button { Name = "btnTopluProfil", Text = "Toplu Profil Görünüşü", Location = new Point(10, 10), Size = new Size(260, 32) };
             toplu.Click += (s, e) => TopluProfilGorunusu();
             var altyapi = new Button { Name = "button14", Text = "Altyapı Araçları", Location = new Point(10, 50), Size = new Size(260, 32) };
@@ -34,6 +35,8 @@ namespace _valmeTia
             AddButton("btnKavsakFillet", "Eksik Kavşak Fillet Hedefleri", 170, EksikKavsakFillet);
             AddButton("btnKavsakUzat", "Kavşak Dönüşlerini Uzat", 210, () => Rapor(new IntersectionTargetPolylineService(Belge).CreateFromUserSelection(new IntersectionTargetOptions()).BuildMessage()));
             AddButton("btnFilletGuzergah", "Hedeflerden Fillet Güzergahı", 250, () => Rapor(new FilletAlignmentService(Belge, Autodesk.Civil.ApplicationServices.CivilApplication.ActiveDocument).CreateFromUserSelection(new FilletAlignmentOptions()).BuildMessage()));
+            AddButton("btnFilletProfil", "Fillet Profilleri", 290, FilletProfilleri);
+            AddButton("btnYolBolge", "Yol Bölgelerini Böl", 330, () => Rapor(new FilletRoadRegionBoundaryService(Belge, Autodesk.Civil.ApplicationServices.CivilApplication.ActiveDocument).CreateRegionBoundaries(null, 0.01).BuildMessage(false)));
         }
 
         private static Autodesk.AutoCAD.ApplicationServices.Document Belge => Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
@@ -55,6 +58,14 @@ namespace _valmeTia
                 if (Autodesk.AutoCAD.ApplicationServices.Application.ShowModalDialog(dialog) != DialogResult.OK) return;
                 Rapor(new AutomaticIntersectionFilletService(Belge).CreateFromUserSelection(dialog.Options).BuildMessage());
             }
+        }
+
+        /// <summary>Profiles of all fillet alignments from the road corridors' surfaces, in the drawing's first profile style and label set.</summary>
+        private void FilletProfilleri()
+        {
+            var civil = Autodesk.Civil.ApplicationServices.CivilApplication.ActiveDocument;
+            var options = new FilletLinearProfileOptions { ProfileStyleId = civil.Styles.ProfileStyles[0], ProfileLabelSetId = civil.Styles.LabelSetStyles.ProfileLabelSetStyles[0] };
+            Rapor(new FilletLinearProfileService(Belge, civil).CreateOrUpdateProfiles(null, options).BuildMessage(false));
         }
 
         /// <summary>An alignment's horizontal geometry alone as LandXML 1.0 (CorridorLeicaLandXmlExporter.ExportAlignmentOnly).</summary>

@@ -67,7 +67,8 @@ namespace StandIn
 
         /// <summary>
         /// CORRIDOR: a name, the baseline's alignment and profile, the assembly (handles), then the region's start and
-        /// end stations (Enter: the alignment's). Makes one baseline and one region and rebuilds; prints the handle.
+        /// end stations (Enter: the alignment's). Makes one baseline, one region and a corridor surface `NAME - Top` of
+        /// all its points, and rebuilds; prints the handle.
         /// </summary>
         [CommandMethod("CORRIDOR")]
         public static void CorridorFromBaseline()
@@ -84,7 +85,12 @@ namespace StandIn
             if (asm.Status != PromptStatus.OK) return;
             using (var tr = doc.Database.TransactionManager.StartTransaction())
             {
-                var alignment = (Alignment)tr.GetObject(al.ObjectId, OpenMode.ForRead);
+                var alignment = tr.GetObject(al.ObjectId, OpenMode.ForRead) as Alignment;
+                if (alignment == null || !(tr.GetObject(pr.ObjectId, OpenMode.ForRead) is Profile) || !(tr.GetObject(asm.ObjectId, OpenMode.ForRead) is Assembly))
+                {
+                    Host.Print("\nAn alignment, a profile and an assembly are needed.");
+                    return;
+                }
                 var start = ed.GetDouble(new PromptDoubleOptions("Region start station:") { AllowNone = true });
                 if (start.Status == PromptStatus.Cancel) return;
                 var end = ed.GetDouble(new PromptDoubleOptions("Region end station:") { AllowNone = true });
@@ -96,6 +102,8 @@ namespace StandIn
                 baseline.BaselineRegions.Add("Region (1)", asm.ObjectId,
                     start.Status == PromptStatus.OK ? start.Value : alignment.StartingStation,
                     end.Status == PromptStatus.OK ? end.Value : alignment.EndingStation);
+                var surfaceId = TinSurface.Create(doc.Database, name.StringResult + " - Top");
+                corridor.CorridorSurfaces.Add(new CorridorSurface { Name = name.StringResult + " - Top", SurfaceId = surfaceId });
                 corridor.Rebuild();
                 tr.Commit();
                 Host.Print("\nCorridor handle=" + id.Handle + " stations=" + baseline.SortedStations().Length);

@@ -1,7 +1,10 @@
 // Stand-in for Civil 3D's Corridor. Civil's corridor modeller is not rebuilt: a corridor keeps its baselines,
-// regions and their targets, and Rebuild places each region's assembly links at the region's stations.
+// regions and their targets, and Rebuild places each region's assembly links at the region's stations; its
+// corridor surfaces are TIN surfaces of all the applied points.
 using System.Collections.Generic;
 using System.Linq;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
 
 namespace Autodesk.Civil.DatabaseServices
 {
@@ -16,6 +19,31 @@ namespace Autodesk.Civil.DatabaseServices
             {
                 foreach (BaselineRegion region in baseline.BaselineRegions) region.Rebuild();
                 baseline.NeedsProcessing = false;
+            }
+            foreach (CorridorSurface surface in CorridorSurfaces)
+            {
+                if (!(surface.SurfaceId.GetObject(OpenMode.ForWrite) is TinSurface tin)) continue;
+                while (tin.Operations.Count > 0) tin.Operations.RemoveAt(tin.Operations.Count - 1);
+                tin.AddVertices(new Point3dCollection(PlanPoints().ToArray()));
+            }
+        }
+
+        /// <summary>The applied assemblies' points in plan, at the baseline profile's elevation plus their own.</summary>
+        private IEnumerable<Point3d> PlanPoints()
+        {
+            foreach (Baseline baseline in Baselines)
+            {
+                var alignment = (Alignment)baseline.AlignmentId.GetObject(OpenMode.ForRead);
+                var profile = (Profile)baseline.ProfileId.GetObject(OpenMode.ForRead);
+                foreach (BaselineRegion region in baseline.BaselineRegions)
+                    foreach (AppliedAssembly applied in region.AppliedAssemblies)
+                        foreach (CalculatedPoint point in applied.Points)
+                        {
+                            var soe = point.StationOffsetElevationToBaseline;
+                            double x = 0, y = 0;
+                            alignment.PointLocation(soe.X, soe.Y, ref x, ref y);
+                            yield return new Point3d(x, y, profile.ElevationAt(soe.X) + soe.Z);
+                        }
             }
         }
 
