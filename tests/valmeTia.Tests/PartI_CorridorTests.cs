@@ -151,6 +151,37 @@ namespace valmeTia.Tests
         }
 
         [Fact]
+        public void FilletProfilesFollowTheRoadSurfacesAndRoadRegionsSplitAtTheFillets()
+        {
+            // Road A eastwards (+2 %), road B northwards (level 101), both 2 × 5 m lanes falling 10 cm to the edges.
+            string a = Handle(HostSession.Type("ALIGNMENT", "Yol A5", "0", "4950,0", "5050,0", ""), "Alignment");
+            string b = Handle(HostSession.Type("ALIGNMENT", "Yol B5", "0", "5000,-50", "5000,50", ""), "Alignment");
+            string pa = Handle(HostSession.Type("PROFILE", a, "PA", "0,100", "100,102", ""), "Profile");
+            string pb = Handle(HostSession.Type("PROFILE", b, "PB", "0,101", "100,101", ""), "Profile");
+            string asm = Handle(HostSession.Type("ASSEMBLY", "Tip5", "LaneR Top 0,0=Crown 5,-0.1=ETW", "LaneL Top 0,0=Crown -5,-0.1=ETW", ""), "Assembly");
+            string ca = Handle(HostSession.Type("CORRIDOR", "Koridor A5", a, pa, asm, "", ""), "Corridor");
+            HostSession.Type("CORRIDOR", "Koridor B5", b, pb, asm, "", "");
+            string[] edges = DrawJunction(5000);
+            HostSession.Type("1E1_KORIDOR_ARACLARI", "click btnKavsakFillet", "click Tamam", string.Join(" ", edges), "OK", "close");
+            var targets = Targets(4900, 5100);
+            HostSession.Type("1E1_KORIDOR_ARACLARI", "click btnFilletGuzergah", string.Join(" ", targets.Select(t => t.Handle.ToString())), "OK", "close");
+
+            var ne = targets.Single(t => t.GetPoint2dAt(1).X > 5000 && t.GetPoint2dAt(1).Y > 0);
+            string profiles = HostSession.Type("1E1_KORIDOR_ARACLARI", "click btnFilletProfil", "OK", "close");
+            // North-east: from road B's edge at station 65 (101 - 0.1) to road A's edge at station 65 (101.3 - 0.1).
+            Assert.Contains("KVS_FILLET_" + ne.Handle + " → KVS_FILLET_PROFIL_" + ne.Handle + " | Koridor B5/Koridor B5 - Top (100.900) → Koridor A5/Koridor A5 - Top (101.200)", profiles);
+            var fillet = (Alignment)CivilApplication.ActiveDocument.GetAlignmentIds().Cast<ObjectId>().Select(id => id.GetObject(OpenMode.ForRead)).Single(x => ((Alignment)x).Name == "KVS_FILLET_" + ne.Handle);
+            var profile = (Profile)fillet.GetProfileIds()[0].GetObject(OpenMode.ForRead);
+            Assert.Equal(100.9, profile.ElevationAt(fillet.StartingStation), 6);
+            Assert.Equal(101.2, profile.ElevationAt(fillet.EndingStation), 6);
+
+            string regions = HostSession.Type("1E1_KORIDOR_ARACLARI", "click btnYolBolge", "OK", "close");
+            Assert.Contains("Oluşturulan yeni region sınırı: 4", regions);
+            var corridor = (Corridor)Id(ca).GetObject(OpenMode.ForRead);
+            Assert.Equal(new[] { 0.0, 37, 63 }, corridor.Baselines[0].BaselineRegions.Select(r => Math.Round(r.StartStation, 3)));
+        }
+
+        [Fact]
         public void WideCornerRadiusShrinksToFitOnlyWhenAllowed()
         {
             // A 120° corner (wide: R 15, tangent 8.66 m) whose second road's edges are only 5 m long.
