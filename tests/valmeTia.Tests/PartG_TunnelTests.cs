@@ -92,7 +92,8 @@ namespace valmeTia.Tests
                     lines.Add("R" + k);
                 }
             lines.Add("");
-            HostSession.Type(lines.ToArray());
+            string points = string.Join(" ", System.Text.RegularExpressions.Regex.Matches(HostSession.Type(lines.ToArray()), @"CogoPoint \d+ handle=(\w+)")
+                .Cast<System.Text.RegularExpressions.Match>().Select(m => m.Groups[1].Value));
             var form = new TunelTuru();
             Autodesk.AutoCAD.ApplicationServices.Application.ShowModelessDialog(null, form, false);
             try
@@ -104,7 +105,7 @@ namespace valmeTia.Tests
                 ((DataGridView)form.Controls.Find("dataGridView2", true)[0]).Rows.Clear();
                 string output = HostSession.Type("select listBox1 " + ai, "click listBox1", "select listBox2 0", "click listBox2",
                     "cell dataGridView2 0 0 1000", "cell dataGridView2 0 1 1100", "cell dataGridView2 0 2 TBM_S",
-                    "click button2", "30000,30000", "", "");
+                    "click button1", points, "30000,30000", "", "");
                 Assert.Contains("2 kesit, ", output);
                 Assert.Equal(new[] { 1010.035, 1020.035 }, Field(form, "ortKMs").Select(x => Math.Round(x, 3)));
                 // Actual: the 8-point ring polygon; design: the 3 m circle; the in/out regions close the balance.
