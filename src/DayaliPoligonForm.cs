@@ -13,14 +13,15 @@ namespace _valmeTia
     /// (station name, angle in grads, angle correction, distance) are typed into the grid; the
     /// start and end bearings and coordinates close it. "Kontrol Et ve Koordinatları Hesapla"
     /// runs TraverseEngine.ComputeAll and shows bearings, deltas, corrections and coordinates with
-    /// the engine's closure report. Y is the easting (the engine's X), X the northing.
+    /// the engine's closure report. Y is the easting (the engine's X), X the northing. Given the known
+    /// points behind the start and beyond the end, the start and end bearings are their semts (SemtAngle).
     /// </summary>
     public sealed class DayaliPoligonForm : Form
     {
         private readonly TraverseEngine _engine = new TraverseEngine();
         private readonly BindingList<TraversePoint> _points;
         private DataGridView dgvPoints;
-        private TextBox txtStartBearing, txtEndBearing, txtStartY, txtStartX, txtEndY, txtEndX, txtReport;
+        private TextBox txtStartBearing, txtEndBearing, txtStartY, txtStartX, txtEndY, txtEndX, txtBackY, txtBackX, txtForeY, txtForeX, txtReport;
 
         public DayaliPoligonForm()
         {
@@ -31,13 +32,17 @@ namespace _valmeTia
             Size = new Size(1150, 620);
             _points = new BindingList<TraversePoint>(_engine.Points) { AllowNew = true };
 
-            var top = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 64, Padding = new Padding(6) };
+            var top = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 110, Padding = new Padding(6) };
+            txtBackY = AddField(top, "txtBackY", "Geri Nokta " + texts[3]);
+            txtBackX = AddField(top, "txtBackX", "Geri Nokta " + texts[4]);
             txtStartBearing = AddField(top, "txtStartBearing", "Başlangıç Semti (grad)");
             txtStartY = AddField(top, "txtStartY", "Başlangıç " + texts[3]);
             txtStartX = AddField(top, "txtStartX", "Başlangıç " + texts[4]);
             txtEndBearing = AddField(top, "txtEndBearing", "Bitiş Semti (grad)");
             txtEndY = AddField(top, "txtEndY", "Bitiş " + texts[3]);
             txtEndX = AddField(top, "txtEndX", "Bitiş " + texts[4]);
+            txtForeY = AddField(top, "txtForeY", "İleri Nokta " + texts[3]);
+            txtForeX = AddField(top, "txtForeX", "İleri Nokta " + texts[4]);
             var btnCompute = new Button { Name = "btnCompute", Text = texts[1], AutoSize = true, Height = 28 };
             btnCompute.Click += delegate { Compute(); };
             top.Controls.Add(btnCompute);
@@ -96,6 +101,12 @@ namespace _valmeTia
             try
             {
                 dgvPoints.EndEdit();
+                // With the known points behind the start and beyond the end, the bearings come from their coordinates.
+                var semt = new SemtAngle();
+                if (txtBackY.Text.Trim().Length > 0 && txtBackX.Text.Trim().Length > 0)
+                    txtStartBearing.Text = semt.semtAngle(Read(txtBackX), Read(txtBackY), Read(txtStartX), Read(txtStartY)).ToString("0.######", CultureInfo.InvariantCulture);
+                if (txtForeY.Text.Trim().Length > 0 && txtForeX.Text.Trim().Length > 0)
+                    txtEndBearing.Text = semt.semtAngle(Read(txtEndX), Read(txtEndY), Read(txtForeX), Read(txtForeY)).ToString("0.######", CultureInfo.InvariantCulture);
                 _engine.StartBearing = Read(txtStartBearing);
                 _engine.EndBearing = Read(txtEndBearing);
                 _engine.ComputeAll(Read(txtStartY), Read(txtStartX), Read(txtEndY), Read(txtEndX));

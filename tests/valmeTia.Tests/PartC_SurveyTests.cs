@@ -171,6 +171,29 @@ namespace valmeTia.Tests
         }
 
         [Fact]
+        public void BothFacesOfARoundAreReducedToOneDirectionPerTarget()
+        {
+            string folder = NewFolder();
+            Directory.CreateDirectory(folder);
+            string path = Path.Combine(folder, "Set 08.04.26.yde");
+            // One ABBA round: T1 and T2 in face I, then T2 and T1 in face II (Hz + 200, zenith 400 - z).
+            File.WriteAllLines(path, new[] {
+                "S 0 0 0 1.500",
+                "T1 10.0000 99.0000 120.000 1.600",
+                "T2 110.0010 101.0000 80.002 1.600",
+                "T2 310.0006 299.0000 80.004 1.600",
+                "T1 210.0002 301.0000 120.002 1.600" });
+            var db = new RasatDatabase();
+            RasatImportResult import = new RasatYonetimForm(db, null).ImportFile(path, "");
+            Assert.Empty(import.Errors);
+            Assert.Equal(2, db.Measurements.Count);
+            RasatSummary t2 = db.Summaries.Single(x => x.BN == "T2");
+            Assert.Equal(100.0007, t2.OrtalamaYA.Value, 4);
+            Assert.Equal("T1", t2.SN);
+            Assert.Equal(80.003 * Math.Sin(101.0 * Math.PI / 200), t2.OrtalamaYM.Value, 3);
+        }
+
+        [Fact]
         public void AdjustmentFormAdjustsTheImportedNetworkToTheTrueCoordinates()
         {
             RasatDatabase db = NetworkDatabase();
@@ -496,16 +519,21 @@ namespace valmeTia.Tests
             StandIn.FormDriver.ShowModeless(form);
             // Start bearing 50 g at (1000, 1000); legs of 100 m turning to 50, 100 and 150 g; the second
             // leg is measured 2 cm long, so the traverse misses the end point by 2 cm in Y (east).
-            HostSession.Type("set txtStartBearing 50", "set txtStartY 1000", "set txtStartX 1000", "set txtEndBearing 150",
-                "set txtEndY 1241.42136", "set txtEndX 1000",
+            // The bearings come from the known points behind the start (A) and beyond the end (D).
+            double r = 100 / Math.Sqrt(2);
+            HostSession.Type("set txtBackY " + (1000 - r).ToString(CultureInfo.InvariantCulture), "set txtBackX " + (1000 - r).ToString(CultureInfo.InvariantCulture),
+                "set txtStartY 1000", "set txtStartX 1000", "set txtEndY 1241.42136", "set txtEndX 1000",
+                "set txtForeY " + (1241.42136 + r).ToString(CultureInfo.InvariantCulture), "set txtForeX " + (1000 - r).ToString(CultureInfo.InvariantCulture),
                 "cell dgvPoints 0 Name B", "cell dgvPoints 0 Angle 200", "cell dgvPoints 0 Distance 100",
                 "cell dgvPoints 1 Name P1", "cell dgvPoints 1 Angle 250", "cell dgvPoints 1 Distance 100.02",
                 "cell dgvPoints 2 Name P2", "cell dgvPoints 2 Angle 250", "cell dgvPoints 2 Distance 100",
                 "click btnCompute");
             TraverseEngine engine = form.Engine;
             Assert.Equal(3, engine.Points.Count);
-            Assert.Equal(0.0, engine.AngleMisclosure, 9);
-            Assert.Equal(new[] { 50.0, 100.0, 150.0 }, engine.Points.Select(p => Math.Round(p.CorrectedBearing, 9)).ToArray());
+            Assert.Equal(50.0, engine.StartBearing, 5);
+            Assert.Equal(150.0, engine.EndBearing, 5);
+            Assert.Equal(0.0, Math.Min(engine.AngleMisclosure, 400 - engine.AngleMisclosure), 5);
+            Assert.Equal(new[] { 50.0, 100.0, 150.0 }, engine.Points.Select(p => Math.Round(p.CorrectedBearing, 5)).ToArray());
             TraversePoint last = engine.Points[2];
             Assert.Equal(1241.42136, last.X, 5);
             Assert.Equal(1000.0, last.Y, 5);
