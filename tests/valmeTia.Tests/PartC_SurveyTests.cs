@@ -194,6 +194,36 @@ namespace valmeTia.Tests
         }
 
         [Fact]
+        public void TrimbleRoundsReportIsImportedWithItsStationSetup()
+        {
+            string folder = NewFolder();
+            Directory.CreateDirectory(folder);
+            string path = Path.Combine(folder, "Rapor 09.04.26.htm");
+            File.WriteAllText(path, "<html><body><p>Trimble ISO Rounds Report</p>" +
+                "<p><font size=\"3\"><b>Instrument Station</b></font></p>" +
+                "<table><tr><th>Station</th><td>S1</td></tr><tr><th>Instrument Height</th><td>1.550 m</td></tr></table>" +
+                "<p><b>4. Averaged Data Sets</b></p><table>" +
+                "<tr><th>Point Name</th><th>Code</th><th>HA</th><th>VA</th><th>SD</th></tr>" +
+                "<tr><td>T1</td><td></td><td>0.0000</td><td>99.5000</td><td>150.000</td></tr>" +
+                "<tr><td>T2</td><td></td><td>123.4567</td><td>100.5000</td><td>200.000</td></tr>" +
+                "</table></body></html>");
+            var db = new RasatDatabase();
+            RasatImportResult import = new RasatYonetimForm(db, null).ImportFile(path, "Saha");
+            Assert.Empty(import.Errors);
+            Assert.Equal("S1", db.Sets.Single().Name);
+            Assert.Equal(new DateTime(2026, 4, 9), db.Periods.Single().Date);
+            RasatSummary t2 = db.Summaries.Single(x => x.BN == "T2");
+            Assert.Equal(123.4567, t2.OrtalamaYA.Value, 4);
+            Assert.Equal(Math.Round(200.0 * Math.Sin(100.5 * Math.PI / 200), 3), t2.OrtalamaYM.Value, 3);
+            RasatImportAudit audit = db.ImportAudits.Single();
+            Assert.Equal("Trimble HTML", audit.FormatName);
+            Assert.Equal(1.55, audit.TrimbleStationSetups.Single().InstrumentHeight.Value, 6);
+            // The audit carries the zenith angles on to the trigonometric levelling.
+            var sessions = new _valmeTia.RasatModulu.TrigNivelman.RasatVerticalSessionSummaryService().BuildSessionSummaries(db, new[] { audit.SetId }, null);
+            Assert.Equal(100.5, sessions.Single(x => x.ToPoint == "T2").MeanZenithAngleGon.Value, 6);
+        }
+
+        [Fact]
         public void AdjustmentFormAdjustsTheImportedNetworkToTheTrueCoordinates()
         {
             RasatDatabase db = NetworkDatabase();
