@@ -224,6 +224,35 @@ namespace valmeTia.Tests
         }
 
         [Fact]
+        public void TrimbleJobXmlRoundIsReducedFromItsTwoFaces()
+        {
+            string folder = NewFolder();
+            Directory.CreateDirectory(folder);
+            string path = Path.Combine(folder, "is.jxl");
+            // Circle readings are in degrees; face II is 180° round and the zenith 360° - z.
+            Func<string, string, string, string, string> point = (name, hz, v, face) =>
+                "<PointRecord ID=\"" + name + face + "\"><Name>" + name + "</Name><StationID>s1</StationID><Circle><HorizontalCircle>" + hz +
+                "</HorizontalCircle><VerticalCircle>" + v + "</VerticalCircle><EDMDistance>150.0</EDMDistance><Face>" + face + "</Face></Circle></PointRecord>";
+            File.WriteAllText(path, "<?xml version=\"1.0\"?><JOBFile jobName=\"Is\" product=\"Trimble Access\" version=\"6.0\" TimeStamp=\"2026-04-10T09:00:00\"><FieldBook>" +
+                "<StationRecord ID=\"s1\"><StationName>S1</StationName><TheodoliteHeight>1.55</TheodoliteHeight></StationRecord>" +
+                "<StartRoundRecord ID=\"r1\"><Round>1</Round></StartRoundRecord>" +
+                point("T1", "9.0", "89.55", "Face1") + point("T2", "99.0", "89.55", "Face1") +
+                point("T2", "279.0", "270.45", "Face2") + point("T1", "189.0", "270.45", "Face2") +
+                "<EndRoundRecord ID=\"e1\"/></FieldBook></JOBFile>");
+            var db = new RasatDatabase();
+            RasatImportResult import = new RasatYonetimForm(db, null).ImportFile(path, "Saha");
+            Assert.Empty(import.Errors);
+            Assert.Equal(new DateTime(2026, 4, 10), db.Periods.Single().Date);
+            RasatSummary t2 = db.Summaries.Single(x => x.BN == "T2");
+            Assert.Equal(100.0, t2.OrtalamaYA.Value, 4);
+            Assert.Equal(150.0 * Math.Sin(99.5 * Math.PI / 200), t2.OrtalamaYM.Value, 3);
+            RasatImportAuditRow row = db.ImportAudits.Single().Rows.Single(x => x.Target == "T2");
+            Assert.Equal("Trimble JXL", db.ImportAudits.Single().FormatName);
+            Assert.Equal(99.5, double.Parse(row.VAFace1, CultureInfo.InvariantCulture), 4);
+            Assert.Equal(300.5, double.Parse(row.VAFace2, CultureInfo.InvariantCulture), 4);
+        }
+
+        [Fact]
         public void AdjustmentFormAdjustsTheImportedNetworkToTheTrueCoordinates()
         {
             RasatDatabase db = NetworkDatabase();
