@@ -408,7 +408,7 @@ namespace valmeTia.Tests
             string csv = Path.Combine(NewFolder(), "trig.csv");
             Directory.CreateDirectory(Path.GetDirectoryName(csv));
             string output = HostSession.Type("click Data Import", "click Kotları Kaydet", "OK", "check Bitiş sabit kot bağlantısı", "click Data Import", "click Kotları Kaydet", "OK",
-                "click CSV Export", "set ComboBox#1 " + csv, "click Save", "OK", "close");
+                "click CSV Export", "set ComboBox#1 " + csv, "click Save", "OK");
             Assert.Contains("P1", File.ReadAllText(csv));
             Assert.Contains("Hesaplanan kot: 2", output);
             RasatTrigNivelmanElevation p1 = db.TrigNivelmanElevations.Single(x => x.PointName == "P1");
@@ -416,6 +416,9 @@ namespace valmeTia.Tests
             // The 10 mm misclosure at B goes to the legs in proportion to their lengths (100 m and 111.8 m).
             Assert.Equal(RasatTrigNivelmanElevationKind.Adjusted, p1.ElevationKind);
             Assert.Equal(102.500 + 0.010 * 100.0 / 211.803, p1.AdjustedElevation.Value, 4);
+            // Settings: the misclosure split equally between the two legs.
+            HostSession.Type("click Ayarlar", "select ComboBox#0 1", "click Tamam", "click Kotları Kaydet", "OK", "close");
+            Assert.Equal(102.505, db.TrigNivelmanElevations.Single(x => x.PointName == "P1").AdjustedElevation.Value, 4);
             // Saved into the drawing: a new repository reads it back.
             var stored = new _valmeTia.RasatModulu.Storage.HybridRasatRepository(new _valmeTia.RasatModulu.Storage.RasatStorageSettings { UseSqliteCache = false }).Load();
             Assert.Contains(stored.TrigNivelmanElevations, x => x.PointName == "P1");
