@@ -42,7 +42,6 @@ namespace Autodesk.AutoCAD.Runtime
                     case "TinSurface": return "AECC_TIN_SURFACE";
                     case "TinVolumeSurface": return "AECC_TIN_VOLUME_SURFACE";
                     case "CogoPoint": return "AECC_COGO_POINT";
-                    case "Alignment": return "AECC_ALIGNMENT";
                     default: return Type.Name.ToUpperInvariant();
                 }
             }
