@@ -14,7 +14,8 @@ namespace _valmeTia
     /// The corridor tools menu (ribbon "Koridor Araçları"): batch profile views of the drawing's alignments,
     /// through button14 the infrastructure tools, the Leica LandXML export (corridor or KTB+KSP, and an alignment
     /// alone) and the junction chain: missing fillet targets, extended junction curves, fillet alignments, their
-    /// profiles from the road corridors' surfaces and the road regions split at the fillets.
+    /// profiles from the road corridors' surfaces, the road regions split at the fillets, the assemblies' target
+    /// mapping, the road region rules and the intersection corridors.
     /// </summary>
     public class KoridorMenu : Form
     {
@@ -23,7 +24,7 @@ namespace _valmeTia
             Text = "Koridor Araçları";
             FormBorderStyle = FormBorderStyle.FixedToolWindow;
             StartPosition = FormStartPosition.CenterScreen;
-            ClientSize = new Size(280, 372);
+            ClientSize = new Size(280, 412);
             var toplu = new Button { Name = "btnTopluProfil", Text = "Toplu Profil Görünüşü", Location = new Point(10, 10), Size = new Size(260, 32) };
             toplu.Click += (s, e) => TopluProfilGorunusu();
             var altyapi = new Button { Name = "button14", Text = "Altyapı Araçları", Location = new Point(10, 50), Size = new Size(260, 32) };
@@ -36,6 +37,7 @@ namespace _valmeTia
             AddButton("btnKavsakUzat", "Kavşak Dönüşlerini Uzat", 210, () => Rapor(new IntersectionTargetPolylineService(Belge).CreateFromUserSelection(new IntersectionTargetOptions()).BuildMessage()));
             AddButton("btnFilletGuzergah", "Hedeflerden Fillet Güzergahı", 250, () => Rapor(new FilletAlignmentService(Belge, Autodesk.Civil.ApplicationServices.CivilApplication.ActiveDocument).CreateFromUserSelection(new FilletAlignmentOptions()).BuildMessage()));
             AddButton("btnFilletProfil", "Fillet Profilleri", 290, FilletProfilleri);
+            AddButton("btnKavsakKoridor", "Tipkesit Hedefleri ve Kavşak Koridorları", 370, KavsakKoridorlari);
             AddButton("btnYolBolge", "Yol Bölgelerini Böl", 330, () => Rapor(new FilletRoadRegionBoundaryService(Belge, Autodesk.Civil.ApplicationServices.CivilApplication.ActiveDocument).CreateRegionBoundaries(null, 0.01).BuildMessage(false)));
         }
 
@@ -66,6 +68,44 @@ namespace _valmeTia
             var civil = Autodesk.Civil.ApplicationServices.CivilApplication.ActiveDocument;
             var options = new FilletLinearProfileOptions { ProfileStyleId = civil.Styles.ProfileStyles[0], ProfileLabelSetId = civil.Styles.LabelSetStyles.ProfileLabelSetStyles[0] };
             Rapor(new FilletLinearProfileService(Belge, civil).CreateOrUpdateProfiles(null, options).BuildMessage(false));
+        }
+
+        /// <summary>
+        /// The junction chain's last steps: the half-road and fillet assemblies are picked, their targets mapped
+        /// ("Tipkesit Hedefleri", saved in the drawing), the road regions ruled (half roads beside the fillets) and
+        /// one corridor an intersection made along the fillet alignments and profiles.
+        /// </summary>
+        private void KavsakKoridorlari()
+        {
+            var doc = Belge;
+            var civil = Autodesk.Civil.ApplicationServices.CivilApplication.ActiveDocument;
+            var roles = new[] { KavsakTargetMappingRoles.Road1, KavsakTargetMappingRoles.Road2, KavsakTargetMappingRoles.Fillet };
+            var prompts = new[] { "\nSağ yarım yol (1. yol) tipkesitini seçin:", "\nSol yarım yol (2. yol) tipkesitini seçin:", "\nFillet kavşak tipkesitini seçin:" };
+            var assemblies = new ObjectId[3];
+            var names = new string[3];
+            for (int i = 0; i < 3; i++)
+            {
+                var options = new PromptEntityOptions(prompts[i]);
+                options.SetRejectMessage("\nTipkesit (assembly) seçin.");
+                options.AddAllowedClass(typeof(Assembly), false);
+                PromptEntityResult picked = doc.Editor.GetEntity(options);
+                if (picked.Status != PromptStatus.OK) return;
+                assemblies[i] = picked.ObjectId;
+                using (Transaction tr = doc.Database.TransactionManager.StartTransaction())
+                    names[i] = ((Assembly)tr.GetObject(picked.ObjectId, OpenMode.ForRead)).Name;
+            }
+            var contexts = roles.Select((role, i) => KavsakTargetMappingDiscovery.BuildRoleContext(doc, civil, role, names[i])).ToList();
+            IList<KavsakTargetMapping> mappings;
+            using (var form = new KavsakTargetMappingForm(contexts))
+            {
+                if (Autodesk.AutoCAD.ApplicationServices.Application.ShowModalDialog(form) != DialogResult.OK) return;
+                mappings = form.SelectedMappings;
+            }
+            KavsakTargetMappingRepository.Save(doc, mappings);
+            Func<string, KavsakTargetMapping> mapping = role => mappings.FirstOrDefault(m => string.Equals(m.RoleKey, role, StringComparison.OrdinalIgnoreCase));
+            Rapor(new FilletRoadRegionRuleService(doc, civil).ApplyRules(null, assemblies[0], names[0], mapping(roles[0]), assemblies[1], names[1], mapping(roles[1]), 0.01).BuildMessage(false));
+            var corridorOptions = new FilletIntersectionCorridorOptions { AssemblyId = assemblies[2], TargetMapping = mapping(roles[2]) };
+            Rapor(new FilletIntersectionCorridorService(doc, civil).CreateIntersectionCorridors(null, corridorOptions).BuildMessage(false, names[2]));
         }
 
         /// <summary>An alignment's horizontal geometry alone as LandXML 1.0 (CorridorLeicaLandXmlExporter.ExportAlignmentOnly).</summary>

@@ -151,7 +151,7 @@ namespace valmeTia.Tests
         }
 
         [Fact]
-        public void FilletProfilesFollowTheRoadSurfacesAndRoadRegionsSplitAtTheFillets()
+        public void JunctionChainFromFilletProfilesToTheIntersectionCorridor()
         {
             // Road A eastwards (+2 %), road B northwards (level 101), both 2 × 5 m lanes falling 10 cm to the edges.
             string a = Handle(HostSession.Type("ALIGNMENT", "Yol A5", "0", "4950,0", "5050,0", ""), "Alignment");
@@ -179,6 +179,21 @@ namespace valmeTia.Tests
             Assert.Contains("Oluşturulan yeni region sınırı: 4", regions);
             var corridor = (Corridor)Id(ca).GetObject(OpenMode.ForRead);
             Assert.Equal(new[] { 0.0, 37, 63 }, corridor.Baselines[0].BaselineRegions.Select(r => Math.Round(r.StartStation, 3)));
+
+            // Half-road and fillet assemblies with their target slots; the mapping is saved as it stands.
+            string right = Handle(HostSession.Type("ASSEMBLY", "Yarim Sag5", "LaneR Top 0,0=Crown 5,-0.1=ETW", "@Offset Width_Target", "@Elevation Outside_Elevation", ""), "Assembly");
+            string left = Handle(HostSession.Type("ASSEMBLY", "Yarim Sol5", "LaneL Top 0,0=Crown -5,-0.1=ETW", "@Offset Width_Target", "@Elevation Outside_Elevation", ""), "Assembly");
+            string filletAsm = Handle(HostSession.Type("ASSEMBLY", "Fillet Tip5", "LaneF Top 0,0=EDGE 5,0.1=IN", "@Offset Edge_Offset", "@Elevation Edge_Elevation", ""), "Assembly");
+            string made = HostSession.Type("1E1_KORIDOR_ARACLARI", "click btnKavsakKoridor", right, left, filletAsm, "click Kaydet ve Kullan", "OK", "OK", "close");
+            // The road regions under two fillets (the junction's centre) are removed: the fillet corridor takes it.
+            Assert.Equal(new[] { 0.0, 63 }, corridor.Baselines[0].BaselineRegions.Select(r => Math.Round(r.StartStation, 3)));
+            Assert.Contains("KVS_KAVSAK_001_Yol_A5_Yol_B5 | Yol A5 + Yol B5 | Baseline: 4", made);
+            var junction = CivilApplication.ActiveDocument.CorridorCollection.Select(id => (Corridor)id.GetObject(OpenMode.ForRead)).Single(c => c.Name == "KVS_KAVSAK_001_Yol_A5_Yol_B5");
+            var filletBaseline = junction.Baselines.Single(bl => bl.AlignmentId == fillet.ObjectId);
+            Assert.Equal(profile.ObjectId, filletBaseline.ProfileId);
+            // Its offset target: the two roads' centrelines.
+            var target = filletBaseline.BaselineRegions[0].GetTargets().Single(t => t.TargetType == SubassemblyLogicalNameType.OffsetTarget);
+            Assert.Equal(new[] { Id(a), Id(b) }.OrderBy(x => x.Handle.Value), target.TargetIds.Cast<ObjectId>().OrderBy(x => x.Handle.Value));
         }
 
         [Fact]
