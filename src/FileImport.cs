@@ -17,7 +17,7 @@ namespace _valmeTia
         public RadioButton radioButton1, radioButton2, radioButton3;
         public TextBox textBox1;
         public string[] filEC;
-        public bool radyo1 => radioButton1.Checked;
+        public bool radyo1 { get => radioButton1.Checked; set => radioButton1.Checked = value; }
 
         public FileImport()
         {

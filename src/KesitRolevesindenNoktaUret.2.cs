@@ -3,10 +3,6 @@ using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
-using _valmeTia.Services.Civil;
-using _valmeTia.Services.Station;
-using _valmeTia.Services.IO;
-using _valmeTia.SymbolDataBaseClass;
 using Autodesk.Civil.DatabaseServices;
 using Autodesk.Civil.Settings;
 using Autodesk.Civil.DatabaseServices.Styles;
@@ -24,10 +20,8 @@ using Application = System.Windows.Forms.Application;
 using Color = System.Drawing.Color;
 using Exception = System.Exception;
 using Form = System.Windows.Forms.Form;
-using Level = Autodesk.Civil.DatabaseServices.Level;
 using ListBox = System.Windows.Forms.ListBox;
 using Point3d = Autodesk.AutoCAD.Geometry.Point3d;
-using SQLite = SQLiteOperation.SQLite;
 
 namespace _valmeTia
 {
@@ -42,7 +36,7 @@ namespace _valmeTia
             kmTolerance = Convert.ToDouble(removeNonDigits(textBox9.Text));
             ofsetTolerance = Convert.ToDouble(removeNonDigits(textBox10.Text));
             kotTolerance = Convert.ToDouble(removeNonDigits(textBox1.Text));
-            KmNamerMetrik kmst = new KmNamerMetrik();
+            var kmst = this;
             dataGridView2.Rows.Clear();
             var items = NoktaGurupla();
             ofsetlerAll.Clear();
@@ -130,9 +124,9 @@ namespace _valmeTia
         {
             // bzg takes a fallback value here, so a box that does not parse keeps the previous
             // tolerance.
-            kmTolerance = bzg(removeNonDigits(textBox9.Text), kmTolerance);
-            ofsetTolerance = bzg(removeNonDigits(textBox10.Text), ofsetTolerance);
-            kotTolerance = bzg(removeNonDigits(textBox1.Text), kotTolerance);
+            kmTolerance = ParseDoubleSafe(removeNonDigits(textBox9.Text), kmTolerance);
+            ofsetTolerance = ParseDoubleSafe(removeNonDigits(textBox10.Text), ofsetTolerance);
+            kotTolerance = ParseDoubleSafe(removeNonDigits(textBox1.Text), kotTolerance);
             KmFormatRemover kmsrm = new KmFormatRemover();
             listKm.Clear();
             listOfset.Clear();
@@ -157,9 +151,9 @@ namespace _valmeTia
                     // Any cell that does not parse gives NaN, and that row is skipped whole.
                     // listKm, listOfset and listKot therefore stay the same length but may no
                     // longer line up with grid row numbers.
-                    var hVal = bzg(kmsrm.KMformatRemover(hValStr), double.NaN);
-                    var vVal = bzg(vValStr, double.NaN);
-                    var kVal = bzg(kValStr, double.NaN);
+                    var hVal = ParseDoubleSafe(kmsrm.KMformatRemover(hValStr), double.NaN);
+                    var vVal = ParseDoubleSafe(vValStr, double.NaN);
+                    var kVal = ParseDoubleSafe(kValStr, double.NaN);
                     // Parsed rows lose their old red and yellow marks before the new check.
                     if (!double.IsNaN(hVal) && !double.IsNaN(vVal) && !double.IsNaN(kVal))
                     {
@@ -176,7 +170,7 @@ namespace _valmeTia
             {
                 var scell = dataGridView1[j + 1, 0].Value;
                 if (scell == null) continue;
-                ofsetlerAll.Add(bzg(scell.ToString(), 0.0));
+                ofsetlerAll.Add(ParseDoubleSafe(scell.ToString(), 0.0));
             }
             bool simplifyKM = true;
             for (int i = 0; i < listKm.Count; i++)
@@ -780,11 +774,11 @@ namespace _valmeTia
                                         {
                                             if (offset > 0.0)
                                             {
-                                                slopeSample = align.GetCrossSlopeAtStation(profileKm, Autodesk.Civil.SuperelevationCrossSegmentType.RightInLaneCrossSlope, false);
+                                                slopeSample = align.GetCrossSlopeAtStation(profileKm, SuperelevationCrossSegmentType.RightInLaneCrossSlope, false);
                                             }
                                             else
                                             {
-                                                slopeSample = align.GetCrossSlopeAtStation(profileKm, Autodesk.Civil.SuperelevationCrossSegmentType.LeftOutLaneCrossSlope, false);
+                                                slopeSample = align.GetCrossSlopeAtStation(profileKm, SuperelevationCrossSegmentType.LeftOutLaneCrossSlope, false);
                                             }
                                         }
                                         catch

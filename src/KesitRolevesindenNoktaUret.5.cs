@@ -469,9 +469,9 @@ namespace _valmeTia
                         // A positive offset reads the right-shoulder superelevation segment; zero
                         // and negative offsets read the median segment.
                         if (offset > 0.0)
-                            mSec = alignment.GetCrossSlopeAtStation(station, Autodesk.Civil.SuperelevationCrossSegmentType.RightShoulderMedian, false);
+                            mSec = alignment.GetCrossSlopeAtStation(station, SuperelevationCrossSegmentType.RightShoulderMedian, false);
                         else
-                            mSec = alignment.GetCrossSlopeAtStation(station, Autodesk.Civil.SuperelevationCrossSegmentType.Median, false);
+                            mSec = alignment.GetCrossSlopeAtStation(station, SuperelevationCrossSegmentType.Median, false);
                     }
                     else
                     {
@@ -729,7 +729,7 @@ namespace _valmeTia
                 // already containing "+" is left as typed.
                 if (!(dataGridView2[e.ColumnIndex, e.RowIndex].Value.ToString().Contains('+')))
                 {
-                    KmNamerMetrik kmMetrik = new KmNamerMetrik();
+                    var kmMetrik = this;
                     dataGridView2[e.ColumnIndex, e.RowIndex].Value = kmMetrik.kmName(dataGridView2[e.ColumnIndex, e.RowIndex].Value.ToString(), 3);
                 }
             }

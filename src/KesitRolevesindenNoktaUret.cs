@@ -283,7 +283,7 @@ namespace _valmeTia
 
         (double startKm, double endKm) setRange(ObjectId gzId)
         {
-            KmNamerMetrik kmNamer = new KmNamerMetrik();
+            var kmNamer = this;
             using (AcadDoc.LockDocument())
             {
 

@@ -167,6 +167,7 @@ namespace Autodesk.Civil.DatabaseServices
         }
 
         public SuperelevationCriticalStationCollection SuperelevationCriticalStations { get; } = new SuperelevationCriticalStationCollection();
+        public SuperelevationCurveCollection SuperelevationCurves { get; } = new SuperelevationCurveCollection();
 
         public double GetCrossSlopeAtStation(double station, SuperelevationCrossSegmentType segment, bool addCriticalStation)
             => SuperelevationCriticalStations.SlopeAt(station, segment);

@@ -9,9 +9,11 @@ namespace Autodesk.Civil.DatabaseServices
 {
     public enum SuperelevationCrossSegmentType
     {
-        LeftOutShoulderCrossSlope = 0, RightInShoulderCrossSlope = 4, LeftOutShoulder = 0, LeftOutLane = 1, LeftInLane = 2, LeftInShoulder = 3,
+        LeftOutShoulderCrossSlope = 0, LeftOutLaneCrossSlope = 1, RightInShoulderCrossSlope = 4, RightInLaneCrossSlope = 5, LeftOutShoulder = 0, LeftOutLane = 1, LeftInLane = 2, LeftInShoulder = 3,
         RightInShoulder = 4, RightInLane = 5, RightOutLane = 6, RightOutShoulder = 7,
-        LeftShoulder = LeftOutShoulder, RightShoulder = RightOutShoulder
+        LeftShoulder = LeftOutShoulder, RightShoulder = RightOutShoulder,
+        LeftOutsideShoulder = LeftOutShoulder, RightOutsideShoulder = RightOutShoulder,
+        Median = 8, RightShoulderMedian = 9
     }
 
     public class SuperelevationCriticalStation
