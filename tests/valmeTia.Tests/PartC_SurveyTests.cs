@@ -473,7 +473,7 @@ namespace valmeTia.Tests
             var form = new NivelmanGsiForm();
             StandIn.FormDriver.ShowModeless(form);
             string output = HostSession.Type("click Input (.GSI)", "set ComboBox#1 " + gsi, "click Open", "click Kot Hatasını Dağıt", "click Hata Dağıt", "OK",
-                "click Output (Excel)", "set ComboBox#1 " + Path.Combine(folder, "niv.xml"), "click Save", "OK", "click Civil 3D'ye Çiz", "10,10", "close");
+                "click Output (Excel)", "set ComboBox#1 " + Path.Combine(folder, "niv.xml"), "click Save", "OK", "click Civil 3D'ye Çiz", "10,10");
             Assert.Contains("Kapanma hatası: +0.0040 m", output);
             NivelmanOutputRow row = Field<System.ComponentModel.BindingList<NivelmanOutputRow>>(form, "rows").Single();
             Assert.Equal("BM1", row.FirstPoint);
@@ -486,6 +486,10 @@ namespace valmeTia.Tests
             Table table = ModelSpace().OfType<Table>().Last();
             Assert.Equal("101.1200", table.Cells[2, 7].TextString);
             Assert.Equal("NİVELMAN GİDİŞ - DÖNÜŞ ÖZETİ", table.Cells[0, 0].TextString);
+
+            HostSession.Type("click Kot Hatasını Dağıt", "click Düzeltmeleri Temizle", "close");
+            Assert.Null(row.DistributedCorrection);
+            Assert.Null(row.BalancedEndElevation);
         }
 
         [Fact]
