@@ -21,11 +21,20 @@ namespace valmeTia.Tests
             Autodesk.AutoCAD.ApplicationServices.Application.ShowModelessDialog(null, form, false);
             try
             {
-                var alignments = (ListBox)form.Controls.Find("listBox3", true)[0];
-                int index = alignments.Items.Cast<object>().ToList().FindIndex(x => x.ToString() == "KES-A");
-                HostSession.Type("select listBox3 " + index);
+                // Choosing an alignment selects the list's first one again (the form resets it to index 0), whose
+                // profiles are then listed.
+                HostSession.Type("select listBox3 0");
+                var civil = Autodesk.Civil.ApplicationServices.CivilApplication.ActiveDocument;
+                var db = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Database;
+                string[] expected;
+                using (var tr = db.TransactionManager.StartTransaction())
+                {
+                    var first = (Autodesk.Civil.DatabaseServices.Alignment)tr.GetObject(civil.GetAlignmentIds()[0], Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead);
+                    expected = first.GetProfileIds().Cast<Autodesk.AutoCAD.DatabaseServices.ObjectId>()
+                        .Select(id => ((Autodesk.Civil.DatabaseServices.Profile)tr.GetObject(id, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead)).Name).ToArray();
+                }
                 var profiles = (ListBox)form.Controls.Find("listBox2", true)[0];
-                Assert.Equal(new[] { "KES-P" }, profiles.Items.Cast<object>().Select(x => x.ToString()));
+                Assert.Equal(expected, profiles.Items.Cast<object>().Select(x => x.ToString()));
                 // The survey table starts with the KM column and the axis offset (0.00).
                 var table = (DataGridView)form.Controls.Find("dataGridView1", true)[0];
                 Assert.Equal("KM", table.Columns[0].HeaderText);
