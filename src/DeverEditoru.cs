@@ -200,7 +200,7 @@ namespace _valmeTia
         [Autodesk.AutoCAD.Runtime.CommandMethod("1E1_DEVER_EDITORU")]
         public void DeverEditoruAc()
         {
-            Autodesk.AutoCAD.ApplicationServices.Application.ShowModelessDialog(null, new DeverEditoru(), false);
+            Class6.OpenIfLicensed(2, () => new DeverEditoru());
         }
     }
 }

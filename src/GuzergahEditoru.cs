@@ -288,7 +288,7 @@ namespace _valmeTia
         [Autodesk.AutoCAD.Runtime.CommandMethod("1E1_GUZERGAH_EDITORU")]
         public void GuzergahEditoruAc()
         {
-            Autodesk.AutoCAD.ApplicationServices.Application.ShowModelessDialog(null, new GuzergahEditoru(), false);
+            Class6.OpenIfLicensed(1, () => new GuzergahEditoru());
         }
     }
 }

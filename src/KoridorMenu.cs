@@ -131,7 +131,7 @@ namespace _valmeTia
         [Autodesk.AutoCAD.Runtime.CommandMethod("1E1_KORIDOR_ARACLARI")]
         public void KoridorMenuAc()
         {
-            Autodesk.AutoCAD.ApplicationServices.Application.ShowModelessDialog(null, new KoridorMenu(), false);
+            Class6.OpenIfLicensed(9, () => new KoridorMenu());
         }
     }
 }

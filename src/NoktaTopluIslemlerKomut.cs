@@ -26,8 +26,14 @@ namespace _valmeTia
         /// <summary>
         /// The Session flag lets the command run in the application context.
         /// </summary>
-        [CommandMethod("1E1_NOKTA_LISTESI", CommandFlags.Session)]
+        /// <summary>The ribbon's point editor: the bulk point list, behind the points right (4).</summary>
         [CommandMethod("1E1_NOKTA_EDITORU", CommandFlags.Session)]
+        public void NoktaEditoruAc()
+        {
+            if (Class6.CanOpen(4)) NoktaListesiniAc();
+        }
+
+        [CommandMethod("1E1_NOKTA_LISTESI", CommandFlags.Session)]
         public void NoktaListesiniAc()
         {
             Document doc = Application.DocumentManager.MdiActiveDocument;

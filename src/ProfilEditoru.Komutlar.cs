@@ -209,7 +209,7 @@ namespace _valmeTia
         [Autodesk.AutoCAD.Runtime.CommandMethod("1E1_PROFIL_EDITORU")]
         public void ProfilEditoruAc()
         {
-            Autodesk.AutoCAD.ApplicationServices.Application.ShowModelessDialog(null, new ProfilEditoru(), false);
+            Class6.OpenIfLicensed(3, () => new ProfilEditoru());
         }
     }
 }

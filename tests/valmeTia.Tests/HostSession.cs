@@ -25,6 +25,13 @@ namespace valmeTia.Tests
             StandIn.Host.OpenDrawing();
         }
 
+        /// <summary>Shows a form the way its licensed command would (modeless), then types the lines: the tests begin behind the licence gate.</summary>
+        public static string Behind(System.Windows.Forms.Form form, params string[] lines)
+        {
+            Autodesk.AutoCAD.ApplicationServices.Application.ShowModelessDialog(form);
+            return Type(lines);
+        }
+
         /// <summary>Types the lines into the host (commands, answers, form actions) and returns what it printed.</summary>
         public static string Type(params string[] lines)
         {

@@ -56,7 +56,7 @@ namespace valmeTia.Tests
         {
             NewCorridor("K1");
             string path = Path.Combine(NewDir(), "k1.xml");
-            string output = HostSession.Type("1E1_KORIDOR_ARACLARI", "click btnLeica", "check CheckBox#5", "click XML Üret",
+            string output = HostSession.Behind(new _valmeTia.KoridorMenu(), "click btnLeica", "check CheckBox#5", "click XML Üret",
                 "set ComboBox#1 " + path, "click Save", "OK", "close", "close");
             Assert.Contains("Yol XML: " + path, output);
 
@@ -80,7 +80,7 @@ namespace valmeTia.Tests
         {
             string alignment = Handle(HostSession.Type("ALIGNMENT", "Tek", "1000", "0,0", "30,40", "130,40", ""), "Alignment");
             string path = Path.Combine(NewDir(), "tek.xml");
-            HostSession.Type("1E1_KORIDOR_ARACLARI", "click btnGuzergahXml", alignment, "set ComboBox#1 " + path, "click Save", "close");
+            HostSession.Behind(new _valmeTia.KoridorMenu(), "click btnGuzergahXml", alignment, "set ComboBox#1 " + path, "click Save", "close");
 
             XNamespace ns = "http://www.landxml.org/schema/LandXML-1.0";
             var doc = XDocument.Load(path);
@@ -98,7 +98,7 @@ namespace valmeTia.Tests
             File.WriteAllText(Path.Combine(dir, "R1.ktb"), "$ELEMENTS\nLN 100 100 0 200 0\nLN 0 0 0 100 0\n$SON\n");
             File.WriteAllText(Path.Combine(dir, "R1.ksp"), "1 x 0\n0 -5 10 SOL\n0 0 10.2 EKSEN\n0 5 10 SAG\n1 x 200\n0 -5 12 SOL\n0 0 12.2 EKSEN\n0 5 12 SAG\n");
             string path = Path.Combine(dir, "out.xml");
-            string output = HostSession.Type("1E1_KORIDOR_ARACLARI", "click btnLeica", "click KTB + KSP/KSE → XML",
+            string output = HostSession.Behind(new _valmeTia.KoridorMenu(), "click btnLeica", "click KTB + KSP/KSE → XML",
                 "set ComboBox#1 " + Path.Combine(dir, "R1.ktb"), "click Open", "set ComboBox#1 " + Path.Combine(dir, "R1.ksp"), "click Open",
                 "click XML VERİSİNİ ÜRET", "set ComboBox#1 " + path, "click Save", "OK", "close", "close");
             Assert.Contains("2 kesit ve 6 kırık noktası", output);
@@ -124,7 +124,7 @@ namespace valmeTia.Tests
         public void MissingFilletTargetsBecomeFilletAlignments()
         {
             string[] edges = DrawJunction(1000);
-            string output = HostSession.Type("1E1_KORIDOR_ARACLARI", "click btnKavsakFillet", "click Tamam", string.Join(" ", edges), "OK", "close");
+            string output = HostSession.Behind(new _valmeTia.KoridorMenu(), "click btnKavsakFillet", "click Tamam", string.Join(" ", edges), "OK", "close");
             Assert.Contains("Eşleştirilen lokal karşı-kenar çifti: 4", output);
             Assert.Contains("Oluşturulan eksik fillet hedefi: 4", output);
 
@@ -139,9 +139,9 @@ namespace valmeTia.Tests
             Assert.Equal("AUTOMATIC_FILLET", data["TARGET_TYPE"]);
 
             // Run again: the same corners are found, not drawn twice.
-            Assert.Contains("Önceden bulunan hedef: 4", HostSession.Type("1E1_KORIDOR_ARACLARI", "click btnKavsakFillet", "click Tamam", string.Join(" ", edges), "OK", "close"));
+            Assert.Contains("Önceden bulunan hedef: 4", HostSession.Behind(new _valmeTia.KoridorMenu(), "click btnKavsakFillet", "click Tamam", string.Join(" ", edges), "OK", "close"));
 
-            string made = HostSession.Type("1E1_KORIDOR_ARACLARI", "click btnFilletGuzergah",
+            string made = HostSession.Behind(new _valmeTia.KoridorMenu(), "click btnFilletGuzergah",
                 string.Join(" ", targets.Select(t => t.Handle.ToString()).Concat(new[] { edges[0] })), "OK", "close");
             Assert.Contains("Oluşturulan fillet güzergahı: 4", made);
             Assert.Contains("Önce hedef polyline üretiniz. Handle: " + edges[0], made);
@@ -162,11 +162,11 @@ namespace valmeTia.Tests
                 Handle(HostSession.Type("PLINE", "2100,0", F(2100 + 5 * c) + "," + F(5 * s), ""), "Polyline"),
                 Handle(HostSession.Type("PLINE", F(2100 + 10 * s) + "," + F(-10 * c), F(2100 + 10 * s + 5 * c) + "," + F(-10 * c + 5 * s), ""), "Polyline")
             };
-            string strict = HostSession.Type("1E1_KORIDOR_ARACLARI", "click btnKavsakFillet", "uncheck CheckBox#0", "click Tamam", string.Join(" ", edges), "OK", "close");
+            string strict = HostSession.Behind(new _valmeTia.KoridorMenu(), "click btnKavsakFillet", "uncheck CheckBox#0", "click Tamam", string.Join(" ", edges), "OK", "close");
             Assert.Contains("Atlanan köşe: 1", strict);
             Assert.Empty(Targets(1900, 2200));
 
-            string output = HostSession.Type("1E1_KORIDOR_ARACLARI", "click btnKavsakFillet", "click Tamam", string.Join(" ", edges), "OK", "close");
+            string output = HostSession.Behind(new _valmeTia.KoridorMenu(), "click btnKavsakFillet", "click Tamam", string.Join(" ", edges), "OK", "close");
             Assert.Contains("Sığması için yarıçapı küçültülen: 1", output);
             var data = _valmeTia.AutomaticIntersectionFilletService.ReadTargetXData(Targets(1900, 2200).Single());
             Assert.Equal(120.0, double.Parse(data["CORNER_ANGLE"], System.Globalization.CultureInfo.InvariantCulture), 6);
@@ -181,7 +181,7 @@ namespace valmeTia.Tests
             string b = Handle(HostSession.Type("PLINE", "3005,13", "3005,60", ""), "Polyline");
             var arc = new[] { -90, -112.5, -135, -157.5, -180 }.Select(d => F(3013 + 8 * Math.Cos(d * Math.PI / 180)) + "," + F(13 + 8 * Math.Sin(d * Math.PI / 180)));
             string curve = Handle(HostSession.Type(new[] { "PLINE" }.Concat(arc).Concat(new[] { "" }).ToArray()), "Polyline");
-            string output = HostSession.Type("1E1_KORIDOR_ARACLARI", "click btnKavsakUzat", string.Join(" ", a, b, curve), "OK", "close");
+            string output = HostSession.Behind(new _valmeTia.KoridorMenu(), "click btnKavsakUzat", string.Join(" ", a, b, curve), "OK", "close");
             Assert.Contains("Mevcut dönüşlerden oluşturulan hedef: 1", output);
 
             var target = Targets(2900, 3100).Single();

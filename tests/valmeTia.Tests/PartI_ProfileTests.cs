@@ -26,7 +26,7 @@ namespace valmeTia.Tests
         public void ProfileEditorPutsAVerticalCurveFromTheTableOnUpdate()
         {
             var a = NewAlignmentWithProfile("A-upd");
-            HostSession.Type("1E1_PROFIL_EDITORU", "select listBox1 0", "select listBox2 0", "dblclick listBox2",
+            HostSession.Behind(new _valmeTia.ProfilEditoru(), "select listBox1 0", "select listBox2 0", "dblclick listBox2",
                 "cell profilGridView1 1 2 200", "click GÜNCELLE", "close");
             var p = ProfileNamed(a, "P");
             // g1 = +2 %, g2 = -1 %, L = 200: the curve's middle lies 0.75 m below the PVI.
@@ -38,7 +38,7 @@ namespace valmeTia.Tests
         public void NewProfileFromTheTableAndItsTableRules()
         {
             var a = NewAlignmentWithProfile("A-new");
-            string output = HostSession.Type("1E1_PROFIL_EDITORU", "select listBox1 0", "set textBox1 P2",
+            string output = HostSession.Behind(new _valmeTia.ProfilEditoru(), "select listBox1 0", "set textBox1 P2",
                 "cell profilGridView1 0 0 0+000", "cell profilGridView1 0 1 50", "cell profilGridView1 0 2 40",
                 "cell profilGridView1 1 0 0+800", "cell profilGridView1 1 1 60", "click TABLODAN YENİ PROFİL OLUŞTUR", "OK",
                 "cell profilGridView1 0 2 ", "cell profilGridView1 2 0 0+600", "cell profilGridView1 2 1 55", "click TABLODAN YENİ PROFİL OLUŞTUR", "OK",
@@ -56,7 +56,7 @@ namespace valmeTia.Tests
             var a = NewAlignmentWithProfile("A-plot");
             var ms = (BlockTableRecord)Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Database.CurrentSpaceId.GetObject(OpenMode.ForRead);
             int before = ms.Cast<ObjectId>().Count();
-            HostSession.Type("1E1_PROFIL_EDITORU", "click Profil Çiz", "click Profili Eş Parçalara Bölerek Çizdir", "set TextBox#2 20", "click btnCiz", "100,100", "close", "close");
+            HostSession.Behind(new _valmeTia.ProfilEditoru(), "click Profil Çiz", "click Profili Eş Parçalara Bölerek Çizdir", "set TextBox#2 20", "click btnCiz", "100,100", "close", "close");
             var views = ms.Cast<ObjectId>().Skip(before).Select(id => id.GetObject(OpenMode.ForRead)).OfType<ProfileView>().ToList();
             Assert.Equal(2, views.Count);
             Assert.Equal(new[] { 0.0, 500.0 }, views.Select(v => v.StationStart).ToArray());
@@ -68,7 +68,7 @@ namespace valmeTia.Tests
         public void SuperelevationTableBecomesTheAlignmentsCriticalStations()
         {
             var a = NewAlignmentWithProfile("A-dever");
-            HostSession.Type("1E1_DEVER_EDITORU", "select listBoxGeneral 0", "dblclick listBoxGeneral",
+            HostSession.Behind(new _valmeTia.DeverEditoru(), "select listBoxGeneral 0", "dblclick listBoxGeneral",
                 "cell deverTablo 0 0 0+100", "cell deverTablo 0 1 -2", "cell deverTablo 0 2 -2",
                 "cell deverTablo 1 0 0+300", "cell deverTablo 1 1 4", "cell deverTablo 1 2 -4",
                 "click OLUŞTUR / GÜNCELLE", "close");
@@ -83,7 +83,7 @@ namespace valmeTia.Tests
             var a = NewAlignmentWithProfile("A-batch");
             var ms = (BlockTableRecord)Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Database.CurrentSpaceId.GetObject(OpenMode.ForRead);
             int before = ms.Cast<ObjectId>().Count();
-            HostSession.Type("1E1_KORIDOR_ARACLARI", "click Toplu Profil Görünüşü", "click ÇİZİMDE YER SEÇ", "0,-500", "close");
+            HostSession.Behind(new _valmeTia.KoridorMenu(), "click Toplu Profil Görünüşü", "click ÇİZİMDE YER SEÇ", "0,-500", "close");
             var view = ms.Cast<ObjectId>().Skip(before).Select(id => id.GetObject(OpenMode.ForRead)).OfType<ProfileView>().Single();
             Assert.Equal(a.ObjectId, view.AlignmentId);
             Assert.Equal(99.0, view.ElevationMin, 6);
@@ -97,7 +97,7 @@ namespace valmeTia.Tests
             foreach (ObjectId id in CivilApplication.ActiveDocument.GetAlignmentIds().Cast<ObjectId>().ToList()) id.GetObject(OpenMode.ForWrite).Erase();
             string pl = HostSession.Type("PLINE", "0,0", "100,0", "100,100", "");
             string handle = pl.Substring(pl.IndexOf("handle=") + 7).Trim();
-            HostSession.Type("1E1_GUZERGAH_EDITORU", "set txtAd G1", "click Polyline Objesinden Güzergah", handle, "select lstGuzergahlar 0",
+            HostSession.Behind(new _valmeTia.GuzergahEditoru(), "set txtAd G1", "click Polyline Objesinden Güzergah", handle, "select lstGuzergahlar 0",
                 "cell someTablosu 1 3 20", "click Değişikliği UYGULA", "close");
             var a = (Alignment)CivilApplication.ActiveDocument.GetAlignmentIds()[0].GetObject(OpenMode.ForRead);
             Assert.Equal("G1", a.Name);

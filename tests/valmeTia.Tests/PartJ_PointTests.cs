@@ -27,7 +27,7 @@ namespace valmeTia.Tests
         {
             ClearPoints();
             HostSession.Type("COGOPOINT", "100,200,10", "TREE", "105,210,11.5", "POLE", "");
-            string output = HostSession.Type("1E1_NOKTA_EDITORU", "click Filtrelenenlerin tümünü seç", "set TextBox#5 0.5",
+            string output = HostSession.Type("1E1_NOKTA_LISTESI", "click Filtrelenenlerin tümünü seç", "set TextBox#5 0.5",
                 "click ΔX / ΔY / ΔZ Uygula", "click DWG'ye Uygula", "Yes", "OK", "close");
             Assert.Contains("2 nokta değiştirildi", output);
             Assert.Equal(new[] { 10.5, 12.0 }, Points().Select(p => p.Elevation).ToArray());

@@ -26,7 +26,7 @@ namespace valmeTia.Tests
             string topuk = Handle(HostSession.Type("PLINE", "1.5,-0.6", "1.8,-0.6", "1.8,-0.2", "1.5,-0.2", "C"), "Polyline");
             string grobeton = Handle(HostSession.Type("PLINE", "-1.1,-0.7", "1.9,-0.7", "1.9,-0.6", "-1.1,-0.6", "C"), "Polyline");
 
-            string output = HostSession.Type("1E1_PROFIL_EDITORU", "click Duvar Araçları",
+            string output = HostSession.Behind(new _valmeTia.ProfilEditoru(), "click Duvar Araçları",
                 "set TextBox#4 TIP-A", "click PERDE POLYLINE SEÇ", perde, "click TEMEL POLYLINE SEÇ", temel,
                 "click TOPUK BETONU SEÇ", topuk, "click GROBETON POLYLINE SEÇ", grobeton, "click REFERANS NOKTASI SEÇ", "0,0",
                 "click DUVAR TİPKESİTİ BLOCK OLARAK KAYDET",

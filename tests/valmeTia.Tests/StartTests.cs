@@ -57,5 +57,14 @@ namespace valmeTia.Tests
             }
             finally { _valmeTia.Class6.Reset(); }
         }
+    
+        [Fact]
+        public void RibbonEditorCommandsOpenNothingWithoutTheirRight()
+        {
+            int before = System.Windows.Forms.Application.OpenForms.Count;
+            string output = HostSession.Type("1E1_NOKTA_EDITORU", "1E1_GUZERGAH_EDITORU", "1E1_DEVER_EDITORU", "1E1_PROFIL_EDITORU", "1E1_KORIDOR_ARACLARI");
+            Assert.DoesNotContain("Unknown command", output);
+            Assert.Equal(before, System.Windows.Forms.Application.OpenForms.Count);
+        }
     }
 }
