@@ -162,12 +162,12 @@ namespace valmeTia.Tests
             string ca = Handle(HostSession.Type("CORRIDOR", "Koridor A5", a, pa, asm, "", ""), "Corridor");
             HostSession.Type("CORRIDOR", "Koridor B5", b, pb, asm, "", "");
             string[] edges = DrawJunction(5000);
-            HostSession.Type("1E1_KORIDOR_ARACLARI", "click btnKavsakFillet", "click Tamam", string.Join(" ", edges), "OK", "close");
+            HostSession.Behind(new _valmeTia.KoridorMenu(), "click btnKavsakFillet", "click Tamam", string.Join(" ", edges), "OK", "close");
             var targets = Targets(4900, 5100);
-            HostSession.Type("1E1_KORIDOR_ARACLARI", "click btnFilletGuzergah", string.Join(" ", targets.Select(t => t.Handle.ToString())), "OK", "close");
+            HostSession.Behind(new _valmeTia.KoridorMenu(), "click btnFilletGuzergah", string.Join(" ", targets.Select(t => t.Handle.ToString())), "OK", "close");
 
             var ne = targets.Single(t => t.GetPoint2dAt(1).X > 5000 && t.GetPoint2dAt(1).Y > 0);
-            string profiles = HostSession.Type("1E1_KORIDOR_ARACLARI", "click btnFilletProfil", "OK", "close");
+            string profiles = HostSession.Behind(new _valmeTia.KoridorMenu(), "click btnFilletProfil", "OK", "close");
             // North-east: from road B's edge at station 65 (101 - 0.1) to road A's edge at station 65 (101.3 - 0.1).
             Assert.Contains("KVS_FILLET_" + ne.Handle + " → KVS_FILLET_PROFIL_" + ne.Handle + " | Koridor B5/Koridor B5 - Top (100.900) → Koridor A5/Koridor A5 - Top (101.200)", profiles);
             var fillet = (Alignment)CivilApplication.ActiveDocument.GetAlignmentIds().Cast<ObjectId>().Select(id => id.GetObject(OpenMode.ForRead)).Single(x => ((Alignment)x).Name == "KVS_FILLET_" + ne.Handle);
@@ -175,7 +175,7 @@ namespace valmeTia.Tests
             Assert.Equal(100.9, profile.ElevationAt(fillet.StartingStation), 6);
             Assert.Equal(101.2, profile.ElevationAt(fillet.EndingStation), 6);
 
-            string regions = HostSession.Type("1E1_KORIDOR_ARACLARI", "click btnYolBolge", "OK", "close");
+            string regions = HostSession.Behind(new _valmeTia.KoridorMenu(), "click btnYolBolge", "OK", "close");
             Assert.Contains("Oluşturulan yeni region sınırı: 4", regions);
             var corridor = (Corridor)Id(ca).GetObject(OpenMode.ForRead);
             Assert.Equal(new[] { 0.0, 37, 63 }, corridor.Baselines[0].BaselineRegions.Select(r => Math.Round(r.StartStation, 3)));
