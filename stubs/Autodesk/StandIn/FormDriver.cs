@@ -15,6 +15,7 @@ namespace StandIn
         private static Timer _timer;
         private static bool _busy;
         private static readonly HashSet<Form> Announced = new HashSet<Form>();
+        private static readonly Dictionary<Form, DateTime> FirstSeen = new Dictionary<Form, DateTime>();
 
         /// <summary>Starts the timer that drives modal loops (created on the host's UI thread).</summary>
         public static void Ensure()
@@ -47,6 +48,10 @@ namespace StandIn
             if (_busy) return;
             var top = Top();
             if (top == null || !top.Modal) return;
+            // A dialog gets a moment to finish opening (a file dialog fills its lists and name box) before the first action.
+            DateTime seen;
+            if (!FirstSeen.TryGetValue(top, out seen)) { FirstSeen[top] = DateTime.UtcNow; return; }
+            if ((DateTime.UtcNow - seen).TotalMilliseconds < 250) return;
             _busy = true;
             try
             {
