@@ -184,7 +184,7 @@ namespace valmeTia.Tests
             string right = Handle(HostSession.Type("ASSEMBLY", "Yarim Sag5", "LaneR Top 0,0=Crown 5,-0.1=ETW", "@Offset Width_Target", "@Elevation Outside_Elevation", ""), "Assembly");
             string left = Handle(HostSession.Type("ASSEMBLY", "Yarim Sol5", "LaneL Top 0,0=Crown -5,-0.1=ETW", "@Offset Width_Target", "@Elevation Outside_Elevation", ""), "Assembly");
             string filletAsm = Handle(HostSession.Type("ASSEMBLY", "Fillet Tip5", "LaneF Top 0,0=EDGE 5,0.1=IN", "@Offset Edge_Offset", "@Elevation Edge_Elevation", ""), "Assembly");
-            string made = HostSession.Type("1E1_KORIDOR_ARACLARI", "click btnKavsakKoridor", right, left, filletAsm, "click Kaydet ve Kullan", "OK", "OK", "close");
+            string made = HostSession.Behind(new _valmeTia.KoridorMenu(), "click btnKavsakKoridor", right, left, filletAsm, "click Kaydet ve Kullan", "OK", "OK", "close");
             // The road regions under two fillets (the junction's centre) are removed: the fillet corridor takes it.
             Assert.Equal(new[] { 0.0, 63 }, corridor.Baselines[0].BaselineRegions.Select(r => Math.Round(r.StartStation, 3)));
             Assert.Contains("KVS_KAVSAK_001_Yol_A5_Yol_B5 | Yol A5 + Yol B5 | Baseline: 4", made);
