@@ -30,6 +30,20 @@ namespace valmeTia.Tests
         }
 
         [Fact]
+        public void TbmProgressOpensFromTheTunnelForm()
+        {
+            var form = new TunelTuru();
+            Autodesk.AutoCAD.ApplicationServices.Application.ShowModelessDialog(null, form, false);
+            try
+            {
+                HostSession.Type("click btnTbmIlerleme");
+                var tbm = Application.OpenForms.OfType<_valmeTia.TBMProgressModulu.TbmIlerlemeForm>().Single();
+                tbm.Close();
+            }
+            finally { form.Close(); }
+        }
+
+        [Fact]
         public void TypeSectionBlockIsCreatedFromACircleAndListedAsTbm()
         {
             string c = HostSession.Type("CIRCLE", "9000,9000", "3");
@@ -117,6 +131,11 @@ namespace valmeTia.Tests
                     Assert.True(Field(form, "outA")[i] > 0 && Field(form, "inA")[i] > 0);
                     Assert.Equal(Field(form, "desA")[i], Field(form, "actA")[i] - Field(form, "outA")[i] + Field(form, "inA")[i], 2);
                 }
+
+                // The section preview reads the two drawn sections back from the drawing's registry.
+                form.Show();
+                Assert.Contains("2 kesit canlı olarak okundu", HostSession.Type("click button22"));
+                foreach (var f in Application.OpenForms.OfType<Form>().Where(f => f is TunelKesitPreviewForm || f is AnaForm).ToList()) f.Close();
 
                 // The geometry analysis fits the ring to each drawn survey outline.
                 var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
