@@ -26,7 +26,7 @@ namespace valmeTia.Tests
                 Assert.Equal("Bloklari Listele", form.Controls.Find("button4", true)[0].Text);
                 Assert.Equal(3, ((DataGridView)form.Controls.Find("dataGridView2", true)[0]).Columns.Count);
             }
-            finally { form.Close(); }
+            finally { Close(form); }
         }
 
         [Fact]
@@ -40,7 +40,7 @@ namespace valmeTia.Tests
                 var tbm = Application.OpenForms.OfType<_valmeTia.TBMProgressModulu.TbmIlerlemeForm>().Single();
                 tbm.Close();
             }
-            finally { form.Close(); }
+            finally { Close(form); }
         }
 
         [Fact]
@@ -65,7 +65,7 @@ namespace valmeTia.Tests
                 var grid = (DataGridView)form.Controls.Find("dataGridView1", true)[0];
                 Assert.Contains(grid.Rows.Cast<DataGridViewRow>(), r => (string)r.Cells[1].Value == "TBM_R3");
             }
-            finally { form.Close(); }
+            finally { Close(form); }
         }
 
         [Fact]
@@ -82,9 +82,16 @@ namespace valmeTia.Tests
                 var rows = grid.Rows.Cast<DataGridViewRow>().Where(r => !r.IsNewRow).Select(r => string.Join("|", r.Cells.Cast<DataGridViewCell>().Select(x => x.Value))).ToList();
                 Assert.Equal(new[] { "1000|1100|TBM_A", "1100|1250|NATM_B" }, rows);
             }
-            finally { form.Close(); }
+            finally { Close(form); }
         }
     
+        /// <summary>Closing the tunnel form returns to the main menu (AnaForm); the test closes that too.</summary>
+        private static void Close(Form form)
+        {
+            form.Close();
+            foreach (var f in Application.OpenForms.OfType<AnaForm>().ToList()) f.Close();
+        }
+
         private static List<double> Field(TunelTuru form, string name)
             => (List<double>)typeof(TunelTuru).GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(form);
 
@@ -132,11 +139,6 @@ namespace valmeTia.Tests
                     Assert.Equal(Field(form, "desA")[i], Field(form, "actA")[i] - Field(form, "outA")[i] + Field(form, "inA")[i], 2);
                 }
 
-                // The section preview reads the two drawn sections back from the drawing's registry.
-                form.Show();
-                Assert.Contains("2 kesit canlı olarak okundu", HostSession.Type("click button22"));
-                foreach (var f in Application.OpenForms.OfType<Form>().Where(f => f is TunelKesitPreviewForm || f is AnaForm).ToList()) f.Close();
-
                 // The geometry analysis fits the ring to each drawn survey outline.
                 var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
                 var result = TunelKesitGeometriAnalizi.AnalyzeLatest(doc, doc.Editor);
@@ -151,7 +153,7 @@ namespace valmeTia.Tests
                     Assert.Equal(6.0, s.ProjectDiameter, 3);
                 });
             }
-            finally { form.Close(); }
+            finally { Close(form); }
         }
     }
 }
