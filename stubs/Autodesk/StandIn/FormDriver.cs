@@ -14,6 +14,7 @@ namespace StandIn
     {
         private static Timer _timer;
         private static bool _busy;
+        private static int _closingTicks;
         private static readonly HashSet<Form> Announced = new HashSet<Form>();
 
         /// <summary>Starts the timer that drives modal loops (created on the host's UI thread).</summary>
@@ -47,6 +48,9 @@ namespace StandIn
             if (_busy) return;
             var top = Top();
             if (top == null || !top.Modal) return;
+            // A dialog whose result is set is closing: the next line waits (up to a second) for the form that follows it.
+            if (top.DialogResult != DialogResult.None && ++_closingTicks < 25) return;
+            _closingTicks = 0;
             _busy = true;
             try
             {
