@@ -875,7 +875,7 @@ namespace _valmeTia
             {
                 // Find ExtractBorder(SurfaceExtractionSettingsType)
                 System.Reflection.Assembly asm = typeof(TinSurface).Assembly;
-                Type settingsType = asm.GetType("Autodesk.Civil.DatabaseServices.SurfaceExtractionSettingsType", false);
+                Type settingsType = asm.GetType("Autodesk.Civil.SurfaceExtractionSettingsType", false);
                 if (settingsType == null || !settingsType.IsEnum) return ObjectId.Null;
 
                 object settingPlan = Enum.Parse(settingsType, "Plan", true);

@@ -84,6 +84,8 @@ namespace _valmeTia
             var output = new List<Polyline>();
             var queue = new Queue<Polyline>();
             queue.Enqueue(region);
+            // The ends of chords already cut: each piece touches the cutter there, which is no new crossing.
+            var cutEnds = new List<Point2d>();
 
             while (queue.Count > 0)
             {
@@ -94,6 +96,7 @@ namespace _valmeTia
 
                 // 2 distinct intersection points?
                 var pts = GetUniqueIntersections2D(r, cutter, tol);
+                pts.RemoveAll(p => cutEnds.Exists(e => e.GetDistanceTo(p) <= tol));
                 // Fewer than two crossings means this cutter no longer separates the piece, which
                 // ends the loop for it.
                 if (pts.Count < 2)
@@ -129,6 +132,8 @@ namespace _valmeTia
                     // Both halves go back on the queue, so a cutter crossing the region four times
                     // yields three or more pieces over several passes.
                     var (partA, partB) = SplitPolygonByChord(r, chord, p1, p2, tol);
+                    cutEnds.Add(p1);
+                    cutEnds.Add(p2);
 
                     // Repeat until cutter can't split anymore
                     queue.Enqueue(partA);

@@ -390,5 +390,88 @@ namespace valmeTia.Tests
             Assert.NotEqual(a.MaxKot, SanalAraziMotoru.Uret(boundary, settings, null).MaxKot);
             Assert.Throws<ArgumentException>(() => new SanalAraziSinir(new[] { new Autodesk.AutoCAD.Geometry.Point2d(0, 0), new Autodesk.AutoCAD.Geometry.Point2d(1, 1) }));
         }
+
+        private static string[] Plane(double x0, double z0, double slope)
+        {
+            var pts = new List<string>();
+            for (int i = 0; i <= 4; i++) for (int j = 0; j <= 4; j++) pts.Add((x0 + i * 10) + "," + j * 10 + "," + (z0 + slope * i * 10));
+            return pts.ToArray();
+        }
+
+        [Fact]
+        public void SplitSurfacesHidesTheLowerSurfaceInTheOverlap()
+        {
+            // A rises from 100 over x 0..40, B falls from 103 over x 20..60: in the overlap B is above A.
+            string a = Tin("SP_A", Plane(0, 100, 0.05));
+            string b = Tin("SP_B", Plane(20, 103, -0.05));
+            string output = HostSession.Type("PELNEVIO_SPLITSURF", a, b);
+            Assert.Contains("Çözülemeyen    : 0", output);
+            Assert.Contains("S1 Hide/Show   : 2/0", output);
+            var clipped = ModelSpace<Autodesk.Civil.DatabaseServices.TinSurface>().Single(t => t.Name.StartsWith("SP_A_V2_2_KIRP"));
+            Assert.Equal(100.5, clipped.FindElevationAtXY(10, 20), 6);
+            Assert.Throws<Autodesk.Civil.PointNotOnEntityException>(() => clipped.FindElevationAtXY(30, 20));
+        }
+
+        [Fact]
+        public void TriEditMergeKeepsTheHigherSurfaceAndClipsByHatch()
+        {
+            string a = Tin("MG_A", Plane(0, 100, 0.1));
+            string b = Tin("MG_B", Plane(0, 104, -0.1));
+            string pline = Handle(HostSession.Type("PLINE", "12,12", "28,12", "28,28", "12,28", "C"), "Polyline");
+            string hatch = Handle(HostSession.Type("HATCH", pline), "Hatch");
+            var form = TriEdit();
+            try
+            {
+                string output = HostSession.Type("click btnMerge", a, b, "MAX");
+                Assert.Contains("[MERGE_PART_V4] OK", output);
+                // A's outer border is found by itself (no polyline is asked for) and the result covers A.
+                Assert.DoesNotContain("A outer polyline", output);
+                var merged = ModelSpace<Autodesk.Civil.DatabaseServices.TinSurface>().Last(t => t.Name.StartsWith("MERGE_PART_V4_MAX"));
+                Assert.Equal(102, merged.FindElevationAtXY(20, 20), 6);
+
+                output = HostSession.Type("click btnClipHatch", hatch, a, "Inside");
+                var faces = ModelSpace<Autodesk.AutoCAD.DatabaseServices.Face>().Where(f => f.Layer == "1E1_TRI_CLIP").ToList();
+                Assert.NotEmpty(faces);
+                Assert.All(faces, f => Assert.All(Enumerable.Range(0, 4), k =>
+                {
+                    var p = f.GetVertexAt((short)k);
+                    Assert.InRange(p.X, 12 - 1e-6, 28 + 1e-6);
+                    Assert.Equal(100 + p.X / 10, p.Z, 6);
+                }));
+            }
+            finally { form.Close(); }
+        }
+
+        [Fact]
+        public void TriEditBakesEveryEdgeAsABreaklineOfANewSurface()
+        {
+            string a = Tin("BK_A", Grid3);
+            var form = TriEdit();
+            try
+            {
+                string output = HostSession.Type("click btnBake", a);
+                Assert.Contains("Triangle count: 8", output);
+                Assert.Contains("Unique edges: 16", output);
+                Assert.Contains(ModelSpace<Autodesk.Civil.DatabaseServices.TinSurface>(), t => t.Name.StartsWith("BK_A_BAKE") && t.GetTriangles(false).Count == 8);
+            }
+            finally { form.Close(); }
+        }
+
+        [Fact]
+        public void SolidPlanBoundaryDrawsTheOutlineOfAnExtrudedSolid()
+        {
+            string pline = Handle(HostSession.Type("PLINE", "500,500", "520,500", "520,510", "500,510", "C"), "Polyline");
+            string solid = Handle(HostSession.Type("EXTRUDE", pline, "4"), "Solid3d");
+            var before = ModelSpace<Autodesk.AutoCAD.DatabaseServices.Curve>();
+            HostSession.Type("SOLIDPLANBOUNDARY", solid);
+            var outline = ModelSpace<Autodesk.AutoCAD.DatabaseServices.Curve>().Except(before).ToList();
+            Assert.NotEmpty(outline);
+            // The plan outline is the 20 x 10 rectangle (the top and bottom loops and the side edges fall onto it).
+            var pts = outline.SelectMany(c => new[] { c.StartPoint, c.EndPoint }).ToList();
+            Assert.Equal(500, pts.Min(p => p.X), 6);
+            Assert.Equal(520, pts.Max(p => p.X), 6);
+            Assert.Equal(510, pts.Max(p => p.Y), 6);
+            Assert.All(pts, p => Assert.True(Math.Abs(p.X - 500) < 1e-6 || Math.Abs(p.X - 520) < 1e-6 || Math.Abs(p.Y - 500) < 1e-6 || Math.Abs(p.Y - 510) < 1e-6));
+        }
     }
 }

@@ -35,6 +35,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
             {
                 if (!(o is Curve c)) throw new Runtime.Exception(Runtime.ErrorStatus.InvalidInput);
                 var pts = c.SamplePoints().Select(kv => kv.Value).ToList();
+                // Curves of no length and repeats of a curve already taken (either way round) add no loop.
+                if (pts.Zip(pts.Skip(1), (p, q) => p.DistanceTo(q)).Sum() < 1e-9) continue;
+                if (open.Exists(o => o.Count == pts.Count && (o.SequenceEqual(pts) || o.AsEnumerable().Reverse().SequenceEqual(pts)))) continue;
                 bool closed = c.Closed || pts[0].DistanceTo(pts[pts.Count - 1]) < 1e-9;
                 if (closed) { AddLoop(result, pts); continue; }
                 open.Add(pts);
