@@ -121,6 +121,31 @@ namespace valmeTia.Tests
             form.Close();
         }
 
+        [Fact]
+        public void DownloadCenterListFiltersBySearchAndShowsGiftsBehindTheGate()
+        {
+            var form = new DownloadCenterForm();
+            AcApp.ShowModelessDialog(form);
+            try
+            {
+                var items = (List<DownloadCenterItem>)typeof(DownloadCenterForm).GetField("_allItems", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+                items.Add(new DownloadCenterItem { Id = "1", Category = "Renk Profilleri", Title = "Gece Teması", FileName = "gece.stb", IsGift = true, AccessState = "ready" });
+                items.Add(new DownloadCenterItem { Id = "2", Category = "Şablonlar", Title = "Kesit Şablonu", FileName = "kesit.dwt", AccessState = "ready" });
+                items.Add(new DownloadCenterItem { Id = "3", Category = "Şablonlar", Title = "Tünel Şablonu", FileName = "tunel.dwt", AccessState = "ready" });
+                var grid = StandIn.FormDriver.AllControls(form).OfType<DataGridView>().First();
+                var search = StandIn.FormDriver.AllControls(form).OfType<TextBox>().First(t => !t.ReadOnly);
+                search.Text = "şablon";
+                Assert.Equal(new[] { "2", "3" }, ((List<DownloadCenterItem>)grid.DataSource).Select(i => i.Id));
+                typeof(DownloadCenterForm).GetMethod("UpdateGiftBanner", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, null);
+                var gifts = ButtonOf(form, "Hediyeleri Göster");
+                Assert.True(gifts.Visible && gifts.Enabled, gifts.Visible + " " + gifts.Enabled);
+                gifts.PerformClick();
+                Assert.Equal(new[] { "1" }, ((List<DownloadCenterItem>)grid.DataSource).Select(i => i.Id));
+                Assert.Equal("", search.Text);
+            }
+            finally { form.Close(); }
+        }
+
         private static object Call(string method, params object[] args)
         {
             var m = typeof(DownloadCenterApiClient).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Static);
@@ -164,6 +189,29 @@ namespace valmeTia.Tests
                 var refused = Assert.ThrowsAny<Exception>(() => Call("PostTextAtUrl", url, catalog, null));
                 Assert.Contains("401", refused.Message);
             }
+        }
+
+        [Fact]
+        public void CatalogueRulesReadVersionsGiftsAndProtectedFlags()
+        {
+            Assert.Equal("V2.1.3", Call("InferVersion", "Tool_v2.1.3.zip"));
+            Assert.Equal("", Call("InferVersion", "Tool_2024.zip"));
+            Assert.Equal(true, Call("IsGiftItem", "", "", "", "new,[gift]"));
+            Assert.Equal(false, Call("IsGiftItem", "Hediye", "hediye", "hediye", "giftcard"));
+            Assert.Equal(true, Call("IsProtectedItem", "", "secure-pkt"));
+            Assert.Equal(false, Call("IsProtectedItem", "unsecured", "file"));
+            Assert.Equal("Renk seti", Call("CleanGiftMarkers", "[Gift] Renk seti"));
+        }
+
+        [Fact]
+        public void ProtectedPackageIsRefusedWithoutAValidProofOrAfterItsTicketExpired()
+        {
+            string enc = Path.Combine(TempDir(), "p.1e1pkg");
+            File.WriteAllBytes(enc, new byte[] { 9 });
+            var ticket = new SecureDownloadTicket { WrappedKeyBase64 = "a2V5", IvBase64 = "aXY=", FileName = "Wall.pkt" };
+            Assert.Throws<UnauthorizedAccessException>(() => ProtectedPktPackage.DecryptInstalledToRuntimePkt(enc, ticket, "Wall.pkt", Wall, null));
+            ticket.ExpiresUtc = DateTime.UtcNow.AddMinutes(-1).ToString("o");
+            Assert.Contains("süresi dolmuş", Assert.Throws<InvalidOperationException>(() => ProtectedPktPackage.DecryptToRuntimePkt(enc, ticket, "Wall.pkt", Wall, null)).Message);
         }
 
         [Fact]
@@ -339,6 +387,36 @@ namespace valmeTia.Tests
             EraseNew(before);
         }
     
+        [Fact]
+        public void CleanCloneMakesACleanCopyOfTheSurfaceThroughLandXml()
+        {
+            // LandXML out takes every surface of the drawing, so the job runs in a drawing of its own.
+            var previous = AcApp.DocumentManager.MdiActiveDocument;
+            AcApp.DocumentManager.Add("CleanClone.dwg");
+            try
+            {
+            string made = HostSession.Type("TINSURFACE", "PARTA_KLON", "0,0,1", "10,0,2", "20,0,2.5", "0,10,3", "10,10,4", "20,10,4.5", "");
+            string handle = Regex.Match(made, @"TinSurface handle=(\w+)").Groups[1].Value;
+            string output = HostSession.Type("A1_CLEANCLONE", handle);
+            Assert.Contains("Clean Clone tamam", output);
+            var db = AcApp.DocumentManager.MdiActiveDocument.Database;
+            using (var tr = db.TransactionManager.StartTransaction())
+            {
+                var surfaces = Autodesk.Civil.ApplicationServices.CivilApplication.ActiveDocument.GetSurfaceIds().Cast<ObjectId>()
+                    .Select(id => id.GetObject(OpenMode.ForRead) as TinSurface).Where(x => x != null).ToList();
+                var source = surfaces.Single(x => x.Name == "PARTA_KLON" && !x.IsErased);
+                var clean = surfaces.Single(x => x.Name == "PARTA_KLON_CLEAN" && !x.IsErased);
+                Assert.Equal(source.GetTriangles(false).Count, clean.GetTriangles(false).Count);
+                Assert.Equal(source.FindElevationAtXY(12, 4), clean.FindElevationAtXY(12, 4), 9);
+            }
+            }
+            finally
+            {
+                AcApp.DocumentManager.MdiActiveDocument = previous;
+                HostApplicationServices.WorkingDatabase = previous.Database;
+            }
+        }
+
         // ---------------- Google Drive transfer ----------------
 
         [Fact]
@@ -347,7 +425,10 @@ namespace valmeTia.Tests
             HostSession.Type("1E1GDRIVE");
             Assert.Empty(System.Windows.Forms.Application.OpenForms.OfType<GoogleDriveTransferForm>());
 
-            var before = ModelSpace();
+            var previous = AcApp.DocumentManager.MdiActiveDocument;
+            AcApp.DocumentManager.Add("Drive.dwg");
+            try
+            {
             HostSession.Type("TINSURFACE", "DRIVE EG", "0,0,1", "10,0,2", "0,10,3", "10,10,4", "");
             HostSession.Type("COGOPOINT", "5,6,7", "KOT", "");
             HostSession.Type("ALIGNMENT", "AKS 1", "1000", "0,0", "30,40", "");
@@ -372,11 +453,16 @@ namespace valmeTia.Tests
                 Assert.Equal(4, surface.Descendants().Count(e => e.Name.LocalName == "P"));
                 var alignment = System.Xml.Linq.XDocument.Load(zip.GetEntry("Guzergahlar/AKS 1.xml").Open()).Descendants().First(e => e.Name.LocalName == "Alignment");
                 Assert.Equal("50", (string)alignment.Attribute("length"));
-                string points = new StreamReader(zip.Entries.First(e => e.FullName.StartsWith("NoktaGruplari/")).Open()).ReadToEnd();
+                string points = new StreamReader(zip.GetEntry("NoktaGruplari/_All Points.txt").Open()).ReadToEnd();
                 Assert.Contains(",6,5,7,KOT", points);
             }
             form.Close();
-            EraseNew(before);
+            }
+            finally
+            {
+                AcApp.DocumentManager.MdiActiveDocument = previous;
+                HostApplicationServices.WorkingDatabase = previous.Database;
+            }
         }
     
         // ---------------- privacy, analytics ----------------
@@ -410,6 +496,52 @@ namespace valmeTia.Tests
             {
                 if (saved != null) File.WriteAllText(path, saved); else if (File.Exists(path)) File.Delete(path);
             }
+        }
+
+        [Fact]
+        public void ProductCommandsAreCountedOnlyWithConsentAndUnlicensedOnesNever()
+        {
+            string path = _valmeTia.LicenseV2.LicenseV2State.StatePath;
+            string saved = File.Exists(path) ? File.ReadAllText(path) : null;
+            try
+            {
+                var state = new _valmeTia.LicenseV2.LicenseV2State { NoticeAccepted = true, PrivacyVersion = "2026-09-15-P2", AnalyticsConsentVersion = "2026-09-15-P2" };
+                state.AnalyticsConsent = true;
+                state.Save();
+                _valmeTia.Telemetry.UsageTelemetry.Clear();
+                HostSession.Type("1E1VIDEOLOGSTATUS", "1E1VIDEOLOGSTATUS", "1E1CS", "1E1_ANALITIK_DURUM");
+                string batch = _valmeTia.Telemetry.UsageTelemetry.DrainBatch();
+                Assert.Contains("1E1VIDEOLOGSTATUS:", batch);
+                Assert.DoesNotContain("1E1CS", batch);
+                Assert.DoesNotContain("ANALITIK", batch);
+
+                state.AnalyticsConsent = false;
+                state.Save();
+                HostSession.Type("1E1VIDEOLOGSTATUS");
+                Assert.Equal("", _valmeTia.Telemetry.UsageTelemetry.DrainBatch());
+            }
+            finally
+            {
+                if (saved != null) File.WriteAllText(path, saved); else if (File.Exists(path)) File.Delete(path);
+            }
+        }
+
+        [Fact]
+        public void MigrationCodeIsSentToTheLicenceServerWhichRefusesIt()
+        {
+            int linked = 0;
+            var form = new _valmeTia.LicenseV2.MigrationCodeForm("HASH1", () => linked++);
+            AcApp.ShowModelessDialog(form);
+            var code = StandIn.FormDriver.AllControls(form).OfType<TextBox>().Single();
+            var status = StandIn.FormDriver.AllControls(form).OfType<Label>().Last();
+            code.Text = "12";
+            ButtonOf(form, "Kodu Doğrula").PerformClick();
+            Assert.Equal("Geçiş kodunu girin.", status.Text);
+            code.Text = "AB12-CD34";
+            ButtonOf(form, "Kodu Doğrula").PerformClick();
+            Assert.StartsWith("Kod doğrulanamadı", status.Text);
+            Assert.Equal(0, linked);
+            form.Close();
         }
 
         // ---------------- band component editor ----------------

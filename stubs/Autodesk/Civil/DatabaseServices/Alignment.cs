@@ -149,6 +149,23 @@ namespace Autodesk.Civil.DatabaseServices
             }
         }
 
+        /// <summary>The plan point at a distance from the alignment's start (Z = 0).</summary>
+        public Point3d GetPointAtDist(double distance)
+        {
+            double x = 0, y = 0;
+            PointLocation(StartingStation + distance, 0, ref x, ref y);
+            return new Point3d(x, y, 0);
+        }
+
+        public ObjectIdCollection GetSampleLineGroupIds()
+        {
+            var ids = new ObjectIdCollection();
+            if (Database == null) return ids;
+            foreach (var o in Database.Objects)
+                if (o is SampleLineGroup g && !g.IsErased && g.ParentAlignmentId == ObjectId) ids.Add(o.ObjectId);
+            return ids;
+        }
+
         public SuperelevationCriticalStationCollection SuperelevationCriticalStations { get; } = new SuperelevationCriticalStationCollection();
 
         public double GetCrossSlopeAtStation(double station, SuperelevationCrossSegmentType segment, bool addCriticalStation)
