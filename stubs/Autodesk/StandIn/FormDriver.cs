@@ -16,6 +16,7 @@ namespace StandIn
         private static bool _busy;
         private static int _closingTicks;
         private static readonly HashSet<Form> Announced = new HashSet<Form>();
+        private static readonly Dictionary<Form, DateTime> FirstSeen = new Dictionary<Form, DateTime>();
 
         /// <summary>Starts the timer that drives modal loops (created on the host's UI thread).</summary>
         public static void Ensure()
@@ -51,6 +52,10 @@ namespace StandIn
             // A dialog whose result is set is closing: the next line waits (up to a second) for the form that follows it.
             if (top.DialogResult != DialogResult.None && ++_closingTicks < 25) return;
             _closingTicks = 0;
+            // A dialog gets a moment to finish opening (a file dialog fills its lists and name box) before the first action.
+            DateTime seen;
+            if (!FirstSeen.TryGetValue(top, out seen)) { FirstSeen[top] = DateTime.UtcNow; return; }
+            if ((DateTime.UtcNow - seen).TotalMilliseconds < 250) return;
             _busy = true;
             try
             {
