@@ -270,6 +270,13 @@ namespace valmeTia.Tests
             Assert.Contains("1E1 Genel İstinat Duvarı (Korumalı)", palette);
             Assert.Contains("1E1_", File.ReadAllText(Path.Combine(pending, "AcTpCatalog.atc")));
             Assert.Contains("AcTcMgd", output);
+
+            // A catalogue that still lists the wall keeps its tool; one without it prunes the tool.
+            OneE1PaletteManager.TryPruneMissingCatalogTools(new[] { Wall }, out int kept, out _, out _);
+            Assert.Equal(0, kept);
+            OneE1PaletteManager.TryPruneMissingCatalogTools(new string[0], out _, out _, out string pruneMessage);
+            Assert.Contains("powershell.exe", pruneMessage);
+            Assert.DoesNotContain("ProtectedGeneralRetainingWallBridge", File.ReadAllText(Directory.GetFiles(pending, "1E1_*.atc").Single()));
             Directory.Delete(_valmeTia.ProtectedFeatureRuntimeCore.GetStableRuntimeRoot(Wall), true);
         }
 
