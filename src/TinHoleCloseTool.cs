@@ -121,6 +121,7 @@ namespace _valmeTia
         public static void FixSurfaceHoles(Transaction tr, TinSurface surf, Editor ed, bool clickMode)
         {
             Database db = HostApplicationServices.WorkingDatabase;
+            TinSurfaceCleanEngine.EnsureHelperWasteLayer(tr, db);
 
             BlockTable bt =
                     (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead);

@@ -915,7 +915,7 @@ namespace _valmeTia
         /// Returns the id of the PELNEVIO_HelperWaste layer, creating it turned on and thawed if it
         /// does not exist. The layer table is opened for write only when the layer has to be added.
         /// </summary>
-        private static ObjectId EnsureHelperWasteLayer(Transaction tr, Database db)
+        internal static ObjectId EnsureHelperWasteLayer(Transaction tr, Database db)
         {
             LayerTable lt = tr.GetObject(
                     db.LayerTableId,

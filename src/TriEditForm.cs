@@ -43,6 +43,9 @@ namespace _valmeTia
                 Tool("btnIsolate", "Yerinde İzole Et", () => IsolateInPlace()),
                 Tool("btnIsolateCopy", "İzole Kopya Oluştur", () => IsolateCopy()),
                 Tool("btnPatchHoles", "Boşlukları Kapat", TinHoleClose2.PatchHoles),
+                Tool("btnFixHoles", "Boşlukları Onar (Tümü / Tıkla)", TinHoleCloseTool.FixAllHoles),
+                Tool("btnCleanUnused", "Kullanılmayan Noktaları Temizle", () => CleanVertices(false)),
+                Tool("btnCleanFindXY", "Yüzey Dışı Noktaları Temizle", () => CleanVertices(true)),
                 Tool("btnBake", "Kenarları Breakline Yap (Bake)", TinTopologyBake.Run),
                 Tool("btnClipHatch", "Üçgenleri Tarama ile Kırp", TriangleClipEngine.DemoCommand),
                 Tool("btnMaskHatch", "Tarama ile Maskele", SurfaceMaskByHatch.Run),
@@ -84,6 +87,25 @@ namespace _valmeTia
         {
             List<ObjectId> ids = TriEditSelectionUtils.PromptTinSurfaces(message);
             return ids.Count == 0 ? ObjectId.Null : ids[0];
+        }
+
+        /// <summary>Vertex cleaners: points no triangle uses (and those inside an optional hide polyline), or points where
+        /// the surface gives no elevation.</summary>
+        private static void CleanVertices(bool byFindXY)
+        {
+            Document doc = AcadApp.DocumentManager.MdiActiveDocument;
+            ObjectId tinId = PromptTin("Temizlenecek TIN yüzeyini seçin:");
+            if (tinId.IsNull) return;
+            ObjectId hideId = byFindXY ? ObjectId.Null : TriEditSelectionUtils.PromptClosedPolyline("Gizleme sınırı polyline seçin (yoksa Enter):");
+            using (doc.LockDocument())
+            using (Transaction tr = doc.Database.TransactionManager.StartTransaction())
+            {
+                TinSurface tin = (TinSurface)tr.GetObject(tinId, OpenMode.ForWrite);
+                if (byFindXY) SurfaceFindXYCleaner.CleanByFindXY(tin, doc.Editor);
+                else if (hideId.IsNull) SurfaceTriangleCleaner.CleanByTriangleUsage(tin, doc.Editor);
+                else SurfaceHiddenVertexCleaner.CleanHiddenVertices(tin, (Polyline)tr.GetObject(hideId, OpenMode.ForRead), doc.Editor);
+                tr.Commit();
+            }
         }
 
         /// <summary>Adds TIN vertices where a polyline crosses the triangle edges, so the TIN gets edges along it.</summary>

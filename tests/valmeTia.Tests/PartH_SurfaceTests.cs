@@ -473,5 +473,58 @@ namespace valmeTia.Tests
             Assert.Equal(510, pts.Max(p => p.Y), 6);
             Assert.All(pts, p => Assert.True(Math.Abs(p.X - 500) < 1e-6 || Math.Abs(p.X - 520) < 1e-6 || Math.Abs(p.Y - 500) < 1e-6 || Math.Abs(p.Y - 510) < 1e-6));
         }
+
+        [Fact]
+        public void TriEditFixesHolesAndCleansUnusedVertices()
+        {
+            var pts = new List<string>();
+            for (int i = 0; i <= 4; i++) for (int j = 0; j <= 4; j++) pts.Add((1000 + i * 10) + "," + j * 10 + "," + (100 + i));
+            string tin = Tin("FX_DELIK", pts.ToArray());
+            var surface = Get<Autodesk.Civil.DatabaseServices.TinSurface>(tin);
+            var inner = surface.GetTriangles(false).SelectMany(t => new[] { t.Edge1, t.Edge2, t.Edge3 })
+                .First(e => new[] { e.Vertex1.Location, e.Vertex2.Location }.All(p => p.X > 1005 && p.X < 1035 && p.Y > 5 && p.Y < 35) && (e.Vertex1.Location.X == 1020 && e.Vertex1.Location.Y == 20 || e.Vertex2.Location.X == 1020 && e.Vertex2.Location.Y == 20));
+            var mid = new Autodesk.AutoCAD.Geometry.Point2d((inner.Vertex1.Location.X + inner.Vertex2.Location.X) / 2, (inner.Vertex1.Location.Y + inner.Vertex2.Location.Y) / 2);
+            surface.DeleteLine(inner);
+            var form = TriEdit();
+            try
+            {
+                // The inner border is made a hide boundary (drawn on the helper layer), so the hole stays clean on rebuilds.
+                HostSession.Type("click btnFixHoles", tin, "Hepsi");
+                Assert.Contains(surface.Operations, o => o is Autodesk.Civil.DatabaseServices.SurfaceOperationAddBoundary bd && bd.BoundaryType == Autodesk.Civil.SurfaceBoundaryType.Hide);
+                Assert.Contains(ModelSpace<Autodesk.AutoCAD.DatabaseServices.Polyline>(), p => p.Layer == "PELNEVIO_HelperWaste");
+                Assert.Throws<Autodesk.Civil.PointNotOnEntityException>(() => surface.FindElevationAtXY(mid.X, mid.Y));
+                Assert.Equal(100.5, surface.FindElevationAtXY(1005, 5), 6);
+
+                // An outer boundary leaves the corner (20,20) in no triangle: the cleaner deletes it.
+                string clean = Tin("FX_TEMIZ", Grid3);
+                var c = Get<Autodesk.Civil.DatabaseServices.TinSurface>(clean);
+                c.BoundariesDefinition.AddBoundaries(new Autodesk.AutoCAD.Geometry.Point2dCollection(new[] {
+                    new Autodesk.AutoCAD.Geometry.Point2d(-1, -1), new Autodesk.AutoCAD.Geometry.Point2d(21, -1), new Autodesk.AutoCAD.Geometry.Point2d(21, 10),
+                    new Autodesk.AutoCAD.Geometry.Point2d(10, 10), new Autodesk.AutoCAD.Geometry.Point2d(10, 21), new Autodesk.AutoCAD.Geometry.Point2d(-1, 21) }), 0.1, Autodesk.Civil.SurfaceBoundaryType.Outer, true);
+                HostSession.Type("click btnCleanUnused", clean, "");
+                Assert.Equal(8, c.Vertices.Count);
+                Assert.DoesNotContain(c.Vertices, v => v.Location.X == 20 && v.Location.Y == 20);
+            }
+            finally { form.Close(); }
+        }
+
+        [Fact]
+        public void TriEditZeroEdgeDrawsTheLoopsWhereTheComparisonIsBelow()
+        {
+            string a = Tin("ZE_A", Plane(2000, 100, 0));
+            string b = Tin("ZE_B", Plane(2000, 99, 0.05));
+            var before = ModelSpace<Autodesk.AutoCAD.DatabaseServices.Polyline>();
+            var form = TriEdit();
+            try
+            {
+                string output = HostSession.Type("click btnZeroEdge", a, b);
+                Assert.Contains("loops = ", output);
+                var loops = ModelSpace<Autodesk.AutoCAD.DatabaseServices.Polyline>().Except(before).ToList();
+                Assert.NotEmpty(loops);
+                // B is below A where x < 2020: every loop lies there.
+                Assert.All(loops, p => Assert.True(p.GeometricExtents.MaxPoint.X <= 2020 + 1e-6));
+            }
+            finally { form.Close(); }
+        }
     }
 }
