@@ -14,6 +14,7 @@ namespace StandIn
     {
         private static Timer _timer;
         private static bool _busy;
+        private static int _closingTicks;
         private static readonly HashSet<Form> Announced = new HashSet<Form>();
         private static readonly Dictionary<Form, DateTime> FirstSeen = new Dictionary<Form, DateTime>();
 
@@ -48,6 +49,9 @@ namespace StandIn
             if (_busy) return;
             var top = Top();
             if (top == null || !top.Modal) return;
+            // A dialog whose result is set is closing: the next line waits (up to a second) for the form that follows it.
+            if (top.DialogResult != DialogResult.None && ++_closingTicks < 25) return;
+            _closingTicks = 0;
             // A dialog gets a moment to finish opening (a file dialog fills its lists and name box) before the first action.
             DateTime seen;
             if (!FirstSeen.TryGetValue(top, out seen)) { FirstSeen[top] = DateTime.UtcNow; return; }
