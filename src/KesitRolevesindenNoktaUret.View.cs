@@ -152,7 +152,8 @@ namespace _valmeTia
             Controls.Add(button16);
             BT_FileImport = new Button { Name = "BT_FileImport", Location = new Point(770, 638), Size = new Size(180, 28), Text = "Dosyadan Yükle" };
             Controls.Add(BT_FileImport);
-            button4 = new Button { Name = "button4", Location = new Point(10, 670), Size = new Size(180, 28), Text = "button4" };
+            button4 = new Button { Name = "button4", Location = new Point(10, 670), Size = new Size(180, 28), Text = "Enkesit Filtreleme" };
+            button4.Click += (s, e) => new EnkesitFiltreleme().Show();
             Controls.Add(button4);
             button9 = new Button { Name = "button9", Location = new Point(200, 670), Size = new Size(180, 28), Text = "button9" };
             Controls.Add(button9);

@@ -15,6 +15,9 @@ namespace Autodesk.Civil.DatabaseServices
         public SectionSourceType SourceType
             => SourceId.GetObject(OpenMode.ForRead) is TinVolumeSurface ? SectionSourceType.TinVolumeSurface : SectionSourceType.TinSurface;
 
+        /// <summary>The section style the source's sections are drawn with.</summary>
+        public ObjectId StyleId { get; set; }
+
         public SectionDataUpdateType UpdateMode { get; set; } = SectionDataUpdateType.Dynamic;
 
         public bool IsSampled
