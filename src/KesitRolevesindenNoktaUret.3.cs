@@ -280,9 +280,8 @@ namespace _valmeTia
             
                 if (listBox3.SelectedItems.Count > 0)
                 {
-                    // This resets the selection to the first item. The SelectedIndexChanged
-                    // handler can then run again.
-                    listBox3.SelectedIndex = 0;
+                    // The chosen alignment stays selected (resetting to the first item here made
+                    // every choice fall back to the first alignment).
                     var guz = getGuzergahId();
                     setRange(guz);
                 }

@@ -21,8 +21,7 @@ namespace valmeTia.Tests
             Autodesk.AutoCAD.ApplicationServices.Application.ShowModelessDialog(null, form, false);
             try
             {
-                // Choosing an alignment selects the list's first one again (the form resets it to index 0), whose
-                // profiles are then listed.
+                // Choosing the list's first alignment lists its profiles.
                 HostSession.Type("select listBox3 0");
                 var civil = Autodesk.Civil.ApplicationServices.CivilApplication.ActiveDocument;
                 var db = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Database;
@@ -39,6 +38,50 @@ namespace valmeTia.Tests
                 var table = (DataGridView)form.Controls.Find("dataGridView1", true)[0];
                 Assert.Equal("KM", table.Columns[0].HeaderText);
                 Assert.Equal("0.00", table.Rows[0].Cells[1].Value?.ToString() ?? table.Columns[1].HeaderText);
+            }
+            finally { form.Close(); }
+        }
+
+        [Fact]
+        public void SectionEditorFillsTheSurveyTableComputesElevationsAndMakesCogoPoints()
+        {
+            // Behind the gate: a 100 m alignment (right offsets are -Y), a 10 % profile, two surveyed points, a TIN.
+            string a = HostSession.Type("ALIGNMENT", "KES-B", "0", "73000,73000", "73100,73000", "");
+            a = System.Text.RegularExpressions.Regex.Match(a, @"Alignment handle=(\w+)").Groups[1].Value;
+            HostSession.Type("PROFILE", a, "KES-BP", "0,50", "100,60", "");
+            HostSession.Type("COGOPOINT", "73049.8,73000,54.95", "S1", "73050,72997,55.2", "S2", "");
+            HostSession.Type("TINSURFACE", "KES-EG", "72990,72980,50", "73110,72980,50", "73110,73020,52", "72990,73020,52", "");
+            var form = new KesitRolevesindenNoktaUret();
+            Autodesk.AutoCAD.ApplicationServices.Application.ShowModelessDialog(null, form, false);
+            try
+            {
+                var alignments = ((ListBox)form.Controls.Find("listBox3", true)[0]).Items.Cast<object>().Select(x => x.ToString()).ToList();
+                var surfaces = ((ListBox)form.Controls.Find("listBox1", true)[0]).Items.Cast<object>().Select(x => x.ToString()).ToList();
+                var g = (DataGridView)form.Controls.Find("dataGridView1", true)[0];
+                System.Func<int, string> row = r => string.Join(" ", g.Rows[r].Cells.Cast<DataGridViewCell>().Skip(1).Take(2).Select(c => c.Value?.ToString()));
+                // An offset column at 3 m, stations 0-100 every 50 m; design = profile + offset x 2 %.
+                HostSession.Type("select listBox3 " + alignments.IndexOf("KES-B"), "select listBox2 0", "set textBox3 3", "click button3",
+                    "set textBox8 100", "set textBox4 50", "click button5", "cell dataGridView1 1 1 Boyuna & Enine Eğimle Ötele");
+                Assert.Equal(new[] { "50 50.06", "55 55.06", "60 60.06" }, new[] { 2, 5, 8 }.Select(row));
+                // Survey points fill the point table; the axis column carries them along the 10 % grade (54.95 at 49.8 -> 54.97).
+                Assert.Contains("PROFILE MODE", HostSession.Type("click button2", "click button6"));
+                Assert.Equal(new[] { "54.970 55.200", "0.030 -0.140" }, new[] { 6, 7 }.Select(row));
+                // Existing ground from the TIN (51 on the axis, 50.85 at 3 m right), then one point per design cell.
+                HostSession.Type("select listBox1 " + surfaces.IndexOf("KES-EG"), "click button14");
+                Assert.Equal(new[] { "51 50.85", "9 9.21" }, new[] { 9, 10 }.Select(row));
+                var civil = Autodesk.Civil.ApplicationServices.CivilApplication.ActiveDocument;
+                int before = civil.CogoPoints.Count;
+                Assert.Contains("[COGO] 6 adet nokta", HostSession.Type("click button15"));
+                var db = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Database;
+                using (var tr = db.TransactionManager.StartTransaction())
+                {
+                    var made = civil.CogoPoints.Cast<Autodesk.AutoCAD.DatabaseServices.ObjectId>().Skip(before)
+                        .Select(id => (Autodesk.Civil.DatabaseServices.CogoPoint)tr.GetObject(id, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead))
+                        .Select(p => p.RawDescription + " " + p.Location.X + "," + p.Location.Y + "," + p.Location.Z).ToArray();
+                    Assert.Contains("KM:50 OF:3 73050,72997,55.06", made);
+                    Assert.Contains("KM:100 OF:0 73100,73000,60", made);
+                    Assert.Equal(6, made.Length);
+                }
             }
             finally { form.Close(); }
         }
