@@ -7,6 +7,7 @@ using Xunit;
 
 namespace valmeTia.Tests
 {
+    [Collection("host")]
     public class PartG_KtbKspTests
     {
         // Two 100 m tangents along +X, $DUSEY-free.
@@ -84,6 +85,28 @@ namespace valmeTia.Tests
 
             Assert.Throws<NotSupportedException>(() => KtbKspCivilParser.ReadKtb(Write(dir, "b.ktb", "$ELEMENTS\nXX 0 0 0\n$SON\n")));
             Assert.Throws<InvalidOperationException>(() => KtbKspCivilParser.ReadKsp(Write(dir, "b.ksp", "1 x 10\n0 1 1 A\n")));
+        }
+
+        [Fact]
+        public void KspSectionsBecomeATinWithBreaklinesAndOuterBoundary()
+        {
+            string dir = NewDir();
+            string ksp = string.Concat(new[] { 0, 50, 100, 150, 200 }.Select(k =>
+                "1 x " + k + "\n0 -5 " + (10 + k / 100.0) + " SOL\n0 0 " + (10.5 + k / 100.0) + " EKSEN\n0 5 " + (10 + k / 100.0) + " SAG\n"));
+            KtbCivilModel ktb = KtbKspCivilParser.ReadKtb(Write(dir, "s.ktb", Ktb));
+            KspCivilModel model = KtbKspCivilParser.ReadKsp(Write(dir, "s.ksp", ksp));
+            var doc = Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument;
+            var r = KspCivil3dSurfaceBuilder.Create(doc, Autodesk.Civil.ApplicationServices.CivilApplication.ActiveDocument, ktb, model,
+                new KspCivilSurfaceBuildOptions { Name = "KSP_TEST" });
+            Assert.Equal(new[] { 15, 5, 3, 1 }, new[] { r.VertexCount, r.CrossSectionBreaklineCount, r.LongitudinalBreaklineCount, r.OuterBoundaryCount });
+            Assert.True(r.MaximumElevationDifference < 1e-6 && r.ValidationPointCount == 15);
+            using (var tr = doc.Database.TransactionManager.StartTransaction())
+            {
+                var tin = (Autodesk.Civil.DatabaseServices.TinSurface)tr.GetObject(r.SurfaceId, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead);
+                // Station 75 on the axis; offset 2.5 right (-Y of the +X tangent), halfway to SAG.
+                Assert.Equal(11.25, tin.FindElevationAtXY(75, 0), 6);
+                Assert.Equal(11.0, tin.FindElevationAtXY(75, -2.5), 6);
+            }
         }
     }
 }
