@@ -71,7 +71,7 @@ namespace _valmeTia.TBMProgressModulu
                 if (!TryProfilePoint(profileView, station, elevation, out var x, out var y)) throw new InvalidOperationException("ProfileView koordinatı hesaplanamadı: " + component.DisplayName);
 
                 // Block rotasyonu profil görünümü içindeki TBM kuyruk-baş yönünden türetilir.
-                var localTailSpan = component.Role == TbmComponentRole.CutterHead ? 0.05 : Math.Max(0.05, Math.Min(Math.Max(item.EffectiveLength, 0.05), 20.0));
+                var localTailSpan = component.Role == TbmComponentRole.Cutter ? 0.05 : Math.Max(0.05, Math.Min(Math.Max(item.EffectiveLength, 0.05), 20.0));
                 var tailStation = Clamp(station + directionSign * localTailSpan, alignment.StartingStation, alignment.EndingStation);
                 // If clamping pins the tail to the same station, as at an alignment end, the
                 // sample is taken on the other side so the direction vector is not zero.

@@ -13,6 +13,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Scale3d ScaleFactors { get; set; } = new Scale3d(1);
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         public ObjectId BlockTableRecord { get; set; }
+        private AttributeCollection _attributes;
+        public AttributeCollection AttributeCollection => _attributes ?? (_attributes = new AttributeCollection(this));
         public ObjectId DynamicBlockTableRecord => BlockTableRecord;
         public bool IsDynamicBlock => false;
         public string Name => BlockTableRecord.IsNull ? "" : ((BlockTableRecord)BlockTableRecord.GetObject(OpenMode.ForRead)).Name;

@@ -183,6 +183,15 @@ namespace Autodesk.Civil.DatabaseServices
                 if (o is Profile p && p.AlignmentId == ObjectId) ids.Add(o.ObjectId);
             return ids;
         }
+
+        public ObjectIdCollection GetProfileViewIds()
+        {
+            var ids = new ObjectIdCollection();
+            if (Database == null) return ids;
+            foreach (var o in Database.Objects)
+                if (o is ProfileView v && v.AlignmentId == ObjectId) ids.Add(o.ObjectId);
+            return ids;
+        }
     }
 
     public enum AlignmentType { Centerline = 1, Offset = 2, CurbReturn = 3, Rail = 4, Miscellaneous = 5 }
