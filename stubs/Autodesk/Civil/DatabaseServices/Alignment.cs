@@ -175,21 +175,15 @@ namespace Autodesk.Civil.DatabaseServices
         /// <summary>The alignment's entities: one line or arc a leg.</summary>
         public AlignmentEntityCollection Entities => new AlignmentEntityCollection(this);
 
-        public ObjectIdCollection GetProfileIds()
-        {
-            var ids = new ObjectIdCollection();
-            if (Database == null) return ids;
-            foreach (var o in Database.Objects)
-                if (o is Profile p && p.AlignmentId == ObjectId) ids.Add(o.ObjectId);
-            return ids;
-        }
+        public ObjectIdCollection GetProfileIds() => OwnedIds<Profile>(p => p.AlignmentId);
+        public ObjectIdCollection GetProfileViewIds() => OwnedIds<ProfileView>(v => v.AlignmentId);
 
-        public ObjectIdCollection GetProfileViewIds()
+        private ObjectIdCollection OwnedIds<T>(System.Func<T, ObjectId> alignmentOf) where T : DBObject
         {
             var ids = new ObjectIdCollection();
             if (Database == null) return ids;
             foreach (var o in Database.Objects)
-                if (o is ProfileView v && v.AlignmentId == ObjectId) ids.Add(o.ObjectId);
+                if (o is T t && alignmentOf(t) == ObjectId) ids.Add(o.ObjectId);
             return ids;
         }
     }
