@@ -139,6 +139,14 @@ namespace valmeTia.Tests
                     Assert.Equal(Field(form, "desA")[i], Field(form, "actA")[i] - Field(form, "outA")[i] + Field(form, "inA")[i], 2);
                 }
 
+                // The section preview reads the two drawn sections back from the drawing's registry and lists them.
+                form.Show();
+                Assert.Contains("2 kesit canlı olarak okundu", HostSession.Type("click button22"));
+                var preview = Application.OpenForms.OfType<TunelKesitPreviewForm>().Single();
+                var list = (ListBox)typeof(TunelKesitPreviewForm).GetField("_sectionList", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(preview);
+                Assert.Equal(2, list.Items.Count);
+                preview.Close();
+
                 // The geometry analysis fits the ring to each drawn survey outline.
                 var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
                 var result = TunelKesitGeometriAnalizi.AnalyzeLatest(doc, doc.Editor);
