@@ -155,7 +155,8 @@ namespace _valmeTia
             button4 = new Button { Name = "button4", Location = new Point(10, 670), Size = new Size(180, 28), Text = "Enkesit Filtreleme" };
             button4.Click += (s, e) => new EnkesitFiltreleme().Show();
             Controls.Add(button4);
-            button9 = new Button { Name = "button9", Location = new Point(200, 670), Size = new Size(180, 28), Text = "button9" };
+            button9 = new Button { Name = "button9", Location = new Point(200, 670), Size = new Size(180, 28), Text = "Kesit İşlemleri" };
+            button9.Click += (s, e) => new SectionsLengthen { traveller7 = traveller7 }.Show();
             Controls.Add(button9);
             button10 = new Button { Name = "button10", Location = new Point(390, 670), Size = new Size(180, 28), Text = "button10" };
             Controls.Add(button10);

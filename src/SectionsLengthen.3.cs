@@ -792,7 +792,7 @@ namespace _valmeTia
                         // The steep intervals come from the status, offset and slope lists of this
                         // section. minimumDist from textBox2 controls all the merging and piece
                         // sizes below.
-                        var dig = offsetsDoesNotWait(
+                        List<(double Start, double End)> dig = QuickEGOffsetCalculationsSections(
                             dataSetX.statusVertexListEG[q],
                             dataSetX.breakOffsetsListEG[q],
                             dataSetX.slopesListEG[q]);

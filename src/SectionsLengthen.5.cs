@@ -18,7 +18,6 @@ using static System.Math;
 using System.Drawing.Text;
 using Microsoft.Web.WebView2.WinForms;
 using Microsoft.Web.WebView2.Core;
-using Autodesk.Gis.Map.Imaging;
 using System.Linq.Expressions;
 using System.Security.Policy;
 using System.Security.Cryptography;

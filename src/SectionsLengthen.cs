@@ -8,12 +8,7 @@ using System.Linq;
 using System.Text;
 using System.Windows.Forms;
 using Autodesk.AutoCAD.Runtime;
-using _valmeTia.KesitDuzenleme.Cad;
-using _valmeTia.KesitDuzenleme.Core;
-using _valmeTia.KesitDuzenleme.Management;
-using _valmeTia.KesitDuzenleme.Signatures;
 using _valmeTia.KesitDuzenleme.Rules;
-using _valmeTia.Kesit;
 
 namespace _valmeTia
 {

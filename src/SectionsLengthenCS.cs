@@ -20,7 +20,7 @@ namespace _valmeTia
     {
         private void kesitleriYukle()
         {
-            KmNamerMetrik KmNamerClass = new KmNamerMetrik();
+            DeverEditoru KmNamerClass = new DeverEditoru();
 
             using (AcadDoc.LockDocument())
             {

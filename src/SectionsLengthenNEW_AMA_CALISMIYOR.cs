@@ -611,7 +611,7 @@ public partial class SectionsLengthen : Form
         _stationValuesV2.Clear();
         listBox5.Items.Clear();
 
-        KmNamerMetrik kmNamer = new KmNamerMetrik();
+        DeverEditoru kmNamer = new DeverEditoru();
         acdb.ObjectIdCollection sampleLineIds = sampleLineGroup.GetSampleLineIds();
         for (int i = 0; i < sampleLineIds.Count; i++)
         {

@@ -79,11 +79,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
         /// <summary>The simpler entities this one breaks into (copies, not in the database); eNotApplicable where there are none.</summary>
         public virtual void Explode(DBObjectCollection entitySet) => throw new Runtime.Exception(Runtime.ErrorStatus.NotApplicable, "eNotApplicable");
 
-        /// <summary>Plan intersections of two curves' pieces (extension modes are treated as OnBothOperands).</summary>
+        /// <summary>Plan intersections of two curves' pieces; an extended open curve runs on past its first and last pieces.</summary>
         public void IntersectWith(Entity other, Intersect intersectType, Point3dCollection points, System.IntPtr thisGraphicSystemMarker, System.IntPtr otherGraphicSystemMarker)
         {
             if (!(this is Curve a) || !(other is Curve b)) return;
             var sa = a.SamplePoints(); var sb = b.SamplePoints();
+            bool extendA = (intersectType & Intersect.ExtendThis) != 0 && !a.Closed, extendB = (intersectType & Intersect.ExtendArgument) != 0 && !b.Closed;
             for (int i = 1; i < sa.Count; i++)
                 for (int j = 1; j < sb.Count; j++)
                 {
@@ -92,7 +93,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     double den = rx * sy - ry * sx;
                     if (System.Math.Abs(den) < 1e-12) continue;
                     double t = ((q.X - p.X) * sy - (q.Y - p.Y) * sx) / den, u = ((q.X - p.X) * ry - (q.Y - p.Y) * rx) / den;
-                    if (t < -1e-9 || t > 1 + 1e-9 || u < -1e-9 || u > 1 + 1e-9) continue;
+                    if ((t < -1e-9 && !(extendA && i == 1)) || (t > 1 + 1e-9 && !(extendA && i == sa.Count - 1))) continue;
+                    if ((u < -1e-9 && !(extendB && j == 1)) || (u > 1 + 1e-9 && !(extendB && j == sb.Count - 1))) continue;
                     var hit = p + (p2 - p) * t;
                     bool dup = false;
                     foreach (Point3d e in points) if (e.DistanceTo(hit) < 1e-9) dup = true;

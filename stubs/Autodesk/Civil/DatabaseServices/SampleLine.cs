@@ -11,7 +11,7 @@ namespace Autodesk.Civil.DatabaseServices
         public double Station { get; private set; }
         public string StyleName { get; set; } = "Standard";
 
-        /// <summary>One section per surface that the group samples (made when first asked for).</summary>
+        /// <summary>One section per surface that the group samples (made when first asked for, in the drawing's first section style).</summary>
         public ObjectIdCollection GetSectionIds()
         {
             var group = (SampleLineGroup)GroupId.GetObject(OpenMode.ForRead);
@@ -24,7 +24,7 @@ namespace Autodesk.Civil.DatabaseServices
                 if (id.IsNull)
                 {
                     var ms = (BlockTableRecord)Database.CurrentSpaceId.GetObject(OpenMode.ForWrite);
-                    id = ms.AppendEntity(new Section { Name = Name + " - " + ((Entity)sourceId.GetObject(OpenMode.ForRead)).Name, SampleLineId = ObjectId, SourceId = sourceId });
+                    id = ms.AppendEntity(new Section { Name = Name + " - " + ((Entity)sourceId.GetObject(OpenMode.ForRead)).Name, SampleLineId = ObjectId, SourceId = sourceId, StyleId = new Styles.StylesRoot(Database).SectionStyles[0] });
                 }
                 ids.Add(id);
             }

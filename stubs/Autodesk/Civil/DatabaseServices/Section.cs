@@ -51,6 +51,9 @@ namespace Autodesk.Civil.DatabaseServices
             }
         }
 
+        public double Station => ((SampleLine)SampleLineId.GetObject(OpenMode.ForRead)).Station;
+        public double MaximumElevation => SectionPoints.Count == 0 ? throw new InvalidOperationException("The section holds no data.") : SectionPoints.Max(p => p.Location.Y);
+        public double MinmumElevation => SectionPoints.Count == 0 ? throw new InvalidOperationException("The section holds no data.") : SectionPoints.Min(p => p.Location.Y);
         public double LeftOffset => SectionPoints.Count == 0 ? 0 : SectionPoints[0].Location.X;
         public double RightOffset => SectionPoints.Count == 0 ? 0 : SectionPoints[SectionPoints.Count - 1].Location.X;
 
