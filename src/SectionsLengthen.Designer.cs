@@ -167,16 +167,16 @@ namespace _valmeTia
                             Point3d EndPoint3dRE2D = DotsFinal0[0];
                             Point3d actualMax2D = EndPoint3dRE2D;
                             Point3dCollection SagSolDotlarifa = new Point3dCollection();
-                            SagSolDotlarifa.Add(EndPoint3dRS2D);
+                            SagSolDotlarifa.Add(EndPoint3dRE2D);
                             for (var v = 0; v < dotsA.Count; v++)
                             {
-                                if (dotsA[v].X > EndPoint3dRS2D.X &&
-                                    dotsA[v].X < EndPoint3dRE2D.X)
+                                if (dotsA[v].X > EndPoint3dRE2D.X &&
+                                    dotsA[v].X < EndPoint3dRS2D.X)
                                 {
                                     SagSolDotlarifa.Add(dotsA[v]);
                                 }
                             }
-                            SagSolDotlarifa.Add(EndPoint3dRE2D);
+                            SagSolDotlarifa.Add(EndPoint3dRS2D);
                             var LocTemp = new PointF[SagSolDotlarifa.Count];
                             for (var v = 0; v < SagSolDotlarifa.Count; v++)
                             {

@@ -368,16 +368,12 @@ namespace _valmeTia
             PanTempPointFsAll[sourceIndexA] = lengthened;
         }
 
-        /// <summary>The tread points of one step: evenly spaced 1 m apart or closer across the piece, level with its start.</summary>
+        /// <summary>The tread of one step: level with the piece's start, out to one increment (difX, difY) short of its end.</summary>
         private List<Point3d> artir(Point3d start, double offsetFark)
         {
-            int count = Math.Max(0, (int)Math.Ceiling(offsetFark) - 1);
             var points = new List<Point3d>();
-            for (int k = 0; k < count; k++)
-            {
-                double d = (k + 1) * offsetFark / (count + 1);
-                points.Add(new Point3d(start.X + ratioX * d, start.Y + ratioY * d, start.Z));
-            }
+            if (offsetFark > Math.Sqrt(difX * difX + difY * difY))
+                points.Add(new Point3d(start.X + ratioX * offsetFark - difX, start.Y + ratioY * offsetFark - difY, start.Z));
             return points;
         }
 

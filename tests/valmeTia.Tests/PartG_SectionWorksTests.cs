@@ -17,20 +17,24 @@ namespace valmeTia.Tests
         private static Database Db => Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Database;
 
         /// <summary>
-        /// An alignment along +X at (x0, y0), 100 m; a flat ground TIN at 97 (offsets -15..15) and a road TIN at 100
-        /// (offsets -5..5), sampled in that order by a group with sample lines at 20, 40 and 60 (offsets -20..20).
+        /// An alignment along +X at (x0, y0), 100 m; a ground TIN through the given (offset, elevation) rows and a flat
+        /// road TIN at 100 (offsets ±roadHalf), sampled in that order by a group with sample lines at 20, 40 and 60
+        /// (offsets ±25; right offsets lie at -Y).
         /// </summary>
-        private static string MakeSections(string name, double x0, double y0)
+        private static string MakeSections(string name, double x0, double y0, double roadHalf, params double[] ground)
         {
             string a = HostSession.Type("ALIGNMENT", name, "0", x0 + "," + y0, (x0 + 100) + "," + y0, "");
             var alignmentId = Db.GetObjectId(false, new Handle(System.Convert.ToInt64(Regex.Match(a, @"Alignment handle=(\w+)").Groups[1].Value, 16)), 0);
-            HostSession.Type("TINSURFACE", name + "-EG", x0 + "," + (y0 - 15) + ",97", (x0 + 100) + "," + (y0 - 15) + ",97", (x0 + 100) + "," + (y0 + 15) + ",97", x0 + "," + (y0 + 15) + ",97", "");
-            HostSession.Type("TINSURFACE", name + "-YOL", x0 + "," + (y0 - 5) + ",100", (x0 + 100) + "," + (y0 - 5) + ",100", (x0 + 100) + "," + (y0 + 5) + ",100", x0 + "," + (y0 + 5) + ",100", "");
+            var eg = new List<string> { "TINSURFACE", name + "-EG" };
+            for (int i = 0; i < ground.Length; i += 2)
+                eg.AddRange(new[] { x0 + "," + (y0 - ground[i]) + "," + ground[i + 1], (x0 + 100) + "," + (y0 - ground[i]) + "," + ground[i + 1] });
+            HostSession.Type(eg.Concat(new[] { "" }).ToArray());
+            HostSession.Type("TINSURFACE", name + "-YOL", x0 + "," + (y0 - roadHalf) + ",100", (x0 + 100) + "," + (y0 - roadHalf) + ",100", (x0 + 100) + "," + (y0 + roadHalf) + ",100", x0 + "," + (y0 + roadHalf) + ",100", "");
             using (var tr = Db.TransactionManager.StartTransaction())
             {
                 var groupId = SampleLineGroup.Create(name + "-SLG", alignmentId);
                 foreach (int st in new[] { 20, 40, 60 })
-                    SampleLine.Create("SL" + st, groupId, new Autodesk.AutoCAD.Geometry.Point2dCollection { new Autodesk.AutoCAD.Geometry.Point2d(x0 + st, y0 + 20), new Autodesk.AutoCAD.Geometry.Point2d(x0 + st, y0), new Autodesk.AutoCAD.Geometry.Point2d(x0 + st, y0 - 20) });
+                    SampleLine.Create("SL" + st, groupId, new Autodesk.AutoCAD.Geometry.Point2dCollection { new Autodesk.AutoCAD.Geometry.Point2d(x0 + st, y0 + 25), new Autodesk.AutoCAD.Geometry.Point2d(x0 + st, y0), new Autodesk.AutoCAD.Geometry.Point2d(x0 + st, y0 - 25) });
                 var group = (SampleLineGroup)tr.GetObject(groupId, OpenMode.ForWrite);
                 foreach (string surface in new[] { name + "-EG", name + "-YOL" })
                     group.GetSectionSources().Single(s => ((Autodesk.Civil.DatabaseServices.Entity)tr.GetObject(s.SourceId, OpenMode.ForRead)).Name == surface).IsSampled = true;
@@ -61,12 +65,22 @@ namespace valmeTia.Tests
             var editor = new KesitRolevesindenNoktaUret();
             try
             {
-                var form = OpenAndLoad(editor, MakeSections("SLN-A", 81000, 81000));
+                string name = MakeSections("SLN-A", 81000, 81000, 5, -15, 97, 15, 97);
+                using (var tr = Db.TransactionManager.StartTransaction())
+                {
+                    // The left outside lane falls 50 % (superelevation).
+                    var alignment = (Alignment)tr.GetObject(Autodesk.Civil.ApplicationServices.CivilApplication.ActiveDocument.GetAlignmentIds().Cast<ObjectId>()
+                        .Single(id => ((Alignment)tr.GetObject(id, OpenMode.ForRead)).Name == name), OpenMode.ForWrite);
+                    alignment.SuperelevationCriticalStations.Add(0).SetSlope(SuperelevationCrossSegmentType.LeftOutLane, -0.5);
+                    tr.Commit();
+                }
+                var form = OpenAndLoad(editor, name);
                 Assert.Equal(new[] { "SLN-A-EG", "SLN-A-YOL" }, ((ListBox)form.Controls.Find("listBox1", true)[0]).Items.Cast<object>().Select(o => o.ToString()));
                 Assert.Equal(3, ((ListBox)form.Controls.Find("listBox5", true)[0]).Items.Count);
-                // The road is the line to extend, the ground the line to reach; both ends fall 1:2 (set by hand) until they meet it.
+                // The road is the line to extend, the ground the line to reach; both ends fall 1:2 (the right set by hand, the
+                // left by the superelevation) until they meet it.
                 HostSession.Type("select listBox1 1", "click Ekle", "select listBox1 0", "click Ekle", "select listBox5 1",
-                    "check radioButton3", "set textBox23 -0.5", "check radioButton24", "set textBox20 -0.5", "check radioButton4", "check radioButton20", "click Uygula");
+                    "check radioButton3", "set textBox23 -0.5", "check radioButton22", "check radioButton4", "check radioButton20", "click Uygula");
                 // Y is drawn as the station's lowest elevation (97) minus the elevation.
                 Assert.Matches("^-11/97 -5/100 [^ ]+ 5/100 11/97$", Profile(Section(form, 1, 1), 97));
                 Assert.Matches("^-5/100 [^ ]+ 5/100$", Profile(Section(form, 1, 0), 97)); // stations not selected stay
@@ -81,10 +95,12 @@ namespace valmeTia.Tests
             var editor = new KesitRolevesindenNoktaUret();
             try
             {
-                var form = OpenAndLoad(editor, MakeSections("SLN-B", 82000, 82000));
+                var form = OpenAndLoad(editor, MakeSections("SLN-B", 82000, 82000, 5, -15, 97, 15, 97));
                 HostSession.Type("select listBox1 1", "click Ekle", "select listBox1 0", "click Ekle", "select listBox5 0");
-                // A new section: 8 m platforms at 2 % either side of a fixed 101 at the axis.
-                HostSession.Type("set textBox13 -2%@O8", "set textBox14 -2%@O8", "set _ruleCreateNameTextBoxV2 PLATFORM",
+                // A new section from the "8 m platform %2" template: 8 m at 2 % either side of a fixed 101 at the axis.
+                HostSession.Type("select _ruleTemplateComboV2 2", "click Şablonu Yükle");
+                Assert.Equal("-2%@O8", form.Controls.Find("textBox14", true)[0].Text);
+                HostSession.Type("set _ruleCreateNameTextBoxV2 PLATFORM",
                     "select _ruleStartModeComboV2 3", "set _ruleStartElevationTextBoxV2 101", "click Kesit Oluştur");
                 Assert.Equal("PLATFORM", ((ListBox)form.Controls.Find("listBox1", true)[0]).Items[2]);
                 Assert.Equal("-8/100.84 0/101 8/100.84", Profile(Section(form, 2, 0), 97));
@@ -97,6 +113,44 @@ namespace valmeTia.Tests
                 HostSession.Type("set textBox14 2%@UT3", "click İşlem Kesitine Uygula", "OK");
                 Assert.Equal("0 OK / 1 hata", form.Controls.Find("_ruleActionStatusLabelV2", true)[0].Text);
                 Assert.Equal(road, Profile(Section(form, 1, 0), 97));
+                form.Close();
+            }
+            finally { editor.Dispose(); }
+        }
+
+        [Fact]
+        public void TransitionTrimsTheSectionToWhereTheOtherSectionsEndsLieOnIt()
+        {
+            var editor = new KesitRolevesindenNoktaUret();
+            try
+            {
+                // A 40 m road over a ditch 30 m wide whose edges (100) lie on it.
+                var form = OpenAndLoad(editor, MakeSections("SLN-D", 84000, 84000, 20, -15, 100, 0, 95, 15, 100));
+                HostSession.Type("select listBox1 1", "click Ekle", "select listBox1 0", "click Ekle", "select listBox5 0", "click Geçiş");
+                Assert.Matches("^-15/100 [^ ]+ 15/100$", Profile(Section(form, 1, 0), 95)); // the lowest elevation at the station is the base
+                form.Close();
+            }
+            finally { editor.Dispose(); }
+        }
+
+        [Fact]
+        public void BenchSurfaceCutsStepsIntoTheSteepGroundUnderTheRoad()
+        {
+            var editor = new KesitRolevesindenNoktaUret();
+            try
+            {
+                // Ground rising 0.8 per metre to the right (85 at -15, 109 at 15) under a 10 m road at 100; steps where steeper than 30 %.
+                var form = OpenAndLoad(editor, MakeSections("SLN-C", 83000, 83000, 5, -15, 85, 15, 109));
+                HostSession.Type("select listBox1 0", "click Ekle", "select listBox1 1", "click Ekle", "select listBox5 0", "set textBox3 30", "click Kademe Yüzeyi");
+                using (var tr = Db.TransactionManager.StartTransaction())
+                {
+                    var steps = Autodesk.Civil.ApplicationServices.CivilApplication.ActiveDocument.GetSurfaceIds().Cast<ObjectId>()
+                        .Select(id => tr.GetObject(id, OpenMode.ForRead) as TinSurface).Last(t => t != null && t.Name.StartsWith("Steps"));
+                    // 1 m treads level with each step's foot (ground 93.4 and 94.2 there), the ground itself beyond the road.
+                    Assert.Equal(93, steps.FindElevationAtXY(83040, 83004.5), 6);
+                    Assert.Equal(93.8, steps.FindElevationAtXY(83040, 83003.5), 6);
+                    Assert.Equal(105, steps.FindElevationAtXY(83040, 82990), 6);
+                }
                 form.Close();
             }
             finally { editor.Dispose(); }
