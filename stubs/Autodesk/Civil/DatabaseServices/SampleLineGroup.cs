@@ -1,5 +1,6 @@
-// Stand-in for Civil 3D's SampleLineGroup: the sample lines of an alignment and the surfaces they sample.
+// Stand-in for Civil 3D's SampleLineGroup: the sample lines of an alignment (an erased line leaves it) and the surfaces they sample.
 using System.Collections.Generic;
+using System.Linq;
 using Autodesk.AutoCAD.DatabaseServices;
 
 namespace Autodesk.Civil.DatabaseServices
@@ -19,7 +20,7 @@ namespace Autodesk.Civil.DatabaseServices
             return ms.AppendEntity(g);
         }
 
-        public ObjectIdCollection GetSampleLineIds() => new ObjectIdCollection(SampleLines.ToArray());
+        public ObjectIdCollection GetSampleLineIds() => new ObjectIdCollection(SampleLines.ToArray().Where(id => !id.IsErased).ToArray());
 
         /// <summary>Every surface of the drawing as a section source; IsSampled tells whether the group samples it.</summary>
         public SectionSourceCollection GetSectionSources()
