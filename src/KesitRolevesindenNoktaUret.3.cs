@@ -578,9 +578,9 @@ namespace _valmeTia
             TopMost = true;
             DeverListeDoldur(0, "D");
             fileStatus = true;
-            tablodanTabloya();
-            // The import fills dataGridView2 before the design rows are rebuilt through button5.
+            // The import fills dataGridView2; the points are matched once button5 has rebuilt the design rows.
             button5.PerformClick();
+            tablodanTabloya();
             statusCheck();
         }
         public void DeverListeDoldur(int b, string c) //Tablodan tabloya atıyor..

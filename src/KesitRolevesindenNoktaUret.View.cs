@@ -118,16 +118,19 @@ namespace _valmeTia
             Controls.Add(comboBox2);
             checkBox1 = new CheckBox { Name = "checkBox1", Location = new Point(550, 236), Size = new Size(200, 24), Text = "Deveri uygula" };
             Controls.Add(checkBox1);
-            radioButton1 = new RadioButton { Name = "radioButton1", Location = new Point(10, 266), Size = new Size(150, 22), Text = "Nokta tablosu" };
+            radioButton1 = new RadioButton { Name = "radioButton1", Location = new Point(10, 266), Size = new Size(150, 22), Text = "Dever (C3D)" };
             Controls.Add(radioButton1);
-            radioButton2 = new RadioButton { Name = "radioButton2", Location = new Point(160, 266), Size = new Size(150, 22), Text = "Rölöve kesitleri" };
+            radioButton2 = new RadioButton { Name = "radioButton2", Location = new Point(160, 266), Size = new Size(150, 22), Text = "Sabit eğim %" };
             Controls.Add(radioButton2);
-            radioButton3 = new RadioButton { Name = "radioButton3", Location = new Point(330, 266), Size = new Size(120, 22), Text = "Profilden" };
-            Controls.Add(radioButton3);
-            radioButton4 = new RadioButton { Name = "radioButton4", Location = new Point(450, 266), Size = new Size(120, 22), Text = "Yüzeyden" };
-            Controls.Add(radioButton4);
-            radioButton5 = new RadioButton { Name = "radioButton5", Location = new Point(570, 266), Size = new Size(150, 22), Text = "Profil + eğim" };
-            Controls.Add(radioButton5);
+            // The offset rule (radioButton3-5) is a choice of its own, apart from the cross-slope source (radioButton1-2).
+            var panel1 = new Panel { Name = "panel1", Location = new Point(330, 266), Size = new Size(390, 22) };
+            Controls.Add(panel1);
+            radioButton3 = new RadioButton { Name = "radioButton3", Location = new Point(0, 0), Size = new Size(120, 22), Text = "Tamsayı ofset" };
+            panel1.Controls.Add(radioButton3);
+            radioButton4 = new RadioButton { Name = "radioButton4", Location = new Point(120, 0), Size = new Size(120, 22), Text = "Sadece tablo ofseti" };
+            panel1.Controls.Add(radioButton4);
+            radioButton5 = new RadioButton { Name = "radioButton5", Location = new Point(240, 0), Size = new Size(150, 22), Text = "En yakın ofset" };
+            panel1.Controls.Add(radioButton5);
             dataGridView1 = new DataGridView { Name = "dataGridView1", Location = new Point(10, 296), Size = new Size(620, 300) };
             Controls.Add(dataGridView1);
             dataGridView2 = new DataGridView { Name = "dataGridView2", Location = new Point(640, 296), Size = new Size(320, 300) };
