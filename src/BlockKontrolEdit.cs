@@ -11,7 +11,7 @@ namespace _valmeTia
             var doc = Application.DocumentManager.MdiActiveDocument;
             using (Transaction tr = blockReferenceId.Database.TransactionManager.StartTransaction())
             {
-                var reference = tr.GetObject(blockReferenceId, OpenMode.ForRead) as BlockReference;
+                var reference = tr.GetObject(blockReferenceId, OpenMode.ForRead, true) as BlockReference;
                 bool ok = false;
                 if (reference != null)
                 {

@@ -123,7 +123,7 @@ namespace _valmeTia
                             // to false, the nearest point is taken on the alignment itself, not on
                             // its extension.
                             Point3d closestPointOnAlignment = alignment.GetClosestPointTo(new Point3d(point3DsToSample[i].X, point3DsToSample[i].Y, 0), false);
-                            double station = alignment.GetDistAtPoint(closestPointOnAlignment);
+                            double station = alignment.StartingStation + alignment.GetDistAtPoint(closestPointOnAlignment);
 
                             // PointLocation fills easting and northing in that order, despite the
                             // variable names, so the Point2d is (X, Y). The two calls use +half

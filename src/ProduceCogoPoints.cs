@@ -115,7 +115,7 @@ namespace _valmeTia
 
                             for (int i = 0; i < point3dList.Count; i++)
                             {
-                                newCogoPrototypeId = cogoPoints.Add(point3dList[i], false);
+                                if (i > 0) newCogoPrototypeId = cogoPoints.Add(point3dList[i], false);
                                 newCogoPrototype = ((CogoPoint)newCogoPrototypeId.GetObject(OpenMode.ForWrite));
                                 newCogoPrototype.StyleId = styles.Item1;
                                 newCogoPrototype.LabelStyleId = styles.Item2;
@@ -144,7 +144,7 @@ namespace _valmeTia
 
                                 }
 
-                                query = query + "," + newCogoPrototype.PointNumber.ToString();
+                                if (i > 0) query = query + "," + newCogoPrototype.PointNumber.ToString();
 
                             }
 

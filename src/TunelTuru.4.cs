@@ -86,7 +86,7 @@ namespace _valmeTia
             {
                 using (Autodesk.AutoCAD.DatabaseServices.Transaction trans = tr = AcadDoc.Database.TransactionManager.StartTransaction())
                 {
-                    Autodesk.AutoCAD.DatabaseServices.BlockReference block = (Autodesk.AutoCAD.DatabaseServices.BlockReference)tr.GetObject(boid[blokNo], OpenMode.ForRead);
+                    Autodesk.AutoCAD.DatabaseServices.BlockReference block = (Autodesk.AutoCAD.DatabaseServices.BlockReference)tr.GetObject(boid[blokNo], OpenMode.ForRead, true);
                     Autodesk.AutoCAD.DatabaseServices.BlockTableRecord btr = (Autodesk.AutoCAD.DatabaseServices.BlockTableRecord)tr.GetObject(block.BlockTableRecord, OpenMode.ForWrite);
                     Autodesk.AutoCAD.DatabaseServices.BlockTableRecord modelSpace = (Autodesk.AutoCAD.DatabaseServices.BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite);
                     Autodesk.AutoCAD.Geometry.Vector3d kesitArti = new Vector3d(0.0, 0.0, 0.0);

@@ -19,6 +19,8 @@ namespace Autodesk.AutoCAD.BoundaryRepresentation
             {
                 foreach (var e in surface.StandInEdges)
                     _edges.Add(new Edge { Curve = new ExternalCurve3d { NativeCurve = new LineSegment3d(e.Key, e.Value) } });
+                foreach (var c in surface.StandInCurves)
+                    _edges.Add(new Edge { Curve = new ExternalCurve3d { NativeCurve = new NurbCurve3d(c) } });
                 return;
             }
             var solid = entity as Solid3d;

@@ -14,11 +14,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
         protected abstract IList<KeyValuePair<double, Point3d>> Samples();
         internal IList<KeyValuePair<double, Point3d>> SamplePoints() => Samples();
 
-        /// <summary>A database curve from a geometry-library curve: a line from a line segment (external curves give their native curve).</summary>
+        /// <summary>A database curve from a geometry-library curve: a line from a line segment, a spline from a NURBS curve (external curves give their native curve).</summary>
         public static Curve CreateFromGeCurve(Curve3d geCurve)
         {
             if (geCurve is ExternalCurve3d external) return CreateFromGeCurve(external.NativeCurve);
             if (geCurve is LineSegment3d segment) return new Line(segment.StartPoint, segment.EndPoint);
+            if (geCurve is NurbCurve3d nurb) return new Spline(new Point3dCollection(nurb.FitPoints.ToArray()), 4, 0);
             return null;
         }
 

@@ -38,7 +38,7 @@ namespace Autodesk.Civil.DatabaseServices
             var mid = new Point2d((points[0].X + points[points.Count - 1].X) / 2, (points[0].Y + points[points.Count - 1].Y) / 2);
             double station = 0, offset = 0;
             alignment.StationOffset(mid.X, mid.Y, ref station, ref offset);
-            var line = new SampleLine { Name = name, GroupId = groupId, Vertices = SampleLineVertexCollection.From(points), Station = station };
+            var line = new SampleLine { Name = name, GroupId = groupId, Vertices = SampleLineVertexCollection.From(points, alignment), Station = station };
             var ms = (BlockTableRecord)groupId.Database.CurrentSpaceId.GetObject(OpenMode.ForWrite);
             var id = ms.AppendEntity(line);
             group.SampleLines.Add(id);

@@ -1,4 +1,4 @@
-// Stand-in for Civil 3D's SampleLineVertex: a vertex of a sample line (its index along the line, its location).
+// Stand-in for Civil 3D's SampleLineVertex: a vertex of a sample line (its offset index from the alignment crossing, its location).
 using Autodesk.AutoCAD.Geometry;
 
 namespace Autodesk.Civil.DatabaseServices
