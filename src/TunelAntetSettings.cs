@@ -6,7 +6,7 @@ namespace _valmeTia
     /// Title-block settings for tunnel drawings; lengths are in millimetres and font size in
     /// points.
     /// </summary>
-    internal sealed class TunelAntetSettings
+    public sealed class TunelAntetSettings
     {
         public bool Enabled { get; set; }
 

@@ -1,7 +1,7 @@
 // The stand-in host's hand on the plug-in's forms: a person would click and type; here input lines do it.
 // While a modal dialog or message box runs, each input line is one action on it; a modeless form takes the same
-// actions from the command line. Actions: controls | click NAME | dblclick NAME | set NAME TEXT | check NAME | uncheck NAME |
-// select NAME INDEX | cell NAME ROW COL TEXT | rows GRID | wait MS | close | a message box's button text (OK, Yes, No, Cancel ...).
+// actions from the command line. Actions: controls | click NAME | dblclick NAME | set NAME TEXT (a property grid:
+// set NAME PROPERTY TEXT) | check NAME | uncheck NAME | select NAME INDEX | cell NAME ROW COL TEXT | rows GRID | wait MS | close | a message box's button text (OK, Yes, No, Cancel ...).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -204,6 +204,17 @@ namespace StandIn
                     if (target is NumericUpDown nud) nud.Value = decimal.Parse(rest, CultureInfo.InvariantCulture);
                     else if (target is DateTimePicker dtp) dtp.Value = DateTime.Parse(rest, CultureInfo.InvariantCulture);
                     else if (target is ToolStripItem ti) ti.Text = rest;
+                    else if (target is PropertyGrid pg)
+                    {
+                        // set GRID PROPERTY TEXT: as a user types into the property's row, the text goes through the property's converter, then the grid reports the change.
+                        var pv = rest.Split(new[] { ' ' }, 2);
+                        var pd = System.ComponentModel.TypeDescriptor.GetProperties(pg.SelectedObject)[pv[0]];
+                        object old = pd.GetValue(pg.SelectedObject);
+                        pd.SetValue(pg.SelectedObject, pd.Converter.ConvertFromString(null, CultureInfo.InvariantCulture, pv.Length > 1 ? pv[1] : ""));
+                        pg.Refresh();
+                        typeof(PropertyGrid).GetMethod("OnPropertyValueChanged", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                            .Invoke(pg, new object[] { new PropertyValueChangedEventArgs(pg.SelectedGridItem, old) });
+                    }
                     else ((Control)target).Text = rest;
                     return true;
                 case "check":
