@@ -88,7 +88,13 @@ namespace valmeTia.Tests
                     Assert.InRange(dark, 7016 * 4961 / 1000, 7016 * 4961 / 10);
                 }
             }
-            finally { Close(form); }
+            finally
+            {
+                Close(form);
+                // The export's page images are freed here, not while a later test draws.
+                GC.Collect();
+                GC.WaitForPendingFinalizers();
+            }
         }
 
         private static string Text(string path)
