@@ -13,12 +13,13 @@ namespace _valmeTia
             Text = "Geometri Araçları";
             FormBorderStyle = FormBorderStyle.FixedToolWindow;
             StartPosition = FormStartPosition.CenterScreen;
-            ClientSize = new Size(260, 128);
+            ClientSize = new Size(260, 164);
             AddButton("btnCornerPoint", "Temel Köşe COGO Noktaları", "CORNERPOINT", 10);
             AddButton("btnTextExplode", "Metinden Geometri", "1E1_TEXT_EXPLODE", 46);
             var duvar = new Button { Name = "btnWallTools", Text = "Duvar Araçları", Left = 10, Top = 82, Width = 240, Height = 30 };
             duvar.Click += (s, e) => new DuvarAraclariForm().Show(new WallModelessWindowOwner());
             Controls.Add(duvar);
+            AddButton("btnAdvancedSelect", "Gelişmiş Nesne Seçimi", "ADVANCEDSELECT", 118);
         }
 
         private void AddButton(string name, string text, string command, int top)

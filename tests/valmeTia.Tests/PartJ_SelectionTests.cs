@@ -28,5 +28,23 @@ namespace valmeTia.Tests
             Assert.Equal(1, silme.Silinen);
             Assert.True(tarama.Sonuclar[0].ObjectId.IsErased);
         }
+
+        [Fact]
+        public void GeometryToolButtonSelectsThenErasesTheClosedPolylinesOfOneLayerInsideAWindow()
+        {
+            string Handle(string o) => o.Substring(o.LastIndexOf("handle=") + 7).Trim();
+            HostSession.Type("LAYER", "Parsel", "LAYER", "Yol", "CLAYER", "Parsel");
+            string a = Handle(HostSession.Type("PLINE", "20000,20000", "20010,20000", "20010,20010", "C"));
+            string b = Handle(HostSession.Type("PLINE", "20020,20000", "20030,20000", "20030,20010", "C"));
+            HostSession.Type("PLINE", "20040,20000", "20050,20000", "20050,20010", "", "CLAYER", "Yol");
+            HostSession.Type("PLINE", "20060,20000", "20070,20000", "20070,20010", "C", "CLAYER", "0");
+            string[] soru = { "GEOMETRYTOOL", "click btnAdvancedSelect", "LWPOLYLINE", "Parsel", "Kapali", "", "", "", "", "", "", "", "", "Pencere", "19990,19990", "20100,20100" };
+
+            Assert.Contains("2 nesne kriterlere uydu.", HostSession.Type(soru.Concat(new[] { "Sec" }).ToArray()));
+            var ids = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Editor.SelectImplied().Value.GetObjectIds();
+            Assert.Equal(new[] { a, b }, ids.Select(id => id.Handle.ToString()).ToArray());
+            Assert.Contains("2 nesne silindi, 0 silinemedi.", HostSession.Type(soru.Concat(new[] { "Sil", "close" }).ToArray()));
+            Assert.True(ids.All(id => id.IsErased));
+        }
     }
 }
