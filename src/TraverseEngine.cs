@@ -50,7 +50,7 @@ namespace _valmeTia
             ComputeBearings();             // Ham ve düzeltilmiş semt hesabı
             ComputeDeltas();               // ΔX ΔY 
 
-            ComputeMisclosure();           // Fx Fy f
+            ComputeMisclosure(endX - startX, endY - startY);           // Fx Fy f
 
             CheckFBConsistency();          // Semt devam mı
             CheckAngleTolerance();         // f_β sınırı
@@ -87,7 +87,7 @@ namespace _valmeTia
             ComputeBearings();             // Ham ve düzeltilmiş semt hesabı
             ComputeDeltas();               // ΔX ΔY 
 
-            ComputeMisclosure();           // Fx Fy f
+            ComputeMisclosure(endX - startX, endY - startY);           // Fx Fy f
 
             CheckFBConsistency();          // Semt devam mı
             CheckAngleTolerance();         // f_β sınırı
@@ -199,12 +199,11 @@ namespace _valmeTia
         // -----------------------------------------------------
         // MISCLOSURE HESAP
         // -----------------------------------------------------
-        public void ComputeMisclosure()
+        public void ComputeMisclosure(double runX, double runY)
         {
-            // Fx and Fy are the sums of the deltas and are not compared with the start and end
-            // coordinates, so they equal the net run of the traverse.
-            Fx = Points.Sum(p => p.DeltaX);
-            Fy = Points.Sum(p => p.DeltaY);
+            // Fx and Fy are the sums of the deltas minus the known run (end - start).
+            Fx = Points.Sum(p => p.DeltaX) - runX;
+            Fy = Points.Sum(p => p.DeltaY) - runY;
 
             Logs.Add($"Fx={Fx} Fy={Fy} f={ClosureError}");
         }
@@ -390,14 +389,14 @@ namespace _valmeTia
 
 
         /// <summary>
-        /// Expects each bearing to be the previous one plus 200, so this flags any station whose
-        /// angle is not 0 or 400 within 0.02 grad.
+        /// Expects each bearing to be the previous one plus the next measured angle plus 200, and
+        /// flags a station whose next bearing is off by more than 0.02 grad.
         /// </summary>
         public void CheckFBConsistency()
         {
             for (int i = 0; i < Points.Count - 1; i++)
             {
-                double nextEstimated = Normalize(Points[i].Bearing + 200);
+                double nextEstimated = Normalize(Points[i].Bearing + Points[i + 1].Angle + 200);
                 double actual = Points[i + 1].Bearing;
 
                 double diff = Math.Abs(nextEstimated - actual);
@@ -423,9 +422,8 @@ namespace _valmeTia
             double fBetaLimit = 0.0001 + 150 / (total) * (n - 1) * Math.Sqrt(n);
 
             Logs.Add($"Fβ limit = {fBetaLimit}");
-            // AngleMisclosure is already in [0,400), so a small negative error shows up near 400
-            // and fails this test.
-            if (Math.Abs(AngleMisclosure) > fBetaLimit)
+            // AngleMisclosure is kept in [0,400), so its distance to 0 is taken the short way round.
+            if (Math.Min(AngleMisclosure, 400 - AngleMisclosure) > fBetaLimit)
                 Logs.Add($"❌ Açı hatası sınır dışı!");
             else Logs.Add("✅ Açı hatası uygun");
         }

@@ -605,6 +605,17 @@ namespace valmeTia.Tests
             Assert.Equal(1000.0, last.Y, 5);
             Assert.Equal(1170.71068 - 0.02 / 300.02 * 200.02 + 0.02, engine.Points[1].X, 4);
             Assert.Contains("Fx = ", Field<System.Windows.Forms.TextBox>(form, "txtReport").Text);
+            // Misclosure = sum of the deltas - (end - start): the 2 cm of the second leg, east; 0.02 / 300.02 is the top class.
+            Assert.Equal(0.02, engine.Fx, 4);
+            Assert.Equal(0.0, engine.Fy, 4);
+            Assert.Contains("Mükemmel kapanış", string.Join("|", engine.Logs));
+            Assert.All(engine.Points, p => Assert.DoesNotContain("Semt kopuk", p.ErrorMsg));
+            // The end point (and the point beyond it) 1 m further east, the last angle corrected by -0.001 g: the bearings
+            // end 0.001 g short (kept as 399.999), well within the angle limit, but the closure is 1 m.
+            HostSession.Type("cell dgvPoints 2 AngleCorrection -0.001", "set txtEndY 1242.42136", "set txtForeY " + (1242.42136 + r).ToString(CultureInfo.InvariantCulture), "click btnCompute");
+            Assert.Equal(399.999, engine.AngleMisclosure, 6);
+            Assert.Contains("✅ Açı hatası uygun", engine.Logs);
+            Assert.Contains("❌ Kötü kapanış", engine.Logs);
             HostSession.Type("close");
         }
 
