@@ -606,13 +606,11 @@ namespace _valmeTia
                 _suppressInputChangeHandling = true;
                 try
                 {
-                    if (dialog.Options.ReplaceExistingRows) rows.Clear();
-                    for (int i = 0; i < result.Rows.Count; i++)
-                    {
-                        // Min keeps each insert index valid even if the list is shorter than the
-                        // computed start. Consecutive inserts preserve the chain order.
-                        rows.Insert(Math.Min(insertIndex + i, rows.Count), result.Rows[i]);
-                    }
+                    // The new list is built and rebound, as the GSI load does; the chain keeps its order.
+                    List<NivelmanOutputRow> list = dialog.Options.ReplaceExistingRows ? new List<NivelmanOutputRow>() : rows.ToList();
+                    list.InsertRange(insertIndex, result.Rows);
+                    rows = new BindingList<NivelmanOutputRow>(list);
+                    dgv.DataSource = rows;
                 }
                 finally { _suppressInputChangeHandling = false; }
 

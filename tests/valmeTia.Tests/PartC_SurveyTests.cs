@@ -517,19 +517,19 @@ namespace valmeTia.Tests
         [Fact]
         public void TrigChainImportTurnsTheChainLegsIntoLevellingRows()
         {
-            RasatDatabase db = LevellingDatabase();
-            NivelmanTrigImportResult result = NivelmanTrigImportService.Import(db, new NivelmanTrigImportOptions
-            {
-                SetId = db.PoligonChains[0].SetId, ChainId = 1, StartControlPointName = "A", EndControlPointName = "B"
-            });
-            Assert.True(result.Success, result.Message);
-            Assert.Equal(new[] { "A-P1", "P1-B" }, result.Rows.Select(x => x.FirstPoint + "-" + x.SecondPoint).ToArray());
-            Assert.Equal(2.5, result.Rows[0].ForwardDeltaHeight.Value, 3);
-            Assert.Equal(100.0, result.Rows[0].ForwardDistance.Value, 2);
-            Assert.Equal(-1.5, result.Rows[1].ForwardDeltaHeight.Value, 3);
+            new _valmeTia.RasatModulu.Storage.HybridRasatRepository(new _valmeTia.RasatModulu.Storage.RasatStorageSettings { UseSqliteCache = false }).Save(LevellingDatabase());
+            var form = new NivelmanGsiForm();
+            StandIn.FormDriver.ShowModeless(form);
+            // The dialog's defaults: the saved chain A-P1-B, clear the table and import.
+            string output = HostSession.Type("click Trig. Zincir Al", "click Zinciri Aktar", "OK", "close");
+            List<NivelmanOutputRow> rows = Field<System.ComponentModel.BindingList<NivelmanOutputRow>>(form, "rows").ToList();
+            Assert.Equal(new[] { "A-P1", "P1-B" }, rows.Select(x => x.FirstPoint + "-" + x.SecondPoint).ToArray());
+            Assert.Equal(2.5, rows[0].ForwardDeltaHeight.Value, 3);
+            Assert.Equal(100.0, rows[0].ForwardDistance.Value, 2);
+            Assert.Equal(-1.5, rows[1].ForwardDeltaHeight.Value, 3);
             // Each leg takes the readings of its own path only, so the sights back from P1 and B are not paired in.
-            Assert.Null(result.Rows[0].ReturnDeltaHeight);
-            Assert.Contains("A → P1 bağı yalnız tek yönlü ölçüyle aktarıldı.", result.Warnings);
+            Assert.Null(rows[0].ReturnDeltaHeight);
+            Assert.Contains("A → P1 bağı yalnız tek yönlü ölçüyle aktarıldı.", output);
         }
 
         [Fact]
