@@ -517,19 +517,19 @@ namespace valmeTia.Tests
         [Fact]
         public void TrigChainImportTurnsTheChainLegsIntoLevellingRows()
         {
-            RasatDatabase db = LevellingDatabase();
-            NivelmanTrigImportResult result = NivelmanTrigImportService.Import(db, new NivelmanTrigImportOptions
-            {
-                SetId = db.PoligonChains[0].SetId, ChainId = 1, StartControlPointName = "A", EndControlPointName = "B"
-            });
-            Assert.True(result.Success, result.Message);
-            Assert.Equal(new[] { "A-P1", "P1-B" }, result.Rows.Select(x => x.FirstPoint + "-" + x.SecondPoint).ToArray());
-            Assert.Equal(2.5, result.Rows[0].ForwardDeltaHeight.Value, 3);
-            Assert.Equal(100.0, result.Rows[0].ForwardDistance.Value, 2);
-            Assert.Equal(-1.5, result.Rows[1].ForwardDeltaHeight.Value, 3);
+            new _valmeTia.RasatModulu.Storage.HybridRasatRepository(new _valmeTia.RasatModulu.Storage.RasatStorageSettings { UseSqliteCache = false }).Save(LevellingDatabase());
+            var form = new NivelmanGsiForm();
+            StandIn.FormDriver.ShowModeless(form);
+            // The dialog's defaults: the saved chain A-P1-B, clear the table and import.
+            string output = HostSession.Type("click Trig. Zincir Al", "click Zinciri Aktar", "OK", "close");
+            List<NivelmanOutputRow> rows = Field<System.ComponentModel.BindingList<NivelmanOutputRow>>(form, "rows").ToList();
+            Assert.Equal(new[] { "A-P1", "P1-B" }, rows.Select(x => x.FirstPoint + "-" + x.SecondPoint).ToArray());
+            Assert.Equal(2.5, rows[0].ForwardDeltaHeight.Value, 3);
+            Assert.Equal(100.0, rows[0].ForwardDistance.Value, 2);
+            Assert.Equal(-1.5, rows[1].ForwardDeltaHeight.Value, 3);
             // Each leg takes the readings of its own path only, so the sights back from P1 and B are not paired in.
-            Assert.Null(result.Rows[0].ReturnDeltaHeight);
-            Assert.Contains("A → P1 bağı yalnız tek yönlü ölçüyle aktarıldı.", result.Warnings);
+            Assert.Null(rows[0].ReturnDeltaHeight);
+            Assert.Contains("A → P1 bağı yalnız tek yönlü ölçüyle aktarıldı.", output);
         }
 
         [Fact]
@@ -605,6 +605,17 @@ namespace valmeTia.Tests
             Assert.Equal(1000.0, last.Y, 5);
             Assert.Equal(1170.71068 - 0.02 / 300.02 * 200.02 + 0.02, engine.Points[1].X, 4);
             Assert.Contains("Fx = ", Field<System.Windows.Forms.TextBox>(form, "txtReport").Text);
+            // Misclosure = sum of the deltas - (end - start): the 2 cm of the second leg, east; 0.02 / 300.02 is the top class.
+            Assert.Equal(0.02, engine.Fx, 4);
+            Assert.Equal(0.0, engine.Fy, 4);
+            Assert.Contains("Mükemmel kapanış", string.Join("|", engine.Logs));
+            Assert.All(engine.Points, p => Assert.DoesNotContain("Semt kopuk", p.ErrorMsg));
+            // The end point (and the point beyond it) 1 m further east, the last angle corrected by -0.001 g: the bearings
+            // end 0.001 g short (kept as 399.999), well within the angle limit, but the closure is 1 m.
+            HostSession.Type("cell dgvPoints 2 AngleCorrection -0.001", "set txtEndY 1242.42136", "set txtForeY " + (1242.42136 + r).ToString(CultureInfo.InvariantCulture), "click btnCompute");
+            Assert.Equal(399.999, engine.AngleMisclosure, 6);
+            Assert.Contains("✅ Açı hatası uygun", engine.Logs);
+            Assert.Contains("❌ Kötü kapanış", engine.Logs);
             HostSession.Type("close");
         }
 
