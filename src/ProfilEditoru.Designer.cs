@@ -79,6 +79,7 @@ namespace _valmeTia
             radioButton2.CheckedChanged += radioButton_CheckedChanged;
             button1.Click += button1_Click;
             button2.Click += button2_Click;
+            button3.Click += button3_Click;
             button2.EnabledChanged += button2_EnabledChanged;
             button4.Click += button4_Click;
             button5.Click += button5_Click;

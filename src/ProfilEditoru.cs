@@ -418,6 +418,45 @@ namespace _valmeTia
             return Math.Round(station, 3).ToString("0.000", CultureInfo.InvariantCulture) + "|" +
                    Math.Round(elevation, 3).ToString("0.000", CultureInfo.InvariantCulture);
         }
+
+        /// <summary>
+        /// "Lokal Min/Max": picks the profile view, asks the options with the drawing's
+        /// station/elevation label and marker styles, then labels the chosen profile's local lows
+        /// and highs in the view and reports the counts.
+        /// </summary>
+        private void button3_Click(object sender, EventArgs e)
+        {
+            Document doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+            ObjectId profileViewId = SelectProfileView(doc, "\nLokal dip/tepe etiketlenecek Profile View'i seçin: ");
+            if (profileViewId.IsNull) return;
+            bool tableProfile = listBox2.SelectedItems.Count == 1;
+            List<LokalNamedObjectId> labelStyles, markerStyles;
+            using (doc.LockDocument())
+            using (Transaction tr = doc.Database.TransactionManager.StartTransaction())
+            {
+                Func<System.Collections.IEnumerable, List<LokalNamedObjectId>> named = ids => ids.Cast<ObjectId>().Select(id => new LokalNamedObjectId { Id = id, Name = ((StyleBase)tr.GetObject(id, OpenMode.ForRead)).Name }).ToList();
+                StylesRoot styles = Autodesk.Civil.ApplicationServices.CivilApplication.ActiveDocument.Styles;
+                labelStyles = named(styles.LabelStyles.ProfileViewLabelStyles.StationElevationLabelStyles);
+                markerStyles = named(styles.MarkerStyles);
+            }
+            using (ProfilLokalEkstremOptionsForm form = new ProfilLokalEkstremOptionsForm(labelStyles, markerStyles, tableProfile, tableProfile ? listBox2.SelectedItem.ToString() : ""))
+            {
+                if (form.ShowDialog(new LokalCadWindowOwner()) != DialogResult.OK) return;
+                ObjectId profileId = form.Options.UseTableProfile ? ProfileList[listBox2.SelectedIndex].ObjectId : SelectProfileForView(doc, profileViewId);
+                if (profileId.IsNull) return;
+                List<LokalEtiketPoint> points;
+                using (doc.LockDocument())
+                using (Transaction tr = doc.Database.TransactionManager.StartTransaction())
+                {
+                    Profile profile = (Profile)tr.GetObject(profileId, OpenMode.ForRead);
+                    points = LokalEtiketNoktalariniOlustur(profile, LokalEkstremBolgeleriniBul(profile, form.Options));
+                    tr.Commit();
+                }
+                int createdCount, duplicateCount;
+                LokalEtiketleriOlustur(doc, profileViewId, profileId, points, form.Options, out createdCount, out duplicateCount);
+                doc.Editor.WriteMessage("\nLokal dip/tepe etiketleri: " + createdCount + " oluşturuldu, " + duplicateCount + " zaten vardı.\n");
+            }
+        }
         /// <summary>
         /// The form is hidden and drops TopMost while the user picks in the drawing. The finally
         /// block restores both even when the pick is cancelled, because the return inside try still

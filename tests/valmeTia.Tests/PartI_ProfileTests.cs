@@ -10,12 +10,12 @@ namespace valmeTia.Tests
     public class PartI_ProfileTests
     {
         /// <summary>A new drawing's alignment A (0..1000) with profile P: 0/100, 500/110, 1000/105.</summary>
-        private static Alignment NewAlignmentWithProfile(string name)
+        private static Alignment NewAlignmentWithProfile(string name, params string[] pvis)
         {
             foreach (ObjectId id in CivilApplication.ActiveDocument.GetAlignmentIds().Cast<ObjectId>().ToList()) id.GetObject(OpenMode.ForWrite).Erase();
             string a = HostSession.Type("ALIGNMENT", name, "0", "0,0", "1000,0", "");
             string handle = a.Substring(a.IndexOf("handle=") + 7).Trim();
-            HostSession.Type("PROFILE", handle, "P", "0,100", "500,110", "1000,105", "");
+            HostSession.Type(new[] { "PROFILE", handle, "P" }.Concat(pvis.Length > 0 ? pvis : new[] { "0,100", "500,110", "1000,105" }).Concat(new[] { "" }).ToArray());
             return (Alignment)CivilApplication.ActiveDocument.GetAlignmentIds()[0].GetObject(OpenMode.ForRead);
         }
 
@@ -48,6 +48,21 @@ namespace valmeTia.Tests
             var p2 = ProfileNamed(a, "P2");
             Assert.Equal(new[] { 0.0, 800.0, 1000.0 }, p2.PVIs.Select(v => v.Station).ToArray());
             Assert.Equal(57.5, p2.ElevationAt(900), 6);
+        }
+
+        [Fact]
+        public void LocalMinMaxLabelsTheProfilesCrestAndSagInThePickedView()
+        {
+            NewAlignmentWithProfile("A-lokal", "0,100", "300,110", "600,100", "1000,110");
+            var ms = (BlockTableRecord)Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Database.CurrentSpaceId.GetObject(OpenMode.ForRead);
+            int before = ms.Cast<ObjectId>().Count();
+            HostSession.Behind(new _valmeTia.KoridorMenu(), "click Toplu Profil Görünüşü", "click ÇİZİMDE YER SEÇ", "0,-900", "close");
+            var view = ms.Cast<ObjectId>().Skip(before).Select(id => id.GetObject(OpenMode.ForRead)).OfType<ProfileView>().Single();
+            string output = HostSession.Behind(new _valmeTia.ProfilEditoru(), "click Lokal Min/Max", view.Handle.ToString(), "click UYGULA", "close");
+            Assert.Contains("2 oluşturuldu, 0 zaten vardı", output);
+            var labels = view.GetProfileViewLabelIds().Cast<ObjectId>().Select(id => (StationElevationLabel)id.GetObject(OpenMode.ForRead)).OrderBy(l => l.Station).ToList();
+            Assert.Equal(new[] { 300.0, 600.0 }, labels.Select(l => System.Math.Round(l.Station, 6)).ToArray());
+            Assert.Equal(new[] { 110.0, 100.0 }, labels.Select(l => System.Math.Round(l.Elevation, 6)).ToArray());
         }
 
         [Fact]

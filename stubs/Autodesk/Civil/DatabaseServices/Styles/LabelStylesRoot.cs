@@ -9,9 +9,17 @@ namespace Autodesk.Civil.DatabaseServices.Styles
         {
             PointLabelStyles = new PointLabelStylesRoot(db);
             ProjectionLabelStyles = new ProjectionLabelStylesRoot(db);
+            ProfileViewLabelStyles = new ProfileViewLabelStylesRoot(db);
         }
         public PointLabelStylesRoot PointLabelStyles { get; }
         public ProjectionLabelStylesRoot ProjectionLabelStyles { get; }
+        public ProfileViewLabelStylesRoot ProfileViewLabelStyles { get; }
+    }
+
+    public class ProfileViewLabelStylesRoot
+    {
+        internal ProfileViewLabelStylesRoot(Database db) { StationElevationLabelStyles = new LabelStyleCollection(db, "STATIONELEVATION"); }
+        public LabelStyleCollection StationElevationLabelStyles { get; }
     }
 
     public class PointLabelStylesRoot

@@ -16,6 +16,7 @@ namespace Autodesk.Civil.DatabaseServices.Styles
             SectionStyles = new SectionStyleCollection(db);
             SectionViewStyles = new SectionViewStyleCollection(db);
             SampleLineStyles = new SampleLineStyleCollection(db);
+            MarkerStyles = new MarkerStyleCollection(db);
             LabelStyles = new LabelStylesRoot(db);
             LabelSetStyles = new LabelSetStylesRoot(db);
         }
@@ -28,6 +29,7 @@ namespace Autodesk.Civil.DatabaseServices.Styles
         public SectionStyleCollection SectionStyles { get; }
         public SectionViewStyleCollection SectionViewStyles { get; }
         public SampleLineStyleCollection SampleLineStyles { get; }
+        public MarkerStyleCollection MarkerStyles { get; }
         public LabelStylesRoot LabelStyles { get; }
         public LabelSetStylesRoot LabelSetStyles { get; }
     }
