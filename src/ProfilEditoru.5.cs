@@ -107,9 +107,11 @@ namespace _valmeTia
         {
             if (ActiveAlignment.Count == 1)
             {
-                // Row Rows.Count - 2 is the last point row, the same row the PVI loop treats as
-                // the final point.
-                profilGridView1[0, profilGridView1.Rows.Count - 2].Value = kmName(ActiveAlignment[0].EndingStation.ToString(), 10);//take alignment ending point
+                // The end Km goes into the last row whose Km cell is filled: the blank rows the
+                // grid is padded with stay blank.
+                int satir = profilGridView1.Rows.Count - 1;
+                while (satir > 0 && string.IsNullOrWhiteSpace(Convert.ToString(profilGridView1[0, satir].Value))) satir--;
+                profilGridView1[0, satir].Value = kmName(ActiveAlignment[0].EndingStation.ToString(), 10);//take alignment ending point
             }
         }
 

@@ -66,6 +66,16 @@ namespace valmeTia.Tests
         }
 
         [Fact]
+        public void FixPutsTheAlignmentsEndKmIntoTheLastTypedRow()
+        {
+            var a = NewAlignmentWithProfile("A-fix");
+            HostSession.Behind(new _valmeTia.ProfilEditoru(), "select listBox1 0", "set textBox1 P3",
+                "cell profilGridView1 0 0 0+000", "cell profilGridView1 0 1 100", "cell profilGridView1 1 0 0+550", "cell profilGridView1 1 1 110",
+                "click button6", "click TABLODAN YENİ PROFİL OLUŞTUR", "close");
+            Assert.Equal(new[] { 0.0, 1000.0 }, ProfileNamed(a, "P3").PVIs.Select(v => v.Station).ToArray());
+        }
+
+        [Fact]
         public void ProfilePlottingSplitsTheAlignmentIntoEqualPartsSideBySide()
         {
             var a = NewAlignmentWithProfile("A-plot");
