@@ -233,6 +233,7 @@ namespace _valmeTia
 
                 // Site'a bağlı olmayan tüm FeatureLine ID'lerini al
                 ObjectIdCollection ftlineIds = civilDoc.GetSitelessFeatureLineIds();
+                int ghostCount = 0;
                 foreach (ObjectId ftlineId in ftlineIds)
                 {
                     try
@@ -250,6 +251,8 @@ namespace _valmeTia
                         // Uzunluğu 0 olan veya tek noktadan oluşan FeatureLine'lar.
                         if (length < 0.0001 || pointCount < 2)
                         {
+                            ghostCount++;
+                            ed.WriteMessage("\nHayalet FeatureLine: " + ftline.Handle);
                         }
                     }
                     catch
@@ -257,6 +260,7 @@ namespace _valmeTia
                         // Hata olursa atla ve devam et
                     }
                 }
+                ed.WriteMessage("\n" + ghostCount + " hayalet FeatureLine bulundu.");
 
                 tr.Commit();
             }

@@ -76,6 +76,24 @@ namespace valmeTia.Tests
         }
 
         [Fact]
+        public void FindGhostFeatureLinesListsTheZeroLengthOnes()
+        {
+            foreach (ObjectId id in CivilApplication.ActiveDocument.GetSitelessFeatureLineIds()) id.GetObject(OpenMode.ForWrite).Erase();
+            string FeatureLine(params string[] points)
+            {
+                string pl = HostSession.Type(new[] { "PLINE" }.Concat(points).Concat(new[] { "" }).ToArray());
+                string fl = HostSession.Type("FEATURELINE", pl.Substring(pl.IndexOf("handle=") + 7).Trim(), "F");
+                return fl.Substring(fl.IndexOf("handle=") + 7).Trim();
+            }
+            string real = FeatureLine("0,0", "50,0"), two = FeatureLine("10,10", "10,10"), three = FeatureLine("20,20", "20,20", "20,20");
+            string output = HostSession.Type("FindGhostFeatureLines");
+            Assert.Contains("Hayalet FeatureLine: " + two, output);
+            Assert.Contains("Hayalet FeatureLine: " + three, output);
+            Assert.DoesNotContain(": " + real + "\n", output + "\n");
+            Assert.Contains("\n2 hayalet FeatureLine bulundu.", output);
+        }
+
+        [Fact]
         public void ProfilePlottingSplitsTheAlignmentIntoEqualPartsSideBySide()
         {
             var a = NewAlignmentWithProfile("A-plot");
