@@ -116,9 +116,8 @@ namespace valmeTia.Tests
             {
                 int type = CreateType("Kutu Test", 500);
                 string build = HostSession.Type("click Yeni Menfez", "set TextBox#0 Menfez-K1", "select ComboBox#5 " + type, "click Ekrandan Seç", "600,100", "600,130",
-                    "set NumericUpDown#3 20", "set NumericUpDown#1 50", "check CheckBox#0", "set NumericUpDown#5 0.1",
-                    "check CheckBox#1", "check CheckBox#2", "check CheckBox#3", "set NumericUpDown#21 0.3",
-                    "check CheckBox#4", "check CheckBox#5", "click Uygula", "OK", "close");
+                    "set NumericUpDown#3 20", "set NumericUpDown#1 50", "check CheckBox#0",
+                    "check CheckBox#1", "check CheckBox#2", "check CheckBox#3", "check CheckBox#4", "check CheckBox#5", "click Uygula", "OK", "close");
                 Assert.Contains("Gövde: 2 ano / 1 solid parça, Grobeton: 2 ano / 1 solid parça, Topuk: 0 solid, Kanat: 4 solid, Apron/taban: 1 solid", build);
 
                 string list = HostSession.Type("set TextBox#0 K1", "rows DataGridView#0");
@@ -132,6 +131,12 @@ namespace valmeTia.Tests
             var linked = Linked(model.Id);
             Assert.Equal(4, linked.Count(e => e.Layer == "1E1_MENFEZ_KANAT"));
             Assert.Equal(1, linked.Count(e => e.Layer == "1E1_MENFEZ_APRON"));
+            // The editor's starting values: a 0.10 lean layer 0.15 past each side of the 3 m body, a 0.30 apron.
+            var lean = linked.Single(e => e.Layer == "1E1_MENFEZ_GROBETON").GeometricExtents;
+            Assert.Equal(0.10, lean.MaxPoint.Z - lean.MinPoint.Z, 6);
+            Assert.Equal(3.30, lean.MaxPoint.X - lean.MinPoint.X, 6);
+            var slab = linked.Single(e => e.Layer == "1E1_MENFEZ_APRON").GeometricExtents;
+            Assert.Equal(0.30, slab.MaxPoint.Z - slab.MinPoint.Z, 6);
             // Point 2 gives the direction (+Y) only: the barrel runs 20 m from the inlet point.
             var barrel = linked.Single(e => e.Layer == "1E1_MENFEZ_GOVDE").GeometricExtents;
             Assert.InRange(barrel.MaxPoint.Y, 119.9, 120.1);

@@ -143,7 +143,8 @@ namespace _valmeTia.MenfezModulu.UI
 
         /// <summary>
         /// The defaults follow the inlet-at-0+000 convention: LeftLength 0, RightLength 20 m, axis
-        /// reference at the inlet, schema 6.
+        /// reference at the inlet, schema 6; lean concrete, aprons and excavation start at the values the
+        /// editor's controls show.
         /// </summary>
         private static CulvertAssemblyModel CreateNewModel()
         {
@@ -156,6 +157,10 @@ namespace _valmeTia.MenfezModulu.UI
             model.Placement.RightLength.HasCalculatedValue = true;
             model.Placement.RightLength.CalculatedValue = 20.00;
             model.Placement.AxisStartOffset = 0.00;
+            model.LeanConcrete.Thickness = 0.10;
+            model.LeanConcrete.LeftOverhang = model.LeanConcrete.RightOverhang = 0.15;
+            model.Inlet.ApronThickness = model.Outlet.ApronThickness = 0.30;
+            model.Excavation = new CulvertExcavationDefinition { WorkingSpace = 0.50, MaxDaylightDistance = 100.0, HeelSlopeHorizontalPerVertical = 1.00 };
             return model;
         }
 
