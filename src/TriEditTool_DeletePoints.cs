@@ -50,8 +50,10 @@ namespace _valmeTia
         private static bool Inside(List<Point2d> poly, double x, double y)
         {
             bool inside = false;
+            var p = new Point2d(x, y);
             for (int i = 0, j = poly.Count - 1; i < poly.Count; j = i++)
-                if ((poly[i].Y > y) != (poly[j].Y > y) && x < (poly[j].X - poly[i].X) * (y - poly[i].Y) / (poly[j].Y - poly[i].Y) + poly[i].X)
+                if (poly[j].GetDistanceTo(p) + p.GetDistanceTo(poly[i]) - poly[j].GetDistanceTo(poly[i]) < 1e-9) return false;   // on the outline: not inside
+                else if ((poly[i].Y > y) != (poly[j].Y > y) && x < (poly[j].X - poly[i].X) * (y - poly[i].Y) / (poly[j].Y - poly[i].Y) + poly[i].X)
                     inside = !inside;
             return inside;
         }

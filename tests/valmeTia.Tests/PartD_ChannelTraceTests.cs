@@ -12,7 +12,8 @@ namespace valmeTia.Tests
     {
         /// <summary>
         /// TIN_KANAL_KAPAT: the trace follows the TIN's outer loop from (0,0) through (10,0) to (10,10) and closes
-        /// back; the TIN points inside that triangle go, and the traced polygon stays on 1E1_HelperWaste.
+        /// back; the TIN points inside that triangle go (only (8,2): the trace's corners lie on its outline and stay),
+        /// and the traced polygon stays on 1E1_HelperWaste.
         /// </summary>
         [Fact]
         public void TracingAlongTheTinBorderDeletesThePointsInsideTheClosedTrace()
@@ -24,6 +25,7 @@ namespace valmeTia.Tests
             string run = HostSession.Type("TIN_KANAL_KAPAT", tin, "2000.1,0.1", "2010,0.2", "", "2010,9.8", "Kapat");
 
             Assert.Contains("Polygon oluşturuldu ve yüzeye uygulandı.", run);
+            Assert.Contains("silinen nokta 1", run);
             var db = Application.DocumentManager.MdiActiveDocument.Database;
             using (var tr = db.TransactionManager.StartTransaction())
             {
@@ -32,6 +34,7 @@ namespace valmeTia.Tests
                 Assert.DoesNotContain(left, p => p.X == 2008 && p.Y == 2);
                 Assert.Contains(left, p => p.X == 2002 && p.Y == 8);
                 Assert.Contains(left, p => p.X == 2003 && p.Y == 6);
+                Assert.Contains(left, p => p.X == 2000 && p.Y == 0);
             }
         }
     }
