@@ -65,9 +65,15 @@ namespace valmeTia.Tests
             Assert.Equal(yapi + 1, d.Proje.Yapilar.Count);
             Assert.Equal(_1E1AkarsuYapiTipi.Culvert, d.Proje.Yapilar.Last().Tip);
             int reach = d.Proje.Ag.Reachler.Count;
-            HostSession.Type("click Akarsu Ağı Editörü", "click + Reach", "close", "close");
+            HostSession.Type("click Akarsu Ağı Editörü", "click + Reach", "close");
             Assert.Equal(reach + 1, d.Proje.Ag.Reachler.Count);
             Assert.Equal(d.Proje.Ag.Reachler.Last().Id, d.Proje.AktifReachId);
+            Assert.Empty(d.OnizlemeKesitleri);
+            // Back on Reach-01 (the form's reach list): its 9 sections come back and HESAPLA runs on them.
+            HostSession.Type("select ComboBox#1 0");
+            Q20(40);
+            HostSession.Type("1E1_AKARSU_HESAPLA", "close");
+            Assert.Equal(9, d.Proje.SonucSetleri.Single(s => s.SenaryoAdi == "Q20").KesitSonuclari.Count);
         }
             [Fact]
         public void RatingCurveFromTheQhEditorSetsTheDownstreamLevel()

@@ -348,13 +348,15 @@ namespace _valmeTia.Moduller._1E1Akarsu.UI
         private void btnAgEditoru_Click(object sender, EventArgs e)
         {
             var d = Durum(); if (d == null) return;
-            // The editor works on the same state. On close the project is copied back into the
-            // working state and the form is refreshed.
+            // The editor works on the same state. On close an active reach it changed is switched to
+            // through AktifReachDegistir (each reach keeps its sections), the project is copied back
+            // into the working state and the form is refreshed.
+            var onceki = _1E1AkarsuProjeEslemeService.AktifReach(d).Id;
             var f = new Network._1E1AkarsuAgEditoruForm(d);
             f.FormClosed += (s, a) =>
             {
                 var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
-                if (doc != null) { _1E1AkarsuProjeEslemeService.GarantiyeAl(d); _1E1AkarsuProjeEslemeService.ProjedenCalismaDurumuna(doc.Database, d); }
+                if (doc != null) { var yeni = d.Proje.AktifReachId; d.Proje.AktifReachId = onceki; _1E1AkarsuProjeEslemeService.AktifReachDegistir(doc.Database, d, yeni); _1E1AkarsuProjeEslemeService.ProjedenCalismaDurumuna(doc.Database, d); }
                 Yenile();
             };
             Autodesk.AutoCAD.ApplicationServices.Application.ShowModelessDialog(f);
