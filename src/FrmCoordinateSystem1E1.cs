@@ -82,6 +82,8 @@ namespace _valmeTia
                 int cm = (int)numMeridian.Value;
                 map.SelectedCentralMeridian = cm;
                 txtCode.Text = "1E1_TM" + cm;
+                var p = cmbProvince.SelectedItem as ProvinceMeridianInfo;
+                txtDescription.Text = (p != null && p.CentralMeridian == cm ? p.Name + " " : "") + "TM3 DOM " + cm;
             };
             lstLibrary.SelectedIndexChanged += (s, e) => ShowItem(lstLibrary.SelectedItem as CoordinateSystemLibraryItem);
             txtCode.Text = "1E1_TM" + (int)numMeridian.Value;

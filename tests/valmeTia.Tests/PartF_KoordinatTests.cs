@@ -80,6 +80,9 @@ namespace valmeTia.Tests
             var entry = Autodesk.Map.IM.CoordinateSystem.Factory.CoordinateSystemFactory.Find("1E1_TM33");
             Assert.Contains("PARAMETER[\"central_meridian\",33]", entry.WKT);
             Assert.Equal("Ankara TM3 DOM 33", entry.Description);
+            // A meridian set past the province's: the description follows the meridian, without the province.
+            HostSession.Type("set numMeridian 42", "click btnCreate");
+            Assert.Equal("TM3 DOM 42", Autodesk.Map.IM.CoordinateSystem.Factory.CoordinateSystemFactory.Find("1E1_TM42").Description);
             HostSession.Type("select lstLibrary 0", "click btnAssign");
             Assert.Equal("LL84", HostMapApplicationServices.Application.ActiveProject.Projection);
             Assert.Contains("[form] KmzQuickImportForm", HostSession.Type("click btnKmz", "close"));
