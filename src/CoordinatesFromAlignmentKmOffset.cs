@@ -34,9 +34,7 @@ namespace _valmeTia
                 str = AcadDoc.Database.TransactionManager.StartTransaction();
                 using (str)
                 {
-                    // One station alone yields an empty result; at least two are needed before
-                    // anything is computed.
-                    if (KmListesi.Count > 1)
+                    if (KmListesi.Count > 0)
                     {
                         Alignment align = str.GetObject(alignment.ObjectId, OpenMode.ForWrite) as Alignment;
                         double northing = 0; double easting = 0;
@@ -71,7 +69,7 @@ namespace _valmeTia
                 str = AcadDoc.Database.TransactionManager.StartTransaction();
                 using (str)
                 {
-                    if (KmListesi.Count > 1)
+                    if (KmListesi.Count > 0)
                     {
                         Alignment align = str.GetObject(alignmentID, OpenMode.ForWrite) as Alignment;
                         double northing = 0; double easting = 0;
@@ -106,7 +104,7 @@ namespace _valmeTia
                 using (str)
                 {
                     ObjectId alignmentId = ObjectId.Null;
-                    if (KmListesi.Count > 1)
+                    if (KmListesi.Count > 0)
                     {
                         if (CivDoc.GetAlignmentIds().Count > 0)
                         {
@@ -161,7 +159,7 @@ namespace _valmeTia
                 str = AcadDoc.Database.TransactionManager.StartTransaction();
                 using (str)
                 {
-                    if (KmListesi.Count > 1)
+                    if (KmListesi.Count > 0)
                     {
                         Alignment align = str.GetObject(alignmentID, OpenMode.ForWrite) as Alignment;
                         double northing = 0; double easting = 0;

@@ -78,6 +78,7 @@ namespace _valmeTia
             // alignment in the drawing.
             this.Hide();
             var (cogoids, cogoNumbers, pt3ds, col2, otherOidCol) = cogos.GetSelectedCogoPointIds(objectCogopIds, objectCogoNumbers);
+            if (otherOidCol.Count == 0) { this.Show(); return; }
             SortingGrouppingCogos sortingGrouppingCogos = new SortingGrouppingCogos();
 
             GetAllSurfaceIDs getAllSurfaceIDs = new GetAllSurfaceIDs();

@@ -95,5 +95,39 @@ namespace valmeTia.Tests
                 others.ForEach(id => id.GetObject(OpenMode.ForWrite, true).Erase(false));
             }
         }
+
+        [Fact]
+        public void PointsAtOneStationGiveOneSectionAndNothingPickedStopsTheJob()
+        {
+            var others = CivilApplication.ActiveDocument.GetSurfaceIds().Cast<ObjectId>().ToList();
+            others.ForEach(id => id.GetObject(OpenMode.ForWrite).Erase(true));
+            var form = new TunelTuru();
+            try
+            {
+                string a = Regex.Match(HostSession.Type("ALIGNMENT", "TO-A", "3000", "30000,30000", "30100,30000", ""), @"Alignment handle=(\w+)").Groups[1].Value;
+                HostSession.Type("TINSURFACE", "TO-S", "29990,29975,87.5", "30110,29975,87.5", "30110,30025,112.5", "29990,30025,112.5", "");
+                // Nothing picked: the job stops after its message and the form comes back.
+                string output = HostSession.Behind(form, "click button21", "*cancel*");
+                Assert.Contains("Hiçbir COGO noktası seçilmedi.", output);
+                Assert.DoesNotContain("Index was out of range", output);
+                Assert.True(form.Visible);
+                var before = CivilApplication.ActiveDocument.CogoPoints.Cast<ObjectId>().ToList();
+                string pts = HostSession.Type("COGOPOINT", "30010,30004,104", "P1", "30010.2,29996,96", "P2", "");
+                // The job names its point group to the second: a second after the other test's run.
+                HostSession.Type("wait 1000", "click button21", string.Join(" ", Regex.Matches(pts, @"handle=(\w+)").Cast<Match>().Select(m => m.Groups[1].Value)), a, "50");
+                var alignment = (Alignment)CivilApplication.ActiveDocument.GetAlignmentIds().Cast<ObjectId>().Select(id => id.GetObject(OpenMode.ForRead)).Single(x => ((Alignment)x).Name == "TO-A");
+                var group = (SampleLineGroup)alignment.GetSampleLineGroupIds().Cast<ObjectId>().Single().GetObject(OpenMode.ForRead);
+                Assert.Equal(1, group.GetSampleLineIds().Count);
+                // One section at 3010.1 on the plane z = 100 + 0.5 dy: 2 m above and below it, perpendicular 2 / sqrt(1.25).
+                Assert.Equal(new[] { "1.789", "-1.789" }, CivilApplication.ActiveDocument.CogoPoints.Cast<ObjectId>().Where(id => !before.Contains(id))
+                    .Take(2).Select(id => ((CogoPoint)id.GetObject(OpenMode.ForRead)).RawDescription));
+            }
+            finally
+            {
+                form.Close();
+                foreach (var f in System.Windows.Forms.Application.OpenForms.OfType<AnaForm>().ToList()) f.Close();
+                others.ForEach(id => id.GetObject(OpenMode.ForWrite, true).Erase(false));
+            }
+        }
     }
 }
