@@ -56,8 +56,6 @@ namespace _valmeTia
         private Button button4;
         private Button button9;
         private Button button10;
-        private Button button12;
-        private Button button13;
 
         private void InitializeComponent()
         {
@@ -163,10 +161,6 @@ namespace _valmeTia
             Controls.Add(button9);
             button10 = new Button { Name = "button10", Location = new Point(390, 670), Size = new Size(180, 28), Text = "button10" };
             Controls.Add(button10);
-            button12 = new Button { Name = "button12", Location = new Point(580, 670), Size = new Size(180, 28), Text = "button12" };
-            Controls.Add(button12);
-            button13 = new Button { Name = "button13", Location = new Point(770, 670), Size = new Size(180, 28), Text = "button13" };
-            Controls.Add(button13);
             button1.Click += button1_Click;
             button2.Click += button2_Click;
             button3.Click += button3_Click;
