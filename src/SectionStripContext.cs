@@ -326,11 +326,11 @@ namespace _valmeTia
         // ====================================================================
         public static ObjectId CreateStripSurface(
             Transaction tr, CivilDocument civDoc,
-            Database db, string surfaceName, List<StripPolylinePoint> pts)
+            Database db, string surfaceName, Point3dCollection verts)
         {
             // A TIN needs at least three vertices. Below that, ObjectId.Null is returned and
-            // nothing is created.
-            if (pts == null || pts.Count < 3)
+            // nothing is created. The vertices are the strip points placed where their sections lie.
+            if (verts == null || verts.Count < 3)
                 return ObjectId.Null;
 
             // The first surface style in the drawing is used, so at least one must exist.
@@ -338,12 +338,6 @@ namespace _valmeTia
             ObjectId tinId = TinSurface.Create(surfaceName, surfStyleId);
             TinSurface tin = (TinSurface)tr.GetObject(tinId, OpenMode.ForWrite);
 
-            Point3dCollection verts = new Point3dCollection();
-            foreach (var p in pts)
-            {
-                // The section offset becomes X and the elevation becomes Z, with Y fixed at 0.
-                verts.Add(new Point3d(p.Offset, 0, p.Z));
-            }
             tin.AddVertices(verts);
 
             return tinId;

@@ -31,6 +31,9 @@ namespace _valmeTia
         private TextBox textBox2, textBox3, textBox4, textBox6, textBox13, textBox14, textBox20, textBox21, textBox22, textBox23, textBox24,
             textBox25, textBox26, textBox27, textBox29, textBox30;
         private Label label2, label15, _selectionInfoLabelV2;
+        private TextBox textBoxSiyirmaKalinligi, textBoxSiyirmaAdi;
+        private CheckBox checkBoxSiyirma3d;
+        private RadioButton[] siyirmaModlari;
         private DataGridView dataGridView1, dataGridView2;
         private PictureBox pictureBox2;
         private ColorDialog RenkDialog = new ColorDialog();
@@ -108,8 +111,8 @@ namespace _valmeTia
             listBox5 = AddList("listBox5", 1090, 25, 180, 470, "KM");
             listBox5.SelectionMode = SelectionMode.MultiExtended;
             buttonEkle = AddButton("buttonEkle", 390, 140, "Ekle");
-            button1 = AddButton("button1", 580, 140, "button1");
-            button3 = AddButton("button3", 680, 140, "button3");
+            button1 = AddButton("button1", 580, 140, "Sıralama Değiştir");
+            button3 = AddButton("button3", 680, 140, "Sıyırma Yüzeyini Oluştur");
             _selectionInfoLabelV2 = new Label { Name = "_selectionInfoLabelV2", Location = new System.Drawing.Point(1090, 500), Size = new Size(180, 18) };
             Controls.Add(_selectionInfoLabelV2);
 
@@ -147,12 +150,26 @@ namespace _valmeTia
             panel44.Controls.AddRange(new Control[] { label15, label2, textBox13, textBox14, dataGridView1, dataGridView2 });
             Controls.Add(panel44);
 
+            // Strip (sıyırma) panel: listBox2's first surface is stripped (A), its second is the reference (R); the modes are StripMode's order.
+            var panelSiyirma = new Panel { Name = "panelSiyirma", Location = new System.Drawing.Point(560, 515), Size = new Size(520, 100), BorderStyle = BorderStyle.FixedSingle };
+            siyirmaModlari = new[] { "Kesitin Tamamında Sıyırma Uygula", "Sadece Dolguda Sıyırma Uygula", "Sadece Yarmada Sıyırma Uygula", "Referans Yüzeyi Sınırlarıyla Uygula" }
+                .Select((t, i) => new RadioButton { Name = "radioButtonSiyirma" + (i + 1), Text = t, Checked = i == 0, Location = new System.Drawing.Point(4 + i % 2 * 255, 4 + i / 2 * 22), AutoSize = true }).ToArray();
+            panelSiyirma.Controls.AddRange(siyirmaModlari);
+            panelSiyirma.Controls.Add(new Label { Text = "Sıyırma Kalınlığı:", Location = new System.Drawing.Point(4, 52), AutoSize = true });
+            panelSiyirma.Controls.Add(textBoxSiyirmaKalinligi = new TextBox { Name = "textBoxSiyirmaKalinligi", Location = new System.Drawing.Point(120, 49), Size = new Size(60, 20), Text = "0" });
+            panelSiyirma.Controls.Add(new Label { Text = "Sıyırma Yüzeyi Adı:", Location = new System.Drawing.Point(200, 52), AutoSize = true });
+            panelSiyirma.Controls.Add(textBoxSiyirmaAdi = new TextBox { Name = "textBoxSiyirmaAdi", Location = new System.Drawing.Point(330, 49), Size = new Size(180, 20), Text = "SIYIRMA-YÜZEYİ-" });
+            panelSiyirma.Controls.Add(checkBoxSiyirma3d = new CheckBox { Name = "checkBoxSiyirma3d", Text = "Kesitten 3dPolyler Üretilsin", Location = new System.Drawing.Point(4, 74), AutoSize = true });
+            Controls.Add(panelSiyirma);
+
             listBox3.SelectedIndexChanged += listBox3_SelectedIndexChanged;
             listBox4.SelectedIndexChanged += listBox4_SelectedIndexChanged;
             listBox5.SelectedIndexChanged += (s, e) => { UpdateSelectionInfoV2(); RefreshSectionPreviewV2(GetActiveSectionIndexV2()); };
             listBox1.MouseDoubleClick += listBox1_MouseDoubleClick;
             buttonEkle.Click += (s, e) => { if (listBox1.SelectedItem != null) { var content = new ContentContext { Content1 = new List<string>() }; ekleControl(ref content); } };
             button2.Click += (s, e) => buldum();
+            button1.Click += (s, e) => { if (listBox2.Items.Count == 2) { listBox2.Items.Add(listBox2.Items[0]); listBox2.Items.RemoveAt(0); checkOrder(); } };
+            button3.Click += button3_Click;
             button4.Click += button4_Click;
             button5.Click += button5_Click;
             button6.Click += button6_Click;
@@ -169,6 +186,44 @@ namespace _valmeTia
             pictureBox2.MouseUp += pictureBox2_MouseUp;
             pictureBox2.MouseDoubleClick += pictureBox2_MouseDoubleClick;
             Load += SectionsLengthen_Load;
+        }
+
+        /// <summary>
+        /// Strips A by the thickness where the mode says (against R) at the selected stations, puts the stripped points
+        /// back at their stations and offsets along the alignment (3D polylines when asked) and builds the strip TIN.
+        /// </summary>
+        private void button3_Click(object sender, EventArgs e)
+        {
+            int a = GetProcessingSourceIndexV2(), r = GetReferenceSourceIndexV2();
+            var mode = (StripMode)(Array.FindIndex(siyirmaModlari, m => m.Checked) + 1);
+            double thickness = Convert.ToDouble(textBoxSiyirmaKalinligi.Text);
+            string name = textBoxSiyirmaAdi.Text + DateTime.Now.ToString("HHmmss");
+            var all = new Point3dCollection();
+            using (AcadDoc.LockDocument())
+            using (Transaction tr = db.TransactionManager.StartTransaction())
+            {
+                var alignment = (Alignment)tr.GetObject(getGuzergahId(), OpenMode.ForRead);
+                var space = (BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite);
+                foreach (int section in GetOperationSectionIndicesV2(true))
+                {
+                    Func<int, List<Section2DPoint>> read = i => BuildProfileFromPointFsV2(i, section)?.Noktalar.Select(p => new Section2DPoint { Offset = p.Offset, Z = p.Elevation }).ToList();
+                    var aPts = read(a);
+                    var line = new Point3dCollection();
+                    foreach (var p in SectionStripEngine.BuildStripPolyline(aPts, SectionStripEngine.Analyze(aPts, read(r), mode).Regions, thickness, 0, 0).Points)
+                    {
+                        double x = 0, y = 0;
+                        alignment.PointLocation(GetStationValueV2(section), p.Offset, ref x, ref y);
+                        line.Add(new Point3d(x, y, p.Z));
+                        all.Add(new Point3d(x, y, p.Z));
+                    }
+                    if (!checkBoxSiyirma3d.Checked || line.Count < 2) continue;
+                    var polyline = new Polyline3d(Poly3dType.SimplePoly, line, false);
+                    space.AppendEntity(polyline);
+                    tr.AddNewlyCreatedDBObject(polyline, true);
+                }
+                if (!SectionStripEngine.CreateStripSurface(tr, CivDoc, db, name, all).IsNull) ed.WriteMessage("\nSıyırma Yüzeyi Oluşturuldu: " + name + "\n");
+                tr.Commit();
+            }
         }
 
         private ListBox AddList(string name, int x, int y, int w, int h, string caption)

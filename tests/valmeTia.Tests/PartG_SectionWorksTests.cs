@@ -134,6 +134,32 @@ namespace valmeTia.Tests
         }
 
         [Fact]
+        public void StripButtonStripsTheGroundUnderTheRoadFillAndBuildsItsSurfaceAlongTheAlignment()
+        {
+            var editor = new KesitRolevesindenNoktaUret();
+            try
+            {
+                // Ground at 97 under a 10 m road at 100: 0.3 m is stripped only where the road is in fill (the ground below it).
+                var form = OpenAndLoad(editor, MakeSections("SLN-E", 85000, 85000, 5, -15, 97, 15, 97));
+                System.Func<int> polylines = () => Db.CurrentSpaceId.GetObject(OpenMode.ForRead) is BlockTableRecord space ? space.Cast<ObjectId>().Count(id => id.GetObject(OpenMode.ForRead) is Polyline3d) : 0;
+                int before = polylines();
+                HostSession.Type("select listBox1 1", "click Ekle", "select listBox1 0", "click Ekle", "click Sıralama Değiştir", "select listBox5 1", "select listBox5 2",
+                    "set textBoxSiyirmaKalinligi 0.3", "check radioButtonSiyirma2", "check checkBoxSiyirma3d", "click Sıyırma Yüzeyini Oluştur");
+                Assert.Equal(before + 2, polylines());
+                using (var tr = Db.TransactionManager.StartTransaction())
+                {
+                    var strip = Autodesk.Civil.ApplicationServices.CivilApplication.ActiveDocument.GetSurfaceIds().Cast<ObjectId>()
+                        .Select(id => tr.GetObject(id, OpenMode.ForRead) as TinSurface).Last(t => t != null && t.Name.StartsWith("SIYIRMA-YÜZEYİ-"));
+                    // Stations 40 and 60: 97 - 0.3 under the road (offset 0 at 50), the ground itself beyond it (offset 10 at 40).
+                    Assert.Equal(96.7, strip.FindElevationAtXY(85050, 85000), 6);
+                    Assert.Equal(97, strip.FindElevationAtXY(85040, 84990), 6);
+                }
+                form.Close();
+            }
+            finally { editor.Dispose(); }
+        }
+
+        [Fact]
         public void BenchSurfaceCutsStepsIntoTheSteepGroundUnderTheRoad()
         {
             var editor = new KesitRolevesindenNoktaUret();
