@@ -28,6 +28,7 @@ namespace _valmeTia
         private Label _lblStatus;
         private Button _btnExport;
         private Button _btnKtbKspExport;
+        private Button _btnKtbKspSurface;
 
         public LeicaLandXmlExportForm(ObjectId initialCorridorId)
         {
@@ -248,10 +249,13 @@ namespace _valmeTia
                 Font = new System.Drawing.Font(Font, System.Drawing.FontStyle.Bold)
             };
             _btnKtbKspExport.Click += BtnKtbKspExport_Click;
+            _btnKtbKspSurface = new Button { Text = "KTB + KSP/KSE → Civil 3D Yüzey", AutoSize = true, Height = 32 };
+            _btnKtbKspSurface.Click += BtnKtbKspSurface_Click;
 
             buttonPanel.Controls.Add(btnCancel);
             buttonPanel.Controls.Add(_btnExport);
             buttonPanel.Controls.Add(_btnKtbKspExport);
+            buttonPanel.Controls.Add(_btnKtbKspSurface);
             root.Controls.Add(buttonPanel, 0, 13);
             root.SetColumnSpan(buttonPanel, 2);
 
@@ -690,19 +694,19 @@ namespace _valmeTia
             }
         }
 
-        private void BtnKtbKspExport_Click(object sender, EventArgs e)
+        /// <summary>The KTB, then the KSP/KSE file; false when either dialog is cancelled.</summary>
+        private bool PickKtbKsp(out string ktbPath, out string kspPath)
         {
-            string ktbPath;
+            ktbPath = kspPath = null;
             using (OpenFileDialog ofd = new OpenFileDialog())
             {
                 ofd.Filter = "Güzergâh dosyası (*.KTB)|*.KTB|Tüm dosyalar (*.*)|*.*";
                 ofd.Title = "Güzergâh dosyasını seçin (KTB)";
                 ofd.Multiselect = false;
-                if (ofd.ShowDialog(this) != DialogResult.OK) return;
+                if (ofd.ShowDialog(this) != DialogResult.OK) return false;
                 ktbPath = ofd.FileName;
             }
 
-            string kspPath;
             using (OpenFileDialog ofd = new OpenFileDialog())
             {
                 ofd.Filter = "Kesit dosyası (*.KSP;*.KSE)|*.KSP;*.KSE|Tüm dosyalar (*.*)|*.*";
@@ -711,9 +715,50 @@ namespace _valmeTia
                 // Opens the second dialog in the KTB folder so paired files are easy to pick.
                 string initial = System.IO.Path.GetDirectoryName(ktbPath);
                 if (!string.IsNullOrWhiteSpace(initial)) ofd.InitialDirectory = initial;
-                if (ofd.ShowDialog(this) != DialogResult.OK) return;
+                if (ofd.ShowDialog(this) != DialogResult.OK) return false;
                 kspPath = ofd.FileName;
             }
+            return true;
+        }
+
+        /// <summary>
+        /// KTB + KSP/KSE → Civil 3D TIN: the KSP surface's outline is previewed, then the surface is built (the
+        /// progress window reporting) and its name, vertex count and warnings are reported.
+        /// </summary>
+        private void BtnKtbKspSurface_Click(object sender, EventArgs e)
+        {
+            string ktbPath, kspPath;
+            if (!PickKtbKsp(out ktbPath, out kspPath)) return;
+            try
+            {
+                KtbCivilModel ktb = KtbKspCivilParser.ReadKtb(ktbPath);
+                KspCivilModel ksp = KtbKspCivilParser.ReadKsp(kspPath);
+                KspSurfaceTopologyResult topology = KspSurfaceTopologyEngine.Analyze(ktb, ksp, null, new KspSurfaceTopologyOptions());
+                using (var preview = new KspBoundaryOnizlemeForm(topology))
+                    Autodesk.AutoCAD.ApplicationServices.Application.ShowModalDialog(preview);
+                KspCivilSurfaceBuildResult result;
+                using (var progress = new KspCivilSectionProgressForm())
+                {
+                    progress.Show(this);
+                    result = KspCivil3dSurfaceBuilder.Create(Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument,
+                        Autodesk.Civil.ApplicationServices.CivilApplication.ActiveDocument, ktb, ksp,
+                        new KspCivilSurfaceBuildOptions { Name = System.IO.Path.GetFileNameWithoutExtension(kspPath), PrecomputedTopology = topology, Progress = progress.Report });
+                }
+                string message = "Yüzey: " + result.SurfaceName + "\nNokta: " + result.VertexCount + (result.Warnings.Count == 0 ? "" : "\n\n" + string.Join("\n", result.Warnings));
+                SetStatus(message.Replace("\n", " "), false);
+                MessageBox.Show(message, "KTB + KSP/KSE → Civil 3D Yüzey", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            }
+            catch (System.Exception ex)
+            {
+                SetStatus("KSP yüzeyi oluşturulamadı: " + ex.Message, true);
+                MessageBox.Show("KSP yüzeyi oluşturulamadı.\n\n" + ex.Message, "zennorel.NET", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
+        }
+
+        private void BtnKtbKspExport_Click(object sender, EventArgs e)
+        {
+            string ktbPath, kspPath;
+            if (!PickKtbKsp(out ktbPath, out kspPath)) return;
 
             string alignmentName = System.IO.Path.GetFileNameWithoutExtension(ktbPath);
             string surfaceName = System.IO.Path.GetFileNameWithoutExtension(kspPath);

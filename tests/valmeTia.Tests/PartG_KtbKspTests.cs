@@ -88,6 +88,24 @@ namespace valmeTia.Tests
         }
 
         [Fact]
+        public void KspSurfaceButtonBuildsTheTinAfterTheBoundaryPreview()
+        {
+            string dir = NewDir();
+            string ktb = Write(dir, "G150.ktb", "$ELEMENTS\nLN 0 0 0 150 0\n$SON\n"), bad = Write(dir, "bad.ktb", "$ELEMENTS\nXX 0 0 0\n$SON\n");
+            // Three 3-point sections rising 1 m per 50 m, the axis 0.5 m above the edges.
+            string ksp = Write(dir, "G150.ksp", string.Concat(new[] { 0, 75, 150 }.Select(k => "1 x " + k + "\n0 -5 " + (20 + k / 50.0) + " SOL\n0 0 " + (20.5 + k / 50.0) + " EKSEN\n0 5 " + (20 + k / 50.0) + " SAG\n")));
+            string output = HostSession.Behind(new KoridorMenu(), "click btnLeica", "click KTB + KSP/KSE → Civil 3D Yüzey",
+                "set ComboBox#1 " + ktb, "click Open", "set ComboBox#1 " + ksp, "click Open", "close", "OK",
+                "click KTB + KSP/KSE → Civil 3D Yüzey", "set ComboBox#1 " + bad, "click Open", "set ComboBox#1 " + ksp, "click Open", "OK", "close", "close");
+            Assert.Contains("Yüzey: G150\nNokta: 9", output);
+            Assert.Contains("KSP yüzeyi oluşturulamadı.", output);
+            var surfaces = Autodesk.Civil.ApplicationServices.CivilApplication.ActiveDocument.GetSurfaceIds().Cast<Autodesk.AutoCAD.DatabaseServices.ObjectId>()
+                .Select(id => id.GetObject(Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead)).OfType<Autodesk.Civil.DatabaseServices.TinSurface>();
+            // Station 37.5 on the axis: halfway between 20.5 and 22.
+            Assert.Equal(21.25, surfaces.Last(t => t.Name == "G150").FindElevationAtXY(37.5, 0), 6);
+        }
+
+        [Fact]
         public void KspSectionsBecomeATinWithBreaklinesAndOuterBoundary()
         {
             string dir = NewDir();
