@@ -65,6 +65,44 @@ namespace valmeTia.Tests
         }
 
         [Fact]
+        public void ChainCheckReportsAHealthyChainAndRepairsAnErasedCutter()
+        {
+            HostSession.Type("ALIGNMENT", "TBM-Z1", "0", "0,-3000", "200,-3000", "");
+            var db = Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument.Database;
+            using (var tr = db.TransactionManager.StartTransaction())
+            {
+                // A TBM whose cutter block (10 long) is shown in plan only.
+                var bt = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForWrite);
+                var btr = new BlockTableRecord { Name = "TBMZ_CUT" };
+                bt.Add(btr); tr.AddNewlyCreatedDBObject(btr, true);
+                var line = new Line(Point3d.Origin, new Point3d(10, 0, 0));
+                btr.AppendEntity(line); tr.AddNewlyCreatedDBObject(line, true);
+                var def = new TbmMachineDefinition { Id = System.Guid.NewGuid(), Name = "Z", Components = { new TbmComponentDefinition { Role = TbmComponentRole.Cutter, DisplayName = "Cutter", PlanBlockName = "TBMZ_CUT", AutoLength = true, ShowInPlan = true } } };
+                TbmModuleRepository.SaveDefinition(tr, db, def);
+                TbmModuleRepository.SaveInstance(tr, db, new TbmMachineInstance { Id = System.Guid.NewGuid(), Name = "TBMZ", DefinitionId = def.Id, Enabled = true });
+                tr.Commit();
+            }
+            var form = new TbmIlerlemeForm();
+            System.Func<BlockReference> cutter = () => ((BlockTableRecord)SymbolUtilityServices.GetBlockModelSpaceId(db).GetObject(OpenMode.ForRead)).Cast<ObjectId>()
+                .Select(id => id.GetObject(OpenMode.ForRead)).OfType<BlockReference>().SingleOrDefault(b => b.Name == "TBMZ_CUT");
+            try
+            {
+                HostSession.Behind(form);
+                HostSession.Type("select cmbAlignment " + form.Controls.OfType<ComboBox>().Single().Items.Cast<object>().ToList().FindIndex(i => i.ToString() == "TBM-Z1"),
+                    "set txtTbm TBMZ", "set txtStartKm 0", "set txtEndKm 30", "click btnSave");
+                Assert.Contains("TBMZ: zincir sağlam\nPlan: 1/1  Profil: 0/0\nTekrarlanan: 0  Eski: 0", HostSession.Type("click Zincir Kontrol", "OK"));
+                // The cutter erased: the check finds it missing and, on a Yes, puts it back at station 30.
+                cutter().ObjectId.GetObject(OpenMode.ForWrite).Erase();
+                string output = HostSession.Type("click Zincir Kontrol", "Yes", "OK", "set txtTbm YOK", "click Zincir Kontrol", "OK");
+                Assert.Contains("TBMZ: zincir eksik/bozuk\nPlan: 0/1", output);
+                Assert.Contains("TBMZ: zincir sağlam\nPlan: 1/1", output);
+                Assert.Contains("TBM bulunamadı: YOK", output);
+                Assert.Equal(new Point3d(30, -3000, 0), cutter().Position);
+            }
+            finally { form.Close(); }
+        }
+
+        [Fact]
         public void SectionFilterDeleteButtonKeepsOnlyTheLinesOnTheIntervalFromTheStart()
         {
             string a = Regex.Match(HostSession.Type("ALIGNMENT", "FLT-D", "0", "52000,52000", "52100,52000", ""), @"Alignment handle=(\w+)").Groups[1].Value;
