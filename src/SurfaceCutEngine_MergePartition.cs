@@ -40,8 +40,8 @@ namespace _valmeTia
 
         // Multi-overlap outer support:
         // - Part1: A_OUTSIDE_ALL = paste(A) + HIDE(ALL outer polylines)
-        // - Pieces: clone source + CLIP(region)
-        // - Final: paste(Part1 + pieces) + CLIP(A_outerPolyId)
+        // - Pieces: clone source + OUTER(region)
+        // - Final: paste(Part1 + pieces) + OUTER(A_outerPolyId)
         public static ObjectId BuildMergeMulti(
             Transaction tr,
             Database db,
@@ -110,7 +110,7 @@ namespace _valmeTia
                 ObjectId srcId = isA ? surfA.ObjectId : surfR.ObjectId;
                 string srcTag = isA ? "A" : "R";
 
-                ObjectId pcId = CreateClippedClone(tr, db, srcId, "TMP_PIECE_" + srcTag, region, SurfaceBoundaryType.DataClip);
+                ObjectId pcId = CreateClippedClone(tr, db, srcId, "TMP_PIECE_" + srcTag, region, SurfaceBoundaryType.Outer);
                 partIds.Add(pcId);
             }
 
@@ -129,12 +129,12 @@ namespace _valmeTia
 
             outS.Rebuild();
 
-            // FINAL: A outer'i data clip boundary olarak ekle
+            // FINAL: A outer'i outer boundary olarak ekle (data clip yalnız sonra eklenen veriyi sınırlar)
             if (!A_outerPolyId.IsNull)
             {
                 // The result is ignored here. If the outer clip fails, the output is returned
                 // unclipped.
-                TryAddBoundary(outS, A_outerPolyId, SurfaceBoundaryType.DataClip);
+                TryAddBoundary(outS, A_outerPolyId, SurfaceBoundaryType.Outer);
                 outS.Rebuild();
             }
 

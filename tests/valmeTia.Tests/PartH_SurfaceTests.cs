@@ -443,6 +443,35 @@ namespace valmeTia.Tests
         }
 
         [Fact]
+        public void TriEditMergeMaxMinGivesTheEnvelopeWithinA()
+        {
+            // R = 104 - 0.1x over 0..40 square; A = 100 + 0.1x over the L left when an outer boundary cuts off x, y > 20 (area 1200).
+            string r = Tin("ME_R", Plane(0, 104, -0.1));
+            string a = Tin("ME_A", Plane(0, 100, 0.1));
+            Get<Autodesk.Civil.DatabaseServices.TinSurface>(a).BoundariesDefinition.AddBoundaries(new Autodesk.AutoCAD.Geometry.Point2dCollection(new[] {
+                new Autodesk.AutoCAD.Geometry.Point2d(-1, -1), new Autodesk.AutoCAD.Geometry.Point2d(41, -1), new Autodesk.AutoCAD.Geometry.Point2d(41, 20),
+                new Autodesk.AutoCAD.Geometry.Point2d(20, 20), new Autodesk.AutoCAD.Geometry.Point2d(20, 41), new Autodesk.AutoCAD.Geometry.Point2d(-1, 41) }), 0.1, Autodesk.Civil.SurfaceBoundaryType.Outer, true);
+            var flat = Get<Autodesk.Civil.DatabaseServices.TinSurface>(Tin("ME_100", "0,0,100", "40,0,100", "40,40,100", "0,40,100")).ObjectId;
+            var form = TriEdit();
+            try
+            {
+                // The envelope is 104 - 0.1x left of x = 20 and 100 + 0.1x right of it (MAX), the other plane for MIN:
+                // mean 103 and 101 over each strip, so 3 x 1200 and 1 x 1200 above 100, nothing over the cut-off quadrant.
+                foreach (var mode in new[] { "MAX", "MIN" })
+                {
+                    Assert.Contains("[MERGE_PART_V4] OK", HostSession.Type("click btnMerge", r, a, mode));
+                    var merged = ModelSpace<Autodesk.Civil.DatabaseServices.TinSurface>().Last(t => t.Name.StartsWith("MERGE_PART_V4_" + mode));
+                    Assert.Throws<Autodesk.Civil.PointNotOnEntityException>(() => merged.FindElevationAtXY(30, 30));
+                    var volume = (Autodesk.Civil.DatabaseServices.TinVolumeSurface)Autodesk.Civil.DatabaseServices.TinVolumeSurface.Create("ME_V_" + mode, flat, merged.ObjectId)
+                        .GetObject(Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead);
+                    Assert.Equal(mode == "MAX" ? 3600 : 1200, volume.GetVolumeProperties().UnadjustedFillVolume, 6);
+                    Assert.Equal(0, volume.GetVolumeProperties().UnadjustedCutVolume, 6);
+                }
+            }
+            finally { form.Close(); }
+        }
+
+        [Fact]
         public void TriEditBakesEveryEdgeAsABreaklineOfANewSurface()
         {
             string a = Tin("BK_A", Grid3);
