@@ -82,7 +82,7 @@ namespace _valmeTia
                             {
                                 ForceCCW(l.Pts);
                                 AddBoundary(surfIn, l.Pts,
-                                    SurfaceBoundaryType.DataClip);
+                                    SurfaceBoundaryType.Outer);
                             }
                             else
                             {
@@ -125,7 +125,7 @@ namespace _valmeTia
 
                                 ForceCCW(l.Pts);
                                 AddBoundary(island, l.Pts,
-                                    SurfaceBoundaryType.DataClip);
+                                    SurfaceBoundaryType.Outer);
 
                                 pieces.Add(island);
                             }
@@ -505,7 +505,7 @@ namespace _valmeTia
 
         static void ForceCCW(Point2dCollection pts)
         {
-            // DataClip boundaries here are given counterclockwise points and Hide boundaries
+            // Outer boundaries here are given counterclockwise points and Hide boundaries
             // clockwise ones, so orientation is set before each AddBoundary.
             if (SignedArea(pts) < 0)
                 Reverse(pts);
@@ -622,7 +622,7 @@ namespace _valmeTia
             // ----------------
             if (inside)
             {
-                // Sadece poligon içi kalsın -> outer'a DataClip, adalara Hide
+                // Sadece poligon içi kalsın -> outer'a Outer, adalara Hide
                 var surfIn =
                     CopySurface(tr, src, src.Name + "_MASK_IN");
 
@@ -632,7 +632,7 @@ namespace _valmeTia
                     {
                         ForceCCW(l.Pts);   //ccw
                         AddBoundary(surfIn, l.Pts,
-                            SurfaceBoundaryType.DataClip);
+                            SurfaceBoundaryType.Outer);
                     }
                     else
                     {
@@ -676,7 +676,7 @@ namespace _valmeTia
                         ForceCCW(l.Pts);
                        
                         AddBoundary(island, l.Pts,
-                           SurfaceBoundaryType.DataClip);
+                           SurfaceBoundaryType.Outer);
 
                         pieces.Add(island);
                     }

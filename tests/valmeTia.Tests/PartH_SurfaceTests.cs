@@ -442,6 +442,15 @@ namespace valmeTia.Tests
             finally { form.Close(); }
         }
 
+        /// <summary>The volume of a surface above a flat base (a volume surface's fill; it has no cut here).</summary>
+        private static double FillOver(Autodesk.AutoCAD.DatabaseServices.ObjectId flat, Autodesk.Civil.DatabaseServices.TinSurface s)
+        {
+            var v = ((Autodesk.Civil.DatabaseServices.TinVolumeSurface)Autodesk.Civil.DatabaseServices.TinVolumeSurface.Create("V_" + s.Name, flat, s.ObjectId)
+                .GetObject(Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead)).GetVolumeProperties();
+            Assert.Equal(0, v.UnadjustedCutVolume, 6);
+            return v.UnadjustedFillVolume;
+        }
+
         [Fact]
         public void TriEditMergeMaxMinGivesTheEnvelopeWithinA()
         {
@@ -462,11 +471,40 @@ namespace valmeTia.Tests
                     Assert.Contains("[MERGE_PART_V4] OK", HostSession.Type("click btnMerge", r, a, mode));
                     var merged = ModelSpace<Autodesk.Civil.DatabaseServices.TinSurface>().Last(t => t.Name.StartsWith("MERGE_PART_V4_" + mode));
                     Assert.Throws<Autodesk.Civil.PointNotOnEntityException>(() => merged.FindElevationAtXY(30, 30));
-                    var volume = (Autodesk.Civil.DatabaseServices.TinVolumeSurface)Autodesk.Civil.DatabaseServices.TinVolumeSurface.Create("ME_V_" + mode, flat, merged.ObjectId)
-                        .GetObject(Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead);
-                    Assert.Equal(mode == "MAX" ? 3600 : 1200, volume.GetVolumeProperties().UnadjustedFillVolume, 6);
-                    Assert.Equal(0, volume.GetVolumeProperties().UnadjustedCutVolume, 6);
+                    Assert.Equal(mode == "MAX" ? 3600 : 1200, FillOver(flat, merged), 6);
                 }
+            }
+            finally { form.Close(); }
+        }
+
+        [Fact]
+        public void TriEditMaskByHatchKeepsTheSquareInsideAndTheIslandOutside()
+        {
+            var pts = new List<string>();
+            for (int i = 0; i <= 4; i++) for (int j = 0; j <= 4; j++) pts.Add(i * 10 + "," + j * 10 + "," + (100 + i + j));
+            string tin = Tin("MK_ZEMIN", pts.ToArray());
+            var flat = Get<Autodesk.Civil.DatabaseServices.TinSurface>(Tin("MK_100", "0,0,100", "40,0,100", "40,40,100", "0,40,100")).ObjectId;
+            string pline = Handle(HostSession.Type("PLINE", "10,10", "30,10", "30,30", "10,30", "C"), "Polyline");
+            string hatch = Handle(HostSession.Type("HATCH", pline), "Hatch");
+            var form = TriEdit();
+            try
+            {
+                HostSession.Type("click btnMaskHatch", tin, hatch, "Inside");
+                var mask = ModelSpace<Autodesk.Civil.DatabaseServices.TinSurface>().Last(t => t.Name.StartsWith("MK_ZEMIN_MASK_FINAL_"));
+                Assert.Equal(104, mask.FindElevationAtXY(20, 20), 6);
+                Assert.Throws<Autodesk.Civil.PointNotOnEntityException>(() => mask.FindElevationAtXY(5, 5));
+                // z - 100 = (x + y) / 10 has the mean 4 over the 20 x 20 square.
+                Assert.Equal(1600, FillOver(flat, mask), 6);
+
+                // An island, the cell 20..30: Outside gives it back as its own piece.
+                string island = Handle(HostSession.Type("PLINE", "20,20", "30,20", "30,30", "20,30", "C"), "Polyline");
+                Get<Autodesk.AutoCAD.DatabaseServices.Hatch>(hatch).AppendLoop(Autodesk.AutoCAD.DatabaseServices.HatchLoopTypes.Default,
+                    new Autodesk.AutoCAD.DatabaseServices.ObjectIdCollection(new[] { Get<Autodesk.AutoCAD.DatabaseServices.Polyline>(island).ObjectId }));
+                HostSession.Type("click btnMaskHatch", tin, hatch, "Outside");
+                var piece = ModelSpace<Autodesk.Civil.DatabaseServices.TinSurface>().Single(t => t.Name == "MK_ZEMIN_MASK_ISLAND_1");
+                Assert.Throws<Autodesk.Civil.PointNotOnEntityException>(() => piece.FindElevationAtXY(15, 15));
+                // Mean 5 over the 10 x 10 island.
+                Assert.Equal(500, FillOver(flat, piece), 6);
             }
             finally { form.Close(); }
         }
