@@ -249,8 +249,8 @@ ObjectId tinSurfId =
         }
 
         var loops = new List<List<Point2d>>();
-        // Holds directed steps already taken, so an outline that was walked is not started again
-        // from the same step.
+        // Holds the steps already taken, both ways, so an outline that was walked is not walked
+        // again from any of its steps.
         var used = new HashSet<(Point2d, Point2d)>();
 
         void Walk(Point2d start, Point2d next)
@@ -258,6 +258,8 @@ ObjectId tinSurfId =
             // Every boundary edge is tried in both directions. A direction already covered by an
             // earlier walk is skipped here.
             if (used.Contains((start, next))) return;
+            used.Add((start, next));
+            used.Add((next, start));
 
             var path = new List<Point2d>();
             Point2d prev = start;
@@ -272,7 +274,7 @@ ObjectId tinSurfId =
                 if (!adj.ContainsKey(cur)) break;
 
                 var nextCandidates = adj[cur];
-                Point2d nextNode = default;
+                Point2d? nextNode = null;
 
                 foreach (var p in nextCandidates)
                 {
@@ -285,12 +287,13 @@ ObjectId tinSurfId =
                     break;
                 }
 
-                if (nextNode.Equals(default(Point2d))) break;
+                if (nextNode == null) break;
 
-                used.Add((cur, nextNode));
+                used.Add((cur, nextNode.Value));
+                used.Add((nextNode.Value, cur));
 
                 prev = cur;
-                cur = nextNode;
+                cur = nextNode.Value;
 
                 // The walk ends once it returns to the start, within XY_EQ. The start point is
                 // then in the path twice.

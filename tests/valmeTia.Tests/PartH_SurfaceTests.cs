@@ -578,18 +578,20 @@ namespace valmeTia.Tests
         [Fact]
         public void TriEditZeroEdgeDrawsTheLoopsWhereTheComparisonIsBelow()
         {
-            string a = Tin("ZE_A", Plane(2000, 100, 0));
-            string b = Tin("ZE_B", Plane(2000, 99, 0.05));
+            string a = Tin("ZE_A", Plane(-20, 100, 0));
+            string b = Tin("ZE_B", Plane(-20, 99, 0.05));
             var before = ModelSpace<Autodesk.AutoCAD.DatabaseServices.Polyline>();
             var form = TriEdit();
             try
             {
                 string output = HostSession.Type("click btnZeroEdge", a, b);
-                Assert.Contains("loops = ", output);
-                var loops = ModelSpace<Autodesk.AutoCAD.DatabaseServices.Polyline>().Except(before).ToList();
-                Assert.NotEmpty(loops);
-                // B is below A where x < 2020: every loop lies there.
-                Assert.All(loops, p => Assert.True(p.GeometricExtents.MaxPoint.X <= 2020 + 1e-6));
+                Assert.Contains("components = 1", output);
+                Assert.Contains("loops = 1", output);
+                // B is below A where x < 0: one loop round the 20 x 40 strip, through its corner at the origin.
+                var loop = ModelSpace<Autodesk.AutoCAD.DatabaseServices.Polyline>().Except(before).Single();
+                Assert.Equal(800, loop.Area, 6);
+                Assert.Equal(new Autodesk.AutoCAD.Geometry.Point3d(0, 40, 0), loop.GeometricExtents.MaxPoint);
+                Assert.Equal(new Autodesk.AutoCAD.Geometry.Point3d(-20, 0, 0), loop.GeometricExtents.MinPoint);
             }
             finally { form.Close(); }
         }
