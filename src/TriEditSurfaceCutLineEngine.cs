@@ -9,8 +9,8 @@ namespace _valmeTia
     {
         /// <summary>
         /// Intersects each polyline segment with every triangle edge in XY and gives each hit the
-        /// surface elevation; output is in segment order and may contain duplicates where an edge
-        /// is shared by two triangles or a hit lands on a vertex.
+        /// surface elevation; output is in segment order, each crossing once (an edge shared by two
+        /// triangles or a hit on a vertex is found again).
         /// </summary>
         public static Point3dCollection BuildCutVertices(TinSurface surf, Polyline poly)
         {
@@ -24,11 +24,11 @@ namespace _valmeTia
             TinSurfaceTriangleCollection tris = surf.GetTriangles(false);
             int n = poly.NumberOfVertices;
 
-            for (int i = 0; i < n; i++)
+            for (int i = 0; i < (poly.Closed ? n : n - 1); i++)
             {
                 Point3d p1 = poly.GetPoint3dAt(i);
-                // The modulo adds the closing segment from the last vertex to the first, even for
-                // an open polyline.
+                // The modulo adds the closing segment from the last vertex to the first of a
+                // closed polyline.
                 Point3d p2 = poly.GetPoint3dAt((i + 1) % n);
                 LineSegment2d cutSeg = new LineSegment2d(
                     new Point2d(p1.X, p1.Y),
@@ -75,6 +75,9 @@ namespace _valmeTia
 
             foreach (Point2d hp in hits)
             {
+                bool seen = false;
+                foreach (Point3d q in pts) seen |= new Point2d(q.X, q.Y).GetDistanceTo(hp) < 1e-9;
+                if (seen) continue;
                 // The elevation is sampled from the surface at the hit point instead of
                 // interpolated along the triangle edge.
                 double z = surf.FindElevationAtXY(hp.X, hp.Y);

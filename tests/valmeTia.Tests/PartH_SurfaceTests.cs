@@ -239,23 +239,19 @@ namespace valmeTia.Tests
         public void TriEditCutLineAddsVerticesWhereThePolylineCrossesEdges()
         {
             string tin = Tin("TE_KES", Grid3);
-            string pline = Handle(HostSession.Type("PLINE", "-1,6", "21,13", ""), "Polyline");
+            // An open L of two segments: y = 5 to (15,5), then x = 15 up past the grid (no closing segment back).
+            string pline = Handle(HostSession.Type("PLINE", "-1,5", "15,5", "15,21", ""), "Polyline");
             var surface = Get<Autodesk.Civil.DatabaseServices.TinSurface>(tin);
-            int before = surface.Vertices.Count;
             var form = TriEdit();
             try
             {
                 string output = HostSession.Type("click btnCutLine", tin, pline);
-                Assert.Contains("nokta eklendi", output);
-                // The new vertices lie on the polyline, at the surface's own elevation (the grid is the plane z = 100 + x/10 + y/10).
+                // Grid lines x = 0, 10, y = 10, 20 and the cell diagonals (which cross at the cell centres), each once;
+                // (15,5) ends one segment and starts the other.
+                Assert.Contains("Kesim çizgisi: 7 nokta eklendi", output);
                 var added = surface.Vertices.Where(v => v.Location.X % 10 != 0 || v.Location.Y % 10 != 0).ToList();
-                Assert.True(added.Count >= 4, added.Count + " vertices added");
-                Assert.Equal(before + added.Count, surface.Vertices.Count);
-                Assert.All(added, v =>
-                {
-                    Assert.Equal(6 + (v.Location.X + 1) * 7 / 22, v.Location.Y, 6);
-                    Assert.Equal(100 + v.Location.X / 10 + v.Location.Y / 10, v.Location.Z, 6);
-                });
+                Assert.Equal(new[] { "0,5", "10,5", "15,10", "15,15", "15,20", "15,5", "5,5" }, added.Select(v => v.Location.X + "," + v.Location.Y).OrderBy(k => k));
+                Assert.All(added, v => Assert.Equal(100 + v.Location.X / 10 + v.Location.Y / 10, v.Location.Z, 6));
             }
             finally { form.Close(); }
         }
