@@ -239,23 +239,19 @@ namespace valmeTia.Tests
         public void TriEditCutLineAddsVerticesWhereThePolylineCrossesEdges()
         {
             string tin = Tin("TE_KES", Grid3);
-            string pline = Handle(HostSession.Type("PLINE", "-1,6", "21,13", ""), "Polyline");
+            // An open L of two segments: y = 5 to (15,5), then x = 15 up past the grid (no closing segment back).
+            string pline = Handle(HostSession.Type("PLINE", "-1,5", "15,5", "15,21", ""), "Polyline");
             var surface = Get<Autodesk.Civil.DatabaseServices.TinSurface>(tin);
-            int before = surface.Vertices.Count;
             var form = TriEdit();
             try
             {
                 string output = HostSession.Type("click btnCutLine", tin, pline);
-                Assert.Contains("nokta eklendi", output);
-                // The new vertices lie on the polyline, at the surface's own elevation (the grid is the plane z = 100 + x/10 + y/10).
+                // Grid lines x = 0, 10, y = 10, 20 and the cell diagonals (which cross at the cell centres), each once;
+                // (15,5) ends one segment and starts the other.
+                Assert.Contains("Kesim çizgisi: 7 nokta eklendi", output);
                 var added = surface.Vertices.Where(v => v.Location.X % 10 != 0 || v.Location.Y % 10 != 0).ToList();
-                Assert.True(added.Count >= 4, added.Count + " vertices added");
-                Assert.Equal(before + added.Count, surface.Vertices.Count);
-                Assert.All(added, v =>
-                {
-                    Assert.Equal(6 + (v.Location.X + 1) * 7 / 22, v.Location.Y, 6);
-                    Assert.Equal(100 + v.Location.X / 10 + v.Location.Y / 10, v.Location.Z, 6);
-                });
+                Assert.Equal(new[] { "0,5", "10,5", "15,10", "15,15", "15,20", "15,5", "5,5" }, added.Select(v => v.Location.X + "," + v.Location.Y).OrderBy(k => k));
+                Assert.All(added, v => Assert.Equal(100 + v.Location.X / 10 + v.Location.Y / 10, v.Location.Z, 6));
             }
             finally { form.Close(); }
         }
@@ -442,6 +438,73 @@ namespace valmeTia.Tests
             finally { form.Close(); }
         }
 
+        /// <summary>The volume of a surface above a flat base (a volume surface's fill; it has no cut here).</summary>
+        private static double FillOver(Autodesk.AutoCAD.DatabaseServices.ObjectId flat, Autodesk.Civil.DatabaseServices.TinSurface s)
+        {
+            var v = ((Autodesk.Civil.DatabaseServices.TinVolumeSurface)Autodesk.Civil.DatabaseServices.TinVolumeSurface.Create("V_" + s.Name, flat, s.ObjectId)
+                .GetObject(Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead)).GetVolumeProperties();
+            Assert.Equal(0, v.UnadjustedCutVolume, 6);
+            return v.UnadjustedFillVolume;
+        }
+
+        [Fact]
+        public void TriEditMergeMaxMinGivesTheEnvelopeWithinA()
+        {
+            // R = 104 - 0.1x over 0..40 square; A = 100 + 0.1x over the L left when an outer boundary cuts off x, y > 20 (area 1200).
+            string r = Tin("ME_R", Plane(0, 104, -0.1));
+            string a = Tin("ME_A", Plane(0, 100, 0.1));
+            Get<Autodesk.Civil.DatabaseServices.TinSurface>(a).BoundariesDefinition.AddBoundaries(new Autodesk.AutoCAD.Geometry.Point2dCollection(new[] {
+                new Autodesk.AutoCAD.Geometry.Point2d(-1, -1), new Autodesk.AutoCAD.Geometry.Point2d(41, -1), new Autodesk.AutoCAD.Geometry.Point2d(41, 20),
+                new Autodesk.AutoCAD.Geometry.Point2d(20, 20), new Autodesk.AutoCAD.Geometry.Point2d(20, 41), new Autodesk.AutoCAD.Geometry.Point2d(-1, 41) }), 0.1, Autodesk.Civil.SurfaceBoundaryType.Outer, true);
+            var flat = Get<Autodesk.Civil.DatabaseServices.TinSurface>(Tin("ME_100", "0,0,100", "40,0,100", "40,40,100", "0,40,100")).ObjectId;
+            var form = TriEdit();
+            try
+            {
+                // The envelope is 104 - 0.1x left of x = 20 and 100 + 0.1x right of it (MAX), the other plane for MIN:
+                // mean 103 and 101 over each strip, so 3 x 1200 and 1 x 1200 above 100, nothing over the cut-off quadrant.
+                foreach (var mode in new[] { "MAX", "MIN" })
+                {
+                    Assert.Contains("[MERGE_PART_V4] OK", HostSession.Type("click btnMerge", r, a, mode));
+                    var merged = ModelSpace<Autodesk.Civil.DatabaseServices.TinSurface>().Last(t => t.Name.StartsWith("MERGE_PART_V4_" + mode));
+                    Assert.Throws<Autodesk.Civil.PointNotOnEntityException>(() => merged.FindElevationAtXY(30, 30));
+                    Assert.Equal(mode == "MAX" ? 3600 : 1200, FillOver(flat, merged), 6);
+                }
+            }
+            finally { form.Close(); }
+        }
+
+        [Fact]
+        public void TriEditMaskByHatchKeepsTheSquareInsideAndTheIslandOutside()
+        {
+            var pts = new List<string>();
+            for (int i = 0; i <= 4; i++) for (int j = 0; j <= 4; j++) pts.Add(i * 10 + "," + j * 10 + "," + (100 + i + j));
+            string tin = Tin("MK_ZEMIN", pts.ToArray());
+            var flat = Get<Autodesk.Civil.DatabaseServices.TinSurface>(Tin("MK_100", "0,0,100", "40,0,100", "40,40,100", "0,40,100")).ObjectId;
+            string pline = Handle(HostSession.Type("PLINE", "10,10", "30,10", "30,30", "10,30", "C"), "Polyline");
+            string hatch = Handle(HostSession.Type("HATCH", pline), "Hatch");
+            var form = TriEdit();
+            try
+            {
+                HostSession.Type("click btnMaskHatch", tin, hatch, "Inside");
+                var mask = ModelSpace<Autodesk.Civil.DatabaseServices.TinSurface>().Last(t => t.Name.StartsWith("MK_ZEMIN_MASK_FINAL_"));
+                Assert.Equal(104, mask.FindElevationAtXY(20, 20), 6);
+                Assert.Throws<Autodesk.Civil.PointNotOnEntityException>(() => mask.FindElevationAtXY(5, 5));
+                // z - 100 = (x + y) / 10 has the mean 4 over the 20 x 20 square.
+                Assert.Equal(1600, FillOver(flat, mask), 6);
+
+                // An island, the cell 20..30: Outside gives it back as its own piece.
+                string island = Handle(HostSession.Type("PLINE", "20,20", "30,20", "30,30", "20,30", "C"), "Polyline");
+                Get<Autodesk.AutoCAD.DatabaseServices.Hatch>(hatch).AppendLoop(Autodesk.AutoCAD.DatabaseServices.HatchLoopTypes.Default,
+                    new Autodesk.AutoCAD.DatabaseServices.ObjectIdCollection(new[] { Get<Autodesk.AutoCAD.DatabaseServices.Polyline>(island).ObjectId }));
+                HostSession.Type("click btnMaskHatch", tin, hatch, "Outside");
+                var piece = ModelSpace<Autodesk.Civil.DatabaseServices.TinSurface>().Single(t => t.Name == "MK_ZEMIN_MASK_ISLAND_1");
+                Assert.Throws<Autodesk.Civil.PointNotOnEntityException>(() => piece.FindElevationAtXY(15, 15));
+                // Mean 5 over the 10 x 10 island.
+                Assert.Equal(500, FillOver(flat, piece), 6);
+            }
+            finally { form.Close(); }
+        }
+
         [Fact]
         public void TriEditBakesEveryEdgeAsABreaklineOfANewSurface()
         {
@@ -511,18 +574,20 @@ namespace valmeTia.Tests
         [Fact]
         public void TriEditZeroEdgeDrawsTheLoopsWhereTheComparisonIsBelow()
         {
-            string a = Tin("ZE_A", Plane(2000, 100, 0));
-            string b = Tin("ZE_B", Plane(2000, 99, 0.05));
+            string a = Tin("ZE_A", Plane(-20, 100, 0));
+            string b = Tin("ZE_B", Plane(-20, 99, 0.05));
             var before = ModelSpace<Autodesk.AutoCAD.DatabaseServices.Polyline>();
             var form = TriEdit();
             try
             {
                 string output = HostSession.Type("click btnZeroEdge", a, b);
-                Assert.Contains("loops = ", output);
-                var loops = ModelSpace<Autodesk.AutoCAD.DatabaseServices.Polyline>().Except(before).ToList();
-                Assert.NotEmpty(loops);
-                // B is below A where x < 2020: every loop lies there.
-                Assert.All(loops, p => Assert.True(p.GeometricExtents.MaxPoint.X <= 2020 + 1e-6));
+                Assert.Contains("components = 1", output);
+                Assert.Contains("loops = 1", output);
+                // B is below A where x < 0: one loop round the 20 x 40 strip, through its corner at the origin.
+                var loop = ModelSpace<Autodesk.AutoCAD.DatabaseServices.Polyline>().Except(before).Single();
+                Assert.Equal(800, loop.Area, 6);
+                Assert.Equal(new Autodesk.AutoCAD.Geometry.Point3d(0, 40, 0), loop.GeometricExtents.MaxPoint);
+                Assert.Equal(new Autodesk.AutoCAD.Geometry.Point3d(-20, 0, 0), loop.GeometricExtents.MinPoint);
             }
             finally { form.Close(); }
         }
