@@ -229,14 +229,15 @@ namespace _valmeTia
                     if (preview == null)
                     {
                         Polyline poly = null;
+                        Circle circle = null;
                         foreach (ObjectId id in btr)
                         {
-                            var ent = tr.GetObject(id, OpenMode.ForRead) as Polyline;
-                            if (ent != null && ent.Closed) { poly = (Polyline)ent; break; }
+                            var ent = tr.GetObject(id, OpenMode.ForRead);
+                            if (ent is Polyline pl && pl.Closed) { poly = pl; break; }
+                            if (circle == null) circle = ent as Circle;
                         }
-                        // A block with neither an icon nor a closed polyline gets no row.
-                        if (poly == null) continue;
-                        preview = CreatePolylinePreview(poly, 60, 6);
+                        // A closed polyline is drawn, else a circle, else the grey fallback image.
+                        preview = poly != null ? CreatePolylinePreview(poly, 60, 6) : circle != null ? CreateCirclePreview(circle, 60, 6) : CreateFallbackPreview(60);
                     }
 
                     preview = ResizePreview(preview, 60, 60);

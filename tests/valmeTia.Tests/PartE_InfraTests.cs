@@ -632,6 +632,10 @@ namespace valmeTia.Tests
                     Assert.Equal(250, rec.Diameter);   // read from the circle (r = 0.125 m)
                     Assert.Equal("PVC", rec.Material);
                 }
+                // The circle's block has no preview icon: the pipe grid still lists it, also under the "PVC" filter.
+                HostSession.Type("set textBox2 PVC", "click button5");
+                var grid = StandIn.FormDriver.AllControls(palette).OfType<DataGridView>().First(g => g.Name == "dataGridView2");
+                Assert.Equal("250", grid.Rows.Cast<DataGridViewRow>().Single(r => (string)r.Cells["colBlockName"].Value == "Boru-250-PVC-SN4").Cells["colDiameter"].Value);
             }
             finally { palette.Close(); }
         }
