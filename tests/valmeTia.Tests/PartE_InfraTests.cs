@@ -370,7 +370,7 @@ namespace valmeTia.Tests
         }
     
         [Fact]
-        public void ExcavationSurfaceIsBuiltUnderTheGroundForTheNetwork()
+        public void ExcavationFollowsTheDrawnTrenchBottom()
         {
             // Its own drawing: the excavation is built for every network in the drawing.
             StandIn.Host.OpenDrawing();
@@ -380,32 +380,37 @@ namespace valmeTia.Tests
             lines.Add("");
             HostSession.Type(lines.ToArray());
             var net = BuildNetwork(10000);
+            // A trench section block as the drawing holds it: the bottom, 1 m wide, drawn 0.75 m under the block origin (the invert).
+            ObjectId section;
+            using (var tr = Db.TransactionManager.StartTransaction())
+            {
+                var btr = new BlockTableRecord { Name = "PARTE_KESIT" };
+                ((BlockTable)tr.GetObject(Db.BlockTableId, OpenMode.ForWrite)).Add(btr);
+                tr.AddNewlyCreatedDBObject(btr, true);
+                var bottom = new Polyline();
+                bottom.AddVertexAt(0, new Point2d(-0.5, -0.75), 0, 0, 0);
+                bottom.AddVertexAt(1, new Point2d(0.5, -0.75), 0, 0, 0);
+                btr.AppendEntity(bottom);
+                tr.AddNewlyCreatedDBObject(bottom, true);
+                var br = new BlockReference(new Point3d(10000, 60, 0), btr.ObjectId);
+                ((BlockTableRecord)tr.GetObject(Db.CurrentSpaceId, OpenMode.ForWrite)).AppendEntity(br);
+                tr.AddNewlyCreatedDBObject(br, true);
+                section = br.ObjectId;
+                tr.Commit();
+            }
             var palette = OpenPalette();
             try
             {
                 var surfaces = StandIn.FormDriver.AllControls(palette).OfType<ListBox>().First(l => l.Name == "listBox1");
                 int index = surfaces.Items.Cast<object>().ToList().FindIndex(i => i.ToString() == "PartE_Zemin");
-                // The default trench section, as the section dialog stores it: a 1 m wide bottom 0.3 m under the invert.
-                var repository = new _valmeTia.SubStructureModulu.Persistence.SubStructureProjectRepository();
-                var store = repository.Load(Db);
-                var project = new _valmeTia.SubStructureModulu.Domain.ExcavationProject();
-                var section = new _valmeTia.SubStructureModulu.Domain.TrenchSectionDefinition { Name = "Standart" };
-                section.Elements.Add(new _valmeTia.SubStructureModulu.Domain.TrenchSectionElement
-                {
-                    Name = "Taban", Role = _valmeTia.SubStructureModulu.Domain.TrenchSectionElementRole.ExcavationBottom,
-                    LocalPoints = { new _valmeTia.SubStructureModulu.Domain.InfraPoint3(-0.5, -0.3, 0), new _valmeTia.SubStructureModulu.Domain.InfraPoint3(0.5, -0.3, 0) }
-                });
-                project.TrenchSections.Add(section);
-                store.Projects.Add(project);
-                repository.Save(Db, store);
-                string output = HostSession.Type("select listBox1 " + index, "click btnKaziUret", "OK");
-                // Every line of the drawing gets its trench; the session's other tests drew lines too.
-                Assert.Matches(@"Kazı yüzeyi üretildi: [1-9][0-9]* yüzey", output);
-                output = HostSession.Type("click btnHacim", "10000,100");
-                var cut = System.Text.RegularExpressions.Regex.Match(output, @"Kazı: ([0-9.,]+) m³");
-                Assert.True(cut.Success);
-                // About 100 m of trench 1 m wide, from the ground (101) to 0.3 m under inverts of 99..97, with side slopes.
-                Assert.True(double.Parse(cut.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture) > 300);
+                HostSession.Type("click btnTipKesit", "click TIPKESİT BLOCK SEÇ", H(section), "cell DataGridView#0 0 3 Kazı Tabanı", "click TANIMI KAYDET");
+                string output = HostSession.Type("select listBox1 " + index, "click btnKaziUret", "click btnHacim", "10000,100");
+                var volumes = System.Text.RegularExpressions.Regex.Match(output, @"Kazı: ([0-9.]+) m³, dolgu: [0-9.]+ m³, geri dolgu: ([0-9.]+) m³");
+                double cut = double.Parse(volumes.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
+                // By hand: ground 101, bottom 0.75 m under the inverts 99 -> 97, so the depth h runs from 2.75 to 4.75 over 100 m; cut slopes 1:1.
+                // Along the trench the section is 1 h + h²: 100 (3.75 + (4.75³ - 2.75³) / 6) = 1814.58; each end adds its slope face h²/2 and
+                // two corners h³/6: 15.06 + 42.66. Total 1872.3 (with the bottom at the invert it would be 1267.3).
+                Assert.InRange(cut, 1872.3 * 0.99, 1872.3 * 1.01);
             }
             finally { palette.Close(); }
         }

@@ -6,7 +6,7 @@ using _valmeTia.SubStructureModulu.Domain;
 
 namespace _valmeTia.SubStructureModulu.Civil3D
 {
-    /// <summary>The polylines of a trench-section block in block coordinates (X across the trench, Y = height).</summary>
+    /// <summary>The polylines of a trench-section block in block coordinates (X across the trench, the drawing's y as the height Z, where the section's readers take it).</summary>
     public sealed class SectionBlockData
     {
         public string BlockName { get; set; } = "";
@@ -37,14 +37,14 @@ namespace _valmeTia.SubStructureModulu.Civil3D
             foreach (ObjectId id in btr)
             {
                 if (!(tr.GetObject(id, OpenMode.ForRead) is Polyline pl) || pl.NumberOfVertices < 2) continue;
-                var pts = Enumerable.Range(0, pl.NumberOfVertices).Select(i => pl.GetPoint2dAt(i)).Select(p => new InfraPoint3(p.X, p.Y, 0)).ToList();
+                var pts = Enumerable.Range(0, pl.NumberOfVertices).Select(i => pl.GetPoint2dAt(i)).Select(p => new InfraPoint3(p.X, 0, p.Y)).ToList();
                 data.Polylines.Add(new SectionBlockPolyline
                 {
                     Index = data.Polylines.Count,
                     Closed = pl.Closed,
                     Area = pl.Closed ? Math.Abs(pl.Area) : 0.0,
                     MinX = pts.Min(p => p.X), MaxX = pts.Max(p => p.X),
-                    MinY = pts.Min(p => p.Y), MaxY = pts.Max(p => p.Y),
+                    MinY = pts.Min(p => p.Z), MaxY = pts.Max(p => p.Z),
                     LocalPoints = pts
                 });
             }
