@@ -469,11 +469,11 @@ namespace _valmeTia
             if (pipeTable == null)
                 return false;
 
-            // pipeType bazen "PE | HDPE"
+            // pipeType bazen "PE | HDPE"; PipeTypeManager yazar: "SiraNo|BlockName"
             string pipeName = null;
             string pipeBrand = null;
 
-            string[] parts = DbHandleUtils.Split(pipeType);
+            string[] parts = pipeType.Split('|');
             if (parts.Length >= 2)
             {
                 pipeName = parts[0];

@@ -614,13 +614,14 @@ namespace _valmeTia
             clean = clean
                 .Replace("{", "")
                 .Replace("}", "")
-                .Replace("\\P", "")
+                .Replace("\\P", "/")
                 .Trim();
 
             string firstVal = clean;
             int slashIndex = clean.IndexOf('/');
-            // The cover level is the part before the first '/'. Example: "123.45/121.80" gives
-            // 123.45. A '/' at position 0 leaves the whole string, which then fails to parse.
+            // The cover level is the part before the first '/' or line break. Example: "123.45/121.80" or
+            // "123.45\P121.80" (NetworkBuilder.FormatKapakTabanText) gives 123.45. A '/' at position 0 leaves
+            // the whole string, which then fails to parse.
             if (slashIndex > 0)
                 firstVal = clean.Substring(0, slashIndex);
 

@@ -370,7 +370,7 @@ namespace valmeTia.Tests
         }
     
         [Fact]
-        public void ExcavationFollowsTheDrawnTrenchBottom()
+        public void ExcavationFollowsTheDrawnTrenchBottomAndBackfillLeavesOutPipesAndManholes()
         {
             // Its own drawing: the excavation is built for every network in the drawing.
             StandIn.Host.OpenDrawing();
@@ -380,6 +380,7 @@ namespace valmeTia.Tests
             lines.Add("");
             HostSession.Type(lines.ToArray());
             var net = BuildNetwork(10000);
+            CircleToPipeBlock.CreatePipeType(Drawn(HostSession.Type("CIRCLE", "9990,-30", "0.15")), 300, "PVC", "SN8");
             // A trench section block as the drawing holds it: the bottom, 1 m wide, drawn 0.75 m under the block origin (the invert).
             ObjectId section;
             using (var tr = Db.TransactionManager.StartTransaction())
@@ -403,6 +404,10 @@ namespace valmeTia.Tests
             {
                 var surfaces = StandIn.FormDriver.AllControls(palette).OfType<ListBox>().First(l => l.Name == "listBox1");
                 int index = surfaces.Items.Cast<object>().ToList().FindIndex(i => i.ToString() == "PartE_Zemin");
+                // The infrastructure table: the covers at the ground (101) and both pipes of the new type.
+                HostSession.Type("click button8", "click btnHatSec", H(net.Hat), "cell gridBacalar 0 5 101", "cell gridBacalar 1 5 101", "cell gridBacalar 2 5 101",
+                    "cell gridBacalar 0 8 Boru-300-PVC-SN8", "cell gridBacalar 1 8 Boru-300-PVC-SN8", "click btnKaydet");
+                System.Windows.Forms.Application.OpenForms.OfType<AltyapiTabloFormu>().Single().Close();
                 HostSession.Type("click btnTipKesit", "click TIPKESİT BLOCK SEÇ", H(section), "cell DataGridView#0 0 3 Kazı Tabanı", "click TANIMI KAYDET");
                 string output = HostSession.Type("select listBox1 " + index, "click btnKaziUret", "click btnHacim", "10000,100");
                 var volumes = System.Text.RegularExpressions.Regex.Match(output, @"Kazı: ([0-9.]+) m³, dolgu: [0-9.]+ m³, geri dolgu: ([0-9.]+) m³");
@@ -411,6 +416,9 @@ namespace valmeTia.Tests
                 // Along the trench the section is 1 h + h²: 100 (3.75 + (4.75³ - 2.75³) / 6) = 1814.58; each end adds its slope face h²/2 and
                 // two corners h³/6: 15.06 + 42.66. Total 1872.3 (with the bottom at the invert it would be 1267.3).
                 Assert.InRange(cut, 1872.3 * 0.99, 1872.3 * 1.01);
+                // Backfill: the cut less two 0.3 m pipes 50.01 m long (7.070) and three 1.2 x 1.2 manholes from the covers (101) to their floors
+                // 99, 98, 97 (1.44 x 9 = 12.960).
+                Assert.Equal(cut - 20.03, double.Parse(volumes.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture), 2);
             }
             finally { palette.Close(); }
         }
