@@ -531,8 +531,13 @@ namespace valmeTia.Tests
         }
     
         [Fact]
-        public void PhaseOneWritesTheTrenchBottomAsAFeatureLineUnderEachTypedPipe()
+        public void PhaseOneWritesTheTrenchBottomAsAFeatureLineUnderEachTypedPipeAndGradesTheExcavation()
         {
+            var lines = new List<string> { "TINSURFACE", "PartE_Faz1" };
+            for (int x = 10980; x <= 11120; x += 20)
+                for (int y = -40; y <= 40; y += 20) lines.Add(x + "," + y + ",101");
+            lines.Add("");
+            HostSession.Type(lines.ToArray());
             var net = BuildNetwork(11000);
             using (var tr = Db.TransactionManager.StartTransaction())
             {
@@ -567,6 +572,22 @@ namespace valmeTia.Tests
                     Assert.Equal(-0.5, first.MinPoint.Y, 3);
                     Assert.Equal(0.5, first.MaxPoint.Y, 3);
                     Assert.Equal(97.8, first.MinPoint.Z, 3);
+                }
+                var combos = StandIn.FormDriver.AllControls(window).OfType<ComboBox>().ToList();
+                int k = combos.FindIndex(c => c.Items.Cast<object>().Any(i => i.ToString() == "PartE_Faz1"));
+                HostSession.Type("select ComboBox#" + k + " " + combos[k].Items.Cast<object>().ToList().FindIndex(i => i.ToString() == "PartE_Faz1"), "click ŞEVLİ KAZI YÜZEYİNİ ÜRET / GÜNCELLE");
+                using (var tr = Db.TransactionManager.StartTransaction())
+                {
+                    var ms = (BlockTableRecord)tr.GetObject(Db.CurrentSpaceId, OpenMode.ForRead);
+                    var graded = ms.Cast<ObjectId>().Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<Autodesk.Civil.DatabaseServices.TinSurface>()
+                        .Single(t => t.Name == "PELNEVIO_ALTYAPI_KAZI").Vertices.Cast<Autodesk.Civil.DatabaseServices.TinSurfaceVertex>().Select(v => v.Location).ToList();
+                    // The working bottom runs 0.5 m past the pipe ends at 98.8 and 96.8 (0.2 m under the inverts 99 and 97); from there 1:1
+                    // slopes rise to the ground (101): 2.2 m before x = 10999.5, 4.2 m past x = 11100.5 and 1 + 4.2 m beside the deep end.
+                    Assert.Equal(10997.3, graded.Min(p => p.X), 3);
+                    Assert.Equal(11104.7, graded.Max(p => p.X), 3);
+                    Assert.Equal(5.2, graded.Max(p => p.Y), 1);
+                    Assert.Equal(96.8, graded.Min(p => p.Z), 3);
+                    Assert.Equal(101.0, graded.Max(p => p.Z), 3);
                 }
                 window.Close();
             }

@@ -107,7 +107,7 @@ namespace _valmeTia.SubStructureModulu.UI
             _grading.Location = new Point(500, 594);
             _grading.Size = new Size(513, 63);
             _grading.Click += Grading_Click;
-            // Grading starts disabled, and nothing in this form enables it.
+            // Grading starts disabled; generating the excavation bottoms enables it.
             _grading.Enabled = false;
             Controls.Add(_grading);
 
@@ -408,6 +408,7 @@ namespace _valmeTia.SubStructureModulu.UI
                 // A failure while generating is reported in a message box and the form stays open.
                 var result = new ExcavationFormationCoordinator().GenerateAll(_doc);
                 _result.Text = result.ToUserText();
+                _grading.Enabled = result.PipeBottomCount + result.ManholeBottomCount > 0;
                 // At most 8 warnings are shown, so a long list does not flood the result box.
                 if (result.Warnings.Count > 0)
                     _result.AppendText(Environment.NewLine + string.Join(Environment.NewLine, result.Warnings.Take(8)));
