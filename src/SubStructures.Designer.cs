@@ -42,8 +42,8 @@ namespace _valmeTia
             this.radioButton3 = Radio("radioButton3", "Boru altı");
             this.radioButton4 = Radio("radioButton4", "Boru ekseni");
             this.radioButton5 = Radio("radioButton5", "Eğim %");
-            this.radioButton6 = Radio("radioButton6", "Eğim 1/n");
-            this.radioButton9 = Radio("radioButton9", "Eğim ‰");
+            this.radioButton6 = Radio("radioButton6", "Eğim 1:n");
+            this.radioButton9 = Radio("radioButton9", "Eğim 1/n");
             this.radioButton7 = Radio("radioButton7", "Standart");
             this.radioButton8 = Radio("radioButton8", "İller Bankası");
             this.radioButton11 = Radio("radioButton11", "Boy: duvardan duvara");

@@ -494,6 +494,23 @@ namespace valmeTia.Tests
         }
 
         [Fact]
+        public void SlopeCaptionsShowHowTheSlopeIsPrinted()
+        {
+            var mode = InfraStyleManager.Current.PipeSlopeMode;
+            var palette = OpenPalette();
+            try
+            {
+                foreach (string radio in new[] { "radioButton6", "radioButton9" })
+                {
+                    HostSession.Type("check " + radio);
+                    // A 1/200 slope (0.005), printed in the chosen notation, is the caption with n = 200.
+                    Assert.Equal(StandIn.FormDriver.AllControls(palette).Single(c => c.Name == radio).Text, "Eğim " + PipeUtils.FormatPipeSlope(0.005).Replace("200", "n"));
+                }
+            }
+            finally { InfraStyleManager.Current.PipeSlopeMode = mode; palette.Close(); }
+        }
+
+        [Fact]
         public void PipeTypesFromBlockNamesAreRegisteredAndFiltered()
         {
             CircleToPipeBlock.CreatePipeType(Drawn(HostSession.Type("PLINE", "-600,-600", "-599.8,-600", "-599.8,-599.8", "-600,-599.8", "C")), 200, "PVC", "SN8");
