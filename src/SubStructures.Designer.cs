@@ -16,7 +16,7 @@ namespace _valmeTia
         private System.Windows.Forms.TextBox textBox1, textBox2, textBox3, textBox4, textBox5, textBox9, textBox13, textBox16, textBox17;
         private System.Windows.Forms.CheckBox checkBox6;
         private System.Windows.Forms.DomainUpDown domainUpDown1;
-        private System.Windows.Forms.Button button5, button8, button9, button10, button16, button17, button18, button19, button21, btnMenfezModulu, btnTipOlustur, btnBacaEkle, btnBacaSil, btnCakisma, btnStilUygula, btnBacaKazi, btnBacaTipi, btnTipKesit, btnKaziUret, btnHacim, btnKaziFaz1;
+        private System.Windows.Forms.Button button5, button8, button9, button10, button16, button17, button18, button19, button21, btnMenfezModulu, btnTipOlustur, btnBacaEkle, btnBacaSil, btnCakisma, btnStilUygula, btnBacaKazi, btnBacaTipi, btnTipKesit, btnKaziUret, btnHacim, btnKaziFaz1, btnProfilCiz;
 
         private void InitializeComponent()
         {
@@ -56,6 +56,7 @@ namespace _valmeTia
             this.button10 = Button("button10", "Baca Düzenle");
             this.button16 = Button("button16", "Solidleri Sil");
             this.button17 = Button("button17", "Profil Güncelle");
+            this.btnProfilCiz = Button("btnProfilCiz", "PROFİL ÇİZDİR");
             this.button18 = Button("button18", "Baca Döndür");
             this.button19 = Button("button19", "Bilgi Seti Çevir");
             this.button21 = Button("button21", "Seçili Hat Solidlerini Güncelle");
@@ -96,6 +97,7 @@ namespace _valmeTia
             this.button10.Click += button10_Click;
             this.button16.Click += button16_Click;
             this.button17.Click += button17_Click;
+            this.btnProfilCiz.Click += btnProfilCiz_Click;
             this.button18.Click += button18_Click;
             this.button19.Click += button19_Click;
             this.btnTipOlustur.Click += btnTipOlustur_Click;
@@ -126,7 +128,7 @@ namespace _valmeTia
             root.Controls.Add(Row(this.button8, this.button9, this.button10, this.button18, this.button19));
             root.Controls.Add(Row(this.btnTipOlustur, this.btnBacaEkle, this.btnBacaSil, this.btnCakisma, this.btnStilUygula));
             root.Controls.Add(Row(this.btnBacaKazi, this.btnBacaTipi, this.btnTipKesit, this.btnKaziUret, this.btnHacim, this.btnKaziFaz1));
-            root.Controls.Add(Row(this.button16, this.button17, this.button21, this.checkBox6, this.btnMenfezModulu));
+            root.Controls.Add(Row(this.button16, this.btnProfilCiz, this.button17, this.button21, this.checkBox6, this.btnMenfezModulu));
 
             this.Controls.Add(root);
             this.Name = "SubStructures";

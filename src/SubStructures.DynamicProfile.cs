@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 
 namespace _valmeTia
@@ -15,6 +16,46 @@ namespace _valmeTia
     {
         private const string DynamicProfileApp = "1E1_DYNPROFILE";
         private const string DynamicProfileMetaKey = "1E1_DYNPROFILE_META";
+
+        /// <summary>"PROFİL ÇİZDİR": draws the picked line's profile at the picked origin and registers it, so "Profil Güncelle" redraws it.</summary>
+        private void btnProfilCiz_Click(object sender, EventArgs e)
+        {
+            Hide();
+            try
+            {
+                PromptEntityResult per = ed.GetEntity("\nProfili çizilecek altyapı hattını seçin: ");
+                if (per.Status != PromptStatus.OK) return;
+                PromptPointResult ppr = ed.GetPoint("\nProfil başlangıç noktası: ");
+                if (ppr.Status != PromptStatus.OK) return;
+                using (AcadDoc.LockDocument())
+                using (Transaction tr = db.TransactionManager.StartTransaction())
+                {
+                    var mgr = new RelationalTableManager();
+                    mgr.LoadExistingTables(db, tr);
+                    string hatHandle = DbHandleUtils.ToHandleString(per.ObjectId);
+                    ProfileData data = BuildProfileDataForKnownHat(db, tr, mgr, per.ObjectId, hatHandle);
+                    if (data == null || data.Pipes == null || data.Pipes.Count == 0) throw new InvalidOperationException("Seçilen hattan profil verisi üretilemedi.");
+                    var meta = new DynamicProfileMeta
+                    {
+                        ProfileId = Guid.NewGuid().ToString("N"), HatHandle = hatHandle,
+                        SurfaceHandles = listBox2.Items.OfType<SurfaceInfo>().Select(s => DbHandleUtils.ToHandleString(s.SurfaceId)).ToList(),
+                        TextScale = ProfileDrawer.TextScale, VerticalExaggeration = ProfileDrawer.VerticalExaggeration,
+                    };
+                    data.Surfaces = ResolveDynamicProfileSurfaces(db, tr, data, meta.SurfaceHandles, out _);
+                    var origin = new DBPoint(ppr.Value);
+                    ((BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite)).AppendEntity(origin);
+                    tr.AddNewlyCreatedDBObject(origin, true);
+                    HashSet<ObjectId> beforeIds = CaptureModelSpaceEntityIds(db, tr);
+                    var at = new Point2d(ppr.Value.X, ppr.Value.Y);
+                    ProfileDrawer.DrawProfile(db, tr, data, at, meta.GridY, meta.GridX, meta.ExtendManholes);
+                    UpdateExistingDynamicProfileRegistration(db, tr, origin, meta, at, GetNewModelSpaceEntityIds(db, tr, beforeIds));
+                    tr.Commit();
+                }
+                ed.WriteMessage("\nProfil çizildi.");
+            }
+            catch (Exception ex) { System.Windows.Forms.MessageBox.Show(ex.Message, "Profil Çizdir"); }
+            finally { RestoreFormState(); }
+        }
 
         private static bool TryGetDynamicProfileTag(Entity entity, out string profileId, out string originHandle)
         {

@@ -314,6 +314,39 @@ namespace valmeTia.Tests
             finally { palette.Close(); }
         }
     
+        /// <summary>The top of the first manhole's wall in the drawn dynamic profile (its lines at x = 12000).</summary>
+        private static double FirstWallTop()
+        {
+            using (var tr = Db.TransactionManager.StartTransaction())
+            {
+                var ms = (BlockTableRecord)tr.GetObject(Db.CurrentSpaceId, OpenMode.ForRead);
+                return ms.Cast<ObjectId>().Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<Line>()
+                    .Where(l => l.GetXDataForApplication("1E1_DYNPROFILE") != null && Math.Abs(l.StartPoint.X - 12000) < 1e-6).Max(l => l.EndPoint.Y);
+            }
+        }
+
+        [Fact]
+        public void DrawnProfileIsRedrawnWithTheNewCoverLevel()
+        {
+            var net = BuildNetwork(12000);
+            var palette = OpenPalette();
+            try
+            {
+                Assert.Contains("Profil çizildi", HostSession.Type("click PROFİL ÇİZDİR", H(net.Hat), "12000,100"));
+                // Elevations from the lowest invert (97) up, exaggerated 10 times: the cover 101 at 100 + 4 x 10.
+                Assert.Equal(140.0, FirstWallTop(), 6);
+                HostSession.Type("click button10", H(net.Bacalar[0]), "set txtKapak 102.50", "click btnOk");
+                ObjectId drawn;
+                using (var tr = Db.TransactionManager.StartTransaction())
+                    drawn = ((BlockTableRecord)tr.GetObject(Db.CurrentSpaceId, OpenMode.ForRead)).Cast<ObjectId>()
+                        .Last(id => tr.GetObject(id, OpenMode.ForRead) is Line l && l.GetXDataForApplication("1E1_DYNPROFILE") != null);
+                Assert.Contains("Profil güncellendi", HostSession.Type("click button17", H(drawn)));
+                Assert.True(drawn.IsErased);
+                Assert.Equal(155.0, FirstWallTop(), 6);   // 100 + (102.5 - 97) x 10
+            }
+            finally { palette.Close(); }
+        }
+
         [Fact]
         public void RotatingAManholeTurnsItsBlockToThePickedDirection()
         {
