@@ -314,6 +314,39 @@ namespace valmeTia.Tests
             finally { palette.Close(); }
         }
     
+        /// <summary>The top of the first manhole's wall in the drawn dynamic profile (its lines at x = 12000).</summary>
+        private static double FirstWallTop()
+        {
+            using (var tr = Db.TransactionManager.StartTransaction())
+            {
+                var ms = (BlockTableRecord)tr.GetObject(Db.CurrentSpaceId, OpenMode.ForRead);
+                return ms.Cast<ObjectId>().Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<Line>()
+                    .Where(l => l.GetXDataForApplication("1E1_DYNPROFILE") != null && Math.Abs(l.StartPoint.X - 12000) < 1e-6).Max(l => l.EndPoint.Y);
+            }
+        }
+
+        [Fact]
+        public void DrawnProfileIsRedrawnWithTheNewCoverLevel()
+        {
+            var net = BuildNetwork(12000);
+            var palette = OpenPalette();
+            try
+            {
+                Assert.Contains("Profil çizildi", HostSession.Type("click PROFİL ÇİZDİR", H(net.Hat), "12000,100"));
+                // Elevations from the lowest invert (97) up, exaggerated 10 times: the cover 101 at 100 + 4 x 10.
+                Assert.Equal(140.0, FirstWallTop(), 6);
+                HostSession.Type("click button10", H(net.Bacalar[0]), "set txtKapak 102.50", "click btnOk");
+                ObjectId drawn;
+                using (var tr = Db.TransactionManager.StartTransaction())
+                    drawn = ((BlockTableRecord)tr.GetObject(Db.CurrentSpaceId, OpenMode.ForRead)).Cast<ObjectId>()
+                        .Last(id => tr.GetObject(id, OpenMode.ForRead) is Line l && l.GetXDataForApplication("1E1_DYNPROFILE") != null);
+                Assert.Contains("Profil güncellendi", HostSession.Type("click button17", H(drawn)));
+                Assert.True(drawn.IsErased);
+                Assert.Equal(155.0, FirstWallTop(), 6);   // 100 + (102.5 - 97) x 10
+            }
+            finally { palette.Close(); }
+        }
+
         [Fact]
         public void RotatingAManholeTurnsItsBlockToThePickedDirection()
         {
@@ -370,7 +403,7 @@ namespace valmeTia.Tests
         }
     
         [Fact]
-        public void ExcavationSurfaceIsBuiltUnderTheGroundForTheNetwork()
+        public void ExcavationFollowsTheDrawnTrenchBottomAndBackfillLeavesOutPipesAndManholes()
         {
             // Its own drawing: the excavation is built for every network in the drawing.
             StandIn.Host.OpenDrawing();
@@ -380,32 +413,45 @@ namespace valmeTia.Tests
             lines.Add("");
             HostSession.Type(lines.ToArray());
             var net = BuildNetwork(10000);
+            CircleToPipeBlock.CreatePipeType(Drawn(HostSession.Type("CIRCLE", "9990,-30", "0.15")), 300, "PVC", "SN8");
+            // A trench section block as the drawing holds it: the bottom, 1 m wide, drawn 0.75 m under the block origin (the invert).
+            ObjectId section;
+            using (var tr = Db.TransactionManager.StartTransaction())
+            {
+                var btr = new BlockTableRecord { Name = "PARTE_KESIT" };
+                ((BlockTable)tr.GetObject(Db.BlockTableId, OpenMode.ForWrite)).Add(btr);
+                tr.AddNewlyCreatedDBObject(btr, true);
+                var bottom = new Polyline();
+                bottom.AddVertexAt(0, new Point2d(-0.5, -0.75), 0, 0, 0);
+                bottom.AddVertexAt(1, new Point2d(0.5, -0.75), 0, 0, 0);
+                btr.AppendEntity(bottom);
+                tr.AddNewlyCreatedDBObject(bottom, true);
+                var br = new BlockReference(new Point3d(10000, 60, 0), btr.ObjectId);
+                ((BlockTableRecord)tr.GetObject(Db.CurrentSpaceId, OpenMode.ForWrite)).AppendEntity(br);
+                tr.AddNewlyCreatedDBObject(br, true);
+                section = br.ObjectId;
+                tr.Commit();
+            }
             var palette = OpenPalette();
             try
             {
                 var surfaces = StandIn.FormDriver.AllControls(palette).OfType<ListBox>().First(l => l.Name == "listBox1");
                 int index = surfaces.Items.Cast<object>().ToList().FindIndex(i => i.ToString() == "PartE_Zemin");
-                // The default trench section, as the section dialog stores it: a 1 m wide bottom 0.3 m under the invert.
-                var repository = new _valmeTia.SubStructureModulu.Persistence.SubStructureProjectRepository();
-                var store = repository.Load(Db);
-                var project = new _valmeTia.SubStructureModulu.Domain.ExcavationProject();
-                var section = new _valmeTia.SubStructureModulu.Domain.TrenchSectionDefinition { Name = "Standart" };
-                section.Elements.Add(new _valmeTia.SubStructureModulu.Domain.TrenchSectionElement
-                {
-                    Name = "Taban", Role = _valmeTia.SubStructureModulu.Domain.TrenchSectionElementRole.ExcavationBottom,
-                    LocalPoints = { new _valmeTia.SubStructureModulu.Domain.InfraPoint3(-0.5, -0.3, 0), new _valmeTia.SubStructureModulu.Domain.InfraPoint3(0.5, -0.3, 0) }
-                });
-                project.TrenchSections.Add(section);
-                store.Projects.Add(project);
-                repository.Save(Db, store);
-                string output = HostSession.Type("select listBox1 " + index, "click btnKaziUret", "OK");
-                // Every line of the drawing gets its trench; the session's other tests drew lines too.
-                Assert.Matches(@"Kazı yüzeyi üretildi: [1-9][0-9]* yüzey", output);
-                output = HostSession.Type("click btnHacim", "10000,100");
-                var cut = System.Text.RegularExpressions.Regex.Match(output, @"Kazı: ([0-9.,]+) m³");
-                Assert.True(cut.Success);
-                // About 100 m of trench 1 m wide, from the ground (101) to 0.3 m under inverts of 99..97, with side slopes.
-                Assert.True(double.Parse(cut.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture) > 300);
+                // The infrastructure table: the covers at the ground (101) and both pipes of the new type.
+                HostSession.Type("click button8", "click btnHatSec", H(net.Hat), "cell gridBacalar 0 5 101", "cell gridBacalar 1 5 101", "cell gridBacalar 2 5 101",
+                    "cell gridBacalar 0 8 Boru-300-PVC-SN8", "cell gridBacalar 1 8 Boru-300-PVC-SN8", "click btnKaydet");
+                System.Windows.Forms.Application.OpenForms.OfType<AltyapiTabloFormu>().Single().Close();
+                HostSession.Type("click btnTipKesit", "click TIPKESİT BLOCK SEÇ", H(section), "cell DataGridView#0 0 3 Kazı Tabanı", "click TANIMI KAYDET");
+                string output = HostSession.Type("select listBox1 " + index, "click btnKaziUret", "click btnHacim", "10000,100");
+                var volumes = System.Text.RegularExpressions.Regex.Match(output, @"Kazı: ([0-9.]+) m³, dolgu: [0-9.]+ m³, geri dolgu: ([0-9.]+) m³");
+                double cut = double.Parse(volumes.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
+                // By hand: ground 101, bottom 0.75 m under the inverts 99 -> 97, so the depth h runs from 2.75 to 4.75 over 100 m; cut slopes 1:1.
+                // Along the trench the section is 1 h + h²: 100 (3.75 + (4.75³ - 2.75³) / 6) = 1814.58; each end adds its slope face h²/2 and
+                // two corners h³/6: 15.06 + 42.66. Total 1872.3 (with the bottom at the invert it would be 1267.3).
+                Assert.InRange(cut, 1872.3 * 0.99, 1872.3 * 1.01);
+                // Backfill: the cut less two 0.3 m pipes 50.01 m long (7.070) and three 1.2 x 1.2 manholes from the covers (101) to their floors
+                // 99, 98, 97 (1.44 x 9 = 12.960).
+                Assert.Equal(cut - 20.03, double.Parse(volumes.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture), 2);
             }
             finally { palette.Close(); }
         }
@@ -481,6 +527,23 @@ namespace valmeTia.Tests
         }
 
         [Fact]
+        public void SlopeCaptionsShowHowTheSlopeIsPrinted()
+        {
+            var mode = InfraStyleManager.Current.PipeSlopeMode;
+            var palette = OpenPalette();
+            try
+            {
+                foreach (string radio in new[] { "radioButton6", "radioButton9" })
+                {
+                    HostSession.Type("check " + radio);
+                    // A 1/200 slope (0.005), printed in the chosen notation, is the caption with n = 200.
+                    Assert.Equal(StandIn.FormDriver.AllControls(palette).Single(c => c.Name == radio).Text, "Eğim " + PipeUtils.FormatPipeSlope(0.005).Replace("200", "n"));
+                }
+            }
+            finally { InfraStyleManager.Current.PipeSlopeMode = mode; palette.Close(); }
+        }
+
+        [Fact]
         public void PipeTypesFromBlockNamesAreRegisteredAndFiltered()
         {
             CircleToPipeBlock.CreatePipeType(Drawn(HostSession.Type("PLINE", "-600,-600", "-599.8,-600", "-599.8,-599.8", "-600,-599.8", "C")), 200, "PVC", "SN8");
@@ -518,8 +581,13 @@ namespace valmeTia.Tests
         }
     
         [Fact]
-        public void PhaseOneWritesTheTrenchBottomAsAFeatureLineUnderEachTypedPipe()
+        public void PhaseOneWritesTheTrenchBottomAsAFeatureLineUnderEachTypedPipeAndGradesTheExcavation()
         {
+            var lines = new List<string> { "TINSURFACE", "PartE_Faz1" };
+            for (int x = 10980; x <= 11120; x += 20)
+                for (int y = -40; y <= 40; y += 20) lines.Add(x + "," + y + ",101");
+            lines.Add("");
+            HostSession.Type(lines.ToArray());
             var net = BuildNetwork(11000);
             using (var tr = Db.TransactionManager.StartTransaction())
             {
@@ -554,6 +622,22 @@ namespace valmeTia.Tests
                     Assert.Equal(-0.5, first.MinPoint.Y, 3);
                     Assert.Equal(0.5, first.MaxPoint.Y, 3);
                     Assert.Equal(97.8, first.MinPoint.Z, 3);
+                }
+                var combos = StandIn.FormDriver.AllControls(window).OfType<ComboBox>().ToList();
+                int k = combos.FindIndex(c => c.Items.Cast<object>().Any(i => i.ToString() == "PartE_Faz1"));
+                HostSession.Type("select ComboBox#" + k + " " + combos[k].Items.Cast<object>().ToList().FindIndex(i => i.ToString() == "PartE_Faz1"), "click ŞEVLİ KAZI YÜZEYİNİ ÜRET / GÜNCELLE");
+                using (var tr = Db.TransactionManager.StartTransaction())
+                {
+                    var ms = (BlockTableRecord)tr.GetObject(Db.CurrentSpaceId, OpenMode.ForRead);
+                    var graded = ms.Cast<ObjectId>().Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<Autodesk.Civil.DatabaseServices.TinSurface>()
+                        .Single(t => t.Name == "PELNEVIO_ALTYAPI_KAZI").Vertices.Cast<Autodesk.Civil.DatabaseServices.TinSurfaceVertex>().Select(v => v.Location).ToList();
+                    // The working bottom runs 0.5 m past the pipe ends at 98.8 and 96.8 (0.2 m under the inverts 99 and 97); from there 1:1
+                    // slopes rise to the ground (101): 2.2 m before x = 10999.5, 4.2 m past x = 11100.5 and 1 + 4.2 m beside the deep end.
+                    Assert.Equal(10997.3, graded.Min(p => p.X), 3);
+                    Assert.Equal(11104.7, graded.Max(p => p.X), 3);
+                    Assert.Equal(5.2, graded.Max(p => p.Y), 1);
+                    Assert.Equal(96.8, graded.Min(p => p.Z), 3);
+                    Assert.Equal(101.0, graded.Max(p => p.Z), 3);
                 }
                 window.Close();
             }
@@ -632,6 +716,10 @@ namespace valmeTia.Tests
                     Assert.Equal(250, rec.Diameter);   // read from the circle (r = 0.125 m)
                     Assert.Equal("PVC", rec.Material);
                 }
+                // The circle's block has no preview icon: the pipe grid still lists it, also under the "PVC" filter.
+                HostSession.Type("set textBox2 PVC", "click button5");
+                var grid = StandIn.FormDriver.AllControls(palette).OfType<DataGridView>().First(g => g.Name == "dataGridView2");
+                Assert.Equal("250", grid.Rows.Cast<DataGridViewRow>().Single(r => (string)r.Cells["colBlockName"].Value == "Boru-250-PVC-SN4").Cells["colDiameter"].Value);
             }
             finally { palette.Close(); }
         }
