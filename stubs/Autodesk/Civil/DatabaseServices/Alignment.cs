@@ -22,7 +22,7 @@ namespace Autodesk.Civil.DatabaseServices
             for (int i = 1; i < v.Count; i++) Legs.Add(AlignmentLeg.Line(v[i - 1], v[i]));
         }
 
-        public new string Name { get; set; }
+        public override string Name { get; set; }
         public double StartingStation { get; private set; }
         public double Length { get { double l = 0; foreach (var g in Legs) l += g.Length; return l; } }
         public double EndingStation => StartingStation + Length;

@@ -24,7 +24,7 @@ namespace Autodesk.Civil.DatabaseServices
             foreach (var p in stationElevations.OrderBy(p => p.Key)) PVIs.AddPVI(p.Key, p.Value);
         }
 
-        public string Name { get; set; }
+        public override string Name { get; set; }
         public string Description { get; set; } = "";
         public ObjectId AlignmentId { get; private set; }
         public ObjectId StyleId { get; set; }

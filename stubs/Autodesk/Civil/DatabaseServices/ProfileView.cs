@@ -7,7 +7,7 @@ namespace Autodesk.Civil.DatabaseServices
 {
     public class ProfileView : Entity
     {
-        public string Name { get; set; }
+        public override string Name { get; set; }
         public ObjectId AlignmentId { get; set; }
         public Point3d Location { get; set; }
         public double StationStart { get; set; }

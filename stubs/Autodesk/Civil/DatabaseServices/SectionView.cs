@@ -6,7 +6,7 @@ namespace Autodesk.Civil.DatabaseServices
 {
     public class SectionView : Entity
     {
-        public string Name { get; set; }
+        public override string Name { get; set; }
         public ObjectId SampleLineId { get; set; }
         public Point3d Location { get; set; }
         public SectionViewBandSet Bands { get; } = new SectionViewBandSet();
