@@ -236,6 +236,22 @@ namespace valmeTia.Tests
         }
 
         [Fact]
+        public void TriEditGhostCleanupLeavesACleanTinAsItWas()
+        {
+            string tin = Tin("TE_GHOST", "0,0,100", "10,0,100", "10,10,100", "0,10,100");
+            var form = TriEdit();
+            try
+            {
+                Assert.Contains("Temizlenen gizli nokta: 0.", HostSession.Type("click btnGhost", tin));
+                // The probe's test vertex is gone with its aborted transaction: still the square's two triangles.
+                var surface = Get<Autodesk.Civil.DatabaseServices.TinSurface>(tin);
+                Assert.Equal(2, surface.GetTriangles(false).Count);
+                Assert.Equal(4, surface.Vertices.Count);
+            }
+            finally { form.Close(); }
+        }
+
+        [Fact]
         public void TriEditCutLineAddsVerticesWhereThePolylineCrossesEdges()
         {
             string tin = Tin("TE_KES", Grid3);

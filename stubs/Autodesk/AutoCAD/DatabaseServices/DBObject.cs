@@ -80,6 +80,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public override object Clone() => MemberwiseClone();
 
+        /// <summary>Called when a transaction opens the object for write: what puts it back if the transaction is aborted (null: nothing).</summary>
+        internal virtual Action SaveState() => null;
+
         public void Dispose() { IsDisposed = true; }
         public void Close() { }
     }

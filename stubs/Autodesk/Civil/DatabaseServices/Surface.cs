@@ -36,6 +36,13 @@ namespace Autodesk.Civil.DatabaseServices
             return c;
         }
 
+        /// <summary>An aborted transaction puts the definition back as it was when the surface was opened for write.</summary>
+        internal override Action SaveState()
+        {
+            var ops = new List<SurfaceOperation>(Operations);
+            return () => { Operations.Reset(ops); Changed(); };
+        }
+
         /// <summary>Gives a clone its own editing helpers.</summary>
         internal virtual void AfterClone() { }
         public bool IsOutOfDate { get; internal set; }

@@ -18,6 +18,7 @@ namespace Autodesk.Civil.DatabaseServices
 
         internal void Append(SurfaceOperation op) { op.Owner = this; _ops.Add(op); }
         internal int IndexOf(SurfaceOperation op) => _ops.IndexOf(op);
+        internal void Reset(List<SurfaceOperation> ops) { _ops.Clear(); foreach (var op in ops) Append(op); }
         internal void Move(SurfaceOperation op, int index)
         {
             _ops.Remove(op);
