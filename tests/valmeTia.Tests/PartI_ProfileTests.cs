@@ -1,7 +1,9 @@
 using System.Linq;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.Civil.ApplicationServices;
+using Autodesk.AutoCAD.Geometry;
 using Autodesk.Civil.DatabaseServices;
+using Autodesk.Civil.DatabaseServices.Styles;
 using Xunit;
 
 namespace valmeTia.Tests
@@ -62,6 +64,43 @@ namespace valmeTia.Tests
             Assert.Equal(new[] { 0.0, 500.0 }, views.Select(v => v.StationStart).ToArray());
             Assert.Equal(new[] { 500.0, 1000.0 }, views.Select(v => v.StationEnd).ToArray());
             Assert.Equal(620.0, views[1].Location.X, 6);
+        }
+
+        [Fact]
+        public void BandBulkEditorAndComponentEditorChangeThePlottedViewsBand()
+        {
+            var a = NewAlignmentWithProfile("A-band");
+            HostSession.Behind(new _valmeTia.ProfilEditoru(), "click Profil Çiz", "click btnCiz", "100,100", "close", "close");
+            var view = (ProfileView)a.GetProfileViewIds()[0].GetObject(OpenMode.ForRead);
+            HostSession.Behind(new _valmeTia.ProfilEditoru(), "click Profile View Band Toplu Ayar", view.Handle.ToString(),
+                "click DataGridView#0 0 Components", "click TÜM COMPONENTLERİ SEÇ", "select ComboBox#0 0", "click SEÇİLİLERE EKLE", "click KAYDET",
+                "set NumericUpDown#0 30", "click İŞARETLİLERE UYGULA", "close", "close");
+            // The "Standard" band set's profile data band: 30 mm high (0.03 m), its title now the station formula.
+            var band = (ProfileDataBandStyle)view.Bands.GetBottomBandItems().Single().BandStyleId.GetObject(OpenMode.ForRead);
+            Assert.Equal(0.03, band.BandHeight, 9);
+            var title = (LabelStyle)band.TitleTextLabelStyleId.GetObject(OpenMode.ForRead);
+            var text = (LabelStyleTextComponent)title.GetComponents(LabelStyleComponentType.Text)[0].GetObject(OpenMode.ForRead);
+            Assert.Equal("<[Station Value(Uft|FS|P2|RN|AP|Sn|TP|B2|EN|W0|OF)]>", text.Text.Contents.Value);
+        }
+
+        [Fact]
+        public void SectionBandBulkEditorChangesTheBandOfASectionView()
+        {
+            var a = NewAlignmentWithProfile("A-sv");
+            ObjectId line;
+            using (var tr = a.Database.TransactionManager.StartTransaction())
+            {
+                line = SampleLine.Create("SL200", SampleLineGroup.Create("SLG", a.ObjectId), new Point2dCollection { new Point2d(200, -20), new Point2d(200, 20) });
+                tr.Commit();
+            }
+            string sv = HostSession.Type("SECTIONVIEW", line.Handle.ToString(), "500,-300");
+            string handle = sv.Substring(sv.IndexOf("handle=") + 7).Trim();
+            HostSession.Behind(new _valmeTia.ProfilEditoru(), "click Section View Band Toplu Ayar", handle, "set NumericUpDown#0 30", "set NumericUpDown#1 50",
+                "click İŞARETLİLERE UYGULA", "close", "close");
+            var view = (SectionView)a.Database.GetObjectId(false, new Handle(System.Convert.ToInt64(handle, 16)), 0).GetObject(OpenMode.ForRead);
+            var band = (SectionDataBandStyle)view.Bands.GetBottomBandItems().Single().BandStyleId.GetObject(OpenMode.ForRead);
+            Assert.Equal(0.03, band.BandHeight, 9);
+            Assert.Equal(0.05, band.TextBoxWidth, 9);
         }
 
         [Fact]

@@ -1,5 +1,5 @@
 // Host commands that draw Civil 3D alignments and profiles, as a user would in Civil 3D, so that jobs have
-// alignments and profiles to select.
+// alignments and profiles to select; SECTIONVIEW places a sample line's section view, as Civil's command does.
 using System.Collections.Generic;
 using Autodesk.AutoCAD.ApplicationServices.Core;
 using Autodesk.AutoCAD.DatabaseServices;
@@ -50,6 +50,24 @@ namespace StandIn
             }
             if (pts.Count < 2) { Host.Print("\nA profile needs two points."); return; }
             Add(new Profile(name.StringResult, al.ObjectId, pts), "Profile");
+        }
+
+        /// <summary>SECTIONVIEW: a sample line (handle), then the view's place; the view has the drawing's first section view style and the "Standard" band set's bands; prints the handle.</summary>
+        [CommandMethod("SECTIONVIEW")]
+        public static void SectionViewAtPoint()
+        {
+            var ed = Application.DocumentManager.MdiActiveDocument.Editor;
+            var line = ed.GetEntity("Sample line:");
+            if (line.Status != PromptStatus.OK) return;
+            if (!(line.ObjectId.GetObject(OpenMode.ForRead) is SampleLine sample)) { Host.Print("\nNot a sample line."); return; }
+            var at = ed.GetPoint("Section view location:");
+            if (at.Status != PromptStatus.OK) return;
+            var styles = new Autodesk.Civil.DatabaseServices.Styles.StylesRoot(sample.Database);
+            var view = new SectionView { Name = sample.Name, SampleLineId = sample.ObjectId, Location = at.Value, StyleId = styles.SectionViewStyles[0] };
+            var set = (Autodesk.Civil.DatabaseServices.Styles.SectionViewBandSetStyle)styles.SectionViewBandSetStyles["Standard"].GetObject(OpenMode.ForRead);
+            foreach (var band in set.Top) view.Bands.GetTopBandItems().Add(band);
+            foreach (var band in set.Bottom) view.Bands.GetBottomBandItems().Add(band);
+            Add(view, "Section view");
         }
 
         private static void Add(Autodesk.Civil.DatabaseServices.Entity e, string kind)

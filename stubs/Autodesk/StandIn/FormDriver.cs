@@ -1,6 +1,6 @@
 // The stand-in host's hand on the plug-in's forms: a person would click and type; here input lines do it.
 // While a modal dialog or message box runs, each input line is one action on it; a modeless form takes the same
-// actions from the command line. Actions: controls | click NAME | dblclick NAME | set NAME TEXT (a property grid:
+// actions from the command line. Actions: controls | click NAME | click GRID ROW COL | dblclick NAME | set NAME TEXT (a property grid:
 // set NAME PROPERTY TEXT) | check NAME | uncheck NAME | select NAME INDEX | cell NAME ROW COL TEXT | rows GRID | wait MS | close | a message box's button text (OK, Yes, No, Cancel ...).
 using System;
 using System.Collections.Generic;
@@ -178,6 +178,7 @@ namespace StandIn
             var target = name == null ? null : Find(f, name);
             // A button is also found by its whole text, spaces and all (click Save As).
             if (target == null && verb == "click" && rest.Length > 0) target = Find(f, name + " " + rest);
+            if (target == null && verb == "click" && rest.Length > 0 && Find(f, parts[1]) is DataGridView cellGrid) target = cellGrid;
             if (target == null) return false;
             // As a person would: bring the tab pages that hold the control to the front first.
             for (var c = target as Control; c != null; c = c.Parent)
@@ -185,7 +186,16 @@ namespace StandIn
             switch (verb)
             {
                 case "click":
-                    if (target is Button btn) btn.PerformClick();
+                    if (target is DataGridView gv && rest.Length > 0)
+                    {
+                        // click GRID ROW COL: a click on a cell (its button, link or check box), as a user's.
+                        var rc = rest.Split(' ');
+                        var hit = gv.Rows[int.Parse(rc[0], CultureInfo.InvariantCulture)].Cells[int.TryParse(rc[1], out var k) ? k : gv.Columns[rc[1]].Index];
+                        gv.CurrentCell = hit;
+                        foreach (var m in new[] { "OnCellClick", "OnCellContentClick" })
+                            typeof(DataGridView).GetMethod(m, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(gv, new object[] { new DataGridViewCellEventArgs(hit.ColumnIndex, hit.RowIndex) });
+                    }
+                    else if (target is Button btn) btn.PerformClick();
                     else if (target is ToolStripItem tsi) tsi.PerformClick();
                     else if (target is TabPage tp) ((TabControl)tp.Parent).SelectedTab = tp;
                     else if (target is RadioButton rb) rb.Checked = true;

@@ -34,7 +34,7 @@ namespace Autodesk.Civil.DatabaseServices
 
         /// <summary>
         /// Places a view of the alignment's whole station range at the point; its elevation range covers the
-        /// alignment's profiles (rounded out to whole metres).
+        /// alignment's profiles (rounded out to whole metres); its bands are the band set's.
         /// </summary>
         public static ObjectId Create(ObjectId alignmentId, Point3d insertionPoint, string profileViewName, ObjectId bandSetId, ObjectId profileViewStyleId)
         {
@@ -50,6 +50,12 @@ namespace Autodesk.Civil.DatabaseServices
                 StationStart = alignment.StartingStation, StationEnd = alignment.EndingStation,
                 ElevationMin = System.Math.Floor(min), ElevationMax = System.Math.Ceiling(max)
             };
+            // The view carries its band set's bands.
+            if (!bandSetId.IsNull && bandSetId.GetObject(OpenMode.ForRead) is Styles.ProfileViewBandSetStyle set)
+            {
+                foreach (var band in set.Top) view.Bands.GetTopBandItems().Add(band);
+                foreach (var band in set.Bottom) view.Bands.GetBottomBandItems().Add(band);
+            }
             var ms = (BlockTableRecord)((BlockTable)db.BlockTableId.GetObject(OpenMode.ForRead))[BlockTableRecord.ModelSpace].GetObject(OpenMode.ForWrite);
             var id = ms.AppendEntity(view);
             db.TransactionManager.AddNewlyCreatedDBObject(view, true);

@@ -9,6 +9,7 @@ namespace Autodesk.Civil.DatabaseServices
         public override string Name { get; set; }
         public ObjectId SampleLineId { get; set; }
         public Point3d Location { get; set; }
+        public ObjectId StyleId { get; set; }
         public SectionViewBandSet Bands { get; } = new SectionViewBandSet();
         protected override System.Collections.Generic.IEnumerable<Point3d> ExtentPoints() { yield return Location; }
     }

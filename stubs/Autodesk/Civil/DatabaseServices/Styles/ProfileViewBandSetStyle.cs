@@ -1,5 +1,12 @@
-// Stand-in for Civil 3D's ProfileViewBandSetStyle.
+// Stand-in for Civil 3D's ProfileViewBandSetStyle: the band styles a new profile view carries above and below.
+using System.Collections.Generic;
+using Autodesk.AutoCAD.DatabaseServices;
+
 namespace Autodesk.Civil.DatabaseServices.Styles
 {
-    public class ProfileViewBandSetStyle : StyleBase { }
+    public class ProfileViewBandSetStyle : StyleBase
+    {
+        internal List<ObjectId> Top { get; } = new List<ObjectId>();
+        internal List<ObjectId> Bottom { get; } = new List<ObjectId>();
+    }
 }

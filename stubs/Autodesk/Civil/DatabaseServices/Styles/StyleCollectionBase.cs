@@ -16,8 +16,11 @@ namespace Autodesk.Civil.DatabaseServices.Styles
         protected StyleCollectionBase(Database db, string key, Func<StyleBase> factory)
         {
             _db = db; _key = "AECC_STYLES_" + key; _factory = factory;
-            if (Dict().Count == 0) Add("Standard");
+            if (Dict().Count == 0) Seed(db);
         }
+
+        /// <summary>What a new drawing holds of this kind: a "Standard" style.</summary>
+        internal virtual void Seed(Database db) => Add("Standard");
 
         private DBDictionary Dict()
         {

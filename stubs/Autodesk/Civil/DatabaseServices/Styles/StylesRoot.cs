@@ -12,7 +12,9 @@ namespace Autodesk.Civil.DatabaseServices.Styles
             AlignmentStyles = new AlignmentStyleCollection(db);
             ProfileStyles = new ProfileStyleCollection(db);
             ProfileViewStyles = new ProfileViewStyleCollection(db);
+            BandStyles = new BandStylesRoot(db);
             ProfileViewBandSetStyles = new ProfileViewBandSetStyleCollection(db);
+            SectionViewBandSetStyles = new SectionViewBandSetStyleCollection(db);
             SectionStyles = new SectionStyleCollection(db);
             SectionViewStyles = new SectionViewStyleCollection(db);
             SampleLineStyles = new SampleLineStyleCollection(db);
@@ -24,7 +26,9 @@ namespace Autodesk.Civil.DatabaseServices.Styles
         public AlignmentStyleCollection AlignmentStyles { get; }
         public ProfileStyleCollection ProfileStyles { get; }
         public ProfileViewStyleCollection ProfileViewStyles { get; }
+        internal BandStylesRoot BandStyles { get; }
         public ProfileViewBandSetStyleCollection ProfileViewBandSetStyles { get; }
+        internal SectionViewBandSetStyleCollection SectionViewBandSetStyles { get; }
         public SectionStyleCollection SectionStyles { get; }
         public SectionViewStyleCollection SectionViewStyles { get; }
         public SampleLineStyleCollection SampleLineStyles { get; }
