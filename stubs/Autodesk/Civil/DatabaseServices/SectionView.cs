@@ -6,9 +6,10 @@ namespace Autodesk.Civil.DatabaseServices
 {
     public class SectionView : Entity
     {
-        public string Name { get; set; }
+        public override string Name { get; set; }
         public ObjectId SampleLineId { get; set; }
         public Point3d Location { get; set; }
+        public ObjectId StyleId { get; set; }
         public SectionViewBandSet Bands { get; } = new SectionViewBandSet();
         protected override System.Collections.Generic.IEnumerable<Point3d> ExtentPoints() { yield return Location; }
     }
