@@ -583,12 +583,14 @@ namespace valmeTia.Tests
         [Fact]
         public void PhaseOneWritesTheTrenchBottomAsAFeatureLineUnderEachTypedPipeAndGradesTheExcavation()
         {
+            // Its own drawing, the ground's points on both sides of the origin.
+            StandIn.Host.OpenDrawing();
             var lines = new List<string> { "TINSURFACE", "PartE_Faz1" };
-            for (int x = 10980; x <= 11120; x += 20)
-                for (int y = -40; y <= 40; y += 20) lines.Add(x + "," + y + ",101");
+            for (int x = -30; x <= 130; x += 20)
+                for (int y = -30; y <= 30; y += 20) lines.Add(x + "," + y + ",101");
             lines.Add("");
             HostSession.Type(lines.ToArray());
-            var net = BuildNetwork(11000);
+            var net = BuildNetwork(0);
             using (var tr = Db.TransactionManager.StartTransaction())
             {
                 var mgr = RelationalTableManager.InitForCurrentDrawing(Db, tr);
@@ -605,6 +607,10 @@ namespace valmeTia.Tests
             {
                 Name = "Kanal", PipeType = "PARTE_KANAL", BottomWidth = 1.0, InvertToLeanConcreteTop = 0.1, LeanConcreteThickness = 0.1, WorkingClearance = 0.5
             });
+            store.ManholeTypes.Add(new _valmeTia.SubStructureModulu.Domain.ManholeExcavationTypeDefinition
+            {
+                Name = "Baca", ManholeBlockName = ManholeBlock, LeanConcreteThickness = 0.1, WorkingClearance = 0.5
+            });
             _valmeTia.SubStructureModulu.Persistence.ExcavationFormationTypeRepository.Save(Db, store);
             var palette = OpenPalette();
             try
@@ -615,7 +621,7 @@ namespace valmeTia.Tests
                 {
                     var ms = (BlockTableRecord)tr.GetObject(Db.CurrentSpaceId, OpenMode.ForRead);
                     var bottoms = ms.Cast<ObjectId>().Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<Autodesk.Civil.DatabaseServices.FeatureLine>()
-                        .Where(f => f.Layer == "PELNEVIO_KAZI_BORU_TABAN" && f.GeometricExtents.MinPoint.X >= 10999).ToList();
+                        .Where(f => f.Layer == "PELNEVIO_KAZI_BORU_TABAN").ToList();
                     Assert.Equal(2, bottoms.Count);
                     var first = bottoms.OrderBy(f => f.GeometricExtents.MinPoint.X).First().GeometricExtents;
                     // 1 m wide under the first pipe (inverts 99.0 -> 98.0), 0.2 m below the invert.
@@ -631,10 +637,11 @@ namespace valmeTia.Tests
                     var ms = (BlockTableRecord)tr.GetObject(Db.CurrentSpaceId, OpenMode.ForRead);
                     var graded = ms.Cast<ObjectId>().Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<Autodesk.Civil.DatabaseServices.TinSurface>()
                         .Single(t => t.Name == "PELNEVIO_ALTYAPI_KAZI").Vertices.Cast<Autodesk.Civil.DatabaseServices.TinSurfaceVertex>().Select(v => v.Location).ToList();
-                    // The working bottom runs 0.5 m past the pipe ends at 98.8 and 96.8 (0.2 m under the inverts 99 and 97); from there 1:1
-                    // slopes rise to the ground (101): 2.2 m before x = 10999.5, 4.2 m past x = 11100.5 and 1 + 4.2 m beside the deep end.
-                    Assert.Equal(10997.3, graded.Min(p => p.X), 3);
-                    Assert.Equal(11104.7, graded.Max(p => p.X), 3);
+                    // The pipes' working bottom runs 0.5 m past the pipe ends at 98.8 and 96.8 (0.2 m under the inverts 99 and 97), the
+                    // manholes' 1.1 m round their centres at 98.9 and 96.9 (0.1 m under the floors 99 and 97); from there 1:1 slopes rise to
+                    // the ground (101): 2.1 m before x = -1.1, 4.1 m past x = 101.1 and 1 + 4.2 m beside the deep end.
+                    Assert.Equal(-3.2, graded.Min(p => p.X), 3);
+                    Assert.Equal(105.2, graded.Max(p => p.X), 3);
                     Assert.Equal(5.2, graded.Max(p => p.Y), 1);
                     Assert.Equal(96.8, graded.Min(p => p.Z), 3);
                     Assert.Equal(101.0, graded.Max(p => p.Z), 3);

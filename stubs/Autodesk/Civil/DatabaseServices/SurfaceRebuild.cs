@@ -58,7 +58,7 @@ namespace Autodesk.Civil.DatabaseServices
 
         private static string Key(TinModel m, int t)
         {
-            var keys = new List<long>();
+            var keys = new List<(long, long)>();
             foreach (int v in m.Triangles[t]) keys.Add(TinModel.XyKey(m.Points[v].X, m.Points[v].Y));
             keys.Sort();
             return string.Join(",", keys);

@@ -27,10 +27,10 @@ namespace Autodesk.Civil.DatabaseServices
         internal static TinModel Triangulate(IList<Point3d> input)
         {
             var m = new TinModel();
-            var index = new Dictionary<long, int>();
+            var index = new Dictionary<(long, long), int>();
             foreach (var p in input)
             {
-                long key = XyKey(p.X, p.Y);
+                var key = XyKey(p.X, p.Y);
                 int i;
                 if (index.TryGetValue(key, out i)) m.Points[i] = p;
                 else { index[key] = m.Points.Count; m.Points.Add(p); }
@@ -95,7 +95,7 @@ namespace Autodesk.Civil.DatabaseServices
         }
 
         internal static long EdgeKey(int a, int b) => a < b ? ((long)a << 32) | (uint)b : ((long)b << 32) | (uint)a;
-        internal static long XyKey(double x, double y) => (long)Math.Round(x * 1e6) * 1000003L ^ (long)Math.Round(y * 1e6);
+        internal static (long, long) XyKey(double x, double y) => ((long)Math.Round(x * 1e6), (long)Math.Round(y * 1e6));
 
         /// <summary>Whether triangle t is kept (visible, or hidden when hidden ones are asked for).</summary>
         internal bool Keeps(int t, bool includeHidden) => States[t] == Visible || (includeHidden && States[t] == Hidden);
@@ -248,11 +248,11 @@ namespace Autodesk.Civil.DatabaseServices
         {
             var chains = new List<List<Point3d>>();
             var used = new bool[segs.Count];
-            var byEnd = new Dictionary<long, List<int>>();
+            var byEnd = new Dictionary<(long, long), List<int>>();
             for (int i = 0; i < segs.Count; i++)
                 foreach (var p in segs[i])
                 {
-                    long k = XyKey(p.X, p.Y);
+                    var k = XyKey(p.X, p.Y);
                     if (!byEnd.ContainsKey(k)) byEnd[k] = new List<int>();
                     byEnd[k].Add(i);
                 }
