@@ -74,8 +74,8 @@ namespace _valmeTia
             }
             else if (isNegative1 | isNegative2)
             {
-                string result = SubtractDecimalNumbers(intSum, fracSum);
-                return $"-{result}";
+                string result = Add(isNegative1 ? "-" + n1 : n1, isNegative2 ? "-" + n2 : n2);
+                return result;
             }
             return $"{intSum}.{fracSum}";
         }
@@ -193,7 +193,7 @@ namespace _valmeTia
             bool isNegative = false;
 
             // Ensure n1 is greater than n2
-            if (string.Compare(n1, n2) < 0)
+            if (IsSmaller(n1, n2))
             {
                 isNegative = true;
                 string temp = n1;
@@ -327,10 +327,14 @@ namespace _valmeTia
                     temp = fracPart1;
                     fracPart1 = fracPart2;
                     fracPart2 = temp;
+                    temp = intPart1;
+                    intPart1 = intPart2;
+                    intPart2 = temp;
                 }
 
                 string fracDifference = SubtractFractions(fracPart1, fracPart2, out bool borrow);
                 string intDifference = SubtractIntegers(intPart1, intPart2, borrow);
+                if (intDifference == "") intDifference = "0";
 
                 fracDifference = fracDifference.TrimEnd('0');
                 if (fracDifference == "") fracDifference = "0";
@@ -512,6 +516,7 @@ namespace _valmeTia
             // Perform division with high precision
             BigInteger num1 = BigInteger.Parse(n1);
             BigInteger num2 = BigInteger.Parse(n2);
+            precision = Math.Max(precision, -decimalShift);
 
             // Adding precision zeros before dividing is what produces the fractional digits. With
             // precision 0 the result is the truncated integer quotient.
@@ -832,6 +837,7 @@ namespace _valmeTia
             // Perform division with high precision
             BigInteger num1 = BigInteger.Parse(n1);
             BigInteger num2 = BigInteger.Parse(n2);
+            precision = Math.Max(precision, -decimalShift);
 
             num1 *= BigInteger.Pow(10, precision);
 
