@@ -209,7 +209,14 @@ namespace _valmeTia
             // Regeneration is suppressed while cells are filled so the table is not rebuilt after
             // every single cell write.
             table.SuppressRegenerateTable(true);
-            action();
+            try
+            {
+                action();
+            }
+            finally
+            {
+                table.SuppressRegenerateTable(false);
+            }
         }
 
         /// <summary>
