@@ -793,6 +793,7 @@ public sealed partial class RingIciKesitGelismis
             // the resize handler places it 139 pixels from the right edge.
             disableSelected.Anchor =
                 AnchorStyles.Top | AnchorStyles.Right;
+            disableSelected.BringToFront();
 
             gridHead.Resize += delegate
             {
