@@ -59,6 +59,12 @@ namespace valmeTia.Tests
             output = HostSession.Type("E1_RINGICIANALIZ", s.alignment, "124+1000");
             Assert.Contains("Hatali KM", output);
             Assert.DoesNotContain("Ring ic yaricapi", output);
+
+            // A negative alignment start shown as the prompt's default and typed back keeps the chainage.
+            string a = Regex.Match(HostSession.Type("ALIGNMENT", "RING-NEG", "-200", "9000,500", "9100,500", ""), @"Alignment handle=(\w+)").Groups[1].Value;
+            HostSession.Type("PROFILE", a, "PT", "-200,100", "-100,100", "");
+            string shown = Regex.Match(HostSession.Type("E1_RINGICIANALIZ", a, "*cancel*"), "Proje baslangic KM <([^>]+)>").Groups[1].Value;
+            Assert.Contains("KM gosterim farki: 0.000 m", HostSession.Type("E1_RINGICIANALIZ", a, shown, "*cancel*"));
         }
 
         [Fact]

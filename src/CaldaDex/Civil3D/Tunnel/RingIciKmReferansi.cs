@@ -139,8 +139,12 @@ namespace CaldaDex.Civil3D.Tunnel
             // Rounding happens before the value is split, so 124999.9996 becomes 125000.000 and
             // prints as "125+000.000", not "124+1000.000".
             double yuvarlanmis = Math.Round(km, 3, MidpointRounding.AwayFromZero);
-            long kilometre = (long)Math.Floor(yuvarlanmis / 1000.0);
-            double metre = yuvarlanmis - (kilometre * 1000.0);
+            // Negative chainages within the first kilometre print as a plain number, because "-0"
+            // carries no sign when parsed back.
+            if (yuvarlanmis < 0.0 && yuvarlanmis > -1000.0)
+                return yuvarlanmis.ToString("0.000", CultureInfo.InvariantCulture);
+            long kilometre = (long)Math.Truncate(yuvarlanmis / 1000.0);
+            double metre = Math.Abs(yuvarlanmis - (kilometre * 1000.0));
             return kilometre.ToString(CultureInfo.InvariantCulture) + "+" +
                 metre.ToString("000.000", CultureInfo.InvariantCulture);
         }
