@@ -68,7 +68,7 @@ namespace _valmeTia
             doc.CommandEnded += OnExportEnd;
 
             doc.SendStringToExecute(
-                $"._AECCLANDXMLOUTNODIALOG 1.2 {_tempXml}\n",
+                $"._AECCLANDXMLOUTNODIALOG 1.2 \"{_tempXml}\"\n",
                 true, false, false);
         }
 
@@ -101,7 +101,7 @@ namespace _valmeTia
             doc.CommandEnded += OnImportEnd;
 
             doc.SendStringToExecute(
-                $"._AeccLandXmlInNoDialog {_cleanXml}\n",
+                $"._AeccLandXmlInNoDialog \"{_cleanXml}\"\n",
                 true, false, false);
         }
 
@@ -147,7 +147,16 @@ namespace _valmeTia
                 {
                     // 🔥 REBUILD YOK → direkt temiz sonuç
 
-                    newSurf.Name = oldSurf.Name + "_CLEAN";
+                    string baseName = oldSurf.Name + "_CLEAN";
+                    string name = baseName;
+                    var usedNames = after.Where(s => s != newId)
+                        .Select(s => tr.GetObject(s, OpenMode.ForRead) as Autodesk.Civil.DatabaseServices.Surface)
+                        .Where(s => s != null).Select(s => s.Name).ToHashSet();
+                    int n = 1;
+                    while (usedNames.Contains(name))
+                        name = baseName + "_" + n++;
+
+                    newSurf.Name = name;
 
                     ed.WriteMessage($"\n[PELNEVIO] Yeni surface oluşturuldu: {newSurf.Name}");
                 }
