@@ -91,7 +91,7 @@ namespace _valmeTia
                                 // The as cast yields null for a non-CogoPoint id. The following
                                 // member access then throws NullReferenceException, which ends the
                                 // whole loop through the catch below.
-                                var cogPointPerObj = str.GetObject(ListOfListOfCogoID[i][j], OpenMode.ForRead) as CogoPoint;
+                                var cogPointPerObj = str.GetObject(ListOfListOfCogoID[i][j], OpenMode.ForWrite) as CogoPoint;
 
 
                                 Point3d cogoTop = cogPointPerObj.Location;
@@ -228,13 +228,14 @@ namespace _valmeTia
 
                     catch (NullReferenceException)
                     {
+                        throw;
                     }
                     catch (Autodesk.AutoCAD.Runtime.Exception)
                     {
+                        throw;
                     }
 
-                    // Commit runs even after a caught exception, so descriptions already written
-                    // for earlier points are kept.
+                    // Commit runs only when every point was measured without an exception.
                     str.Commit();
 
 
@@ -455,8 +456,9 @@ namespace _valmeTia
                 Dock = System.Windows.Forms.DockStyle.Bottom
             };
 
-            // The button gets its click handler here, but only the caller can place it on a form.
+            // The button gets its click handler here and is placed on the picture box.
             this.zoomExtentsButton.Click += new EventHandler(ZoomExtentsButton_Click);
+            this.pictureBox.Controls.Add(this.zoomExtentsButton);
 
             // Drawing happens once at construction. Lines drawn through CreateGraphics are lost
             // when the control repaints.
