@@ -28,9 +28,7 @@ namespace _valmeTia
             ed.WriteMessage("\n[CLEAN SURFACE] Başladı...");
 
             // 1. EXPORT
-            doc.SendStringToExecute(
-                $"._AECCLANDXMLOUTNODIALOG 1.2 {tempXml}\n",
-                true, false, false);
+            ed.Command("._AECCLANDXMLOUTNODIALOG", "1.2", tempXml);
 
             // kısa bekleme (AutoCAD işlesin)
             Thread.Sleep(500);
@@ -39,21 +37,14 @@ namespace _valmeTia
             string cleanXml = LandXmlCleaner.CreateCleanTempXml(tempXml, true);
 
             // 3. IMPORT
-            doc.SendStringToExecute(
-                $"._AeccLandXmlInNoDialog {cleanXml}\n",
-                true, false, false);
+            ed.Command("._AeccLandXmlInNoDialog", cleanXml);
 
             ed.WriteMessage("\n[CLEAN SURFACE] Import tetiklendi");
-
-            // 🔥 NOT: Civil import async çalışır
-            // Buradan sonra transaction açmayacağız
-            // Bu işlem complex olduğu için sadece "start" yapıyoruz
 
             // dosyaları temizle
             try
             {
-                // These files are deleted right after the import is queued, while the queued
-                // commands may still need them.
+                // These files are deleted after the export and import commands have run.
                 if (File.Exists(tempXml)) File.Delete(tempXml);
                 if (File.Exists(cleanXml)) File.Delete(cleanXml);
             }
