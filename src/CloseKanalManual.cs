@@ -133,7 +133,10 @@ namespace _valmeTia
                 var res = ed.Drag(jig);
 
                 if (res.Status != PromptStatus.OK)
-                    break;
+                {
+                    ErasePreview(db, previewId);
+                    return;
+                }
 
                 var target = jig.CurrentVertex;
 

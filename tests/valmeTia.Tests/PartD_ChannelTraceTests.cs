@@ -22,6 +22,10 @@ namespace valmeTia.Tests
             string made = HostSession.Type("TINSURFACE", "Kanal", "2000,0,10", "2010,0,10", "2010,10,11", "2000,10,11", "2003,6,9", "2002,8,10", "2008,2,10", "");
             string tin = Regex.Match(made, @"TinSurface handle=(\w+)").Groups[1].Value;
 
+            // Escape during a drag abandons the trace: no polygon, no point deleted.
+            string cancelled = HostSession.Type("TIN_KANAL_KAPAT", tin, "2000.1,0.1", "2010,0.2", "", "2010,9.8", "", "*cancel*");
+            Assert.DoesNotContain("Polygon oluşturuldu", cancelled);
+
             string run = HostSession.Type("TIN_KANAL_KAPAT", tin, "2000.1,0.1", "2010,0.2", "", "2010,9.8", "Kapat");
 
             Assert.Contains("Polygon oluşturuldu ve yüzeye uygulandı.", run);
