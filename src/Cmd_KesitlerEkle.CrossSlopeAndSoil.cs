@@ -187,6 +187,7 @@ namespace _valmeTia
             }
             catch (System.Exception ex)
             {
+                createdSampleLineGroupId = ObjectId.Null;
                 ed.WriteMessage("\nHata: " + ex.Message);
             }
 
@@ -256,8 +257,8 @@ namespace _valmeTia
                         double widthRight = widthValue / 2;
 
                         DateTime now = DateTime.Now;
-                        // The full time of day is kept, e.g. "NewGroup-18:52:12.345".
-                        string timeOnlyFormatted = now.ToString("HH:mm:ss.fff"); // "18:52:12.345"
+                        // The full time of day is kept, e.g. "NewGroup-18-52-12.345".
+                        string timeOnlyFormatted = now.ToString("HH-mm-ss.fff"); // "18-52-12.345"
 
                         createdSampleLineGroupId = SampleLineGroup.Create("NewGroup-" + timeOnlyFormatted, alignment.ObjectId);
 
@@ -338,6 +339,7 @@ namespace _valmeTia
             }
             catch (System.Exception ex)
             {
+                createdSampleLineGroupId = ObjectId.Null;
                 ed.WriteMessage("\nHata: " + ex.Message);
             }
 
