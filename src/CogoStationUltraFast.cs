@@ -29,6 +29,8 @@ namespace _valmeTia
         /// </summary>
         static HashSet<Handle> _tracked = new HashSet<Handle>();
         static string _alignName = "";
+        static HashSet<ObjectId> _pending = new HashSet<ObjectId>();
+        static bool _updating = false;
 
         public static void Start(ObjectId alignmentId, List<ObjectId> cogoIds)
         {
@@ -75,9 +77,34 @@ namespace _valmeTia
             CogoPoint cogo = e.DBObject as CogoPoint;
             if (cogo == null) return;
 
+            if (_updating) return;
             if (!_tracked.Contains(cogo.Handle)) return;
 
-            UpdateSingle(cogo.ObjectId);
+            _pending.Add(cogo.ObjectId);
+            Autodesk.AutoCAD.ApplicationServices.Application.Idle -= OnIdle;
+            Autodesk.AutoCAD.ApplicationServices.Application.Idle += OnIdle;
+        }
+
+        static void OnIdle(object sender, EventArgs e)
+        {
+            Autodesk.AutoCAD.ApplicationServices.Application.Idle -= OnIdle;
+            Document doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+            List<ObjectId> ids = new List<ObjectId>(_pending);
+            _pending.Clear();
+            if (doc == null) return;
+            _updating = true;
+            try
+            {
+                using (doc.LockDocument())
+                {
+                    foreach (ObjectId id in ids)
+                        UpdateSingle(id);
+                }
+            }
+            finally
+            {
+                _updating = false;
+            }
         }
         /// <summary>
         /// Recomputes one point from its plan X and Y; elevation is ignored.
