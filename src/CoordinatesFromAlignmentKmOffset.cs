@@ -36,7 +36,7 @@ namespace _valmeTia
                 {
                     if (KmListesi.Count > 0)
                     {
-                        Alignment align = str.GetObject(alignment.ObjectId, OpenMode.ForWrite) as Alignment;
+                        Alignment align = str.GetObject(alignment.ObjectId, OpenMode.ForRead) as Alignment;
                         double northing = 0; double easting = 0;
                         try
                         {
@@ -71,7 +71,7 @@ namespace _valmeTia
                 {
                     if (KmListesi.Count > 0)
                     {
-                        Alignment align = str.GetObject(alignmentID, OpenMode.ForWrite) as Alignment;
+                        Alignment align = str.GetObject(alignmentID, OpenMode.ForRead) as Alignment;
                         double northing = 0; double easting = 0;
                         try
                         {
@@ -120,7 +120,7 @@ namespace _valmeTia
                         }
                         if (alignmentId != ObjectId.Null)
                         {
-                            Alignment align = str.GetObject(alignmentId, OpenMode.ForWrite) as Alignment;
+                            Alignment align = str.GetObject(alignmentId, OpenMode.ForRead) as Alignment;
                             double northing = 0; double easting = 0;
                             pt3dColl.Clear();
                             try
@@ -161,7 +161,7 @@ namespace _valmeTia
                 {
                     if (KmListesi.Count > 0)
                     {
-                        Alignment align = str.GetObject(alignmentID, OpenMode.ForWrite) as Alignment;
+                        Alignment align = str.GetObject(alignmentID, OpenMode.ForRead) as Alignment;
                         double northing = 0; double easting = 0;
                         try
                         {
