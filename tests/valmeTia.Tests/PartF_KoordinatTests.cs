@@ -164,6 +164,20 @@ namespace valmeTia.Tests
             HostSession.Type("close");
         }
 
+        [Fact]
+        public void TransformationEditorTakesARecommendedCubicPolynomialAsItsMethod()
+        {
+            Application.ShowModelessDialog(new DonusumEditoruForm());
+            var cubic = new List<double[]>();
+            for (int e = 0; e < 400; e += 100)
+                for (int n = 0; n < 400; n += 100) cubic.Add(new[] { e, n, 1000 + e + 1e-6 * e * e * n, 2000 + n + 1e-6 * n * n * e });
+            Pairs(cubic.ToArray());
+            string shown = HostSession.Type("click Otomatik Öner", "controls");
+            Assert.Contains("ÖNERİLEN: 3. Derece Polinom", shown);
+            Assert.Contains("ComboBox#0 : ComboBox \"3. Derece Polinom\"", shown);
+            HostSession.Type("close");
+        }
+
         private static ControlPointPair Pair(double e, double n, double te, double tn) => new ControlPointPair { Name = e + "/" + n, Source = new CoordinatePoint(e, n), Target = new CoordinatePoint(te, tn) };
 
         [Fact]

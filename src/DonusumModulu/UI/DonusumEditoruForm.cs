@@ -399,7 +399,7 @@ namespace _valmeTia.DonusumModulu.UI {
   /// If no item is selected (index -1), Similarity2D is used.
   /// </summary>
   TransformMethod SelectedMethod(){switch(cmbMethod.SelectedIndex){case 0:return TransformMethod.Similarity2D;case 1:return TransformMethod.Affine2D;case 2:return TransformMethod.TinPiecewiseAffine;case 3:return TransformMethod.ThinPlateSpline;case 4:return TransformMethod.Polynomial2;case 5:return TransformMethod.Polynomial3;default:return TransformMethod.Similarity2D;}}
-  void SetMethod(TransformMethod m){if(m==TransformMethod.Similarity2D)cmbMethod.SelectedIndex=0;else if(m==TransformMethod.Affine2D)cmbMethod.SelectedIndex=1;else if(m==TransformMethod.TinPiecewiseAffine)cmbMethod.SelectedIndex=2;else if(m==TransformMethod.Polynomial2)cmbMethod.SelectedIndex=4;}
+  void SetMethod(TransformMethod m){if(m==TransformMethod.Similarity2D)cmbMethod.SelectedIndex=0;else if(m==TransformMethod.Affine2D)cmbMethod.SelectedIndex=1;else if(m==TransformMethod.TinPiecewiseAffine)cmbMethod.SelectedIndex=2;else if(m==TransformMethod.ThinPlateSpline)cmbMethod.SelectedIndex=3;else if(m==TransformMethod.Polynomial2)cmbMethod.SelectedIndex=4;else if(m==TransformMethod.Polynomial3)cmbMethod.SelectedIndex=5;}
   /// <summary>
   /// The invariant culture is tried first, then the current one. NumberStyles.Float has no
   /// thousands separator, so "1234,5" fails the invariant parse and, under a comma-decimal culture,
