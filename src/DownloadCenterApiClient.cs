@@ -120,15 +120,15 @@ namespace _valmeTia
                     continue;
                 }
                 // Each TryReadCount call assigns its out value even when the prefix does not
-                // match, so the order of this chain decides which counters a line touches. A line
+                // match, so it reads into a local and only the matching counter is set. A line
                 // that matches a prefix but has no parsable number is still consumed here and
                 // never reaches the item check.
-                if (TryReadCount(line, "catalogCount=", out catalogCount) ||
-                    TryReadCount(line, "eligibleCount=", out eligibleCount) ||
-                    TryReadCount(line, "availableCount=", out availableCount) ||
-                    TryReadCount(line, "lockedGiftCount=", out lockedGiftCount) ||
-                    TryReadCount(line, "missingFileCount=", out missingFileCount))
-                    continue;
+                int countValue;
+                if (TryReadCount(line, "catalogCount=", out countValue)) { catalogCount = countValue; continue; }
+                if (TryReadCount(line, "eligibleCount=", out countValue)) { eligibleCount = countValue; continue; }
+                if (TryReadCount(line, "availableCount=", out countValue)) { availableCount = countValue; continue; }
+                if (TryReadCount(line, "lockedGiftCount=", out countValue)) { lockedGiftCount = countValue; continue; }
+                if (TryReadCount(line, "missingFileCount=", out countValue)) { missingFileCount = countValue; continue; }
                 if (!line.StartsWith("item=", StringComparison.OrdinalIgnoreCase)) continue;
 
                 string payload = line.Substring("item=".Length);
