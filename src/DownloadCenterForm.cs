@@ -354,7 +354,7 @@ namespace _valmeTia
                 UpdateBulkInstallButtons();
             };
             // Header double-clicks have RowIndex -1 and are ignored.
-            _grid.CellDoubleClick += async (sender, e) => { if (e.RowIndex >= 0) await DownloadSelectedAsync(); };
+            _grid.CellDoubleClick += async (sender, e) => { if (e.RowIndex >= 0 && !_isBusy && !_bulkUpdating) await DownloadSelectedAsync(); };
             _grid.CellFormatting += (sender, e) =>
             {
                 // Formatting can run for rows while DataSource is being swapped. Out-of-range rows
