@@ -797,6 +797,7 @@ namespace _valmeTia
         {
             var split = new SplitContainer();
             split.Dock = DockStyle.Fill;
+            split.Size = ClientSize;
             split.SplitterDistance = 760;
             // Panel2 keeps its width on resize; the extra width goes to the input table.
             split.FixedPanel = FixedPanel.Panel2;
