@@ -138,6 +138,8 @@ namespace _valmeTia
 
         private static void AnoPerdeKotlariniHesapla(DuvarTasarimSonucu sonuc)
         {
+            foreach (DuvarTasarimOrnegi o in sonuc.Ornekler) o.PerdeUstKotu = o.GerekliPerdeUstKotu;
+            UstProfilMaksimumEgitimZarfi(sonuc.Ornekler, sonuc.Kriterler.MaxPerdeEgitimYuzde / 100.0);
             foreach (DuvarAno ano in sonuc.Anolar)
             {
                 var aralik=OrnekleriAraliktaAl(sonuc.Ornekler,ano.BaslangicKm,ano.BitisKm);

@@ -20,7 +20,8 @@ namespace valmeTia.Tests
         {
             // Terrain at 100, project surface at 101; a 40 m route; a type section: stem, footing, heel, blinding.
             HostSession.Type("TINSURFACE", "W-EG", "-100,-200,100", "200,-200,100", "200,100,100", "-100,100,100", "",
-                "TINSURFACE", "W-REF", "-100,-200,101", "200,-200,101", "200,100,101", "-100,100,101", "");
+                "TINSURFACE", "W-REF", "-100,-200,101", "200,-200,101", "200,100,101", "-100,100,101", "",
+                "TINSURFACE", "W-SL", "-100,-200,105", "200,-200,90", "200,100,90", "-100,100,105", "");
             string route = Handle(HostSession.Type("PLINE", "0,-50", "40,-50", ""), "Polyline");
             string perde = Handle(HostSession.Type("PLINE", "-0.2,0", "0.2,0", "0.2,3", "-0.2,3", "C"), "Polyline");
             string temel = Handle(HostSession.Type("PLINE", "-1,-0.6", "1.5,-0.6", "1.5,0", "-1,0", "C"), "Polyline");
@@ -36,7 +37,9 @@ namespace valmeTia.Tests
                 "select ComboBox#0 " + Index("W-EG"), "select ComboBox#1 " + Index("W-REF"),
                 "click OTOMATİK DUVAR TASARIMINI HESAPLA", "rows DataGridView#1",
                 "click KAZI GRADING / YÜZEY / KÜBAJ OLUŞTUR", "click KÜBAJ TABLOSU ÇİZ", "100,100",
-                "check Solid oluştur", "check 3D Polyline oluştur", "click 3D DUVAR OLUŞTUR", "click DUVAR PROFİLİNİ ÇİZ", "0,200", "controls", "close", "close");
+                "check Solid oluştur", "check 3D Polyline oluştur", "click 3D DUVAR OLUŞTUR", "click DUVAR PROFİLİNİ ÇİZ", "0,200", "controls",
+                "select ComboBox#0 " + Index("W-SL"), "select ComboBox#1 " + Index("W-SL"), "click OTOMATİK DUVAR TASARIMINI HESAPLA",
+                "click DUVAR PROFİLİNİ ÇİZ", "0,300", "rows DataGridView#1", "close", "close");
             // Four 10 m panels of TIP-A: top 0.30 above the higher surface (101.3), foundation 0.50 under the lower (99.5).
             Assert.Equal(4, output.Split('\n').Count(l => l.Contains("| TIP-A | 1.8 | 1.8 | 101.3 | 99.5 |")));
             // The pit: blinding 3.0 m wide plus 0.5 m margin each side at 98.8, 1:1 slopes to the terrain at 100:
@@ -51,6 +54,8 @@ namespace valmeTia.Tests
             var table = ms.Cast<ObjectId>().Select(id => id.GetObject(OpenMode.ForRead)).OfType<Table>().Last();
             Assert.Equal("255.840", table.Cells[table.Rows.Count - 1, 3].TextString);
             Assert.Contains(ms.Cast<ObjectId>().Select(id => id.GetObject(OpenMode.ForRead)).OfType<Polyline>(), p => p.Layer == "DUVAR_PROFIL_PERDE");
+            // On a surface falling 0.05 per metre, the recompute before the profile keeps panel 2 at its own top (99.8), not panel 1's.
+            Assert.Contains("| 2 | 10 | 20 | TIP-A | 2.3 | 2.3 | 99.8 | 97.5 |", output);
         }
 
         private static int Index(string surfaceName)
