@@ -34,9 +34,9 @@ namespace _valmeTia
         /// </summary>
         public (double X, double Y, double Z) Equation3DSolver(double A, double B, double C, double D, double E, double F, double G, double H, double K, double L, double M, double N)
         {
-            double X = ((D * M - N * C) * (B * G - F * C) - (B * M - L * C) * (D * G - H * C)) / ((A * G - E * C) * (B * M - C * L) - (B * G - F * C) * (M * A - K * C));
-            double Y = ((C * E - A * G) * (D * K - N * A) - (C * K - M * A) * (D * E - A * H)) / ((B * E - A * F) * (C * K - M * A) - (C * E - A * G) * (B * K - L * A));
-            double Z = ((B * E - A * F) * (D * K - N * A) - (B * K - L * A) * (D * E - A * H)) / ((B * K - L * A) * (C * E - A * G) - (B * E - A * F) * (C * K - M * A));
+            double X = ((B * M - L * C) * (D * G - H * C) - (D * M - N * C) * (B * G - F * C)) / ((A * G - E * C) * (B * M - C * L) - (B * G - F * C) * (M * A - K * C));
+            double Y = ((C * K - M * A) * (D * E - A * H) - (C * E - A * G) * (D * K - N * A)) / ((B * E - A * F) * (C * K - M * A) - (C * E - A * G) * (B * K - L * A));
+            double Z = ((B * E - A * F) * (D * K - N * A) - (B * K - L * A) * (D * E - A * H)) / ((B * E - A * F) * (C * K - M * A) - (B * K - L * A) * (C * E - A * G));
             return (X, Y, Z);
         }
     }
