@@ -43,12 +43,14 @@ namespace _valmeTia
             {
                 string wasteBoxFolder = GetWasteBoxFolder();
                 _exportPath = Path.Combine(wasteBoxFolder, "All.xml");
+                if (File.Exists(_exportPath))
+                    File.Delete(_exportPath);
 
                 // 1. Event Bağlama (Başlat)
                 doc.CommandEnded += OnCommandEnded;
 
                 // 2. Komutu gönder
-                string command = "._AECCLANDXMLOUTNODIALOG 1.2 " + _exportPath + "\n";
+                string command = "._AECCLANDXMLOUTNODIALOG 1.2 \"" + _exportPath + "\"\n";
                 // SendStringToExecute queues the command and returns at once, so the export file
                 // does not exist yet here; all follow-up work waits for the CommandEnded handler
                 // attached just above.
@@ -87,6 +89,12 @@ namespace _valmeTia
             // Detached before any further work so one export leads to one erase and one import,
             // even though this handler queues another command below.
             doc.CommandEnded -= OnCommandEnded;
+
+            if (!File.Exists(_exportPath))
+            {
+                ed.WriteMessage("\n[ERROR] Export: file not created.");
+                return;
+            }
 
             using (doc.LockDocument())
             {
@@ -144,7 +152,7 @@ namespace _valmeTia
                     // listening when that command ends.
                     doc.CommandEnded += OnCommandEnded2;
 
-                    string cleanCmd = "._AeccLandXmlInNoDialog " + importReadyPath + "\n";
+                    string cleanCmd = "._AeccLandXmlInNoDialog \"" + importReadyPath + "\"\n";
                     doc.SendStringToExecute(cleanCmd, true, false, false);
 
                     tr.Commit();
@@ -188,7 +196,7 @@ namespace _valmeTia
                         }
                         if (targetSurfaceId == ObjectId.Null) return;
 
-                        TinSurface targetSurface = tr.GetObject(targetSurfaceId, OpenMode.ForWrite) as TinSurface;
+                        TinSurface targetSurface = tr.GetObject(targetSurfaceId, OpenMode.ForRead) as TinSurface;
                         if (targetSurface == null) return;
 
                         targetSurface.UpgradeOpen();
@@ -212,8 +220,9 @@ namespace _valmeTia
                         targetSurface.Rebuild();
                         tr.Commit();
                     }
-                    catch
+                    catch (System.Exception ex)
                     {
+                        ed.WriteMessage("\n[ERROR] Clean: " + ex.Message);
                     }
                 }
             }

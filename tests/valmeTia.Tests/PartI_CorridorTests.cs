@@ -250,6 +250,13 @@ namespace valmeTia.Tests
             var again = CivilApplication.ActiveDocument.GetSurfaceIds().Cast<ObjectId>().Select(id => (TinSurface)id.GetObject(OpenMode.ForRead)).Single(t => t.Name == "Gidis");
             Assert.Equal(4, again.GetTriangles(false).Count);
             Assert.Equal(20.0, again.FindElevationAtXY(50, 50), 6);
+
+            // A settings folder with a space (a two-word user name): the quoted paths stay whole.
+            string config = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(NewDir(), "user name"));
+            try { HostSession.Type("ExportXmlFinal", again.Handle.ToString()); }
+            finally { Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config); }
+            Assert.Equal(4, CivilApplication.ActiveDocument.GetSurfaceIds().Cast<ObjectId>().Select(id => (TinSurface)id.GetObject(OpenMode.ForRead)).Single(t => t.Name == "Gidis").GetTriangles(false).Count);
         }
     }
 }
