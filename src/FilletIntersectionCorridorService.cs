@@ -78,9 +78,9 @@ namespace _valmeTia
 
                 foreach (ObjectId corridorId in _civilDocument.CorridorCollection)
                 {
-                    // Every corridor is opened for write, including corridors that are then
-                    // skipped because their role does not match.
-                    Corridor corridor = tr.GetObject(corridorId, OpenMode.ForWrite, false) as Corridor;
+                    // Every corridor is opened for read. Only corridors whose role matches are
+                    // then upgraded to write.
+                    Corridor corridor = tr.GetObject(corridorId, OpenMode.ForRead, false) as Corridor;
                     if (corridor == null) continue;
 
                     Dictionary<string, string> corridorData = ReadXData(corridor, GeneratedCorridorRegAppName);
@@ -91,6 +91,7 @@ namespace _valmeTia
                         continue;
                     }
 
+                    corridor.UpgradeOpen();
                     result.CorridorCount++;
                     bool changed = false;
 
@@ -1355,7 +1356,8 @@ namespace _valmeTia
             string candidate;
             do
             {
-                candidate = Truncate(requestedName + "_" + index.ToString(), 120);
+                string suffix = "_" + index.ToString();
+                candidate = Truncate(requestedName, 120 - suffix.Length) + suffix;
                 index++;
             }
             while (existingNames.Contains(candidate));
