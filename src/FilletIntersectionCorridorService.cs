@@ -377,8 +377,8 @@ namespace _valmeTia
 
             ObjectId roadAId = GetObjectIdFromHandle(startRoadHandle);
             ObjectId roadBId = GetObjectIdFromHandle(endRoadHandle);
-            Autodesk.Civil.DatabaseServices.Alignment roadA = roadAId.IsNull ? null : tr.GetObject(roadAId, OpenMode.ForRead, false) as Autodesk.Civil.DatabaseServices.Alignment;
-            Autodesk.Civil.DatabaseServices.Alignment roadB = roadBId.IsNull ? null : tr.GetObject(roadBId, OpenMode.ForRead, false) as Autodesk.Civil.DatabaseServices.Alignment;
+            Autodesk.Civil.DatabaseServices.Alignment roadA = roadAId.IsNull || roadAId.IsErased ? null : tr.GetObject(roadAId, OpenMode.ForRead, false) as Autodesk.Civil.DatabaseServices.Alignment;
+            Autodesk.Civil.DatabaseServices.Alignment roadB = roadBId.IsNull || roadBId.IsErased ? null : tr.GetObject(roadBId, OpenMode.ForRead, false) as Autodesk.Civil.DatabaseServices.Alignment;
 
             // Both ends must resolve to existing alignments, and they must be two different roads.
             // A fillet tied to the same road at both ends is rejected.

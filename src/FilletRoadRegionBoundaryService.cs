@@ -236,7 +236,7 @@ namespace _valmeTia
                 // ObjectId.Null and is reported below.
                 ObjectId startRoadId = GetObjectIdFromHandle(startRoadHandle);
                 ObjectId endRoadId = GetObjectIdFromHandle(endRoadHandle);
-                if (startRoadId.IsNull || endRoadId.IsNull || !startRoadId.IsValid || !endRoadId.IsValid)
+                if (startRoadId.IsNull || endRoadId.IsNull || !startRoadId.IsValid || !endRoadId.IsValid || startRoadId.IsErased || endRoadId.IsErased)
                 {
                     result.MissingRoadConnectionCount++;
                     result.AddMessage(filletAlignment.Name + ": Bağlanan yol güzergahı Handle bilgisi geçersiz.");

@@ -1666,8 +1666,8 @@ namespace _valmeTia
 
                 ObjectId roadIdA = GetRuleObjectIdFromHandle(roadHandleA);
                 ObjectId roadIdB = GetRuleObjectIdFromHandle(roadHandleB);
-                Alignment roadAlignmentA = roadIdA.IsNull ? null : tr.GetObject(roadIdA, OpenMode.ForRead, false) as Alignment;
-                Alignment roadAlignmentB = roadIdB.IsNull ? null : tr.GetObject(roadIdB, OpenMode.ForRead, false) as Alignment;
+                Alignment roadAlignmentA = roadIdA.IsNull || roadIdA.IsErased ? null : tr.GetObject(roadIdA, OpenMode.ForRead, false) as Alignment;
+                Alignment roadAlignmentB = roadIdB.IsNull || roadIdB.IsErased ? null : tr.GetObject(roadIdB, OpenMode.ForRead, false) as Alignment;
 
                 // Both roads must resolve and be different alignments; a fillet joining a road to
                 // itself is skipped.

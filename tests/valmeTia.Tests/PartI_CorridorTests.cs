@@ -194,6 +194,10 @@ namespace valmeTia.Tests
             // Its offset target: the two roads' centrelines.
             var target = filletBaseline.BaselineRegions[0].GetTargets().Single(t => t.TargetType == SubassemblyLogicalNameType.OffsetTarget);
             Assert.Equal(new[] { Id(a), Id(b) }.OrderBy(x => x.Handle.Value), target.TargetIds.Cast<ObjectId>().OrderBy(x => x.Handle.Value));
+
+            // Road B erased since: the region split reports its fillets instead of failing.
+            Id(b).GetObject(OpenMode.ForWrite).Erase();
+            Assert.Contains("Bağlanan yol güzergahı Handle bilgisi geçersiz.", HostSession.Behind(new _valmeTia.KoridorMenu(), "click btnYolBolge", "OK", "close"));
         }
 
         [Fact]
