@@ -624,7 +624,7 @@ namespace _valmeTia
             if (tr == null || roadAlignment == null || seedId.IsNull || !seedId.IsValid)
                 return false;
 
-            Curve seedCurve = tr.GetObject(seedId, OpenMode.ForRead, false) as Curve;
+            Curve seedCurve = tr.GetObject(seedId, OpenMode.ForRead, true) as Curve;
             if (seedCurve == null || seedCurve.IsErased)
                 return false;
 
@@ -1883,7 +1883,7 @@ namespace _valmeTia
                 return false;
             }
 
-            Curve curve = tr.GetObject(objectId, OpenMode.ForRead, false) as Curve;
+            Curve curve = tr.GetObject(objectId, OpenMode.ForRead, true) as Curve;
             if (curve == null || curve.IsErased)
             {
                 evaluation.RejectionReason = "XData karşı yol kenarı okunabilir bir eğri değil.";
@@ -1998,7 +1998,7 @@ namespace _valmeTia
                 return false;
             }
 
-            Curve curve = tr.GetObject(objectId, OpenMode.ForRead, false) as Curve;
+            Curve curve = tr.GetObject(objectId, OpenMode.ForRead, true) as Curve;
             if (curve == null || curve.IsErased)
             {
                 evaluation.RejectionReason = "Aday nesne okunabilir bir polyline/eğri değil.";
