@@ -46,7 +46,7 @@ namespace _valmeTia
                 case "TEXT": filterValue = "TEXT"; break;
                 case "MTEXT": filterValue = "MTEXT"; break;
                 case "HATCH": filterValue = "HATCH"; break;
-                case "BLOCK": filterValue = "BLOCKdbREFERENCE"; break;
+                case "BLOCK": filterValue = "INSERT"; break;
                 default: filterValue = "NONE"; break;
             }
 
