@@ -247,19 +247,19 @@ namespace _valmeTia
 
             Table table = mgr.GetHatlarTable(tr);
             if (table == null) return;
-            // The cell at column 2 is read below, so the table must have more than two columns.
-            if (table.Columns.Count <= 2) { ed.WriteMessage("\n[ERR] Hatlar tablosu formatı beklenenden farklı."); return; }
+            // The cell at column 1 is read below, so the table must have at least two columns.
+            if (table.Columns.Count < 2) { ed.WriteMessage("\n[ERR] Hatlar tablosu formatı beklenenden farklı."); return; }
 
-            string baca = table.Cells[hatRow, 2].TextString;
+            string baca = table.Cells[hatRow, 1].TextString;
             // Blank and repeated handles are dropped before the list is written back, so the
             // rewritten cell also loses duplicates.
             List<string> bacaHandlesOfHat = DbHandleUtils.Split(baca)
                 .Where(h => !string.IsNullOrWhiteSpace(h)).Distinct().ToList();
 
-            if (bacaHandlesOfHat.Contains(bacaHandleStr))
-                bacaHandlesOfHat.Remove(bacaHandleStr);
+            bacaHandlesOfHat.RemoveAll(h => string.Equals(h.Split('|')[0].Trim(), bacaHandleStr,
+                StringComparison.OrdinalIgnoreCase));
 
-            table.Cells[hatRow, 2].TextString = DbHandleUtils.Join(bacaHandlesOfHat.ToArray());
+            table.Cells[hatRow, 1].TextString = DbHandleUtils.Join(bacaHandlesOfHat.ToArray());
         }
 
         public static void RemovePipeSegment(Database db, Transaction tr,
