@@ -119,6 +119,13 @@ namespace _valmeTia
                 SplitterDistance = 500,
                 FixedPanel = FixedPanel.Panel1
             };
+            var splitterDistanceApplied = false;
+            split.SizeChanged += (s, e) =>
+            {
+                if (splitterDistanceApplied || split.Width <= 500 + split.SplitterWidth + split.Panel2MinSize) return;
+                split.SplitterDistance = 500;
+                splitterDistanceApplied = true;
+            };
 
             _gridTopoInfo = CreateBaseGrid();
             // Cell selection lets the user copy a single property value from the info grid rather
