@@ -473,6 +473,7 @@ namespace _valmeTia
                 PromptPointOptions options = new PromptPointOptions("\nTopoğrafik havzanın çıkış noktasını yüzey üzerinde seçin: ");
                 PromptPointResult result = _document.Editor.GetPoint(options);
                 if (result.Status != PromptStatus.OK) return;
+                Point3d picked = result.Value.TransformBy(_document.Editor.CurrentUserCoordinateSystem);
 
                 double elevation;
                 using (Transaction transaction = _document.Database.TransactionManager.StartTransaction())
@@ -481,13 +482,13 @@ namespace _valmeTia
                     if (surface == null) throw new InvalidOperationException("Seçilen TIN yüzeyi artık mevcut değil.");
                     // FindElevationAtXY throws for a point outside the surface. The catch then
                     // clears any earlier outlet, so a stale point is never kept.
-                    elevation = surface.FindElevationAtXY(result.Value.X, result.Value.Y);
+                    elevation = surface.FindElevationAtXY(picked.X, picked.Y);
                     transaction.Commit();
                 }
 
-                _topoOutletPoint = new Point3d(result.Value.X, result.Value.Y, elevation);
+                _topoOutletPoint = new Point3d(picked.X, picked.Y, elevation);
                 _lblTopoOutlet.Text = string.Format(CultureInfo.CurrentCulture,
-                    "X={0:0.###}  Y={1:0.###}  Z={2:0.###}", result.Value.X, result.Value.Y, elevation);
+                    "X={0:0.###}  Y={1:0.###}  Z={2:0.###}", picked.X, picked.Y, elevation);
                 SetTopographicStatus("Çıkış noktası yüzey üzerinde doğrulandı. Önce su akış yolunu kontrol edebilirsiniz.", false);
             }
             catch (Exception ex)

@@ -476,6 +476,11 @@ namespace valmeTia.Tests
                     Assert.InRange(path.EndPoint.X, 47, 53);
                     Assert.True(path.EndPoint.Z < path.StartPoint.Z - 3);
                 }
+                // Picked under a UCS moved 10 m east: the outlet is the same world point.
+                var ed = Application.DocumentManager.MdiActiveDocument.Editor;
+                ed.CurrentUserCoordinateSystem = Matrix3d.Displacement(new Vector3d(10, 0, 0));
+                try { Assert.Contains("X=20  Y=80", HostSession.Type("click Noktasal Çıkış Seç", "10,80", "controls")); }
+                finally { ed.CurrentUserCoordinateSystem = Matrix3d.Identity; }
             }
             finally { foreach (var f in System.Windows.Forms.Application.OpenForms.OfType<HavzaAnaliziForm>().ToList()) f.Close(); palette.Close(); }
         }
