@@ -2,6 +2,8 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Runtime;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
 
 namespace _valmeTia
 {
@@ -88,6 +90,7 @@ namespace _valmeTia
                 DBDictionary root = (DBDictionary)tr.GetObject(nod.GetAt(ROOT_KEY), OpenMode.ForRead);
 
                 List<InfraStyleSet> loaded = new List<InfraStyleSet>();
+                List<KeyValuePair<int, InfraStyleSet>> ordered = new List<KeyValuePair<int, InfraStyleSet>>();
                 int idx = 0;
 
                 foreach (DBDictionaryEntry entry in root)
@@ -105,8 +108,10 @@ namespace _valmeTia
                     var set = ParseStyleRecord(xrec.Data);
                     // ParseStyleRecord never returns null here, so every non-META entry adds a
                     // set, even one with no recognised keys.
-                    if (set != null) loaded.Add(set);
+                    if (set != null) ordered.Add(new KeyValuePair<int, InfraStyleSet>(StyleIndex(entry.Key), set));
                 }
+
+                loaded.AddRange(ordered.OrderBy(p => p.Key).Select(p => p.Value));
 
                 if (loaded.Count == 0) return false;
 
@@ -116,6 +121,20 @@ namespace _valmeTia
                 tr.Commit();
                 return true;
             }
+        }
+
+        private static int StyleIndex(string key)
+        {
+            int n;
+            if (key.StartsWith("Style_") && int.TryParse(key.Substring(6), NumberStyles.Integer, CultureInfo.InvariantCulture, out n)) return n;
+            return int.MaxValue;
+        }
+
+        private static double ParseDouble(string val)
+        {
+            double d;
+            if (double.TryParse(val, NumberStyles.Float, CultureInfo.InvariantCulture, out d)) return d;
+            return double.Parse(val);
         }
 
         // -------- ResultBuffer encode/decode ----------
@@ -194,15 +213,14 @@ namespace _valmeTia
                     case "Name": s.Name = val; break;
 
                     case "BacaAdi.Color": s.BacaAdi.ColorIndex = short.Parse(val); break;
-                    // Heights are parsed with the current culture, matching how TV formatted them
-                    // with ToString; a drawing saved under a culture with a comma decimal
-                    // separator may not parse under another culture and throws.
-                    case "BacaAdi.Height": s.BacaAdi.Height = double.Parse(val); break;
+                    // Heights are parsed with the invariant culture, matching how TV formats them;
+                    // older values that do not parse that way fall back to the current culture.
+                    case "BacaAdi.Height": s.BacaAdi.Height = ParseDouble(val); break;
                     // Only "1" means true, mirroring how TV writes bools as "1" or "0".
                     case "BacaAdi.Bold": s.BacaAdi.Bold = (val == "1"); break;
 
                     case "BacaKapak.Color": s.BacaKapakKotu.ColorIndex = short.Parse(val); break;
-                    case "BacaKapak.Height": s.BacaKapakKotu.Height = double.Parse(val); break;
+                    case "BacaKapak.Height": s.BacaKapakKotu.Height = ParseDouble(val); break;
 
                     case "BacaCember.Color": s.BacaCember.ColorIndex = short.Parse(val); break;
                     case "BacaCember.LineWeight": s.BacaCember.LineWeight = (LineWeight)short.Parse(val); break;
@@ -211,11 +229,11 @@ namespace _valmeTia
                     case "BacaLine.LineWeight": s.BacaLine.LineWeight = (LineWeight)short.Parse(val); break;
 
                     case "PipeInvert.Color": s.PipeInvert.ColorIndex = short.Parse(val); break;
-                    case "PipeInvert.Height": s.PipeInvert.Height = double.Parse(val); break;
+                    case "PipeInvert.Height": s.PipeInvert.Height = ParseDouble(val); break;
                     case "PipeInvert.Bold": s.PipeInvert.Bold = (val == "1"); break;
 
                     case "PipeDiameter.Color": s.PipeDiameter.ColorIndex = short.Parse(val); break;
-                    case "PipeDiameter.Height": s.PipeDiameter.Height = double.Parse(val); break;
+                    case "PipeDiameter.Height": s.PipeDiameter.Height = ParseDouble(val); break;
 
                     case "PipeL2D.Color": s.PipeLength2D.ColorIndex = short.Parse(val); break;
                     case "PipeL3D.Color": s.PipeLength3D.ColorIndex = short.Parse(val); break;
@@ -255,7 +273,7 @@ namespace _valmeTia
             // AutoCAD TypedValue typed ctor exist; güvenli olsun diye Text olarak stringleyelim
             if (value is string) return new TypedValue(1, key + "=" + (string)value);
             if (value is short) return new TypedValue(1, key + "=" + value.ToString());
-            if (value is double) return new TypedValue(1, key + "=" + value.ToString());
+            if (value is double) return new TypedValue(1, key + "=" + ((double)value).ToString("R", CultureInfo.InvariantCulture));
             // Bools are written as "1" or "0" instead of True or False so the parser can compare
             // against "1".
             if (value is bool) return new TypedValue(1, key + "=" + ((bool)value ? "1" : "0"));

@@ -527,6 +527,14 @@ namespace valmeTia.Tests
                 InfraStyleManager.Current.BacaAdi.Height = 0.25;
                 Assert.True(InfraStyleRegistry.LoadFromDrawing(Db));
                 Assert.Equal(0.75, InfraStyleManager.Current.BacaAdi.Height, 6);
+                // Saved on a Turkish system (decimal comma), read back on an English one.
+                var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+                System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("tr-TR");
+                try { HostSession.Type("cell dataGridView3 " + row + " " + col + " 0.5"); }
+                finally { System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("en-US"); }
+                Assert.True(InfraStyleRegistry.LoadFromDrawing(Db));
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+                Assert.Equal(0.5, InfraStyleManager.Current.BacaAdi.Height, 6);
             }
             finally { palette.Close(); }
         }
