@@ -245,6 +245,11 @@ namespace _valmeTia
             using (Transaction tr = db.TransactionManager.StartTransaction())
             {
                 RelationalTableManager mgr = RelationalTableManager.InitForCurrentDrawing();
+                if (mgr == null)
+                {
+                    tr.Commit();
+                    return;
+                }
 
                 // =============================
                 // 🔸 1) BACA TABLOSU
