@@ -21,6 +21,7 @@ namespace _valmeTia
         private Button buttonSave;
         private Button buttonCancel;
         private bool _loading;
+        private string _loadedRoleKey;
 
         /// <summary>
         /// Reading this property first saves the visible grid into the working mapping without
@@ -301,6 +302,7 @@ namespace _valmeTia
             if (context == null)
                 return;
 
+            _loadedRoleKey = context.RoleKey;
             labelAssemblyValue.Text = string.IsNullOrWhiteSpace(context.AssemblyName)
                 ? "(seçilmedi)"
                 : context.AssemblyName;
@@ -716,18 +718,17 @@ namespace _valmeTia
         }
 
         /// <summary>
-        /// Writes the checked rows of the grid into the working mapping of the selected role,
+        /// Writes the checked rows of the grid into the working mapping of the role shown in the grid,
         /// overwriting both targets even when unchecked (null). Returns false only when showWarning
-        /// is set and an allowed side is empty; with no selected role or context it returns true
+        /// is set and an allowed side is empty; with no loaded role or context it returns true
         /// without writing.
         /// </summary>
         private bool SaveCurrentRoleSelection(bool showWarning)
         {
-            RoleComboItem selected = comboRole.SelectedItem as RoleComboItem;
-            if (selected == null)
+            if (_loadedRoleKey == null)
                 return true;
 
-            KavsakTargetRoleContext context = _contexts.FirstOrDefault(item => item != null && string.Equals(item.RoleKey, selected.RoleKey, StringComparison.OrdinalIgnoreCase));
+            KavsakTargetRoleContext context = _contexts.FirstOrDefault(item => item != null && string.Equals(item.RoleKey, _loadedRoleKey, StringComparison.OrdinalIgnoreCase));
             if (context == null)
                 return true;
 
