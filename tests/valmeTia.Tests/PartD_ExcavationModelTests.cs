@@ -44,6 +44,10 @@ namespace valmeTia.Tests
             // The deeper (-3) bottom daylights 3 m out at 1:1, the shallower one 2 m.
             Assert.InRange(day.MaxReach, 2.99, 3.01);
             Assert.All(day.Rays, r => Assert.InRange(r.End.Z, -0.01, 0.01));
+
+            // Two bottoms crossing: each is cut in two by the other, and every piece stays a zone (2 + 2 + the overlap).
+            var cross = engine.Analyze(new List<ExcavationSourceFeatureLine> { Rect(0, 0, 30, 10, -2, "C1"), Rect(10, -5, 20, 15, -3, "C2") }, settings);
+            Assert.Equal(5, cross.Groups[0].BottomZones.Count);
         }
 
         [Fact]

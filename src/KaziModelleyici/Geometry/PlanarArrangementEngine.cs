@@ -516,6 +516,13 @@ namespace _valmeTia.KaziModelleyici.Geometry
             region.Explode(objs);
             try
             {
+                // A region made of disjoint pieces explodes into sub-regions; these are exploded
+                // again so that their curves are appended to the same collection.
+                for (int oi = 0; oi < objs.Count; oi++)
+                {
+                    Region sub = objs[oi] as Region;
+                    if (sub != null) sub.Explode(objs);
+                }
                 var edges = new List<Tuple<Point2d, Point2d>>();
                 foreach (DBObject o in objs)
                 {
