@@ -331,6 +331,7 @@ namespace _valmeTia.KaziModelleyici.Geometry
             bool found = false;
             foreach (ExcavationPlanZone zone in zones)
             {
+                if (zone.Boundary == null) continue;
                 for (int i = 0; i < zone.Boundary.Count; i++)
                 {
                     Point2d a = zone.Boundary[i];
