@@ -137,6 +137,7 @@ namespace _valmeTia
             ofsetNoktaTablosuAlimdan.Clear();
             kotNoktaTablosuAlimdan.Clear();
             kmNoktaTablosuTAMKM.Clear();
+            List<int> gridRows = new List<int>();
             // Count - 1 skips the last row, which is the grid's new-row placeholder.
             for (int i = 0; i < dataGridView2.Rows.Count - 1; i++)
             {
@@ -160,6 +161,7 @@ namespace _valmeTia
                         listKm.Add(hVal);
                         listOfset.Add(vVal);
                         listKot.Add(kVal);
+                        gridRows.Add(i);
                         dataGridView2[1, i].Style.BackColor = System.Drawing.Color.White;
                         dataGridView2[2, i].Style.BackColor = System.Drawing.Color.White;
                     }
@@ -194,10 +196,10 @@ namespace _valmeTia
                 }
                 if (!kmFoundX)
                 {
-                    // i indexes the parsed lists, not grid rows; the bound only keeps the colour
-                    // write inside the grid.
+                    // gridRows maps i from the parsed lists to its grid row; the bound only keeps
+                    // the colour write inside the grid.
                     if (i < dataGridView2.Rows.Count - 1)
-                        dataGridView2[1, i].Style.BackColor = System.Drawing.Color.Red;
+                        dataGridView2[1, gridRows[i]].Style.BackColor = System.Drawing.Color.Red;
                 }
                 double valueY = listOfset[i];
                 bool ofsX = false;
@@ -212,7 +214,7 @@ namespace _valmeTia
                 if (!ofsX)
                 {
                     if (i < dataGridView2.Rows.Count - 1)
-                        dataGridView2[2, i].Style.BackColor = System.Drawing.Color.Yellow;
+                        dataGridView2[2, gridRows[i]].Style.BackColor = System.Drawing.Color.Yellow;
                     double ignore = enyakinTamsayi(valueY);
                 }
             }
@@ -354,11 +356,12 @@ namespace _valmeTia
         }
         /// <summary>
         /// The result is the rounded income plus or minus the textBox10 value, whichever is nearer
-        /// to income. textBox10 is converted directly here, so a "%" or other text in it throws.
+        /// to income. textBox10 is read like the other tolerance readers; text that does not parse
+        /// falls back to ofsetTolerance.
         /// </summary>
         private double enyakinTamsayi(double income)
         {
-            double faceValue = Convert.ToDouble(textBox10.Text);
+            double faceValue = ParseDoubleSafe(removeNonDigits(textBox10.Text), ofsetTolerance);
             double upper = Math.Round(income + faceValue);
             double lower = Math.Round(income - faceValue);
             double closest = Math.Abs(income - upper) < Math.Abs(income - lower) ? upper : lower;

@@ -49,7 +49,7 @@ namespace valmeTia.Tests
         {
             // Survey points as a tab-separated file: number, km, offset, elevation (the four columns the import reads).
             string file = Path.Combine(Path.GetTempPath(), "sem-f.txt");
-            File.WriteAllLines(file, new[] { "1\t0+049.800\t0\t54.95", "2\t0+050.000\t3\t55.2", "3\t0+100.000\t0\t60.5" });
+            File.WriteAllLines(file, new[] { "1\t0+049.800\t0\t54.95", "2\t0+050.000\t3\t55.2", "4\t0+060.000\tx\t56", "3\t0+100.000\t0\t60.5", "5\t0+075.000\t0\t57.5" });
             var form = Open("SEM-F", 92000, false);
             try
             {
@@ -57,7 +57,9 @@ namespace valmeTia.Tests
                 HostSession.Type("select listBox2 0", "cell dataGridView1 1 1 Boyuna & Enine Eğimle Ötele", "click BT_FileImport", "set textBox1 " + file, "click button2", "click button6");
                 var points = Grid(form, "dataGridView2").Rows.Cast<DataGridViewRow>().Where(r => !r.IsNewRow)
                     .Select(r => string.Join(" ", r.Cells.Cast<DataGridViewCell>().Select(c => c.Value)));
-                Assert.Equal(new[] { "1 0+049.800 0 54.95", "2 0+050.000 3 55.2", "3 0+100.000 0 60.5" }, points);
+                Assert.Equal(new[] { "1 0+049.800 0 54.95", "2 0+050.000 3 55.2", "4 0+060.000 x 56", "3 0+100.000 0 60.5", "5 0+075.000 0 57.5" }, points);
+                // Point 4's offset does not parse; point 5 (km 75) has no station and is marked red on its own row.
+                Assert.Equal(new[] { "0+075.000" }, Grid(form, "dataGridView2").Rows.Cast<DataGridViewRow>().Where(r => r.Cells[1].Style.BackColor == System.Drawing.Color.Red).Select(r => r.Cells[1].Value));
                 // km 50: 54.95 carried 0.2 m along the 10 % grade, 55.2 as surveyed; km 100: 60.5 against the design 60.
                 Assert.Equal(new[] { "54.970 55.200", "0.030 -0.140", "60.500 ", "-0.500 " }, new[] { 6, 7, 9, 10 }.Select(r => Row(form, r)));
             }
