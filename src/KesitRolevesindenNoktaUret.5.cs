@@ -709,16 +709,16 @@ namespace _valmeTia
 
         private void textBox10_Leave(object sender, EventArgs e)
         {
-            kmTolerance = Convert.ToDouble(textBox9.Text);
-            ofsetTolerance = Convert.ToDouble(textBox10.Text);
-            kotTolerance = Convert.ToDouble(textBox1.Text);
+            if (!double.TryParse(textBox9.Text, out kmTolerance)) kmTolerance = 0.0;
+            if (!double.TryParse(textBox10.Text, out ofsetTolerance)) ofsetTolerance = 0.0;
+            if (!double.TryParse(textBox1.Text, out kotTolerance)) kotTolerance = 0.0;
         }
 
         private void textBox9_Leave(object sender, EventArgs e)
         {
-            kmTolerance = Convert.ToDouble(textBox9.Text);
-            ofsetTolerance = Convert.ToDouble(textBox10.Text);
-            kotTolerance = Convert.ToDouble(textBox1.Text);
+            if (!double.TryParse(textBox9.Text, out kmTolerance)) kmTolerance = 0.0;
+            if (!double.TryParse(textBox10.Text, out ofsetTolerance)) ofsetTolerance = 0.0;
+            if (!double.TryParse(textBox1.Text, out kotTolerance)) kotTolerance = 0.0;
         }
 
         private void dataGridView2_CellEndEdit(object sender, DataGridViewCellEventArgs e)
@@ -727,7 +727,7 @@ namespace _valmeTia
             {
                 // A km cell without "+" is reformatted through kmName with argument 3; a value
                 // already containing "+" is left as typed.
-                if (!(dataGridView2[e.ColumnIndex, e.RowIndex].Value.ToString().Contains('+')))
+                if (dataGridView2[e.ColumnIndex, e.RowIndex].Value != null && !(dataGridView2[e.ColumnIndex, e.RowIndex].Value.ToString().Contains('+')))
                 {
                     var kmMetrik = this;
                     dataGridView2[e.ColumnIndex, e.RowIndex].Value = kmMetrik.kmName(dataGridView2[e.ColumnIndex, e.RowIndex].Value.ToString(), 3);
