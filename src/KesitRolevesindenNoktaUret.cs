@@ -257,9 +257,14 @@ namespace _valmeTia
         {
             dataGridView1.ColumnHeadersVisible = false;
 
-            // Rows are added only when fewer than two exist. Unlike InitNormalGrid, this keeps
-            // existing data rows, so row 0 and row 1 get overwritten in place.
-            if (dataGridView1.Rows.Count < 2)
+            // In simple mode two rows are inserted at the top so existing data rows move down;
+            // otherwise rows are added only when fewer than two exist. Unlike InitNormalGrid,
+            // this keeps existing data rows.
+            if (usedRows == 0)
+            {
+                dataGridView1.Rows.Insert(0, 2);
+            }
+            else if (dataGridView1.Rows.Count < 2)
             {
                 dataGridView1.Rows.Add();
                 dataGridView1.Rows.Add();
@@ -387,7 +392,7 @@ namespace _valmeTia
 
         private void FillDesignFromSurface()
         {
-            if (listBox1.SelectedIndex < 0)
+            if (listBox1.SelectedIndex < 0 || listBox3.SelectedItems.Count == 0)
                 return;
 
             using (AcadDoc.LockDocument())
@@ -401,7 +406,7 @@ namespace _valmeTia
                     // LoadSurfacesToListBox1 skips ids that are not Surface objects, and any skip
                     // would shift the mapping.
                     ObjectId id = CivDoc.GetSurfaceIds()[listBox1.SelectedIndex];
-                    TinSurface surf = tr.GetObject(id, OpenMode.ForRead) as TinSurface;
+                    Autodesk.Civil.DatabaseServices.Surface surf = tr.GetObject(id, OpenMode.ForRead) as Autodesk.Civil.DatabaseServices.Surface;
 
                     // Station rows start after the header rows (usedRows is 2 in normal mode and 0
                     // in simple mode) and repeat every third row, so the two rows between stations
@@ -518,7 +523,15 @@ namespace _valmeTia
                                 double listOfsetD = double.NaN;
                                 // Station and offset start as NaN, so a NaN in the results shows
                                 // the call did not set them.
-                                al.StationOffset(pt.Location.X, pt.Location.Y, ref listKmD, ref listOfsetD);
+                                try
+                                {
+                                    al.StationOffset(pt.Location.X, pt.Location.Y, ref listKmD, ref listOfsetD);
+                                }
+                                catch (Autodesk.Civil.PointNotOnEntityException)
+                                {
+                                    listKmD = double.NaN;
+                                    listOfsetD = double.NaN;
+                                }
 
                                 Point3d pointOnAlignment = al.GetClosestPointTo(new Point3d(pt.Location.X, pt.Location.Y, 0), true);
 
