@@ -50,6 +50,12 @@ namespace _valmeTia
         /// </summary>
         private bool _loadingGroups;
 
+        /// <summary>
+        /// Set while LoadSteps refills the grid so dgvSteps_SelectionChanged ignores the selection
+        /// changes caused by adding rows.
+        /// </summary>
+        private bool _loadingSteps;
+
         private Label lblSourceValue;
         private Button btnSelectSourceFeatureLine;
         private Button btnSelectSourceRange;
@@ -1467,32 +1473,40 @@ namespace _valmeTia
         /// </summary>
         private void LoadSteps()
         {
-            dgvSteps.Rows.Clear();
-            List<KoseliGradingAssociation> steps = KoseliGradingEngine.LoadAllStepAssociations(_doc.Database);
-            int displayIndex = 1;
-            foreach (KoseliGradingAssociation item in steps)
+            _loadingSteps = true;
+            try
             {
-                string itemGroupId = KoseliGradingEngine.GetEffectiveGroupId(_doc.Database, item);
-                if (!string.IsNullOrWhiteSpace(_activeGroupId) && !string.Equals(itemGroupId, _activeGroupId, StringComparison.OrdinalIgnoreCase))
-                    continue;
+                dgvSteps.Rows.Clear();
+                List<KoseliGradingAssociation> steps = KoseliGradingEngine.LoadAllStepAssociations(_doc.Database);
+                int displayIndex = 1;
+                foreach (KoseliGradingAssociation item in steps)
+                {
+                    string itemGroupId = KoseliGradingEngine.GetEffectiveGroupId(_doc.Database, item);
+                    if (!string.IsNullOrWhiteSpace(_activeGroupId) && !string.Equals(itemGroupId, _activeGroupId, StringComparison.OrdinalIgnoreCase))
+                        continue;
 
-                string source = KoseliGradingEngine.GetObjectDisplayName(_doc.Database, item.Options.SourceFeatureLineId);
-                // The Target column shows the second line for Between, the TIN for Surface, and
-                // the generated daylight line for Distance and Elevation.
-                ObjectId targetId = item.Options.Criterion == GradingCriterion.BetweenFeatureLines ? item.Options.TargetFeatureLineId :
-                                    item.Options.Criterion == GradingCriterion.Surface ? item.Options.TargetSurfaceId :
-                                    item.Result.DaylightFeatureLineId;
-                string target = KoseliGradingEngine.GetObjectDisplayName(_doc.Database, targetId);
-                string slope = BuildSlopeText(item.Options);
-                string value = BuildValueText(item.Options);
-                string side = item.Options.OpenSidePoint.HasValue ? "Seçili" : "-";
-                string generated = string.IsNullOrWhiteSpace(item.Result.GradingSurfaceName) ? "-" : item.Result.GradingSurfaceName;
-                // "Eksik" means ResultObjectsExist found some generated objects missing, for
-                // example erased by hand.
-                string state = KoseliGradingEngine.ResultObjectsExist(_doc.Database, item.Result) ? "Aktif" : "Eksik";
-                int row = dgvSteps.Rows.Add(displayIndex.ToString(), source, CriterionText(item.Options.Criterion), target, slope, value, side, generated, state);
-                dgvSteps.Rows[row].Tag = item;
-                displayIndex++;
+                    string source = KoseliGradingEngine.GetObjectDisplayName(_doc.Database, item.Options.SourceFeatureLineId);
+                    // The Target column shows the second line for Between, the TIN for Surface, and
+                    // the generated daylight line for Distance and Elevation.
+                    ObjectId targetId = item.Options.Criterion == GradingCriterion.BetweenFeatureLines ? item.Options.TargetFeatureLineId :
+                                        item.Options.Criterion == GradingCriterion.Surface ? item.Options.TargetSurfaceId :
+                                        item.Result.DaylightFeatureLineId;
+                    string target = KoseliGradingEngine.GetObjectDisplayName(_doc.Database, targetId);
+                    string slope = BuildSlopeText(item.Options);
+                    string value = BuildValueText(item.Options);
+                    string side = item.Options.OpenSidePoint.HasValue ? "Seçili" : "-";
+                    string generated = string.IsNullOrWhiteSpace(item.Result.GradingSurfaceName) ? "-" : item.Result.GradingSurfaceName;
+                    // "Eksik" means ResultObjectsExist found some generated objects missing, for
+                    // example erased by hand.
+                    string state = KoseliGradingEngine.ResultObjectsExist(_doc.Database, item.Result) ? "Aktif" : "Eksik";
+                    int row = dgvSteps.Rows.Add(displayIndex.ToString(), source, CriterionText(item.Options.Criterion), target, slope, value, side, generated, state);
+                    dgvSteps.Rows[row].Tag = item;
+                    displayIndex++;
+                }
+            }
+            finally
+            {
+                _loadingSteps = false;
             }
 
             _selectedStep = null;
@@ -1884,6 +1898,8 @@ namespace _valmeTia
         /// </summary>
         private void dgvSteps_SelectionChanged(object sender, EventArgs e)
         {
+            if (_loadingSteps)
+                return;
             if (dgvSteps.SelectedRows.Count == 0)
             {
                 _selectedStep = null;
@@ -2198,7 +2214,7 @@ namespace _valmeTia
         private bool TryDouble(string text, out double value)
         {
             value = 0.0d;
-            if (double.TryParse(text, out value))
+            if (double.TryParse(text, NumberStyles.Float, CultureInfo.CurrentCulture, out value))
                 return true;
             string normalized = (text ?? string.Empty).Replace(',', '.');
             return double.TryParse(normalized, NumberStyles.Float, CultureInfo.InvariantCulture, out value);

@@ -13,7 +13,7 @@ namespace valmeTia.Tests
         [Fact]
         public void SharpCornerGradingOfAPadDaylightsOnTheGroundAtTheFillSlope()
         {
-            // A 10 x 5 pad at 102 on flat ground at 100; fill 3H:2V reaches the ground 3 m out.
+            // A 10 x 5 pad at 102 on flat ground at 100; fill 3H:2V (2 typed with a decimal comma) reaches the ground 3 m out.
             string s = HostSession.Type("TINSURFACE", "EG-GRD", "-100,-100,100", "200,-100,100", "200,200,100", "-100,200,100", "50,50,100", "",
                 "PLINE", "0,0,102", "10,0,102", "10,5,102", "0,5,102", "C");
             string pl = s.Substring(s.IndexOf("Polyline handle=") + 16).Trim();
@@ -23,7 +23,7 @@ namespace valmeTia.Tests
 
             // The ribbon's command opens the surface analysis only behind the licence gate: the form itself is opened here.
             Autodesk.AutoCAD.ApplicationServices.Application.ShowModelessDialog(new _valmeTia.YuzeyAnaliz());
-            string output = HostSession.Type("click Köşeli Grading", fl, "select ComboBox#2 0", "click OLUŞTUR", "OK", "close", "close");
+            string output = HostSession.Type("click Köşeli Grading", fl, "select ComboBox#2 0", "set TextBox#3 2,0", "click OLUŞTUR", "OK", "close", "close");
             Assert.Contains("Araziye keskin köşeli grading oluşturuldu", output);
 
             var db = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Database;
