@@ -30,6 +30,7 @@ namespace _valmeTia
                 _topology = topology;
                 BackColor = Color.White;
                 DoubleBuffered = true;
+                ResizeRedraw = true;
             }
 
             protected override void OnPaint(PaintEventArgs e)
