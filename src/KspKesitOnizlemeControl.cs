@@ -177,11 +177,11 @@ namespace _valmeTia
             }
 
             // The canvas ignores sections with fewer than two points, but these aggregates run on
-            // any non-null section and throw if Points is empty.
-            double minOffset = section.Points.Min(x => x.Offset);
-            double maxOffset = section.Points.Max(x => x.Offset);
-            double minElevation = section.Points.Min(x => x.Elevation);
-            double maxElevation = section.Points.Max(x => x.Elevation);
+            // any non-null section and read 0 if Points is empty.
+            double minOffset = section.Points.Select(x => x.Offset).DefaultIfEmpty().Min();
+            double maxOffset = section.Points.Select(x => x.Offset).DefaultIfEmpty().Max();
+            double minElevation = section.Points.Select(x => x.Elevation).DefaultIfEmpty().Min();
+            double maxElevation = section.Points.Select(x => x.Elevation).DefaultIfEmpty().Max();
             _sectionSummary = "KM " + KtbKspCivilParser.FormatStation(section.Station) +
                 "   |   Nokta: " + section.Points.Count +
                 "   |   Ofset: " + minOffset.ToString("0.###", CultureInfo.CurrentCulture) + " … " + maxOffset.ToString("0.###", CultureInfo.CurrentCulture) + " m" +
