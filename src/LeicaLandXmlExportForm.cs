@@ -473,24 +473,12 @@ namespace _valmeTia
             {
                 foreach (Autodesk.Civil.DatabaseServices.AppliedAssembly assembly in region.AppliedAssemblies)
                 {
-                    // Count before this assembly, used below to tell whether it contributed any
-                    // new code.
-                    int before = result.Count;
                     foreach (Autodesk.Civil.DatabaseServices.CalculatedLink link in assembly.Links)
                     {
                         foreach (string code in link.CorridorCodes)
                         {
                             if (!string.IsNullOrWhiteSpace(code)) result.Add(code.Trim());
                         }
-                    }
-                    // Stops after the first applied assembly in each region that has any links or
-                    // adds a code, so later assemblies in that region are never scanned; a code
-                    // that only occurs further along a region will not be listed.
-                    if (result.Count > before || assembly.Links.Count > 0)
-                    {
-                        // Corridor code names are normally consistent in an applied assembly; this
-                        // avoids repeatedly scanning the same levels and keeps the form responsive.
-                        break;
                     }
                 }
             }
