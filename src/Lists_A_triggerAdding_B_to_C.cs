@@ -39,16 +39,16 @@ namespace _valmeTia {
             List<int> TriggerLocInList = new List<int>();
             List<int> EndLocInList = new List<int>();
 
-            // An index where A holds 1 starts a group and also closes the previous group, and a
-            // non-1 at the last index closes the final group at A.Count.
+            // An index where A holds 1 starts a group and also closes the previous group, and
+            // the last index closes the final group at A.Count.
             for (int i = 0; i < A.Count; i++) {
                 if (A[i] == 1) {
                     TriggerLocInList.Add(i);
-                    if (i != 0) {
+                    if (TriggerLocInList.Count > 1) {
                         EndLocInList.Add(i);
                     }
                 }
-                else if (i == A.Count - 1) {
+                if (i == A.Count - 1) {
                     EndLocInList.Add(A.Count);
                 }
             }
