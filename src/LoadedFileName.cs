@@ -21,7 +21,7 @@ namespace _valmeTia {
         /// a cancelled pick.
         /// </summary>
         public string SelectSpreadsheet() {
-            setFs();
+            setTexts();
 
             Document Acaddoc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
             Database Acaddb = Acaddoc.Database;
