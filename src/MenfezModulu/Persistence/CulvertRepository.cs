@@ -168,7 +168,7 @@ namespace _valmeTia.MenfezModulu.Persistence
             else
             {
                 // Upgrade is needed only when adding a new key.
-                dict.UpgradeOpen();
+                if (!dict.IsWriteEnabled) dict.UpgradeOpen();
                 xr = new AcDb.Xrecord();
                 dict.SetAt(key, xr);
                 tr.AddNewlyCreatedDBObject(xr, true);
