@@ -218,7 +218,7 @@ namespace _valmeTia.MenfezModulu.Services
         {
             var layers = (LayerTable)tr.GetObject(db.LayerTableId, OpenMode.ForRead);
             if (layers.Has(name)) return layers[name];
-            layers.UpgradeOpen();
+            if (!layers.IsWriteEnabled) layers.UpgradeOpen();
             var layer = new LayerTableRecord { Name = name };
             ObjectId id = layers.Add(layer);
             tr.AddNewlyCreatedDBObject(layer, true);

@@ -60,7 +60,7 @@ namespace _valmeTia.MenfezModulu.Services
             if (lt.Has(name)) return;
             // The table is opened for write only when a layer is actually missing, so reruns on a
             // prepared drawing do not modify it.
-            lt.UpgradeOpen();
+            if (!lt.IsWriteEnabled) lt.UpgradeOpen();
             // New layers take the default properties.
             LayerTableRecord ltr = new LayerTableRecord { Name = name };
             lt.Add(ltr);
