@@ -115,6 +115,9 @@ namespace valmeTia.Tests
             try
             {
                 int type = CreateType("Kutu Test", 500);
+                // Editing it: a parametric kind picked and left again leaves no geometry to save, and the stored box stays.
+                Assert.Contains("Önce geçerli bir kesit geometrisi seçilmelidir.", HostSession.Type("click Menfez Tipleri", "select DataGridView#0 " + type,
+                    "click Düzenle", "select ComboBox#0 1", "select ComboBox#0 0", "click Güncelle", "OK", "close", "close"));
                 string build = HostSession.Type("click Yeni Menfez", "set TextBox#0 Menfez-K1", "select ComboBox#5 " + type, "click Ekrandan Seç", "600,100", "600,130",
                     "set NumericUpDown#3 20", "set NumericUpDown#1 50", "check CheckBox#0",
                     "check CheckBox#1", "check CheckBox#2", "check CheckBox#3", "check CheckBox#4", "check CheckBox#5", "click Uygula", "OK", "close");

@@ -506,7 +506,15 @@ namespace _valmeTia.MenfezModulu.UI
             if (custom)
             {
                 if (_analysis == null || !_analysis.IsValid)
+                {
                     _lblAnalysis.Text = "Önce dış gövde ve bütün iç göz polyline'larını birlikte seçin.";
+                    if (_definition != null && _definition.SectionKind != CulvertSectionKind.CustomConcrete)
+                    {
+                        _definition = null;
+                        _preview.Section = null;
+                        _preview.Invalidate();
+                    }
+                }
                 else TryRefreshDefinition();
             }
             else
