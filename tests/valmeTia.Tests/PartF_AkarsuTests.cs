@@ -7,6 +7,7 @@ using Autodesk.Civil.DatabaseServices;
 using _valmeTia.Moduller._1E1Akarsu.Domain.Geometry;
 using _valmeTia.Moduller._1E1Akarsu.Domain.Hydraulics;
 using _valmeTia.Moduller._1E1Akarsu.Domain.Project;
+using _valmeTia.Moduller._1E1Akarsu.Domain.State;
 using _valmeTia.Moduller._1E1Akarsu.Hydraulics;
 using _valmeTia.Moduller._1E1Akarsu.Models;
 using _valmeTia.Moduller._1E1Akarsu.Services;
@@ -77,6 +78,9 @@ namespace valmeTia.Tests
             var rows = System.IO.File.ReadAllLines(csv);
             Assert.Equal(10, rows.Length);
             Assert.StartsWith("Reach-01;Q20;200;40;" + r.Last().SuKotu.ToString("0.######", System.Globalization.CultureInfo.InvariantCulture) + ";", rows[9]);
+            // Reversing the flow changes the geometry: no result of the scenario stays reported as current.
+            HostSession.Type("click Akış yönünü ters çevir");
+            Assert.DoesNotContain(d.Proje.BagimlilikDurumu.Kayitlar, k => k.Bilesen == _1E1AkarsuBagimlilikBileseni.HydraulicResults && k.Durum == _1E1AkarsuDurumSeviyesi.Clean);
             HostSession.Type("close");
         }
 

@@ -88,13 +88,23 @@ namespace _valmeTia.Moduller._1E1Akarsu.Application
         }
 
         /// <summary>
-        /// A null reachId or senaryoId acts as a wildcard in the removal filter. The state records,
-        /// however, are written under the exact key passed in, nulls included.
+        /// A null reachId or senaryoId acts as a wildcard in the removal filter. The state records
+        /// are written under the exact key passed in, nulls included, and existing result records
+        /// matching the same filter are marked invalid as well.
         /// </summary>
         private static void SonuclariGecersizKil(Domain.Project._1E1AkarsuProjesi p, Guid? reachId, Guid? senaryoId, string neden)
         {
             Set(p, Domain.State._1E1AkarsuBagimlilikBileseni.HydraulicResults, Domain.State._1E1AkarsuDurumSeviyesi.Invalid, reachId, senaryoId, neden);
             Set(p, Domain.State._1E1AkarsuBagimlilikBileseni.FloodOutputs, Domain.State._1E1AkarsuDurumSeviyesi.Invalid, reachId, senaryoId, neden);
+            if (p != null && p.BagimlilikDurumu != null)
+            {
+                foreach (var kayit in p.BagimlilikDurumu.Kayitlar.Where(x => (x.Bilesen == Domain.State._1E1AkarsuBagimlilikBileseni.HydraulicResults || x.Bilesen == Domain.State._1E1AkarsuBagimlilikBileseni.FloodOutputs) && (!reachId.HasValue || x.ReachId == reachId) && (!senaryoId.HasValue || x.SenaryoId == senaryoId)))
+                {
+                    kayit.Durum = Domain.State._1E1AkarsuDurumSeviyesi.Invalid;
+                    kayit.Neden = neden ?? string.Empty;
+                    kayit.DegisimUtc = DateTime.UtcNow;
+                }
+            }
             if (p != null && p.SonucSetleri != null)
                 p.SonucSetleri.RemoveAll(x => (!reachId.HasValue || x.ReachId == reachId.Value) && (!senaryoId.HasValue || x.SenaryoId == senaryoId.Value));
         }
