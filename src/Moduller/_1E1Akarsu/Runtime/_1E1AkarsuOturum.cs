@@ -37,7 +37,7 @@ namespace _valmeTia.Moduller._1E1Akarsu.Runtime
         }
 
         /// <summary>
-        /// Tries the fingerprint, then the file name, then the object hash. The prefixes keep the
+        /// Tries the fingerprint with the file name, then the file name, then the object hash. The prefixes keep the
         /// three key kinds from colliding. A hash key is tied to this object instance only.
         /// </summary>
         private static string AnahtarOlustur(Database database)
@@ -46,7 +46,7 @@ namespace _valmeTia.Moduller._1E1Akarsu.Runtime
             {
                 string fingerprint = database.FingerprintGuid;
                 if (!string.IsNullOrWhiteSpace(fingerprint))
-                    return "FG:" + fingerprint.Trim();
+                    return "FG:" + fingerprint.Trim() + "|" + (database.Filename ?? string.Empty).Trim();
             }
             catch
             {
