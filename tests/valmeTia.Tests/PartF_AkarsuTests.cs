@@ -91,6 +91,16 @@ namespace valmeTia.Tests
         }
 
         [Fact]
+        public void PreviewSamplesTheRightEdgeWhenTheWidthIsNoMultipleOfTheSpacing()
+        {
+            var d = Hazirla();
+            d.Ayarlar.YuzeyOrnekAraligi = 3; // -50, -47, … 49, then 52 clamped to 50
+            HostSession.Type("1E1_AKARSU_ONIZLE");
+            Assert.All(d.OnizlemeKesitleri, k => Assert.Equal(50, k.Noktalar.Last().Offset, 6));
+            HostSession.Type("close");
+        }
+
+        [Fact]
         public void ProjectIsSavedInTheDrawingAndTheEarlierSaveComesBackFromTheBackup()
         {
             var d = Hazirla();

@@ -144,7 +144,7 @@ namespace _valmeTia.Moduller._1E1Akarsu.Services
 
             double offset = -solGenislik;
 
-            while (offset <= sagGenislik + 0.0000001)
+            while (offset < sagGenislik + aralik - 0.0000001)
             {
                 // The clamp makes the last sample fall exactly on the right edge instead of
                 // overshooting it.
