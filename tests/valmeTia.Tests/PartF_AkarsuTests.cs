@@ -101,6 +101,20 @@ namespace valmeTia.Tests
         }
 
         [Fact]
+        public void AgainstTheAxisAnIntervalTakesTheManualLengthOfItsLowerStationSection()
+        {
+            var d = Hazirla();
+            var kayit = d.Proje.Kesitler.Single(x => x.Id == d.OnizlemeKesitleri.OrderBy(k => k.Km).First().KesitId);
+            kayit.KanalUzunlukManuel = true; kayit.KanalUzunluk = 30;
+            d.AkisEkseneGoreTers = true;
+            var girdi = HidrolikGirdi(d);
+            // Km 25 → 0 is the last interval; its lengths live on the km 0 section.
+            Assert.Equal(25, girdi[girdi.Count - 2].Km, 6);
+            Assert.Equal(30, girdi[girdi.Count - 2].SonrakiKesiteUzunluklar.Kanal, 6);
+            HostSession.Type("close");
+        }
+
+        [Fact]
         public void ProjectIsSavedInTheDrawingAndTheEarlierSaveComesBackFromTheBackup()
         {
             var d = Hazirla();

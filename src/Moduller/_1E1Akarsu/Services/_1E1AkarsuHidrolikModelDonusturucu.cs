@@ -113,7 +113,7 @@ namespace _valmeTia.Moduller._1E1Akarsu.Services
                         ? a.SonrakiKesiteUzunluklar
                         : b.SonrakiKesiteUzunluklar;
 
-                _1E1AkarsuKesitKaydi aktif = d.Proje.Kesitler.FirstOrDefault(x => x.Id == a.KesitId);
+                _1E1AkarsuKesitKaydi aktif = d.Proje.Kesitler.FirstOrDefault(x => x.Id == (a.Km < b.Km ? a.KesitId : b.KesitId));
                 // Manual lengths are clamped to zero or more. Computed lengths of zero or less
                 // fall back to the station difference, for example 120 to 150 gives 30.
                 sonuc[i].SonrakiKesiteUzunluklar =
