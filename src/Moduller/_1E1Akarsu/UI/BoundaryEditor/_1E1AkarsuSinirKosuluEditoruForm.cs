@@ -392,9 +392,13 @@ namespace _valmeTia.Moduller._1E1Akarsu.UI.BoundaryEditor
             double dz = Math.Abs(sections[sections.Count - 1].EtkinTalvegKotu - sections[0].EtkinTalvegKotu);
 
             double len = 0.0;
-            // Negative channel lengths count as zero. The last section's length to the next
-            // section is not added, since it has no next section in the list.
-            for (int i = 0; i < sections.Count - 1; i++) len += Math.Max(0.0, sections[i].SonrakiKesiteUzunluklar.Kanal);
+            // Lengths are summed over all sections between the first and last valid ones; the last
+            // valid section's length to the next section is not added. A length of zero or less
+            // (none is computed next to an invalid section) falls back to the station difference.
+            var all = _d.OnizlemeKesitleri.OrderBy(x => x.Km).ToList();
+            int first = all.IndexOf(sections[0]);
+            int last = all.IndexOf(sections[sections.Count - 1]);
+            for (int i = first; i < last; i++) len += all[i].SonrakiKesiteUzunluklar.Kanal > 0 ? all[i].SonrakiKesiteUzunluklar.Kanal : all[i + 1].Km - all[i].Km;
 
             if (len <= 1e-9)
 
