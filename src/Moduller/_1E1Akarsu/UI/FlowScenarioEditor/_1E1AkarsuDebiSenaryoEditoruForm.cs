@@ -60,7 +60,7 @@ namespace _valmeTia.Moduller._1E1Akarsu.UI.FlowScenarioEditor
         {
             _flow.Dock=DockStyle.Fill; _flow.AllowUserToAddRows=true; _flow.AllowUserToDeleteRows=true; _flow.RowHeadersVisible=false; _flow.AutoSizeColumnsMode=DataGridViewAutoSizeColumnsMode.Fill;
             _flow.Columns.Add(new DataGridViewComboBoxColumn{Name="Reach",HeaderText="Reach"}); _flow.Columns.Add("BaslangicKm","Başlangıç Km"); _flow.Columns.Add("Q","Q (m³/s)"); _flow.Columns.Add("Kaynak","Kaynak / açıklama");
-            _flow.CellEndEdit += (s,e)=>FlowKaydet();
+            _flow.CellEndEdit += (s,e)=>FlowKaydet(); _flow.UserDeletedRow += (s,e)=>FlowKaydet();
         }
         private void Yenile()
         {
@@ -105,8 +105,8 @@ namespace _valmeTia.Moduller._1E1Akarsu.UI.FlowScenarioEditor
         {
             // The scenario's Debiler list is rebuilt from the grid as a whole, not merged. Rows
             // with no reach are dropped. An unparsable km or Q becomes 0, and a negative Q is
-            // clamped to 0. Dependencies are notified once per distinct reach.
-            if(_loading)return; var s=SeciliSenaryo(); if(s==null)return; s.Debiler.Clear(); foreach(DataGridViewRow r in _flow.Rows){if(r.IsNewRow)continue;var item=r.Cells["Reach"].Value as ReachItem;if(item==null)continue;double km,q;if(!TryD(r.Cells["BaslangicKm"].Value,out km))km=0;if(!TryD(r.Cells["Q"].Value,out q))q=0;s.Debiler.Add(new _1E1AkarsuDebiAtamasi{ReachId=item.Id,BaslangicKm=km,Debi=Math.Max(0,q)});} s.SonGuncellemeUtc=DateTime.UtcNow; foreach(var reachId in s.Debiler.Select(x=>x.ReachId).Distinct()) _1E1AkarsuBagimlilikYoneticisi.SenaryoDegisti(_d.Proje,reachId,s.Id,"Debi ataması değişti."); _status.Text=s.Ad+" debi atamaları güncellendi.";
+            // clamped to 0. Dependencies are notified once per distinct reach, before or after.
+            if(_loading)return; var s=SeciliSenaryo(); if(s==null)return; var eski=s.Debiler.Select(x=>x.ReachId).ToList(); s.Debiler.Clear(); foreach(DataGridViewRow r in _flow.Rows){if(r.IsNewRow)continue;var item=r.Cells["Reach"].Value as ReachItem;if(item==null)continue;double km,q;if(!TryD(r.Cells["BaslangicKm"].Value,out km))km=0;if(!TryD(r.Cells["Q"].Value,out q))q=0;s.Debiler.Add(new _1E1AkarsuDebiAtamasi{ReachId=item.Id,BaslangicKm=km,Debi=Math.Max(0,q)});} s.SonGuncellemeUtc=DateTime.UtcNow; foreach(var reachId in s.Debiler.Select(x=>x.ReachId).Concat(eski).Distinct()) _1E1AkarsuBagimlilikYoneticisi.SenaryoDegisti(_d.Proje,reachId,s.Id,"Debi ataması değişti."); _status.Text=s.Ad+" debi atamaları güncellendi.";
         }
         /// <summary>
         /// A new scenario starts with one zero flow at km 0 for every reach in the network.
@@ -127,7 +127,7 @@ namespace _valmeTia.Moduller._1E1Akarsu.UI.FlowScenarioEditor
             // Pasted rows are appended to the existing flows rather than replacing them. Clipboard
             // access errors are treated as an empty clipboard.
             var s=SeciliSenaryo(); if(s==null)return; string txt; try{txt=Clipboard.GetText();}catch{txt=string.Empty;} if(string.IsNullOrWhiteSpace(txt)){MessageBox.Show("Panoda yapıştırılacak tablo yok.");return;}
-            int n=0; foreach(var line in txt.Replace("\r","").Split('\n'))
+            int n=0, ilk=s.Debiler.Count; foreach(var line in txt.Replace("\r","").Split('\n'))
             {
                 // Tab-separated spreadsheet text is tried first, then semicolon-separated CSV.
                 // Lines with fewer than two fields are skipped.
@@ -140,7 +140,7 @@ namespace _valmeTia.Moduller._1E1Akarsu.UI.FlowScenarioEditor
                 double km=0,q=0; if(p.Length>=3){TryD(p[1],out km);if(!TryD(p[2],out q))continue;} else if(!TryD(p[1],out q))continue;
                 s.Debiler.Add(new _1E1AkarsuDebiAtamasi{ReachId=r.Id,BaslangicKm=km,Debi=Math.Max(0,q)});n++;
             }
-            s.SonGuncellemeUtc=DateTime.UtcNow; FlowYukle(); _status.Text=n+" debi satırı panodan eklendi.";
+            s.SonGuncellemeUtc=DateTime.UtcNow; foreach(var reachId in s.Debiler.Skip(ilk).Select(x=>x.ReachId).Distinct()) _1E1AkarsuBagimlilikYoneticisi.SenaryoDegisti(_d.Proje,reachId,s.Id,"Debi ataması değişti."); FlowYukle(); _status.Text=n+" debi satırı panodan eklendi.";
         }
         private void JunctionDengele()
         {
