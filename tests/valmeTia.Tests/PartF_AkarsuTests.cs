@@ -115,6 +115,18 @@ namespace valmeTia.Tests
         }
 
         [Fact]
+        public void SwitchingToSupercriticalLeavesTheDownstreamBoundaryValuesOffTheUpstreamEnd()
+        {
+            var d = Hazirla();
+            // Downstream: known water level 101.5; then the regime combo goes to Supercritical.
+            HostSession.Type("click Q20 / Q50 / Q100", "select ComboBox#5 2", "set NumericUpDown#8 101.5", "select ComboBox#4 1");
+            var kosullar = d.Proje.SinirKosuluSetleri.SelectMany(x => x.Kosullar).ToList();
+            Assert.Equal(101.5, kosullar.Single(k => k.Uc == _1E1AkarsuReachUcu.Downstream).Deger, 6);
+            Assert.Equal(_1E1AkarsuSinirKosuluTipi.NormalDepth, kosullar.Single(k => k.Uc == _1E1AkarsuReachUcu.Upstream).Tip);
+            HostSession.Type("close");
+        }
+
+        [Fact]
         public void ProjectIsSavedInTheDrawingAndTheEarlierSaveComesBackFromTheBackup()
         {
             var d = Hazirla();

@@ -557,7 +557,7 @@ namespace _valmeTia.Moduller._1E1Akarsu.UI
             var input = _1E1AkarsuHidrolikModelDonusturucu.Donustur(d, rough, plan);
             double q = s.ReachDebisi(r.Id);
             var bc = _1E1AkarsuSinirKosuluResolver.Coz(d.Proje, plan, s, r.Id);
-            var f = new _1E1AkarsuHidrolikHesapForm(input, q, bc.EnerjiEgimi);
+            var f = new _1E1AkarsuHidrolikHesapForm(input, q, bc != null ? bc.EnerjiEgimi : (double)nudEnerjiEgimi.Value);
             Autodesk.AutoCAD.ApplicationServices.Application.ShowModelessDialog(f);
         }
 
@@ -700,6 +700,7 @@ namespace _valmeTia.Moduller._1E1Akarsu.UI
             rough.KanalN = nKanal;
             rough.SagN = nSag;
             plan.PuruzlulukSetiId = rough.Id;
+            var eskiRejim = plan.AkisRejimi;
             plan.AkisRejimi = rejim;
 
             if (s != null)
@@ -735,18 +736,28 @@ namespace _valmeTia.Moduller._1E1Akarsu.UI
                     bs.Kosullar.Add(bc);
                     degisti = true;
                 }
-                var tipNew = cmbSinirKosulu.SelectedIndex >= 0
-                    ? (_1E1AkarsuSinirKosuluTipi)cmbSinirKosulu.SelectedIndex
-                    : bc.Tip;
-                double sinirNew = (double)nudSinirDegeri.Value;
-                double egimNew = (double)nudEnerjiEgimi.Value;
-                if (bc.Tip != tipNew ||
-                    Math.Abs(bc.Deger - sinirNew) > 1e-12 ||
-                    Math.Abs(bc.EnerjiEgimi - egimNew) > 1e-12)
-                    degisti = true;
-                bc.Tip = tipNew;
-                bc.Deger = sinirNew;
-                bc.EnerjiEgimi = egimNew;
+                // The boundary controls still show the previous end's values when the required end
+                // changes, so they are reloaded instead of being written into the other end.
+                bool ucDegisti = (eskiRejim == _1E1AkarsuAkisRejimi.Supercritical) != (plan.AkisRejimi == _1E1AkarsuAkisRejimi.Supercritical);
+                if (ucDegisti)
+                {
+                    SenaryoBagimliArayuzuYenile();
+                }
+                else
+                {
+                    var tipNew = cmbSinirKosulu.SelectedIndex >= 0
+                        ? (_1E1AkarsuSinirKosuluTipi)cmbSinirKosulu.SelectedIndex
+                        : bc.Tip;
+                    double sinirNew = (double)nudSinirDegeri.Value;
+                    double egimNew = (double)nudEnerjiEgimi.Value;
+                    if (bc.Tip != tipNew ||
+                        Math.Abs(bc.Deger - sinirNew) > 1e-12 ||
+                        Math.Abs(bc.EnerjiEgimi - egimNew) > 1e-12)
+                        degisti = true;
+                    bc.Tip = tipNew;
+                    bc.Deger = sinirNew;
+                    bc.EnerjiEgimi = egimNew;
+                }
             }
 
             if (degisti)
