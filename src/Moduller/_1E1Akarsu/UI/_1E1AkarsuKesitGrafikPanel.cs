@@ -156,8 +156,8 @@ namespace _valmeTia.Moduller._1E1Akarsu.UI
         private double OffsetFromPixel(int px)
         {
             if (_kesit == null) return 0;
-            // Unlike OnPaint, points with a NaN elevation are included here.
-            var pts = _kesit.Noktalar.Where(x => x.Yuzeyde).ToList();
+            // As in OnPaint, points with a NaN elevation are excluded here.
+            var pts = _kesit.Noktalar.Where(x => x.Yuzeyde && !double.IsNaN(x.Kot)).ToList();
             if (pts.Count == 0) return 0;
             double minX = pts.Min(x => x.Offset), maxX = pts.Max(x => x.Offset);
             int left = _pad.Left;
