@@ -311,6 +311,8 @@ namespace valmeTia.Tests
 
                 string csv = Path.Combine(TempDir(), "rapor.csv");
                 _valmeTia.MonitoringModulu.Reporting.MonitoringReportBuilder.WriteTable(_valmeTia.MonitoringModulu.Reporting.MonitoringReportBuilder.Details(samples, Components.All), csv);
+                // Exporting again over the earlier report replaces it.
+                _valmeTia.MonitoringModulu.Reporting.MonitoringReportBuilder.WriteTable(_valmeTia.MonitoringModulu.Reporting.MonitoringReportBuilder.Details(samples, Components.All), csv);
                 byte[] bytes = File.ReadAllBytes(csv);
                 Assert.Equal(new byte[] { 0xEF, 0xBB, 0xBF }, bytes.Take(3));
                 Assert.Contains(";", Encoding.UTF8.GetString(bytes));

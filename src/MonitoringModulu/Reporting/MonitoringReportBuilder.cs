@@ -116,7 +116,7 @@ namespace _valmeTia.MonitoringModulu.Reporting {
         }
         internal static void WriteTable(DataTable table,string path) {
             // The temp file sits beside the target, so the move stays on the same volume.
-            // File.Move throws if the destination already exists.
+            // An existing destination is replaced; otherwise the temp file is moved into place.
             var temp = path+".tmp-"+Guid.NewGuid().ToString("N"); // Failed export must not replace a valid CSV report.
             try {
                 // A UTF-8 BOM lets Excel detect the encoding of the Turkish headers.
@@ -125,7 +125,7 @@ namespace _valmeTia.MonitoringModulu.Reporting {
                     writer.WriteLine(string.Join(";",table.Columns.Cast<DataColumn>().Select(c=>Cell(c.ColumnName))));
                     foreach(DataRow row in table.Rows) writer.WriteLine(string.Join(";",row.ItemArray.Select(v=>Cell(Convert.ToString(v)))));
                 }
-                File.Move(temp,path);
+                if(File.Exists(path)) File.Replace(temp,path,null); else File.Move(temp,path);
             }
             finally { if(File.Exists(temp)) File.Delete(temp); }
         }
