@@ -17,6 +17,11 @@ namespace _valmeTia.MonitoringModulu.Storage
 
         internal RegionAlarmProfile Load(string regionId)
             {
+            return Load(regionId, true);
+            }
+
+        private RegionAlarmProfile Load(string regionId, bool validate)
+            {
             RequireRegion(regionId);
             DataTable rows = database.Query(
                 @"SELECT RegionId,XMin,XMax,YMin,YMax,ZMin,ZMax,D3Min,D3Max,
@@ -76,7 +81,8 @@ namespace _valmeTia.MonitoringModulu.Storage
                 };
             // Stored rows pass the same validation as saves, so bad values in the table surface
             // when the profile is read.
-            profile.Validate();
+            if (validate)
+                profile.Validate();
             return profile;
             }
 
@@ -100,9 +106,9 @@ namespace _valmeTia.MonitoringModulu.Storage
             string utc = updatedUtc.ToUniversalTime().ToString("O",
                 CultureInfo.InvariantCulture);
             // Load runs before the transaction and checks the region again; its result only feeds
-            // the audit text. With no stored row it is the default profile, so the audit shows
-            // Persisted=False on the before side.
-            RegionAlarmProfile before = Load(profile.RegionId);
+            // the audit text, so it is read without validation. With no stored row it is the
+            // default profile, so the audit shows Persisted=False on the before side.
+            RegionAlarmProfile before = Load(profile.RegionId, false);
             // Work on a snapshot so the caller's profile never gets the stamp fields. The value
             // returned is another snapshot, so later edits to it do not touch the audited values.
             RegionAlarmProfile saved = profile.Snapshot();
