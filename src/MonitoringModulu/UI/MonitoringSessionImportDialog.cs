@@ -178,7 +178,7 @@ namespace _valmeTia.MonitoringModulu.UI
             allowReady.CheckedChanged += fullPreviewChanged;
             confirmExcelTime.CheckedChanged += (sender, args) => UpdateAcceptanceState();
             confirmExcelDifference.CheckedChanged += (sender, args) => UpdateAcceptanceState();
-            reviewButton.Click += async (sender, args) => await ReviewMappingsAsync();
+            reviewButton.Click += async (sender, args) => await RunEventAsync(ReviewMappingsAsync);
             averagesButton.Click += (sender, args) => ShowAverages();
             hasHeader.CheckedChanged += fullPreviewChanged;
             swapXY.CheckedChanged += fullPreviewChanged;
