@@ -509,9 +509,10 @@ namespace _valmeTia
                 }
 
                 var prefix = SubStructures.CurrentPrefix;
-                int startIndex = SubStructures.CurrentForm.GetManholeStartIndexFromUI();
-                bool useGlobalCounter = SubStructures.CurrentForm.IsGlobalManholeNaming;
-                bool isManualMode = SubStructures.CurrentForm.IsManualManholeStart;
+                // With the manhole form closed, the start index is the form's default of 1.
+                int startIndex = SubStructures.CurrentForm?.GetManholeStartIndexFromUI() ?? 1;
+                bool useGlobalCounter = CurrentManholeNamingMode == ManholeNamingMode.Global;
+                bool isManualMode = CurrentManholeNamingMode == ManholeNamingMode.PerHat;
                 // A null hat id means no per-hat scope is given to the decision.
                 ObjectId hatHandle = ObjectId.Null;
 
