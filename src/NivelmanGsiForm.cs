@@ -427,7 +427,7 @@ namespace _valmeTia
             if (_suppressInputChangeHandling || e.RowIndex < 0 || e.ColumnIndex < 0 || e.ColumnIndex > 5) return;
             if (InvalidateAllAdjustmentsSilently())
             {
-                rows.ResetBindings();
+                BeginInvoke(new MethodInvoker(rows.ResetBindings));
                 lblStatus.Text = "Nivelman verisi değişti. Önceki kot hata dağıtımı temizlendi; yeniden hesaplayın.";
             }
         }
