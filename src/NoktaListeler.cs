@@ -110,9 +110,10 @@ namespace _valmeTia
                     ListePointZ.Clear();
                     ListePointRawDesc.Clear();
                     ListePointName.Clear();
+                    ListePointNumbers?.Clear();
 
 
-                    ObjectId objectId = cogoPoints.GetPointByPointNumber(System.Convert.ToUInt32(pointNumbers[0]));
+                    ObjectId objectId = pointNumbers.Length > 0 ? cogoPoints.GetPointByPointNumber(System.Convert.ToUInt32(pointNumbers[0])) : ObjectId.Null;
 
                     for (int j = 0; j < pointNumbers.Length; j++)
                     {
