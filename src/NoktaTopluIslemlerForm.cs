@@ -148,6 +148,7 @@ namespace _valmeTia
             _cmbKapsam = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Location = new Point(112, 4), Width = 205 };
             _cmbKapsam.Items.AddRange(new object[] { "Seçili satırlar", "Filtrelenen tüm noktalar" });
             _cmbKapsam.SelectedIndex = 0;
+            _cmbKapsam.SelectedIndexChanged += (a, b) => { if (_cmbKapsam.SelectedIndex == 0) _tumFiltrelenenSecili = false; };
             Button tumunuSec = YeniButton("Filtrelenenlerin tümünü seç", 5, 36, 312);
             // Sets the flag before selecting so that later grid rebuilds reselect everything. The
             // flag is reset whenever the filter changes.
@@ -719,9 +720,9 @@ namespace _valmeTia
         {
             List<NoktaTopluIslemSatiri> hedefler = KapsamdakiNoktalar();
             if (hedefler.Count == 0) return;
-            // For "Mevcut tablo sırası" no sort is applied, so numbers follow the order of
-            // KapsamdakiNoktalar.
-            IEnumerable<NoktaTopluIslemSatiri> sirali = hedefler;
+            // For "Mevcut tablo sırası" the points keep the order they have in the filtered
+            // table list.
+            IEnumerable<NoktaTopluIslemSatiri> sirali = _filtrelenen.Where(new HashSet<NoktaTopluIslemSatiri>(hedefler).Contains);
             string siralama = Convert.ToString(_cmbSirala.SelectedItem);
             if (siralama == "Nokta No") sirali = hedefler.OrderBy(p => p.NoktaNo);
             else if (siralama == "X") sirali = hedefler.OrderBy(p => p.X);
@@ -729,8 +730,8 @@ namespace _valmeTia
             else if (siralama == "Z") sirali = hedefler.OrderBy(p => p.Z);
             else if (siralama == "Nokta Adı") sirali = hedefler.OrderBy(p => p.NoktaAdi, StringComparer.CurrentCultureIgnoreCase);
             else if (siralama == "Raw Description") sirali = hedefler.OrderBy(p => p.RawDescription, StringComparer.CurrentCultureIgnoreCase);
-            // Reverse is applied after sorting. For "Mevcut tablo sırası" it reverses the scope
-            // order as it was collected.
+            // Reverse is applied after sorting. For "Mevcut tablo sırası" it reverses the table
+            // order.
             if (_chkAzalan.Checked) sirali = sirali.Reverse();
             // NumericUpDown limits keep the start at 1–4294967294 and the step at 1–1000000.
             ulong sonraki = Convert.ToUInt64(_numBaslangic.Value);
@@ -1006,8 +1007,8 @@ namespace _valmeTia
                         // shorter than the mapping gives an empty string for the missing columns.
                         map[esleme.Value] = esleme.Key < dizi.Length ? dizi[esleme.Key].Trim() : string.Empty;
                     }
-                    // Z defaults to 0 when no column is mapped to Z or the cell is blank. A
-                    // non-numeric Z skips the whole line.
+                    // Z defaults to 0 when no column is mapped to Z (an existing point then keeps
+                    // its Z) or the cell is blank. A non-numeric Z skips the whole line.
                     double x, y, z = 0;
                     // Lines without a numeric X and Y are skipped silently and counted neither as
                     // added nor as updated.
@@ -1023,7 +1024,8 @@ namespace _valmeTia
                     NoktaTopluIslemSatiri hedef = form.Sonuc.AyniNumarayiGuncelle ? _tumNoktalar.FirstOrDefault(p => !p.Silinecek && p.NoktaNo == no) : null;
                     if (hedef != null)
                     {
-                        hedef.X = x; hedef.Y = y; hedef.Z = z;
+                        hedef.X = x; hedef.Y = y;
+                        if (map.ContainsKey("Z")) hedef.Z = z;
                         if (map.ContainsKey("Nokta Adı")) hedef.NoktaAdi = map["Nokta Adı"];
                         if (map.ContainsKey("Raw Description")) hedef.RawDescription = map["Raw Description"];
                         // Pasted coordinates make the stored latitude and longitude invalid, so
@@ -1115,26 +1117,30 @@ namespace _valmeTia
             if (kaydet.ShowDialog(this) != DialogResult.OK) return;
             // Written as UTF-8 with a byte-order mark, which helps spreadsheet programs recognise
             // Turkish characters.
-            using (StreamWriter writer = new StreamWriter(kaydet.FileName, false, new UTF8Encoding(true)))
+            try
             {
-                writer.WriteLine(string.Join(ayirac.ToString(), new[] { "Nokta No", "Nokta Adı", "X", "Y", "Z", "Raw Description", "Full Description", "Enlem", "Boylam" }));
-                foreach (NoktaTopluIslemSatiri p in noktalar)
+                using (StreamWriter writer = new StreamWriter(kaydet.FileName, false, new UTF8Encoding(true)))
                 {
-                    // Numbers use the invariant culture (decimal point) even in semicolon CSV.
-                    // Latitude and longitude stay empty when missing.
-                    string[] alanlar = new[] { p.NoktaNo.ToString(_tr), MetinAlan(p.NoktaAdi, ayirac), p.X.ToString("0.0000", _sayiKulturu), p.Y.ToString("0.0000", _sayiKulturu), p.Z.ToString("0.0000", _sayiKulturu), MetinAlan(p.RawDescription, ayirac), MetinAlan(p.FullDescription, ayirac), p.Enlem.HasValue ? p.Enlem.Value.ToString("0.00000000", _sayiKulturu) : string.Empty, p.Boylam.HasValue ? p.Boylam.Value.ToString("0.00000000", _sayiKulturu) : string.Empty };
-                    writer.WriteLine(string.Join(ayirac.ToString(), alanlar));
+                    writer.WriteLine(string.Join(ayirac.ToString(), new[] { "Nokta No", "Nokta Adı", "X", "Y", "Z", "Raw Description", "Full Description", "Enlem", "Boylam" }));
+                    foreach (NoktaTopluIslemSatiri p in noktalar)
+                    {
+                        // Numbers use the invariant culture (decimal point) even in semicolon CSV.
+                        // Latitude and longitude stay empty when missing.
+                        string[] alanlar = new[] { p.NoktaNo.ToString(_tr), MetinAlan(p.NoktaAdi, ayirac), p.X.ToString("0.0000", _sayiKulturu), p.Y.ToString("0.0000", _sayiKulturu), p.Z.ToString("0.0000", _sayiKulturu), MetinAlan(p.RawDescription, ayirac), MetinAlan(p.FullDescription, ayirac), p.Enlem.HasValue ? p.Enlem.Value.ToString("0.00000000", _sayiKulturu) : string.Empty, p.Boylam.HasValue ? p.Boylam.Value.ToString("0.00000000", _sayiKulturu) : string.Empty };
+                        writer.WriteLine(string.Join(ayirac.ToString(), alanlar));
+                    }
                 }
+                DurumYaz(noktalar.Count + " nokta dışa aktarıldı.");
             }
-            DurumYaz(noktalar.Count + " nokta dışa aktarıldı.");
+            catch (Exception ex) { MessageBox.Show(ex.Message, "Metin dışa aktarma", MessageBoxButtons.OK, MessageBoxIcon.Error); }
         }
 
         private string MetinAlan(string deger, char ayirac)
         {
             string s = deger ?? string.Empty;
-            // For comma and semicolon files, a field containing the separator, a quote or a
+            // For comma, semicolon and space files, a field containing the separator, a quote or a
             // newline is wrapped in quotes with inner quotes doubled, for example ab"c → "ab""c".
-            if ((ayirac == ',' || ayirac == ';') && (s.IndexOf(ayirac) >= 0 || s.IndexOf('"') >= 0 || s.IndexOf('\n') >= 0)) return "\"" + s.Replace("\"", "\"\"") + "\"";
+            if ((ayirac == ',' || ayirac == ';' || ayirac == ' ') && (s.IndexOf(ayirac) >= 0 || s.IndexOf('"') >= 0 || s.IndexOf('\n') >= 0)) return "\"" + s.Replace("\"", "\"\"") + "\"";
             // Other fields have tabs and line breaks turned into spaces so each point stays on one
             // line and in its own column.
             return s.Replace("\t", " ").Replace("\r", " ").Replace("\n", " ");
