@@ -601,8 +601,9 @@ namespace _valmeTia
                         sonuc.Eklenen++;
                     }
 
-                    // Coordinates, name and description are written here while points still carry
-                    // parking numbers. Point numbers are written last, in their own loop.
+                    // Coordinates and description are written here while points still carry
+                    // parking numbers, and changed names are cleared first and written in a second
+                    // loop. Point numbers are written last, in their own loop.
                     foreach (NoktaTopluIslemSatiri satir in degistirilecekler)
                     {
                         CogoPoint nokta = tr.GetObject(satir.ObjectId, OpenMode.ForWrite, false) as CogoPoint;
@@ -612,9 +613,19 @@ namespace _valmeTia
                         nokta.Easting = satir.X;
                         nokta.Northing = satir.Y;
                         nokta.Elevation = satir.Z;
-                        nokta.PointName = satir.NoktaAdi ?? string.Empty;
+                        if (!string.Equals(satir.NoktaAdi ?? string.Empty, satir.IlkNoktaAdi ?? string.Empty, StringComparison.Ordinal))
+                            nokta.PointName = string.Empty;
                         nokta.RawDescription = satir.RawDescription ?? string.Empty;
                         sonuc.Degistirilen++;
+                    }
+
+                    foreach (NoktaTopluIslemSatiri satir in degistirilecekler)
+                    {
+                        CogoPoint nokta = tr.GetObject(satir.ObjectId, OpenMode.ForWrite, false) as CogoPoint;
+                        if (nokta == null)
+                            throw new InvalidOperationException("Değiştirilecek nokta açılamadı: " + satir.IlkNoktaNo.ToString());
+
+                        nokta.PointName = satir.NoktaAdi ?? string.Empty;
                     }
 
                     foreach (NoktaTopluIslemSatiri satir in eklenecekler)
