@@ -18,7 +18,7 @@ namespace _valmeTia
                 using (str)
                 {
                     Profile prof1 = str.GetObject(prof.ObjectId, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForWrite) as Profile;
-                    prof.Entities.Clear();
+                    prof1.Entities.Clear();
                     Tangents.Clear();
                     // Rows.Count - 1 leaves out the grid's last row, so rows 0 to Count-2 are the
                     // points. Tangent i-1 runs from row i-1 to row i; with 4 rows, rows 0-2 give 2
