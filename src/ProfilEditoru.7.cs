@@ -468,7 +468,16 @@ namespace _valmeTia
 
             // UTF8Encoding(true) writes a byte order mark, so readers that look for it decode
             // Turkish characters as UTF-8.
-            File.WriteAllLines(dlg.FileName, lines.ToArray(), new UTF8Encoding(true));
+            try
+            {
+                File.WriteAllLines(dlg.FileName, lines.ToArray(), new UTF8Encoding(true));
+            }
+            catch (System.Exception ex)
+            {
+                MessageBox.Show("Profil tablosu dışarı aktarılamadı." + Environment.NewLine + Environment.NewLine + ex.Message,
+                    "Profil Tablosu Export", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return;
+            }
             MessageBox.Show("Profil tablosu dışarı aktarıldı." + Environment.NewLine + dlg.FileName,
                 "Profil Tablosu Export", MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
