@@ -338,6 +338,17 @@ namespace valmeTia.Tests
             AgDengelemeSonucu refused = new AgDengelemeMotoru().Dengele(project);
             Assert.False(refused.Basarili);
             Assert.Contains(refused.Mesajlar, m => m.Kod == "YAKLASIK_KOORDINAT_YOK" && m.IlgiliNokta == "D");
+
+            // A and B fixed, C found by three distances: one to spare when fixed, none when freed for the pre-scan.
+            var small = new AgDengelemeProjesi();
+            foreach (var p in new[] { Tuple.Create("A", AgNoktaDurumu.XYSabit), Tuple.Create("B", AgNoktaDurumu.XYSabit), Tuple.Create("C", AgNoktaDurumu.Serbest) })
+                small.Noktalar.Add(new AgNoktasi { Ad = p.Item1, X = Truth[p.Item1][0] + (p.Item1 == "C" ? 0.05 : 0), Y = Truth[p.Item1][1], Durum = p.Item2 });
+            foreach (string[] d in new[] { new[] { "A", "C" }, new[] { "B", "C" }, new[] { "A", "B" } })
+                small.Olculer.Add(new AgOlcusu { Id = d[0] + d[1], Tur = AgOlcuTuru.YatayMesafe, Durulan = d[0], Bakilan = d[1], StandartSapma = 0.003,
+                    Deger = Math.Sqrt(Math.Pow(Truth[d[1]][0] - Truth[d[0]][0], 2) + Math.Pow(Truth[d[1]][1] - Truth[d[0]][1], 2)) });
+            AgDengelemeSonucu constrained = new AgDengelemeMotoru().Dengele(small);
+            Assert.True(constrained.Basarili, constrained.HataMesaji);
+            Assert.Equal(1400.0, constrained.Noktalar.Single(x => x.Ad == "C").DengeliX, 3);
         }
 
         [Fact]

@@ -65,7 +65,14 @@ namespace _valmeTia.RasatModulu.AgDengeleme.Core
                         p.Durum = AgNoktaDurumu.Serbest;
                     }
 
-                    freePreScan = DengeleIc(freeProject, AgDengelemeModu.SerbestTumIzMinimum);
+                    try
+                    {
+                        freePreScan = DengeleIc(freeProject, AgDengelemeModu.SerbestTumIzMinimum);
+                    }
+                    catch (Exception)
+                    {
+                        freePreScan = null;
+                    }
                 }
 
                 AgDengelemeModu selected = hasConstrained
