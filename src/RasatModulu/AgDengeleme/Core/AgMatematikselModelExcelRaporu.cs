@@ -683,7 +683,7 @@ namespace _valmeTia.RasatModulu.AgDengeleme.Core
 
             // Rows follow the final observation row names, and each iteration's w is read at the
             // same index.
-            for (int row = 0; row < model.OlcuSatirAdlari.Count; row++)
+            for (int row = 0; row < (model.OlcuSatirAdlari?.Count ?? 0); row++)
             {
                 StartRow(writer);
                 WriteTextCell(writer, model.OlcuSatirAdlari[row], "Text");
