@@ -887,8 +887,16 @@ namespace _valmeTia.RasatModulu.AgDengeleme.UI
                 dialog.AddExtension = true;
                 dialog.FileName = SafeFileName(_project.Ad) + "_Ag_Dengeleme.txt";
                 if (dialog.ShowDialog(this) != DialogResult.OK) return;
-                _reportBuilder.DosyayaYaz(dialog.FileName, _project, _result);
-                MessageBox.Show("Rapor kaydedildi." + Environment.NewLine + dialog.FileName, Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
+                try
+                {
+                    _reportBuilder.DosyayaYaz(dialog.FileName, _project, _result);
+                    MessageBox.Show("Rapor kaydedildi." + Environment.NewLine + dialog.FileName, Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show("Rapor kaydedilemedi." + Environment.NewLine + Environment.NewLine + ex.Message,
+                        Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                }
             }
         }
 
