@@ -171,6 +171,16 @@ namespace valmeTia.Tests
         }
 
         [Fact]
+        public void ControlPointEditorKeepsTheInactivePointsItDoesNotShow()
+        {
+            RasatDatabase db = NetworkDatabase();
+            db.ControlPoints.Add(new RasatControlPoint { Id = 3, Name = "E", X = 1200, Y = 1200, PointKind = RasatCoordinatePointKind.Control, IsActive = false });
+            StandIn.FormDriver.ShowModeless(new AgDengelemeFormu(db, db.Sets[0].Id));
+            HostSession.Type("click Sabit-Yaklaşık Noktalar", "click Kaydet", "close");
+            Assert.Contains(db.ControlPoints, x => x.Name == "E" && !x.IsActive);
+        }
+
+        [Fact]
         public void BothFacesOfARoundAreReducedToOneDirectionPerTarget()
         {
             string folder = NewFolder();

@@ -474,6 +474,11 @@ namespace _valmeTia.RasatModulu.AgDengeleme.UI
                 _grid.EndEdit();
 
                 var points = BuildPointList();
+                var inactive = (_database.ControlPoints ?? new List<RasatControlPoint>())
+                    .Where(x => x != null && !x.IsActive &&
+                                !points.Any(p => string.Equals(p.Name, (x.Name ?? "").Trim(), StringComparison.OrdinalIgnoreCase)))
+                    .ToList();
+                points.AddRange(inactive);
 
                 // The new list is assigned before saving because the repository saves the whole
                 // database object. On failure the earlier list is put back so the in-memory
