@@ -75,7 +75,7 @@ namespace _valmeTia.RasatModulu.Services
             bool patternDetected =
                 result.TargetOrder.Count >= 2 &&
                 best.MatchRatio >= 0.75 &&
-                (scoreDiff >= 0.05 || best.MatchRatio >= 0.95);
+                (scoreDiff >= 0.05 || (best.MatchRatio >= 0.95 && scoreDiff > 0.0));
 
             if (patternDetected)
             {
