@@ -216,6 +216,7 @@ namespace valmeTia.Tests
                 "<tr><th>Point Name</th><th>Code</th><th>HA</th><th>VA</th><th>SD</th></tr>" +
                 "<tr><td>T1</td><td></td><td>0.0000</td><td>99.5000</td><td>150.000</td></tr>" +
                 "<tr><td>T2</td><td></td><td>123.4567</td><td>100.5000</td><td>200.000</td></tr>" +
+                "<tr><td>T3</td><td></td><td>200,5000</td><td>100,0000</td><td>100,000</td></tr>" +
                 "</table></body></html>");
             var db = new RasatDatabase();
             RasatImportResult import = new RasatYonetimForm(db, null).ImportFile(path, "Saha");
@@ -225,6 +226,7 @@ namespace valmeTia.Tests
             RasatSummary t2 = db.Summaries.Single(x => x.BN == "T2");
             Assert.Equal(123.4567, t2.OrtalamaYA.Value, 4);
             Assert.Equal(Math.Round(200.0 * Math.Sin(100.5 * Math.PI / 200), 3), t2.OrtalamaYM.Value, 3);
+            Assert.Equal(100.0, db.Summaries.Single(x => x.BN == "T3").OrtalamaYM.Value, 3); // a decimal comma
             RasatImportAudit audit = db.ImportAudits.Single();
             Assert.Equal("Trimble HTML", audit.FormatName);
             Assert.Equal(1.55, audit.TrimbleStationSetups.Single().InstrumentHeight.Value, 6);

@@ -1070,9 +1070,9 @@ namespace _valmeTia.RasatModulu.Services
             CultureInfo tr = new CultureInfo("tr-TR");
 
             // The invariant culture is tried first, so "1.5" reads as 1.5. Because
-            // NumberStyles.Any allows thousands separators, a comma value such as "1,5" is also
-            // accepted here as 15, and the later passes are not reached.
-            if (double.TryParse(text, NumberStyles.Any, invariant, out value))
+            // NumberStyles.Float allows no thousands separators, a comma value such as "1,5" is
+            // not accepted here and falls through to the tr-TR pass, which reads it as 1.5.
+            if (double.TryParse(text, NumberStyles.Float, invariant, out value))
                 return true;
 
             if (double.TryParse(text, NumberStyles.Any, tr, out value))
