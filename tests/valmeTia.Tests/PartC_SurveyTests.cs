@@ -250,7 +250,8 @@ namespace valmeTia.Tests
                 "<StartRoundRecord ID=\"r1\"><Round>1</Round></StartRoundRecord>" +
                 point("T1", "9.0", "89.55", "Face1") + point("T2", "99.0", "89.55", "Face1") +
                 point("T2", "279.0", "270.45", "Face2") + point("T1", "189.0", "270.45", "Face2") +
-                "<EndRoundRecord ID=\"e1\"/></FieldBook></JOBFile>");
+                // A side shot after the round ends belongs to no set.
+                "<EndRoundRecord ID=\"e1\"/>" + point("T2", "100.0", "89.55", "Face1") + "</FieldBook></JOBFile>");
             var db = new RasatDatabase();
             RasatImportResult import = new RasatYonetimForm(db, null).ImportFile(path, "Saha");
             Assert.Empty(import.Errors);

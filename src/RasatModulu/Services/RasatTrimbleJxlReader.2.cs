@@ -304,7 +304,12 @@ namespace _valmeTia.RasatModulu.Services
                     continue;
                 }
 
-                if (NameEquals(element, "EndRoundRecord")) continue;
+                if (NameEquals(element, "EndRoundRecord"))
+                {
+                    // Readings after the round ends on this setup no longer belong to a set.
+                    setByStation.Remove(currentSetupNo);
+                    continue;
+                }
 
                 if (!NameEquals(element, "PointRecord")) continue;
                 if (IsDeletedPoint(element))
