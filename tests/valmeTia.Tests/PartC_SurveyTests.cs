@@ -576,6 +576,18 @@ namespace valmeTia.Tests
             _valmeTia.RasatModulu.Storage.SqliteRasatCacheRepository.CreateForDatabase(loaded).Save(loaded);
             Assert.Equal("Önbellek", new _valmeTia.RasatModulu.Storage.HybridRasatRepository(settings).Load().Sets.Single().Name);
             Assert.Equal("Kayıt", new _valmeTia.RasatModulu.Storage.HybridRasatRepository(new _valmeTia.RasatModulu.Storage.RasatStorageSettings { UseSqliteCache = false }).Load().Sets.Single().Name);
+
+            // A drawing record that cannot be decoded is reported, not read as an empty database that a save would write over.
+            var drawing = Application.DocumentManager.MdiActiveDocument.Database;
+            using (var tr = drawing.TransactionManager.StartTransaction())
+            {
+                var nod = (DBDictionary)tr.GetObject(drawing.NamedObjectsDictionaryId, OpenMode.ForRead);
+                ((Xrecord)tr.GetObject(nod.GetAt("A7F3B20D_1E1_RASAT_DB_V1"), OpenMode.ForWrite)).Data =
+                    new ResultBuffer(new TypedValue((int)DxfCode.Text, "1E1_RASAT_DB_BASE64_V1"), new TypedValue((int)DxfCode.Text, "kesik*"));
+                tr.Commit();
+            }
+            Assert.Throws<FormatException>(() => new _valmeTia.RasatModulu.Storage.HybridRasatRepository(settings).Load());
+            new _valmeTia.RasatModulu.Storage.HybridRasatRepository(settings).Save(db);
         }
 
         [Fact]

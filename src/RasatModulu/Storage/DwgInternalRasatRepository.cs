@@ -32,17 +32,20 @@ namespace _valmeTia.RasatModulu.Storage
         private const int TextChunkSize = 240;
 
         private RasatDatabase _cache;
+        private Database _cacheDb;
 
         /// <summary>
-        /// The first load fixes the cache for this instance, so a later switch to another active
-        /// drawing still returns the first drawing's data until Save replaces it.
+        /// The cache belongs to the drawing it was loaded from; when another drawing becomes
+        /// active, that drawing's data is loaded and replaces the cache.
         /// </summary>
         public RasatDatabase Load()
         {
-            if (_cache != null)
+            Database activeDb = GetActiveDatabase();
+            if (_cache != null && _cacheDb == activeDb)
                 return _cache;
 
             _cache = LoadFromDwg();
+            _cacheDb = activeDb;
             if (_cache == null)
                 _cache = new RasatDatabase();
 
@@ -61,6 +64,7 @@ namespace _valmeTia.RasatModulu.Storage
             // The cache is updated before the write, so it holds the new data even when no
             // document is open and nothing is written.
             _cache = database;
+            _cacheDb = GetActiveDatabase();
             SaveToDwg(database);
         }
 
@@ -136,6 +140,12 @@ namespace _valmeTia.RasatModulu.Storage
             Save(db);
         }
 
+        private static Database GetActiveDatabase()
+        {
+            Document doc = Application.DocumentManager.MdiActiveDocument;
+            return doc == null ? null : doc.Database;
+        }
+
         private RasatDatabase LoadFromDwg()
         {
             Document doc = Application.DocumentManager.MdiActiveDocument;
@@ -144,8 +154,8 @@ namespace _valmeTia.RasatModulu.Storage
 
             Database db = doc.Database;
 
-            // Any read or decode failure gives an empty database, which a following Save would
-            // then write over the stored record.
+            // Any read or decode failure is passed on to the caller instead of giving an empty
+            // database that a following Save would write over the stored record.
             try
             {
                 using (doc.LockDocument())
@@ -179,7 +189,7 @@ namespace _valmeTia.RasatModulu.Storage
             }
             catch
             {
-                return new RasatDatabase();
+                throw;
             }
         }
 
@@ -322,7 +332,7 @@ namespace _valmeTia.RasatModulu.Storage
             }
             catch
             {
-                return new byte[0];
+                throw;
             }
             finally
             {
