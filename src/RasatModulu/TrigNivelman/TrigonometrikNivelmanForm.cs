@@ -1188,9 +1188,9 @@ namespace _valmeTia.RasatModulu.TrigNivelman
             lines.Add(string.Join(";", new string[]
             {
                 "No", "Bağ", "Satır Tipi", "Kullan", "Oturum", "DN", "BN", "Yön", "Kaynak Path", "Kaynak", "Hesap Yöntemi",
-                "Düşey Açı Z gon", "Z Farkı", "YM\nFaktörsüz", "Ölçek\nFaktörü", "YM Hesap", "YM Farkı", "Alet Yüksekliği", "Hedef Yüksekliği",
+                "Düşey Açı Z gon", "Z Farkı", "YM Faktörsüz", "Ölçek Faktörü", "YM Hesap", "YM Farkı", "Alet Yüksekliği", "Hedef Yüksekliği",
                 "Doğrudan dH", "Oturum dH", "Zincir dH", "Bağ Ort dH",
-                "Kontrol\nFarkı", "Tolerans", "Başlangıç\nKotu", "Hesaplanan\nKot", "Düzeltme", "Dengeli\nKot", "Okuma", "Durum", "Açıklama"
+                "Kontrol Farkı", "Tolerans", "Başlangıç Kotu", "Hesaplanan Kot", "Düzeltme", "Dengeli Kot", "Okuma", "Durum", "Açıklama"
             }));
 
             foreach (TrigNivelmanGridRow row in _gridRows)
