@@ -290,7 +290,7 @@ namespace _valmeTia
                                             // be chosen. If none qualifies, the end point is kept.
                                             if (pnt3dCollRightIntersect[inttemp].X > kesimRight_lineRight.X)
                                             {
-                                                sonfark = pnt3dCollRightIntersect[inttemp].X;
+                                                sonfark = System.Math.Abs(pnt3dCollRightIntersect[inttemp].X - kesimRight_lineRight.X);
                                                 enSecili = inttemp;
                                             }
                                         }
@@ -303,30 +303,7 @@ namespace _valmeTia
                                 }
 
 
-                                // This second pass runs only when the first moved the end. It is
-                                // measured from the new end, so only hits still further right can
-                                // replace it.
-                                if (pnt3dCollRightIntersect.Count > 0 && WriteOrNot == true)
-                                {
-                                    double sonfark = double.MaxValue;
-                                    int enSecili = 0;
-                                    for (int inttemp = 0; inttemp < pnt3dCollRightIntersect.Count; inttemp++)
-                                    {
-                                        if (System.Math.Abs(pnt3dCollRightIntersect[inttemp].X - kesimRight_lineRight.X) < sonfark)
-                                        {
-                                            if (pnt3dCollRightIntersect[inttemp].X > kesimRight_lineRight.X)
-                                            {
-                                                sonfark = pnt3dCollRightIntersect[inttemp].X;
-                                                enSecili = inttemp;
-                                            }
-                                        }
-                                    }
-                                    if (pnt3dCollRightIntersect[enSecili].X > kesimRight_lineRight.X)
-                                    {
-                                        kesimRight_lineRight = pnt3dCollRightIntersect[enSecili];
-                                    }
-                                }
-                                else
+                                if (WriteOrNot == false)
                                 {
                                     // When the polyline gave no usable hit, the outward end
                                     // segments of both lines are intersected instead. The tests go
@@ -538,7 +515,7 @@ namespace _valmeTia
                                         // chosen.
                                         if (pnt3dCollleftIntersect[inttemp].X < kesimleft_lineleft.X)
                                         {
-                                            sonfark = pnt3dCollleftIntersect[inttemp].X;
+                                            sonfark = System.Math.Abs(pnt3dCollleftIntersect[inttemp].X - kesimleft_lineleft.X);
                                             enSecili = inttemp;
                                         }
                                     }
@@ -551,27 +528,7 @@ namespace _valmeTia
                             }
 
 
-                            if (pnt3dCollleftIntersect.Count > 0 && WriteOrNot == true)
-                            {
-                                double sonfark = double.MaxValue;
-                                int enSecili = 0;
-                                for (int inttemp = 0; inttemp < pnt3dCollleftIntersect.Count; inttemp++)
-                                {
-                                    if (System.Math.Abs(pnt3dCollleftIntersect[inttemp].X - kesimleft_lineleft.X) < sonfark)
-                                    {
-                                        if (pnt3dCollleftIntersect[inttemp].X < kesimleft_lineleft.X)
-                                        {
-                                            sonfark = pnt3dCollleftIntersect[inttemp].X;
-                                            enSecili = inttemp;
-                                        }
-                                    }
-                                }
-                                if (pnt3dCollleftIntersect[enSecili].X < kesimleft_lineleft.X)
-                                {
-                                    kesimleft_lineleft = pnt3dCollleftIntersect[enSecili];
-                                }
-                            }
-                            else
+                            if (WriteOrNot == false)
                             {
 
                                 // This is the left-side fallback, in the same order as on the

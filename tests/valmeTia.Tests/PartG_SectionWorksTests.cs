@@ -90,6 +90,22 @@ namespace valmeTia.Tests
         }
 
         [Fact]
+        public void ApplyStopsTheSlopeWhereItFirstMeetsTheGround()
+        {
+            var editor = new KesitRolevesindenNoktaUret();
+            try
+            {
+                // Right of the road the ground lies at 97 to offset 12, then falls to 85 at 25: the 1:2 slope meets it at 11 and again past 13.
+                var form = OpenAndLoad(editor, MakeSections("SLN-F", 86000, 86000, 5, -15, 97, 12, 97, 25, 85));
+                HostSession.Type("select listBox1 1", "click Ekle", "select listBox1 0", "click Ekle", "select listBox5 1",
+                    "check radioButton3", "set textBox23 -0.5", "check radioButton4", "click Uygula");
+                Assert.EndsWith(" 5/100 11/97", Profile(Section(form, 1, 1), 85));
+                form.Close();
+            }
+            finally { editor.Dispose(); }
+        }
+
+        [Fact]
         public void RulePanelCreatesASectionFromTheRulesAndAppliesThemToTheProcessingSurface()
         {
             var editor = new KesitRolevesindenNoktaUret();
