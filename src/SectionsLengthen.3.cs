@@ -467,8 +467,8 @@ namespace _valmeTia
                     // Segment slope is |dz| / |d offset| between consecutive break points.
                     // Example: a rise of 0.6 over 1.2 gives 0.5. It is stored only when it exceeds
                     // maxSlope; otherwise NaN is stored, so later "> maxSlope" tests skip that
-                    // segment. A zero-width segment adds nothing, so the slope list can drift out
-                    // of step with the break list.
+                    // segment. A zero-width segment also gets NaN, so the slope list stays in step
+                    // with the break list.
                     while (counterScntrl < dataSetX.breaks3dEG.Count - 1)
                     {
                         try
@@ -489,6 +489,10 @@ namespace _valmeTia
                                         slopesEG.Add(double.NaN);
                                     }
                                 }
+                                else
+                                {
+                                    slopesEG.Add(double.NaN);
+                                }
                             }
                         }
                         catch (PointNotOnEntityException)
@@ -497,7 +501,7 @@ namespace _valmeTia
                         counterScntrl++;
                     }
                     // The trailing NaN gives the last vertex a slope entry, so the slope list has
-                    // as many entries as break points when no segment had zero width.
+                    // as many entries as break points.
                     slopesEG.Add(double.NaN);
                     dataSetX.slopesListEG.Add(slopesEG);
                     int counterScntrlROAD = 0;
@@ -520,6 +524,10 @@ namespace _valmeTia
                                     {
                                         slopesROAD.Add(double.NaN);
                                     }
+                                }
+                                else
+                                {
+                                    slopesROAD.Add(double.NaN);
                                 }
                             }
                         }
@@ -545,7 +553,6 @@ namespace _valmeTia
                         BlockTableRecord onEkran = (BlockTableRecord)str.GetObject(db.CurrentSpaceId, OpenMode.ForWrite);
                         Point3dCollection polyOn = new Point3dCollection();
                         // The slope list length decides how many break points are drawn.
-                        // Zero-width segments shorten it and drop trailing vertices.
                         for (int t = 0; t < dataSetX.slopesListEG[i].Count; t++)
                         {
                             polyOn.Add(dataSetX.breaksEG[i][t]);
@@ -633,7 +640,7 @@ namespace _valmeTia
                                 startYatay = dataSetX.breaksEG[q][IlkStatusValueIndex];
                                 ilkStartRoadIndex = IlkStatusValueIndex;
                             }
-                            else if (ilkStatusValue == 3)
+                            else if (ilkStatusValue == 3 && dataSetX.ilk2EG[q] >= 0)
                             {
                                 startYatay = dataSetX.breaksEG[q][dataSetX.ilk2EG[q]];
                                 ilkStartRoadIndex = dataSetX.ilk2EG[q];
@@ -683,7 +690,7 @@ namespace _valmeTia
                                 sonYatay = dataSetX.breaksEG[q][SonStatusValueIndex];
                                 sonStartRoadIndex = SonStatusValueIndex;
                             }
-                            else if (sonStatusValue == 3)
+                            else if (sonStatusValue == 3 && dataSetX.son2EG[q] >= 0)
                             {
                                 sonYatay = dataSetX.breaksEG[q][dataSetX.son2EG[q]];
                                 sonStartRoadIndex = dataSetX.son2EG[q];
