@@ -17,11 +17,12 @@ namespace _valmeTia
         /// <summary>
         /// Apply handler. The first item of listBox2 is the line to extend and the second is the
         /// line to reach. Their positions in listBox1 select the outer index of pointFsAll.
-        /// listBox2 must hold at least two items. In every selected section the right end is
-        /// handled first, then the left end.
+        /// With fewer than two items in listBox2 nothing happens. In every selected section the
+        /// right end is handled first, then the left end.
         /// </summary>
         private void button5_Click(object sender, EventArgs e)//Applyclick
         {
+            if (listBox2.Items.Count < 2) return;
             // IndexOf gives -1 when the item is not in listBox1, so both listBox2 entries must
             // also be in listBox1.
             int uzatan = listBox1.Items.IndexOf(listBox2.Items[0]);

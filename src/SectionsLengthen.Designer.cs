@@ -12,6 +12,7 @@ namespace _valmeTia
     {
         private void button4_Click(object sender, EventArgs e)
         {
+            if (listBox2.Items.Count < 2) return;
             int indexGGG = listBox1.Items.IndexOf(listBox2.Items[0]);
             int targetIndex = listBox1.Items.IndexOf(listBox2.Items[1]);
 
@@ -535,7 +536,7 @@ namespace _valmeTia
             }
             else // If it contains only a single value.
             {
-                firstValue = Convert.ToDouble(textBox20.Text);
+                firstValue = Convert.ToDouble(parts[0]);
             }
 
             // Update the display.
@@ -569,7 +570,7 @@ namespace _valmeTia
             }
             else // If it contains only a single value.
             {
-                firstValue = Convert.ToDouble(textBox23.Text);
+                firstValue = Convert.ToDouble(parts[0]);
             }
 
             // Update the display.
@@ -603,7 +604,7 @@ namespace _valmeTia
             }
             else // If it contains only a single value.
             {
-                firstValue = Convert.ToDouble(textBox26.Text);
+                firstValue = Convert.ToDouble(parts[0]);
             }
 
             // Update the display.
@@ -642,7 +643,7 @@ namespace _valmeTia
             }
             else // If it contains only a single value.
             {
-                firstValue = Convert.ToDouble(textBox29.Text);
+                firstValue = Convert.ToDouble(parts[0]);
             }
 
             // Update the display.
@@ -677,11 +678,11 @@ namespace _valmeTia
             }
             else // If it contains only a single value.
             {
-                firstValue = Convert.ToDouble(textBox30.Text);
+                firstValue = Convert.ToDouble(parts[0]);
             }
 
             // Update the display.
-            textBox30.Text = (secondValue / firstValue).ToString();
+            textBox30.Text = (firstValue / secondValue).ToString();
         }
 
         private void listBox1_MouseDoubleClick(object sender, MouseEventArgs e)
@@ -694,11 +695,9 @@ namespace _valmeTia
                 {
                     if (listBox2.Items.Count != 0)
                     {
-                        for (int i = 0; listBox1.SelectedItem != listBox2.Items[i] && i < 2; i++)
+                        if (!listBox2.Items.Contains(listBox1.SelectedItem.ToString()))
                         {
-                            Content1.Add(listBox1.SelectedItem.ToString());
-                            listBox2.Items.Clear();
-                            listBox2.Items.AddRange(Content1.ToArray());
+                            listBox2.Items.Add(listBox1.SelectedItem.ToString());
                         }
                     }
                     else
