@@ -116,6 +116,15 @@ namespace _valmeTia
 
                             catch (System.NullReferenceException ey)
                             {
+                                if (AllSection.Count <= c2)
+                                {
+                                    AllSection.Add(null);
+                                    AllSampleLines.Add(samplelinea);
+                                }
+                                if (colorgeçici.Count <= c2)
+                                {
+                                    colorgeçici.Add(Color.Black);
+                                }
                                 ed.WriteMessage("\n" + txt16 + " " + ey.Message.ToString() + "\n");
                             }
 
@@ -413,6 +422,7 @@ namespace _valmeTia
 
                 // Filter out invalid points (NaN)
                 points = points.Where(p => !float.IsNaN(p.X) && !float.IsNaN(p.Y)).ToArray();
+                if (points.Length < 2) return;
 
                 // Draw the polyline using the filtered points
                 g.DrawLines(new Pen(renk), points);
