@@ -9,10 +9,10 @@ namespace _valmeTia
 {
     class SelectPolylinesAndCogos
     {
-        public List<ObjectId> selectedCOGOids { get; set; }
-        public List<uint> selectedCOGOnumber { get; set; }
-        public List<Point3d> selectedToListPoint3d { get; set; }
-        public ObjectIdCollection objectIdCollectionPoint3d { get; set; }
+        public List<ObjectId> selectedCOGOids { get; set; } = new List<ObjectId>();
+        public List<uint> selectedCOGOnumber { get; set; } = new List<uint>();
+        public List<Point3d> selectedToListPoint3d { get; set; } = new List<Point3d>();
+        public ObjectIdCollection objectIdCollectionPoint3d { get; set; } = new ObjectIdCollection();
 
         public (List<ObjectId> selectedCOGOids, List<uint> selectedCOGOnumber, List<Point3d> selectedToListPoint3d, ObjectIdCollection objectIdCollectionPoint3d) GetSelectedEntities()
         {
@@ -87,6 +87,17 @@ namespace _valmeTia
                                     {
                                         Point3d position = vertex.Position;
                                         selectedToListPoint3d.Add(position);
+                                    }
+                                }
+                            }
+                            else if (entity is Polyline2d polyline2d)
+                            {
+                                foreach (ObjectId vertexId in polyline2d)
+                                {
+                                    Vertex2d vertex2d = tr.GetObject(vertexId, OpenMode.ForRead) as Vertex2d;
+                                    if (vertex2d != null && vertex2d.VertexType != Vertex2dType.SplineControlVertex)
+                                    {
+                                        selectedToListPoint3d.Add(polyline2d.VertexPosition(vertex2d));
                                     }
                                 }
                             }

@@ -10,6 +10,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Vertex2d(Point3d position, double bulge, double startWidth, double endWidth, double tangent) { Position = position; Bulge = bulge; }
         public Point3d Position { get; set; }
         public double Bulge { get; set; }
+        public Vertex2dType VertexType { get; set; } = Vertex2dType.SimpleVertex;
         protected override IEnumerable<Point3d> ExtentPoints() { yield return Position; }
     }
+
+    public enum Vertex2dType { SimpleVertex, CurveFitVertex, SplineFitVertex, SplineControlVertex }
 }
