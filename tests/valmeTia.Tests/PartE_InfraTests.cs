@@ -422,8 +422,8 @@ namespace valmeTia.Tests
                 ((BlockTable)tr.GetObject(Db.BlockTableId, OpenMode.ForWrite)).Add(btr);
                 tr.AddNewlyCreatedDBObject(btr, true);
                 var bottom = new Polyline();
-                bottom.AddVertexAt(0, new Point2d(-0.5, -0.75), 0, 0, 0);
-                bottom.AddVertexAt(1, new Point2d(0.5, -0.75), 0, 0, 0);
+                bottom.AddVertexAt(0, new Point2d(-0.3, -0.75), 0, 0, 0);
+                bottom.AddVertexAt(1, new Point2d(0.7, -0.75), 0, 0, 0);
                 btr.AppendEntity(bottom);
                 tr.AddNewlyCreatedDBObject(bottom, true);
                 var br = new BlockReference(new Point3d(10000, 60, 0), btr.ObjectId);
@@ -452,6 +452,13 @@ namespace valmeTia.Tests
                 // Backfill: the cut less two 0.3 m pipes 50.01 m long (7.070) and three 1.2 x 1.2 manholes from the covers (101) to their floors
                 // 99, 98, 97 (1.44 x 9 = 12.960).
                 Assert.Equal(cut - 20.03, double.Parse(volumes.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture), 2);
+                // The bottom runs from 0.3 m left (+Y) to 0.7 m right (-Y) of the pipe: at Y = 0.5 the 1:1 slope has risen 0.2 m.
+                using (var tr = Db.TransactionManager.StartTransaction())
+                {
+                    var kazi = ((BlockTableRecord)tr.GetObject(Db.CurrentSpaceId, OpenMode.ForRead)).Cast<ObjectId>().Select(id => tr.GetObject(id, OpenMode.ForRead))
+                        .OfType<Autodesk.Civil.DatabaseServices.TinSurface>().Single(t => t.Name.StartsWith("1E1_KAZI"));
+                    Assert.Equal(0.2, kazi.FindElevationAtXY(10050, 0.5) - kazi.FindElevationAtXY(10050, -0.5), 3);
+                }
             }
             finally { palette.Close(); }
         }

@@ -184,8 +184,8 @@ namespace _valmeTia.SubStructureModulu.Application
 
             return new SectionMetrics
             {
-                LeftWidth = Math.Max(0.001, maxX),
-                RightWidth = Math.Max(0.001, -minX),
+                LeftWidth = Math.Max(0.001, -minX),
+                RightWidth = Math.Max(0.001, maxX),
                 BottomLocalZ = minZ,
             };
         }
