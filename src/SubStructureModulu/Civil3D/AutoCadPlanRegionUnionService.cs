@@ -109,8 +109,11 @@ namespace _valmeTia.SubStructureModulu.Civil3D
             List<Segment> segments = new List<Segment>();
             try
             {
-                foreach (DBObject obj in exploded)
+                for (int k = 0; k < exploded.Count; k++)
                 {
+                    DBObject obj = exploded[k];
+                    // Sub-regions of a composite region are exploded further into their edges.
+                    Region sub = obj as Region; if (sub != null) { sub.Explode(exploded); continue; }
                     Curve c = obj as Curve; if (c == null) continue;
                     // Edges without readable endpoints are skipped.
                     try { Autodesk.AutoCAD.Geometry.Point3d a = c.StartPoint, b = c.EndPoint; segments.Add(new Segment(new InfraPoint3(a.X,a.Y,0), new InfraPoint3(b.X,b.Y,0))); }
