@@ -823,10 +823,9 @@ namespace _valmeTia.SubStructureModulu.Civil3D
         {
             var list = new List<double>();
             if (bench == null || !bench.Enabled || bench.Width <= 1e-9 || bench.VerticalInterval <= 1e-9) return list;
-            // Math.Max matches GradeZ only when StartDepth is positive. If StartDepth is below
-            // VerticalInterval, the two disagree about where the first bench sits, so keep them
-            // consistent when changing either.
-            double start = Math.Max(bench.StartDepth, bench.VerticalInterval);
+            // As in GradeZ, a zero or negative StartDepth puts the first bench at one
+            // VerticalInterval; keep them consistent when changing either.
+            double start = bench.StartDepth > 1e-9 ? bench.StartDepth : bench.VerticalInterval;
             for (int k = 0; k < 100; k++)
             {
                 double depth = start + k * bench.VerticalInterval;
