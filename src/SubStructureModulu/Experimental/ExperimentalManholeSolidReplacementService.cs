@@ -79,9 +79,10 @@ namespace _valmeTia.SubStructureModulu.Experimental
                 return result;
             }
 
-            // Z is never scaled: the target Z axis stays unit length, so template heights are kept
-            // as captured.
+            // Z takes the same factor as XY, because a Solid3d only accepts uniform scaling;
+            // template heights are therefore scaled with the block.
             double xyScale = (sx + sy) * 0.5;
+            Vector3d zAxis = Vector3d.ZAxis.MultiplyBy(xyScale);
             Vector3d xAxis = Vector3d.XAxis.RotateBy(manhole.Rotation, Vector3d.ZAxis).MultiplyBy(xyScale);
             Vector3d yAxis = Vector3d.YAxis.RotateBy(manhole.Rotation, Vector3d.ZAxis).MultiplyBy(xyScale);
             // The template's local origin is its XY reference point on its lowest Z, so it lands
@@ -95,7 +96,7 @@ namespace _valmeTia.SubStructureModulu.Experimental
                 targetOrigin,
                 xAxis,
                 yAxis,
-                Vector3d.ZAxis);
+                zAxis);
 
             // Holds every entity appended so far, so the catch block can erase them if a later
             // step fails.
