@@ -211,12 +211,14 @@ namespace _valmeTia.SubStructureModulu.UI
             Document doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
             if (doc == null) return;
 
+            EditorUserInteraction interaction = null;
             try
             {
                 // The dialog is hidden while the editor prompts, so the user can pick in the
                 // drawing; the finally block always shows it again, whether the pick succeeds, is
                 // cancelled or throws.
-                Hide();
+                if (Modal) interaction = doc.Editor.StartUserInteraction(this);
+                else Hide();
                 PromptEntityOptions options = new PromptEntityOptions("\n" + prompt + ": ");
                 options.SetRejectMessage("\nCircle veya kapalı Polyline seçmelisiniz.");
                 // The true flag makes only the exact Circle and Polyline types acceptable, not
@@ -260,7 +262,8 @@ namespace _valmeTia.SubStructureModulu.UI
             }
             finally
             {
-                Show();
+                if (interaction != null) interaction.Dispose();
+                else Show();
                 BringToFront();
                 Activate();
             }

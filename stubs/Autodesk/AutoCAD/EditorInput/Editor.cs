@@ -27,6 +27,7 @@ namespace Autodesk.AutoCAD.EditorInput
 
         /// <summary>Runs a command synchronously; the values after its name answer its prompts.</summary>
         public void Command(params object[] parameter) { if (parameter != null && parameter.Length > 0) StandIn.Host.RunNested(parameter); }
+        public EditorUserInteraction StartUserInteraction(System.Windows.Forms.Control modalDialog) => new EditorUserInteraction();
         public void Regen() { }
         public void UpdateScreen() { }
         public void UpdateTiledViewportsFromDatabase() { }
