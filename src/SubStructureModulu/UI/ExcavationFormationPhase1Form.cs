@@ -319,21 +319,17 @@ namespace _valmeTia.SubStructureModulu.UI
             try
             {
                 var current = _pipeList.SelectedItem as PipeExcavationTypeDefinition;
-                // With nothing selected a new definition is created; otherwise the selected object
-                // is edited in place.
-                var item = current ?? new PipeExcavationTypeDefinition();
-                item.Name = _pipeName.Text.Trim();
-                // Convert.ToString of a null selection returns an empty string, which reaches
-                // Validate as an empty pipe type.
-                item.PipeType = Convert.ToString(_pipeType.SelectedItem) ?? string.Empty;
-                item.BottomWidth = (double)_pipeWidth.Value;
-                item.InvertToLeanConcreteTop = (double)_pipeInvertToLeanTop.Value;
-                item.LeanConcreteThickness = (double)_pipeLean.Value;
-                item.WorkingClearance = (double)_pipeWork.Value;
-                item.SlopeHorizontalPerVertical = (double)_pipeSlope.Value;
+                // The form values are checked on a new definition; the selected object is edited in
+                // place only when its pipe type matches, otherwise the new definition is added.
+                var candidate = new PipeExcavationTypeDefinition();
+                ReadPipeFields(candidate);
                 // Validate runs before the store is touched, so a rejected entry leaves the stored
                 // list unchanged.
-                item.Validate();
+                candidate.Validate();
+                var item = current != null
+                    && string.Equals(current.PipeType, candidate.PipeType, StringComparison.OrdinalIgnoreCase)
+                    ? current : candidate;
+                if (item != candidate) ReadPipeFields(item);
                 // At most one pipe excavation type is kept per pipe type (case-insensitive);
                 // saving replaces any other entry with the same pipe type.
                 _store.PipeTypes.RemoveAll(x => x != null && x.Id != item.Id
@@ -349,6 +345,19 @@ namespace _valmeTia.SubStructureModulu.UI
             {
                 MessageBox.Show(this, ex.Message, "Boru Kazı Tipi", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
+        }
+
+        private void ReadPipeFields(PipeExcavationTypeDefinition item)
+        {
+            item.Name = _pipeName.Text.Trim();
+            // Convert.ToString of a null selection returns an empty string, which reaches
+            // Validate as an empty pipe type.
+            item.PipeType = Convert.ToString(_pipeType.SelectedItem) ?? string.Empty;
+            item.BottomWidth = (double)_pipeWidth.Value;
+            item.InvertToLeanConcreteTop = (double)_pipeInvertToLeanTop.Value;
+            item.LeanConcreteThickness = (double)_pipeLean.Value;
+            item.WorkingClearance = (double)_pipeWork.Value;
+            item.SlopeHorizontalPerVertical = (double)_pipeSlope.Value;
         }
 
         private void ManholeSave_Click(object sender, EventArgs e)
