@@ -234,15 +234,16 @@ namespace _valmeTia
                     {
                         foreach (SelectedObject selObj in psr.Value)
                         {
-                            // Every picked entity is opened for write, but only those on the two
-                            // infra layers are erased. Layer names are compared case-sensitively.
-                            Entity ent = tr.GetObject(selObj.ObjectId, OpenMode.ForWrite, false) as Entity;
+                            // Every picked entity is opened for read; only those on the two
+                            // infra layers are upgraded and erased. Layer names are compared case-sensitively.
+                            Entity ent = tr.GetObject(selObj.ObjectId, OpenMode.ForRead, false) as Entity;
                             if (ent == null)
                                 continue;
 
                             // Sadece bizim çizdiğimiz altyapı katmanlarındaki solidleri silelim
                             if (ent.Layer == "1E1_INFRA_SOLID_PIPE" || ent.Layer == "1E1_INFRA_SOLID_MANHOLE")
                             {
+                                ent.UpgradeOpen();
                                 ent.Erase(true);
                             }
                         }
