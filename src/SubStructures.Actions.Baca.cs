@@ -202,7 +202,9 @@ namespace _valmeTia
             using (Transaction tr = db.TransactionManager.StartTransaction())
             {
                 var rtm = RelationalTableManager.InitForCurrentDrawing();
+                if (rtm == null) return;
                 Table table = rtm.GetPipeTypesTable(tr);
+                if (table == null) return;
                 BlockTable bt = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead);
 
                 // Row 0 is skipped and not read as data. Columns 1 to 4 hold block name, diameter,
