@@ -389,7 +389,7 @@ namespace _valmeTia
             {
                 // A vertex at exactly zero goes into both lists. This branch is reached only when
                 // at least one Z is beyond the tolerance on each side, so with a zero vertex the
-                // counts come out 2/2 and no piece is added for that triangle.
+                // counts come out 2/2 and the triangle is cut through that vertex below.
                 if (p.Z >= 0.0) pos.Add(p);
                 if (p.Z <= 0.0) neg.Add(p);
             }
@@ -445,6 +445,19 @@ namespace _valmeTia
                 posCount++;
                 posTris.Add(new Tri2(new Point2d(pB.X, pB.Y), new Point2d(pac.X, pac.Y), new Point2d(pab.X, pab.Y)));
                 posCount++;
+            }
+            else if (pos.Count == 2 && neg.Count == 2)
+            {
+                Point3d z0 = (pos[0].Z == 0.0) ? pos[0] : pos[1];
+                Point3d pP = (pos[0].Z == 0.0) ? pos[1] : pos[0];
+                Point3d nN = (neg[0].Z == 0.0) ? neg[1] : neg[0];
+
+                Point3d pm = InterpolateZero(pP, nN);
+
+                posTris.Add(new Tri2(new Point2d(z0.X, z0.Y), new Point2d(pP.X, pP.Y), new Point2d(pm.X, pm.Y)));
+                posCount++;
+                negTris.Add(new Tri2(new Point2d(z0.X, z0.Y), new Point2d(pm.X, pm.Y), new Point2d(nN.X, nN.Y)));
+                negCount++;
             }
         }
 
@@ -648,9 +661,9 @@ namespace _valmeTia
             Dictionary<QPt, Point2d> nodeRep,
             List<List<Point2d>> loops)
         {
-            // Every boundary edge is tried in both directions. The used set makes sure each
-            // directed edge goes into at most one cycle, so a loop is not extracted twice from the
-            // same side.
+            // Every boundary edge is tried in both directions. The used set holds both directions
+            // of every walked edge, so each boundary edge goes into at most one cycle and a loop
+            // is not extracted twice.
             if (used.Contains(new DEdge(start, next0))) return;
 
             List<QPt> cyc = new List<QPt>();
@@ -659,6 +672,7 @@ namespace _valmeTia
 
             cyc.Add(start);
             used.Add(new DEdge(start, next0));
+            used.Add(new DEdge(next0, start));
 
             int guard = 0;
             // The guard caps the walk at 200000 steps so a malformed edge graph cannot cause an
@@ -678,21 +692,18 @@ namespace _valmeTia
                     break;
                 }
 
-                QPt chosen = default(QPt);
+                QPt? chosen = null;
                 for (int i = 0; i < nexts.Count; i++)
                 {
                     QPt cand = nexts[i];
-                    // The walk prefers any unused edge except the one it just came along. It turns
-                    // back only when nothing else is left, which handles dangling edges.
+                    // The walk takes any unused edge except the one it just came along.
                     if (cand.Equals(cur)) continue; // backtrack
                     if (used.Contains(new DEdge(next, cand))) continue;
                     chosen = cand;
                     break;
                 }
 
-                // default(QPt) is the grid node (0,0), and it is used as the "none chosen" marker.
-                // Because of this, a real vertex at the drawing origin is treated as no choice.
-                if (chosen.Equals(default(QPt)))
+                if (chosen == null)
                 {
                     // accept backtrack if necessary
                     for (int i = 0; i < nexts.Count; i++)
@@ -704,11 +715,12 @@ namespace _valmeTia
                     }
                 }
 
-                if (chosen.Equals(default(QPt))) break;
+                if (chosen == null) break;
 
-                used.Add(new DEdge(next, chosen));
+                used.Add(new DEdge(next, chosen.Value));
+                used.Add(new DEdge(chosen.Value, next));
                 cur = next;
-                next = chosen;
+                next = chosen.Value;
             }
 
             // A cycle counts only when the walk returns to its start. Open paths that hit a dead
