@@ -120,9 +120,16 @@ namespace _valmeTia
 
         static double SampleVolume(Point2d p, TinSurface A, TinSurface R)
         {
-            double zA = A.FindElevationAtXY(p.X, p.Y);
-            double zR = R.FindElevationAtXY(p.X, p.Y);
-            return zA - zR;
+            try
+            {
+                double zA = A.FindElevationAtXY(p.X, p.Y);
+                double zR = R.FindElevationAtXY(p.X, p.Y);
+                return zA - zR;
+            }
+            catch (PointNotOnEntityException)
+            {
+                return 0;
+            }
         }
 
         /// <summary>
