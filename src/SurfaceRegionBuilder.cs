@@ -83,6 +83,7 @@ namespace _valmeTia
         {
             var output = new List<Polyline>();
             var queue = new Queue<Polyline>();
+            var usedChords = new List<Polyline>();
             queue.Enqueue(region);
             // The ends of chords already cut: each piece touches the cutter there, which is no new crossing.
             var cutEnds = new List<Point2d>();
@@ -96,6 +97,10 @@ namespace _valmeTia
 
                 // 2 distinct intersection points?
                 var pts = GetUniqueIntersections2D(r, cutter, tol);
+                // Points lying on a stretch already used as a chord are boundary of the pieces, not
+                // new crossings.
+                pts = pts.Where(p => !usedChords.Any(c => Enumerable.Range(0, c.NumberOfVertices - 1)
+                    .Any(i => IsPointOnSegment2D(p, c.GetPoint2dAt(i), c.GetPoint2dAt(i + 1), tol)))).ToList();
                 pts.RemoveAll(p => cutEnds.Exists(e => e.GetDistanceTo(p) <= tol));
                 // Fewer than two crossings means this cutter no longer separates the piece, which
                 // ends the loop for it.
@@ -112,10 +117,19 @@ namespace _valmeTia
                     .OrderBy(x => x.T)
                     .ToList();
 
-                // Only the first two crossings along the cutter are used; further crossings are
-                // handled when the resulting pieces are dequeued again.
-                var p1 = ordered[0].P;
-                var p2 = ordered[1].P;
+                // Only the first consecutive pair of crossings whose stretch runs inside the piece is
+                // used; further crossings are handled when the resulting pieces are dequeued again.
+                int k = 0;
+                while (k + 1 < ordered.Count &&
+                       !IsInside2D(r, cutter.GetPointAtParameter((ordered[k].T + ordered[k + 1].T) / 2)))
+                    k++;
+                if (k + 1 >= ordered.Count)
+                {
+                    output.Add(r);
+                    continue;
+                }
+                var p1 = ordered[k].P;
+                var p2 = ordered[k + 1].P;
 
                 // Extract chord on cutter between p1/p2 (open polyline)
                 var chord = ExtractChordOnCutter(cutter, p1, p2, tol);
@@ -138,6 +152,7 @@ namespace _valmeTia
                     // Repeat until cutter can't split anymore
                     queue.Enqueue(partA);
                     queue.Enqueue(partB);
+                    usedChords.Add(chord);
                 }
                 catch
                 {
@@ -155,6 +170,21 @@ namespace _valmeTia
         {
             var pts = GetUniqueIntersections2D(region, cutter, tol);
             return pts.Count >= 2;
+        }
+
+        private static bool IsInside2D(Polyline pl, Point3d q)
+        {
+            bool inside = false;
+            int n = pl.NumberOfVertices;
+            for (int i = 0, j = n - 1; i < n; j = i++)
+            {
+                var a = pl.GetPoint2dAt(i);
+                var b = pl.GetPoint2dAt(j);
+                if ((a.Y > q.Y) != (b.Y > q.Y) &&
+                    q.X < (b.X - a.X) * (q.Y - a.Y) / (b.Y - a.Y) + a.X)
+                    inside = !inside;
+            }
+            return inside;
         }
 
         /// <summary>
@@ -303,10 +333,10 @@ namespace _valmeTia
 
             var chordPts = GetChordPointsEnsured(chord, p1, p2, tol);
 
-            var partA = BuildClosed(chain12, chordPts);
-            // The second piece walks the boundary from p2 to p1, so it needs the chord traversed
-            // from p1 to p2 reversed back to close correctly.
-            var partB = BuildClosed(chain21, Reverse(chordPts));
+            var partA = BuildClosed(chain12, Reverse(chordPts));
+            // The second piece walks the boundary from p2 to p1, so it takes the chord in its own
+            // p1-to-p2 direction to close correctly.
+            var partB = BuildClosed(chain21, chordPts);
 
             return (partA, partB);
         }
