@@ -115,7 +115,13 @@ namespace _valmeTia.TBMProgressModulu
             // Takes the first binding for this machine whatever its alignment; a machine with
             // bindings on several alignments opens on whichever one is stored first.
             var binding = _bindings.FirstOrDefault(x => x.MachineInstanceId == instance.Id);
-            if (binding == null) return;
+            if (binding == null)
+            {
+                // With no saved binding, the lists go back to their defaults for the shown
+                // alignment and the status reports a new binding.
+                OnAlignmentChanged();
+                return;
+            }
             // If that alignment is in the list, selecting it fires OnAlignmentChanged, which
             // already reloads the binding; the call below repeats the load for the case where the
             // index did not change.
