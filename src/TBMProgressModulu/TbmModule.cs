@@ -90,7 +90,7 @@ namespace _valmeTia.TBMProgressModulu
                 double x = 0, y = 0, tx = 0, ty = 0;
                 alignment.PointLocation(station, c.PlanLateralOffset, ref x, ref y);
                 alignment.PointLocation(tail, c.PlanLateralOffset, ref tx, ref ty);
-                double rotation = Math.Atan2(ty - y, tx - x) + Math.PI + c.PlanRotationCorrection;
+                double rotation = Math.Atan2(ty - y, tx - x) + ((tail - station) * (directionSign == 0 ? 1 : directionSign) < 0 ? 0.0 : Math.PI) + c.PlanRotationCorrection;
                 ObjectId id = TbmEntityIdentityService.FindComponent(tr, modelSpace, instance.Id, c.Id, TbmViewType.Plan);
                 BlockReference br = id.IsNull ? new BlockReference(new Point3d(x, y, 0), bt[block]) : tr.GetObject(id, OpenMode.ForWrite) as BlockReference;
                 if (br == null) continue;

@@ -78,8 +78,9 @@ namespace _valmeTia.TBMProgressModulu
                 if (Math.Abs(tailStation - station) < 0.000000001) tailStation = Clamp(station - directionSign * localTailSpan, alignment.StartingStation, alignment.EndingStation);
                 var tailElevation = GetElevation(profile, tailStation) + component.ProfileVerticalOffset;
                 if (!TryProfilePoint(profileView, tailStation, tailElevation, out var tailX, out var tailY)) throw new InvalidOperationException("Profil TBM yönü hesaplanamadı: " + component.DisplayName);
-                var dx = tailX - x;
-                var dy = tailY - y;
+                var sampleFlip = (tailStation - station) * directionSign < 0.0 ? -1.0 : 1.0;
+                var dx = (tailX - x) * sampleFlip;
+                var dy = (tailY - y) * sampleFlip;
                 if (Math.Sqrt(dx * dx + dy * dy) < 1e-9) throw new InvalidOperationException("Profil TBM yön vektörü sıfır: " + component.DisplayName);
                 // Adding PI turns the head-to-tail vector into a tail-to-head heading, so the
                 // block points toward the cutter.

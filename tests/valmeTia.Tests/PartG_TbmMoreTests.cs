@@ -60,6 +60,14 @@ namespace valmeTia.Tests
                     Assert.Equal(new Scale3d(1, 10, 1), br.ScaleFactors);
                     Assert.Equal(0.75 * System.Math.PI, br.Rotation, 6);
                 }
+                // Progress past the alignment's end (200): the direction is sampled behind the cutter, the block still points the same way.
+                HostSession.Type("set txtStartKm 30", "set txtEndKm 201", "click btnSave");
+                using (var tr = db.TransactionManager.StartTransaction())
+                {
+                    var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead);
+                    Assert.Equal(0.75 * System.Math.PI, ms.Cast<ObjectId>().Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<BlockReference>().Single(b => b.Layer == "TBMP_TBM_PROFILE").Rotation, 6);
+                    Assert.Equal(System.Math.PI, ms.Cast<ObjectId>().Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<BlockReference>().Single(b => b.Layer == "TBMP_TBM_PLAN").Rotation, 6);
+                }
             }
             finally { form.Close(); }
         }
