@@ -47,7 +47,8 @@ namespace _valmeTia.TBMProgressModulu
                 nod.SetAt(ROOT, root);
                 tr.AddNewlyCreatedDBObject(root, true);
             }
-            root.UpgradeOpen();
+            if (!root.IsWriteEnabled)
+                root.UpgradeOpen();
 
             // Rings are grouped 500 per Xrecord under the key "{tbm}_{chunk}". For example, ring 1
             // to ring 500 go to chunk 0 and ring 501 goes to chunk 1. Ring numbers of zero or
