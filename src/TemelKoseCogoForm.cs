@@ -1084,7 +1084,8 @@ namespace _valmeTia
                 satirlar.Add(string.Join(ayirici, degerler));
             }
             // Written as UTF-8 without a BOM, so Turkish characters in codes and classes are kept.
-            File.WriteAllLines(sfd.FileName, satirlar.ToArray(), new UTF8Encoding(false));
+            try { File.WriteAllLines(sfd.FileName, satirlar.ToArray(), new UTF8Encoding(false)); }
+            catch (Exception ex) { MessageBox.Show(ex.Message, "Köşe COGO Export", MessageBoxButtons.OK, MessageBoxIcon.Error); return; }
             MessageBox.Show(_adaylar.Count.ToString(CultureInfo.InvariantCulture) + " nokta dışarı aktarıldı." + Environment.NewLine + sfd.FileName, "Köşe COGO Export", MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
 
