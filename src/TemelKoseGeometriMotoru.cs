@@ -81,6 +81,7 @@ namespace _valmeTia
 
             const double eps = 1e-09;
             var endpoints = new List<Endpoint>(lines.Count * 2);
+            var excluded = new HashSet<int>();
             for (int i = 0; i < lines.Count; i++)
             {
                 // Degenerate lines are reported, but their endpoints are still added. The rest of
@@ -88,6 +89,7 @@ namespace _valmeTia
                 // i.
                 if (XYDistance(lines[i].Start, lines[i].End) <= eps)
                 {
+                    excluded.Add(i);
                     result.Rapor.Add(new TemelKapanmaRaporu
                     {
                         Bilesen = "Kenar",
@@ -112,6 +114,7 @@ namespace _valmeTia
             var nodesByRoot = new Dictionary<int, Node>();
             for (int i = 0; i < endpoints.Count; i++)
             {
+                if (excluded.Contains(endpoints[i].LineIndex)) continue;
                 int root = uf.Find(i);
                 Node node;
                 if (!nodesByRoot.TryGetValue(root, out node))
@@ -141,6 +144,7 @@ namespace _valmeTia
             {
                 // A line whose two ends snapped into the same node gets A == B. Such a node then
                 // lists the same edge twice, so its degree counts as 2 from that one line.
+                if (excluded.Contains(i)) continue;
                 int a = rootToNode[uf.Find(i * 2)];
                 int b = rootToNode[uf.Find(i * 2 + 1)];
                 var edge = new Edge { LineIndex = i, A = a, B = b };
@@ -286,6 +290,7 @@ namespace _valmeTia
                             // Two ends of the same line are never joined. Joining them would
                             // collapse the line into a self-loop at one node.
                             if (p.LineIndex == q.LineIndex) continue;
+                            if (XYDistance(lines[p.LineIndex].Start, lines[p.LineIndex].End) <= eps || XYDistance(lines[q.LineIndex].Start, lines[q.LineIndex].End) <= eps) continue;
                             double dist = XYDistance(p.Point, q.Point);
                             // Direct snap: ends within tolerance are merged into one node, with no
                             // geometric condition.

@@ -49,6 +49,17 @@ namespace valmeTia.Tests
             var group = CivilApplication.ActiveDocument.PointGroups["TEMEL_KOSE_COGO"];
             Assert.Equal(8, ((PointGroup)group.GetObject(OpenMode.ForRead)).GetPointNumbers().Length);
         }
+
+        [Fact]
+        public void AZeroLengthLineAtACornerLeavesTheOutlineClosed()
+        {
+            ClearPoints();
+            string pl = HostSession.Type("PLINE", "100,0", "110,0", "110,5", "100,5", "100,0", "");
+            string line = HostSession.Type("LINE", "110,5", "110,5");
+            string handles = pl.Substring(pl.IndexOf("handle=") + 7).Trim() + " " + line.Substring(line.IndexOf("handle=") + 7).Trim();
+            string output = HostSession.Type("CORNERPOINT", "click Kenar Objelerini Seç", handles, "click ANALİZ / ÖNİZLE", "click COGO NOKTALARI ÜRET", "OK", "close");
+            Assert.Contains("4 adet COGO noktası üretildi", output);
+        }
     
         [Fact]
         public void DuplicatePointsWithinToleranceKeepTheSmallerNumber()
