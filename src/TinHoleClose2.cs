@@ -183,6 +183,10 @@ namespace _valmeTia
             // caller's list unchanged.
             List<Point3d> pts = new List<Point3d>(poly);
 
+            // Counter-clockwise outlines are reversed so that convex corners turn clockwise.
+            if (SignedArea(pts) > 0)
+                pts.Reverse();
+
             // Stops at three vertices, since the last triangle is closed by existing edges and
             // needs no diagonal.
             while (pts.Count > 3)
@@ -196,9 +200,9 @@ namespace _valmeTia
                     Point3d cur = pts[i];
                     Point3d next = pts[(i + 1) % pts.Count];
 
-                    // The first vertex whose corner turns clockwise is clipped. Its neighbours
-                    // prev and next become the diagonal.
-                    if (IsConvex(prev, cur, next))
+                    // The first vertex whose corner turns clockwise and whose triangle holds no
+                    // other vertex is clipped. Its neighbours prev and next become the diagonal.
+                    if (IsConvex(prev, cur, next) && !AnyPointInside(pts, i, prev, cur, next))
                     {
                         tris.Add(new Tuple<Point3d, Point3d>(prev, next));
                         pts.RemoveAt(i);
@@ -229,6 +233,37 @@ namespace _valmeTia
                 (b.Y - a.Y) * (c.X - a.X);
 
             return cross < 0;
+        }
+
+        private static double SignedArea(List<Point3d> pts)
+        {
+            double sum = 0;
+            for (int k = 0; k < pts.Count; k++)
+            {
+                Point3d p = pts[k];
+                Point3d q = pts[(k + 1) % pts.Count];
+                sum += p.X * q.Y - q.X * p.Y;
+            }
+            return sum / 2.0;
+        }
+
+        private static bool AnyPointInside(List<Point3d> pts, int ear, Point3d a, Point3d b, Point3d c)
+        {
+            int n = pts.Count;
+            for (int k = 0; k < n; k++)
+            {
+                if (k == ear || k == (ear - 1 + n) % n || k == (ear + 1) % n)
+                    continue;
+                Point3d p = pts[k];
+                if (p.IsEqualTo(a) || p.IsEqualTo(b) || p.IsEqualTo(c))
+                    continue;
+                double d1 = (b.X - a.X) * (p.Y - a.Y) - (b.Y - a.Y) * (p.X - a.X);
+                double d2 = (c.X - b.X) * (p.Y - b.Y) - (c.Y - b.Y) * (p.X - b.X);
+                double d3 = (a.X - c.X) * (p.Y - c.Y) - (a.Y - c.Y) * (p.X - c.X);
+                if (d1 <= 0 && d2 <= 0 && d3 <= 0)
+                    return true;
+            }
+            return false;
         }
 
         // ------------------------------------------------

@@ -323,6 +323,23 @@ namespace valmeTia.Tests
         }
 
         [Fact]
+        public void PatchHolesClosesAConcaveHole()
+        {
+            // Three cells of a grid lose their diagonals: an L-shaped hole of eight border vertices.
+            var pts = new List<string>();
+            for (int i = 0; i <= 4; i++) for (int j = 0; j <= 4; j++) pts.Add(500 + i * 10 + "," + j * 10 + ",100");
+            string tin = Tin("PH_L", pts.ToArray());
+            var surface = Get<Autodesk.Civil.DatabaseServices.TinSurface>(tin);
+            var cells = new[] { new Autodesk.AutoCAD.Geometry.Point2d(515, 15), new Autodesk.AutoCAD.Geometry.Point2d(525, 15), new Autodesk.AutoCAD.Geometry.Point2d(515, 25) };
+            foreach (var c in cells)
+                surface.DeleteLine(surface.GetTriangles(false).SelectMany(t => new[] { t.Edge1, t.Edge2, t.Edge3 }).First(e =>
+                    new Autodesk.AutoCAD.Geometry.Point2d((e.Vertex1.Location.X + e.Vertex2.Location.X) / 2, (e.Vertex1.Location.Y + e.Vertex2.Location.Y) / 2).IsEqualTo(c)));
+            Assert.Contains("Diagonals added = 5", HostSession.Type("TIN_PATCH_HOLES", tin));
+            // The diagonals stay inside the hole and cover every cell of it.
+            Assert.All(cells, c => Assert.Equal(100, surface.FindElevationAtXY(c.X, c.Y), 9));
+        }
+
+        [Fact]
         public void SectionXmlCutsTheTinAcrossTheAlignmentAtEachInterval()
         {
             // The plane z = 100 + x/10 from x 0..100, y -20..20, and an alignment along y = 0.
