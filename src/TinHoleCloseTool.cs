@@ -52,8 +52,8 @@ namespace _valmeTia
             pko.Keywords.Add("Hepsi");
             pko.Keywords.Add("Tikla");
             pko.Keywords.Default = "Hepsi";
-            // Lets Enter accept the default. Any result other than an OK "Tikla" keyword,
-            // including Esc, leads to all-holes mode.
+            // Lets Enter accept the default. Esc cancels the command; any other result than an OK
+            // "Tikla" keyword leads to all-holes mode.
             pko.AllowNone = true;
 
             PromptResult pkr = ed.GetKeywords(pko);
@@ -61,6 +61,10 @@ namespace _valmeTia
             // Stored before the mode is known, so the id is kept even though the work below still
             // runs.
             surfaceIDs = per.ObjectId;
+
+            if (pkr.Status != PromptStatus.OK &&
+                pkr.Status != PromptStatus.None)
+                return;
 
             bool clickMode = false;
 

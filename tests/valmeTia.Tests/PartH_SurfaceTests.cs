@@ -584,6 +584,9 @@ namespace valmeTia.Tests
             var form = TriEdit();
             try
             {
+                // Esc at the mode prompt cancels: no boundary is added.
+                HostSession.Type("click btnFixHoles", tin, "*cancel*");
+                Assert.DoesNotContain(surface.Operations, o => o is Autodesk.Civil.DatabaseServices.SurfaceOperationAddBoundary);
                 // The inner border is made a hide boundary (drawn on the helper layer), so the hole stays clean on rebuilds.
                 HostSession.Type("click btnFixHoles", tin, "Hepsi");
                 Assert.Contains(surface.Operations, o => o is Autodesk.Civil.DatabaseServices.SurfaceOperationAddBoundary bd && bd.BoundaryType == Autodesk.Civil.SurfaceBoundaryType.Hide);
