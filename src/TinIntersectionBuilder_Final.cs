@@ -28,8 +28,8 @@ namespace _valmeTia
 
             List<Point2d> intersectionPoints = new List<Point2d>();
 
-            // Plan extents of the whole outline prefilter triangles; a triangle enters only if one
-            // of its vertices lies inside the box.
+            // Plan extents of the whole outline prefilter triangles; a triangle enters only if its
+            // own plan extents overlap the box.
             var box = userPoly.GeometricExtents;
 
             int intersectionVertexCount = 0;
@@ -157,14 +157,16 @@ namespace _valmeTia
         }
 
         /// <summary>
-        /// A triangle whose vertices all lie outside the outline's box but whose edge crosses it is
-        /// skipped.
+        /// A triangle is kept when its plan extents overlap the outline's box, even if all its
+        /// vertices lie outside the box.
         /// </summary>
         private static bool TriangleInBBox(Autodesk.Civil.DatabaseServices.TinSurfaceTriangle tri, Extents3d box)
         {
-            return PointInBBox(tri.Vertex1.Location, box) ||
-                   PointInBBox(tri.Vertex2.Location, box) ||
-                   PointInBBox(tri.Vertex3.Location, box);
+            Point3d v1 = tri.Vertex1.Location, v2 = tri.Vertex2.Location, v3 = tri.Vertex3.Location;
+            return Math.Max(v1.X, Math.Max(v2.X, v3.X)) >= box.MinPoint.X &&
+                   Math.Min(v1.X, Math.Min(v2.X, v3.X)) <= box.MaxPoint.X &&
+                   Math.Max(v1.Y, Math.Max(v2.Y, v3.Y)) >= box.MinPoint.Y &&
+                   Math.Min(v1.Y, Math.Min(v2.Y, v3.Y)) <= box.MaxPoint.Y;
         }
 
         private static bool PointInBBox(Point3d p, Extents3d box)
