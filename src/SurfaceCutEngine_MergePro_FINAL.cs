@@ -279,9 +279,6 @@ namespace _valmeTia
 
             TinSurface dst = tr.GetObject(id, OpenMode.ForWrite) as TinSurface;
 
-            // The whole source is pasted, and then the data clip limits it to the loop.
-            dst.PasteSurface(src.ObjectId);
-
             Point2dCollection pts = new Point2dCollection();
 
             foreach (var p in loop.Pts)
@@ -295,6 +292,9 @@ namespace _valmeTia
                 SurfaceBoundaryType.DataClip,
                 true
             );
+            // A data clip limits only the data added after it, so the whole source is pasted
+            // after the clip.
+            dst.PasteSurface(src.ObjectId);
 
             dst.Rebuild();
 

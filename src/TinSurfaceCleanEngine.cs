@@ -336,7 +336,7 @@ namespace _valmeTia
             int partIndex = 1;
             foreach (var outerId in topo.OuterBoundaries)
             {
-                var outerPoly = tr.GetObject(outerId, OpenMode.ForRead) as Polyline;
+                var outerPoly = tr.GetObject(outerId, OpenMode.ForWrite) as Polyline;
                 if (outerPoly == null) continue;
 
                 // 1) clean surface clone (isolated)
@@ -344,8 +344,6 @@ namespace _valmeTia
 
                 ObjectId cloneId = TinSurface.Create(cloneName, clean.StyleId);
                 TinSurface cloneSurf = tr.GetObject(cloneId, OpenMode.ForWrite) as TinSurface;
-
-                cloneSurf.PasteSurface(bakeId); // clean içeriği kopyala
 
                 // 2) Outer boundary extract
                 Point3dCollection outerPts = new Point3dCollection();
@@ -363,6 +361,7 @@ namespace _valmeTia
                     1.000000,
                     SurfaceBoundaryType.DataClip,
                     true);
+                cloneSurf.PasteSurface(bakeId); // clean içeriği kopyala
                 cloneSurf.Rebuild();
 
                 cloneIds.Add(cloneId);
