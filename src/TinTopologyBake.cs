@@ -73,8 +73,12 @@ namespace _valmeTia
                     btr.AppendEntity(pl);
                     tr.AddNewlyCreatedDBObject(pl, true);
 
-                    pl.AppendVertex(new PolylineVertex3d(e.A));
-                    pl.AppendVertex(new PolylineVertex3d(e.B));
+                    PolylineVertex3d vA = new PolylineVertex3d(e.A);
+                    pl.AppendVertex(vA);
+                    tr.AddNewlyCreatedDBObject(vA, true);
+                    PolylineVertex3d vB = new PolylineVertex3d(e.B);
+                    pl.AppendVertex(vB);
+                    tr.AddNewlyCreatedDBObject(vB, true);
 
                     breaklineIds.Add(pl.ObjectId);
                     count++;
