@@ -151,6 +151,10 @@ namespace _valmeTia {
                                             polyline3d = strX.GetObject(item.ObjectId, OpenMode.ForWrite) as Autodesk.AutoCAD.DatabaseServices.Polyline3d;
                                             polyline3d.TransformBy(trMatrix);
                                             break;
+                                        case "AcDb2dPolyline":
+                                            Polyline2d polyline2d = strX.GetObject(item.ObjectId, OpenMode.ForWrite) as Polyline2d;
+                                            polyline2d.TransformBy(trMatrix);
+                                            break;
                                         case "AcDbLine":
                                             Line line = strX.GetObject(item.ObjectId, OpenMode.ForWrite) as Line;
                                             line.TransformBy(trMatrix);
