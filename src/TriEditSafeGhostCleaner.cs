@@ -1139,7 +1139,11 @@ namespace _valmeTia
             }
 
             ReportProgress(93, "Alternatif güvenli temizlik", "Toplu restore uygun olmadı; adaylar küçük gruplar halinde deneniyor...");
-            foreach (SourceOperationPlan plan in snapshot.SourceOperationPlans)
+            // Plans run from the highest index down, so removing an operation never shifts the
+            // index of a plan not yet processed.
+            var fallbackPlans = new List<SourceOperationPlan>(snapshot.SourceOperationPlans);
+            fallbackPlans.Sort((a, b) => (b == null ? -1 : b.OperationIndex).CompareTo(a == null ? -1 : a.OperationIndex));
+            foreach (SourceOperationPlan plan in fallbackPlans)
             {
                 if (plan == null || plan.RemoveKeys == null || plan.RemoveKeys.Count == 0)
                     continue;
