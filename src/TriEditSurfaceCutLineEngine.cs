@@ -54,10 +54,11 @@ namespace _valmeTia
         private static bool TriangleInBox(Point3d p1, Point3d p2, Point3d p3,
                                           double minX, double minY, double maxX, double maxY)
         {
-            if (p1.X >= minX && p1.X <= maxX && p1.Y >= minY && p1.Y <= maxY) return true;
-            if (p2.X >= minX && p2.X <= maxX && p2.Y >= minY && p2.Y <= maxY) return true;
-            if (p3.X >= minX && p3.X <= maxX && p3.Y >= minY && p3.Y <= maxY) return true;
-            return false;
+            double tMinX = System.Math.Min(p1.X, System.Math.Min(p2.X, p3.X));
+            double tMaxX = System.Math.Max(p1.X, System.Math.Max(p2.X, p3.X));
+            double tMinY = System.Math.Min(p1.Y, System.Math.Min(p2.Y, p3.Y));
+            double tMaxY = System.Math.Max(p1.Y, System.Math.Max(p2.Y, p3.Y));
+            return tMaxX >= minX && tMinX <= maxX && tMaxY >= minY && tMinY <= maxY;
         }
 
         private static void TestEdge(LineSegment2d cutSeg,

@@ -257,10 +257,13 @@ namespace valmeTia.Tests
             string tin = Tin("TE_KES", Grid3);
             // An open L of two segments: y = 5 to (15,5), then x = 15 up past the grid (no closing segment back).
             string pline = Handle(HostSession.Type("PLINE", "-1,5", "15,5", "15,21", ""), "Polyline");
+            // A straight line along y = 5: its extents box holds no triangle corner.
+            string flat = Tin("TE_KES2", Grid3), line = Handle(HostSession.Type("PLINE", "-1,5", "21,5", ""), "Polyline");
             var surface = Get<Autodesk.Civil.DatabaseServices.TinSurface>(tin);
             var form = TriEdit();
             try
             {
+                Assert.Contains("Kesim çizgisi: 5 nokta eklendi", HostSession.Type("click btnCutLine", flat, line));
                 string output = HostSession.Type("click btnCutLine", tin, pline);
                 // Grid lines x = 0, 10, y = 10, 20 and the cell diagonals (which cross at the cell centres), each once;
                 // (15,5) ends one segment and starts the other.
