@@ -156,9 +156,13 @@ namespace _valmeTia
                 double area = PolygonArea(poly);
                 if (Math.Abs(area) < 1e-12)
                     continue;
-                // A centroid can fall outside a concave face. Such a face is skipped, not
-                // misclassified.
-                Pt2 cpt = PolygonCentroid(poly);
+                // The test point is the centroid of one triangle of the face, which lies inside
+                // the face even when the face is concave.
+                List<Pt2[]> tris = TriangulatePolygon(poly);
+                if (tris.Count == 0)
+                    continue;
+                Pt2 cpt = new Pt2((tris[0][0].X + tris[0][1].X + tris[0][2].X) / 3.0,
+                                  (tris[0][0].Y + tris[0][1].Y + tris[0][2].Y) / 3.0);
                 // The outer face of the planar graph and any region outside the triangle are
                 // rejected here.
                 bool insideTri = PointInTriangle(cpt, a, b, c);
@@ -168,7 +172,6 @@ namespace _valmeTia
                 bool polyWanted = keepInside ? faceInHatch : !faceInHatch;
                 if (!polyWanted)
                     continue;
-                List<Pt2[]> tris = TriangulatePolygon(poly);
                 foreach (Pt2[] t in tris)
                 {
                     Point3d p1 = LiftToTrianglePlane(t[0], a3, b3, c3);
@@ -738,6 +741,8 @@ namespace _valmeTia
             }
             private static List<Pt2> SampleLoop(HatchLoop loop)
             {
+                if (loop.IsPolyline)
+                    return SamplePolyline(loop.Polyline);
                 List<Pt2> pts = new List<Pt2>();
                 foreach (Curve2d c in loop.Curves)
                 {
@@ -755,6 +760,33 @@ namespace _valmeTia
                     else
                         pts.AddRange(one);
                 }
+                return pts;
+            }
+            private static List<Pt2> SamplePolyline(BulgeVertexCollection bvc)
+            {
+                List<Pt2> pts = new List<Pt2>();
+                for (int i = 0; i < bvc.Count; i++)
+                {
+                    Point2d p0 = bvc[i].Vertex;
+                    Point2d p1 = bvc[(i + 1) % bvc.Count].Vertex;
+                    double d = p0.GetDistanceTo(p1);
+                    pts.Add(new Pt2(p0.X, p0.Y));
+                    double bulge = bvc[i].Bulge;
+                    if (d < Eps || Math.Abs(bulge) < 1e-12) continue;
+                    double theta = 4.0 * Math.Atan(bulge);
+                    double h = 0.5 * d / Math.Tan(theta / 2.0);
+                    double cx = (p0.X + p1.X) * 0.5 - (p1.Y - p0.Y) / d * h;
+                    double cy = (p0.Y + p1.Y) * 0.5 + (p1.X - p0.X) / d * h;
+                    double r = Math.Sqrt((p0.X - cx) * (p0.X - cx) + (p0.Y - cy) * (p0.Y - cy));
+                    double a0 = Math.Atan2(p0.Y - cy, p0.X - cx);
+                    int divs = Math.Max(8, (int)(Math.Abs(theta) / (Math.PI / 18.0)));
+                    for (int k = 1; k < divs; k++)
+                    {
+                        double u = a0 + theta * k / divs;
+                        pts.Add(new Pt2(cx + r * Math.Cos(u), cy + r * Math.Sin(u)));
+                    }
+                }
+                DedupSequential(ref pts);
                 return pts;
             }
             private static List<Pt2> SampleCurve2d(Curve2d c)
@@ -798,12 +830,13 @@ namespace _valmeTia
                 try
                 {
                     const int divs = 24;
+                    Interval iv = c.GetInterval();
                     for (int i = 0; i <= divs; i++)
                     {
-                        // Fallback for other curve types. This treats i/24 as a curve parameter,
-                        // which holds only for curves parameterised over [0,1]. Any exception
-                        // returns the points gathered so far.
-                        double p = c.GetParameterOf(c.EvaluatePoint(i / (double)divs));
+                        // Fallback for other curve types. The curve's own parameter interval is
+                        // split into 24 equal steps. Any exception returns the points gathered so
+                        // far.
+                        double p = iv.LowerBound + (iv.UpperBound - iv.LowerBound) * i / divs;
                         Point2d pt = c.EvaluatePoint(p);
                         pts.Add(new Pt2(pt.X, pt.Y));
                     }

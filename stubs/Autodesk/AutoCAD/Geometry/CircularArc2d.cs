@@ -25,6 +25,7 @@ namespace Autodesk.AutoCAD.Geometry
             while (a > lo + 2 * Math.PI) a -= 2 * Math.PI;
             return a;
         }
+        public override Interval GetInterval() => new Interval(StartAngle, EndAngle);
         public override Point2d StartPoint => new Point2d(Center.X + Radius * Math.Cos(StartAngle), Center.Y + Radius * Math.Sin(StartAngle));
         public override Point2d EndPoint => new Point2d(Center.X + Radius * Math.Cos(EndAngle), Center.Y + Radius * Math.Sin(EndAngle));
     }

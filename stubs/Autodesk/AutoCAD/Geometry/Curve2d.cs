@@ -7,5 +7,6 @@ namespace Autodesk.AutoCAD.Geometry
         public abstract Point2d EndPoint { get; }
         public abstract Point2d EvaluatePoint(double param);
         public abstract double GetParameterOf(Point2d point);
+        public abstract Interval GetInterval();
     }
 }

@@ -17,6 +17,7 @@ namespace Autodesk.AutoCAD.Geometry
             double dx = _end.X - _start.X, dy = _end.Y - _start.Y, l2 = dx * dx + dy * dy;
             return l2 == 0 ? 0 : ((p.X - _start.X) * dx + (p.Y - _start.Y) * dy) / l2;
         }
+        public override Interval GetInterval() => new Interval(0, 1);
         public Point2d MidPoint => new Point2d((_start.X + _end.X) / 2, (_start.Y + _end.Y) / 2);
 
         /// <summary>The crossing point of the two segments, or null when they do not cross (or overlap).</summary>
