@@ -362,7 +362,7 @@ namespace _valmeTia
             // 📍 7) DÜZLEM (kritik)
             // ⚠️ ARTIK TAM DİK
 
-            Plane cutPlane = new Plane(origin, normal);
+            Plane cutPlane = new Plane(origin, tangent);
 
             SurfaceSliceResults res;
 
