@@ -47,8 +47,8 @@ namespace _valmeTia
                         for (int col = 0; col < dgv.ColumnCount; col++)
                         {
                             // Empty cells are written as empty strings, which keeps column
-                            // positions. The reader drops blank fields, so those positions are
-                            // lost on reload.
+                            // positions. The reader keeps empty fields, so those positions
+                            // survive a reload.
                             cells.Add(dgv[col, i].Value?.ToString() ?? "");
                         }
                         sw.WriteLine(string.Join("\t", cells));
@@ -75,11 +75,10 @@ namespace _valmeTia
                     System.IO.File.WriteAllText(paydaslarFile, "0\t10000\tNATM", System.Text.Encoding.UTF8);
                 }
                 string content = System.IO.File.ReadAllText(paydaslarFile, System.Text.Encoding.UTF8);
-                // Line breaks are turned into tabs and blank fields are removed, so filEC is a
-                // flat sequence of start, end and type values with row boundaries gone. One
-                // missing cell shifts every value after it.
-                filEC = content.Replace("\r", "").Replace("\n", "\t").Split('\t')
-                    .Where(s => !string.IsNullOrWhiteSpace(s)).ToArray();
+                // Line breaks are turned into tabs and empty cells are kept, so filEC is a
+                // flat sequence of start, end and type values with row boundaries gone.
+                filEC = content.Replace("\r", "").TrimEnd('\n').Replace("\n", "\t").Split('\t')
+                    .ToArray();
                 tunelData = content;
                 uploadStatus = true;
                 result = tunelData;
@@ -161,7 +160,7 @@ namespace _valmeTia
                         Console.WriteLine("Klasör oluşturuldu: " + dir);
                     }
                     // Dosyayı oluştur ve başlangıç değerini yaz
-                    File.WriteAllText(file, "0   10000   NATM", System.Text.Encoding.UTF8);
+                    File.WriteAllText(file, "0\t10000\tNATM", System.Text.Encoding.UTF8);
 
                     tunelData = "0   10000   NATM";
                     filEC = new[] { "0", "10000", "NATM" };
@@ -174,15 +173,14 @@ namespace _valmeTia
                 string text = File.ReadAllText(file);
 
                 // Satır sonlarını ve tabları ';' ile ayır
-                text = text.Replace(Environment.NewLine, ";").Replace("\t", ";");
+                text = text.TrimEnd('\r', '\n').Replace(Environment.NewLine, ";").Replace("\t", ";");
 
-                // Boş elemanları çıkararak dizi oluştur
+                // Boş hücreleri koruyarak dizi oluştur
                 string[] parts = text.Split(';');
                 List<string> items = new List<string>();
                 foreach (string item in parts)
                 {
-                    if (!string.IsNullOrWhiteSpace(item))
-                        items.Add(item);
+                    items.Add(item);
                 }
 
                 filEC = items.ToArray();

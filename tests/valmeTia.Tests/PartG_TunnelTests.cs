@@ -81,6 +81,10 @@ namespace valmeTia.Tests
                 var grid = (DataGridView)form.Controls.Find("dataGridView2", true)[0];
                 var rows = grid.Rows.Cast<DataGridViewRow>().Where(r => !r.IsNewRow).Select(r => string.Join("|", r.Cells.Cast<DataGridViewCell>().Select(x => x.Value))).ToList();
                 Assert.Equal(new[] { "1000|1100|TBM_A", "1100|1250|NATM_B" }, rows);
+                // The saved table, one cell left empty, reloads with every value in its column.
+                System.IO.File.WriteAllText(TunelDataPath.GetFilePath(), "1000\t\tTBM_A\r\n1100\t1250\tNATM_B\r\n");
+                HostSession.Type("click button20");
+                Assert.Equal(new[] { "1000||TBM_A", "1100|1250|NATM_B" }, grid.Rows.Cast<DataGridViewRow>().Where(r => !r.IsNewRow).Select(r => string.Join("|", r.Cells.Cast<DataGridViewCell>().Select(x => x.Value))));
             }
             finally { Close(form); }
         }
