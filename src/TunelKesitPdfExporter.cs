@@ -172,8 +172,9 @@ namespace _valmeTia
                 Report(progress, 0, sections.Count, "PDF hazırlanıyor...");
 
                 // FileMode.Create truncates the file, and FileShare.Read lets other processes read
-                // it while pages are being appended.
-                using (FileStream pfs = new FileStream(outputPath, FileMode.Create, FileAccess.Write, FileShare.Read))
+                // it while pages are being appended; FileShare.Delete lets a cancelled export
+                // remove it while the stream is still open.
+                using (FileStream pfs = new FileStream(outputPath, FileMode.Create, FileAccess.Write, FileShare.Read | FileShare.Delete))
                 using (BinaryWriter pbw = new BinaryWriter(pfs, Encoding.ASCII, true))
                 {
                     // The writer needs the page count up front, because the page tree and object
