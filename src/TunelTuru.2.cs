@@ -289,10 +289,12 @@ namespace _valmeTia
 
         private void blokLister2()
         {
-            // MarkerIds and MarkerNames are not cleared here, so they keep any earlier entries
-            // ahead of the new rows.
+            // MarkerIds and MarkerNames are cleared with the grid so they stay index-aligned
+            // with the new rows.
             this.dataGridView1.Rows.Clear();
             this.dataGridView1.Columns.Clear();
+            this.MarkerIds.Clear();
+            this.MarkerNames.Clear();
             using (this.AcadDoc.LockDocument())
             {
                 using (Autodesk.AutoCAD.DatabaseServices.Transaction transaction = this.db.TransactionManager.StartTransaction())
