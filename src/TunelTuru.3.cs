@@ -36,6 +36,7 @@ namespace _valmeTia
             setPrezisyons();
             setColors();
             bool yesYake = false;
+            bool anyProjected = false;
 
             // Without a block name nothing can be drawn, so the whole run is skipped and only the
             // message at the end is written.
@@ -64,7 +65,8 @@ namespace _valmeTia
                         {
                             if (vertical == true & listBox2.SelectedItems.Count > 1)
                             {
-                                profil = strCOGO.GetObject(current.alignment.GetProfileIds()[listBox2.SelectedIndex], OpenMode.ForWrite) as Profile;
+                                Alignment relatedAlignment = strCOGO.GetObject(CivDoc.GetAlignmentIds()[listBox1.SelectedIndex], OpenMode.ForRead) as Alignment;
+                                profil = strCOGO.GetObject(relatedAlignment.GetProfileIds()[listBox2.SelectedIndex], OpenMode.ForWrite) as Profile;
                             }
                         }
 
@@ -158,6 +160,7 @@ namespace _valmeTia
 
 
                                 yesYake = true;
+                                anyProjected = true;
                             }
                             catch (Autodesk.Civil.CivilException) { yesYake = false; ed.WriteMessage($"\n {txt37} \n"); }
                             // Only projected points are appended. UDist, UCogos, UNumber, UNum and
@@ -188,9 +191,9 @@ namespace _valmeTia
                             }
                         }
 
-                        // yesYake holds the result of the last point processed, and this block
+                        // anyProjected is set once any point was projected, and this block
                         // depends on it.
-                        if (yesYake == true)
+                        if (anyProjected == true)
                         {
                             CogoMatchData sorted = default(CogoMatchData);
                             List<double> distCog = new List<double>();
@@ -256,7 +259,7 @@ namespace _valmeTia
                             double requestedLengthInterval;
                             // A non-numeric interval ends the run quietly, before any prompt or
                             // drawing.
-                            if (!double.TryParse(textBox1.Text, out requestedLengthInterval))
+                            if (!double.TryParse(textBox1.Text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out requestedLengthInterval))
                             {
                                 return;
                             }
@@ -537,6 +540,13 @@ namespace _valmeTia
                                         double adj = 0;
 
                                         int nnn = 0;
+                                        nat.Clear();
+                                        nas.Clear();
+                                        nai.Clear();
+                                        naj.Clear();
+                                        nak.Clear();
+                                        naf.Clear();
+                                        nav.Clear();
                                         for (int i = 0; i < ortKMs.Count; i++)
                                         {
                                             // Plain section: the block comes from column 2 of its
@@ -660,6 +670,11 @@ namespace _valmeTia
                                             // minus MinPoint.X, and right reach is width minus
                                             // left reach. The references are disposed without
                                             // being added to the drawing.
+                                            if (!LoadSectionBlock(blocktable, AlignmentB) || !LoadSectionBlock(blocktable, AlignmentA) || !LoadSectionBlock(blocktable, AlignmentC))
+                                            {
+                                                return;
+                                            }
+
                                             using (BlockReference Ekrnk = new BlockReference(blockerEkoLocation, blocktable[AlignmentB]))
                                             {
                                                 var allEkrnk = Ekrnk.Bounds;
@@ -1390,11 +1405,11 @@ namespace _valmeTia
                                         {
                                             if (vertical == false && current.alignment != null)
                                             {
-                                                lofter(nat[i], nas[i], nai[i], naj[i], nak[i], naf[i], i, ester[i], 1, algnmentID);
+                                                lofter(nat[i], nas[i], nai[i], naj[i], nak[i], naf[i], i, ester[nat[i] + 1], 1, algnmentID);
                                             }
                                             else
                                             {
-                                                lofter(nat[i], nas[i], nai[i], naj[i], nak[i], naf[i], i, ester[i], 1, ObjectId.Null);
+                                                lofter(nat[i], nas[i], nai[i], naj[i], nak[i], naf[i], i, ester[nat[i] + 1], 1, ObjectId.Null);
                                             }
                                         }
 
@@ -2043,7 +2058,7 @@ namespace _valmeTia
 
                                 // Label points are reordered into ortKMs order through srt1. A
                                 // station that appears twice maps to its first entry.
-                                for (int i = 0; i < srt1.Count; i++)
+                                for (int i = 0; i < Math.Min(srt1.Count, ortKMs.Count); i++)
                                 {
                                     AntetP.Add(tempP1A[srt1.IndexOf(ortKMs[i])]);
                                     AntetP2.Add(tempP2A[srt1.IndexOf(ortKMs[i])]);
@@ -2184,6 +2199,31 @@ namespace _valmeTia
             {
                 ed.WriteMessage($"\n{txt46} \n");
             }
+        }
+
+        private bool LoadSectionBlock(BlockTable blocktable, string blockName)
+        {
+            if (blocktable.Has(blockName))
+            {
+                return true;
+            }
+
+            try
+            {
+                string path = HostApplicationServices.Current.FindFile(blockName + ".dwg", db, FindFileHint.Default);
+                using (Database blkDb = new Database(false, true))
+                {
+                    blkDb.ReadDwgFile(path, FileOpenMode.OpenForReadAndAllShare, true, "");
+                    db.Insert(blockName, blkDb, true);
+                }
+            }
+            catch
+            {
+                ed.WriteMessage($"\n{txt39} '{blockName}' {txt40}");
+                return false;
+            }
+
+            return true;
         }
     }
 }

@@ -92,11 +92,11 @@ namespace _valmeTia
             ObjectId buttonalignid = selectAlignmentFromScreen.SelectAlignmentFromDrawing();
             sampleLineAtPoint.alignmentID = buttonalignid;
 
-            sortingGrouppingCogos.grouppingToleranceDistance = Convert.ToDouble(textBox1.Text);
+            sortingGrouppingCogos.grouppingToleranceDistance = Convert.ToDouble(textBox1.Text.Replace(',', '.'), System.Globalization.CultureInfo.InvariantCulture);
             sortingGrouppingCogos.oidCol = otherOidCol;
             sortingGrouppingCogos.alignmentID = buttonalignid;
             sortingGrouppingCogos.AverageGroupStations = AvgGrpStation;
-            var (kmGroups, objectIds) = sortingGrouppingCogos.sortAndGroupCogos(Convert.ToDouble(textBox1.Text), otherOidCol, buttonalignid);
+            var (kmGroups, objectIds) = sortingGrouppingCogos.sortAndGroupCogos(Convert.ToDouble(textBox1.Text.Replace(',', '.'), System.Globalization.CultureInfo.InvariantCulture), otherOidCol, buttonalignid);
             //ObjectIds returns list of list of cogo ids within each group by the order of stations minimum to maximum.
 
             var (projectedSectionLineStart, pt3dlistInAlignmentStationOrder) = coordinatesFromAlignmentKmOffset.GetCoordinatesFromAlignmentIDKmOnAlignment(buttonalignid, kmGroups);

@@ -128,9 +128,13 @@ namespace valmeTia.Tests
                 int ai = lb1.Items.Cast<object>().ToList().FindIndex(x => x.ToString() == "TUN-A");
                 // The drawing may hold another tunnel table from earlier runs: start from an empty one.
                 ((DataGridView)form.Controls.Find("dataGridView2", true)[0]).Rows.Clear();
+                // A Turkish user with the tolerance as the form writes a suggestion (1.5, not 15).
+                var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+                System.Threading.Thread.CurrentThread.CurrentCulture = new CultureInfo("tr-TR");
                 string output = HostSession.Type("select listBox1 " + ai, "click listBox1", "select listBox2 0", "click listBox2",
                     "cell dataGridView2 0 0 1000", "cell dataGridView2 0 1 1100", "cell dataGridView2 0 2 TBM_S",
-                    "click button1", points, "30000,30000", "", "");
+                    "set textBox1 1.5", "click button1", points, "30000,30000", "", "");
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
                 Assert.Contains("2 kesit, ", output);
                 Assert.Equal(new[] { 1010.035, 1020.035 }, Field(form, "ortKMs").Select(x => Math.Round(x, 3)));
                 // Actual: the 8-point ring polygon; design: the 3 m circle; the in/out regions close the balance.
