@@ -309,6 +309,7 @@ namespace _valmeTia
 
                                 Autodesk.AutoCAD.DatabaseServices.Line line = new Line(new Point3d(orijins[blokNo].X, orijins[blokNo].Y, 0), new Point3d(orijins[blokNo].X, orijins[blokNo].Y - 1, 0));
 
+                                intP3dCol.Clear();
                                 line.IntersectWith(polisR, Intersect.ExtendThis, intP3dCol,
                                     point3dCollPtr3, point3dCollPtr4);
 
@@ -415,6 +416,7 @@ namespace _valmeTia
                                 // yonPts records the containment result by its count. One entry
                                 // means pnt was on the boundary, two entries mean it was not. The
                                 // label below branches on this count.
+                                yonPts.Clear();
                                 if (j == 1)
                                 {
                                     yonPts.Add(bosPt);
