@@ -70,16 +70,16 @@ namespace _valmeTia
 
                     // Both sections are moved by the same base point, boidLoc[sira[r]], so they
                     // share one plan position. Only their rotations and elevations differ. This
-                    // line indexes with sira[r] directly, while the rotation centre uses its
-                    // absolute value.
+                    // line indexes with the absolute value of sira[r], as the rotation centre
+                    // does.
                     var p10 = (Polyline)((Autodesk.AutoCAD.DatabaseServices.Entity)polyAll[blkNO1])
-                        .GetTransformedCopy(Matrix3d.Displacement(boidLoc[sira[r]].GetAsVector()));
+                        .GetTransformedCopy(Matrix3d.Displacement(boidLoc[Math.Abs(sira[r])].GetAsVector()));
 
                     transferPolyline = (Polyline)((Autodesk.AutoCAD.DatabaseServices.Entity)p10)
                         .GetTransformedCopy(Matrix3d.Rotation(rotation1, Vector3d.ZAxis, boidLoc[Math.Abs(sira[r])]));
 
                     var p20 = (Polyline)((Autodesk.AutoCAD.DatabaseServices.Entity)polyAll[blkNo2])
-                        .GetTransformedCopy(Matrix3d.Displacement(boidLoc[sira[r]].GetAsVector()));
+                        .GetTransformedCopy(Matrix3d.Displacement(boidLoc[Math.Abs(sira[r])].GetAsVector()));
 
                     transferPolyline2 = (Polyline)((Autodesk.AutoCAD.DatabaseServices.Entity)p20)
                         .GetTransformedCopy(Matrix3d.Rotation(rotation2, Vector3d.ZAxis, boidLoc[Math.Abs(sira[r])]));
@@ -347,11 +347,11 @@ namespace _valmeTia
             // points listed.
             dikeyYapiOrjiniClick();
 
-            // The last grid row is skipped, since it is the new-row placeholder. Column 2 must
-            // hold a value in every other row, or ToString throws.
+            // The last grid row is skipped, since it is the new-row placeholder. An empty cell in
+            // column 2 is added as an empty string.
             for (int o = 0; o < dataGridView2.Rows.Count - 1; o++)
             {
-                definedRows.Add(dataGridView2[2, o].Value.ToString());
+                definedRows.Add(Convert.ToString(dataGridView2[2, o].Value));
             }
 
             NoktaListeleyici(Autodesk.Civil.ApplicationServices.CivilApplication.ActiveDocument.GetAllPointIds());
