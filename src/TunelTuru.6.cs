@@ -781,6 +781,7 @@ namespace _valmeTia
             // This requires a selected row in dataGridView2. The value in column 1 of
             // dataGridView1 goes into column 2 of that row.
             if (dataGridView2.SelectedRows.Count < 1) return;
+            if (dataGridView1.SelectedRows.Count < 1 || dataGridView1.SelectedRows[0].Cells[1].Value == null) return;
             int v = dataGridView2.SelectedRows[0].Index;
             dataGridView2[2, v].Value = dataGridView1.SelectedRows[0].Cells[1].Value.ToString();
 
