@@ -77,6 +77,8 @@ namespace _valmeTia
             // The form is hidden before the on-screen picks so the user can select points and the
             // alignment in the drawing.
             this.Hide();
+            try
+            {
             var (cogoids, cogoNumbers, pt3ds, col2, otherOidCol) = cogos.GetSelectedCogoPointIds(objectCogopIds, objectCogoNumbers);
             if (otherOidCol.Count == 0) { this.Show(); return; }
             SortingGrouppingCogos sortingGrouppingCogos = new SortingGrouppingCogos();
@@ -156,6 +158,11 @@ namespace _valmeTia
             #endregion
 
             #endregion
+            }
+            finally
+            {
+                this.Show();
+            }
         }
         #endregion
         #region Form Controllers
@@ -165,6 +172,7 @@ namespace _valmeTia
             // and hands back the traveller values.
             if (tnlTrigger == 1)
             {
+                e.Cancel = true;
                 this.Hide();
 
             }

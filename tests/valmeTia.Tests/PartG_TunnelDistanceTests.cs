@@ -115,6 +115,7 @@ namespace valmeTia.Tests
                 string pts = HostSession.Type("COGOPOINT", "30010,30004,104", "P1", "30010.2,29996,96", "P2", "");
                 // The job names its point group to the second: a second after the other test's run.
                 HostSession.Type("wait 1000", "click button21", string.Join(" ", Regex.Matches(pts, @"handle=(\w+)").Cast<Match>().Select(m => m.Groups[1].Value)), a, "50");
+                Assert.True(form.Visible);
                 var alignment = (Alignment)CivilApplication.ActiveDocument.GetAlignmentIds().Cast<ObjectId>().Select(id => id.GetObject(OpenMode.ForRead)).Single(x => ((Alignment)x).Name == "TO-A");
                 var group = (SampleLineGroup)alignment.GetSampleLineGroupIds().Cast<ObjectId>().Single().GetObject(OpenMode.ForRead);
                 Assert.Equal(1, group.GetSampleLineIds().Count);
