@@ -455,7 +455,8 @@ namespace _valmeTia
                 // reg2 is changed in place into the surveyed area minus the design area, which is
                 // the area outside the design section. Its area before this step has already been
                 // stored in actA and ActA.
-                reg2.BooleanOperation(BooleanOperationType.BoolSubtract, reg);
+                using (Region regCopy = (Region)reg.Clone())
+                    reg2.BooleanOperation(BooleanOperationType.BoolSubtract, regCopy);
                 Region reg3Clonic = (Region)((Entity)reg2).GetTransformedCopy(Matrix3d.Displacement(state.vec2));
                 reg3Clonic.Color = outARenk;
                 reg2.Color = outARenk;

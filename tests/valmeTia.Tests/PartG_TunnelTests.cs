@@ -146,6 +146,9 @@ namespace valmeTia.Tests
                     Assert.True(Field(form, "outA")[i] > 0 && Field(form, "inA")[i] > 0);
                     Assert.Equal(Field(form, "desA")[i], Field(form, "actA")[i] - Field(form, "outA")[i] + Field(form, "inA")[i], 2);
                 }
+                // The design regions stay whole in the drawing after the balance.
+                var slpA = (List<Autodesk.AutoCAD.DatabaseServices.ObjectId>)typeof(TunelTuru).GetField("slpA", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(form);
+                Assert.All(slpA, id => Assert.Equal(Math.PI * 9, ((Autodesk.AutoCAD.DatabaseServices.Region)id.GetObject(Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead)).Area, 1));
 
                 // The section preview reads the two drawn sections back from the drawing's registry and lists them.
                 form.Show();
