@@ -173,7 +173,7 @@ namespace _valmeTia
 
                         //başlangıç normalden ufak
                         else if (!string.IsNullOrEmpty(dataGridView2.Rows[i].Cells[0].Value as string) &&  // İş alanı 1 boş değilse 
-                        i < dataGridView2.Rows.Count - 2)  // ve eğer bu satır son satır değilse
+                        i < dataGridView2.Rows.Count - 2 && !string.IsNullOrEmpty(dataGridView2.Rows[i + 1].Cells[0].Value as string))  // ve eğer bu satır son satır değilse
                         {
 
                             if (Convert.ToDouble(KMformatRemover(dataGridView2.Rows[i].Cells[0].Value as string)) >= Convert.ToDouble(KMformatRemover(dataGridView2.Rows[i + 1].Cells[0].Value as string)))
@@ -504,7 +504,7 @@ namespace _valmeTia
                     button14Counter = false;
                     blckName = "ekohito";
                     getGet(str);
-                    NoktaListeleyici(pt.selectGroupByName(dataGridView3.SelectedCells[firstDGVW].Value.ToString()));
+                    NoktaListeleyici(pt.selectGroupByName(dataGridView3.Rows[firstDGVW].Cells[0].Value.ToString()));
                     tryDrawSecondarySections();
                 }
 
@@ -535,7 +535,7 @@ namespace _valmeTia
             GetPtGroupIds pt = new GetPtGroupIds();
             runerButton = 1;
             getGet(str);
-            NoktaListeleyici(pt.selectGroupByName(dataGridView3.SelectedCells[secondDGVW].Value.ToString()));
+            NoktaListeleyici(pt.selectGroupByName(dataGridView3.Rows[secondDGVW].Cells[0].Value.ToString()));
         }
 
         private void columnDeleter(DataGridView dtgv)
