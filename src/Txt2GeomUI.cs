@@ -600,7 +600,7 @@ namespace _valmeTia
 
                                     //detail for MText**************************************************************                        
                                     case "AcDbMText":
-                                        MText mtextObj = str.GetObject(o.ObjectId, OpenMode.ForRead) as MText;
+                                        MText mtextObj = str.GetObject(o.ObjectId, OpenMode.ForWrite) as MText;
 
 
                                         mtextObj.SetAttachmentMovingLocation(AttachmentPoint.BottomLeft);
@@ -643,8 +643,8 @@ namespace _valmeTia
                             }
                         }
                     }
-                    // The transaction is committed even though objects were only opened for read,
-                    // because committing is cheaper than aborting.
+                    // The transaction is committed, which also keeps the attachment change made to
+                    // each picked MText.
                     str.Commit();
                 }
             }
