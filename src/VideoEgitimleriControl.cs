@@ -993,7 +993,11 @@ namespace _valmeTia
                 ToolTipText = "Müfredatı ve mevcut lisans video izinlerini yeniden yükler"
             };
 
-            reloadButton.Click += (_, __) => ReloadCurriculum();
+            reloadButton.Click += (_, __) =>
+            {
+                EnsureInitialized();
+                ReloadCurriculum();
+            };
 
             var stopButton = new ToolStripButton("Durdur")
             {
