@@ -104,6 +104,9 @@ namespace _valmeTia
 
                     ed.WriteMessage($"\nPosEdges: {posEdges.Count}   NegEdges: {negEdges.Count}");
 
+                    tin.Erase();
+                    vs.Erase();
+
                     tr.Commit();
                 }
             }

@@ -302,6 +302,9 @@ namespace valmeTia.Tests
             Assert.NotEmpty(blue);
             Assert.All(red, p => Assert.True(p.GetPoint2dAt(0).X >= 10 - 1e-6 && p.GetPoint2dAt(1).X >= 10 - 1e-6));
             Assert.All(blue, p => Assert.True(p.GetPoint2dAt(0).X <= 10 + 1e-6 && p.GetPoint2dAt(1).X <= 10 + 1e-6));
+            // The temporary volume surface and its TIN copy do not stay in the drawing.
+            Assert.DoesNotContain(Autodesk.Civil.ApplicationServices.CivilApplication.ActiveDocument.GetSurfaceIds().Cast<Autodesk.AutoCAD.DatabaseServices.ObjectId>(),
+                id => ((Autodesk.Civil.DatabaseServices.Surface)id.GetObject(Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead)).Name.StartsWith("TMP_VOL_"));
         }
 
         [Fact]
