@@ -66,15 +66,15 @@ namespace _valmeTia
             using (Autodesk.AutoCAD.DatabaseServices.Transaction tr = db.TransactionManager.StartTransaction())
             {
                 Autodesk.AutoCAD.DatabaseServices.Polyline polOld = new Autodesk.AutoCAD.DatabaseServices.Polyline();
-                polOld = pol;
+                polOld = (Autodesk.AutoCAD.DatabaseServices.Polyline)tr.GetObject(pol.ObjectId, OpenMode.ForRead);
                 Autodesk.AutoCAD.DatabaseServices.Polyline polFirst = new Autodesk.AutoCAD.DatabaseServices.Polyline();
                 Autodesk.AutoCAD.DatabaseServices.BlockTableRecord btr = (Autodesk.AutoCAD.DatabaseServices.BlockTableRecord)db.CurrentSpaceId
                     .GetObject(OpenMode.ForWrite);
                 DBObjectCollection objs = new DBObjectCollection();
                 Point3dCollection pnts = new Point3dCollection();
-                // pol must already be open in a live transaction, because UpgradeOpen switches it
+                // pol is opened in this transaction, and UpgradeOpen switches it
                 // to write access so that Closed can be set.
-                polOld.UpgradeOpen();
+                if (!polOld.IsWriteEnabled) polOld.UpgradeOpen();
                 polOld.Closed = true;
                 IntPtr ptrIn = IntPtr.Zero; 
                 IntPtr ptrOut = IntPtr.Zero;
