@@ -74,6 +74,12 @@ namespace _valmeTia
                             {
                                 // Only the first section of each sample line is used, so the
                                 // section sources must be ordered with the wanted one first.
+                                if (sampleObject.GetSectionIds().Count == 0)
+                                {
+                                    SectionObjectsCollection.Add(null);
+                                    SampleObjectsCollection.Add(sampleObject);
+                                    continue;
+                                }
                                 sectionObject = str.GetObject(sampleObject.GetSectionIds()[0], OpenMode.ForRead) as Section;
                                 bool noSection = false; // null kontrol
                                 try
