@@ -60,12 +60,12 @@ namespace _valmeTia
                     if (ortKM[i] <= AllList[j])
                     {
                         // A value equal to the first start matches at j = 0, which has no previous
-                        // bound. The same branch uses ortKM index i as the grid row, not j.
+                        // bound. The same branch uses j / 2 as the grid row.
                         if (j == 0 && ortKM[i] == AllList[j])
                         {
                             retList0.Add(AllList[j]);
                             retList1.Add(AllList[j + 1]);
-                            retList2.Add(dtgv[2, i].Value.ToString());
+                            retList2.Add(dtgv[2, j / 2].Value.ToString());
                             retList3.Add(j);
                             retList4.Add(j + 1);
                             rowA.Add((j + 2) / 2);
@@ -81,6 +81,10 @@ namespace _valmeTia
                             retList4.Add(j + 1);
                             rowA.Add((j + 2) / 2);
                             rowB.Add((j + 2) / 2);
+                            break;
+                        }
+                        else if (j == 0)
+                        {
                             break;
                         }
                         else
