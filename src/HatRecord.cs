@@ -1,7 +1,11 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
-using Autodesk.AutoCAD.Geometry;
+
 using Autodesk.Civil.ApplicationServices;
 using Autodesk.Civil.DatabaseServices;
 
@@ -9,99 +13,53 @@ using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace _valmeTia
 {
-    /// <summary>
-    /// Signed areas: positive means counter-clockwise, negative means clockwise.
-    /// </summary>
-    public static class AlgebraicArea
+    public class HatRecord
     {
-        public static double GetArea(Point2d pt1, Point2d pt2, Point2d pt3)
-        {
-            // Half the cross product. For (0,0), (1,0), (0,1) this gives +0.5; swapping the last
-            // two gives -0.5.
-            return 0.5 * ((pt2.X - pt1.X) * (pt3.Y - pt1.Y) - (pt3.X - pt1.X) * (pt2.Y - pt1.Y));
-        }
-        public static double GetArea(this CircularArc2d arc)
-        {
-            var radius = arc.Radius;
-
-            var dAngle = arc.IsClockWise
-                ? arc.StartAngle - arc.EndAngle
-                : arc.EndAngle - arc.StartAngle;
-
-            // Circular segment area is r²(θ − sin θ)/2. The angle's sign follows the arc
-            // direction.
-            return radius * radius * (dAngle - System.Math.Sin(dAngle)) / 2;
-        }
-        public static double GetArea(this Polyline pline)
-        {
-            var arc = new CircularArc2d();
-            var area = 0.0;
-            // This is the last vertex index. Triangles fan out from vertex 0 across vertices 1
-            // through the last.
-            var numVertices = pline.NumberOfVertices - 1;
-            var pt1 = pline.GetPoint2dAt(0);
-
-            if (pline.GetBulgeAt(0) != 0.0)
-            {
-                area += pline.GetArcSegment2dAt(0).GetArea();
-            }
-
-            for (var index = 1; index < numVertices; ++index)
-            {
-                area += GetArea(pt1, pline.GetPoint2dAt(index), pline.GetPoint2dAt(index + 1));
-
-                if (pline.GetBulgeAt(index) != 0.0)
-                {
-                    area += pline.GetArcSegment2dAt(index).GetArea();
-                }
-            }
-
-            // The closing segment's bulge counts only when the polyline is closed.
-            if (pline.GetBulgeAt(numVertices) != 0.0 && pline.Closed)
-            {
-                area += pline.GetArcSegment2dAt(numVertices).GetArea();
-            }
-
-            return area;
-        }
-    }
-    class gileDirection
-    {
+        public ObjectId HatPolylineId { get; set; }
+        public string ToHatPolylineHandleString() => DbHandleUtils.ToHandleString(HatPolylineId);
         /// <summary>
-        /// Returns 1 for a counter-clockwise outline and -1 otherwise. A zero area also gives -1.
+        /// Each entry pairs a manhole with the vertex index of the line it sits on.
         /// </summary>
-        public int ClockwisePolyline(Polyline per)
+        public List<(ObjectId BacaId, int VertexIndex)> Bacalar { get; set; } = new List<(ObjectId BacaId, int VertexIndex)>();
+
+        /// <summary>
+        /// Veritabanına yazarken kullanılacak format
+        /// "handle1|1;handle2|0"
+        /// </summary>
+        public string ToBacalarListString()
         {
-            Autodesk.Civil.ApplicationServices.CivilDocument CivDoc =
-            Autodesk.Civil.ApplicationServices.CivilApplication.ActiveDocument;
-            Document AcadDoc = Application.DocumentManager.MdiActiveDocument;
-            Editor ed =
-                Autodesk.AutoCAD.ApplicationServices.Core.Application
-                .DocumentManager.MdiActiveDocument.Editor;
-            Database db = Autodesk.AutoCAD.DatabaseServices.HostApplicationServices.WorkingDatabase;
-            var counterClockwise = 0;
-            using (Transaction transaction = db.TransactionManager.StartTransaction())
+            // Null ids are dropped, so a record can hold fewer entries than Bacalar.
+            var parts = Bacalar
+                .Where(b => !b.BacaId.IsNull)
+                .Select(b => $"{DbHandleUtils.ToHandleString(b.BacaId)}|{b.VertexIndex}");
+            return string.Join(";", parts);
+        }
+
+        /// <summary>
+        /// DB'den okuduğun string'leri kullanılabilir forma çevirir.
+        /// Biçimi bozuk Bacalar entry'leri atlanır.
+        /// </summary>
+        public static HatRecord FromTableRow(Database db,
+                                             string hatHandleStr,
+                                             string bacalarCombined)
+        {
+            var hr = new HatRecord
             {
-                BlockTableRecord currentSpace =
-                    db.CurrentSpaceId.GetObject(OpenMode.ForWrite) as BlockTableRecord;
-
-
-                {
-                    var area = AlgebraicArea.GetArea(per);
-                    if (area > 0)
-                    {
-                        counterClockwise = 1;
-                    }
-
-                    else
-                    {
-                        counterClockwise = -1;
-                    }
-                }
-
-                transaction.Commit();
+                HatPolylineId = DbHandleUtils.FromHandleString(db, hatHandleStr)
+            };
+            var combinedStrings = DbHandleUtils.Split(bacalarCombined);
+            foreach (var pair in combinedStrings)
+            {
+                var kv = pair.Split(new char[] { '|' });
+                // Entries without exactly one '|' are skipped. Skipping also happens when the flip
+                // value is not an integer.
+                if (kv.Length != 2) continue;
+                var id = DbHandleUtils.FromHandleString(db, kv[0]);
+                int flip;
+                if (!int.TryParse(kv[1], out flip)) continue;
+                hr.Bacalar.Add((id, flip));
             }
-            return counterClockwise;
+            return hr;
         }
     }
 }
