@@ -8,7 +8,7 @@ using Xunit;
 namespace valmeTia.Tests
 {
     [Collection("host")]
-    public class PartD_ExcavationModelTests
+    public class ExcavationModelTests
     {
         private static ExcavationSourceFeatureLine Rect(double x0, double y0, double x1, double y1, double z, string handle)
         {

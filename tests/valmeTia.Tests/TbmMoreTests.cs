@@ -10,7 +10,7 @@ using Xunit;
 namespace valmeTia.Tests
 {
     [Collection("host")]
-    public class PartG_TbmMoreTests
+    public class TbmMoreTests
     {
         [Fact]
         public void ProfileBindingIsSavedAndTheMachineLandsInTheProfileView()

@@ -5,7 +5,7 @@ using Xunit;
 namespace valmeTia.Tests
 {
     [Collection("host")]
-    public class PartI_LandXmlTests
+    public class LandXmlTests
     {
         [Fact]
         public void CleanCopyDropsFeaturesAlwaysAndSourceDataOnlyWhenAsked()

@@ -21,11 +21,11 @@ using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 namespace valmeTia.Tests
 {
     /// <summary>
-    /// Part F: the coordinate-system manager (1E1CS, licence slot 0, closed with the refusing licence stand-in, so
+    /// The coordinate-system manager (1E1CS, licence slot 0, closed with the refusing licence stand-in, so
     /// the form it guards is driven directly), KMZ import, and the transformation editor the manager opens.
     /// </summary>
     [Collection("host")]
-    public class PartF_KoordinatTests
+    public class KoordinatTests
     {
         private static readonly CoordinateSystemDefinition Tm30 = new CoordinateSystemDefinition { Ellipsoid = GeodeticCatalog.WGS84, Projection = ProjectionKind.TM3, CentralMeridianDegrees = 30, FalseEasting = 500000, ScaleFactor = 1 };
 
@@ -154,7 +154,7 @@ namespace valmeTia.Tests
             // A quarter turn and a shift: E' = 1000 − N, N' = 2000 + E.
             Pairs(new[] { 0.0, 0, 1000, 2000 }, new[] { 100.0, 0, 1000, 2100 }, new[] { 100.0, 100, 900, 2100 }, new[] { 0.0, 100, 900, 2000 });
             string p = HostSession.Type("POINT", "10,20");
-            string handle = PartF_AkarsuTests.Handle(p, "DBPoint");
+            string handle = AkarsuTests.Handle(p, "DBPoint");
             Assert.Contains("ÖNERİLEN: Helmert / Benzerlik 2B", HostSession.Type("click Otomatik Öner", "controls"));
             Assert.Contains("Dönüştürülen: 1", HostSession.Type("click Dönüştür", handle, "controls"));
             Assert.Contains("[Map] ADERSHEET: 4 point pairs", HostSession.Type("click ADERSHEET Çalıştır"));

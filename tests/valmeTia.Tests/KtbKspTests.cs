@@ -8,7 +8,7 @@ using Xunit;
 namespace valmeTia.Tests
 {
     [Collection("host")]
-    public class PartG_KtbKspTests
+    public class KtbKspTests
     {
         // Two 100 m tangents along +X, $DUSEY-free.
         private const string Ktb = "$ELEMENTS\nLN 100 100 0 200 0\nLN 0 0 0 100 0\n$SON\n";

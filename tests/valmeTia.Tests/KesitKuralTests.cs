@@ -6,7 +6,7 @@ using Xunit;
 
 namespace valmeTia.Tests
 {
-    public class PartG_KesitKuralTests
+    public class KesitKuralTests
     {
         private static List<KesitKuralAdimSonucu> Run(string rule, KesitKosulBaglami ctx)
         {

@@ -25,7 +25,7 @@ namespace valmeTia.Tests
     /// report, alarm and target group services.
     /// </summary>
     [Collection("host")]
-    public class PartB_MonitoringTests
+    public class MonitoringTests
     {
         private static readonly DateTimeOffset T1 = new DateTimeOffset(2024, 3, 1, 8, 0, 0, TimeSpan.Zero);
         private static readonly DateTimeOffset T2 = new DateTimeOffset(2024, 4, 1, 8, 0, 0, TimeSpan.Zero);

@@ -10,7 +10,7 @@ using Xunit;
 namespace valmeTia.Tests
 {
     [Collection("host")]
-    public class PartI_CorridorTests
+    public class CorridorTests
     {
         private static string Handle(string output, string kind)
         {

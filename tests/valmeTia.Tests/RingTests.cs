@@ -13,7 +13,7 @@ namespace valmeTia.Tests
 {
     /// <summary>Ring-interior tools: a straight tunnel alignment, a flat profile and COGO points on a 3 m ring.</summary>
     [Collection("host")]
-    public class PartG_RingTests
+    public class RingTests
     {
         private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 

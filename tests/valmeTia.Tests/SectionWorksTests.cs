@@ -12,7 +12,7 @@ namespace valmeTia.Tests
 {
     /// <summary>The section works form (SectionsLengthen), opened from the section editor's "Kesit İşlemleri" button.</summary>
     [Collection("host")]
-    public class PartG_SectionWorksTests
+    public class SectionWorksTests
     {
         private static Database Db => Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Database;
 

@@ -17,11 +17,11 @@ using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 namespace valmeTia.Tests
 {
     /// <summary>
-    /// Part F: river hydraulics (1E1_AKARSU). A V-shaped valley along X (bed 100 → 99.6 m over 200 m) is drawn
+    /// River hydraulics (1E1_AKARSU). A V-shaped valley along X (bed 100 → 99.6 m over 200 m) is drawn
     /// as a TIN, the river axis as an alignment; the commands and the form's buttons run on them.
     /// </summary>
     [Collection("host")]
-    public class PartF_AkarsuTests
+    public class AkarsuTests
     {
         private static readonly (double y, double dz)[] Profil = { (-60, 6), (-20, 3), (-5, 2), (0, 0), (5, 2), (20, 3), (60, 6) };
 
@@ -161,6 +161,7 @@ namespace valmeTia.Tests
         [Fact]
         public void ProfileAndFloodOutputsFollowTheComputedWaterLevels()
         {
+            StandIn.Host.OpenDrawing();
             var d = Hazirla();
             HostSession.Type("click Q20 / Q50 / Q100", "cell DataGridView#1 0 Debi 40", "1E1_AKARSU_HESAPLA");
             var set = d.Proje.SonucSetleri.Single(s => s.SenaryoAdi == "Q20");

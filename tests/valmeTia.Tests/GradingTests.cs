@@ -8,11 +8,12 @@ using Xunit;
 namespace valmeTia.Tests
 {
     [Collection("host")]
-    public class PartJ_GradingTests
+    public class GradingTests
     {
         [Fact]
         public void SharpCornerGradingOfAPadDaylightsOnTheGroundAtTheFillSlope()
         {
+            StandIn.Host.OpenDrawing();
             // A 10 x 5 pad at 102 on flat ground at 100; fill 3H:2V (2 typed with a decimal comma) reaches the ground 3 m out.
             string s = HostSession.Type("TINSURFACE", "EG-GRD", "-100,-100,100", "200,-100,100", "200,200,100", "-100,200,100", "50,50,100", "",
                 "PLINE", "0,0,102", "10,0,102", "10,5,102", "0,5,102", "C");

@@ -7,7 +7,7 @@ using Xunit;
 namespace valmeTia.Tests
 {
     [Collection("host")]
-    public class PartJ_WallTests
+    public class WallTests
     {
         private static string Handle(string output, string kind)
         {

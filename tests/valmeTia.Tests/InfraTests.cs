@@ -11,7 +11,7 @@ using Xunit;
 namespace valmeTia.Tests
 {
     [Collection("host")]
-    public class PartE_InfraTests
+    public class InfraTests
     {
         private static Database Db => Application.DocumentManager.MdiActiveDocument.Database;
 
@@ -75,13 +75,13 @@ namespace valmeTia.Tests
         [Fact]
         public void FullSurfaceDrainageFindsTheValleyStreamAndListsTheAnalysis()
         {
-            HostSession.Type(ValleyTin("PartE_Vadi"));
+            HostSession.Type(ValleyTin("Vadi"));
             var palette = OpenPalette();
             try
             {
                 var window = OpenCatchmentWindow(palette);
                 var surfaces = StandIn.FormDriver.AllControls(window).OfType<ComboBox>().First();
-                int index = surfaces.Items.Cast<object>().ToList().FindIndex(i => i.ToString() == "PartE_Vadi");
+                int index = surfaces.Items.Cast<object>().ToList().FindIndex(i => i.ToString() == "Vadi");
                 string output = HostSession.Type("select ComboBox#0 " + index, "OK", "click TÜM YÜZEYİ ANALİZ ET", "controls");
                 Assert.Contains("TIN kapsaması %100.00", output);
                 using (var tr = Db.TransactionManager.StartTransaction())
@@ -407,7 +407,7 @@ namespace valmeTia.Tests
         {
             // Its own drawing: the excavation is built for every network in the drawing.
             StandIn.Host.OpenDrawing();
-            var lines = new List<string> { "TINSURFACE", "PartE_Zemin" };
+            var lines = new List<string> { "TINSURFACE", "Zemin" };
             for (int x = 9980; x <= 10120; x += 20)
                 for (int y = -40; y <= 40; y += 20) lines.Add(x + "," + y + ",101");
             lines.Add("");
@@ -436,7 +436,7 @@ namespace valmeTia.Tests
             try
             {
                 var surfaces = StandIn.FormDriver.AllControls(palette).OfType<ListBox>().First(l => l.Name == "listBox1");
-                int index = surfaces.Items.Cast<object>().ToList().FindIndex(i => i.ToString() == "PartE_Zemin");
+                int index = surfaces.Items.Cast<object>().ToList().FindIndex(i => i.ToString() == "Zemin");
                 // The infrastructure table: the covers at the ground (101) and both pipes of the new type.
                 HostSession.Type("click button8", "click btnHatSec", H(net.Hat), "cell gridBacalar 0 5 101", "cell gridBacalar 1 5 101", "cell gridBacalar 2 5 101",
                     "cell gridBacalar 0 8 Boru-300-PVC-SN8", "cell gridBacalar 1 8 Boru-300-PVC-SN8", "click btnKaydet");
@@ -466,13 +466,13 @@ namespace valmeTia.Tests
         [Fact]
         public void WaterDropPathRunsDownToTheValleyFloor()
         {
-            HostSession.Type(ValleyTin("PartE_Vadi"));
+            HostSession.Type(ValleyTin("Vadi"));
             var palette = OpenPalette();
             try
             {
                 var window = OpenCatchmentWindow(palette);
                 var surfaces = StandIn.FormDriver.AllControls(window).OfType<ComboBox>().First();
-                int index = surfaces.Items.Cast<object>().ToList().FindIndex(i => i.ToString() == "PartE_Vadi");
+                int index = surfaces.Items.Cast<object>().ToList().FindIndex(i => i.ToString() == "Vadi");
                 HostSession.Type("select ComboBox#0 " + index, "OK", "click Noktasal Çıkış Seç", "20,80", "click Su Akış Yolunu Çiz");
                 using (var tr = Db.TransactionManager.StartTransaction())
                 {
@@ -605,7 +605,7 @@ namespace valmeTia.Tests
         {
             // Its own drawing, the ground's points on both sides of the origin.
             StandIn.Host.OpenDrawing();
-            var lines = new List<string> { "TINSURFACE", "PartE_Faz1" };
+            var lines = new List<string> { "TINSURFACE", "Faz1" };
             for (int x = -30; x <= 130; x += 20)
                 for (int y = -30; y <= 30; y += 20) lines.Add(x + "," + y + ",101");
             lines.Add("");
@@ -650,8 +650,8 @@ namespace valmeTia.Tests
                     Assert.Equal(97.8, first.MinPoint.Z, 3);
                 }
                 var combos = StandIn.FormDriver.AllControls(window).OfType<ComboBox>().ToList();
-                int k = combos.FindIndex(c => c.Items.Cast<object>().Any(i => i.ToString() == "PartE_Faz1"));
-                HostSession.Type("select ComboBox#" + k + " " + combos[k].Items.Cast<object>().ToList().FindIndex(i => i.ToString() == "PartE_Faz1"), "click ŞEVLİ KAZI YÜZEYİNİ ÜRET / GÜNCELLE");
+                int k = combos.FindIndex(c => c.Items.Cast<object>().Any(i => i.ToString() == "Faz1"));
+                HostSession.Type("select ComboBox#" + k + " " + combos[k].Items.Cast<object>().ToList().FindIndex(i => i.ToString() == "Faz1"), "click ŞEVLİ KAZI YÜZEYİNİ ÜRET / GÜNCELLE");
                 using (var tr = Db.TransactionManager.StartTransaction())
                 {
                     var ms = (BlockTableRecord)tr.GetObject(Db.CurrentSpaceId, OpenMode.ForRead);
@@ -674,10 +674,10 @@ namespace valmeTia.Tests
         /// <summary>Opens the catchment window from the palette and runs the full-surface drainage on the valley TIN.</summary>
         private static HavzaAnaliziForm AnalyseValley()
         {
-            HostSession.Type(ValleyTin("PartE_Vadi"));
+            HostSession.Type(ValleyTin("Vadi"));
             var window = OpenCatchmentWindow(null);
             var surfaces = StandIn.FormDriver.AllControls(window).OfType<ComboBox>().First();
-            int index = surfaces.Items.Cast<object>().ToList().FindIndex(i => i.ToString() == "PartE_Vadi");
+            int index = surfaces.Items.Cast<object>().ToList().FindIndex(i => i.ToString() == "Vadi");
             HostSession.Type("select ComboBox#0 " + index, "OK", "click TÜM YÜZEYİ ANALİZ ET");
             return window;
         }

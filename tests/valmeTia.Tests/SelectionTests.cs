@@ -6,11 +6,12 @@ using Xunit;
 namespace valmeTia.Tests
 {
     [Collection("host")]
-    public class PartJ_SelectionTests
+    public class SelectionTests
     {
         [Fact]
         public void AdvancedSelectionKeepsClosedPolylinesInsideTheWindowAndErasesThem()
         {
+            StandIn.Host.OpenDrawing();
             string Handle(string o) => o.Substring(o.LastIndexOf("handle=") + 7).Trim();
             string closedIn = Handle(HostSession.Type("PLINE", "1000,1000", "1010,1000", "1010,1010", "C"));
             HostSession.Type("PLINE", "1000,1020", "1010,1020", "");

@@ -6,7 +6,7 @@ using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 namespace valmeTia.Tests
 {
     [Collection("host")]
-    public class PartJ_GeometryTests
+    public class GeometryTests
     {
         [Fact]
         public void TextBecomesClosedOutlinePolylinesAtItsPositionAndHeight()

@@ -17,7 +17,7 @@ using Xunit;
 namespace valmeTia.Tests
 {
     [Collection("host")]
-    public class PartD_CulvertTests
+    public class CulvertTests
     {
         private static Polyline Box(double x0, double y0, double x1, double y1)
         {

@@ -16,7 +16,7 @@ using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 namespace valmeTia.Tests
 {
     [Collection("host")]
-    public class PartA_PlatformTests
+    public class PlatformTests
     {
         private const string Wall = "E1F-DB77AEA2-8330-4B03-8999-4F4B9637298B";
 

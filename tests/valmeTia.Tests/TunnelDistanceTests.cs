@@ -12,7 +12,7 @@ using Xunit;
 namespace valmeTia.Tests
 {
     [Collection("host")]
-    public class PartG_TunnelDistanceTests
+    public class TunnelDistanceTests
     {
         private static List<double> Field(TunelTuru form, string name)
             => (List<double>)typeof(TunelTuru).GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(form);
@@ -79,7 +79,7 @@ namespace valmeTia.Tests
                 // Two rings' points (stations 2010.0/2010.2 and 2030): 2 m above, 2 m below and 1 m above the plane.
                 string pts = HostSession.Type("COGOPOINT", "40010,40004,104", "P1", "40010.2,39996,96", "P2", "40030,40010,106", "P3", "");
                 var handles = Regex.Matches(pts, @"handle=(\w+)").Cast<Match>().Select(m => m.Groups[1].Value).ToList();
-                HostSession.Behind(form, "set textBox1 2", "click button21", string.Join(" ", handles), a, "50");
+                HostSession.Behind(form, "wait 1000", "set textBox1 2", "click button21", string.Join(" ", handles), a, "50");
                 var points = CivilApplication.ActiveDocument.CogoPoints.Cast<ObjectId>().Where(id => !before.Contains(id))
                     .Select(id => (CogoPoint)id.GetObject(OpenMode.ForRead)).ToList();
                 // Each ring point gets its signed distance to its ring's section (perpendicular to the plane: dz / sqrt(1.25)).

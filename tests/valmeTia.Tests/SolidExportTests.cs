@@ -5,17 +5,17 @@ using Xunit;
 
 namespace valmeTia.Tests
 {
-    /// <summary>Part F: 1E1SOLIDEXPORT writes the selected 3D solids as a "1E1SOLID" package (manifest, vertices, triangles).</summary>
+    /// <summary>1E1SOLIDEXPORT writes the selected 3D solids as a "1E1SOLID" package (manifest, vertices, triangles).</summary>
     [Collection("host")]
-    public class PartF_SolidExportTests
+    public class SolidExportTests
     {
         [Fact]
         public void ExtrudedBoxBecomesAClosedOutwardMeshWithOneFaceGroupPerSide()
         {
             string pl = HostSession.Type("PLINE", "1000,1000", "1010,1000", "1010,1005", "1000,1005", "C");
-            string solid = HostSession.Type("EXTRUDE", PartF_AkarsuTests.Handle(pl, "Polyline"), "3");
+            string solid = HostSession.Type("EXTRUDE", AkarsuTests.Handle(pl, "Polyline"), "3");
             string path = Path.Combine(Path.GetTempPath(), "partF_" + Guid.NewGuid().ToString("N") + ".1e1solid");
-            string output = HostSession.Type("1E1SOLIDEXPORT", PartF_AkarsuTests.Handle(solid, "Solid3d"), path);
+            string output = HostSession.Type("1E1SOLIDEXPORT", AkarsuTests.Handle(solid, "Solid3d"), path);
             Assert.Contains("1 solid | 8 köşe | 12 üçgen | 6 yüz grubu", output);
             using (var zip = ZipFile.OpenRead(path))
             {

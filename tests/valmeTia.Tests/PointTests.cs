@@ -9,7 +9,7 @@ using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 namespace valmeTia.Tests
 {
     [Collection("host")]
-    public class PartJ_PointTests
+    public class PointTests
     {
         private static CogoPoint[] Points()
         {

@@ -8,7 +8,7 @@ using Xunit;
 namespace valmeTia.Tests
 {
     [Collection("host")]
-    public class PartG_TbmTests
+    public class TbmTests
     {
         [Fact]
         public void ProgressStepsBecomeRingsAndOverlapsSnapToTheLastRing()

@@ -11,11 +11,11 @@ using Xunit;
 namespace valmeTia.Tests
 {
     /// <summary>
-    /// Part H: TIN surfaces. The surface (0) and TriEdit (9) licence slots stay closed with the refusing
+    /// TIN surfaces. The surface (0) and TriEdit (9) licence slots stay closed with the refusing
     /// licence stand-in, so the jobs are run on the forms and tools the gates guard.
     /// </summary>
     [Collection("host")]
-    public class PartH_SurfaceTests
+    public class SurfaceTests
     {
         private static string TempDir()
         {

@@ -6,7 +6,7 @@ using Xunit;
 namespace valmeTia.Tests
 {
     [Collection("host")]
-    public class PartG_SectionEditorTests
+    public class SectionEditorTests
     {
         [Fact]
         public void SectionEditorOpensOnlyWithTheSectionRightAndListsTheAlignmentsProfiles()

@@ -9,7 +9,7 @@ using Xunit;
 namespace valmeTia.Tests
 {
     [Collection("host")]
-    public class PartI_ProfileTests
+    public class ProfileTests
     {
         /// <summary>A new drawing's alignment A (0..1000) with profile P: 0/100, 500/110, 1000/105.</summary>
         private static Alignment NewAlignmentWithProfile(string name, params string[] pvis)

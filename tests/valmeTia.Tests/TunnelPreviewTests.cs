@@ -14,7 +14,7 @@ using Xunit;
 namespace valmeTia.Tests
 {
     [Collection("host")]
-    public class PartG_TunnelPreviewTests
+    public class TunnelPreviewTests
     {
         private static int _runs;
 

@@ -19,7 +19,7 @@ using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 namespace valmeTia.Tests
 {
     [Collection("host")]
-    public class PartC_SurveyTests
+    public class SurveyTests
     {
 
         // A 4-point network (X north, Y east); A and B are known, C and D are found by the adjustment.

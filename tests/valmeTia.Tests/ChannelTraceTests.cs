@@ -8,7 +8,7 @@ using Xunit;
 namespace valmeTia.Tests
 {
     [Collection("host")]
-    public class PartD_ChannelTraceTests
+    public class ChannelTraceTests
     {
         /// <summary>
         /// TIN_KANAL_KAPAT: the trace follows the TIN's outer loop from (0,0) through (10,0) to (10,10) and closes

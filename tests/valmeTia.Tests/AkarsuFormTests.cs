@@ -7,19 +7,19 @@ using Xunit;
 
 namespace valmeTia.Tests
 {
-    /// <summary>Part F: the Akarsu form's editors and tools, each opened from its button on the 1E1_AKARSU form.</summary>
+    /// <summary>The Akarsu form's editors and tools, each opened from its button on the 1E1_AKARSU form.</summary>
     [Collection("host")]
-    public class PartF_AkarsuFormTests
+    public class AkarsuFormTests
     {
         private static void Q20(double q) => HostSession.Type("click Q20 / Q50 / Q100", "cell DataGridView#1 0 Debi " + q.ToString(CultureInfo.InvariantCulture));
 
         [Fact]
         public void CalculatorShowsNormalAndCriticalLevelsOfTheFirstSection()
         {
-            var d = PartF_AkarsuTests.Hazirla();
+            var d = AkarsuTests.Hazirla();
             Q20(40);
             string rows = HostSession.Type("click Hidrolik Hesap Makinesi", "rows DataGridView#0", "close", "close");
-            var k = PartF_AkarsuTests.HidrolikGirdi(d)[0];
+            var k = AkarsuTests.HidrolikGirdi(d)[0];
             Assert.Contains("| Normal su kotu | " + _1E1AkarsuNormalDerinlikCozucu.NormalSuKotu(k, 40, 0.001).ToString("0.000") + " | m", rows);
             Assert.Contains("| Kritik su kotu | " + _1E1AkarsuKritikDerinlikCozucu.KritikSuKotu(k, 40).ToString("0.000") + " | m", rows);
         }
@@ -27,7 +27,7 @@ namespace valmeTia.Tests
         [Fact]
         public void ValidationListsScenariosWithoutDischarge()
         {
-            PartF_AkarsuTests.Hazirla();
+            AkarsuTests.Hazirla();
             Q20(40);
             string rows = HostSession.Type("click Modeli Doğrula", "rows DataGridView#0", "close", "close");
             Assert.Contains("| Uyari | DEBİ_YOK |  | Q50 için Reach-01 debisi girilmemiş.", rows);
@@ -37,7 +37,7 @@ namespace valmeTia.Tests
         [Fact]
         public void RiverStationsAreRenumberedUpstreamFromTheDownstreamBase()
         {
-            var d = PartF_AkarsuTests.Hazirla();
+            var d = AkarsuTests.Hazirla();
             HostSession.Type("click River Station / Renumber", "set NumericUpDown#0 1000", "click Yeniden Numaralandır / Uygula", "close", "close");
             var kayit = d.Proje.Kesitler.Where(x => x.Aktif).OrderBy(x => x.CivilStation).ToList();
             Assert.Equal(1200, kayit.First().RiverStation, 6);
@@ -47,7 +47,7 @@ namespace valmeTia.Tests
         [Fact]
         public void KnownWaterLevelSetInTheBoundaryEditorDrivesTheRun()
         {
-            var d = PartF_AkarsuTests.Hazirla();
+            var d = AkarsuTests.Hazirla();
             Q20(40);
             HostSession.Type("click Boundary / Q-H Editörü", "select ComboBox#3 2", "set NumericUpDown#0 103.5", "click Uygula", "close");
             HostSession.Type("1E1_AKARSU_HESAPLA", "close");
@@ -59,7 +59,7 @@ namespace valmeTia.Tests
         [Fact]
         public void StructuresAndReachesAreAddedToTheProject()
         {
-            var d = PartF_AkarsuTests.Hazirla();
+            var d = AkarsuTests.Hazirla();
             int yapi = d.Proje.Yapilar.Count;
             HostSession.Type("click Yapıları Tanımla / Düzenle", "click + Yapı", "close");
             Assert.Equal(yapi + 1, d.Proje.Yapilar.Count);
@@ -78,7 +78,7 @@ namespace valmeTia.Tests
             [Fact]
         public void RatingCurveFromTheQhEditorSetsTheDownstreamLevel()
         {
-            var d = PartF_AkarsuTests.Hazirla();
+            var d = AkarsuTests.Hazirla();
             Q20(40);
             HostSession.Type("click Boundary / Q-H Editörü", "select ComboBox#3 3", "click Uygula", "click Q-H Eğrisi Editörü",
                 "cell DataGridView#0 0 Q 0", "cell DataGridView#0 0 WSE 99.6", "cell DataGridView#0 1 Q 100", "cell DataGridView#0 1 WSE 104.6",
@@ -90,7 +90,7 @@ namespace valmeTia.Tests
         [Fact]
         public void ComputedScenariosAreComparedSectionBySection()
         {
-            var d = PartF_AkarsuTests.Hazirla();
+            var d = AkarsuTests.Hazirla();
             HostSession.Type("click Q20 / Q50 / Q100", "cell DataGridView#1 0 Debi 40", "cell DataGridView#1 1 Debi 80", "click Aktif Senaryoları Hesapla", "wait 2000");
             Assert.Equal(2, d.Proje.SonucSetleri.Count(s => s.Basarili));
             string rows = HostSession.Type("click Q Senaryolarını Karşılaştır", "rows DataGridView#0", "close", "close");
@@ -102,7 +102,7 @@ namespace valmeTia.Tests
         [Fact]
         public void QualityCentreSettingsFlagFastSectionsOnTheNextRun()
         {
-            var d = PartF_AkarsuTests.Hazirla();
+            var d = AkarsuTests.Hazirla();
             Q20(40);
             HostSession.Type("click Kontrol / Kalite Merkezi", "set NumericUpDown#0 0.5", "click Kalite Ayarlarını Uygula", "close");
             Assert.Equal(0.5, d.Proje.KaliteAyarlari.MaksimumHiz, 9);
@@ -114,7 +114,7 @@ namespace valmeTia.Tests
             [Fact]
         public void ScenarioEditorCopiesAScenarioAndCarriesJunctionInflowsDownstream()
         {
-            var d = PartF_AkarsuTests.Hazirla();
+            var d = AkarsuTests.Hazirla();
             Q20(40);
             var ana = d.Proje.Ag.Reachler[0];
             var kol = new _valmeTia.Moduller._1E1Akarsu.Domain.Network._1E1AkarsuReach { Ad = "Kol" };

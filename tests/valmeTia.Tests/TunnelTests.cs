@@ -9,7 +9,7 @@ using Xunit;
 namespace valmeTia.Tests
 {
     [Collection("host")]
-    public class PartG_TunnelTests
+    public class TunnelTests
     {
         [Fact]
         public void TunnelControlOpensOnlyWithTheTunnelRight()

@@ -9,7 +9,7 @@ using Xunit;
 namespace valmeTia.Tests
 {
     [Collection("host")]
-    public class PartG_SectionEditorMoreTests
+    public class SectionEditorMoreTests
     {
         static Database Db => Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Database;
         static Autodesk.Civil.ApplicationServices.CivilDocument Civil => Autodesk.Civil.ApplicationServices.CivilApplication.ActiveDocument;
