@@ -153,7 +153,7 @@ namespace _valmeTia.MenfezModulu.Services
             return summary;
         }
 
-        /// <summary>The excavation grading step (CulvertAssemblyBuildService.4.cs) when it is in the build.</summary>
+        /// <summary>The excavation grading step (CulvertAssemblyBuildService.ExcavationGrading.cs) when it is in the build.</summary>
         partial void BuildExcavation(Document doc, CulvertAssemblyModel model, ICulvertAxisGeometry axis, ICulvertProfileGeometry invert,
             ICulvertProfileGeometry barrelTop, ICulvertProfileGeometry leanTop, double civilStartStation, CulvertBuildSummary summary);
 

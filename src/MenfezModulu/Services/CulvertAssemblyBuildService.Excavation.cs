@@ -9,7 +9,7 @@ using FeatureLine = Autodesk.Civil.DatabaseServices.FeatureLine;
 
 namespace _valmeTia.MenfezModulu.Services
 {
-    /// <summary>The helpers of the excavation grading step (CulvertAssemblyBuildService.4.cs).</summary>
+    /// <summary>The helpers of the excavation grading step (CulvertAssemblyBuildService.ExcavationGrading.cs).</summary>
     public sealed partial class CulvertAssemblyBuildService
     {
         private sealed class HeelExcavationSeed
