@@ -415,7 +415,7 @@ namespace _valmeTia
                 // takes the alignment and the group station.
                 if (checkBox3.Checked && !vertical)
                 {
-                    Class3 p = new Class3();
+                    SectionPointPlacer p = new SectionPointPlacer();
                     p.AddACADPoint(cls, ortKMs[i], context.alignment);
                 }
 

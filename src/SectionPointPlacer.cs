@@ -5,7 +5,7 @@ using Autodesk.Civil.DatabaseServices;
 
 namespace _valmeTia
 {
-    internal class Class3
+    internal class SectionPointPlacer
     {
         /// <summary>
         /// Places AutoCAD points for section points given as (offset, -, elevation) at the chainage: each lands at
