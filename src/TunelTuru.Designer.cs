@@ -409,49 +409,49 @@ namespace _valmeTia
 
         private void button7_Click(object sender, EventArgs e)
         {
-            clrDialogser dl = new clrDialogser();
-            button7.BackColor = dl.BtnColorDialogser();
+            ColorPicker dl = new ColorPicker();
+            button7.BackColor = dl.PickColor();
         }
 
         private void button8_Click(object sender, EventArgs e)
         {
-            clrDialogser dl = new clrDialogser();
-            button8.BackColor = dl.BtnColorDialogser();
+            ColorPicker dl = new ColorPicker();
+            button8.BackColor = dl.PickColor();
 
         }
 
         private void button9_Click(object sender, EventArgs e)
         {
-            clrDialogser dl = new clrDialogser();
-            button9.BackColor = dl.BtnColorDialogser();
+            ColorPicker dl = new ColorPicker();
+            button9.BackColor = dl.PickColor();
 
         }
 
         private void button10_Click(object sender, EventArgs e)
         {
-            clrDialogser dl = new clrDialogser();
-            button10.BackColor = dl.BtnColorDialogser();
+            ColorPicker dl = new ColorPicker();
+            button10.BackColor = dl.PickColor();
 
         }
 
         private void button11_Click(object sender, EventArgs e)
         {
-            clrDialogser dl = new clrDialogser();
-            button11.BackColor = dl.BtnColorDialogser();
+            ColorPicker dl = new ColorPicker();
+            button11.BackColor = dl.PickColor();
 
         }
 
         private void button12_Click(object sender, EventArgs e)
         {
-            clrDialogser dl = new clrDialogser();
-            button12.BackColor = dl.BtnColorDialogser();
+            ColorPicker dl = new ColorPicker();
+            button12.BackColor = dl.PickColor();
 
         }
 
         private void button13_Click(object sender, EventArgs e)
         {
-            clrDialogser dl = new clrDialogser();
-            button13.BackColor = dl.BtnColorDialogser();
+            ColorPicker dl = new ColorPicker();
+            button13.BackColor = dl.PickColor();
 
         }
 

@@ -6,12 +6,12 @@ namespace _valmeTia
     /// Shows a colour dialog and reports the pick both as a Color and as an "R,G,B" string; alpha
     /// is always dropped.
     /// </summary>
-    class clrDialogser
+    class ColorPicker
     {
         private ColorDialog RenkDialog = new ColorDialog();
 
         public string renkDialogResultTXT = "";
-        public Color BtnColorDialogser()
+        public Color PickColor()
         {
              RenkDialog.AllowFullOpen = true;
             RenkDialog.ShowHelp = true;
