@@ -35,7 +35,7 @@ namespace _valmeTia
             Document doc = Application.DocumentManager.MdiActiveDocument;
             Editor ed = doc.Editor;
 
-            // The id is kept in a static field because the erase happens later, in OnCommandEnded,
+            // The id is kept in a static field because the erase happens later, in OnLandXmlExportEnded,
             // once the export command has finished; a second call before then overwrites it.
             _currentSurfaceId = surfId;
 
@@ -47,7 +47,7 @@ namespace _valmeTia
                     File.Delete(_exportPath);
 
                 // 1. Event Bağlama (Başlat)
-                doc.CommandEnded += OnCommandEnded;
+                doc.CommandEnded += OnLandXmlExportEnded;
 
                 // 2. Komutu gönder
                 string command = "._AECCLANDXMLOUTNODIALOG 1.2 \"" + _exportPath + "\"\n";
@@ -76,7 +76,7 @@ namespace _valmeTia
         }
 
         // 1: Dışa aktarma bitince yüzeyi sil ve temiz XML'i içe al
-        private static void OnCommandEnded(object sender, CommandEventArgs e)
+        private static void OnLandXmlExportEnded(object sender, CommandEventArgs e)
         {
             Document doc = Application.DocumentManager.MdiActiveDocument;
             Editor ed = doc.Editor;
@@ -88,7 +88,7 @@ namespace _valmeTia
 
             // Detached before any further work so one export leads to one erase and one import,
             // even though this handler queues another command below.
-            doc.CommandEnded -= OnCommandEnded;
+            doc.CommandEnded -= OnLandXmlExportEnded;
 
             if (!File.Exists(_exportPath))
             {
@@ -107,7 +107,7 @@ namespace _valmeTia
                         if (surf != null && !surf.IsErased)
                         {
                             // The name is captured before erasing because the re-imported surface
-                            // is found again only by this name in OnCommandEnded2.
+                            // is found again only by this name in OnLandXmlImportEnded.
                             _selectSurfaceName = surf.Name;
                             surf.Erase();
                         }
@@ -150,7 +150,7 @@ namespace _valmeTia
 
                     // The second handler is attached before the import is queued so it is already
                     // listening when that command ends.
-                    doc.CommandEnded += OnCommandEnded2;
+                    doc.CommandEnded += OnLandXmlImportEnded;
 
                     string cleanCmd = "._AeccLandXmlInNoDialog \"" + importReadyPath + "\"\n";
                     doc.SendStringToExecute(cleanCmd, true, false, false);
@@ -161,7 +161,7 @@ namespace _valmeTia
         }
 
         // 2: İçe alınan yüzeyden breakline, sınır ve çizim nesnesi işlemlerini temizliyoruz
-        private static void OnCommandEnded2(object sender, CommandEventArgs e)
+        private static void OnLandXmlImportEnded(object sender, CommandEventArgs e)
         {
             Document doc = Application.DocumentManager.MdiActiveDocument;
             Editor ed = doc.Editor;
@@ -171,7 +171,7 @@ namespace _valmeTia
             // so it runs once per export.
             if (!e.GlobalCommandName.ToUpper().Contains("AECCLANDXMLIN")) return;
 
-            doc.CommandEnded -= OnCommandEnded2;
+            doc.CommandEnded -= OnLandXmlImportEnded;
 
             using (doc.LockDocument())
             {
