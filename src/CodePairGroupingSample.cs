@@ -7,7 +7,7 @@ using System.Linq;
 
 namespace _valmeTia
 {
-    internal class ClassTest1
+    internal class CodePairGroupingSample
     {
         private static void Main(string[] args)
         {
