@@ -33,7 +33,7 @@ namespace _valmeTia
         /// Adds the integer and fraction digit strings separately with AddIntegers. Any carry out
         /// of the fraction is moved into the integer sum.
         /// </summary>
-        public string AddOLD1453(string n1, string n2)
+        public string AddIntegerAndFractionParts(string n1, string n2)
         {
             WriteMessage("Decimal Sum: " + n1 + " and " + n2);
 
@@ -187,7 +187,7 @@ namespace _valmeTia
         /// Subtracts digit by digit from right to left with a borrow. It strips zeros from both
         /// ends of the result, so 5.50 - 2.50 gives "3".
         /// </summary>
-        public string SubtractXXX(string n1, string n2)
+        public string SubtractDigitByDigit(string n1, string n2)
         {
             WriteMessage("Decimal Subtraction: " + n1 + " and " + n2);
             bool isNegative = false;
@@ -280,7 +280,7 @@ namespace _valmeTia
         }
 
 
-        public string SubtractOLDIE(string n1, string n2)
+        public string SubtractIntegerAndFractionParts(string n1, string n2)
         {
             WriteMessage("Decimal Subtraction: " + n1 + " and " + n2);
             bool isNegative1 = n1.StartsWith("-");
@@ -671,7 +671,7 @@ namespace _valmeTia
         #endregion DIVIDE
         /// <summary>
         /// Adds unsigned digit strings from the right with a carry. The result can be one digit
-        /// longer than the longer input, and AddOLD1453 relies on this to detect a fraction carry.
+        /// longer than the longer input, and AddIntegerAndFractionParts relies on this to detect a fraction carry.
         /// </summary>
         private static string AddIntegers(string n1, string n2)
         {
