@@ -65,12 +65,12 @@ namespace _valmeTia
             return area;
         }
     }
-    class gileDirection
+    class PolylineWinding
     {
         /// <summary>
         /// Returns 1 for a counter-clockwise outline and -1 otherwise. A zero area also gives -1.
         /// </summary>
-        public int ClockwisePolyline(Polyline per)
+        public int WindingSign(Polyline per)
         {
             Autodesk.Civil.ApplicationServices.CivilDocument CivDoc =
             Autodesk.Civil.ApplicationServices.CivilApplication.ActiveDocument;

@@ -243,7 +243,7 @@ namespace _valmeTia
                         lineT = new Polyline();
                         // The outline is turned to one fixed direction so that station values
                         // along it mean the same thing for every section.
-                        if (gileDir.ClockwisePolyline(siram2) == -1)
+                        if (gileDir.WindingSign(siram2) == -1)
                         {
                             siram2.ReverseCurve();
                         }

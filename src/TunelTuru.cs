@@ -158,7 +158,7 @@ namespace _valmeTia
         List<double> douYU = new List<double>();
         List<double> douYD = new List<double>();
 
-        gileDirection gileDir = new gileDirection();
+        PolylineWinding gileDir = new PolylineWinding();
 
         private List<double> ortSAPup = new List<double>();
         private List<double> ortSAPdown = new List<double>();
