@@ -843,9 +843,9 @@ public sealed partial class RingIciKesitGelismis
             if (e.Index < 0 || e.Index >= list.Items.Count)
                 return;
 
-            // Items that are not S are skipped without drawing, which leaves their row blank
+            // Items that are not RingSection are skipped without drawing, which leaves their row blank
             // rather than throwing.
-            var item = list.Items[e.Index] as S;
+            var item = list.Items[e.Index] as RingSection;
             if (item == null)
                 return;
 
@@ -863,7 +863,7 @@ public sealed partial class RingIciKesitGelismis
                 background = Color.FromArgb(
                     255, 232, 193);
             else if (item.Points.Any(
-                delegate(P point)
+                delegate(RingPoint point)
                 {
                     return !point.Included;
                 }))
@@ -915,7 +915,7 @@ public sealed partial class RingIciKesitGelismis
             e.DrawFocusRectangle();
         }
 
-        void FillList(S prefer)
+        void FillList(RingSection prefer)
         {
             // Only the section's Number is kept, because the list is cleared and refilled from
             // m.Sections and the old item object may no longer be in it.

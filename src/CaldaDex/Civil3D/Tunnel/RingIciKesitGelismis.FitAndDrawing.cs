@@ -20,7 +20,7 @@ using Exception = System.Exception;
 namespace CaldaDex.Civil3D.Tunnel {
  public sealed partial class RingIciKesitGelismis {
 
-  static void DetectJalonCandidate(P point,S section,Parameters cfg) {
+  static void DetectJalonCandidate(RingPoint point,RingSection section,Parameters cfg) {
    // Staged points keep their flags so that a detection rerun cannot undo an accepted correction.
    // Radially staged points are cleared but not evaluated.
    if(point.JalonStaged) return;
@@ -48,7 +48,7 @@ namespace CaldaDex.Civil3D.Tunnel {
    else { point.JalonAmbiguous=true;point.JalonDelta=0; }
   }
 
-  static bool CircleFit(IList<P> points,double radius,double hintZ,out CenterResult result) {
+  static bool CircleFit(IList<RingPoint> points,double radius,double hintZ,out CenterResult result) {
    result=null;double x0=points.Average(p=>p.Offset),z0=points.Average(p=>p.Z);
    double xx=0,xz=0,zz=0,xr=0,zr=0;
    foreach(var p in points){double x=p.Offset-x0,z=p.Z-z0,r2=x*x+z*z;xx+=x*x;xz+=x*z;zz+=z*z;xr+=x*r2;zr+=z*r2;}
@@ -84,7 +84,7 @@ namespace CaldaDex.Civil3D.Tunnel {
    }
    return result!=null;
   }
-  static double Cost(IList<P> points,double radius,double cx,double cz) {
+  static double Cost(IList<RingPoint> points,double radius,double cx,double cz) {
    double total=0;foreach(var p in points){double d=p.Offset-cx,k=p.Z-cz,r=Math.Sqrt(d*d+k*k)-radius;total+=r*r;}return total;
   }
   static string Layer(Transaction tr,Database db,string name,short aci) {
@@ -137,7 +137,7 @@ namespace CaldaDex.Civil3D.Tunnel {
    return PositiveAngle(angle-origin);
   }
   static bool Same3d(Point3d a,Point3d b){return a.DistanceTo(b)<1e-5;}
-  static List<Point3d> OrderedSectionArc(S section,List<SurfaceArcNode> nodes,double startOffset,Point3d start,double endOffset,Point3d end,double cutZ,bool upper) {
+  static List<Point3d> OrderedSectionArc(RingSection section,List<SurfaceArcNode> nodes,double startOffset,Point3d start,double endOffset,Point3d end,double cutZ,bool upper) {
    double startAngle=PositiveAngle(Math.Atan2(start.Z-section.FitZ,startOffset-section.FitOffset));
    double endAngle=PositiveAngle(Math.Atan2(end.Z-section.FitZ,endOffset-section.FitOffset));
    double endAdvance=ArcAdvance(endAngle,startAngle);
@@ -202,7 +202,7 @@ namespace CaldaDex.Civil3D.Tunnel {
   }
   // Section width covered by the points, their sources and the cut offsets,
   // widened on both sides by the configured sample line overhang.
-  static void SectionCoverageOffsets(S section,Parameters cfg,out double left,out double right){
+  static void SectionCoverageOffsets(RingSection section,Parameters cfg,out double left,out double right){
    // Both limits start at 0, so the alignment centreline is always inside the covered width, even
    // for one-sided sections.
    double minOffset=0,maxOffset=0;
@@ -210,7 +210,7 @@ namespace CaldaDex.Civil3D.Tunnel {
     if(!Finite(off))return;
     minOffset=Math.Min(minOffset,off);maxOffset=Math.Max(maxOffset,off);
    };
-   foreach(P p in section.Points){
+   foreach(RingPoint p in section.Points){
     include(p.Offset);
     if(p.IsAverage){
      if(p.SourceA!=null)include(p.SourceA.Offset);
@@ -248,7 +248,7 @@ namespace CaldaDex.Civil3D.Tunnel {
    string groupName=UniqueSampleLineGroupName(alignment,tr);
    ObjectId groupId=SampleLineGroup.Create(groupName,session.AlignmentId);
    int created=0;
-   foreach(S section in session.Sections){
+   foreach(RingSection section in session.Sections){
     double left,right;SectionCoverageOffsets(section,session.Settings,out left,out right);
     double xs=0,ys=0,xe=0,ye=0;
     alignment.PointLocation(section.MeanKm,left,ref xs,ref ys);
@@ -280,7 +280,7 @@ namespace CaldaDex.Civil3D.Tunnel {
    string layAccepted=Layer(tr,db,"_RI_JALON_DUZELTME_R010",3);
    string layAmbiguous=Layer(tr,db,"_RI_JALON_BELIRSIZ_R010",6);
    var staged=session.AllPoints.Where(x=>x.JalonStaged&&!x.IsAverage).ToList();
-   foreach(P p in staged){
+   foreach(RingPoint p in staged){
     var cogo=tr.GetObject(p.Id,OpenMode.ForWrite) as CogoPoint;if(cogo==null)throw new InvalidOperationException("Jalon COGO bulunamadi: "+p.Number.ToString());
     // The stored original elevation must still match the drawing within 1 mm. Otherwise the
     // correction would be applied on top of an edit made after analysis.
@@ -288,7 +288,7 @@ namespace CaldaDex.Civil3D.Tunnel {
     cogo.Elevation=p.Z;
    }
    int markers=0;
-   foreach(P p in session.AllPoints){
+   foreach(RingPoint p in session.AllPoints){
     if(!p.JalonCandidate&&!p.JalonStaged)continue;
     string layer=p.JalonStaged?layAccepted:(p.JalonAmbiguous?layAmbiguous:layPossible);
     // Markers are drawn at Z=0 with the configured radius, on a layer chosen by state: accepted,

@@ -9,7 +9,7 @@ namespace CaldaDex.Civil3D.Tunnel
     {
         private sealed partial class SectionCanvas : Control
         {
-            public S Section;
+            public RingSection Section;
             public Parameters Settings;
             public bool ShowLabels;
             public bool ShowDerived = true;

@@ -17,14 +17,14 @@ namespace CaldaDex.Civil3D.Tunnel {
         private sealed partial class SectionCanvas : Control {
             protected override void OnPaint(PaintEventArgs e) {
                 base.OnPaint(e); Graphics g = e.Graphics; g.SmoothingMode = Drawing2D.SmoothingMode.AntiAlias; g.Clear(Color.White);
-                if (Section == null || Settings == null || Width < 150 || Height < 150) return; S s = Section;
+                if (Section == null || Settings == null || Width < 150 || Height < 150) return; RingSection s = Section;
                 // The fit runs inside paint because it needs the final Width and Height. The box
                 // starts from the fitted ring circle, or from a radius-sized box around profile
                 // elevation when there is no fit, and then grows to hold every point.
                 if (pendingFit) {
                     double xm = s.FitValid ? s.FitOffset - Settings.Radius : -Settings.Radius, xa = s.FitValid ? s.FitOffset + Settings.Radius : Settings.Radius;
                     double zm = s.FitValid ? s.FitZ - Settings.Radius : s.ProfileZ - Settings.Radius, za = s.FitValid ? s.FitZ + Settings.Radius : s.ProfileZ + Settings.Radius;
-                    foreach (P p in s.Points) { xm = Math.Min(xm, p.Offset); xa = Math.Max(xa, p.Offset); zm = Math.Min(zm, p.Z); za = Math.Max(za, p.Z); }
+                    foreach (RingPoint p in s.Points) { xm = Math.Min(xm, p.Offset); xa = Math.Max(xa, p.Offset); zm = Math.Min(zm, p.Z); za = Math.Max(za, p.Z); }
                     // The scale leaves 135 px horizontally and 130 px vertically for labels and
                     // margins. A span of at least 0.1 keeps a single point or a flat cloud from
                     // giving infinite scale.
@@ -64,7 +64,7 @@ namespace CaldaDex.Civil3D.Tunnel {
                     using (Brush bw = new SolidBrush(Color.FromArgb(211, 49, 71))) { g.FillEllipse(bw, a.X - 4, a.Y - 4, 8, 8); g.FillEllipse(bw, b.X - 4, b.Y - 4, 8, 8); }
                     g.DrawString("Kesim Hattı  Z=" + N(zc, 3), font, Brushes.Firebrick, 12, 55);
                 } else g.DrawString("Kesim Hattı bu çemberle kesişmiyor.", font, Brushes.Firebrick, 12, 56);
-                foreach (P p in s.Points) {
+                foreach (RingPoint p in s.Points) {
                     // Points more than 15 px outside the control are skipped, so their marker and
                     // overlays are not drawn.
                     var c = W(p.Offset, p.Z); if (c.X < -15 || c.Y < -15 || c.X > Width + 15 || c.Y > Height + 15) continue;

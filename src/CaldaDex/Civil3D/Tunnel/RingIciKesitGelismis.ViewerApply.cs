@@ -37,7 +37,7 @@ namespace CaldaDex.Civil3D.Tunnel
             private void FindJalonAll()
             {
                 UpdateJalonSettings();
-                foreach(S s in m.Sections) foreach(P p in s.Points)DetectJalonCandidate(p,s,m.Settings);
+                foreach(RingSection s in m.Sections) foreach(RingPoint p in s.Points)DetectJalonCandidate(p,s,m.Settings);
                 int c=m.Sections.Sum(s=>s.JalonCandidates), ambiguous=m.Sections.Sum(s=>s.JalonAmbiguousCount);
                 status.Text="Radyal jalon adayları: "+c+" (yönü belirsiz: "+ambiguous+"). Kaynak DWG henüz değiştirilmedi.";
                 RefreshUi();
@@ -50,18 +50,18 @@ namespace CaldaDex.Civil3D.Tunnel
                 // them on a stale circle.
                 if(m.AllPoints.Any(x=>x.RadialStaged)){MessageBox.Show(this,"Radyal duzeltme onizlemesi var. Jalon asamasi HER ZAMAN once gelmelidir. Once 'Radyal Onizlemeyi Geri Al' secin.","Jalon -> EKK -> Radyal",MessageBoxButtons.OK,MessageBoxIcon.Warning);return;}
                 UpdateJalonSettings();
-                foreach(S s in m.Sections)foreach(P p in s.Points)DetectJalonCandidate(p,s,m.Settings);
+                foreach(RingSection s in m.Sections)foreach(RingPoint p in s.Points)DetectJalonCandidate(p,s,m.Settings);
                 // Targets are every unambiguous jalon candidate that is neither staged yet nor an
                 // averaged point, and whose correction is not effectively zero. Distinct guards
                 // against a point listed in more than one section being shifted twice.
                 var targets=m.Sections.SelectMany(s=>s.Points).Distinct().Where(p=>p.JalonCandidate&&!p.JalonAmbiguous&&!p.JalonStaged&&!p.RadialStaged&&!p.IsAverage&&Math.Abs(p.JalonDelta)>1e-12).ToList();
                 // When there is nothing to stage, the jalon phase still counts as reviewed and
                 // sections are refitted, so the radial stage can open.
-                if(targets.Count==0){jalonPhaseReviewed=true; foreach(S s in m.Sections)FitSection(s,m.Settings); RefreshUi(); MessageBox.Show(this,"Bu turda tek yonlu jalon adayi yok. Jalon kontrolu tamamlandi; EKK yenilendi.\nSimdi 2. asamadaki kucuk radyal sapmalari inceleyebilirsiniz.","1. Asama: Jalon / EKK",MessageBoxButtons.OK,MessageBoxIcon.Information);return;}
+                if(targets.Count==0){jalonPhaseReviewed=true; foreach(RingSection s in m.Sections)FitSection(s,m.Settings); RefreshUi(); MessageBox.Show(this,"Bu turda tek yonlu jalon adayi yok. Jalon kontrolu tamamlandi; EKK yenilendi.\nSimdi 2. asamadaki kucuk radyal sapmalari inceleyebilirsiniz.","1. Asama: Jalon / EKK",MessageBoxButtons.OK,MessageBoxIcon.Information);return;}
                 // Anything not positive counts as down. Zero deltas were already filtered out, so
                 // down means negative.
                 int up=targets.Count(p=>p.JalonDelta>0),down=targets.Count-up;
-                var targetSet=new HashSet<P>(targets);
+                var targetSet=new HashSet<RingPoint>(targets);
                 // A section counts as suspicious when its fit RMS is above the larger of 0.1 m and
                 // twice the jalon tolerance (tolerance 0.08 gives 0.16) and it holds a target
                 // point. A poor circle may have flagged the wrong points.
@@ -70,10 +70,10 @@ namespace CaldaDex.Civil3D.Tunnel
                 if(MessageBox.Show(this,"Düzeltilecek COGO noktası: "+targets.Count+"\nZ +"+N(m.Settings.JalonLength,3)+" m: "+up+"\nZ -"+N(m.Settings.JalonLength,3)+" m: "+down+"\n\nŞimdilik yalnızca kesit önizlemesinde uygulanır. DWG'YE UYGULA seçilince orijinal COGO kotları güncellenir ve planda 0,10 m işaret çemberleri çizilir. Devam?","Toplu jalon Z düzeltmesi",MessageBoxButtons.YesNo,MessageBoxIcon.Warning)!=DialogResult.Yes)return;
                 // The earlier Included flag is saved first so undo can put it back. The point is
                 // then forced into the fit, since its corrected Z should now lie on the circle.
-                foreach(P p in targets){p.JalonPreviouslyIncluded=p.Included;p.Included=true;p.Z+=p.JalonDelta;p.JalonStaged=true;}
+                foreach(RingPoint p in targets){p.JalonPreviouslyIncluded=p.Included;p.Included=true;p.Z+=p.JalonDelta;p.JalonStaged=true;}
                 // Every section is refitted after the Z shift, because the circle behind the
                 // radial stage must come from the corrected elevations.
-                foreach(S s in m.Sections)FitSection(s,m.Settings);
+                foreach(RingSection s in m.Sections)FitSection(s,m.Settings);
                 jalonPhaseReviewed=true;
                 status.Text=targets.Count+" jalon kotu onizlemede; YENI EKK hesaplandi. Simdi 2. adim: Kucuk Radyal.";
                 RefreshUi();
@@ -86,8 +86,8 @@ namespace CaldaDex.Civil3D.Tunnel
                 var xs=m.AllPoints.Where(x=>x.JalonStaged).ToList();
                 // Besides restoring the elevation and the Included flag, this resets the candidate
                 // flags and the delta, so a later search starts from the original Z.
-                foreach(P p in xs){p.Z=p.OriginalZ;p.Included=p.JalonPreviouslyIncluded;p.JalonStaged=false;p.JalonCandidate=false;p.JalonAmbiguous=false;p.JalonDelta=0;}
-                foreach(S s in m.Sections)FitSection(s,m.Settings);
+                foreach(RingPoint p in xs){p.Z=p.OriginalZ;p.Included=p.JalonPreviouslyIncluded;p.JalonStaged=false;p.JalonCandidate=false;p.JalonAmbiguous=false;p.JalonDelta=0;}
+                foreach(RingSection s in m.Sections)FitSection(s,m.Settings);
                 // Clearing this flag closes the radial second stage until jalon review is done
                 // again.
                 jalonPhaseReviewed=false;
@@ -116,7 +116,7 @@ namespace CaldaDex.Civil3D.Tunnel
                 // For radially staged points, the source offset and Z columns export the
                 // pre-correction values, so the report keeps the original source geometry. The
                 // JALON_DZ column is the current Z minus the original Z.
-                foreach (S s in m.Sections) foreach (P p in s.Points) w.WriteLine(s.Number+";"+N(s.MeanKm,6)+";"+N(s.Span,6)+";"+p.PointLabel+";"+(p.Included?"1":"0")+";"+N(p.Station,6)+";"+N(p.RadialStaged?p.RadialBeforeOffset:p.Offset,6)+";"+N(p.RadialStaged?p.RadialBeforeZ:p.Z,6)+";"+N(s.FitOffset,6)+";"+N(s.FitZ,6)+";"+N(s.Rms,6)+";"+N(p.Radial,6)+";"+N(p.ProjectionOffset,6)+";"+N(p.ProjectionZ,6)+";"+s.SpreadWarning+";"+s.PairsWarning+";"+N(s.CutZ(m.Settings),6)+";"+p.IsAverage+";"+(p.IsAverage?p.SourceA.Number.ToString(CI)+"+"+p.SourceB.Number.ToString(CI):"")+";"+p.JalonCandidate+";"+p.JalonAmbiguous+";"+p.JalonStaged+";"+N(p.OriginalZ,6)+";"+N(p.Z-p.OriginalZ,6)+";"+N(p.JalonRadialAtDetection,6)+";"+p.RadialStaged+";"+N(p.RadialStaged?p.RadialBeforeOffset:p.Offset,6)+";"+N(p.RadialStaged?p.RadialBeforeZ:p.Z,6)+";"+N(p.RadialBeforeError,6)); }
+                foreach (RingSection s in m.Sections) foreach (RingPoint p in s.Points) w.WriteLine(s.Number+";"+N(s.MeanKm,6)+";"+N(s.Span,6)+";"+p.PointLabel+";"+(p.Included?"1":"0")+";"+N(p.Station,6)+";"+N(p.RadialStaged?p.RadialBeforeOffset:p.Offset,6)+";"+N(p.RadialStaged?p.RadialBeforeZ:p.Z,6)+";"+N(s.FitOffset,6)+";"+N(s.FitZ,6)+";"+N(s.Rms,6)+";"+N(p.Radial,6)+";"+N(p.ProjectionOffset,6)+";"+N(p.ProjectionZ,6)+";"+s.SpreadWarning+";"+s.PairsWarning+";"+N(s.CutZ(m.Settings),6)+";"+p.IsAverage+";"+(p.IsAverage?p.SourceA.Number.ToString(CI)+"+"+p.SourceB.Number.ToString(CI):"")+";"+p.JalonCandidate+";"+p.JalonAmbiguous+";"+p.JalonStaged+";"+N(p.OriginalZ,6)+";"+N(p.Z-p.OriginalZ,6)+";"+N(p.JalonRadialAtDetection,6)+";"+p.RadialStaged+";"+N(p.RadialStaged?p.RadialBeforeOffset:p.Offset,6)+";"+N(p.RadialStaged?p.RadialBeforeZ:p.Z,6)+";"+N(p.RadialBeforeError,6)); }
                 status.Text = "CSV kaydedildi: " + d.FileName; } catch (Exception ex) { MessageBox.Show(this, ex.Message, "CSV hatası"); } } }
             private void Apply()
             {
@@ -126,7 +126,7 @@ namespace CaldaDex.Civil3D.Tunnel
                 int valid = m.Sections.Count(x => x.FitValid); int intersectionFail = 0; bool geometryWarning=false;
                 // Sections whose cut line misses the circle are counted as not publishable. A cut
                 // level more than 5 mm from the centre Z raises the TIN folding warning.
-                foreach (S s in m.Sections.Where(x=>x.FitValid)) { double ignored,ignored2; if(!s.CutOffsets(m.Settings,out ignored,out ignored2))intersectionFail++; else if(Math.Abs(s.CutZ(m.Settings)-s.FitZ)>0.005)geometryWarning=true; }
+                foreach (RingSection s in m.Sections.Where(x=>x.FitValid)) { double ignored,ignored2; if(!s.CutOffsets(m.Settings,out ignored,out ignored2))intersectionFail++; else if(Math.Abs(s.CutZ(m.Settings)-s.FitZ)>0.005)geometryWarning=true; }
                 // This check comes after the loop, but the loop has no side effects, so the order
                 // does not matter.
                 if (valid == 0) { MessageBox.Show(this, "Başarılı çember hesabı yok."); return; }

@@ -168,9 +168,9 @@ namespace CaldaDex.Civil3D.Tunnel
                 // Bellek içi veriyi en güncel tespit kurallarına göre tazele.
                 foreach (var s in m.Sections) RefreshSection(s, m.Settings);
                 var current = Current;
-                var targets = all ? m.Sections.ToList() : (current == null ? new List<S>() : new List<S> { current });
+                var targets = all ? m.Sections.ToList() : (current == null ? new List<RingSection>() : new List<RingSection> { current });
                 double kmLimit = (double)mergeKmCap.Value;
-                var plans = new List<Tuple<S, List<Tuple<P, P, double>>>>();
+                var plans = new List<Tuple<RingSection, List<Tuple<RingPoint, RingPoint, double>>>>();
                 int skippedFar = 0;
                 foreach (var s in targets)
                 {
@@ -210,7 +210,7 @@ namespace CaldaDex.Civil3D.Tunnel
                         // The average gets number 0 and a null id because it is not yet a COGO
                         // point; it keeps SourceA and SourceB so the merge can be undone and the
                         // source COGO points stay unchanged.
-                        var avg = new P
+                        var avg = new RingPoint
                         {
                             IsAverage = true,
                             SourceA = a,
@@ -262,17 +262,17 @@ namespace CaldaDex.Civil3D.Tunnel
                 foreach (var s in m.Sections) RefreshSection(s, m.Settings);
                 // Only sections with a pair warning are candidates; a section that only has a
                 // chainage spread warning has to be split by hand.
-                var candidates = all ? m.Sections.Where(x => x.PairsWarning).ToList() : (Current == null || !Current.PairsWarning ? new List<S>() : new List<S> { Current });
+                var candidates = all ? m.Sections.Where(x => x.PairsWarning).ToList() : (Current == null || !Current.PairsWarning ? new List<RingSection>() : new List<RingSection> { Current });
                 if (candidates.Count == 0)
                 {
                     MessageBox.Show(this, "Bu seçimde çift okuma uyarısı yok. Sadece KM yayılımı şüpheliyse 'En büyük boşlukta ayır' veya 'Belirtilen KM'de ayır' kullanın." + "\n" + "Çift yakınlığı (m) değerini gerektiğinde değiştirip 'Tespitleri Yenile'ye basabilirsiniz.", "Otomatik çift ayırma", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     return;
                 }
-                var plans = new List<Tuple<S, List<P>, List<P>, string>>();
+                var plans = new List<Tuple<RingSection, List<RingPoint>, List<RingPoint>, string>>();
                 var fallback = new List<string>();
                 foreach (var s in candidates)
                 {
-                    List<P> firstPairs, secondPairs; string reason;
+                    List<RingPoint> firstPairs, secondPairs; string reason;
                     // The gap limit is passed to TrySplitByPairs; sections it rejects are not
                     // changed and are listed with its reason.
                     if (TrySplitByPairs(s, m.Settings, (double)gapLimit.Value, out firstPairs, out secondPairs, out reason))
@@ -297,8 +297,8 @@ namespace CaldaDex.Civil3D.Tunnel
                     m.Sections.RemoveAt(idx);
                     // The new sections get no number here; numbering and fitting happen in
                     // RefreshAll.
-                    m.Sections.Insert(idx, new S { Points = plan.Item2 });
-                    m.Sections.Insert(idx + 1, new S { Points = plan.Item3 });
+                    m.Sections.Insert(idx, new RingSection { Points = plan.Item2 });
+                    m.Sections.Insert(idx + 1, new RingSection { Points = plan.Item3 });
                 }
                 WithProfile(profile => RefreshAll(m, profile));
                 FillList(null);

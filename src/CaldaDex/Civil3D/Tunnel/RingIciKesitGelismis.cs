@@ -54,7 +54,7 @@ namespace CaldaDex.Civil3D.Tunnel
                     foreach (ObjectId id in sr.Value.GetObjectIds()) if (loaded.Add(id))
                     {
                         var cp=tr.GetObject(id,OpenMode.ForRead) as CogoPoint; if (cp==null) continue;
-                        var p=new P{Id=id,Number=cp.PointNumber,X=cp.Easting,Y=cp.Northing,Z=cp.Elevation,OriginalZ=cp.Elevation};
+                        var p=new RingPoint{Id=id,Number=cp.PointNumber,X=cp.Easting,Y=cp.Northing,Z=cp.Elevation,OriginalZ=cp.Elevation};
                         // StationOffset and ElevationAt can throw or give non-finite values
                         // outside the alignment or profile; such points are counted as skipped,
                         // not failing the command.
@@ -126,7 +126,7 @@ namespace CaldaDex.Civil3D.Tunnel
         static bool Finite(double x){return !double.IsNaN(x)&&!double.IsInfinity(x);} static string Km(double v){if(!Finite(v))return "—"; double r=Math.Round(v,3,MidpointRounding.AwayFromZero); long k=(long)Math.Floor(r/1000); return k.ToString(CI)+"+"+(r-k*1000).ToString("000.000",CI);} static string N(double x,int decimals=3){return Finite(x)?x.ToString("F"+decimals,CultureInfo.GetCultureInfo("tr-TR")):"—";}
         static void Recluster(Session m,Profile profile)
         {
-            var ss=new List<S>();
+            var ss=new List<RingSection>();
             // Ordering by point number after chainage keeps grouping repeatable when two points
             // share a chainage.
             foreach(var p in m.AllPoints.OrderBy(x=>x.Station).ThenBy(x=>x.Number))
@@ -136,7 +136,7 @@ namespace CaldaDex.Civil3D.Tunnel
                 // section never spans more than GroupRange; the 1e-9 keeps points exactly
                 // GroupRange apart in one section. Example: range 0.5 with points at 10.0, 10.3,
                 // 10.5, 10.6 gives sections {10.0,10.3,10.5} and {10.6}.
-                if(s==null || p.Station-s.MinKm>m.Settings.GroupRange+1e-9) { s=new S{MinKm=p.Station}; ss.Add(s); }
+                if(s==null || p.Station-s.MinKm>m.Settings.GroupRange+1e-9) { s=new RingSection{MinKm=p.Station}; ss.Add(s); }
                 s.Points.Add(p);
             }
             m.Sections=ss; RefreshAll(m,profile);
@@ -154,7 +154,7 @@ namespace CaldaDex.Civil3D.Tunnel
                 s.ProfileZ=profile.ElevationAt(s.MeanKm); RefreshSection(s,m.Settings);
             }
         }
-        static void RefreshSection(S s,Parameters param)
+        static void RefreshSection(RingSection s,Parameters param)
         {
             s.SpreadWarning = s.Span > param.SuspiciousSpan + 1e-9;
             s.PairCount = CountPairs(s.Points,param.PairTolerance);
@@ -165,7 +165,7 @@ namespace CaldaDex.Civil3D.Tunnel
             s.PairsWarning = s.Points.Count>=4 && s.PairedShare >= param.PairMajority;
             FitSection(s,param);
         }
-        static List<Tuple<P,P,double>> FindPairs(IList<P> pts,double tol)
+        static List<Tuple<RingPoint,RingPoint,double>> FindPairs(IList<RingPoint> pts,double tol)
         {
             var all=new List<Tuple<int,int,double>>();
             // Excluded and averaged points take no part in pairing, so indices below refer to this
@@ -174,16 +174,16 @@ namespace CaldaDex.Civil3D.Tunnel
             for(int a=0;a<pts.Count;a++) for(int b=a+1;b<pts.Count;b++)
             { double dz=pts[a].Offset-pts[b].Offset, dy=pts[a].Z-pts[b].Z, d2=dz*dz+dy*dy;
               if(d2<=tol2) all.Add(Tuple.Create(a,b,d2)); }
-            var res=new List<Tuple<P,P,double>>(); var used=new bool[pts.Count];
+            var res=new List<Tuple<RingPoint,RingPoint,double>>(); var used=new bool[pts.Count];
             // En yakın eşleşmeler greedy ve deterministik seçilir.
             foreach(var c in all.OrderBy(p=>p.Item3).ThenBy(p=>p.Item1).ThenBy(p=>p.Item2))
             { if(used[c.Item1]||used[c.Item2])continue; used[c.Item1]=used[c.Item2]=true; res.Add(Tuple.Create(pts[c.Item1],pts[c.Item2],Math.Sqrt(c.Item3))); }
             return res;
         }
-        static int CountPairs(IList<P> pts,double tol) { return FindPairs(pts,tol).Count; }
-        static bool TrySplitByPairs(S section,Parameters param,double minimumStationGap,out List<P> lower,out List<P> upper,out string reason)
+        static int CountPairs(IList<RingPoint> pts,double tol) { return FindPairs(pts,tol).Count; }
+        static bool TrySplitByPairs(RingSection section,Parameters param,double minimumStationGap,out List<RingPoint> lower,out List<RingPoint> upper,out string reason)
         {
-            lower=new List<P>(); upper=new List<P>(); reason="";
+            lower=new List<RingPoint>(); upper=new List<RingPoint>(); reason="";
             var pairs=FindPairs(section.Points,param.PairTolerance);
             double match=section.Points.Count==0?0:2.0*pairs.Count/section.Points.Count;
             // A split needs at least six points, three pairs and the pair share; the 1e-10 lets a
@@ -192,7 +192,7 @@ namespace CaldaDex.Civil3D.Tunnel
             { reason="Yeterli cift eslesmesi yok (en az 3 cift, eslesme orani >= %"+N(param.PairMajority*100,0)+" gerekli)."; return false; }
             // The gap is floored at 1 mm so a zero or negative minimum still demands distinct
             // chainages.
-            double gap=Math.Max(0.001,minimumStationGap); var assigned=new HashSet<P>();
+            double gap=Math.Max(0.001,minimumStationGap); var assigned=new HashSet<RingPoint>();
             foreach(var pr in pairs)
             {
                 var p1=pr.Item1; var p2=pr.Item2;
@@ -221,7 +221,7 @@ namespace CaldaDex.Civil3D.Tunnel
             reason=pairs.Count.ToString(CI)+" cift eslesmesi, "+lower.Count.ToString(CI)+"+"+upper.Count.ToString(CI)+" nokta; ilk merkez farki "+N(centerGap*1000,1)+" mm.";
             return true;
         }
-        static bool Split(Session m,S target,double cutKm,Profile profile,out string error)
+        static bool Split(Session m,RingSection target,double cutKm,Profile profile,out string error)
         {
             // A point exactly at the cut chainage goes to the lower part.
             error=""; var lower=target.Points.Where(x=>x.Station<=cutKm).ToList(); var upper=target.Points.Where(x=>x.Station>cutKm).ToList();
@@ -230,10 +230,10 @@ namespace CaldaDex.Civil3D.Tunnel
             m.Sections.RemoveAt(i);
             // The new sections take the old one's place in the list, and RefreshAll then sorts and
             // renumbers them all.
-            m.Sections.Insert(i,new S{Points=lower}); m.Sections.Insert(i+1,new S{Points=upper});
+            m.Sections.Insert(i,new RingSection{Points=lower}); m.Sections.Insert(i+1,new RingSection{Points=upper});
             RefreshAll(m,profile); return true;
         }
-        static void FitSection(S section,Parameters p)
+        static void FitSection(RingSection section,Parameters p)
         {
             section.FitValid=false; section.FitOffset=section.FitZ=section.Rms=section.MaxRadial=double.NaN; section.FitMessage="";
             // Staged jalon decisions survive a refit; only unstaged candidacy is reset.
