@@ -143,7 +143,7 @@ namespace _valmeTia
 
             return result;
         }
-        static Double[,] MultiplyMatricesOLD(Double[,] matrix1, Double[,] matrix2)
+        static Double[,] MultiplyMatrices(Double[,] matrix1, Double[,] matrix2)
         {
             int rows = matrix1.GetLength(0);
             int cols = matrix2.GetLength(1);

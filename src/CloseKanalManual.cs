@@ -909,7 +909,7 @@ namespace _valmeTia
             }
 
             // ================= ESKİSİ =================
-            protected bool WorldDrawESKISI(WorldDraw draw)
+            protected bool WorldDrawWithDefaultTraits(WorldDraw draw)
             {
                 // ⚠️ WorldDraw = sadece GORSEL önizleme, hiçbir etkisi yok TIN/Surface boundary'e
 
