@@ -397,7 +397,7 @@ namespace _valmeTia
         }
 
 
-        private void CreateFilteredSampleLineGroup5(ObjectId alignmentId, ObjectId sourceGroupId, int interval)
+        private void CreateFilteredSampleLineGroupExactStations(ObjectId alignmentId, ObjectId sourceGroupId, int interval)
         {
             using (_acadDoc.LockDocument())
             using (Transaction tr = _db.TransactionManager.StartTransaction())
@@ -418,7 +418,7 @@ namespace _valmeTia
                 int i = 0;
 
                 Point2dCollection points = new Point2dCollection();
-                ObjectId firstsampleLineStyle4 = ObjectId.Null;
+                ObjectId firstSectionStyleId = ObjectId.Null;
 
                 // Stops at the first sample line that has a section and keeps that section's
                 // style.
@@ -431,7 +431,7 @@ namespace _valmeTia
                         var section = tr.GetObject(sectionId, OpenMode.ForRead) as Autodesk.Civil.DatabaseServices.Section;
                         if (section != null)
                         {
-                            firstsampleLineStyle4 = section.StyleId;
+                            firstSectionStyleId = section.StyleId;
                             break;
                         }
                     }
