@@ -110,16 +110,16 @@ namespace _valmeTia.MonitoringModulu.Application
             foreach (var group in candidates.GroupBy(candidate =>
                 Normalize(candidate.BaseName) + "|" + candidate.Separator))
             {
-                var stateOne = group.Where(candidate => candidate.Face == 1).ToArray();
-                var stateTwo = group.Where(candidate => candidate.Face == 2).ToArray();
+                var faceOne = group.Where(candidate => candidate.Face == 1).ToArray();
+                var faceTwo = group.Where(candidate => candidate.Face == 2).ToArray();
                 // A group is a pair only if it has at least one face-1 row and exactly as many
                 // face-2 rows. For example, A.1 twice with A.2 once is rejected, and every row of
                 // that group keeps its full name.
-                bool complete = stateOne.Length > 0 && stateOne.Length == stateTwo.Length;
+                bool complete = faceOne.Length > 0 && faceOne.Length == faceTwo.Length;
                 // The short-circuit on complete keeps CentroidDistance from averaging an empty
                 // array, which would throw.
                 bool close = complete
-                    && CentroidDistance(stateOne, stateTwo)
+                    && CentroidDistance(faceOne, faceTwo)
                     <= options.FacePairToleranceMeters;
                 bool accepted = complete && close;
                 foreach (var candidate in group)
