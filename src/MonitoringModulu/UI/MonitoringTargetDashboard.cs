@@ -178,20 +178,20 @@ namespace _valmeTia.MonitoringModulu.UI
             AddButton(selection, "Yenile", async delegate { await RefreshAsync(); });
             AddButton(selection, "Logo seç…", ChooseLogoAsync);
             AddButton(selection, "PDF rapor", ExportPdfAsync);
-            FlowLayoutPanel search1 = ToolBar();
-            search1.Controls.Add(Label("Hedef ara"));
-            search1.Controls.Add(search);
+            FlowLayoutPanel searchBar = ToolBar();
+            searchBar.Controls.Add(Label("Hedef ara"));
+            searchBar.Controls.Add(search);
             // Ticks every catalog target, including ones hidden by the group or search filter.
-            AddButton(search1, "Tümünü seç", delegate { foreach (MonitoringTargetCatalogItem item in catalog) selectedIds.Add(item.TargetId); RefreshTargetRows(); return Task.CompletedTask; });
-            AddButton(search1, "Görünenleri seç", delegate { ToggleVisible(true); return Task.CompletedTask; });
+            AddButton(searchBar, "Tümünü seç", delegate { foreach (MonitoringTargetCatalogItem item in catalog) selectedIds.Add(item.TargetId); RefreshTargetRows(); return Task.CompletedTask; });
+            AddButton(searchBar, "Görünenleri seç", delegate { ToggleVisible(true); return Task.CompletedTask; });
             // Inverts ticks on the listed rows only. HashSet.Add returns false for an id already
             // present, and that id is then removed.
-            AddButton(search1, "Ters seçim", delegate { foreach (DataGridViewRow row in targets.Rows) { MonitoringTargetCatalogItem item = row.Tag as MonitoringTargetCatalogItem; if (item == null) continue; if (!selectedIds.Add(item.TargetId)) selectedIds.Remove(item.TargetId); } RefreshTargetRows(); return Task.CompletedTask; });
-            AddButton(search1, "Seçimleri temizle", delegate { selectedIds.Clear(); RefreshTargetRows(); return Task.CompletedTask; });
-            search1.Controls.Add(history); history.CheckedChanged += async delegate { await RefreshAsync(); };
-            AddButton(search1, "Tabloyu görüntüle", ShowZeroReadingTableAsync);
+            AddButton(searchBar, "Ters seçim", delegate { foreach (DataGridViewRow row in targets.Rows) { MonitoringTargetCatalogItem item = row.Tag as MonitoringTargetCatalogItem; if (item == null) continue; if (!selectedIds.Add(item.TargetId)) selectedIds.Remove(item.TargetId); } RefreshTargetRows(); return Task.CompletedTask; });
+            AddButton(searchBar, "Seçimleri temizle", delegate { selectedIds.Clear(); RefreshTargetRows(); return Task.CompletedTask; });
+            searchBar.Controls.Add(history); history.CheckedChanged += async delegate { await RefreshAsync(); };
+            AddButton(searchBar, "Tabloyu görüntüle", ShowZeroReadingTableAsync);
                 // Rows are rebuilt afterwards so the checkbox cells reflect the set.
-                AddButton(search1, "Sıfır / okuma tablosu (Excel)", ExportZeroReadingTableAsync);
+                AddButton(searchBar, "Sıfır / okuma tablosu (Excel)", ExportZeroReadingTableAsync);
             FlowLayoutPanel range = ToolBar();
             Button fullscreenButton = new Button { Text = "⛶", Font = new Font("Segoe UI Symbol", 15F, FontStyle.Bold), Width = 37, Height = 29, FlatStyle = FlatStyle.System, AccessibleName = "Grafiği tam ekran aç" };
             fullscreenButton.Click += async delegate(object sender, EventArgs args) { await OpenFullscreenAsync(); };
@@ -260,9 +260,9 @@ namespace _valmeTia.MonitoringModulu.UI
                 try{visualSettings.Save();}catch(Exception ex){status.Text="Grafik görünümü kaydedilemedi: "+ex.Message;}
             };
             analysis.Controls.Add(datedBaselineToggle);
-            FlowLayoutPanel toolbar2 = ToolBar();
-            AddChartNavigationControls(toolbar2, chart);
-            toolbar2.Controls.Add(Label("Hazır stil"));
+            FlowLayoutPanel chartToolbar = ToolBar();
+            AddChartNavigationControls(chartToolbar, chart);
+            chartToolbar.Controls.Add(Label("Hazır stil"));
             ComboBox styles = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 146, Height = 28 };
             styles.Items.AddRange(new object[] { "Hazır stil seç…", "1 · Klasik", "2 · Minimal", "3 · Teknik", "4 · Canlı sunum", "5 · Kontrast" });
             styles.SelectedIndex = 0;
@@ -282,9 +282,9 @@ namespace _valmeTia.MonitoringModulu.UI
                 }
                 catch (Exception ex) { ShowError(ex); }
             };
-            toolbar2.Controls.Add(styles);
-            AddButton(toolbar2, "Stili dışa aktar", ExportChartStyleAsync);
-            AddButton(toolbar2, "Stili içe aktar", ImportChartStyleAsync);
+            chartToolbar.Controls.Add(styles);
+            AddButton(chartToolbar, "Stili dışa aktar", ExportChartStyleAsync);
+            AddButton(chartToolbar, "Stili içe aktar", ImportChartStyleAsync);
             SplitContainer split = new SplitContainer { Dock = DockStyle.Fill, Orientation = Orientation.Vertical, Size = new Size(1100, 700), SplitterDistance = 385, Panel1MinSize = 260, Panel2MinSize = 350 };
             split.Panel1.Controls.Add(targets); split.Panel2.Controls.Add(chart);
             FlowLayoutPanel chartActions = ToolBar();
@@ -295,18 +295,18 @@ namespace _valmeTia.MonitoringModulu.UI
             split.Panel2.Controls.Add(chartActions);
             // Header height is fixed to fit the five 38 px toolbars (range is 56).
             Panel header = new Panel { Dock = DockStyle.Top, Height = 214 };
-            toolbar2.Dock = DockStyle.Top;
+            chartToolbar.Dock = DockStyle.Top;
             analysis.Dock = DockStyle.Top;
             range.Dock = DockStyle.Top;
-            search1.Dock = DockStyle.Top;
+            searchBar.Dock = DockStyle.Top;
             selection.Dock = DockStyle.Top;
 
             // Top-docked panels added later sit above earlier ones, so the toolbars appear in the
             // reverse of the order they are added here.
-            header.Controls.Add(toolbar2);
+            header.Controls.Add(chartToolbar);
             header.Controls.Add(analysis);
             header.Controls.Add(range);
-            header.Controls.Add(search1);
+            header.Controls.Add(searchBar);
             header.Controls.Add(selection);
             // Docked controls are laid out in reverse z-order. Adding the fill split first and the
             // header last makes the header and status claim their edges before the split fills the
