@@ -1475,7 +1475,7 @@ namespace _valmeTia.MonitoringModulu.UI
                 Rectangle gridArea=grid.DisplayRectangle;
                 // Clipped below the header so merged cells never paint over it.
                 gridArea.Y=top+first.Height;gridArea.Height=Math.Max(0,grid.ClientSize.Height-gridArea.Top);
-                GraphicsState merged=g.Save();
+                GraphicsState savedState=g.Save();
                 try
                 {
                     g.SetClip(gridArea);
@@ -1491,19 +1491,19 @@ namespace _valmeTia.MonitoringModulu.UI
                             Rectangle point=grid.GetCellDisplayRectangle(column,pair,false);
                             Rectangle difference=grid.GetCellDisplayRectangle(column,pair+1,false);
                             if(point.IsEmpty || difference.IsEmpty)continue;
-                            Rectangle merged2=Rectangle.Union(point,difference);
+                            Rectangle merged=Rectangle.Union(point,difference);
                             using(Brush fill=new SolidBrush(column==0?Color.FromArgb(232,239,247):Color.FromArgb(243,248,252)))
-                                g.FillRectangle(fill,merged2);
+                                g.FillRectangle(fill,merged);
                             using(Pen line=new Pen(Color.FromArgb(150,160,172)))
-                                g.DrawRectangle(line,merged2.X,merged2.Y,merged2.Width-1,merged2.Height-1);
+                                g.DrawRectangle(line,merged.X,merged.Y,merged.Width-1,merged.Height-1);
                             string text=column==0 ? series.DisplayName(options.ShowStation) : (series.Zero==null ? "—" : FormatCoordinate(CoordinateComponent(series.Zero,column-1)));
                             TextFormatFlags flags=(column==0?TextFormatFlags.Left:(options.Alignment==TargetTableAlignment.Right?TextFormatFlags.Right:(options.Alignment==TargetTableAlignment.Left?TextFormatFlags.Left:TextFormatFlags.HorizontalCenter)))|TextFormatFlags.VerticalCenter|TextFormatFlags.EndEllipsis;
-                            Rectangle textRect=Rectangle.Inflate(merged2,-4,-3);
+                            Rectangle textRect=Rectangle.Inflate(merged,-4,-3);
                             TextRenderer.DrawText(g,text,grid.Font,textRect,Color.FromArgb(26,42,58),flags);
                         }
                     }
                 }
-                finally{g.Restore(merged);}
+                finally{g.Restore(savedState);}
             }
             private void DrawHeaderGroup(Graphics g,int startCol,int endCol,int top,int bandHeight,string caption)
             {
