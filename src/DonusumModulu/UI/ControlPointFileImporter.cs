@@ -22,11 +22,11 @@ namespace _valmeTia.DonusumModulu.UI
                 string t = raw.Trim();
                 if (t.Length == 0 || t.StartsWith("#")) continue;
                 // Because ';' is a separator, a decimal comma such as "1,5" survives as a token
-                // only for the CurrentCulture retry in D.
+                // only for the CurrentCulture retry in TryParseDouble.
                 string[] p = Regex.Split(t, @"[;\t ]+");
                 if (p.Length < 5) continue;
                 double x1, y1, x2, y2;
-                if (D(p[1], out x1) && D(p[2], out y1) && D(p[3], out x2) && D(p[4], out y2))
+                if (TryParseDouble(p[1], out x1) && TryParseDouble(p[2], out y1) && TryParseDouble(p[3], out x2) && TryParseDouble(p[4], out y2))
                     list.Add(new ControlPointPair { Name = p[0], Source = new CoordinatePoint(x1, y1, 0, p[0]), Target = new CoordinatePoint(x2, y2, 0, p[0]), Enabled = true, Weight = 1 });
             }
             return list;
@@ -35,6 +35,6 @@ namespace _valmeTia.DonusumModulu.UI
         /// The invariant culture is tried first, so "1,234" becomes 1234 and never reaches a
         /// culture where the comma is the decimal separator.
         /// </summary>
-        private static bool D(string s, out double d) { return double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out d) || double.TryParse(s, NumberStyles.Float, CultureInfo.CurrentCulture, out d); }
+        private static bool TryParseDouble(string s, out double d) { return double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out d) || double.TryParse(s, NumberStyles.Float, CultureInfo.CurrentCulture, out d); }
     }
 }
