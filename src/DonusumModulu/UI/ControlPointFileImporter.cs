@@ -15,10 +15,8 @@ namespace _valmeTia.DonusumModulu.UI
         public static List<ControlPointPair> Read(string file)
         {
             List<ControlPointPair> list = new List<ControlPointPair>();
-            int line = 0;
             foreach (string raw in File.ReadAllLines(file))
             {
-                line++;
                 string t = raw.Trim();
                 if (t.Length == 0 || t.StartsWith("#")) continue;
                 // Because ';' is a separator, a decimal comma such as "1,5" survives as a token
