@@ -966,10 +966,10 @@ namespace _valmeTia.MonitoringModulu.UI
                 var rect = new RectangleF(plot.Left + 7f, plot.Top + 7f, width, size.Height + 8f);
                 using (Brush fill = new SolidBrush(Color.FromArgb(235, 255, 255, 255)))
                 using (Pen border = new Pen(Color.FromArgb(150, 163, 183)))
-                using (Brush text2 = new SolidBrush(Color.FromArgb(31, 58, 88)))
+                using (Brush textBrush = new SolidBrush(Color.FromArgb(31, 58, 88)))
                 {
                     g.FillRectangle(fill, rect); g.DrawRectangle(border, rect.X, rect.Y, rect.Width, rect.Height);
-                    var state = g.Save(); g.SetClip(rect); g.DrawString(text, bold, text2, rect.X + 6, rect.Y + 4); g.Restore(state);
+                    var state = g.Save(); g.SetClip(rect); g.DrawString(text, bold, textBrush, rect.X + 6, rect.Y + 4); g.Restore(state);
                 }
             }
         }
