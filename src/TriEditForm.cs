@@ -50,7 +50,7 @@ namespace _valmeTia
                 Tool("btnClipHatch", "Üçgenleri Tarama ile Kırp", TriangleClipEngine.DemoCommand),
                 Tool("btnMaskHatch", "Tarama ile Maskele", SurfaceMaskByHatch.Run),
                 Tool("btnMutualClip", "Çakışan Yüzeyleri Karşılıklı Kırp", () => SurfaceInterferenceClipEngineV2.RunInteractive(false)),
-                Tool("btnMerge", "MAX/MIN Birleştir", SurfaceCutEngine_MergePartition_Command_V4.Run),
+                Tool("btnMerge", "MAX/MIN Birleştir", SurfaceCutEngine_MergePartitionCommand.Run),
                 Tool("btnZeroEdge", "Sıfır Kot Kenarları", VolumeZeroEdge.Run),
                 Tool("btnVirtualTerrain", "Sanal Arazi", () => new SanalAraziForm().Show()),
                 Tool("btnSectionXml", "TIN'den Kesit XML (Leica)", () => new TinKesitXmlForm().Show()),

@@ -19,7 +19,7 @@ namespace _valmeTia
     /// whose centroid lies inside the overlap outline, then pass them with A's outer border to the
     /// multi-region merge.
     /// </summary>
-    public static class SurfaceCutEngine_MergePartition_Command_V4
+    public static class SurfaceCutEngine_MergePartitionCommand
     {
         // =========================
         // AYARLAR
