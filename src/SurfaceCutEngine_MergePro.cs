@@ -12,7 +12,7 @@ using acadApp = Autodesk.AutoCAD.ApplicationServices.Application;
 
 namespace _valmeTia
 {
-    public class SurfaceCutEngine_MergePro_FINAL
+    public class SurfaceCutEngine_MergePro
     {
         /// <summary>
         /// Entry point: asks for R, then A, then the mode, and does all surface work in one
