@@ -52,7 +52,7 @@ namespace _valmeTia
 
         public bool SplitAndHideByZeroContoursSafeInteractive()
         {
-            return SurfaceInterferenceClipEngineV2.RunInteractive(_options.DebugDraw);
+            return SurfaceInterferenceClipEngine.RunInteractive(_options.DebugDraw);
         }
     }
 }

@@ -49,7 +49,7 @@ namespace _valmeTia
                 Tool("btnBake", "Kenarları Breakline Yap (Bake)", TinTopologyBake.Run),
                 Tool("btnClipHatch", "Üçgenleri Tarama ile Kırp", TriangleClipEngine.DemoCommand),
                 Tool("btnMaskHatch", "Tarama ile Maskele", SurfaceMaskByHatch.Run),
-                Tool("btnMutualClip", "Çakışan Yüzeyleri Karşılıklı Kırp", () => SurfaceInterferenceClipEngineV2.RunInteractive(false)),
+                Tool("btnMutualClip", "Çakışan Yüzeyleri Karşılıklı Kırp", () => SurfaceInterferenceClipEngine.RunInteractive(false)),
                 Tool("btnMerge", "MAX/MIN Birleştir", SurfaceCutEngine_MergePartitionCommand.Run),
                 Tool("btnZeroEdge", "Sıfır Kot Kenarları", VolumeZeroEdge.Run),
                 Tool("btnVirtualTerrain", "Sanal Arazi", () => new SanalAraziForm().Show()),

@@ -11,7 +11,7 @@ using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace _valmeTia
 {
-    internal static class SurfaceInterferenceClipEngineV2
+    internal static class SurfaceInterferenceClipEngine
     {
         /// <summary>
         /// ZERO_ELEV is the contour level taken as zero difference. It is also the merge distance
