@@ -345,7 +345,7 @@ namespace _valmeTia
                         // other surface inside them.
                         if (region.HideSurface == 1)
                         {
-                            BoundaryApplyResult ab = TryApplyBoundaryV22(
+                            BoundaryApplyResult ab = TryApplyBoundary(
                                 tr, db, ed, out1, s1, region.Poly,
                                 SurfaceBoundaryType.Hide, regionLabel + " -> S1 Hide",
                                 createdEntitiesToCleanup);
@@ -353,7 +353,7 @@ namespace _valmeTia
                         }
                         else
                         {
-                            BoundaryApplyResult ab = TryApplyBoundaryV22(
+                            BoundaryApplyResult ab = TryApplyBoundary(
                                 tr, db, ed, out2, s2, region.Poly,
                                 SurfaceBoundaryType.Hide, regionLabel + " -> S2 Hide",
                                 createdEntitiesToCleanup);
@@ -379,13 +379,13 @@ namespace _valmeTia
 
                             if (loopHideSurface == 1)
                             {
-                                BoundaryApplyResult ab40 = TryApplyBoundaryV22(
+                                BoundaryApplyResult ab40 = TryApplyBoundary(
                                     tr, db, ed, out1, s1, loop.Poly,
                                     SurfaceBoundaryType.Hide,
                                     loopLabel + " -> S1 Hide",
                                     createdEntitiesToCleanup);
                                 UpdateBoundaryCounters(ab40, ref hideS1, ref skippedNoTin, ref destructiveFallback, ref errors);
-                                BoundaryApplyResult ab50 = TryApplyBoundaryV22(
+                                BoundaryApplyResult ab50 = TryApplyBoundary(
                                     tr, db, ed, out2, s2, loop.Poly,
                                     SurfaceBoundaryType.Show,
                                     loopLabel + " -> S2 Show",
@@ -394,13 +394,13 @@ namespace _valmeTia
                             }
                             else
                             {
-                                BoundaryApplyResult ab40 = TryApplyBoundaryV22(
+                                BoundaryApplyResult ab40 = TryApplyBoundary(
                                     tr, db, ed, out2, s2, loop.Poly,
                                     SurfaceBoundaryType.Hide,
                                     loopLabel + " -> S2 Hide",
                                     createdEntitiesToCleanup);
                                 UpdateBoundaryCounters(ab40, ref hideS2, ref skippedNoTin, ref destructiveFallback, ref errors);
-                                BoundaryApplyResult ab50 = TryApplyBoundaryV22(
+                                BoundaryApplyResult ab50 = TryApplyBoundary(
                                     tr, db, ed, out1, s1, loop.Poly,
                                     SurfaceBoundaryType.Show,
                                     loopLabel + " -> S1 Show",
@@ -1087,7 +1087,7 @@ namespace _valmeTia
         /// non-destructive true, then a retry after rebuilding the surface, then a repaired point
         /// list non-destructive, and last the same points with non-destructive false.
         /// </summary>
-        private static BoundaryApplyResult TryApplyBoundaryV22(
+        private static BoundaryApplyResult TryApplyBoundary(
             Transaction tr,
             Database db,
             Editor ed,
