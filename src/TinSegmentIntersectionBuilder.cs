@@ -12,7 +12,7 @@ namespace _valmeTia
     /// Same densification as the other builder but tests triangles live per input segment and
     /// merges points by rounding to five decimals.
     /// </summary>
-    public static class TinIntersectionBuilder_Final
+    public static class TinSegmentIntersectionBuilder
     {
         private const double TOL = 0.0001;
 
