@@ -42,7 +42,7 @@ namespace _valmeTia
                 Tool("btnGhost", "Gizli Nokta Temizliği", TriEditSafeGhostCleaner.Execute),
                 Tool("btnIsolate", "Yerinde İzole Et", () => IsolateInPlace()),
                 Tool("btnIsolateCopy", "İzole Kopya Oluştur", () => IsolateCopy()),
-                Tool("btnPatchHoles", "Boşlukları Kapat", TinHoleClose2.PatchHoles),
+                Tool("btnPatchHoles", "Boşlukları Kapat", TinHolePatchTool.PatchHoles),
                 Tool("btnFixHoles", "Boşlukları Onar (Tümü / Tıkla)", TinHoleCloseTool.FixAllHoles),
                 Tool("btnCleanUnused", "Kullanılmayan Noktaları Temizle", () => CleanVertices(false)),
                 Tool("btnCleanFindXY", "Yüzey Dışı Noktaları Temizle", () => CleanVertices(true)),

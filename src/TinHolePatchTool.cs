@@ -11,7 +11,7 @@ using Entity = Autodesk.AutoCAD.DatabaseServices.Entity;
 
 namespace _valmeTia
 {
-    public static class TinHoleClose2
+    public static class TinHolePatchTool
     {
         /// <summary>
         /// Entry point with no command attribute; it only forwards to the TIN_PATCH_HOLES command
