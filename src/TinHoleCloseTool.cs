@@ -14,7 +14,7 @@ namespace _valmeTia
     public static class TinHoleCloseTool
     {
         /// <summary>
-        /// Remembers the last picked surface so that CleanSurfaceFromConnections555 can reopen it.
+        /// Remembers the last picked surface so that CleanSurfaceFromConnections can reopen it.
         /// It stays Null until FixAllHoles accepts a pick.
         /// </summary>
         static ObjectId surfaceIDs = ObjectId.Null;
@@ -96,7 +96,7 @@ namespace _valmeTia
         /// Works on the working database and the id stored by FixAllHoles. FixAllHoles must have
         /// run first in this session.
         /// </summary>
-        public static void CleanSurfaceFromConnections555()
+        public static void CleanSurfaceFromConnections()
         {
             Database db = HostApplicationServices.WorkingDatabase;
 
