@@ -507,8 +507,8 @@ namespace _valmeTia
                 return false;
             double t = ((x1 - x3) * (y3 - y4) - (y1 - y3) * (x3 - x4)) / den;
             double u = ((x1 - x3) * (y1 - y2) - (y1 - y3) * (x1 - x2)) / den;
-            double a = includeEnds ? -1e-8 : Eps;
-            double b = includeEnds ? 1.0 + 1e-8 : 1.0 - 1e-8;
+            double a = includeEnds ? -Eps : Eps;
+            double b = includeEnds ? 1.0 + Eps : 1.0 - Eps;
             if (t < a || t > b || u < a || u > b)
                 return false;
             ip = new Pt2(x1 + t * (x2 - x1), y1 + t * (y2 - y1));
