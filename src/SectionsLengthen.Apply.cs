@@ -715,7 +715,7 @@ namespace _valmeTia
             }
             return array;
         }
-        private void yaz2(string s)
+        private void WriteEditorLine(string s)
         {
             // The added newlines keep each message on its own line in the editor command line.
             ed.WriteMessage("\n" + s + "\n");

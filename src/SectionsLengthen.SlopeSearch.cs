@@ -533,7 +533,7 @@ namespace _valmeTia
                         }
                         catch (PointNotOnEntityException)
                         {
-                            yaz2("Bi hata oluştu: ");
+                            WriteEditorLine("Bi hata oluştu: ");
                         }
                         counterScntrlROAD++;
                     }
