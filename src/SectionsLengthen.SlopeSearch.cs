@@ -15,7 +15,7 @@ namespace _valmeTia
     public partial class SectionsLengthen : System.Windows.Forms.Form
     {
 
-        private void buldum()
+        private void BuildSteppedSurface()
         {
             DataSet dataSetX = new DataSet();
             CoordinatesFromAlignmentKmOffset createalignment = new CoordinatesFromAlignmentKmOffset();

@@ -82,7 +82,7 @@ namespace _valmeTia
         private bool isPanning;
         private System.Drawing.Point lastMousePosition, anlikMousePosition;
 
-        // Stepped-surface pass (buldum) state.
+        // Stepped-surface pass (BuildSteppedSurface) state.
         private Point3d startYatay;
         private double ratioX, ratioY, difX, difY, yolBasiOfseti, yolSonuOfseti, digBasiOfseti, digSonuOfseti, sensorOfset, uygulananToplamMesafe;
         private double tolerance = 0.0001;
@@ -167,7 +167,7 @@ namespace _valmeTia
             listBox5.SelectedIndexChanged += (s, e) => { UpdateSelectionInfoV2(); RefreshSectionPreviewV2(GetActiveSectionIndexV2()); };
             listBox1.MouseDoubleClick += listBox1_MouseDoubleClick;
             buttonEkle.Click += (s, e) => { if (listBox1.SelectedItem != null) { var content = new ContentContext { Content1 = new List<string>() }; ekleControl(ref content); } };
-            button2.Click += (s, e) => buldum();
+            button2.Click += (s, e) => BuildSteppedSurface();
             button1.Click += (s, e) => { if (listBox2.Items.Count == 2) { listBox2.Items.Add(listBox2.Items[0]); listBox2.Items.RemoveAt(0); checkOrder(); } };
             button3.Click += button3_Click;
             button4.Click += button4_Click;
