@@ -503,7 +503,7 @@ namespace _valmeTia
                 {
                     button14Counter = false;
                     blckName = "ekohito";
-                    getGet(str);
+                    LoadPolysFromTable(str);
                     NoktaListeleyici(pt.selectGroupByName(dataGridView3.Rows[firstDGVW].Cells[0].Value.ToString()));
                     tryDrawSecondarySections();
                 }
@@ -519,7 +519,7 @@ namespace _valmeTia
 
             GetPtGroupIds pt = new GetPtGroupIds();
             runerButton = 1;
-            getGet(str);
+            LoadPolysFromTable(str);
             NoktaListeleyici(pt.selectGroupByName(dataGridView3.SelectedCells[1].Value.ToString()));
 
 
@@ -534,7 +534,7 @@ namespace _valmeTia
 
             GetPtGroupIds pt = new GetPtGroupIds();
             runerButton = 1;
-            getGet(str);
+            LoadPolysFromTable(str);
             NoktaListeleyici(pt.selectGroupByName(dataGridView3.Rows[secondDGVW].Cells[0].Value.ToString()));
         }
 
@@ -706,7 +706,7 @@ namespace _valmeTia
                     button18Counter = false;
                     runerButton = 1;
                     blckName = "ekohito";
-                    getGet(str);
+                    LoadPolysFromTable(str);
                     NoktaListeleyici(pt.selectGroupByName(dataGridView3.SelectedCells[0].Value.ToString()));
                 }
             }

@@ -377,7 +377,7 @@ namespace _valmeTia
                     {
                         ObjectId[] allPtIDs = selObjectIDs.Value.GetObjectIds();
                         ObjectIdCollection allPointIds = new ObjectIdCollection(allPtIDs);
-                        getGet(str);
+                        LoadPolysFromTable(str);
                         str.Commit();
                         NoktaListeleyici(allPointIds);
                     }

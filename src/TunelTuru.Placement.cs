@@ -20,7 +20,7 @@ namespace _valmeTia
         /// Rebuilds polyAll and blocksOnTable from dataGridView2, so entries from an earlier call
         /// never remain.
         /// </summary>
-        public void getGet(Transaction eko)
+        public void LoadPolysFromTable(Transaction eko)
         {
             polyAll.Clear();
             blocksOnTable.Clear();
