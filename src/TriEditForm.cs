@@ -34,7 +34,7 @@ namespace _valmeTia
             {
                 Tool("btnPointsOn", "Noktaları Göster", () => TriEditController.RunPointDisplay(PointDisplayMode.On)),
                 Tool("btnPointsOff", "Noktaları Gizle", () => TriEditController.RunPointDisplay(PointDisplayMode.Off)),
-                Tool("btnPointsStyle", "Nokta Görünümü (Yeni Stil)", () => TriEditTool_PointDisplay.Execute2(PointDisplayMode.Off)),
+                Tool("btnPointsStyle", "Nokta Görünümü (Yeni Stil)", () => TriEditTool_PointDisplay.ExecuteWithNewStyle(PointDisplayMode.Off)),
                 Tool("btnEdgesOn", "Üçgen Kenarlarını Göster", () => TriEditController.RunEdgeDisplay(EdgeDisplayMode.On)),
                 Tool("btnEdgesOff", "Üçgen Kenarlarını Gizle", () => TriEditController.RunEdgeDisplay(EdgeDisplayMode.Off)),
                 Tool("btnDeletePoints", "Alan İçindeki Noktaları Sil", TriEditTool_DeletePoints.Execute),

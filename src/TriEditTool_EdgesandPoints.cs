@@ -87,7 +87,7 @@ namespace _valmeTia
         /// Unlike Execute, this gives each surface a new point style clone, so one run creates one
         /// style per selected surface.
         /// </summary>
-        public static void Execute2(PointDisplayMode mode)
+        public static void ExecuteWithNewStyle(PointDisplayMode mode)
         {
             var doc = ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
             var db = doc.Database;
