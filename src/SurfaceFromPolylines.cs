@@ -46,7 +46,7 @@ namespace _valmeTia
         public ObjectId boundaryPL = ObjectId.Null;
 
         [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
-        private struct aao
+        private struct CurrentSpace
         {
             public BlockTableRecord btr;
         }
@@ -70,9 +70,9 @@ namespace _valmeTia
                 surface = surfaceId.GetObject(OpenMode.ForWrite) as TinSurface;
 
 
-                aao aao;
+                CurrentSpace currentSpace;
 
-                aao.btr = (BlockTableRecord)str.GetObject(
+                currentSpace.btr = (BlockTableRecord)str.GetObject(
                                         db.CurrentSpaceId,
                                         OpenMode.ForWrite);
 
@@ -202,7 +202,7 @@ namespace _valmeTia
                     BoundaryColl.Add(ptsA[0]);
 
 
-                    cen(BoundaryColl, ref aao);
+                    cen(BoundaryColl, ref currentSpace);
 
                     try
                     {
@@ -391,7 +391,7 @@ namespace _valmeTia
         /// At least two points are needed to build a polyline. The input collection is always
         /// cleared, whether or not a polyline was created.
         /// </summary>
-        void cen(Point3dCollection dots, ref aao a)
+        void cen(Point3dCollection dots, ref CurrentSpace a)
         {
 
             if (dots.Count > 1)
