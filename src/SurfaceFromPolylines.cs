@@ -202,11 +202,11 @@ namespace _valmeTia
                     BoundaryColl.Add(ptsA[0]);
 
 
-                    cen(BoundaryColl, ref currentSpace);
+                    AddBoundaryPolyline(BoundaryColl, ref currentSpace);
 
                     try
                     {
-                        // brBound holds only the polyline that cen just created. If fewer than two
+                        // brBound holds only the polyline that AddBoundaryPolyline just created. If fewer than two
                         // points were collected, brBound is empty, AddBoundaries receives no
                         // boundary, and the indexing of brBound[0] below throws outside this inner
                         // catch.
@@ -391,7 +391,7 @@ namespace _valmeTia
         /// At least two points are needed to build a polyline. The input collection is always
         /// cleared, whether or not a polyline was created.
         /// </summary>
-        void cen(Point3dCollection dots, ref CurrentSpace a)
+        void AddBoundaryPolyline(Point3dCollection dots, ref CurrentSpace a)
         {
 
             if (dots.Count > 1)
