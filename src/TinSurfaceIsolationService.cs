@@ -75,7 +75,7 @@ namespace _valmeTia
                         TinSurface surface = tr.GetObject(surfaceId, OpenMode.ForRead, false) as TinSurface;
                         ValidateSource(surface);
                         int cogoBefore = TinIsolationV2Service.CountCogoPoints();
-                        source = TinTriangleReaderV2.Capture(surface, cogoBefore);
+                        source = TinTriangleReader.Capture(surface, cogoBefore);
                         result.SurfaceName = surface.Name;
                         result.TriangleCountBefore = source.Signature.TriangleCount;
                         result.VertexCountBefore = source.Signature.VertexCount;
@@ -96,7 +96,7 @@ namespace _valmeTia
                         if (cogoBeforeOperation != source.CogoCountBefore)
                             throw new InvalidOperationException("İşlem sırasında COGO nokta sayısı değişti.");
 
-                        TinIsoSnapshot current = TinTriangleReaderV2.Capture(surface, cogoBeforeOperation);
+                        TinIsoSnapshot current = TinTriangleReader.Capture(surface, cogoBeforeOperation);
                         string diff;
                         if (!TinIsolationValidatorV2.AreEquivalent(source, current, out diff))
                             throw new InvalidOperationException("Yüzey işlem sırasında değişti. " + diff);
@@ -107,7 +107,7 @@ namespace _valmeTia
                             // next reflects the current visible TIN. The TIN is checked again
                             // right after removal, because the removal itself may change it.
                             surface.RemoveSnapshot();
-                            TinIsoSnapshot afterRemove = TinTriangleReaderV2.Capture(surface, cogoBeforeOperation);
+                            TinIsoSnapshot afterRemove = TinTriangleReader.Capture(surface, cogoBeforeOperation);
                             if (!TinIsolationValidatorV2.AreEquivalent(source, afterRemove, out diff))
                             {
                                 throw new InvalidOperationException("Eski snapshot kaldırılırken görünür TIN değişti. " + diff);
@@ -129,7 +129,7 @@ namespace _valmeTia
                             throw new InvalidOperationException("Snapshot oluşturuldu ancak snapshot operation Surface.Operations listesine eklenmedi.");
                         }
 
-                        TinIsoSnapshot afterSnapshot = TinTriangleReaderV2.Capture(surface, cogoBeforeOperation);
+                        TinIsoSnapshot afterSnapshot = TinTriangleReader.Capture(surface, cogoBeforeOperation);
                         if (!TinIsolationValidatorV2.AreEquivalent(source, afterSnapshot, out diff))
                             throw new InvalidOperationException("Snapshot oluşturulunca TIN değişti. " + diff);
 
@@ -151,12 +151,12 @@ namespace _valmeTia
                         // The surface is rebuilt twice from the snapshot alone. The second rebuild
                         // shows that the result is stable and not just a leftover of the first.
                         surface.Rebuild();
-                        TinIsoSnapshot afterRebuild = TinTriangleReaderV2.Capture(surface, cogoBeforeOperation);
+                        TinIsoSnapshot afterRebuild = TinTriangleReader.Capture(surface, cogoBeforeOperation);
                         if (!TinIsolationValidatorV2.AreEquivalent(source, afterRebuild, out diff))
                             throw new InvalidOperationException("Snapshot'tan ilk rebuild topolojiyi değiştirdi. " + diff);
 
                         surface.Rebuild();
-                        TinIsoSnapshot afterSecondRebuild = TinTriangleReaderV2.Capture(surface, cogoBeforeOperation);
+                        TinIsoSnapshot afterSecondRebuild = TinTriangleReader.Capture(surface, cogoBeforeOperation);
                         if (!TinIsolationValidatorV2.AreEquivalent(source, afterSecondRebuild, out diff))
                             throw new InvalidOperationException("İkinci rebuild topolojiyi değiştirdi. " + diff);
 

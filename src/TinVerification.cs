@@ -317,7 +317,7 @@ namespace _valmeTia
         }
     }
 
-    internal static class TinTopologyAnalyzerV2
+    internal static class TinTopologyAnalyzer
     {
         public static void Analyze(TinIsoSnapshot snapshot)
         {
@@ -412,7 +412,7 @@ namespace _valmeTia
                 }
             }
 
-            snapshot.Signature = TinTopologyFingerprintV2.Create(snapshot);
+            snapshot.Signature = TinTopologyFingerprint.Create(snapshot);
         }
 
         private static void AddUseAndUnion(
@@ -494,7 +494,7 @@ namespace _valmeTia
     /// Second fingerprint used by the snapshot analyzer. It hashes faces over the whole surface and
     /// also per connected component, so a change can be traced to the part it happened in.
     /// </summary>
-    internal static class TinTopologyFingerprintV2
+    internal static class TinTopologyFingerprint
     {
         /// <summary>
         /// Ten times finer than the validator's grid. Coordinates are quantized to 1e-9 steps, so
@@ -682,7 +682,7 @@ namespace _valmeTia
         }
     }
 
-    internal static class TinTriangleReaderV2
+    internal static class TinTriangleReader
     {
         /// <summary>
         /// Reads the visible triangles into an indexed snapshot and analyzes it. Throws if there
@@ -748,7 +748,7 @@ namespace _valmeTia
             }
 
             foreach (TinIsoEdge edge in edges) snapshot.Edges.Add(edge);
-            TinTopologyAnalyzerV2.Analyze(snapshot);
+            TinTopologyAnalyzer.Analyze(snapshot);
             return snapshot;
         }
 

@@ -69,12 +69,12 @@ namespace _valmeTia
                     // This count is the baseline. Every later check compares against it, so
                     // nothing may add COGO points before it is taken.
                     int cogoBefore = CountCogoPoints();
-                    source = TinTriangleReaderV2.Capture(srcTin, cogoBefore);
+                    source = TinTriangleReader.Capture(srcTin, cogoBefore);
                     // The "_IZOLE" suffix is made unique against the surfaces already in the
                     // drawing. The same name is then reused by every engine and by the
                     // erase-by-name cleanup.
-                    outputName = TinIsolationMetadataServiceV2.GetUniqueSurfaceName(tr, srcTin.Name + "_IZOLE");
-                    units = TinIsolationMetadataServiceV2.GetDrawingUnits();
+                    outputName = TinIsolationMetadataService.GetUniqueSurfaceName(tr, srcTin.Name + "_IZOLE");
+                    units = TinIsolationMetadataService.GetDrawingUnits();
                     tr.Commit();
                 }
 
@@ -91,9 +91,9 @@ namespace _valmeTia
 
                 // Disposing the session removes any temp files it still tracks, even when an
                 // engine throws.
-                using (TinIsolationSessionV2 session = new TinIsolationSessionV2())
+                using (TinIsolationSession session = new TinIsolationSession())
                 {
-                    bool ok = TinDeepCloneSnapshotBakeEngineV2.TryBuild(document, sourceId, source, outputName, out newSurfaceId, out error_deepClone);
+                    bool ok = TinDeepCloneSnapshotBakeEngine.TryBuild(document, sourceId, source, outputName, out newSurfaceId, out error_deepClone);
                     if (ok)
                     {
                         string nativeDeleteError;
@@ -119,12 +119,12 @@ namespace _valmeTia
                         // name, so the next engine builds under the same unique name without a
                         // second surface matching it.
                         EraseSurfaceByNameIfExists(document, outputName);
-                        string landXmlPath = TinMinimalLandXmlWriterV2.WriteTemp(source, outputName, units);
+                        string landXmlPath = TinMinimalLandXmlWriter.WriteTemp(source, outputName, units);
                         session.TrackTempFile(landXmlPath);
 
                         // LandXML is the second engine. It runs only when DeepClone failed or its
                         // copy did not pass verification and was erased.
-                        ok = TinLandXmlBakeEngineV2.TryBuild(document, source, outputName, landXmlPath, out newSurfaceId, out error_landXml);
+                        ok = TinLandXmlBakeEngine.TryBuild(document, source, outputName, landXmlPath, out newSurfaceId, out error_landXml);
                         if (ok)
                         {
                             // LandXML bizim kontrol ettiğimiz temp dosyasıdır. Surface ondan referans almamalı; 
@@ -149,7 +149,7 @@ namespace _valmeTia
                             // Removes the rejected LandXML surface by name before the 3DFace
                             // engine reuses the same output name.
                             EraseSurfaceByNameIfExists(document, outputName);
-                            ok = Tin3DFaceBakeEngineV2.TryBuild(document, source, outputName, out newSurfaceId, out error_face);
+                            ok = Tin3DFaceBakeEngine.TryBuild(document, source, outputName, out newSurfaceId, out error_face);
                             if (!ok)
                             {
                                 EraseSurfaceByNameIfExists(document, outputName);
@@ -296,7 +296,7 @@ namespace _valmeTia
                     s.Rebuild();
                     // The source's CogoCountBefore is passed through so both snapshots carry the
                     // same baseline. The comparison that follows looks only at the signatures.
-                    TinIsoSnapshot newSnap = TinTriangleReaderV2.Capture(s, sourceSnapshot.CogoCountBefore);
+                    TinIsoSnapshot newSnap = TinTriangleReader.Capture(s, sourceSnapshot.CogoCountBefore);
                     string compareReason;
                     if (!TinIsolationValidatorV2.AreEquivalent(sourceSnapshot, newSnap, out compareReason))
                     {

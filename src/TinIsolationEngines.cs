@@ -13,7 +13,7 @@ using Autodesk.Civil.DatabaseServices;
 namespace _valmeTia
 {
     /// <summary>The temp files of one isolation run; they are deleted when the run ends.</summary>
-    internal sealed class TinIsolationSessionV2 : IDisposable
+    internal sealed class TinIsolationSession : IDisposable
     {
         private readonly List<string> _files = new List<string>();
 
@@ -35,7 +35,7 @@ namespace _valmeTia
         public void Dispose() { DeleteTempFilesNow(); }
     }
 
-    internal static class TinIsolationMetadataServiceV2
+    internal static class TinIsolationMetadataService
     {
         /// <summary>The name, or the name with _2, _3 ... when a surface already has it.</summary>
         public static string GetUniqueSurfaceName(Transaction tr, string baseName)
@@ -58,8 +58,8 @@ namespace _valmeTia
         }
     }
 
-    /// <summary>Shared steps of the V2 bake engines.</summary>
-    internal static class TinIsoBakeV2
+    /// <summary>Shared steps of the bake engines.</summary>
+    internal static class TinIsoBake
     {
         /// <summary>Freezes the new surface in a snapshot, drops every operation before it and checks the triangles.</summary>
         public static bool FreezeAndVerify(Document document, ObjectId id, TinIsoSnapshot source, out string error)
@@ -75,7 +75,7 @@ namespace _valmeTia
                 s.CreateSnapshot();
                 for (int i = before - 1; i >= 0; i--) s.Operations.RemoveAt(i);
                 s.Rebuild();
-                TinIsoSnapshot built = TinTriangleReaderV2.Capture(s, source.CogoCountBefore);
+                TinIsoSnapshot built = TinTriangleReader.Capture(s, source.CogoCountBefore);
                 if (!TinIsolationValidatorV2.AreEquivalent(source, built, out error)) return false;
                 tr.Commit();
                 return true;
@@ -94,7 +94,7 @@ namespace _valmeTia
     }
 
     /// <summary>Engine 1: a deep clone of the source surface, frozen in a snapshot.</summary>
-    internal static class TinDeepCloneSnapshotBakeEngineV2
+    internal static class TinDeepCloneSnapshotBakeEngine
     {
         public static bool TryBuild(Document document, ObjectId sourceId, TinIsoSnapshot source, string outputName, out ObjectId newId, out string error)
         {
@@ -112,7 +112,7 @@ namespace _valmeTia
                     copy.Name = outputName;
                     tr.Commit();
                 }
-                return TinIsoBakeV2.FreezeAndVerify(document, newId, source, out error);
+                return TinIsoBake.FreezeAndVerify(document, newId, source, out error);
             }
             catch (Exception ex)
             {
@@ -123,7 +123,7 @@ namespace _valmeTia
     }
 
     /// <summary>Writes the snapshot as a minimal LandXML 1.2 TIN surface into a temp file.</summary>
-    internal static class TinMinimalLandXmlWriterV2
+    internal static class TinMinimalLandXmlWriter
     {
         private const string Ns = "http://www.landxml.org/schema/LandXML-1.2";
 
@@ -183,7 +183,7 @@ namespace _valmeTia
     }
 
     /// <summary>Engine 2: the LandXML file imported as a surface (Civil's LandXML import), frozen in a snapshot.</summary>
-    internal static class TinLandXmlBakeEngineV2
+    internal static class TinLandXmlBakeEngine
     {
         public static bool TryBuild(Document document, TinIsoSnapshot source, string outputName, string landXmlPath, out ObjectId newId, out string error)
         {
@@ -193,11 +193,11 @@ namespace _valmeTia
                 document.Editor.Command("._AeccLandXmlInNoDialog", landXmlPath);
                 using (Transaction tr = document.Database.TransactionManager.StartTransaction())
                 {
-                    newId = TinIsoBakeV2.FindSurface(tr, outputName);
+                    newId = TinIsoBake.FindSurface(tr, outputName);
                     tr.Commit();
                 }
                 if (newId.IsNull) { error = "LandXML içe aktarımı yüzey oluşturmadı."; return false; }
-                return TinIsoBakeV2.FreezeAndVerify(document, newId, source, out error);
+                return TinIsoBake.FreezeAndVerify(document, newId, source, out error);
             }
             catch (Exception ex)
             {
@@ -208,7 +208,7 @@ namespace _valmeTia
     }
 
     /// <summary>Engine 3: one 3DFACE per triangle, taken into a new surface with their edges kept, then erased.</summary>
-    internal static class Tin3DFaceBakeEngineV2
+    internal static class Tin3DFaceBakeEngine
     {
         public static bool TryBuild(Document document, TinIsoSnapshot source, string outputName, out ObjectId newId, out string error)
         {
@@ -235,7 +235,7 @@ namespace _valmeTia
                     foreach (ObjectId id in faces) tr.GetObject(id, OpenMode.ForWrite).Erase();
                     tr.Commit();
                 }
-                return TinIsoBakeV2.FreezeAndVerify(document, newId, source, out error);
+                return TinIsoBake.FreezeAndVerify(document, newId, source, out error);
             }
             catch (Exception ex)
             {
