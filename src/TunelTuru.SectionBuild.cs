@@ -2054,7 +2054,7 @@ namespace _valmeTia
                         {
                             if (blckName != "ekoneo")
                             {
-                                TableT tableT2 = new TableT();
+                                CutFillVolumeTable tableT2 = new CutFillVolumeTable();
 
                                 // Label points are reordered into ortKMs order through srt1. A
                                 // station that appears twice maps to its first entry.

@@ -373,7 +373,7 @@ namespace valmeTia.Tests
         {
             var before = ModelSpace();
             var db = AcApp.DocumentManager.MdiActiveDocument.Database;
-            var t = new TableT { km = 2, aln = 2, hcm = 1, bilgiRenk = Autodesk.AutoCAD.Colors.Color.FromColorIndex(Autodesk.AutoCAD.Colors.ColorMethod.ByAci, 5) };
+            var t = new CutFillVolumeTable { km = 2, aln = 2, hcm = 1, bilgiRenk = Autodesk.AutoCAD.Colors.Color.FromColorIndex(Autodesk.AutoCAD.Colors.ColorMethod.ByAci, 5) };
             t.outARenk = t.inARenk = t.bilgiRenk;
             var at = new[] { new Autodesk.AutoCAD.Geometry.Point3d(0, 0, 0), new Autodesk.AutoCAD.Geometry.Point3d(0, 50, 0), new Autodesk.AutoCAD.Geometry.Point3d(0, 100, 0) }.ToList();
             StandIn.Host.In = new StringReader("200,0\n");

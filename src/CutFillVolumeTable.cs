@@ -20,7 +20,7 @@ namespace _valmeTia
     /// Builds a cut and fill volume table from per-station section data, places it at a point the
     /// user picks, and writes four labels beside each section on the drawing.
     /// </summary>
-    class TableT
+    class CutFillVolumeTable
     {
         /// <summary>
         /// Fifteen captions filled from the language settings; each stays empty when the language
