@@ -39,7 +39,7 @@ namespace _valmeTia.Moduller._1E1Akarsu.UI
         /// <summary>
         /// Her analiz başlatılışında yeni bir kaynak üretilir.
         /// </summary>
-        private System.Threading.CancellationTokenSource _v023Cts;
+        private System.Threading.CancellationTokenSource _analizCts;
 
         protected override void Dispose(bool disposing)
         {
@@ -422,9 +422,9 @@ namespace _valmeTia.Moduller._1E1Akarsu.UI
 
         private void btnAnalizIptal_Click(object sender, EventArgs e)
         {
-            if (_v023Cts != null && !_v023Cts.IsCancellationRequested)
+            if (_analizCts != null && !_analizCts.IsCancellationRequested)
             {
-                _v023Cts.Cancel();
+                _analizCts.Cancel();
                 DurumYaz("Hidrolik analiz iptal ediliyor...");
             }
         }
@@ -434,7 +434,7 @@ namespace _valmeTia.Moduller._1E1Akarsu.UI
             KomutKuyrukla("1E1_AKARSU_YEDEKTEN_YUKLE");
         }
 
-        private async Task V023SeciliAnalizAsync()
+        private async Task SeciliAnalizAsync()
         {
             HidrolikAyarlariDurumaAktar();
             var d = Durum(); var s = SeciliSenaryo(d); if (d == null || s == null) return;
@@ -442,8 +442,8 @@ namespace _valmeTia.Moduller._1E1Akarsu.UI
             {
                 MessageBox.Show("1D steady analiz için en az iki geçerli kesit gerekir.", "1E1 Akarsu"); return;
             }
-            _v023Cts = new System.Threading.CancellationTokenSource();
-            V023AnalizUI(true);
+            _analizCts = new System.Threading.CancellationTokenSource();
+            AnalizUI(true);
             try
             {
                 var snapshot = _1E1AkarsuSnapshotBuilder.Olustur(d, s.Id);
@@ -453,7 +453,7 @@ namespace _valmeTia.Moduller._1E1Akarsu.UI
                     lblAnalizIlerleme.Text = x.SenaryoAdi + " • " + x.TamamlananKesit + "/" + x.ToplamKesit + " • " + x.Asama;
                     DurumYaz(lblAnalizIlerleme.Text);
                 });
-                var result = await _1E1AkarsuAnalizKoordinatoru.HesaplaAsync(snapshot, d.Proje.KaliteAyarlari, progress, _v023Cts.Token);
+                var result = await _1E1AkarsuAnalizKoordinatoru.HesaplaAsync(snapshot, d.Proje.KaliteAyarlari, progress, _analizCts.Token);
                 d.Proje.SonucSetleri.RemoveAll(x => x.ReachId == result.ReachId && x.SenaryoId == result.SenaryoId);
                 d.Proje.SonucSetleri.Add(result);
                 _1E1AkarsuBagimlilikYoneticisi.AnalizTamamlandi(d.Proje, result.ReachId, result.SenaryoId);
@@ -471,12 +471,12 @@ namespace _valmeTia.Moduller._1E1Akarsu.UI
             }
             finally
             {
-                V023AnalizUI(false);
-                if (_v023Cts != null) { _v023Cts.Dispose(); _v023Cts = null; }
+                AnalizUI(false);
+                if (_analizCts != null) { _analizCts.Dispose(); _analizCts = null; }
             }
         }
 
-        private async Task V023TumAnalizAsync()
+        private async Task TumAnalizAsync()
         {
             HidrolikAyarlariDurumaAktar();
             var d = Durum(); if (d == null) return;
@@ -487,14 +487,14 @@ namespace _valmeTia.Moduller._1E1Akarsu.UI
             var reach = _1E1AkarsuProjeEslemeService.AktifReach(d);
             var scenarios = d.Proje.DebiSenaryolari.Where(x => x.Aktif && x.ReachDebisi(reach.Id) > 0).ToList();
             if (scenarios.Count == 0) { MessageBox.Show("Debisi girilmiş aktif senaryo yok."); return; }
-            _v023Cts = new System.Threading.CancellationTokenSource();
-            V023AnalizUI(true);
+            _analizCts = new System.Threading.CancellationTokenSource();
+            AnalizUI(true);
             int ok = 0;
             try
             {
                 for (int si = 0; si < scenarios.Count; si++)
                 {
-                    _v023Cts.Token.ThrowIfCancellationRequested();
+                    _analizCts.Token.ThrowIfCancellationRequested();
                     var s = scenarios[si];
                     var snapshot = _1E1AkarsuSnapshotBuilder.Olustur(d, s.Id);
                     var progress = new Progress<_1E1AkarsuAnalizIlerlemesi>(x =>
@@ -504,7 +504,7 @@ namespace _valmeTia.Moduller._1E1Akarsu.UI
                         lblAnalizIlerleme.Text = (si + 1) + "/" + scenarios.Count + " • " + x.SenaryoAdi + " • " + x.TamamlananKesit + "/" + x.ToplamKesit;
                         DurumYaz(lblAnalizIlerleme.Text);
                     });
-                    var result = await _1E1AkarsuAnalizKoordinatoru.HesaplaAsync(snapshot, d.Proje.KaliteAyarlari, progress, _v023Cts.Token);
+                    var result = await _1E1AkarsuAnalizKoordinatoru.HesaplaAsync(snapshot, d.Proje.KaliteAyarlari, progress, _analizCts.Token);
                     d.Proje.SonucSetleri.RemoveAll(x => x.ReachId == result.ReachId && x.SenaryoId == result.SenaryoId);
                     d.Proje.SonucSetleri.Add(result);
                     if (result.Basarili)
@@ -526,12 +526,12 @@ namespace _valmeTia.Moduller._1E1Akarsu.UI
             }
             finally
             {
-                V023AnalizUI(false);
-                if (_v023Cts != null) { _v023Cts.Dispose(); _v023Cts = null; }
+                AnalizUI(false);
+                if (_analizCts != null) { _analizCts.Dispose(); _analizCts = null; }
             }
         }
 
-        private void V023AnalizUI(bool running)
+        private void AnalizUI(bool running)
         {
             btnHidrolikAnaliz.Enabled = !running;
             btnTumSenaryolariHesapla.Enabled = !running;
@@ -543,24 +543,24 @@ namespace _valmeTia.Moduller._1E1Akarsu.UI
             }
         }
 
-        private void V023KontrolGridYenile(_1E1AkarsuCalismaDurumu d)
+        private void KontrolGridYenile(_1E1AkarsuCalismaDurumu d)
         {
             if (d == null || d.Proje == null || gridKontrol.IsDisposed) return;
             var reach = _1E1AkarsuProjeEslemeService.AktifReach(d);
-            var rows = new System.Collections.Generic.List<V023KontrolSatiri>();
+            var rows = new System.Collections.Generic.List<KontrolSatiri>();
             foreach (var k in d.Proje.BagimlilikDurumu.Kayitlar.Where(x => x.ReachId == null || x.ReachId == reach.Id).OrderBy(x => x.Bilesen))
             {
-                rows.Add(new V023KontrolSatiri { Kaynak = "Dependency", Seviye = k.Durum.ToString(), Kod = k.Bilesen.ToString(), Mesaj = k.Neden });
+                rows.Add(new KontrolSatiri { Kaynak = "Dependency", Seviye = k.Durum.ToString(), Kod = k.Bilesen.ToString(), Mesaj = k.Neden });
             }
             foreach (var s in d.Proje.SonucSetleri.Where(x => x.ReachId == reach.Id))
             {
                 foreach (var q in s.KaliteMesajlari)
-                    rows.Add(new V023KontrolSatiri { Kaynak = s.SenaryoAdi, Seviye = q.Seviye.ToString(), Kod = q.Kod, Km = q.Km?.ToString("0.000") ?? "", Mesaj = q.Mesaj });
+                    rows.Add(new KontrolSatiri { Kaynak = s.SenaryoAdi, Seviye = q.Seviye.ToString(), Kod = q.Kod, Km = q.Km?.ToString("0.000") ?? "", Mesaj = q.Mesaj });
             }
             gridKontrol.DataSource = rows;
         }
 
-        private sealed class V023KontrolSatiri
+        private sealed class KontrolSatiri
         {
             public string Kaynak { get; set; }
             public string Seviye { get; set; }

@@ -97,7 +97,7 @@ namespace _valmeTia.Moduller._1E1Akarsu.UI
                 chkCivilKesit.Checked = d.Ayarlar.CivilKesitKaynaklariniEtkinlestir;
                 lblAkisYon.Text = d.AkisYonAciklamasi;
                 KesitGrid(d); SenaryoGrid(d); HidrolikArayuz(d); SonucGrid(d); YapiGrid(d); ProjeAgaci(d);
-                V023KontrolGridYenile(d);
+                KontrolGridYenile(d);
                 var gecerli = d.OnizlemeKesitleri.Count(x => x.Gecerli);
                 lblOzet.Text = d.OnizlemeKesitleri.Count == 0 ? "Henüz analiz yapılmadı." :
                     $"{d.OnizlemeKesitleri.Count} kesit | {gecerli} geçerli | {d.OnizlemeKesitleri.Count - gecerli} kontrol";
@@ -528,7 +528,7 @@ namespace _valmeTia.Moduller._1E1Akarsu.UI
             {
                 ProjeAgaci(d);
                 HidrolikArayuz(d);
-                V023KontrolGridYenile(d);
+                KontrolGridYenile(d);
                 lblModelDurumu.Text = d.ModelGuncel ? "● Geometri güncel" : "○ Geometri / sonuç güncelleme bekliyor";
             }
             finally { _arayuzGuncelleniyor = eski; }
@@ -563,12 +563,12 @@ namespace _valmeTia.Moduller._1E1Akarsu.UI
 
         private async void btnHidrolikAnaliz_Click(object sender, EventArgs e)
         {
-            await V023SeciliAnalizAsync();
+            await SeciliAnalizAsync();
         }
 
         private async void btnTumSenaryolariHesapla_Click(object sender, EventArgs e)
         {
-            await V023TumAnalizAsync();
+            await TumAnalizAsync();
         }
 
         private void btnSonucTemizle_Click(object sender, EventArgs e)
