@@ -165,10 +165,9 @@ namespace _valmeTia.Moduller._1E1Akarsu.UI
             if (roughness == null)
                 roughness = d.Proje.PuruzlulukSetleri.FirstOrDefault(x => x.Id == plan.PuruzlulukSetiId) ??
                             d.Proje.PuruzlulukSetleri[0];
-            var roughness2 = roughness;
-            nudSolN.Value = Sinirla(nudSolN, roughness2.SolN);
-            nudKanalN.Value = Sinirla(nudKanalN, roughness2.KanalN);
-            nudSagN.Value = Sinirla(nudSagN, roughness2.SagN);
+            nudSolN.Value = Sinirla(nudSolN, roughness.SolN);
+            nudKanalN.Value = Sinirla(nudKanalN, roughness.KanalN);
+            nudSagN.Value = Sinirla(nudSagN, roughness.SagN);
             cmbAkisRejimi.SelectedIndex = (int)plan.AkisRejimi;
             // Reads the combo that was refilled just above, so this must stay after the rebuild.
             var s2 = SeciliSenaryo(d);
