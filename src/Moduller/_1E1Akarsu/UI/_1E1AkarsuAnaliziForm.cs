@@ -170,8 +170,8 @@ namespace _valmeTia.Moduller._1E1Akarsu.UI
             nudSagN.Value = Sinirla(nudSagN, roughness.SagN);
             cmbAkisRejimi.SelectedIndex = (int)plan.AkisRejimi;
             // Reads the combo that was refilled just above, so this must stay after the rebuild.
-            var s2 = SeciliSenaryo(d);
-            var b = _1E1AkarsuSinirKosuluResolver.Coz(d.Proje, plan, s2, analysisReach.Id);
+            var senaryo = SeciliSenaryo(d);
+            var b = _1E1AkarsuSinirKosuluResolver.Coz(d.Proje, plan, senaryo, analysisReach.Id);
             // If no condition resolves, the boundary controls keep their previous values.
             if (b != null)
             {
@@ -179,7 +179,7 @@ namespace _valmeTia.Moduller._1E1Akarsu.UI
                 nudSinirDegeri.Value = Sinirla(nudSinirDegeri, b.Deger);
                 nudEnerjiEgimi.Value = Sinirla(nudEnerjiEgimi, b.EnerjiEgimi);
             }
-            lblHidrolikOzet.Text = s2 == null ? "Senaryo seçin." : s2.Ad + " | Q=" + s2.ReachDebisi(analysisReach.Id).ToString("0.###") + " m³/s";
+            lblHidrolikOzet.Text = senaryo == null ? "Senaryo seçin." : senaryo.Ad + " | Q=" + senaryo.ReachDebisi(analysisReach.Id).ToString("0.###") + " m³/s";
         }
 
         private void SonucGrid(_1E1AkarsuCalismaDurumu d)
