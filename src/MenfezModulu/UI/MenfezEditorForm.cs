@@ -465,14 +465,14 @@ namespace _valmeTia.MenfezModulu.UI
             // ToDictionary throws on duplicate Ids. The rows created in this form always get fresh
             // Guids.
             var old = (_model.Heels ?? new System.Collections.Generic.List<CulvertHeelDefinition>()).Where(x => x != null).ToDictionary(x => x.Id, x => x);
-            var healths = new System.Collections.Generic.List<CulvertHeelDefinition>();
+            var heels = new System.Collections.Generic.List<CulvertHeelDefinition>();
             foreach (DataGridViewRow row in _gridHeels.Rows)
             {
                 if (row.IsNewRow) continue;
                 Guid id = row.Tag is Guid ? (Guid)row.Tag : Guid.NewGuid();
-                CulvertHeelDefinition old0;
-                old.TryGetValue(id, out old0);
-                var h = old0 ?? new CulvertHeelDefinition { Id = id };
+                CulvertHeelDefinition existing;
+                old.TryGetValue(id, out existing);
+                var h = existing ?? new CulvertHeelDefinition { Id = id };
                 // An empty checkbox cell counts as enabled.
                 h.Enabled = row.Cells["Enabled"].Value == null || Convert.ToBoolean(row.Cells["Enabled"].Value);
                 h.Name = Convert.ToString(row.Cells["Name"].Value);
@@ -487,9 +487,9 @@ namespace _valmeTia.MenfezModulu.UI
                 // For a derived bottom target the offset is always downward by the depth, whatever
                 // the sign typed. Example: depth 1.2 or −1.2 both give offset −1.2.
                 if (h.BottomTarget.Source == CulvertVerticalTargetSource.Derived) h.BottomTarget.Offset = -Math.Abs(h.Depth);
-                healths.Add(h);
+                heels.Add(h);
             }
-            _model.Heels = healths;
+            _model.Heels = heels;
         }
 
         /// <summary>
