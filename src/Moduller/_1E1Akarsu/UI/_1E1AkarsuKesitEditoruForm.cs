@@ -253,8 +253,8 @@ namespace _valmeTia.Moduller._1E1Akarsu.UI
                 double oldSolNV = r.SolN, oldKNV = r.KanalN, oldSagNV = r.SagN;
                 bool oldLMan = r.LobManuel, oldChM = r.KanalUzunlukManuel, oldRMan = r.RobManuel;
                 double oldL = r.Lob, oldCh = r.KanalUzunluk, oldRv = r.Rob;
-                bool oldGeoC = r.ContractionManuel, oldGeoE = r.ExpansionManuel;
-                double oldCCo = r.ContractionCoefficient, oldEEo = r.ExpansionCoefficient;
+                bool oldConMan = r.ContractionManuel, oldExpMan = r.ExpansionManuel;
+                double oldCon = r.ContractionCoefficient, oldExp = r.ExpansionCoefficient;
                 string oldOzelImzasi = OzelBolgeImzasi(r.OzelBolgeler);
                 r.Aciklama = k.Aciklama; r.RiverStationManuel = _rsMan.Checked; r.RiverStation = (double)_rs.Value;
                 if (hidroBank)
@@ -266,7 +266,7 @@ namespace _valmeTia.Moduller._1E1Akarsu.UI
                 r.LobManuel = _lobMan.Checked; r.Lob = (double)_lob.Value; r.KanalUzunlukManuel = _chMan.Checked; r.KanalUzunluk = (double)_ch.Value; r.RobManuel = _robMan.Checked; r.Rob = (double)_rob.Value;
                 r.ContractionManuel = _conMan.Checked; r.ContractionCoefficient = (double)_con.Value; r.ExpansionManuel = _expMan.Checked; r.ExpansionCoefficient = (double)_exp.Value;
                 r.OzelBolgeler = OzelBolgeleriOku(); r.SonGuncellemeUtc = DateTime.UtcNow;
-                hidrolik = hidrolik || oldLMan != r.LobManuel || oldChM != r.KanalUzunlukManuel || oldRMan != r.RobManuel || (r.LobManuel && Math.Abs(oldL - r.Lob) > 1e-9) || (r.KanalUzunlukManuel && Math.Abs(oldCh - r.KanalUzunluk) > 1e-9) || (r.RobManuel && Math.Abs(oldRv - r.Rob) > 1e-9) || oldGeoC != r.ContractionManuel || oldGeoE != r.ExpansionManuel || (r.ContractionManuel && Math.Abs(oldCCo - r.ContractionCoefficient) > 1e-9) || (r.ExpansionManuel && Math.Abs(oldEEo - r.ExpansionCoefficient) > 1e-9) || oldOzelImzasi != OzelBolgeImzasi(r.OzelBolgeler);
+                hidrolik = hidrolik || oldLMan != r.LobManuel || oldChM != r.KanalUzunlukManuel || oldRMan != r.RobManuel || (r.LobManuel && Math.Abs(oldL - r.Lob) > 1e-9) || (r.KanalUzunlukManuel && Math.Abs(oldCh - r.KanalUzunluk) > 1e-9) || (r.RobManuel && Math.Abs(oldRv - r.Rob) > 1e-9) || oldConMan != r.ContractionManuel || oldExpMan != r.ExpansionManuel || (r.ContractionManuel && Math.Abs(oldCon - r.ContractionCoefficient) > 1e-9) || (r.ExpansionManuel && Math.Abs(oldExp - r.ExpansionCoefficient) > 1e-9) || oldOzelImzasi != OzelBolgeImzasi(r.OzelBolgeler);
                 if (r.LobManuel) k.SonrakiKesiteUzunluklar.SolOverbank = r.Lob; if (r.KanalUzunlukManuel) k.SonrakiKesiteUzunluklar.Kanal = r.KanalUzunluk; if (r.RobManuel) k.SonrakiKesiteUzunluklar.SagOverbank = r.Rob;
             }
             if (_d != null)
