@@ -1249,22 +1249,22 @@ namespace _valmeTia.MenfezModulu.UI
         private void OpenLast3dDiagnosticLog()
         {
             // Gövde ve kazı tanı kayıtlarından, ikisi de varsa tarih/saatine göre en yeni olanı açılır.
-            var diagPath = CulvertBarrelGenerator.LastDiagnosticLogPath;
-            if (string.IsNullOrWhiteSpace(diagPath))
-                diagPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(),
+            var barrelLogPath = CulvertBarrelGenerator.LastDiagnosticLogPath;
+            if (string.IsNullOrWhiteSpace(barrelLogPath))
+                barrelLogPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(),
                     "PELNEVIO_MenfezLogs", "Menfez3D_Last.log");
-            var diag2Path = CulvertAssemblyBuildService.LastExcavationDiagnosticLogPath;
+            var excavationLogPath = CulvertAssemblyBuildService.LastExcavationDiagnosticLogPath;
             string path = null;
-            bool diagExists = !string.IsNullOrWhiteSpace(diagPath) && System.IO.File.Exists(diagPath);
-            bool diag2Exists = !string.IsNullOrWhiteSpace(diag2Path) && System.IO.File.Exists(diag2Path);
-            if (diagExists && diag2Exists)
+            bool barrelLogExists = !string.IsNullOrWhiteSpace(barrelLogPath) && System.IO.File.Exists(barrelLogPath);
+            bool excavationLogExists = !string.IsNullOrWhiteSpace(excavationLogPath) && System.IO.File.Exists(excavationLogPath);
+            if (barrelLogExists && excavationLogExists)
             {
-                var t1 = System.IO.File.GetLastWriteTime(diagPath);
-                var t2 = System.IO.File.GetLastWriteTime(diag2Path);
-                path = t2 >= t1 ? diag2Path : diagPath;
+                var t1 = System.IO.File.GetLastWriteTime(barrelLogPath);
+                var t2 = System.IO.File.GetLastWriteTime(excavationLogPath);
+                path = t2 >= t1 ? excavationLogPath : barrelLogPath;
             }
-            else if (diag2Exists) path = diag2Path;
-            else if (diagExists) path = diagPath;
+            else if (excavationLogExists) path = excavationLogPath;
+            else if (barrelLogExists) path = barrelLogPath;
 
             if (string.IsNullOrWhiteSpace(path))
             {
