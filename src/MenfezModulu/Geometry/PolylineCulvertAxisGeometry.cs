@@ -92,7 +92,7 @@ namespace _valmeTia.MenfezModulu.Geometry
             for (int i = 1; i < _polyline.NumberOfVertices; i++)
             {
                 double d;
-                try { d = _polyline.GetDistanceAtParameter((double)i); }
+                try { d = _polyline.GetDistanceAtParameter(i); }
                 catch { continue; }
                 // Vertices at or outside the used sub-range are not breaks of this axis.
                 if (d <= _startOffset + 1e-7 || d >= axisEnd - 1e-7) continue;

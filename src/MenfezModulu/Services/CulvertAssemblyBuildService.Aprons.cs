@@ -306,7 +306,7 @@ namespace _valmeTia.MenfezModulu.Services {
                 for (int seg = 0; seg < segments; seg++) {
                     // Angles step from startAngle by the signed included angle, so a negative
                     // bulge walks clockwise without any special case.
-                    double a2 = startAngle + includedAngle * ((double)seg / (double)segments);
+                    double a2 = startAngle + includedAngle * ((double)seg / segments);
                     result.Add(new Point2d(center.X + radius * Math.Cos(a2), center.Y + radius * Math.Sin(a2)));
                 }
             }
