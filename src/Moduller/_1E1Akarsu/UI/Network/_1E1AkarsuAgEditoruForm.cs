@@ -49,12 +49,12 @@ namespace _valmeTia.Moduller._1E1Akarsu.UI.Network
             _1E1AkarsuProjeEslemeService.GarantiyeAl(_d); _loading=true;
             // Selected ids are read before the lists are cleared, since clearing drops the
             // selection. With no reach selected, the project's active reach is selected instead.
-            try{var longIdReach=SeciliReach()==null?_d.Proje.AktifReachId:SeciliReach().Id; var longIdJunction=SeciliJunction()==null?Guid.Empty:SeciliJunction().Id;
+            try{var seciliReachId=SeciliReach()==null?_d.Proje.AktifReachId:SeciliReach().Id; var seciliJunctionId=SeciliJunction()==null?Guid.Empty:SeciliJunction().Id;
                 _reachList.Items.Clear(); foreach(var r in _d.Proje.Ag.Reachler) _reachList.Items.Add(new Item(r.Id,r.Ad));
                 _junctionList.Items.Clear(); foreach(var j in _d.Proje.Ag.Junctionlar) _junctionList.Items.Add(new Item(j.Id,j.Ad));
                 // The lists are refilled under _loading, so each Select does not save. ReachYukle
                 // and JunctionYukle are called directly to show the restored selection.
-                Select(_reachList,longIdReach); Select(_junctionList,longIdJunction); ReachYukle(); JunctionYukle();
+                Select(_reachList,seciliReachId); Select(_junctionList,seciliJunctionId); ReachYukle(); JunctionYukle();
             } finally{_loading=false;}
         }
         private void ReachYukle()
