@@ -20,8 +20,8 @@ namespace _valmeTia.Moduller._1E1Akarsu.Geometry
                 case _1E1AkarsuRiverStationModu.Custom:
                     return Yuvarla(civilStation, ayar.OndalikHane);
                 default:
-                    double temp = akisEkseneGoreTers ? (civilStation - minCivil) : (maxCivil - civilStation);
-                    return Yuvarla(ayar.MansapTabanDegeri + temp, ayar.OndalikHane);
+                    double mansaptanMesafe = akisEkseneGoreTers ? (civilStation - minCivil) : (maxCivil - civilStation);
+                    return Yuvarla(ayar.MansapTabanDegeri + mansaptanMesafe, ayar.OndalikHane);
             }
         }
 
