@@ -98,8 +98,8 @@ namespace _valmeTia
             using (AcadDoc.LockDocument())
             using (Transaction acTransaction = AcadDoc.Database.TransactionManager.StartTransaction())
             {
-                Alignment gorev1 = acTransaction.GetObject(getGuzergahId(), OpenMode.ForRead) as Alignment;
-                if (gorev1 == null) return;
+                Alignment guzergah = acTransaction.GetObject(getGuzergahId(), OpenMode.ForRead) as Alignment;
+                if (guzergah == null) return;
 
                 // ProfileList is indexed directly by the listBox2 selection, so both must keep the
                 // same order.
@@ -208,12 +208,12 @@ namespace _valmeTia
                         {
                             // C3D kütüphanesi çapraz eğim
                             if (article_ofsetEgimi > 0)
-                                govde_ofsetEgimi = gorev1.GetCrossSlopeAtStation(
+                                govde_ofsetEgimi = guzergah.GetCrossSlopeAtStation(
                                     govde_kmNoktasi,
                                     SuperelevationCrossSegmentType.RightOutsideShoulder,
                                     false);
                             else
-                                govde_ofsetEgimi = gorev1.GetCrossSlopeAtStation(
+                                govde_ofsetEgimi = guzergah.GetCrossSlopeAtStation(
                                     govde_kmNoktasi,
                                     SuperelevationCrossSegmentType.LeftOutsideShoulder,
                                     false);
@@ -383,8 +383,8 @@ namespace _valmeTia
             using (Transaction acTransaction = AcadDoc.Database.TransactionManager.StartTransaction())
             {
                 ObjectId found_guzergahId = getGuzergahId();
-                Alignment gorev1 = acTransaction.GetObject(found_guzergahId, OpenMode.ForRead) as Alignment;
-                if (gorev1 == null)
+                Alignment guzergah = acTransaction.GetObject(found_guzergahId, OpenMode.ForRead) as Alignment;
+                if (guzergah == null)
                     return;
 
                 if (listBox2.SelectedIndex < 0)
@@ -592,12 +592,12 @@ namespace _valmeTia
                         {
                             // C3D kütüphanesi çapraz eğim
                             if (article_ofsetEgimi > 0)
-                                govde_ofsetEgimi = gorev1.GetCrossSlopeAtStation(
+                                govde_ofsetEgimi = guzergah.GetCrossSlopeAtStation(
                                     govde_kmNoktasi,
                                     SuperelevationCrossSegmentType.RightOutsideShoulder,
                                     false);
                             else
-                                govde_ofsetEgimi = gorev1.GetCrossSlopeAtStation(
+                                govde_ofsetEgimi = guzergah.GetCrossSlopeAtStation(
                                     govde_kmNoktasi,
                                     SuperelevationCrossSegmentType.LeftOutsideShoulder,
                                     false);
@@ -782,8 +782,8 @@ namespace _valmeTia
             {
                 // Alignment’i tek sefer al
                 ObjectId alignId = getGuzergahId();
-                Alignment gorev1 = acTransaction.GetObject(alignId, OpenMode.ForRead) as Alignment;
-                if (gorev1 == null)
+                Alignment guzergah = acTransaction.GetObject(alignId, OpenMode.ForRead) as Alignment;
+                if (guzergah == null)
                 {
                     return;
                 }
@@ -898,7 +898,7 @@ namespace _valmeTia
 
                     // Slopes are sampled at the surveyed km and offset, not at the table position
                     // the value is moved to.
-                    SurfaceSlopeResult slopes = GetSurfaceSlopesAtPoint(gorev1, tinSurf, kmNoktasi, ofsetNoktasi, kmStep, ofsetStep, ed);
+                    SurfaceSlopeResult slopes = GetSurfaceSlopesAtPoint(guzergah, tinSurf, kmNoktasi, ofsetNoktasi, kmStep, ofsetStep, ed);
 
                     // Kot egim (centerline alignment'ye dikey)
                     double govde_kotEgimi = slopes.Longitudinal;
