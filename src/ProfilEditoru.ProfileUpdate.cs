@@ -38,7 +38,7 @@ namespace _valmeTia
                         // leaves that point without a curve.
                         if (profilGridView1.Columns.Count == 3 && profilGridView1[2, i + 1].Value != null && profilGridView1[2, i + 1].Value != DBNull.Value)
                         {
-                            VerticalCurveType vertic1 = default(VerticalCurveType);
+                            VerticalCurveType curveType = default(VerticalCurveType);
                             // Both branches follow one rule: a grade that falls into the next
                             // tangent gives a crest, anything else, equal grades included, gives a
                             // sag. For example, +2% then -1% is a crest.
@@ -46,25 +46,25 @@ namespace _valmeTia
                             {
                                 if (Tangents[i].Grade > Tangents[i + 1].Grade)
                                 {
-                                    vertic1 = VerticalCurveType.Crest; //convex curve
+                                    curveType = VerticalCurveType.Crest; //convex curve
                                 }
                                 else
                                 {
-                                    vertic1 = VerticalCurveType.Sag; //concave curve
+                                    curveType = VerticalCurveType.Sag; //concave curve
                                 }
                             }
                             else if (Tangents[i].Grade < 0)
                             {
                                 if (Tangents[i].Grade > Tangents[i + 1].Grade)
                                 {
-                                    vertic1 = VerticalCurveType.Crest;
+                                    curveType = VerticalCurveType.Crest;
                                 }
                                 else
                                 {
-                                    vertic1 = VerticalCurveType.Sag;
+                                    curveType = VerticalCurveType.Sag;
                                 }
                             }
-                            prof1.Entities.AddFreeSymmetricParabolaByLength(Tangents[i].EntityId, Tangents[i + 1].EntityId, vertic1, Convert.ToDouble(profilGridView1[2, i + 1].Value), true); //create curve
+                            prof1.Entities.AddFreeSymmetricParabolaByLength(Tangents[i].EntityId, Tangents[i + 1].EntityId, curveType, Convert.ToDouble(profilGridView1[2, i + 1].Value), true); //create curve
                         }
                     }
                     // This runs before Commit and needs listBox2 to have a selected index.
