@@ -127,14 +127,14 @@ namespace _valmeTia
                 // Preselects profiles from the main form's current choice. The alignment selected
                 // in listBox1 must match by name, and the profile name must be among the trimmed
                 // names selected in listBox2. Both comparisons ignore case.
-                string a = ((listBox1.SelectedItem == null) ? "" : Convert.ToString(listBox1.SelectedItem));
+                string selectedAlignmentName = ((listBox1.SelectedItem == null) ? "" : Convert.ToString(listBox1.SelectedItem));
                 HashSet<string> hashSet = new HashSet<string>(StringComparer.CurrentCultureIgnoreCase);
                 foreach (object item in listBox2.SelectedItems)
                 {
-                    string item2 = Convert.ToString(item);
-                    if (!string.IsNullOrWhiteSpace(item2))
+                    string profileName = Convert.ToString(item);
+                    if (!string.IsNullOrWhiteSpace(profileName))
                     {
-                        hashSet.Add(item2.Trim());
+                        hashSet.Add(profileName.Trim());
                     }
                 }
                 // Index i addresses the list box directly because the items were added in the same
@@ -142,7 +142,7 @@ namespace _valmeTia
                 for (int i = 0; i < allItems.Count; i++)
                 {
                     SelectedProfileMergeItem selectedProfileMergeItem = allItems[i];
-                    if (string.Equals(selectedProfileMergeItem.AlignmentName, a, StringComparison.CurrentCultureIgnoreCase) && hashSet.Contains(selectedProfileMergeItem.Name))
+                    if (string.Equals(selectedProfileMergeItem.AlignmentName, selectedAlignmentName, StringComparison.CurrentCultureIgnoreCase) && hashSet.Contains(selectedProfileMergeItem.Name))
                     {
                         list.SetSelected(i, true);
                     }
@@ -173,10 +173,10 @@ namespace _valmeTia
                         {
                             // The as-cast skips anything in the selection that is not a merge
                             // item.
-                            SelectedProfileMergeItem selectedProfileMergeItem2 = selectedItem as SelectedProfileMergeItem;
-                            if (selectedProfileMergeItem2 != null)
+                            SelectedProfileMergeItem mergeItem = selectedItem as SelectedProfileMergeItem;
+                            if (mergeItem != null)
                             {
-                                accepted.Add(selectedProfileMergeItem2);
+                                accepted.Add(mergeItem);
                             }
                         }
                         form.DialogResult = DialogResult.OK;
@@ -254,12 +254,12 @@ namespace _valmeTia
             // Rather than building items here, all profiles are reread and filtered by the picked
             // ids. This reuses the same item fields and ordering. A picked profile not found under
             // any alignment is left out.
-            List<SelectedProfileMergeItem> list2 = ProfileMergeTumProfilleriOku();
-            foreach (SelectedProfileMergeItem item2 in list2)
+            List<SelectedProfileMergeItem> allItems = ProfileMergeTumProfilleriOku();
+            foreach (SelectedProfileMergeItem profileItem in allItems)
             {
-                if (hashSet.Contains(item2.Id))
+                if (hashSet.Contains(profileItem.Id))
                 {
-                    list.Add(item2);
+                    list.Add(profileItem);
                 }
             }
             // The count reports the final list, after non-profile and unmatched objects are
@@ -306,9 +306,9 @@ namespace _valmeTia
                 ListBox listBox = new ListBox();
                 listBox.Location = new Point(14, 68);
                 listBox.Size = new Size(748, 116);
-                foreach (SelectedProfileMergeItem selectedItem2 in selectedItems)
+                foreach (SelectedProfileMergeItem item in selectedItems)
                 {
-                    listBox.Items.Add(selectedItem2);
+                    listBox.Items.Add(item);
                 }
                 Label label2 = new Label();
                 label2.Location = new Point(14, 200);
@@ -318,9 +318,9 @@ namespace _valmeTia
                 cmbTarget.Location = new Point(184, 197);
                 cmbTarget.Size = new Size(578, 28);
                 cmbTarget.DropDownStyle = ComboBoxStyle.DropDownList;
-                foreach (SelectedProfileMergeItem selectedItem3 in selectedItems)
+                foreach (SelectedProfileMergeItem item in selectedItems)
                 {
-                    cmbTarget.Items.Add(selectedItem3);
+                    cmbTarget.Items.Add(item);
                 }
                 // Index 0 always exists because at least two items are required. The
                 // SelectedIndexChanged handler is attached later, so the default name is filled by
@@ -395,12 +395,12 @@ namespace _valmeTia
                 // target named "P1" the default becomes "P1_BIRLESIK".
                 Action updateControls = delegate
                 {
-                    SelectedProfileMergeItem selectedProfileMergeItem4 = cmbTarget.SelectedItem as SelectedProfileMergeItem;
+                    SelectedProfileMergeItem target = cmbTarget.SelectedItem as SelectedProfileMergeItem;
                     txtName.Enabled = rbNew.Checked;
                     lblName.Enabled = rbNew.Checked;
-                    if (selectedProfileMergeItem4 != null && (string.IsNullOrWhiteSpace(txtName.Text) || txtName.Text.EndsWith("_BIRLESIK", StringComparison.CurrentCultureIgnoreCase)))
+                    if (target != null && (string.IsNullOrWhiteSpace(txtName.Text) || txtName.Text.EndsWith("_BIRLESIK", StringComparison.CurrentCultureIgnoreCase)))
                     {
-                        txtName.Text = selectedProfileMergeItem4.Name + "_BIRLESIK";
+                        txtName.Text = target.Name + "_BIRLESIK";
                     }
                 };
                 rbExisting.CheckedChanged += delegate
@@ -415,10 +415,10 @@ namespace _valmeTia
                 // name the user typed.
                 cmbTarget.SelectedIndexChanged += delegate
                 {
-                    SelectedProfileMergeItem selectedProfileMergeItem5 = cmbTarget.SelectedItem as SelectedProfileMergeItem;
-                    if (selectedProfileMergeItem5 != null)
+                    SelectedProfileMergeItem target = cmbTarget.SelectedItem as SelectedProfileMergeItem;
+                    if (target != null)
                     {
-                        txtName.Text = selectedProfileMergeItem5.Name + "_BIRLESIK";
+                        txtName.Text = target.Name + "_BIRLESIK";
                     }
                 };
                 // Validation order matters. A reference alignment blocks both modes, because both
@@ -426,16 +426,16 @@ namespace _valmeTia
                 // since new mode leaves that profile untouched.
                 button.Click += delegate
                 {
-                    SelectedProfileMergeItem selectedProfileMergeItem6 = cmbTarget.SelectedItem as SelectedProfileMergeItem;
-                    if (selectedProfileMergeItem6 == null)
+                    SelectedProfileMergeItem target = cmbTarget.SelectedItem as SelectedProfileMergeItem;
+                    if (target == null)
                     {
                         MessageBox.Show("Hedef profil seçilmelidir.", "Profilleri Birleştir", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
                     }
-                    else if (selectedProfileMergeItem6.AlignmentIsReference)
+                    else if (target.AlignmentIsReference)
                     {
                         MessageBox.Show("Hedef profilin güzergâhı Data Shortcut / referans güzergâhtır ve değiştirilemez.", "Profilleri Birleştir", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                     }
-                    else if (rbExisting.Checked && selectedProfileMergeItem6.IsReference)
+                    else if (rbExisting.Checked && target.IsReference)
                     {
                         MessageBox.Show("Seçilen hedef profil referans/read-only profildir. Hedef olarak düzenlenemez.", "Profilleri Birleştir", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                     }
@@ -452,7 +452,7 @@ namespace _valmeTia
                         {
                             SelectedProfileMergeOptions selectedProfileMergeOptions = new SelectedProfileMergeOptions();
                             selectedProfileMergeOptions.AppendToExistingProfile = rbExisting.Checked;
-                            selectedProfileMergeOptions.TargetProfileId = selectedProfileMergeItem6.Id;
+                            selectedProfileMergeOptions.TargetProfileId = target.Id;
                             selectedProfileMergeOptions.NewProfileName = text;
                             selectedProfileMergeOptions.KeepSourceProfiles = chkKeep.Checked;
                             selectedProfileMergeOptions.ConnectGapsWithTangents = chkConnect.Checked;
