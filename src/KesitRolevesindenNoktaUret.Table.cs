@@ -15,7 +15,6 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
-using A1 = Autodesk.AutoCAD.EditorInput;
 using Application = System.Windows.Forms.Application;
 using Color = System.Drawing.Color;
 using Exception = System.Exception;

@@ -9,11 +9,9 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
-using E = Autodesk.AutoCAD.ApplicationServices.Core;
 using ExceptionDispatchInfo = System.Runtime.ExceptionServices.ExceptionDispatchInfo;
 using acad = Autodesk.AutoCAD.ApplicationServices.Application;
 using civ = Autodesk.Civil.ApplicationServices.CivilApplication;
-using adDb = Autodesk.AutoCAD.DatabaseServices.Database;
 using coPoint = Autodesk.Civil.DatabaseServices.CogoPoint;
 using ToolTip = System.Windows.Forms.ToolTip;
 

@@ -1,4 +1,3 @@
-using AcWindows = System.Windows.Forms;
 using Exception = System.Exception;
 using System;
 using Autodesk.AutoCAD.ApplicationServices;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using AcadApp = Autodesk.AutoCAD.ApplicationServices.Application;
 using AcadDoc = Autodesk.AutoCAD.ApplicationServices.Document;
-using AcadHST = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 using Autodesk.AutoCAD.DatabaseServices;
 
 namespace _valmeTia

@@ -22,7 +22,6 @@ using Microsoft.Win32;
 using DBMText = Autodesk.AutoCAD.DatabaseServices.MText;
 using DBTable = Autodesk.AutoCAD.DatabaseServices.Table;
 
-using GMTable = Autodesk.AutoCAD.DatabaseServices.Table;
 
 namespace _valmeTia
 {
