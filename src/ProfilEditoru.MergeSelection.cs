@@ -62,12 +62,12 @@ namespace _valmeTia
                             SelectedProfileMergeItem item = new SelectedProfileMergeItem();
                             item.Id = profileId;
                             item.AlignmentId = alignmentId;
-                            item.Name = ((Autodesk.Civil.DatabaseServices.Entity)profile).Name;
-                            item.AlignmentName = ((Autodesk.Civil.DatabaseServices.Entity)alignment).Name;
+                            item.Name = profile.Name;
+                            item.AlignmentName = alignment.Name;
                             item.StartStation = profile.StartingStation;
                             item.EndStation = profile.EndingStation;
-                            item.IsReference = ((Autodesk.Civil.DatabaseServices.Entity)profile).IsReferenceObject;
-                            item.AlignmentIsReference = ((Autodesk.Civil.DatabaseServices.Entity)alignment).IsReferenceObject;
+                            item.IsReference = profile.IsReferenceObject;
+                            item.AlignmentIsReference = alignment.IsReferenceObject;
                             list.Add(item);
                         }
                     }
