@@ -555,8 +555,8 @@ namespace _valmeTia
                 Autodesk.Civil.DatabaseServices.ProfileView pv = tr.GetObject(profileViewId, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead, false) as Autodesk.Civil.DatabaseServices.ProfileView;
                 if (pv == null) throw new System.InvalidOperationException("Profile View acilamadi.");
 
-                double elevationMin = (double)pv.ElevationMin;
-                double elevationMax = (double)pv.ElevationMax;
+                double elevationMin = pv.ElevationMin;
+                double elevationMax = pv.ElevationMax;
                 // A range is treated as degenerate when either end is NaN or infinite, or when its
                 // span is at most 1e-08.
                 needsInitialization =
@@ -639,10 +639,10 @@ namespace _valmeTia
                 // A split view is rejected before any repair, so no write access is taken for it.
                 if (pv.SplitProfileView) throw new System.InvalidOperationException("Bolunmus (Split) Profile View ile geometriden profil donusumu desteklenmiyor. Bolunmemis bir gorunum secin.");
 
-                double originalElevationMin = (double)pv.ElevationMin;
-                double originalElevationMax = (double)pv.ElevationMax;
-                double originalStationStart = (double)pv.StationStart;
-                double originalStationEnd = (double)pv.StationEnd;
+                double originalElevationMin = pv.ElevationMin;
+                double originalElevationMax = pv.ElevationMax;
+                double originalStationStart = pv.StationStart;
+                double originalStationEnd = pv.StationEnd;
 
                 bool repairElevation =
                     !IsFiniteProfileValue(originalElevationMin) ||
@@ -694,8 +694,8 @@ namespace _valmeTia
                 converter.EnsureCalibrated();
 
                 frame = new ProfileGeometryViewFrame();
-                frame.StationStart = (double)pv.StationStart;
-                frame.StationEnd = (double)pv.StationEnd;
+                frame.StationStart = pv.StationStart;
+                frame.StationEnd = pv.StationEnd;
                 frame.BaseElevation = referenceElevation;
                 frame.PreviousElevationSpan = previousElevationSpan;
                 frame.OriginalElevationMin = originalElevationMin;
