@@ -729,8 +729,7 @@ namespace _valmeTia
                 // already containing "+" is left as typed.
                 if (dataGridView2[e.ColumnIndex, e.RowIndex].Value != null && !(dataGridView2[e.ColumnIndex, e.RowIndex].Value.ToString().Contains('+')))
                 {
-                    var kmMetrik = this;
-                    dataGridView2[e.ColumnIndex, e.RowIndex].Value = kmMetrik.kmName(dataGridView2[e.ColumnIndex, e.RowIndex].Value.ToString(), 3);
+                    dataGridView2[e.ColumnIndex, e.RowIndex].Value = kmName(dataGridView2[e.ColumnIndex, e.RowIndex].Value.ToString(), 3);
                 }
             }
         }

@@ -35,7 +35,6 @@ namespace _valmeTia
             kmTolerance = Convert.ToDouble(removeNonDigits(textBox9.Text));
             ofsetTolerance = Convert.ToDouble(removeNonDigits(textBox10.Text));
             kotTolerance = Convert.ToDouble(removeNonDigits(textBox1.Text));
-            var kmst = this;
             dataGridView2.Rows.Clear();
             var items = NoktaGurupla();
             ofsetlerAll.Clear();
@@ -54,7 +53,7 @@ namespace _valmeTia
             {
                 dataGridView2.Rows.Add();
                 dataGridView2[0, j].Value = sortedItems[j].Number.ToString();
-                dataGridView2[1, j].Value = kmst.kmName(Math.Round(sortedItems[j].Km, 3).ToString(), 3);
+                dataGridView2[1, j].Value = kmName(Math.Round(sortedItems[j].Km, 3).ToString(), 3);
                 dataGridView2[2, j].Value = Math.Round(sortedItems[j].Ofset, 3).ToString();
                 dataGridView2[3, j].Value = Math.Round(sortedItems[j].Kot, 3).ToString();
                 // The row Tag keeps the point id so a grid row can be traced back to its point.
@@ -116,7 +115,6 @@ namespace _valmeTia
                 kotNoktaTablosuAlimdan.Add(sortedItems[kmEntry].Kot);
                 kmNoktaTablosuTAMKM.Add(kmlerAll[kmIndexs[i]]);
             }
-            kmst = null;
             NormalizeGridStructure();
         }
         private void tablodanTabloya()

@@ -288,7 +288,6 @@ namespace _valmeTia
 
         (double startKm, double endKm) setRange(ObjectId gzId)
         {
-            var kmNamer = this;
             using (AcadDoc.LockDocument())
             {
 
@@ -309,8 +308,8 @@ namespace _valmeTia
 
                     // The text boxes show the stations rounded to 4 decimals through kmName, while
                     // the unrounded values are stored for range checks.
-                    textBox7.Text = kmNamer.kmName(Math.Round(startKM, 4).ToString(), 4);
-                    textBox8.Text = kmNamer.kmName(Math.Round(endKM, 4).ToString(), 4);
+                    textBox7.Text = kmName(Math.Round(startKM, 4).ToString(), 4);
+                    textBox8.Text = kmName(Math.Round(endKM, 4).ToString(), 4);
                     secilenGZstartKm = startKM;
                     secilenGZendKm = endKM;
                     tr.Commit();
