@@ -10,7 +10,7 @@ namespace _valmeTia
     /// </summary>
     internal class ProduceBlock
     {
-        public List<ObjectId> blockerFULL(List<Polyline> outlines, List<Point3d> locations, List<ObjectId> typeBlocks)
+        public List<ObjectId> InsertOutlinesAsBlocks(List<Polyline> outlines, List<Point3d> locations, List<ObjectId> typeBlocks)
         {
             var created = new List<ObjectId>();
             if (outlines == null || outlines.Count == 0) return created;

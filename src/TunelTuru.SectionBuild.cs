@@ -1996,7 +1996,7 @@ namespace _valmeTia
                                                     }
                                                 }
                                             }
-                                            produceBlock.blockerFULL(plAlim, boidLoc, boid);
+                                            produceBlock.InsertOutlinesAsBlocks(plAlim, boidLoc, boid);
                                         }
 
                                         // The area difference is computed only when every region
