@@ -111,7 +111,7 @@ namespace _valmeTia
             buttons.Controls.Add(_next);
             buttons.Controls.Add(_counter);
 
-            ShownLike(split);
+            SizeListPaneAfterLayout(split);
         }
 
         public void LoadModel(KspCivilModel model)
@@ -208,7 +208,7 @@ namespace _valmeTia
                 "   Kot=" + point.Elevation.ToString("0.###", CultureInfo.CurrentCulture);
         }
 
-        private static void ShownLike(SplitContainer split)
+        private static void SizeListPaneAfterLayout(SplitContainer split)
         {
             // The splitter width can only be set once the handle exists and the final size is
             // known, so the change is posted to run after layout. At least 180 px and at most 260
