@@ -113,7 +113,7 @@ namespace _valmeTia
         {
             setTexts();
             loadDefaults();
-            AnotherDefaults();
+            SetControlDefaults();
         }
 
         #region #############   ÇOKLU DİL AYARLAMA İŞLEMLERİ ##############
@@ -195,7 +195,7 @@ namespace _valmeTia
             Tum_AlignmentID_list = dever.Tum_AlignmentID_list;
         }
 
-        public void AnotherDefaults()
+        public void SetControlDefaults()
         {
             radioButton1.Checked = true;
             radioButton2.Checked = false;
