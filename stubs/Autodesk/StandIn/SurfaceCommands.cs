@@ -93,12 +93,12 @@ namespace StandIn
             var o = new PromptStringOptions("LandXML version or file:") { AllowSpaces = true };
             var first = doc.Editor.GetString(o);
             if (first.Status != PromptStatus.OK) return;
-            string path = first.StringResult.Trim().Trim('"');
+            string path = first.StringResult.Trim();
             if (path == "1.0" || path == "1.1" || path == "1.2")
             {
                 var second = doc.Editor.GetString(new PromptStringOptions("LandXML file:") { AllowSpaces = true });
                 if (second.Status != PromptStatus.OK) return;
-                path = second.StringResult.Trim().Trim('"');
+                path = second.StringResult.Trim();
             }
             XNamespace ns = "http://www.landxml.org/schema/LandXML-1.2";
             var surfaces = new XElement(ns + "Surfaces");

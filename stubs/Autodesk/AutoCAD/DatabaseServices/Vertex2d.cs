@@ -14,5 +14,5 @@ namespace Autodesk.AutoCAD.DatabaseServices
         protected override IEnumerable<Point3d> ExtentPoints() { yield return Position; }
     }
 
-    public enum Vertex2dType { SimpleVertex, CurveFitVertex, SplineFitVertex, SplineControlVertex }
+    public enum Vertex2dType { SimpleVertex, SplineControlVertex }
 }
