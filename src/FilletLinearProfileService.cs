@@ -1272,11 +1272,6 @@ namespace _valmeTia
             IList<FilletProfilePoint> sourcePoints,
             double minimumSegmentLength)
         {
-            while (profile.Entities.Count > 0)
-            {
-                profile.Entities.RemoveAt(profile.Entities.Count - 1);
-            }
-
             List<FilletProfilePoint> sorted = sourcePoints
                 .OrderBy(delegate(FilletProfilePoint point) { return point.Station; })
                 .ToList();
@@ -1292,6 +1287,13 @@ namespace _valmeTia
                 if (end.Station - start.Station < minimumSegmentLength)
                     continue;
 
+                // The old entities are removed only before the first new tangent, so a profile
+                // that gets no tangent keeps them.
+                while (addedSegments == 0 && profile.Entities.Count > 0)
+                {
+                    profile.Entities.RemoveAt(profile.Entities.Count - 1);
+                }
+
                 // Civil 3D profil X ekseni station, Y ekseni elevation.
                 profile.Entities.AddFixedTangent(
                     new Point2d(start.Station, start.Elevation),
@@ -1301,7 +1303,7 @@ namespace _valmeTia
             }
 
             // Throwing here is caught per alignment in CreateOrUpdateProfiles and counted as a
-            // failure.
+            // failure; the profile still has its old entities.
             if (addedSegments == 0)
             {
                 throw new InvalidOperationException("Profil için geçerli yüzey kırığı veya lineer geçiş bulunamadı.");

@@ -174,6 +174,11 @@ namespace valmeTia.Tests
             var profile = (Profile)fillet.GetProfileIds()[0].GetObject(OpenMode.ForRead);
             Assert.Equal(100.9, profile.ElevationAt(fillet.StartingStation), 6);
             Assert.Equal(101.2, profile.ElevationAt(fillet.EndingStation), 6);
+            // A 20 m minimum segment (over the fillets' length) leaves a rebuild no tangent: it fails and the profile keeps its own.
+            var civil = CivilApplication.ActiveDocument;
+            var strict = new _valmeTia.FilletLinearProfileOptions { ProfileStyleId = civil.Styles.ProfileStyles[0], ProfileLabelSetId = civil.Styles.LabelSetStyles.ProfileLabelSetStyles[0], MinimumProfileSegmentLength = 20 };
+            Assert.Equal(4, new _valmeTia.FilletLinearProfileService(Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument, civil).CreateOrUpdateProfiles(null, strict).FailedCount);
+            Assert.Equal(100.9, profile.ElevationAt(fillet.StartingStation), 6);
 
             string regions = HostSession.Behind(new _valmeTia.KoridorMenu(), "click btnYolBolge", "OK", "close");
             Assert.Contains("Oluşturulan yeni region sınırı: 4", regions);
