@@ -67,11 +67,11 @@ namespace _valmeTia
                 HashSet<string> existingProfileNames = ReadAllProfileNames(tr);
 
                 ObjectIdCollection alignmentIds = _civilDocument.GetAlignmentIds();
-                // Alignments are opened ForWrite because the matched fillet's XData is rewritten;
-                // non-fillets are filtered after opening.
+                // Alignments are opened ForRead, so one on a locked layer does not stop the run;
+                // the matched fillet is upgraded to write below because its XData is rewritten.
                 foreach (ObjectId alignmentId in alignmentIds)
                 {
-                    Alignment filletAlignment = tr.GetObject(alignmentId, OpenMode.ForWrite, false) as Alignment;
+                    Alignment filletAlignment = tr.GetObject(alignmentId, OpenMode.ForRead, false) as Alignment;
                     if (filletAlignment == null)
                         continue;
 
@@ -92,6 +92,7 @@ namespace _valmeTia
                     // its changes stay in the shared transaction, which is committed at the end.
                     try
                     {
+                        filletAlignment.UpgradeOpen();
                         ProcessFilletAlignment(
                             tr,
                             filletAlignment,
