@@ -1278,14 +1278,16 @@ namespace _valmeTia
                 .ToList();
 
             int addedSegments = 0;
+            FilletProfilePoint start = sorted.FirstOrDefault();
             for (int i = 1; i < sorted.Count; i++)
             {
-                FilletProfilePoint start = sorted[i - 1];
                 FilletProfilePoint end = sorted[i];
 
-                // Gaps shorter than the minimum are skipped rather than merged, so the profile can
-                // have a gap at that station.
-                if (end.Station - start.Station < minimumSegmentLength)
+                // A point closer than the minimum to the last tangent's end, or an inner one as close
+                // to the last point, is merged into the tangent that spans it, so the tangents stay
+                // joined from the first point to the last.
+                if (end.Station - start.Station < minimumSegmentLength ||
+                    (i < sorted.Count - 1 && sorted[sorted.Count - 1].Station - end.Station < minimumSegmentLength))
                     continue;
 
                 // The old entities are removed only before the first new tangent, so a profile
@@ -1301,6 +1303,7 @@ namespace _valmeTia
                     new Point2d(end.Station, end.Elevation));
 
                 addedSegments++;
+                start = end;
             }
 
             // Throwing here is caught per alignment in CreateOrUpdateProfiles and counted as a

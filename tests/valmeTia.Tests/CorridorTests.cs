@@ -167,6 +167,14 @@ namespace valmeTia.Tests
             HostSession.Behind(new _valmeTia.KoridorMenu(), "click btnFilletGuzergah", string.Join(" ", targets.Select(t => t.Handle.ToString())), "OK", "close");
 
             var ne = targets.Single(t => t.GetPoint2dAt(1).X > 5000 && t.GetPoint2dAt(1).Y > 0);
+            // Surface points nearer than a 3 m minimum are merged into the tangents around them: the south-west profile spans its whole fillet.
+            var civil = CivilApplication.ActiveDocument;
+            var options = new _valmeTia.FilletLinearProfileOptions { ProfileStyleId = civil.Styles.ProfileStyles[0], ProfileLabelSetId = civil.Styles.LabelSetStyles.ProfileLabelSetStyles[0], MinimumProfileSegmentLength = 3 };
+            var sw = (Alignment)civil.GetAlignmentIds().Cast<ObjectId>().Select(id => id.GetObject(OpenMode.ForRead)).Single(x => ((Alignment)x).Name == "KVS_FILLET_" + targets.Single(t => t.GetPoint2dAt(1).X < 5000 && t.GetPoint2dAt(1).Y < 0).Handle);
+            new _valmeTia.FilletLinearProfileService(Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument, civil).CreateOrUpdateProfiles(new System.Collections.Generic.HashSet<string> { sw.Name }, options);
+            var swProfile = (Profile)sw.GetProfileIds()[0].GetObject(OpenMode.ForRead);
+            Assert.Equal(sw.StartingStation, swProfile.StartingStation, 6);
+            Assert.Equal(sw.EndingStation, swProfile.EndingStation, 6);
             string profiles = HostSession.Behind(new _valmeTia.KoridorMenu(), "click btnFilletProfil", "OK", "close");
             // North-east: from road B's edge at station 65 (101 - 0.1) to road A's edge at station 65 (101.3 - 0.1).
             Assert.Contains("KVS_FILLET_" + ne.Handle + " → KVS_FILLET_PROFIL_" + ne.Handle + " | Koridor B5/Koridor B5 - Top (100.900) → Koridor A5/Koridor A5 - Top (101.200)", profiles);
@@ -175,9 +183,8 @@ namespace valmeTia.Tests
             Assert.Equal(100.9, profile.ElevationAt(fillet.StartingStation), 6);
             Assert.Equal(101.2, profile.ElevationAt(fillet.EndingStation), 6);
             // A 20 m minimum segment (over the fillets' length) leaves a rebuild no tangent: it fails and the profile keeps its own.
-            var civil = CivilApplication.ActiveDocument;
-            var strict = new _valmeTia.FilletLinearProfileOptions { ProfileStyleId = civil.Styles.ProfileStyles[0], ProfileLabelSetId = civil.Styles.LabelSetStyles.ProfileLabelSetStyles[0], MinimumProfileSegmentLength = 20 };
-            Assert.Equal(4, new _valmeTia.FilletLinearProfileService(Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument, civil).CreateOrUpdateProfiles(null, strict).FailedCount);
+            options.MinimumProfileSegmentLength = 20;
+            Assert.Equal(4, new _valmeTia.FilletLinearProfileService(Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument, civil).CreateOrUpdateProfiles(null, options).FailedCount);
             Assert.Equal(100.9, profile.ElevationAt(fillet.StartingStation), 6);
 
             string regions = HostSession.Behind(new _valmeTia.KoridorMenu(), "click btnYolBolge", "OK", "close");
