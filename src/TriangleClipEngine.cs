@@ -145,6 +145,11 @@ namespace _valmeTia
                     keptSegments.Add(s);
                 }
             }
+            // A hatch loop lying wholly inside the triangle is joined to corner a, so the face
+            // around it is walked as one region with the loop as its hole.
+            foreach (List<Pt2> loop in mask.Loops)
+                if (loop.All(p => PointInTriangle(p, a, b, c)))
+                    keptSegments.Add(new Seg2(loop[0], a));
             if (keptSegments.Count == 0) return result;
             List<Seg2> splitSegs = SplitAllSegments(keptSegments);
             if (splitSegs.Count == 0) return result;
@@ -209,11 +214,12 @@ namespace _valmeTia
                 List<Pt2> face = WalkFace(i, edges, outgoing);
                 if (face == null || face.Count < 3) continue;
                 double area = PolygonArea(face);
-                // Drops zero-area walks, such as a dangling segment traced out and back.
-                if (Math.Abs(area) < 1e-12) continue;
+                // Drops zero-area walks, such as a dangling segment traced out and back, and the
+                // clockwise walk around the outside of each piece of the graph.
+                if (area < 1e-12) continue;
                 polys.Add(NormalizePolygon(face));
             }
-            // The same region can come back from more than one walk. The normalised key,
+            // A region that comes back from more than one walk is kept once. The normalised key,
             // counter-clockwise and starting at the lowest-left vertex, removes these duplicates.
             List<List<Pt2>> unique = new List<List<Pt2>>();
             HashSet<string> keys = new HashSet<string>();
@@ -408,7 +414,9 @@ namespace _valmeTia
                     {
                         int other = remaining[k];
                         if (other == prev || other == curr || other == next) continue;
-                        if (PointInTriangleStrict(pts[other], pa, pb, pc))
+                        // A vertex inside the ear, or on its diagonal pc-pa, blocks it.
+                        if (PointInTriangleStrict(pts[other], pa, pb, pc) ||
+                            Math.Abs(Cross(pc, pa, pts[other])) <= Eps && Dot(pts[other], pc, pa) < -Eps)
                         {
                             blocked = true;
                             break;

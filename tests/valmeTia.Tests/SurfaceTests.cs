@@ -473,6 +473,13 @@ namespace valmeTia.Tests
                     Assert.InRange(p.X, 12 - 1e-6, 28 + 1e-6);
                     Assert.Equal(100 + p.X / 10, p.Z, 6);
                 }));
+
+                // Outside an L-shaped hatch lying wholly within one triangle: the triangle less the L, 450 - 60.
+                string one = Tin("MG_BIR", "100,0,100", "130,0,103", "100,30,103");
+                string hole = Handle(HostSession.Type("HATCH", Handle(HostSession.Type("PLINE", "115,10", "105,10", "105,3", "115,3", "115,6", "110,6", "110,8", "115,8", "C"), "Polyline")), "Hatch");
+                HostSession.Type("click btnClipHatch", hole, one, "Outside");
+                var kept = ModelSpace<Autodesk.AutoCAD.DatabaseServices.Face>().Where(f => f.Layer == "1E1_TRI_CLIP").Except(faces).Select(f => new[] { f.GetVertexAt(0), f.GetVertexAt(1), f.GetVertexAt(2) });
+                Assert.Equal(390, kept.Sum(v => Math.Abs((v[1].X - v[0].X) * (v[2].Y - v[0].Y) - (v[1].Y - v[0].Y) * (v[2].X - v[0].X)) / 2), 6);
             }
             finally { form.Close(); }
         }
