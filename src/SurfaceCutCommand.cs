@@ -93,35 +93,36 @@ namespace _valmeTia
                 BlockTableRecord ms =
                     (BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite);
 
+                // The exploded curves follow the outline one after another, so they make one polyline.
+                Polyline pl = new Polyline();
+                int idx = 0;
+
                 foreach (DBObject b in exploded)
                 {
                     Autodesk.AutoCAD.DatabaseServices.Curve bc = b as Autodesk.AutoCAD.DatabaseServices.Curve;
                     if (bc == null) continue;
-
-                    Polyline pl = new Polyline();
-                    int idx = 0;
 
                     double s = bc.StartParam;
                     double e = bc.EndParam;
                     int n = 100;
 
                     // Each exploded curve is sampled at 101 evenly spaced parameters, both ends
-                    // included. Arcs become chords, and a straight segment gets 101 vertices in a
-                    // row.
-                    for (int i = 0; i <= n; i++)
+                    // included (a later curve's start is the previous curve's end, so it is taken
+                    // once). Arcs become chords, and a straight segment gets 101 vertices in a row.
+                    for (int i = idx == 0 ? 0 : 1; i <= n; i++)
                     {
                         double t = s + (e - s) * i / n;
                         Point3d p = bc.GetPointAtParameter(t);
                         pl.AddVertexAt(idx++, new Point2d(p.X, p.Y), 0, 0, 0);
                     }
-
-                    // The last sample matches the start point on a closed curve, so closing adds a
-                    // zero-length segment there.
-                    pl.Closed = true;
-
-                    ms.AppendEntity(pl);
-                    tr.AddNewlyCreatedDBObject(pl, true);
                 }
+
+                // The last sample matches the start point, so closing adds a zero-length segment
+                // there.
+                pl.Closed = true;
+
+                ms.AppendEntity(pl);
+                tr.AddNewlyCreatedDBObject(pl, true);
 
                 tr.Commit();
             }

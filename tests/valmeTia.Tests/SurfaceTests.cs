@@ -573,10 +573,11 @@ namespace valmeTia.Tests
             string solid = Handle(HostSession.Type("EXTRUDE", pline, "4"), "Solid3d");
             var before = ModelSpace<Autodesk.AutoCAD.DatabaseServices.Curve>();
             HostSession.Type("SOLIDPLANBOUNDARY", solid);
-            var outline = ModelSpace<Autodesk.AutoCAD.DatabaseServices.Curve>().Except(before).ToList();
-            Assert.NotEmpty(outline);
+            // One closed outline, not a polyline for each edge.
+            var outline = Assert.IsType<Autodesk.AutoCAD.DatabaseServices.Polyline>(Assert.Single(ModelSpace<Autodesk.AutoCAD.DatabaseServices.Curve>().Except(before)));
+            Assert.Equal(200, outline.Area, 6);
             // The plan outline is the 20 x 10 rectangle (the top and bottom loops and the side edges fall onto it).
-            var pts = outline.SelectMany(c => new[] { c.StartPoint, c.EndPoint }).ToList();
+            var pts = Enumerable.Range(0, outline.NumberOfVertices).Select(outline.GetPoint3dAt).ToList();
             Assert.Equal(500, pts.Min(p => p.X), 6);
             Assert.Equal(520, pts.Max(p => p.X), 6);
             Assert.Equal(510, pts.Max(p => p.Y), 6);
