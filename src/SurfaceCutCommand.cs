@@ -248,7 +248,9 @@ namespace _valmeTia
                     foreach (ObjectId oid in contours)
                     {
                         Polyline loop = tr.GetObject(oid, OpenMode.ForWrite) as Polyline;
-                        if (loop == null || !loop.Closed) continue;
+                        // A contour that reaches the surface edge is open; the boundary made from it
+                        // closes from its end straight back to its start.
+                        if (loop == null) continue;
 
                         // Hole merkez
                         Extents3d ex = loop.GeometricExtents;
@@ -301,8 +303,7 @@ namespace _valmeTia
                                     true);
                         }
 
-                        // Every closed loop that is read is erased, hole or not. Loops that are
-                        // not closed are skipped and stay in the drawing.
+                        // Every contour that is read is erased, hole or not.
                         loop.Erase(); // temp kontur temizliği
                     }
 

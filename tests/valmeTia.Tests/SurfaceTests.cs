@@ -284,6 +284,16 @@ namespace valmeTia.Tests
             var cut = ModelSpace<Autodesk.Civil.DatabaseServices.TinSurface>().Single(t => t.Name == "CS_ZEMIN_ABOVE");
             Assert.Equal(100, cut.FindElevationAtXY(1, 1), 9);
             Assert.Throws<Autodesk.Civil.PointNotOnEntityException>(() => cut.FindElevationAtXY(10, 10));
+
+            // A rise at the edge: its zero contour ends on the edge, open. The zone is hidden all the same and no contour is left.
+            string edge = Tin("CS_KENAR", "0,0,100", "20,0,100", "20,20,100", "0,20,100", "19,10,100");
+            string edgeRef = Tin("CS_REF_KENAR", "0,0,98", "10,0,98", "20,0,98", "0,10,98", "10,10,98", "20,10,102", "0,20,98", "10,20,98", "20,20,98");
+            var before = ModelSpace<Autodesk.AutoCAD.DatabaseServices.Polyline>();
+            HostSession.Type("CUTSURFREF", edgeRef, edge, "ABOVE");
+            Assert.Empty(ModelSpace<Autodesk.AutoCAD.DatabaseServices.Polyline>().Except(before));
+            cut = ModelSpace<Autodesk.Civil.DatabaseServices.TinSurface>().Single(t => t.Name == "CS_KENAR_ABOVE");
+            Assert.Equal(100, cut.FindElevationAtXY(5, 10), 9);
+            Assert.Throws<Autodesk.Civil.PointNotOnEntityException>(() => cut.FindElevationAtXY(19.8, 10));
         }
 
         [Fact]
