@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
 
@@ -9,13 +10,15 @@ namespace _valmeTia
     class BlockProducer
     {
         /// <summary>
-        /// The parameters Pol and pos are not used; the block always gets one new, empty polyline
-        /// regardless of them.
+        /// Asks for the block's name; the block always gets one new, empty polyline.
         /// </summary>
         [CommandMethod("ekohito")]
-        public void CreatingABlock(Polyline Pol, string Name, List<Point3d> pos)
+        public void CreatingABlock()
         {
             Database db = Application.DocumentManager.MdiActiveDocument.Database;
+            PromptResult name = Application.DocumentManager.MdiActiveDocument.Editor.GetString("\nBlock name: ");
+            if (name.Status != PromptStatus.OK) return;
+            string Name = name.StringResult;
 
             // Nothing is written when the name already exists; the commit then only closes the
             // read.

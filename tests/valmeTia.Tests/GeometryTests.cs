@@ -43,5 +43,13 @@ namespace valmeTia.Tests
             var solid = ms.Cast<ObjectId>().Skip(before).Select(id => id.GetObject(OpenMode.ForRead)).OfType<Solid3d>().Single();
             Assert.Equal(40.0, solid.MassProperties.Volume, 6);
         }
+
+        [Fact]
+        public void BlockCommandMakesTheNamedBlock()
+        {
+            Assert.DoesNotContain("failed", HostSession.Type("ekohito", "EKO_B1"));
+            var db = Application.DocumentManager.MdiActiveDocument.Database;
+            Assert.True(((BlockTable)db.BlockTableId.GetObject(OpenMode.ForRead)).Has("EKO_B1"));
+        }
     }
 }

@@ -2,7 +2,6 @@
 using System.Collections;
 using System.Collections.Generic;
 using Autodesk.AutoCAD.Geometry;
-using Autodesk.AutoCAD.Runtime;
 
 namespace Autodesk.AutoCAD.DatabaseServices
 {
@@ -30,12 +29,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
             }
         }
 
+        /// <summary>A record not yet in a database keeps the entity until SymbolTable.Add puts it there.</summary>
         public ObjectId AppendEntity(Entity entity)
         {
-            if (Database == null) throw new Runtime.Exception(ErrorStatus.NotInDatabase);
             _entities.Add(entity);
-            return Database.AddObject(entity, ObjectId);
+            return Database == null ? ObjectId.Null : Database.AddObject(entity, ObjectId);
         }
+
+        internal void AddAppendedEntities() { foreach (var e in _entities) Database.AddObject(e, ObjectId); }
 
         public IEnumerator<ObjectId> GetEnumerator()
         {

@@ -31,7 +31,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (Database == null) throw new Runtime.Exception(ErrorStatus.NotInDatabase);
             if (string.IsNullOrEmpty(record.Name) || Find(record.Name) != null) throw new Runtime.Exception(ErrorStatus.DuplicateRecordName);
             _records.Add(record);
-            return Database.AddObject(record, ObjectId);
+            var id = Database.AddObject(record, ObjectId);
+            (record as BlockTableRecord)?.AddAppendedEntities();
+            return id;
         }
 
         public IEnumerator<ObjectId> GetEnumerator()
