@@ -249,12 +249,11 @@ namespace _valmeTia
 
                             query = query + newCogoPrototype.PointNumber.ToString();
 
-                            // The loop starts at 1 because the point at index 0 was already added
-                            // just above. That first point takes no elevation or description from
-                            // the lists.
-                            for (int i = 1; i < point3dList.Count; i++)
+                            // The point at index 0 was already added just above, so the loop adds
+                            // only the later ones but gives every point its elevation and description.
+                            for (int i = 0; i < point3dList.Count; i++)
                             {
-                                newCogoPrototypeId = cogoPoints.Add(point3dList[i], false);
+                                if (i > 0) newCogoPrototypeId = cogoPoints.Add(point3dList[i], false);
                                 newCogoPrototype = ((CogoPoint)newCogoPrototypeId.GetObject(OpenMode.ForWrite));
 
                                 if (point3dElevationList.Count == point3dList.Count && !double.IsNaN(point3dElevationList[i]))
@@ -270,7 +269,7 @@ namespace _valmeTia
 
                                 }
 
-                                query = query + "," + newCogoPrototype.PointNumber.ToString();
+                                if (i > 0) query = query + "," + newCogoPrototype.PointNumber.ToString();
 
                             }
 
