@@ -368,7 +368,7 @@ namespace _valmeTia
 
                             query = query + newCogoPrototype.PointNumber.ToString();
 
-                            for (int i = 0; i < point3dList.Count; i++)
+                            for (int i = 1; i < point3dList.Count; i++)
                             {
                                 newCogoPrototypeId = cogoPoints.Add(point3dList[i], false);
                                 newCogoPrototype = ((CogoPoint)newCogoPrototypeId.GetObject(OpenMode.ForWrite));
