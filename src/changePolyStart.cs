@@ -78,10 +78,10 @@ namespace _valmeTia
                 polOld.Closed = true;
                 IntPtr ptrIn = IntPtr.Zero; 
                 IntPtr ptrOut = IntPtr.Zero;
-                // A unit line along X through ptN; OnBothOperands counts only the points that lie
-                // on both the polyline and this segment.
+                // A unit line along X through ptN; ExtendArgument extends it both ways, so it
+                // finds the polyline's crossings however far they lie from ptN.
                 Autodesk.AutoCAD.DatabaseServices.Line line = new Autodesk.AutoCAD.DatabaseServices.Line(new Point3d(ptN.X,ptN.Y,0), new Point3d(ptN.X+1, ptN.Y, 0));
-                polOld.IntersectWith(line, Autodesk.AutoCAD.DatabaseServices.Intersect.OnBothOperands, pnts, ptrIn, ptrOut);
+                polOld.IntersectWith(line, Autodesk.AutoCAD.DatabaseServices.Intersect.ExtendArgument, pnts, ptrIn, ptrOut);
                 Autodesk.AutoCAD.DatabaseServices.Polyline polBir = new Autodesk.AutoCAD.DatabaseServices.Polyline();
                 Autodesk.AutoCAD.DatabaseServices.Polyline polIki = new Autodesk.AutoCAD.DatabaseServices.Polyline();
                 Autodesk.AutoCAD.DatabaseServices.Polyline polUc = new Autodesk.AutoCAD.DatabaseServices.Polyline();
