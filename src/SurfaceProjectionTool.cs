@@ -25,9 +25,10 @@ namespace _valmeTia
                 {
                     var p = input2d.GetPoint3dAt(i);
 
-                    // A point off the surface or one that fails lookup gets elevation 0 instead of
-                    // stopping the projection.
+                    // A point off the surface or one that fails lookup has no elevation and is
+                    // skipped instead of stopping the projection.
                     double z = GetElevationSafe(surf, p.X, p.Y);
+                    if (double.IsNaN(z)) continue;
 
                     pts.Add(new Point3d(p.X, p.Y, z));
                 }
@@ -36,7 +37,7 @@ namespace _valmeTia
             // -------- Polyline3d --------
             if (input3d != null)
             {
-                // Entries that are not PolylineVertex3d are skipped.
+                // Entries that are not PolylineVertex3d, or off the surface, are skipped.
                 foreach (ObjectId id in input3d)
                 {
                     var v = tr.GetObject(id, OpenMode.ForRead)
@@ -45,6 +46,7 @@ namespace _valmeTia
                     if (v == null) continue;
 
                     double z = GetElevationSafe(surf, v.Position.X, v.Position.Y);
+                    if (double.IsNaN(z)) continue;
 
                     pts.Add(new Point3d(v.Position.X, v.Position.Y, z));
                 }
@@ -78,7 +80,7 @@ namespace _valmeTia
             }
             catch
             {
-                return 0;
+                return double.NaN;
             }
         }
     }
