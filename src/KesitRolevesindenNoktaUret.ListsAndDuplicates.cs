@@ -745,7 +745,7 @@ namespace _valmeTia
             if (string.IsNullOrWhiteSpace(s)) return fallback;
 
             // invariant
-            if (double.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out double d))
+            if (double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out double d))
                 return d;
 
             // Türkçe (18,02437)

@@ -92,8 +92,11 @@ namespace valmeTia.Tests
             var form = Open("SEM-S", 93000, false, "93050,92997,55.2", "D1", "93050.01,92997,55.3", "D2", "93020,93000,52", "D3");
             try
             {
-                HostSession.Type("select listBox2 0", "click button5", "click button2");
+                HostSession.Type("select listBox2 0", "click button5", "set textBox12 0,005", "click button2");
                 var g2 = Grid(form, "dataGridView2");
+                // A threshold typed with a decimal comma (0,005) is 0.005, below D2's 1 cm: no duplicate.
+                Assert.DoesNotContain(g2.Rows.Cast<DataGridViewRow>(), r => r.DefaultCellStyle.BackColor == System.Drawing.Color.Magenta);
+                HostSession.Type("set textBox12 0.02", "click button2");
                 Assert.Equal(new[] { "0+050.01" }, g2.Rows.Cast<DataGridViewRow>().Where(r => r.DefaultCellStyle.BackColor == System.Drawing.Color.Magenta).Select(r => r.Cells[1].Value));
                 HostSession.Type("click button7", "click 1 - Grid + Plan");
                 Assert.Equal(new[] { "0+020", "0+050" }, g2.Rows.Cast<DataGridViewRow>().Where(r => !r.IsNewRow).Select(r => r.Cells[1].Value));
