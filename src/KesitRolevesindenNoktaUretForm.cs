@@ -564,15 +564,14 @@ namespace _valmeTia
         private void GenerateKmRowsForSimpleMode()
         {
             // Start and end stations have their non-digit characters stripped before conversion;
-            // text that is still empty or invalid makes Convert throw, and this method does not
-            // catch it.
-            double startKm = Convert.ToDouble(removeNonDigits(textBox7.Text));
-            double endKm = Convert.ToDouble(removeNonDigits(textBox8.Text));
-            double step = Convert.ToDouble(textBox4.Text);
+            // text that is still empty or invalid makes no rows.
+            bool parsed = double.TryParse(removeNonDigits(textBox7.Text), out double startKm)
+                & double.TryParse(removeNonDigits(textBox8.Text), out double endKm)
+                & double.TryParse(textBox4.Text, out double step);
 
             // A zero or negative step would never end the loop, and a reversed range would make no
             // rows, so both leave the grid unchanged.
-            if (step <= 0 || endKm < startKm)
+            if (!parsed || step <= 0 || endKm < startKm)
                 return;
 
             dataGridView1.Rows.Clear();

@@ -109,6 +109,9 @@ namespace valmeTia.Tests
                 var made = Points().Skip(2).Select(p => p.RawDescription + " " + p.Location.Z).ToArray();
                 Assert.Equal(6, made.Length);
                 Assert.Contains("KM:50 OF:3 55.25", made);
+                // An empty step box makes no station rows and raises nothing.
+                HostSession.Type("set textBox4 ", "click button1");
+                Assert.Empty(g1.Rows);
             }
             finally { form.Dispose(); }
         }
