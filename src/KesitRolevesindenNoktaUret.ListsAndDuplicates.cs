@@ -113,7 +113,7 @@ namespace _valmeTia
                         if (kmler[kmler.Count - 1] < endKM)
                         {
                             kmler.Add(Math.Round(endKM, 3));
-                            yukseklikler.Add(Math.Round(endKM, prz));
+                            yukseklikler.Add(Math.Round(sourceMode == 1 ? o_profile.ElevationAt(endKM) : 0.0, prz));
                             if (egimStyle == 1)
                             {
                                 try
@@ -142,7 +142,7 @@ namespace _valmeTia
                             KazikRum.RemoveAt(KazikRum.Count - 1);
                             DarmadDlg.RemoveAt(DarmadDlg.Count - 1);
                             kmler.Add(Math.Round(endKM, 3));
-                            yukseklikler.Add(Math.Round(endKM, prz));
+                            yukseklikler.Add(Math.Round(sourceMode == 1 ? o_profile.ElevationAt(endKM) : 0.0, prz));
                             if (egimStyle == 1)
                             {
                                 KazikRum.Add(Math.Round(alReadster.GetCrossSlopeAtStation(endKM, SuperelevationCrossSegmentType.RightShoulder, false), 3));
