@@ -25,6 +25,17 @@ namespace valmeTia.Tests
         }
 
         [Fact]
+        public void SectionEditorKeepsTheLengthEditsWhenTheBanksAreOutOfOrder()
+        {
+            var d = AkarsuTests.Hazirla();
+            HostSession.Type("click Gelişmiş Kesit Editörü", "set NumericUpDown#0 10", "check LOB manuel", "set NumericUpDown#7 40", "close", "close");
+            var r = _valmeTia.Moduller._1E1Akarsu.Services._1E1AkarsuKesitKayitService.Kayit(d, d.OnizlemeKesitleri[0]);
+            Assert.True(r.LobManuel);
+            Assert.Equal(40, r.Lob, 9);
+            Assert.False(r.SolKiyiManuel);
+        }
+
+        [Fact]
         public void ValidationListsScenariosWithoutDischarge()
         {
             AkarsuTests.Hazirla();

@@ -240,9 +240,9 @@ namespace _valmeTia.Moduller._1E1Akarsu.UI
             if (_loading) return;
             var k = Current(); if (k == null) return;
             double sol = (double)_sol.Value, talveg = (double)_talveg.Value, sag = (double)_sag.Value;
-            if (!(sol < talveg && talveg < sag)) { _status.Text = "Sol kıyı < Talveg < Sağ kıyı olmalıdır; bank değerleri uygulanmadı."; return; }
+            bool bankSirali = sol < talveg && talveg < sag;
             var r = Record();
-            bool hidroBank = Math.Abs(sol - k.EtkinSolKiyiOffset) > 1e-9 || Math.Abs(talveg - k.EtkinTalvegOffset) > 1e-9 || Math.Abs(sag - k.EtkinSagKiyiOffset) > 1e-9;
+            bool hidroBank = bankSirali && (Math.Abs(sol - k.EtkinSolKiyiOffset) > 1e-9 || Math.Abs(talveg - k.EtkinTalvegOffset) > 1e-9 || Math.Abs(sag - k.EtkinSagKiyiOffset) > 1e-9);
             bool hidrolik = hidroBank;
             bool manning = false;
             if (hidroBank) { k.ManuelSolKiyi = k.ManuelTalveg = k.ManuelSagKiyi = true; k.ManuelSolKiyiOffset = sol; k.ManuelTalvegOffset = talveg; k.ManuelSagKiyiOffset = sag; }
@@ -276,7 +276,7 @@ namespace _valmeTia.Moduller._1E1Akarsu.UI
                 if (hidrolik) _1E1AkarsuBagimlilikYoneticisi.GeometriDegisti(_d.Proje, reach.Id, "Kesit geometrisi / reach length / akış alanı override değişti.");
                 if (manning) _1E1AkarsuBagimlilikYoneticisi.ManningDegisti(_d.Proje, reach.Id, "Kesit Manning override değişti.");
             }
-            _grafik.Kesit = k; _status.Text = (hidrolik || manning) ? "Kesit hidrolik değişiklikleri uygulandı; sonuçların yeniden hesaplanması gerekir." : "Kesit metadata/değerleri kaydedildi.";
+            _grafik.Kesit = k; _status.Text = !bankSirali ? "Sol kıyı < Talveg < Sağ kıyı olmalıdır; bank değerleri uygulanmadı." : (hidrolik || manning) ? "Kesit hidrolik değişiklikleri uygulandı; sonuçların yeniden hesaplanması gerekir." : "Kesit metadata/değerleri kaydedildi.";
         }
         private static string OzelBolgeImzasi(IEnumerable<_1E1AkarsuKesitOzelBolge> bolgeler)
         {
