@@ -36,6 +36,18 @@ namespace valmeTia.Tests
         }
 
         [Fact]
+        public void AutoRecutLeavesTheBanksAutomaticWhenTheSectionEditorCloses()
+        {
+            var d = AkarsuTests.Hazirla();
+            HostSession.Type("click Gelişmiş Kesit Editörü", "set NumericUpDown#0 -3", "click Uygula");
+            // The queued re-cut runs after the editor has closed (and saved).
+            bool manuel = true;
+            System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().Last().FormClosed += (s, e) => manuel = d.OnizlemeKesitleri[0].ManuelSolKiyi;
+            HostSession.Type("click Yeniden kes (auto)", "close");
+            Assert.False(manuel);
+        }
+
+        [Fact]
         public void ValidationListsScenariosWithoutDischarge()
         {
             AkarsuTests.Hazirla();

@@ -303,7 +303,7 @@ namespace _valmeTia.Moduller._1E1Akarsu.UI
             if (!preserve && r != null)
             {
                 r.SolKiyiManuel = r.TalvegManuel = r.SagKiyiManuel = false;
-                k.ManuelSolKiyi = k.ManuelTalveg = k.ManuelSagKiyi = false;
+                k.ManuelSolKiyi = k.ManuelTalveg = k.ManuelSagKiyi = false; Yukle();
             }
             if (YenidenKesIstendi != null) YenidenKesIstendi(this, new _1E1AkarsuKesitYenidenKesEventArgs { KesitId = k.KesitId, Km = k.Km, ManuelleriKoru = preserve });
             Close();
