@@ -770,6 +770,8 @@ namespace _valmeTia
                 info.FontFamilyName = options.FontFamilyName;
             if (options.ApplyCriticalColor)
                 info.CriticalTextColor = options.CriticalTextColor;
+            if (options.ApplyCriticalColor && !info.RowColorChanged)
+                info.RowComponentColor = options.CriticalTextColor;
 
             row.Cells["TitleWidthFactor"].Value = info.TitleWidthFactor.ToString("0.000", CultureInfo.InvariantCulture);
             row.Cells["WidthFactor"].Value = info.RowWidthFactor.ToString("0.000", CultureInfo.InvariantCulture);
@@ -1115,6 +1117,8 @@ namespace _valmeTia
                     info.FontFamilyName = options.FontFamilyName;
                 if (options.ApplyCriticalColor)
                     info.CriticalTextColor = options.CriticalTextColor;
+                if (options.ApplyCriticalColor && !info.RowColorChanged)
+                    info.RowComponentColor = options.CriticalTextColor;
                 if (info.TitleWidthFactorChanged)
                     row.Cells["TitleWidthFactor"].Value = info.TitleWidthFactor.ToString("0.000", CultureInfo.InvariantCulture);
                 if (info.RowWidthFactorChanged)

@@ -117,13 +117,17 @@ namespace valmeTia.Tests
             var view = (ProfileView)a.GetProfileViewIds()[0].GetObject(OpenMode.ForRead);
             HostSession.Behind(new _valmeTia.ProfilEditoru(), "click Profile View Band Toplu Ayar", view.Handle.ToString(),
                 "click DataGridView#0 0 Components", "click TÜM COMPONENTLERİ SEÇ", "select ComboBox#0 0", "click SEÇİLİLERE EKLE", "click KAYDET",
-                "set NumericUpDown#0 30", "click İŞARETLİLERE UYGULA", "close", "close");
+                "set NumericUpDown#0 30", "click İŞARETLİLERE UYGULA",
+                "click Renk Seç", "click SmallColorControl#20", "click OK", "select DataGridView#0 0", "cell DataGridView#0 0 WidthFactor 0.9", "close", "close");
             // The "Standard" band set's profile data band: 30 mm high (0.03 m), its title now the station formula.
             var band = (ProfileDataBandStyle)view.Bands.GetBottomBandItems().Single().BandStyleId.GetObject(OpenMode.ForRead);
             Assert.Equal(0.03, band.BandHeight, 9);
             var title = (LabelStyle)band.TitleTextLabelStyleId.GetObject(OpenMode.ForRead);
             var text = (LabelStyleTextComponent)title.GetComponents(LabelStyleComponentType.Text)[0].GetObject(OpenMode.ForRead);
             Assert.Equal("<[Station Value(Uft|FS|P2|RN|AP|Sn|TP|B2|EN|W0|OF)]>", text.Text.Contents.Value);
+            // The picked colour (silver) stays on the major station labels after the row is reloaded and edited.
+            var major = (LabelStyle)band.MajorIncrementLabelStyleId.GetObject(OpenMode.ForRead);
+            Assert.Equal("192,192,192", ((LabelStyleTextComponent)major.GetComponents(LabelStyleComponentType.Text)[0].GetObject(OpenMode.ForRead)).Text.Color.Value.ToString());
         }
 
         [Fact]
