@@ -125,6 +125,7 @@ namespace _valmeTia
 
                 // çap: TUR map
                 string tur = (rec.PipeType ?? "").Trim();
+                tur = tur.Substring(tur.IndexOf('|') + 1).Trim(); // "SiraNo|BlockName" -> BlockName
                 // The 0.4 m fallback applies when neither the type nor the block name maps to a
                 // valid diameter. Type takes priority over block name.
                 double capM = 0.4; // fallback (400mm)
@@ -165,7 +166,7 @@ namespace _valmeTia
 
                 if (string.IsNullOrWhiteSpace(blockName)) continue;
 
-                // "0.400" -> double
+                // "400" (mm) -> 0.400 m
                 if (!double.TryParse(capText.Replace(',', '.'),
                                      NumberStyles.Float,
                                      CultureInfo.InvariantCulture,
@@ -175,7 +176,7 @@ namespace _valmeTia
                 // Zero or negative diameters are dropped, so such types fall back to 0.4 m.
                 if (capM <= 0) continue;
 
-                map[blockName] = capM;
+                map[blockName] = capM / 1000.0;
             }
 
             return map;

@@ -74,8 +74,8 @@ namespace _valmeTia
 
                 // Gruplar
                 string siniftipi = match.Groups[1].Value;   // Boru
-                // Column 2 receives the raw digit text, for example "38". The clash analyzer reads
-                // this column as meters, so "38" becomes a 38 m diameter there.
+                // Column 2 receives the raw digit text in millimetres, for example "38"; its
+                // readers, the clash analyzer too, take it as millimetres.
                 string capStr = match.Groups[2].Value; // 38
                 string mazeme = match.Groups[3].Value; // FMV
                 string sinif = match.Groups[4].Value;  // DREN2100MM

@@ -582,6 +582,25 @@ namespace valmeTia.Tests
         }
 
         [Fact]
+        public void ClashCheckTakesEachPipeTypesDiameterInMillimetres()
+        {
+            StandIn.Host.OpenDrawing();
+            var lines = new[] { BuildNetwork(0), BuildNetwork(101) };
+            CircleToPipeBlock.CreatePipeType(Drawn(HostSession.Type("CIRCLE", "-10,-30", "1.25")), 2500, "BETON", "C30");
+            var palette = OpenPalette();
+            try
+            {
+                HostSession.Type("click button8");
+                foreach (var line in lines)
+                    HostSession.Type("click btnHatSec", H(line.Hat), "cell gridBacalar 0 8 Boru-2500-BETON-C30", "cell gridBacalar 1 8 Boru-2500-BETON-C30", "click btnKaydet");
+                System.Windows.Forms.Application.OpenForms.OfType<AltyapiTabloFormu>().Single().Close();
+                // 2.5 m pipes clash where each line's two pipes meet and across the 2.24 m from the first line's end (100,0,97) to the second's start (101,0,99).
+                Assert.Contains("Pair sayısı: 3 |", HostSession.Type("click btnCakisma"));
+            }
+            finally { palette.Close(); }
+        }
+
+        [Fact]
         public void AnErasedRelationalTableIsMadeAgain()
         {
             using (var tr = Db.TransactionManager.StartTransaction())
