@@ -19,8 +19,10 @@ namespace _valmeTia.MenfezModulu.Synchronization
                     CulvertDirtyFlags.LeanConcrete |
                     CulvertDirtyFlags.InletLeftWing |
                     CulvertDirtyFlags.InletRightWing |
+                    CulvertDirtyFlags.InletApron |
                     CulvertDirtyFlags.OutletLeftWing |
                     CulvertDirtyFlags.OutletRightWing |
+                    CulvertDirtyFlags.OutletApron |
                     CulvertDirtyFlags.Excavation |
                     CulvertDirtyFlags.Quantities |
                     CulvertDirtyFlags.Report;
