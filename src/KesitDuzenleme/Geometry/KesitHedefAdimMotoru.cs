@@ -36,8 +36,8 @@ namespace _valmeTia.KesitDuzenleme.Geometry
                 return KesitDurumu.Bilinmiyor;
             }
 
-            // Within tolerance is Esit; below the reference is Dolgu and above is Kazi, e.g. 0.3
-            // above gives Kazi.
+            // Within tolerance is Esit; below the reference is Dolgu and above is Yarma, e.g. 0.3
+            // above gives Yarma.
             double delta = endpoint.Elevation - referenceElevation;
             if (Math.Abs(delta) <= tolerance)
                 return KesitDurumu.Esit;
