@@ -115,18 +115,17 @@ namespace _valmeTia
 
                 // Each new bearing is the previous one plus the angle, plus or minus 200:
                 // 50+250=300 gives 100, and 50+100=150 gives 350.
-                if (rawAngle > 200 && rawAngle < 600)
+                if (rawAngle >= 200 && rawAngle < 600)
                 {
                     rawAngle -= 200;
-                    // Totals in (600,...) are handled by the later branch; a total of exactly 200
-                    // or 600 matches no branch and stays unchanged.
+                    // Totals of 600 and above are handled by the later branch.
                     if (rawAngle > 400) rawAngle -= 400;
                 }
                 else if (rawAngle < 200)
                 {
                     rawAngle += 200;
                 }
-                else if (rawAngle > 600)
+                else if (rawAngle >= 600)
                 {
                     rawAngle -= 600;
                 }
@@ -137,7 +136,7 @@ namespace _valmeTia
                 double corrected = p.Angle + p.AngleCorrection;
                 corrAngle += corrected;
 
-                if (corrAngle > 200 && corrAngle < 600)
+                if (corrAngle >= 200 && corrAngle < 600)
                 {
                     corrAngle -= 200;
                     if (corrAngle > 400) corrAngle -= 400;
@@ -146,7 +145,7 @@ namespace _valmeTia
                 {
                     corrAngle += 200;
                 }
-                else if (corrAngle > 600)
+                else if (corrAngle >= 600)
                 {
                     corrAngle -= 600;
                 }

@@ -656,6 +656,17 @@ namespace valmeTia.Tests
         }
 
         [Fact]
+        public void TraverseBearingsOfExactly200Or600GradWrapToZero()
+        {
+            // 50+150=200 gives 0, 0+250 gives 50, 50+390 gives 240, and 240+360=600 gives 0 again.
+            var engine = new TraverseEngine { StartBearing = 50 };
+            foreach (double angle in new[] { 150.0, 250, 390, 360 }) engine.Points.Add(new TraversePoint { Angle = angle, Distance = 100 });
+            engine.ComputeBearings();
+            Assert.Equal(new[] { 0.0, 50, 240, 0 }, engine.Points.Select(p => Math.Round(p.Bearing, 9)).ToArray());
+            Assert.Equal(new[] { 0.0, 50, 240, 0 }, engine.Points.Select(p => Math.Round(p.CorrectedBearing, 9)).ToArray());
+        }
+
+        [Fact]
         public void CalculationMenuOpensTheTraverseAndLevellingForms()
         {
             var menu = new Hesaplar();
