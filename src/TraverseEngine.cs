@@ -508,9 +508,9 @@ namespace _valmeTia
                 p.CorrDX = dx - p.DeltaX;
                 p.CorrDY = dy - p.DeltaY;
 
-                // The adjusted delta comes to 2*dx-DeltaX, since CorrDX is already dx-DeltaX.
-                p.AdjustedDX = dx + p.CorrDX;
-                p.AdjustedDY = dy + p.CorrDY;
+                // The adjusted delta comes to dx, since CorrDX is dx-DeltaX.
+                p.AdjustedDX = p.DeltaX + p.CorrDX;
+                p.AdjustedDY = p.DeltaY + p.CorrDY;
             }
         }
     }

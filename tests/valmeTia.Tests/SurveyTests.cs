@@ -667,6 +667,18 @@ namespace valmeTia.Tests
         }
 
         [Fact]
+        public void TraverseAngleCorrectionTurnsTheLegOnce()
+        {
+            // A 100 m leg at 100 g (DeltaX 100, DeltaY 0) corrected by 1 g: its adjusted deltas are the leg at 101 g.
+            var p = new TraversePoint { Bearing = 100, Distance = 100, DeltaX = 100, DeltaY = 0, AngleCorrection = 1 };
+            var engine = new TraverseEngine();
+            engine.Points.Add(p);
+            engine.ApplyAngleCorrection();
+            Assert.Equal(100 * Math.Sin(101 * Math.PI / 200), p.AdjustedDX, 9);
+            Assert.Equal(100 * Math.Cos(101 * Math.PI / 200), p.AdjustedDY, 9);
+        }
+
+        [Fact]
         public void CalculationMenuOpensTheTraverseAndLevellingForms()
         {
             var menu = new Hesaplar();
