@@ -32,8 +32,7 @@ namespace _valmeTia
         /// Grid columns 0 and 1 hold the start and end chainage of each range and column 2 holds
         /// the tunnel type. The last grid row is skipped as the new-row line. AllList holds the
         /// bounds flattened, so an even index j is a range start and j + 1 is its end. All the list
-        /// properties must be set before the call, and rowA and rowB are never cleared, so repeated
-        /// calls keep appending to them.
+        /// properties must be set before the call, and each call first clears the lists it fills.
         /// </summary>
         public (List<double> firstKM, List<double> secondKM, List<string> betweenType, List<int> rowAA, List<int> rowBB, List<int> gridCellA, List<int> gridCellB) FillListForSlice(List<double> ortKM, DataGridView dtgv)
         {
@@ -45,6 +44,8 @@ namespace _valmeTia
             retList2.Clear();
             retList3.Clear();
             retList4.Clear();
+            rowA.Clear();
+            rowB.Clear();
             for (int i = 0; i < dtgv.RowCount - 1; i++)
             {
                 AllList.Add(Convert.ToDouble(TunelTuru.KMformatRemover(dtgv[0, i].Value.ToString())));

@@ -89,6 +89,23 @@ namespace valmeTia.Tests
             finally { Close(form); }
         }
     
+        [Fact]
+        public void SliceRowsMatchTheRangesWhenTheListsAreFilledAgain()
+        {
+            var grid = new DataGridView();
+            foreach (string c in new[] { "a", "b", "c" }) grid.Columns.Add(c, c);
+            grid.Rows.Add("1000", "1100", "TBM_A");
+            grid.Rows.Add("1100", "1250", "NATM_B");
+            var fill = new fillListForSlice { AllList = new List<double>(), tipList = new List<string>(), retList0 = new List<double>(), retList1 = new List<double>(),
+                retList2 = new List<string>(), retList3 = new List<int>(), retList4 = new List<int>(), rowA = new List<int>(), rowB = new List<int>() };
+            fill.FillListForSlice(new List<double> { 1050 }, grid);
+            // The second fill (station 1200, inside the second range) gives one row, the second, as the first fill did for 1050.
+            var result = fill.FillListForSlice(new List<double> { 1200 }, grid);
+            Assert.Equal(new[] { "NATM_B" }, result.betweenType);
+            Assert.Equal(new[] { 2 }, result.gridCellA);
+            Assert.Equal(new[] { 2 }, result.gridCellB);
+        }
+
         /// <summary>Closing the tunnel form returns to the main menu (AnaForm); the test closes that too.</summary>
         private static void Close(Form form)
         {
