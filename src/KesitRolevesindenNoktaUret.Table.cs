@@ -766,7 +766,7 @@ namespace _valmeTia
                                 {
                                     double slopeSample = 0.0;
                                     // egimStyle 1 reads cross slope from the alignment's
-                                    // superelevation. Positive offsets use the right inside-lane
+                                    // superelevation. Positive offsets use the right outside-lane
                                     // slope and negative ones the left outside-lane slope.
                                     if (egimStyle == 1)
                                     {
@@ -774,7 +774,7 @@ namespace _valmeTia
                                         {
                                             if (offset > 0.0)
                                             {
-                                                slopeSample = align.GetCrossSlopeAtStation(profileKm, SuperelevationCrossSegmentType.RightInLaneCrossSlope, false);
+                                                slopeSample = align.GetCrossSlopeAtStation(profileKm, SuperelevationCrossSegmentType.RightOutLaneCrossSlope, false);
                                             }
                                             else
                                             {

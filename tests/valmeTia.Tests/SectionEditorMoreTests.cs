@@ -130,6 +130,29 @@ namespace valmeTia.Tests
             finally { form.Dispose(); }
         }
 
+        [Fact]
+        public void SuperelevationTakesTheOutsideLaneSlopeOnEachSide()
+        {
+            // A crowned road: both outside lanes fall 2 % outward (Civil's sign: rise per outward metre), inside lanes 5 %.
+            var form = Open("SEM-D", 95000, false);
+            try
+            {
+                using (var tr = Db.TransactionManager.StartTransaction())
+                {
+                    var al = Civil.GetAlignmentIds().Cast<ObjectId>().Select(id => (Alignment)tr.GetObject(id, OpenMode.ForWrite)).Single(x => x.Name == "SEM-D");
+                    var cs = al.SuperelevationCriticalStations.Add(0);
+                    cs.SetSlope(SuperelevationCrossSegmentType.LeftOutLane, -0.02); cs.SetSlope(SuperelevationCrossSegmentType.RightOutLane, -0.02);
+                    cs.SetSlope(SuperelevationCrossSegmentType.LeftInLane, -0.05); cs.SetSlope(SuperelevationCrossSegmentType.RightInLane, -0.05);
+                    tr.Commit();
+                }
+                HostSession.Type("set textBox3 -3", "click button3", "check radioButton1", "select listBox2 0", "click button5");
+                var g = Grid(form, "dataGridView1");
+                System.Func<double, object> at = o => g[Enumerable.Range(1, g.ColumnCount - 1).Single(c => System.Convert.ToDouble(g[c, 0].Value) == o), 2].Value;
+                Assert.Equal(new object[] { 50.0, 49.94 }, new[] { 0, 3 }.Select(o => at(o)));
+            }
+            finally { form.Dispose(); }
+        }
+
         static CogoPoint[] Points() => Civil.CogoPoints.Cast<ObjectId>().Select(id => (CogoPoint)id.GetObject(OpenMode.ForRead)).ToArray();
     }
 }

@@ -9,7 +9,7 @@ namespace Autodesk.Civil.DatabaseServices
 {
     public enum SuperelevationCrossSegmentType
     {
-        LeftOutShoulderCrossSlope = 0, LeftOutLaneCrossSlope = 1, RightInShoulderCrossSlope = 4, RightInLaneCrossSlope = 5, LeftOutShoulder = 0, LeftOutLane = 1, LeftInLane = 2, LeftInShoulder = 3,
+        LeftOutShoulderCrossSlope = 0, LeftOutLaneCrossSlope = 1, RightInShoulderCrossSlope = 4, RightInLaneCrossSlope = 5, RightOutLaneCrossSlope = 6, LeftOutShoulder = 0, LeftOutLane = 1, LeftInLane = 2, LeftInShoulder = 3,
         RightInShoulder = 4, RightInLane = 5, RightOutLane = 6, RightOutShoulder = 7,
         LeftShoulder = LeftOutShoulder, RightShoulder = RightOutShoulder,
         LeftOutsideShoulder = LeftOutShoulder, RightOutsideShoulder = RightOutShoulder,
