@@ -767,7 +767,9 @@ namespace _valmeTia
                                     double slopeSample = 0.0;
                                     // egimStyle 1 reads cross slope from the alignment's
                                     // superelevation. Positive offsets use the right outside-lane
-                                    // slope and negative ones the left outside-lane slope.
+                                    // slope and negative ones the left outside-lane slope, negated:
+                                    // Civil gives rise per outward metre, and the left's outward is
+                                    // toward negative offsets.
                                     if (egimStyle == 1)
                                     {
                                         try
@@ -778,7 +780,7 @@ namespace _valmeTia
                                             }
                                             else
                                             {
-                                                slopeSample = align.GetCrossSlopeAtStation(profileKm, SuperelevationCrossSegmentType.LeftOutLaneCrossSlope, false);
+                                                slopeSample = -align.GetCrossSlopeAtStation(profileKm, SuperelevationCrossSegmentType.LeftOutLaneCrossSlope, false);
                                             }
                                         }
                                         catch

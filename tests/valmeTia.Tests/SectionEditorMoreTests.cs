@@ -131,7 +131,7 @@ namespace valmeTia.Tests
         }
 
         [Fact]
-        public void SuperelevationTakesTheOutsideLaneSlopeOnEachSide()
+        public void SuperelevationTakesTheOutsideLaneSlopeFallingOutwardOnEachSide()
         {
             // A crowned road: both outside lanes fall 2 % outward (Civil's sign: rise per outward metre), inside lanes 5 %.
             var form = Open("SEM-D", 95000, false);
@@ -148,7 +148,7 @@ namespace valmeTia.Tests
                 HostSession.Type("set textBox3 -3", "click button3", "check radioButton1", "select listBox2 0", "click button5");
                 var g = Grid(form, "dataGridView1");
                 System.Func<double, object> at = o => g[Enumerable.Range(1, g.ColumnCount - 1).Single(c => System.Convert.ToDouble(g[c, 0].Value) == o), 2].Value;
-                Assert.Equal(new object[] { 50.0, 49.94 }, new[] { 0, 3 }.Select(o => at(o)));
+                Assert.Equal(new object[] { 49.94, 50.0, 49.94 }, new[] { -3, 0, 3 }.Select(o => at(o)));
             }
             finally { form.Dispose(); }
         }
