@@ -108,7 +108,7 @@ namespace _valmeTia
                         }
                     }
                     //ESKİSİ
-                    if (kmler[kmler.Count - 1] != endKM)
+                    if (kmler.Count > 0 && kmler[kmler.Count - 1] != endKM)
                     {
                         if (kmler[kmler.Count - 1] < endKM)
                         {

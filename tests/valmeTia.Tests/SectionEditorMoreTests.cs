@@ -153,6 +153,20 @@ namespace valmeTia.Tests
             finally { form.Dispose(); }
         }
 
+        [Fact]
+        public void TheEarlierTableBuilderTakesAStartKmEqualToTheEndKm()
+        {
+            // The earlier design-table builder (kept beside button5's), on the range 100-100 that holds no step.
+            var form = Open("SEM-E", 96000, false);
+            try
+            {
+                HostSession.Type("select listBox2 0", "set textBox7 100");
+                typeof(KesitRolevesindenNoktaUret).GetMethod("button5_ClickESKISI", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(form, new object[] { null, System.EventArgs.Empty });
+                Assert.Equal(2, Grid(form, "dataGridView1").Rows.Count);
+            }
+            finally { form.Dispose(); }
+        }
+
         static CogoPoint[] Points() => Civil.CogoPoints.Cast<ObjectId>().Select(id => (CogoPoint)id.GetObject(OpenMode.ForRead)).ToArray();
     }
 }
