@@ -88,9 +88,8 @@ namespace _valmeTia
                         }
                         if (egimStyle == 1)
                         {
-                            // A station without superelevation only writes a message and adds
-                            // nothing to the slope lists. This lets KazikRum and DarmadDlg become
-                            // shorter than kmler.
+                            // A station without superelevation writes a message and takes a zero
+                            // slope, so KazikRum and DarmadDlg stay as long as kmler.
                             try
                             {
                                 KazikRum.Add(Math.Round(alReadster.GetCrossSlopeAtStation(ilbosgzrS, SuperelevationCrossSegmentType.RightShoulder, false), 3));
@@ -99,6 +98,8 @@ namespace _valmeTia
                             catch (InvalidOperationException)
                             {
                                 ed.WriteMessage("\nGüzergahta Dever tanımı yapılmalı \n");
+                                KazikRum.Add(0.0);
+                                DarmadDlg.Add(0.0);
                             }
                         }
                         else if (egimStyle == 0)
@@ -124,6 +125,8 @@ namespace _valmeTia
                                 catch (InvalidOperationException)
                                 {
                                     ed.WriteMessage("\nGüzergahta Dever tanımı yapılmalı \n");
+                                    KazikRum.Add(0.0);
+                                    DarmadDlg.Add(0.0);
                                 }
                             }
                             else if (egimStyle == 0)
@@ -145,8 +148,17 @@ namespace _valmeTia
                             yukseklikler.Add(Math.Round(sourceMode == 1 ? o_profile.ElevationAt(endKM) : 0.0, prz));
                             if (egimStyle == 1)
                             {
-                                KazikRum.Add(Math.Round(alReadster.GetCrossSlopeAtStation(endKM, SuperelevationCrossSegmentType.RightShoulder, false), 3));
-                                DarmadDlg.Add(Math.Round(alReadster.GetCrossSlopeAtStation(endKM, SuperelevationCrossSegmentType.LeftShoulder, false), 3));
+                                try
+                                {
+                                    KazikRum.Add(Math.Round(alReadster.GetCrossSlopeAtStation(endKM, SuperelevationCrossSegmentType.RightShoulder, false), 3));
+                                    DarmadDlg.Add(Math.Round(alReadster.GetCrossSlopeAtStation(endKM, SuperelevationCrossSegmentType.LeftShoulder, false), 3));
+                                }
+                                catch (InvalidOperationException)
+                                {
+                                    ed.WriteMessage("\nGüzergahta Dever tanımı yapılmalı \n");
+                                    KazikRum.Add(0.0);
+                                    DarmadDlg.Add(0.0);
+                                }
                             }
                             else if (egimStyle == 0)
                             {
