@@ -50,7 +50,7 @@ namespace _valmeTia
                     Profile o_profile = strCOGO.GetObject(oProfileId, OpenMode.ForRead) as Profile;
                     if (sourceMode == 2)
                     {
-                        ObjectsID = CivDoc.GetSurfaceIds()[listBox2.SelectedIndex];
+                        ObjectsID = CivDoc.GetSurfaceIds()[listBox1.SelectedIndex];
                         surf = strCOGO.GetObject(ObjectsID, OpenMode.ForWrite) as TinSurface;
                     }
                     double solegim = Convert.ToDouble(solEgim);
