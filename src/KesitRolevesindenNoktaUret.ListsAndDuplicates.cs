@@ -191,6 +191,8 @@ namespace _valmeTia
                 double yyy = double.NaN;
                 ObjectId guzergahId = getGuzergahId();
                 Alignment alReadster = strCOGO.GetObject(guzergahId, OpenMode.ForWrite) as Alignment;
+                // The surface opened above closed with its transaction, so it is opened again here.
+                if (sourceMode == 2) surf = strCOGO.GetObject(ObjectsID, OpenMode.ForRead) as TinSurface;
                 for (int i = 0; i < kmler.Count; i++)
                 {
                     dataGridView1.Rows.Add();
