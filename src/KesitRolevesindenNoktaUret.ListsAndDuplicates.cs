@@ -482,8 +482,8 @@ namespace _valmeTia
                     {
                         if (alRead.SuperelevationCriticalStations != null)
                         {
-                            double curezymSOL = alRead.GetCrossSlopeAtStation(0.0, SuperelevationCrossSegmentType.LeftShoulder, false);
-                            double curezymSAG = alRead.GetCrossSlopeAtStation(0.0, SuperelevationCrossSegmentType.RightShoulder, false);
+                            double curezymSOL = alRead.GetCrossSlopeAtStation(alRead.StartingStation, SuperelevationCrossSegmentType.LeftShoulder, false);
+                            double curezymSAG = alRead.GetCrossSlopeAtStation(alRead.StartingStation, SuperelevationCrossSegmentType.RightShoulder, false);
                             deverlerSOL.Add(curezymSOL);
                             deverlerSAG.Add(curezymSAG);
                         }
