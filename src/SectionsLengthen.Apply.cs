@@ -426,7 +426,9 @@ namespace _valmeTia
 
 
 
-                            Line lineOfTheLeftSide37 = new Line(pointRight_uzatan, tempPoint3d_and_theLinedot);
+                            // The slope line runs one unit out, so a width of zero still meets the
+                            // guide, at the end itself.
+                            Line lineOfTheLeftSide37 = new Line(pointRight_uzatan, deverPointRight_uzatan);
                             pnt3dCollRightIntersect.Clear();
                             // Both operands are extended, so the hit is found even when the guide
                             // lies beyond the short slope segment. Index 0 is read without a count
@@ -649,7 +651,7 @@ namespace _valmeTia
                             DrawSampleContent(tempumncpft, Color.Yellow);
                         }
 
-                        Line lineOfTheLeftSide37 = new Line(pointLeft_uzatan, tempPoint3d_and_theLinedot);
+                        Line lineOfTheLeftSide37 = new Line(pointLeft_uzatan, deverPointleft_uzatan);
 
                         pnt3dCollleftIntersect.Clear();
 

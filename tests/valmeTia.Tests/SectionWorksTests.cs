@@ -106,6 +106,22 @@ namespace valmeTia.Tests
         }
 
         [Fact]
+        public void FixedWidthOfZeroLeavesThatEndWhereItIs()
+        {
+            var editor = new KesitRolevesindenNoktaUret();
+            try
+            {
+                // Right width 0, left width 2 falling 1:2: only the left end moves.
+                var form = OpenAndLoad(editor, MakeSections("SLN-G", 87000, 87000, 5, -15, 97, 15, 97));
+                HostSession.Type("select listBox1 1", "click Ekle", "select listBox1 0", "click Ekle", "select listBox5 1", "check radioButton3", "set textBox23 -0.5",
+                    "check radioButton6", "set textBox25 0", "check radioButton24", "set textBox20 -0.5", "check radioButton21", "set textBox22 2", "click Uygula");
+                Assert.Matches("^-7/99 -5/100 .* 5/100$", Profile(Section(form, 1, 1), 97));
+                form.Close();
+            }
+            finally { editor.Dispose(); }
+        }
+
+        [Fact]
         public void RulePanelCreatesASectionFromTheRulesAndAppliesThemToTheProcessingSurface()
         {
             var editor = new KesitRolevesindenNoktaUret();
