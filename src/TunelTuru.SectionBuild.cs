@@ -1250,10 +1250,9 @@ namespace _valmeTia
                                                         ortX3.SetDatabaseDefaults();
                                                         ortX3.Height = Convert.ToDouble(textBox19.Text) * scmFctr;
                                                         ortX3.Color = bilgiRenk;
-                                                        // The labels multiply by textBox12 (the X step) even
-                                                        // on the Y lines, so both directions show X-step
-                                                        // units.
-                                                        ortX3.TextString = (ba * Convert.ToDouble(textBox12.Text)).ToString();
+                                                        // The Y lines are labelled in multiples of textBox13
+                                                        // (the Y step), the step they are spaced by.
+                                                        ortX3.TextString = (ba * Convert.ToDouble(textBox13.Text)).ToString();
                                                         ortX3.Position = new Point3d(p1k.X, p1k.Y, 0);
                                                         grdT1[ba].AppendEntity(ortX3);
                                                         strCOGO.AddNewlyCreatedDBObject(ortX3, true);
@@ -1301,7 +1300,7 @@ namespace _valmeTia
                                                         ortX66.SetDatabaseDefaults();
                                                         ortX66.Height = Convert.ToDouble(textBox19.Text) * scmFctr;
                                                         ortX66.Color = bilgiRenk;
-                                                        ortX66.TextString = "- " + (ba * Convert.ToDouble(textBox12.Text)).ToString();
+                                                        ortX66.TextString = "- " + (ba * Convert.ToDouble(textBox13.Text)).ToString();
                                                         ortX66.Position = new Point3d(p1k.X + 1 * scmFctr * 0, p1k.Y, 0);
                                                         grdT1[ba].AppendEntity(ortX66);
                                                         strCOGO.AddNewlyCreatedDBObject(ortX66, true);
@@ -1594,7 +1593,7 @@ namespace _valmeTia
                                                         ortX3.SetDatabaseDefaults();
                                                         ortX3.Height = Convert.ToDouble(textBox19.Text) * posit;
                                                         ortX3.Color = bilgiRenk;
-                                                        ortX3.TextString = (ba * Convert.ToDouble(textBox12.Text)).ToString();
+                                                        ortX3.TextString = (ba * Convert.ToDouble(textBox13.Text)).ToString();
                                                         ortX3.Position = new Point3d(p1k.X, p1k.Y, 0);
                                                         grdT1[ba].AppendEntity(ortX3);
                                                         strCOGO.AddNewlyCreatedDBObject(ortX3, true);
@@ -1634,7 +1633,7 @@ namespace _valmeTia
                                                         ortX3.SetDatabaseDefaults();
                                                         ortX3.Height = Convert.ToDouble(textBox19.Text) * posit;
                                                         ortX3.Color = bilgiRenk;
-                                                        ortX3.TextString = "- " + (ba * Convert.ToDouble(textBox12.Text)).ToString();
+                                                        ortX3.TextString = "- " + (ba * Convert.ToDouble(textBox13.Text)).ToString();
                                                         ortX3.Position = new Point3d(p1k.X + 0, p1k.Y, 0);
                                                         grdT1[ba].AppendEntity(ortX3);
                                                         strCOGO.AddNewlyCreatedDBObject(ortX3, true);

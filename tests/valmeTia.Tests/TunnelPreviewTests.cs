@@ -19,7 +19,7 @@ namespace valmeTia.Tests
         private static int _runs;
 
         /// <summary>Two surveyed rings on a tunnel axis, drawn as two section sheets by the tunnel form (button1) and opened in the preview (button22); each call in its own place.</summary>
-        private static TunelTuru Preview()
+        private static TunelTuru Preview(params string[] settings)
         {
             var inv = CultureInfo.InvariantCulture;
             int x = 40000 + 20000 * _runs++;
@@ -42,6 +42,7 @@ namespace valmeTia.Tests
             var lb1 = (ListBox)form.Controls.Find("listBox1", true)[0];
             int ai = lb1.Items.Cast<object>().ToList().FindIndex(i => i.ToString() == name);
             ((DataGridView)form.Controls.Find("dataGridView2", true)[0]).Rows.Clear();
+            HostSession.Type(settings);
             HostSession.Type("select listBox1 " + ai, "click listBox1", "select listBox2 0", "click listBox2",
                 "cell dataGridView2 0 0 1000", "cell dataGridView2 0 1 1100", "cell dataGridView2 0 2 " + name,
                 "click button1", points, (x + 10000) + "," + (x + 10000), "", "");
@@ -124,6 +125,32 @@ namespace valmeTia.Tests
                 var t = prev; prev = row; row = t;
             }
             return dark;
+        }
+
+        private static List<DBText> Texts()
+        {
+            var db = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Database;
+            return ((BlockTableRecord)db.CurrentSpaceId.GetObject(OpenMode.ForRead)).Cast<ObjectId>().Select(id => id.GetObject(OpenMode.ForRead)).OfType<DBText>().ToList();
+        }
+
+        [Fact]
+        public void HorizontalGridLinesAreLabelledInTheVerticalStep()
+        {
+            var before = new HashSet<ObjectId>(Texts().Select(t => t.ObjectId));
+            var form = Preview("set textBox13 2");
+            try
+            {
+                // The horizontal lines' labels (unrotated) read their distance from the axis ("0"): 2, 4, - 2, - 4.
+                var labels = Texts().Where(t => !before.Contains(t.ObjectId) && t.Rotation == 0 && Regex.IsMatch(t.TextString, @"^(- )?\d+$")).ToList();
+                double y0 = labels.First(t => t.TextString == "0").Position.Y;
+                Assert.Contains(labels, t => t.TextString == "- 4");
+                Assert.All(labels, t => Assert.Equal(Math.Round(Math.Abs(t.Position.Y - y0), 6).ToString(), t.TextString.Replace("- ", "")));
+            }
+            finally
+            {
+                form.Controls.Find("textBox13", true)[0].Text = "10"; // the form's default, saved for the next forms
+                Close(form);
+            }
         }
 
         [Fact]
