@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Runtime;
 using Autodesk.AutoCAD.DatabaseServices;
@@ -426,8 +427,8 @@ namespace _valmeTia
     }
 
     /// <summary>
-    /// Draws the given points as a polyline on a picture box and offers a button that rescales the
-    /// control.
+    /// Draws the given points as a polyline on a picture box and offers a button that fits the
+    /// drawing to the control.
     /// </summary>
     internal class PictureBoxZoomExtents
     {
@@ -448,6 +449,7 @@ namespace _valmeTia
         {
 
             this.pictureBox = pictureBox;
+            this.pointFs = pointFs;
 
 
             this.zoomExtentsButton = new System.Windows.Forms.Button()
@@ -488,22 +490,28 @@ namespace _valmeTia
                 float scaleY = pictureBox.ClientSize.Height / (extents[1].Y - extents[0].Y);
                 float scale = Math.Min(scaleX, scaleY);
 
-                // Scale the content
-                pictureBox.Scale(new System.Drawing.SizeF(scale, scale));
+                // Scale the content: it is drawn again from the extents' corner, the control keeps its size.
+                using (System.Drawing.Graphics graphics = pictureBox.CreateGraphics())
+                {
+                    graphics.Clear(System.Drawing.Color.White);
+                    graphics.ScaleTransform(scale, scale);
+                    graphics.TranslateTransform(-extents[0].X, -extents[0].Y);
+                    graphics.DrawLines(System.Drawing.Pens.Blue, pointFs);
+                }
 
 
             }
         }
 
         /// <summary>
-        /// The returned corners are fixed at (10, 20) and (200, 150), whatever content was drawn.
+        /// The corners of the drawn points: their smallest and their largest X and Y.
         /// </summary>
         private System.Drawing.PointF[] GetContentExtents()
         {
             System.Drawing.PointF[] pointF1 = new System.Drawing.PointF[]
             {
-            new System.Drawing.PointF(10, 20),
-            new System.Drawing.PointF(200, 150)
+            new System.Drawing.PointF(pointFs.Min(p => p.X), pointFs.Min(p => p.Y)),
+            new System.Drawing.PointF(pointFs.Max(p => p.X), pointFs.Max(p => p.Y))
             };
 
 

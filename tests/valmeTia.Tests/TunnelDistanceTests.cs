@@ -97,6 +97,22 @@ namespace valmeTia.Tests
         }
 
         [Fact]
+        public void ZoomExtentsLeavesThePictureBoxItsSize()
+        {
+            using (var f = new System.Windows.Forms.Form { ClientSize = new System.Drawing.Size(400, 300) })
+            {
+                var box = new System.Windows.Forms.PictureBox { Size = new System.Drawing.Size(380, 260) };
+                f.Controls.Add(box);
+                f.Show();
+                new PictureBoxZoomExtents(box, new[] { new System.Drawing.PointF(10, 20), new System.Drawing.PointF(200, 150) });
+                var zoom = (System.Windows.Forms.Button)box.Controls[0];
+                zoom.PerformClick();
+                zoom.PerformClick();
+                Assert.Equal(new System.Drawing.Size(380, 260), box.Size);
+            }
+        }
+
+        [Fact]
         public void PointsAtOneStationGiveOneSectionAndNothingPickedStopsTheJob()
         {
             var others = CivilApplication.ActiveDocument.GetSurfaceIds().Cast<ObjectId>().ToList();
