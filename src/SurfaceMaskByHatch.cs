@@ -251,7 +251,7 @@ namespace _valmeTia
 
             // A hatch loop holds either polyline vertices or a curve list; the polyline branch is
             // tried first.
-            if (loop.Polyline != null)
+            if (loop.IsPolyline)
             {
                 var vertices = loop.Polyline;
 

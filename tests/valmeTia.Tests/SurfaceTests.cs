@@ -557,6 +557,15 @@ namespace valmeTia.Tests
                 Assert.Throws<Autodesk.Civil.PointNotOnEntityException>(() => piece.FindElevationAtXY(15, 15));
                 // Mean 5 over the 10 x 10 island.
                 Assert.Equal(500, FillOver(flat, piece), 6);
+
+                // A circle's hatch loop is lines and arcs, not a polyline: Inside keeps the disc.
+                string disc = Handle(HostSession.Type("HATCH", Handle(HostSession.Type("CIRCLE", "20,20", "5"), "Circle")), "Hatch");
+                int finals = ModelSpace<Autodesk.Civil.DatabaseServices.TinSurface>().Count(t => t.Name.StartsWith("MK_ZEMIN_MASK_FINAL_"));
+                Assert.DoesNotContain("Mask üretilemedi", HostSession.Type("click btnMaskHatch", tin, disc, "Inside"));
+                mask = ModelSpace<Autodesk.Civil.DatabaseServices.TinSurface>().Last(t => t.Name.StartsWith("MK_ZEMIN_MASK_FINAL_"));
+                Assert.Equal(finals + 1, ModelSpace<Autodesk.Civil.DatabaseServices.TinSurface>().Count(t => t.Name.StartsWith("MK_ZEMIN_MASK_FINAL_")));
+                Assert.Equal(104, mask.FindElevationAtXY(20, 20), 6);
+                Assert.Throws<Autodesk.Civil.PointNotOnEntityException>(() => mask.FindElevationAtXY(12, 12));
             }
             finally { form.Close(); }
         }
