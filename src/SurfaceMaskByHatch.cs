@@ -379,12 +379,14 @@ namespace _valmeTia
             }
             else if (c is CircularArc2d ca)
             {
-                double a0 = ca.StartAngle;
-                double a1 = ca.EndAngle;
+                double a0 = Math.Atan2(ca.StartPoint.Y - ca.Center.Y, ca.StartPoint.X - ca.Center.X);
+                double a1 = Math.Atan2(ca.EndPoint.Y - ca.Center.Y, ca.EndPoint.X - ca.Center.X);
+                double dir = ca.IsClockWise ? -1 : 1;
 
-                // Sweeps counterclockwise from StartAngle to EndAngle; wrapping adds 2*pi so that
-                // 350 to 10 degrees covers 20 degrees, not 340.
-                if (a1 < a0) a1 += 2 * Math.PI;
+                // Sweeps from the start point to the end point in the arc's own direction; wrapping
+                // adds 2*pi (takes it off for a clockwise arc) so that 350 to 10 degrees covers 20
+                // degrees, not 340, and an arc whose ends meet is a full circle.
+                if ((a1 - a0) * dir <= 0 || ca.StartPoint.GetDistanceTo(ca.EndPoint) < TOL) a1 += 2 * Math.PI * dir;
 
                 int segments = 24;
                 for (int i = 0; i <= segments; i++)

@@ -566,6 +566,19 @@ namespace valmeTia.Tests
                 Assert.Equal(finals + 1, ModelSpace<Autodesk.Civil.DatabaseServices.TinSurface>().Count(t => t.Name.StartsWith("MK_ZEMIN_MASK_FINAL_")));
                 Assert.Equal(104, mask.FindElevationAtXY(20, 20), 6);
                 Assert.Throws<Autodesk.Civil.PointNotOnEntityException>(() => mask.FindElevationAtXY(12, 12));
+
+                // A clockwise arc from 10,10 over 20,20 to 30,10, closed by its chord: Inside keeps the half disc above the chord.
+                var half = new Autodesk.AutoCAD.DatabaseServices.HatchLoop(Autodesk.AutoCAD.DatabaseServices.HatchLoopTypes.Default);
+                half.Curves.Add(new Autodesk.AutoCAD.Geometry.CircularArc2d(new Autodesk.AutoCAD.Geometry.Point2d(20, 10), 10, Math.PI, 0, true));
+                half.Curves.Add(new Autodesk.AutoCAD.Geometry.LineSegment2d(new Autodesk.AutoCAD.Geometry.Point2d(30, 10), new Autodesk.AutoCAD.Geometry.Point2d(10, 10)));
+                var arcHatch = new Autodesk.AutoCAD.DatabaseServices.Hatch();
+                arcHatch.AppendLoop(half);
+                var db = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Database;
+                ((Autodesk.AutoCAD.DatabaseServices.BlockTableRecord)db.CurrentSpaceId.GetObject(Autodesk.AutoCAD.DatabaseServices.OpenMode.ForWrite)).AppendEntity(arcHatch);
+                HostSession.Type("click btnMaskHatch", tin, arcHatch.Handle.ToString(), "Inside");
+                mask = ModelSpace<Autodesk.Civil.DatabaseServices.TinSurface>().Last(t => t.Name.StartsWith("MK_ZEMIN_MASK_FINAL_"));
+                Assert.Equal(103.5, mask.FindElevationAtXY(20, 15), 6);
+                Assert.Throws<Autodesk.Civil.PointNotOnEntityException>(() => mask.FindElevationAtXY(20, 5));
             }
             finally { form.Close(); }
         }
