@@ -462,8 +462,8 @@ namespace _valmeTia
             string name)
         {
             // Creates an empty surface with the source's style and pastes the source into it, so
-            // the source itself is never edited.
-            var id = TinSurface.Create(name, ((Autodesk.Aec.DatabaseServices.Entity)src).StyleId);
+            // the source itself is never edited; the time stamp keeps each run's copies apart.
+            var id = TinSurface.Create(name + "_" + DateTime.Now.Ticks, ((Autodesk.Aec.DatabaseServices.Entity)src).StyleId);
             var surf = (TinSurface)tr.GetObject(id, OpenMode.ForWrite);
 
             surf.PasteSurface(src.ObjectId);

@@ -553,12 +553,12 @@ namespace valmeTia.Tests
                 Get<Autodesk.AutoCAD.DatabaseServices.Hatch>(hatch).AppendLoop(Autodesk.AutoCAD.DatabaseServices.HatchLoopTypes.Default,
                     new Autodesk.AutoCAD.DatabaseServices.ObjectIdCollection(new[] { Get<Autodesk.AutoCAD.DatabaseServices.Polyline>(island).ObjectId }));
                 HostSession.Type("click btnMaskHatch", tin, hatch, "Outside");
-                var piece = ModelSpace<Autodesk.Civil.DatabaseServices.TinSurface>().Single(t => t.Name == "MK_ZEMIN_MASK_ISLAND_1");
+                var piece = ModelSpace<Autodesk.Civil.DatabaseServices.TinSurface>().Single(t => t.Name.StartsWith("MK_ZEMIN_MASK_ISLAND_1_"));
                 Assert.Throws<Autodesk.Civil.PointNotOnEntityException>(() => piece.FindElevationAtXY(15, 15));
                 // Mean 5 over the 10 x 10 island.
                 Assert.Equal(500, FillOver(flat, piece), 6);
 
-                // A circle's hatch loop is lines and arcs, not a polyline: Inside keeps the disc.
+                // A circle's hatch loop is lines and arcs, not a polyline: Inside keeps the disc (a second Inside run makes its own copies).
                 string disc = Handle(HostSession.Type("HATCH", Handle(HostSession.Type("CIRCLE", "20,20", "5"), "Circle")), "Hatch");
                 int finals = ModelSpace<Autodesk.Civil.DatabaseServices.TinSurface>().Count(t => t.Name.StartsWith("MK_ZEMIN_MASK_FINAL_"));
                 Assert.DoesNotContain("Mask üretilemedi", HostSession.Type("click btnMaskHatch", tin, disc, "Inside"));

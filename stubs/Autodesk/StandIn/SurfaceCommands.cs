@@ -73,7 +73,8 @@ namespace StandIn
                         var ids = f.Value.Split(new[] { ' ', '\t', '\n', '\r' }, System.StringSplitOptions.RemoveEmptyEntries);
                         for (int k = 0; k < ids.Length; k++) edges.Add(new KeyValuePair<int, int>(index[ids[k]], index[ids[(k + 1) % ids.Length]]));
                     }
-                    var id = TinSurface.Create(doc.Database, (string)surface.Attribute("name") ?? "LandXML");
+                    // The import keeps a name that a surface already has (Civil's import numbers it; the plug-in's jobs rename it).
+                    var id = Autodesk.Civil.DatabaseServices.Surface.AddNew(doc.Database, new TinSurface(), (string)surface.Attribute("name") ?? "LandXML", ObjectId.Null);
                     var tin = (TinSurface)tr.GetObject(id, OpenMode.ForWrite);
                     tin.Description = (string)surface.Attribute("desc") ?? "";
                     var data = order.Select(k => pts[k]).ToList();

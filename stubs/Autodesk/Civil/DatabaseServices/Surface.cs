@@ -180,6 +180,14 @@ namespace Autodesk.Civil.DatabaseServices
                 if (m.States[t] == TinModel.Visible) foreach (int v in m.Triangles[t]) yield return m.Points[v];
         }
 
+        /// <summary>The name for a new surface: Civil 3D's Create refuses a name that a surface of the drawing has.</summary>
+        internal static string Untaken(Database db, string name)
+        {
+            foreach (ObjectId other in Autodesk.Civil.ApplicationServices.CivilApplication.GetCivilDocument(db).GetSurfaceIds())
+                if (!other.IsErased && ((Surface)other.GetObject(OpenMode.ForRead)).Name == name) throw new ArgumentException("The surface name " + name + " already exists.");
+            return name;
+        }
+
         /// <summary>Creates a surface in model space of the database.</summary>
         internal static ObjectId AddNew(Database db, Surface s, string name, ObjectId styleId)
         {

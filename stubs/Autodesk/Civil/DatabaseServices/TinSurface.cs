@@ -16,8 +16,8 @@ namespace Autodesk.Civil.DatabaseServices
             DrawingObjectsDefinition = new SurfaceDefinitionDrawingObjects(this);
         }
 
-        public static ObjectId Create(Database database, string surfaceName) => AddNew(database, new TinSurface(), surfaceName, ObjectId.Null);
-        public static ObjectId Create(string surfaceName, ObjectId styleId) => AddNew(HostApplicationServices.WorkingDatabase, new TinSurface(), surfaceName, styleId);
+        public static ObjectId Create(Database database, string surfaceName) => AddNew(database, new TinSurface(), Untaken(database, surfaceName), ObjectId.Null);
+        public static ObjectId Create(string surfaceName, ObjectId styleId) => AddNew(HostApplicationServices.WorkingDatabase, new TinSurface(), Untaken(HostApplicationServices.WorkingDatabase, surfaceName), styleId);
 
         public SurfaceDefinitionBreaklines BreaklinesDefinition { get; private set; }
         public SurfaceDefinitionDrawingObjects DrawingObjectsDefinition { get; private set; }
