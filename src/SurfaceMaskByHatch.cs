@@ -135,7 +135,7 @@ namespace _valmeTia
                     // Final TIN
                     var finalId =
                         TinSurface.Create(
-                            surf.Name + "_MASK_FINAL",
+                            surf.Name + "_MASK_FINAL_" + DateTime.Now.Ticks,
                             ((Autodesk.Aec.DatabaseServices.Entity)surf).StyleId);
 
                     var finalSurf =

@@ -566,6 +566,14 @@ namespace valmeTia.Tests
                 Assert.Equal(finals + 1, ModelSpace<Autodesk.Civil.DatabaseServices.TinSurface>().Count(t => t.Name.StartsWith("MK_ZEMIN_MASK_FINAL_")));
                 Assert.Equal(104, mask.FindElevationAtXY(20, 20), 6);
                 Assert.Throws<Autodesk.Civil.PointNotOnEntityException>(() => mask.FindElevationAtXY(12, 12));
+                // Run2, the same job, twice on the same surface: each run makes its own final surface.
+                finals = ModelSpace<Autodesk.Civil.DatabaseServices.TinSurface>().Count(t => t.Name.StartsWith("MK_ZEMIN_MASK_FINAL"));
+                for (int run = 0; run < 2; run++)
+                {
+                    StandIn.Host.In = new StringReader(tin + "\n" + disc + "\nInside\n");
+                    SurfaceMaskByHatch.Run2();
+                }
+                Assert.Equal(finals + 2, ModelSpace<Autodesk.Civil.DatabaseServices.TinSurface>().Count(t => t.Name.StartsWith("MK_ZEMIN_MASK_FINAL")));
 
                 // A clockwise arc from 10,10 over 20,20 to 30,10, closed by its chord: Inside keeps the half disc above the chord.
                 var half = new Autodesk.AutoCAD.DatabaseServices.HatchLoop(Autodesk.AutoCAD.DatabaseServices.HatchLoopTypes.Default);
