@@ -475,17 +475,14 @@ namespace _valmeTia
             Point2dCollection pts,
             SurfaceBoundaryType type)
         {
-            try
-            {
-                // Mid-ordinate distance 0.001 and the final true flag are passed unchanged for
-                // every boundary type.
-                s.BoundariesDefinition.AddBoundaries(
-                    pts,
-                    0.001,
-                    type,
-                    true);
-            }
-            catch { }
+            // Mid-ordinate distance 0.001 and the final true flag are passed unchanged for
+            // every boundary type; a boundary that fails stops the command, whose transaction
+            // is then not committed.
+            s.BoundariesDefinition.AddBoundaries(
+                pts,
+                0.001,
+                type,
+                true);
         }
 
         // -------------------- ORIENTATION --------------------
