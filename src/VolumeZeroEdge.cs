@@ -142,6 +142,10 @@ ObjectId tinSurfId =
                 btrVol.AppendEntity(pl);
                 tr.AddNewlyCreatedDBObject(pl, true);
             }
+
+            // The outlines are drawn, so the temporary surfaces go.
+            newTinSurface.Erase();
+            tr.GetObject(volumeId, OpenMode.ForWrite).Erase();
             
             tr.Commit();
         }

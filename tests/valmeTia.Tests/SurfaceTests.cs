@@ -678,6 +678,8 @@ namespace valmeTia.Tests
                 Assert.Equal(800, loop.Area, 6);
                 Assert.Equal(new Autodesk.AutoCAD.Geometry.Point3d(0, 40, 0), loop.GeometricExtents.MaxPoint);
                 Assert.Equal(new Autodesk.AutoCAD.Geometry.Point3d(-20, 0, 0), loop.GeometricExtents.MinPoint);
+                // The volume surface and its TIN copy were only the means: neither stays in the drawing.
+                Assert.DoesNotContain(ModelSpace<Autodesk.Civil.DatabaseServices.Surface>(), s => s.Name.StartsWith("TEMP_"));
             }
             finally { form.Close(); }
         }
