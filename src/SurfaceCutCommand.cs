@@ -7,6 +7,7 @@ using Autodesk.Civil;
 using Autodesk.Civil.ApplicationServices;
 using Autodesk.Civil.DatabaseServices;
 using System;
+using System.Collections.Generic;
 
 using AcGeometry = Autodesk.AutoCAD.Geometry;
 using AcBrep = Autodesk.AutoCAD.BoundaryRepresentation;
@@ -254,13 +255,21 @@ namespace _valmeTia
 
                         // Hole merkez
                         Extents3d ex = loop.GeometricExtents;
-                        // The centre of the loop's bounding box is used as the sample point for
-                        // the whole loop. For a concave loop this point can fall outside the loop
-                        // itself.
-                        Point3d mid = new Point3d(
-                            (ex.MinPoint.X + ex.MaxPoint.X) / 2.0,
-                            (ex.MinPoint.Y + ex.MaxPoint.Y) / 2.0,
-                            0.0);
+                        // The sample point for the whole loop lies inside it, also when the loop is
+                        // concave: on the line across the middle of its extents, halfway between
+                        // the first two places where the loop (closed back to its start) crosses it.
+                        double midY = (ex.MinPoint.Y + ex.MaxPoint.Y) / 2.0;
+                        var xs = new List<double>();
+                        for (int i = 0, j = loop.NumberOfVertices - 1; i < loop.NumberOfVertices; j = i++)
+                        {
+                            Point3d a = loop.GetPoint3dAt(i), b = loop.GetPoint3dAt(j);
+                            if ((a.Y > midY) != (b.Y > midY))
+                                xs.Add(a.X + (midY - a.Y) * (b.X - a.X) / (b.Y - a.Y));
+                        }
+                        // A loop with no height encloses nothing.
+                        if (xs.Count < 2) { loop.Erase(); continue; }
+                        xs.Sort();
+                        Point3d mid = new Point3d((xs[0] + xs[1]) / 2.0, midY, 0.0);
 
                         double zRef =
                             surfRef.FindElevationAtXY(mid.X, mid.Y);

@@ -294,6 +294,18 @@ namespace valmeTia.Tests
             cut = ModelSpace<Autodesk.Civil.DatabaseServices.TinSurface>().Single(t => t.Name == "CS_KENAR_ABOVE");
             Assert.Equal(100, cut.FindElevationAtXY(5, 10), 9);
             Assert.Throws<Autodesk.Civil.PointNotOnEntityException>(() => cut.FindElevationAtXY(19.8, 10));
+
+            // A U-shaped rise: the middle of its loop's extents lies in the U's gap, below the target. The U is hidden, the gap kept.
+            var flat = new List<string>(); var u = new List<string>();
+            for (int i = 0; i <= 60; i += 10) for (int j = 0; j <= 60; j += 10)
+            {
+                flat.Add(i + "," + j + ",100");
+                u.Add(i + "," + j + "," + ((i == 10 || i == 50 || j == 10) && i >= 10 && i <= 50 && j >= 10 && j <= 50 ? 102 : 98));
+            }
+            HostSession.Type("CUTSURFREF", Tin("CS_REF_U", u.ToArray()), Tin("CS_U", flat.ToArray()), "ABOVE");
+            cut = ModelSpace<Autodesk.Civil.DatabaseServices.TinSurface>().Single(t => t.Name == "CS_U_ABOVE");
+            Assert.Equal(100, cut.FindElevationAtXY(30, 30), 9);
+            Assert.Throws<Autodesk.Civil.PointNotOnEntityException>(() => cut.FindElevationAtXY(12, 33));
         }
 
         [Fact]
