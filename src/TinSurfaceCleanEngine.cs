@@ -146,57 +146,63 @@ namespace _valmeTia
             // Passing false to GetTriangles leaves out triangles hidden by boundaries, so only the
             // visible triangles are carried over.
             var tris = src.GetTriangles(false).ToList();
-            var map = new Dictionary<VKey, int>();
-            var verts = new List<Point3d>();
-            var faces = new List<Tuple<int, int, int>>();
-
-            foreach (var t in tris)
+            var ids = new ObjectIdCollection();
+            // A polyface mesh indexes its vertices with shorts, so every 10000 triangles make a
+            // mesh of their own.
+            int start = 0;
+            do
             {
-                // Shared corners get one index. Two triangles that share an edge produce 4
-                // vertices and 6 indices instead of 6 vertices.
-                int i1 = GetIndex(map, verts, t.Vertex1.Location);
-                int i2 = GetIndex(map, verts, t.Vertex2.Location);
-                int i3 = GetIndex(map, verts, t.Vertex3.Location);
-                faces.Add(Tuple.Create(i1, i2, i3));
+                var map = new Dictionary<VKey, int>();
+                var verts = new List<Point3d>();
+                var faces = new List<Tuple<int, int, int>>();
+
+                foreach (var t in tris.Skip(start).Take(10000))
+                {
+                    // Shared corners get one index. Two triangles that share an edge produce 4
+                    // vertices and 6 indices instead of 6 vertices.
+                    int i1 = GetIndex(map, verts, t.Vertex1.Location);
+                    int i2 = GetIndex(map, verts, t.Vertex2.Location);
+                    int i3 = GetIndex(map, verts, t.Vertex3.Location);
+                    faces.Add(Tuple.Create(i1, i2, i3));
+                }
+
+                BlockTable bt = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead);
+                BlockTableRecord ms = (BlockTableRecord)tr.GetObject(
+                    bt[BlockTableRecord.ModelSpace], OpenMode.ForWrite);
+
+                PolyFaceMesh pfm = new PolyFaceMesh();
+                ObjectId pfmId = ms.AppendEntity(pfm);
+                tr.AddNewlyCreatedDBObject(pfm, true);
+
+                foreach (var p in verts)
+                {
+                    PolyFaceMeshVertex pv = new PolyFaceMeshVertex(p);
+                    pfm.AppendVertex(pv);
+                    tr.AddNewlyCreatedDBObject(pv, true);
+                }
+
+                foreach (var f in faces)
+                {
+                    // FaceRecord indices are 1-based, so each 0-based list index gets 1 added. They
+                    // are shorts: a mesh of at most 10000 triangles has at most 30000 vertices.
+                    FaceRecord fr = new FaceRecord(
+                        (short)(f.Item1 + 1),
+                        (short)(f.Item2 + 1),
+                        (short)(f.Item3 + 1),
+                        0);
+                    pfm.AppendFaceRecord(fr);
+                    tr.AddNewlyCreatedDBObject(fr, true);
+                }
+                ids.Add(pfmId);
             }
-
-            BlockTable bt = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead);
-            BlockTableRecord ms = (BlockTableRecord)tr.GetObject(
-                bt[BlockTableRecord.ModelSpace], OpenMode.ForWrite);
-
-            PolyFaceMesh pfm = new PolyFaceMesh();
-            ObjectId pfmId = ms.AppendEntity(pfm);
-            tr.AddNewlyCreatedDBObject(pfm, true);
-
-            foreach (var p in verts)
-            {
-                PolyFaceMeshVertex pv = new PolyFaceMeshVertex(p);
-                pfm.AppendVertex(pv);
-                tr.AddNewlyCreatedDBObject(pv, true);
-            }
-
-            foreach (var f in faces)
-            {
-                // FaceRecord indices are 1-based, so each 0-based list index gets 1 added. The
-                // cast to short limits the mesh to 32767 vertices; beyond that the index wraps to
-                // a negative value.
-                FaceRecord fr = new FaceRecord(
-                    (short)(f.Item1 + 1),
-                    (short)(f.Item2 + 1),
-                    (short)(f.Item3 + 1),
-                    0);
-                pfm.AppendFaceRecord(fr);
-                tr.AddNewlyCreatedDBObject(fr, true);
-            }
+            while ((start += 10000) < tris.Count);
 
             // BAKE
             ObjectId tmpId = TinSurface.Create("TMP_BAKE", src.StyleId);
             TinSurface tmp = tr.GetObject(tmpId, OpenMode.ForWrite) as TinSurface;
 
-            var ids = new ObjectIdCollection();
-            ids.Add(pfmId);
-            // The mesh is added to TMP_BAKE, not directly to the clean surface. The clean surface
-            // then only receives a paste operation of TMP_BAKE.
+            // The meshes are added to TMP_BAKE, not directly to the clean surface. The clean
+            // surface then only receives a paste operation of TMP_BAKE.
             tmp.DrawingObjectsDefinition.AddFromPolyFaces(ids, true, "");
             tmp.Rebuild();
 
